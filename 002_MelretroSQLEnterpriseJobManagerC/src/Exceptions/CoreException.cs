@@ -1,0 +1,58 @@
+using System;
+using System.Net.NetworkInformation;
+
+namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
+{
+    /// <summary>
+    /// Exposes CoreErrorCode values as the integer ErrorCode of the base class.
+    /// </summary>
+    [Serializable]
+    public class CoreException : ErrorCodeException
+    {
+        public CoreException(CoreErrorCode errorcode, string message) : base((int)errorcode, message) { }
+        public CoreException(CoreErrorCode errorcode, string message, Exception innerException) : base((int)errorcode, message, innerException) { }
+    }
+
+
+    [Serializable]
+    public class PingStatusException : CoreException
+    {
+        /// <summary>
+        /// Ping result status, kept alongside the error code.
+        /// </summary>
+        public IPStatus PingStatus { get; set; }
+
+        public PingStatusException(CoreErrorCode errorcode, IPStatus status, string message) : base(errorcode, message) {
+            this.PingStatus = status;
+        }
+    }
+
+    [Serializable]
+    public class HostUnreachableException : PingStatusException
+    {
+        /// <summary>
+        /// The error code is always CoreErrorCode.HostUnreachable.
+        /// </summary>
+        public HostUnreachableException(IPStatus status, string message) : base(CoreErrorCode.HostUnreachable, status, message)
+        {
+        }
+    }
+
+    [Serializable]
+    public class InstanceAlreadyExistsException : CoreException 
+    {
+        public string AddingInstance { get; set; }
+        public string ExistingInstance { get; set; }
+
+        /// <summary>
+        /// The message names only the instance being added, e.g. "SRV\A already exists and could
+        /// not be added"; the existing one is kept in ExistingInstance.
+        /// </summary>
+        public InstanceAlreadyExistsException (String instanceAdding, String existingInstance)
+            : base(CoreErrorCode.InstanceAlreadyExists, String.Format("{0} already exists and could not be added", instanceAdding))
+        {
+            this.AddingInstance = instanceAdding;
+            this.ExistingInstance = existingInstance;
+        }
+    }
+}

@@ -1,0 +1,229 @@
+using System;
+using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
+using System.Collections.Generic;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using System.Linq;
+
+namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
+{
+    /// <summary>
+    /// In-memory alert store over StubDataSource; lookups that find no rule or alert return null or
+    /// throw DAOException instead of reaching a database.
+    /// </summary>
+    public class AlertDAOStub : IAlertDAO
+    {
+        /// <summary>
+        /// Returns null when the rule does not exist; the wrapper's count is the total of active
+        /// alerts before paging, so offset 10 and limit 5 over 23 alerts yields 5 items with count
+        /// 23.
+        /// </summary>
+        public PaginationWrapper<Alert> GetActivesOfRulePaged(int ruleId, int? offset, int? limit)
+        {
+            IList<Alert> alerts = GetAllActivesOfRule(ruleId);
+            PaginationWrapper<Alert> alertWrapper = null;
+
+            if (alerts != null)
+            {
+                var count = alerts.Count;
+
+                // Skip must run before Take so the limit applies to the page after the offset.
+                if (offset.HasValue)
+                {
+                    alerts = alerts.Skip(offset.Value).ToList();
+                }
+                if (limit.HasValue)
+                {
+                    alerts = alerts.Take(limit.Value).ToList();
+                }
+
+                alertWrapper = new PaginationWrapper<Alert>(alerts, count);
+            }
+
+            return alertWrapper;
+        }
+
+        public IList<Alert> GetAllActivesOfRule(int ruleId)
+        {
+            IList<Alert> alerts;
+
+            try
+            {
+                // First throws InvalidOperationException when no rule matches, which is turned
+                // into a null result below.
+                var rule = StubDataSource.Instance.AlertRules.First(jcr => jcr.Id == ruleId);
+                alerts = rule.Alerts.Where(alert => !alert.Cleared).ToList();
+            }
+            catch (InvalidOperationException)
+            {
+                alerts = null;
+            }
+            return alerts;
+        }
+
+        public Alert TryGetStoredAlert(AlertType type, Alert alert)
+        {            
+            try
+            {
+                // Matches on rule, target and parent target only; the alert type argument plays no
+                // part, and any failure, including a null alert, yields null.
+                var rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
+
+                return rule.Alerts.First(a => a.TargetId == alert.TargetId && a.TargetParentId == alert.TargetParentId);
+            }
+            catch (System.Exception)
+            {
+                return null;
+            }
+        }
+
+        public Alert AddAlert(AlertType type, Alert alert)
+        {
+            AlertRule rule;
+
+            try
+            {
+                rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
+            }
+            catch (System.Exception e)
+            {
+                throw new DAOException(Messages.NonexistentAlertRule, e);
+            }
+
+            // Ids come from the rule's alert count plus one, so they are unique only within one
+            // rule and can repeat after removals or across rules.
+            alert.Id = rule.Alerts.Count + 1;
+            // The caller's instance itself is stored and returned, so later changes to it show up
+            // in the store.
+            rule.Alerts.Add(alert);
+
+            return alert;
+        }
+
+        public Alert ReopenAlert(Alert alert)
+        {
+            return SetCleared(alert, false);
+        }
+
+        public Alert ClearAlert(Alert alert)
+        {
+            return SetCleared(alert, true);
+        }
+
+        public AlertRule DismissbyRule(int alertRuleId)
+        {
+            return null;
+        }
+
+        public Alert SetDismissStatus(Alert alert, bool dismiss)
+        {
+            return null;
+        }
+
+        private Alert SetCleared(Alert alert, bool cleared)
+        {
+            Alert toClear;
+            try
+            {
+                var rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
+                
+                // The first alert with the same target and parent target is changed, whether or
+                // not it is already cleared.
+                toClear = rule.Alerts.First(a => a.TargetId == alert.TargetId && a.TargetParentId == alert.TargetParentId);
+            }
+            catch (System.Exception e)
+            {
+                throw new DAOException(Messages.NonexistentAlert, e);
+            }
+
+            toClear.Cleared = cleared;
+            return toClear;
+        }
+
+        public IList<int> GetAffectedInstances(int ruleId)
+        {
+            return null;
+        }
+
+        public IList<Alert> GetAllActivesOfJobChain(int alertId)
+        {
+            IList<Alert> alerts = null;
+            try
+            {
+                // Looks up the alert by id and lists its own uncleared alerts; an unknown id gives
+                // null.
+                var job = StubDataSource.Instance.Alert.First(alert => alert.Id == alertId);
+                alerts = job.Alerts.Where(alert => !alert.Cleared).ToList();
+            }
+            catch (InvalidOperationException) {}
+            return alerts;
+        }
+
+        public PaginationWrapper<Alert> GetActivesOfAlertPaged(int alertId, int? offset, int? limit)
+        {
+            // Resolves the id as an alert rule id, not an alert id, so paging follows the rule's
+            // active alerts.
+            IList<Alert> alerts = GetAllActivesOfRule(alertId);
+            
+            PaginationWrapper<Alert> alertWrapper = null;
+
+            if (alerts != null)
+            {
+                var count = alerts.Count;
+
+                if (offset.HasValue)
+                {
+                    alerts = alerts.Skip(offset.Value).ToList();
+                }
+                if (limit.HasValue)
+                {
+                    alerts = alerts.Take(limit.Value).ToList();
+                }
+
+                alertWrapper = new PaginationWrapper<Alert>(alerts, count);
+            }
+
+            return alertWrapper;
+        }
+
+        public JobChainAlert GetById(int alertId)
+        {
+            JobChainAlert joAlert;
+
+            try
+            {
+                joAlert = StubDataSource.Instance.Alert.First(alert => alert.Id == alertId);
+            }
+            catch (InvalidOperationException)
+            {
+                joAlert = null;
+            }
+
+            return joAlert;
+        }
+
+        public Alert SetDismissStatusOfJobChain(Alert alert, bool dismiss)
+        {
+            return null;
+        }
+
+        public PaginationWrapper<Alert> GetActivesJobOfRulePaged(int ruleId, string jobName, int? offset, int? limit)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public IList<Alert> GetAllJobActivesOfRule(int ruleId, string jobName)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public PaginationWrapper<Alert> GetActivesInstanceOfRulePaged(int ruleId, string jobName, int? offset, int? limit)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public IList<Alert> GetAllInstanceActivesOfRule(int ruleId, string jobName)
+        {
+            throw new System.NotImplementedException();
+        }
+    }
+}

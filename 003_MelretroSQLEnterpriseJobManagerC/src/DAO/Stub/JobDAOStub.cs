@@ -1,0 +1,1152 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Globalization;
+using System.Reflection;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Common.Helpers;
+using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Impl;
+
+
+namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
+{
+    /// <summary>
+    /// In-memory IJobDAO over StubDataSource.Instance. Every read and write goes to the shared
+    /// singleton lists, so changes made here are seen by every other caller in the process.
+    /// </summary>
+    public class JobDAOStub : IJobDAO
+    {
+        public IList<Job> GetJobsByName(string jobName)
+        {
+            // Throws NullReferenceException when jobName is null, because Equals is called on the
+            // argument and not on job.Name. Jobs whose Name is null never match.
+            return StubDataSource.Instance.Jobs.Where(job => jobName.Equals(job.Name)).ToList();
+        }
+
+        public Job GetJobById(int id, int instanceId)
+        {
+            // Single throws InvalidOperationException when no job matches the id/instance pair or
+            // when more than one does. That exception is not wrapped in a DAOException here.
+            return StubDataSource.Instance.Jobs.Single(job => job.Id == id && job.InstanceId == instanceId);
+        }
+
+        public Job GetJobByIdFull(int jobId, int instanceId)
+        {
+            // Matches GetJobById exactly. No extra data is loaded for the "full" variant.
+            return StubDataSource.Instance.Jobs.Single(job => job.Id == jobId && job.InstanceId == instanceId);
+        }
+
+        public PaginationWrapper<JobScheduleItem> GetJobScheduleForTimeFrame(DateTime startDateTime, DateTime endDateTime, int? offset,
+                                                                             int? limit, Sorter sorter, IList<FilterProperty> filterBy)
+        {
+            IList<JobScheduleItem> listJobScheduleItems = new List<JobScheduleItem>();
+            // Both ends of the time window are inclusive. Step rows (StepId != 0) are kept here as
+            // well, unlike in GetHistoryJobPage.
+            IList<JobHistory> listJobHistoryies = StubDataSource.Instance.JobHistories.Where(job => job.Run >= startDateTime && job.Run <= endDateTime).ToList();
+
+            if (filterBy != null)
+            {
+                foreach (var filterProperty in filterBy)
+                {
+                    listJobHistoryies = StubUtils.Instance.FilterList(listJobHistoryies, filterProperty);
+                }
+            }
+            // Counted after filtering but before paging, so the wrapper reports the full match
+            // count. For example, 40 matches with offset 10 and limit 5 gives 5 items and a total
+            // of 40.
+            int totalRecord = listJobHistoryies.Count;
+
+            if (offset != null)
+            {
+                // A null offset or limit leaves that side of the page open. A null limit returns
+                // everything from the offset onward.
+                listJobHistoryies = listJobHistoryies.Skip(offset.Value).ToList();
+            }
+            if (limit != null)
+            {
+                listJobHistoryies = listJobHistoryies.Take(limit.Value).ToList();
+            }
+
+            foreach (var item in listJobHistoryies)
+            {
+                // Every item is reported as Succeeded whatever the history row's real outcome was.
+                listJobScheduleItems.Add(new JobScheduleItem()
+                {
+                    InstanceName = item.Instance,
+                    JobName = item.Name,
+                    RunDuration = item.RunDuration,
+                    StartTime = item.Run,
+                    Status = JobScheduleItemStatus.Succeeded
+                });
+            }
+
+            return new PaginationWrapper<JobScheduleItem>(listJobScheduleItems, totalRecord);
+        }
+
+        public void StartStopJob(InstanceConnection instanceConnection, int jobId, JobAction jobAction)
+        {
+            Job job;
+            bool execute;
+            int indexOfJob;
+            try
+            {
+                IList<Job> jobs = StubDataSource.Instance.Jobs;
+                // The job is matched by Id only. instanceConnection is ignored, and ids that
+                // repeat across instances make Single throw, which surfaces as DatabaseReadError.
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+            }
+            catch (InvalidOperationException exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+            try
+            {
+                // Only "true" or "false" (any case) pass. A missing "execute" key throws
+                // KeyNotFoundException, which is caught below and becomes UnknownActionJob.
+                execute = TryToCastToBool(jobAction.Action["execute"]).Value;
+            }
+            catch (Exception exception)
+            {
+                throw new DAOException(Messages.UnknownActionJob, exception);
+            }
+
+            // Job is written back at its own index. For a reference-type Job this reassignment
+            // stores the same object again.
+            indexOfJob = StubDataSource.Instance.Jobs.IndexOf(job);
+            job.Status = execute ? JobStatus.Executing : JobStatus.Stoped;
+            StubDataSource.Instance.Jobs[indexOfJob]=job;
+            
+            // Prints the raw action string rather than the parsed bool.
+            Console.WriteLine("job for instance {0} named {1} is the state execute={2}", job.Instance, job.Name, jobAction.Action["execute"]);
+            
+        }
+
+        public void DeleteJob(InstanceConnection instanceConnection, int jobId)
+        {
+            Job job=null;
+            try
+            {
+                IList<Job> jobs = StubDataSource.Instance.Jobs;
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+            }
+            catch (InvalidOperationException exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+            // Removes the job only from the flat Jobs list. Any Instance.Jobs list that holds the
+            // same object keeps it.
+            StubDataSource.Instance.Jobs.Remove(job);
+            
+            Console.WriteLine("job for instance {0} job named {1} is delete", job.Instance, job.Name);
+        }
+
+        public IList<PerformanceName> GetPerformanceObjects(InstanceConnection instanceConnection)
+        {
+            return (new List<PerformanceName>());
+        }
+
+        public PerformanceObject GetPerformanceObject(InstanceConnection instanceConnection, string objectName)
+        {
+            return (new PerformanceObject
+                        {
+                            Name=new PerformanceName{KeyName=objectName}
+                        });
+        }
+
+        /// <summary>
+        /// Returns a new detached Job with Status Idle, the given instanceId and a single schedule
+        /// running today at 05:10:20. The stored job is neither changed nor matched on instanceId.
+        /// </summary>
+        public Job RefreshData(int jobId, int instanceId)
+        {
+            Job job=null;
+            try
+            {
+                IList<Job> jobs = StubDataSource.Instance.Jobs;
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+            }
+            catch (InvalidOperationException exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+            Console.WriteLine("job for instance {0} named {1} is refreshed", job.Instance, job.Name);
+            // Only Id, Name and Instance are copied. Steps, history, Enabled and the rest are
+            // dropped from the returned object.
+            job = new Job
+                      {
+                          Id = job.Id,
+                          Name = job.Name,
+                          Instance = job.Instance,
+                          Status = JobStatus.Idle,
+                          InstanceId = instanceId,
+                          Schedules = new List<JobSchedule>(){new JobSchedule(){Id = 1, NextRun = DateTime.Today + new TimeSpan(5, 10, 20)}}
+                      };
+
+            return job;
+        }
+
+        public void EnableDisableJob(InstanceConnection instanceConnection, int jobId, JobAction jobAction)
+        {
+            Job job = null;
+            try
+            {
+                IList<Job> jobs = StubDataSource.Instance.Jobs;
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+            }
+            catch (InvalidOperationException exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+            // Parse failures here are not wrapped a second time. TryToCastToBool already throws
+            // DAOException(UnknownActionJob), but a missing "enable" key escapes as
+            // KeyNotFoundException.
+            bool enable = TryToCastToBool(jobAction.Action["enable"]).Value;
+            var indexOfJob = StubDataSource.Instance.Jobs.IndexOf(job);
+            job.Enabled = enable;
+            StubDataSource.Instance.Jobs[indexOfJob] = job;
+
+            Console.WriteLine("job for instance {0} and named {1} change the status to enable={2}", job.Instance, job.Name, jobAction.Action["enable"]);
+
+        }
+
+        public void BulkStart(IDictionary<int, IList<Job>> jobDictionary)
+        {
+            JobAction jobAction = new JobAction { Action = new Dictionary<string, string> { { "execute", "true" } } };
+
+            ExecuteJobAction(StartStopJob, jobDictionary, jobAction);
+        }
+
+        public void BulkStop(IDictionary<int, IList<Job>> jobDictionary)
+        {
+            JobAction jobAction = new JobAction { Action = new Dictionary<string, string> { { "execute", "false" } } };
+
+            ExecuteJobAction(StartStopJob, jobDictionary, jobAction);
+        }
+
+        public void BulkEnable(IDictionary<int, IList<Job>> jobDictionary)
+        {
+            JobAction jobAction = new JobAction { Action = new Dictionary<string, string> { { "enable", "true" } } };
+
+            ExecuteJobAction(EnableDisableJob, jobDictionary, jobAction);
+        }
+
+        public void BulkDisable(IDictionary<int, IList<Job>> jobDictionary)
+        {
+            JobAction jobAction = new JobAction { Action = new Dictionary<string, string> { { "enable", "false" } } };
+
+            ExecuteJobAction(EnableDisableJob, jobDictionary, jobAction);
+        }
+
+        /// <summary>
+        /// The dictionary key (the instance id) is never used. Each job is resolved by Id alone
+        /// with a null connection, so the first failing job stops the loop and leaves earlier jobs
+        /// already changed.
+        /// </summary>
+        private void ExecuteJobAction(Action<InstanceConnection, int, JobAction> action, IDictionary<int, IList<Job>> jobDictionary, JobAction jobAction)
+        {
+            foreach (var instanceIdJob in jobDictionary)
+            {
+                foreach (var enabledJob in instanceIdJob.Value)
+                {
+                    action.Invoke(null, enabledJob.Id, jobAction);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deleting by id reads StubDataSource.Instance.Jobs, not the lists being enumerated, so
+        /// removing jobs during the loop is allowed. A job listed twice throws DatabaseReadError on
+        /// its second delete.
+        /// </summary>
+        public void BulkDelete(IDictionary<int, IList<Job>> jobDictionary)
+        {
+            foreach (var instanceIdJob in jobDictionary)
+            {
+                foreach (var enabledJob in instanceIdJob.Value)
+                {
+                    DeleteJob(null, enabledJob.Id);
+                }
+            }
+        }
+
+        public IList<Job> BulkRefresh(IList<int> jobList)
+        {
+            IList<Job> listJobRefreshed = new List<Job>();
+            Job job;
+
+            // Returns the stored Job objects themselves rather than fresh copies like RefreshData.
+            // An unknown id throws a raw InvalidOperationException.
+            foreach (var jobId in jobList)
+            {
+                IList<Job> jobs = StubDataSource.Instance.Jobs;
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                listJobRefreshed.Add(job);
+                Console.WriteLine("job for {0} instance are refreshed", jobId);
+            }
+            return listJobRefreshed;
+        }
+
+
+        public void DeleteJobByName(InstanceConnection instanceConnection, string jobName)
+        {
+        }
+
+        public PaginationWrapper<Job> GetPagedJobs(int offset, int limit, Sorter sorter)
+        {
+            return GetPagedJobs(offset, limit, sorter, null);
+        }
+
+        public PaginationWrapper<Job> GetPagedJobs(int offset, int limit, Sorter sorter, IList<FilterProperty> filterBy)
+        {
+            // Filtering does not touch the source list. It only replaces this local reference,
+            // provided FilterList returns a new list.
+            IList<Job> filteredJobList = StubDataSource.Instance.Jobs;
+            PaginationWrapper<Job> listJobPage = null;
+
+            if (filteredJobList != null)
+            {
+                if (filterBy != null)
+                {
+                    Dictionary<string, Func<object, IEnumerable<FilterTuple>, bool>> iFilterAction = new Dictionary
+                        <string, Func<object, IEnumerable<FilterTuple>, bool>>
+                    {
+                        {"equals", ListElementsAreEqualToJobProperty},
+                        {"like", ListElementsContainsJobProperty}
+                    };
+                    foreach (FilterProperty filterJobProperty in filterBy)
+                    {
+                        // Callers may filter on "jobStatus", but the Job property is Status. The
+                        // request object is renamed in place, so the caller sees the change.
+                        if (filterJobProperty.Property.ToLower().Equals("jobstatus"))
+                        {
+                            filterJobProperty.Property = "Status";
+                        }
+                        filteredJobList = StubUtils.Instance.FilterList<Job>(filteredJobList, filterJobProperty, iFilterAction);
+                    }
+                }
+
+                // The total and the metadata counts cover all filtered jobs, not just the returned
+                // page.
+                int totalRecord = filteredJobList.Count;
+                var metadata = new StringHashMap<string>();
+                // Jobs with no JobRunDetails are skipped here. GetJobSummary does not make this
+                // check.
+                metadata.Add("Job.Failed", filteredJobList.Count(j => j.JobRunDetails != null && j.JobRunDetails.LastRunOutcome == RunOutcome.Failed).ToString(CultureInfo.InvariantCulture));
+                metadata.Add("Job.Running", filteredJobList.Count(j => j.Status == JobStatus.Executing ).ToString(CultureInfo.InvariantCulture));
+                metadata.Add("Job.Scheduled", filteredJobList.Count(j => j.Scheduled ).ToString(CultureInfo.InvariantCulture));
+
+                if (sorter != null)
+                {
+                    filteredJobList = SortHelper.Instance.SortList(filteredJobList, sorter);
+                }
+                // A negative offset or limit turns paging off and returns the whole sorted list.
+                // limit 0 returns an empty page.
+                if (offset >= 0 && limit >= 0)
+                {
+                    filteredJobList = filteredJobList.Skip(offset).Take(limit).ToList();
+                }
+
+                listJobPage = new PaginationWrapper<Job>(filteredJobList, totalRecord, metadata);
+            }
+
+            return listJobPage;
+        }
+
+        public PaginationWrapper<JobHistoyRecord> GetHistoryJobPage(int offset, int limit, Sorter sorter, DateTime startDate, DateTime endDate)
+        {
+            return GetHistoryJobPage(offset, limit, sorter, startDate, endDate, null);
+        }
+
+        public PaginationWrapper<JobHistoyRecord> GetHistoryJobPage(int offset, int limit, Sorter sorter, DateTime startDate, DateTime endDate, IList<FilterProperty> filterBy)
+        {
+            // Only job-level outcome rows (StepId 0) appear in history pages. Step rows are read
+            // through GetJobHistoryStepsById.
+            IList<JobHistory> listJobHistory = StubDataSource.Instance.JobHistories.Where(job => job.StepId == 0).ToList();
+
+            if (filterBy != null)
+            {
+                Dictionary<string, Func<object, IEnumerable<FilterTuple>, bool>> iFilterAction = new Dictionary
+                    <string, Func<object, IEnumerable<FilterTuple>, bool>>
+                                                                                                     {
+                                                                                                         {"equals", ListElementsAreEqualToJobProperty},
+                                                                                                         {"like", ListElementsContainsJobProperty}
+                                                                                                     };
+                foreach (FilterProperty filterJobHistoryProperty in filterBy)
+                {
+                    listJobHistory = StubUtils.Instance.FilterList(listJobHistory, filterJobHistoryProperty, iFilterAction);
+                }
+            }
+
+            int totalRecord = listJobHistory.Count;
+            var metadata = new StringHashMap<string>();
+            // Counts distinct jobs, not rows. For example, 12 outcome rows from 3 jobs gives
+            // Job.Total "3", while TotalCount stays 12.
+            metadata.Add("Job.Total", listJobHistory.GroupBy(h => h.JobId).ToList().Count.ToString(CultureInfo.InvariantCulture));
+            // A job is counted once however many of its runs failed.
+            metadata.Add("Job.Failed", listJobHistory.Where(h => h.RunStatus == RunOutcome.Failed).GroupBy(h => h.JobId).ToList().Count.ToString(CultureInfo.InvariantCulture));
+            if (sorter != null)
+            {
+                listJobHistory = SortHelper.Instance.SortList(listJobHistory, sorter);
+            }
+            if (offset >= 0 && limit >= 0)
+            {
+                listJobHistory = listJobHistory.Skip(offset).Take(limit).ToList();
+            }
+
+            return ConvertJobHistoryToJobHistoryRecord(new PaginationWrapper<JobHistory>(listJobHistory, totalRecord, metadata));
+        }
+
+        /// <summary>
+        /// Passes through TotalCount and Metadata from the unpaged list, so only Page is reshaped.
+        /// </summary>
+        private PaginationWrapper<JobHistoyRecord> ConvertJobHistoryToJobHistoryRecord(PaginationWrapper<JobHistory> listJobHistoyRecords)
+        {
+            IList<JobHistoyRecord> oList = listJobHistoyRecords.Page.Select(jobHistory => new JobHistoyRecord
+                                                                                                                      {
+                                                                                                                          InstanceName = jobHistory.Instance,
+                                                                                                                          JobHistoryId = jobHistory.Id,
+                                                                                                                          Run = jobHistory.Run,
+                                                                                                                          Message = jobHistory.Message,
+                                                                                                                          JobName = jobHistory.Name,
+                                                                                                                          RunDuration = jobHistory.RunDuration,
+                                                                                                                          RunStatus = jobHistory.RunStatus
+                                                                                                                      }).ToList();
+
+            PaginationWrapper<JobHistoyRecord> jobHistoyRecordPage
+                = new PaginationWrapper<JobHistoyRecord>(oList, listJobHistoyRecords.TotalCount, listJobHistoyRecords.Metadata);
+            return jobHistoyRecordPage;
+        }
+
+        /// <summary>
+        /// Filter keys are compared as strings. An Instance matches on its Id, an enum on its
+        /// numeric value and a bool on "1" or "0". Everything else uses ToString, which depends on
+        /// the current culture. A null value never matches.
+        /// </summary>
+        private bool ListElementsAreEqualToJobProperty(object value, IEnumerable<FilterTuple> list)
+        {
+            if (value is Instance)
+            {
+                Instance jobInstance = value as Instance;
+                // The Instance check comes before the enum check so that instances match on Id
+                // rather than by type.
+                return (list.Any(valuePair => valuePair.Key.Equals(jobInstance.Id.ToString(CultureInfo.InvariantCulture))));
+            }
+            if (value != null && value.GetType().IsEnum)
+            {
+                return (list.Any(valuePair => valuePair.Key.Equals(((int)value).ToString(CultureInfo.InvariantCulture))));
+            }
+            if (value is bool)
+            {
+                return (list.Any(valuePair => valuePair.Key.Equals(Convert.ToInt32(value).ToString(CultureInfo.InvariantCulture))));
+            }
+            return value != null && (list.Any(valuePair => valuePair.Key.Equals(value.ToString())));
+        }
+
+        /// <summary>
+        /// Substring matching, so key "1" also matches enum value 10 or 21. An Instance matches on
+        /// Name, not on Id as in the equals filter.
+        /// </summary>
+        private bool ListElementsContainsJobProperty(object value, IEnumerable<FilterTuple> list)
+        {
+            if (value is Instance)
+            {
+                var jobInstance = value as Instance;
+                return (list.Any(valuePair => jobInstance.Name.Contains(valuePair.Key)));
+            }
+            if (value != null && value.GetType().IsEnum)
+            {
+                return (list.Any(valuePair => ((int)value).ToString(CultureInfo.InvariantCulture).Contains(valuePair.Key)));
+            }
+            if (value is bool)
+            {
+                return (list.Any(valuePair => Convert.ToInt32(value).ToString(CultureInfo.InvariantCulture).Contains(valuePair.Key)));
+            }
+            return value != null && (list.Any(valuePair => value.ToString().Contains(valuePair.Key)));
+        }
+
+        public IList<FilterTuple> GetPropertySummary(string stringProperty)
+        {
+            IEnumerable<FilterTuple> listFilterTuple;
+
+
+            if (string.IsNullOrEmpty(stringProperty))
+            {
+                throw new DAOException(Messages.FilterInvalidProperty);
+            }
+            var jobType = typeof(Job);
+            // The first letter is raised so that camel-case names such as "status" resolve to the
+            // Job property "Status". Any other casing must already match exactly.
+            PropertyInfo property = jobType.GetProperty(StringHelper.Instance.FirstCharToUpper(stringProperty));
+            if (property == null)
+            {
+                throw new DAOException(Messages.FilterJobsInvalidProperty);
+            }
+            if (property.PropertyType == typeof(Instance))
+            {
+                // Instance values come from the full Instances list, keyed by Id, which fits the
+                // equals filter. This includes instances that have no jobs.
+                listFilterTuple = StubDataSource.Instance.Instances.Select(i => new FilterTuple(i.Id.ToString(CultureInfo.InvariantCulture), i.Name));
+            }
+            else
+            {
+
+                // Jobs are grouped by the property value, so each distinct non-null value appears
+                // once, with its ToString used as both key and label.
+                listFilterTuple = StubDataSource.Instance.Jobs.Where(j => property.GetValue(j, null) != null)
+                    .GroupBy(j => property.GetValue(j, null))
+                    .Select(g => new FilterTuple(g.Key.ToString(), g.Key.ToString()));
+            }
+
+            return listFilterTuple.ToList();
+        }
+
+        public IList<FilterTuple> GetHistoryPropertySummary(string stringProperty)
+        {
+            if (string.IsNullOrEmpty(stringProperty))
+            {
+                throw new DAOException(Messages.FilterInvalidProperty);
+            }
+            Type jobType = typeof(JobHistory);
+            PropertyInfo property = jobType.GetProperty(StringHelper.Instance.FirstCharToUpper(stringProperty));
+            if (property == null)
+            {
+                throw new DAOException(Messages.FilterJobsInvalidProperty);
+            }
+
+            // Only outcome rows (StepId 0) are summarised, matching what GetHistoryJobPage lists.
+            IEnumerable<FilterTuple> listFilterTuple = StubDataSource.Instance.JobHistories.Where(j => property.GetValue(j, null) != null && j.StepId == 0).GroupBy(j => property.GetValue(j, null)).Select(g => new FilterTuple(g.Key.ToString(), g.Key.ToString()));
+
+            return listFilterTuple.ToList();
+        }
+
+        /// <summary>
+        /// A null value throws ArgumentNullException. It is an ArgumentException, so it becomes
+        /// DAOException(UnknownActionJob). Other exceptions are swallowed and give null, and the
+        /// caller's .Value then throws InvalidOperationException.
+        /// </summary>
+        public bool? TryToCastToBool(string value)
+        {
+            bool? execute = null;
+            try
+            {
+            execute = bool.Parse(value);
+            }
+            catch (Exception exception)
+            {
+                if ((exception is ArgumentException)|| (exception is FormatException))
+                {
+                    throw new DAOException(Messages.UnknownActionJob, exception);
+                }
+            }
+            
+            return (execute);
+        }
+
+        public IList<JobStep> GetStepById(int jobId)
+        {
+            Job job=null;
+            try
+            {
+                IList<Job> jobs = StubDataSource.Instance.Jobs;
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+            }
+            catch (InvalidOperationException exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+            // Throws NullReferenceException when Steps is null. Only an empty list gives
+            // JobDoesNotContainSteps.
+            if (job.Steps.Count == 0)
+            {
+                throw new DAOException(Messages.JobDoesNotContainSteps);
+            }
+
+            return job.Steps;
+        }
+
+        public IList<JobStepRecord> GetJobHistoryStepsById(int jobHistoryId)
+        {
+            try
+            {
+                JobHistory jobHistoryResult = StubDataSource.Instance.JobHistories.Single(jobHistory => jobHistory.Id == jobHistoryId);
+                // RunDuration is read as ticks. Steps count only if they start within [Run, Run +
+                // duration), so a step that starts exactly at the end is left out.
+                TimeSpan jobDuration = new TimeSpan(jobHistoryResult.RunDuration);
+                var listJobHistory = StubDataSource.Instance.JobHistories.Where(
+                    jobHistory => jobHistory.JobId == jobHistoryResult.JobId).ToList();  
+                var steps = listJobHistory.Where(
+                    jobHistory => jobHistory.StepId != 0 && jobHistory.Run >= jobHistoryResult.Run && jobHistory.Run < jobHistoryResult.Run + jobDuration
+                    ).ToList();
+
+                return steps.Select(jobHistory => new JobStepRecord()
+                                         {
+                                             StepId = jobHistory.RemoteStepId,
+                                             RunStatus = jobHistory.RunStatus,
+                                             StepName = jobHistory.Name,
+                                             Message = jobHistory.Message,
+                                             Run = jobHistory.Run
+                                         }).ToList();
+                
+            }
+            catch (Exception exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+        }
+
+        public void StartJobByStep(InstanceConnection instanceConnection, int jobId, string stepName)
+        {
+            StartStopJob(instanceConnection, jobId, new JobAction { Action = new Dictionary<string, string> { { "execute", "true" } } });
+            Console.WriteLine("started job by step = {0}", stepName);
+        }
+
+        public Job AddJob(Job job, bool isMultiInstanceJob)
+        {
+            if (job == null)
+            {
+                throw new DAOException(Messages.NotNullJob);
+            }
+            if (job.InstanceId <= 0)
+            {
+                throw new DAOException(Messages.JobMustHaveInstanceId);
+            }
+            var jobs = StubDataSource.Instance.Jobs;
+            // Ids come from the count, so after any delete a new id can repeat an existing one.
+            // For example, ids 1, 2 and 3 with 2 deleted give a new job the id 3 again.
+            job.Id = jobs.Count + 1;
+            try
+            {
+                // The job is added to the instance before the flat list. An unknown instance
+                // throws before either list changes.
+                Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == job.InstanceId);
+                instance.Jobs.Add(job);
+            }
+            catch(Exception)
+            {
+                throw new DAOException(Messages.NonexistentInstance);
+            }
+            jobs.Add(job);
+            return job;
+        }
+
+        public Job UpdateJob(Job job)
+        {
+            Job jobToUpdate;
+            try
+            {
+                jobToUpdate = StubDataSource.Instance.Jobs.First(j => j.Id == job.Id);
+            }
+            catch(Exception exception)
+            {
+                throw new DAOException(Messages.NonexistentJob, exception);
+            }
+            
+            // The stored object is changed in place. Callers holding that reference see the
+            // update.
+            StubUtils.Instance.CopyJob(jobToUpdate,job);
+
+            return jobToUpdate;
+        }
+
+        public bool JobExist(int jobId, int instanceId)
+        {
+            return StubDataSource.Instance.Jobs.Any(j => j.Id == jobId && j.InstanceId == instanceId);
+        }
+
+        public JobStep AddJobStep(JobStep jobStep)
+        {
+            if (jobStep == null)
+            {
+                throw new DAOException(Messages.NotNullJobStep);
+            }
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobStep.JobId);
+                if (job.Steps == null)
+                {
+                    job.Steps = new List<JobStep>();
+                }
+                // Step ids are also count-based and can collide once a step has been removed.
+                // AddJobSchedule and AddJobHistory number their items the same way.
+                jobStep.Id = job.Steps.Count + 1;
+                job.Steps.Add(jobStep);
+            }
+            catch (Exception)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            return jobStep;
+        }
+
+        public JobStep UpdateJobStep(JobStep jobStep)
+        {
+            JobStep jobStepToUpdate;
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobStep.JobId);
+                IList<JobStep> oldSteps = job.Steps;
+                jobStepToUpdate = oldSteps.First(j => j.Id == jobStep.Id);
+            }
+            catch(Exception exception)
+            {
+                throw new DAOException(Messages.NonexistentJobStep,exception);
+            }
+            StubUtils.Instance.CopyJobStep(jobStepToUpdate,jobStep);
+            return jobStepToUpdate;
+        }
+
+        public JobSchedule AddJobSchedule(JobSchedule jobSchedule, int instance_id)
+        {
+            if (jobSchedule == null)
+            {
+                // A null schedule reports NotNullJobStep.
+                throw new DAOException(Messages.NotNullJobStep);
+            }
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobSchedule.JobId);
+                if (job.Schedules == null)
+                {
+                    job.Schedules = new List<JobSchedule>();
+                }
+                jobSchedule.Id = job.Schedules.Count + 1;
+                job.Schedules.Add(jobSchedule);
+            }
+            catch (Exception)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            return jobSchedule;
+        }
+
+        public JobHistory AddJobHistory(JobHistory jobHistory, IUnitOfWork unitOfWork)
+        {
+            if (jobHistory == null)
+            {
+                // The history is added to job.Histories only, not to
+                // StubDataSource.Instance.JobHistories, so history queries here never see it.
+                // unitOfWork is not used.
+                throw new DAOException(Messages.NotNullJobStep);
+            }
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobHistory.JobId);
+                if (job.Histories == null)
+                {
+                    job.Histories = new List<JobHistory>();
+                }
+                jobHistory.Id = job.Histories.Count + 1;
+                job.Histories.Add(jobHistory);
+            }
+            catch (Exception)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            return jobHistory;
+        }
+
+        public void AddJobHistory(ICollection<JobHistory> jobHistory)
+        {
+        }
+
+        public int GetJobIdByRemoteId(int instanceId, string jobRemoteId)
+        {
+            try
+            {
+                Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == instanceId);
+                // Any failure, such as an unknown instance, an unknown remote id or a job with a
+                // null RemoteId, gives -1 instead of throwing.
+                Job job = instance.Jobs.First(j => j.RemoteId.Equals(jobRemoteId));
+                return job.Id;
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
+
+        public int GetJobStepIdByRemoteId(int jobId, int jobStepRemoteId)
+        {
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
+                IList<JobStep> oSteps = job.Steps;
+                return (oSteps.First(s => s.RemoteId == jobStepRemoteId).Id);
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
+
+        public JobSchedule GetJobScheduleByJobAndSchedule(int jobId, int scheduleId, int instance_id)
+        {
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
+                IList<JobSchedule> schedules = job.Schedules;
+                // Matches on ScheduleId, the remote schedule id, not on Id. instance_id is
+                // ignored. A miss returns null.
+                return schedules.First(s => s.ScheduleId == scheduleId);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public int DeleteJobsOfInstanceThatAreNotIn(int instanceId, ICollection<Job> jobs)
+        {
+            int numberOfDeletedJobs;
+            try
+            {
+                Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == instanceId);
+                // The count before and after removal gives the number deleted. Only instance.Jobs
+                // is pruned, and the flat Jobs list keeps those jobs.
+                numberOfDeletedJobs = instance.Jobs.Count;
+                List<Job> jobToErase =instance.Jobs.Where(j => !JobIn(j.Id, jobs)).ToList();
+                foreach (Job job in jobToErase)
+                {
+                    instance.Jobs.Remove(job);
+                }
+                numberOfDeletedJobs = numberOfDeletedJobs - instance.Jobs.Count;
+            }
+            catch (Exception exception)
+            {
+                throw new DAOException("Error while deleting jobs.", exception);
+            }
+            return (numberOfDeletedJobs);
+        }
+
+        private bool JobIn(int id, IEnumerable<Job> jobs)
+        {
+            return (jobs.Any(j => j.Id == id));
+        }
+
+        public JobSummary GetJobSummary()
+        {
+            try
+            {
+                // Every job must have JobRunDetails. One null makes the count throw, and it is
+                // reported as DatabaseReadError.
+                var cResult = new JobSummary
+                     {
+                         Failed =
+                             StubDataSource.Instance.Jobs.Count(job => job.JobRunDetails.LastRunOutcome == RunOutcome.Failed),
+                         Running = StubDataSource.Instance.Jobs.Count(job => job.Status == JobStatus.Executing),
+                         Scheduled = StubDataSource.Instance.Jobs.Count(job => job.Scheduled),
+                         Total = StubDataSource.Instance.Jobs.Count()
+                     };
+                return cResult;
+            }
+            catch (Exception exception)
+            {
+                throw new DAOException(Messages.DatabaseReadError, exception);
+            }
+        }
+
+        public int DeleteJobStepsThatAreNotIn(int jobId, IList<JobStep> steps)
+        {
+            int numberOfDeletedSteps;
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
+                numberOfDeletedSteps = job.Steps.Count;
+                List<JobStep> stepsToErase = job.Steps.Where(s => !JobStepsIn(s.Id, steps)).ToList();
+                foreach (JobStep step in stepsToErase)
+                {
+                    job.Steps.Remove(step);
+                }
+                numberOfDeletedSteps = numberOfDeletedSteps - job.Steps.Count;
+            }
+            catch (Exception exception)
+            {
+                throw new DAOException("Error while deleting job steps.", exception);
+            }
+            return (numberOfDeletedSteps);
+        }
+
+        private bool JobStepsIn(int id, IEnumerable<JobStep> steps)
+        {
+            return (steps.Any(s => s.Id == id));
+        }
+
+        public int DeleteJobSchedulesThatAreNotIn(int jobId, int instance_id, IList<JobSchedule> schedules)
+        {
+            int numberOfDeletedSchedules;
+            try
+            {
+                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
+                numberOfDeletedSchedules = job.Schedules.Count;
+                // The comparison uses the (JobId, ScheduleId) pair, so incoming schedules need
+                // both fields set to be kept.
+                List<JobSchedule> schedulesToErase = job.Schedules.Where(s => !JobSchedulesIn(s.JobId, s.ScheduleId, schedules)).ToList();
+                foreach (JobSchedule schedule in schedulesToErase)
+                {
+                    job.Schedules.Remove(schedule);
+                }
+                numberOfDeletedSchedules = numberOfDeletedSchedules - job.Schedules.Count;
+            }
+            catch (Exception exception)
+            {
+                throw new DAOException("Error while deleting job schedules.", exception);
+            }
+            return (numberOfDeletedSchedules);
+        }
+
+        private bool JobSchedulesIn(int jobId, int scheduleId, IEnumerable<JobSchedule> schedules)
+        {
+            return (schedules.Any(s => s.JobId == jobId && s.ScheduleId == scheduleId));
+        }
+
+        public string CreateScript(RemoteJob remoteJob)
+        {
+            return CreateAddJobSp(remoteJob);
+        }
+
+        private string CreateAddJobSp(RemoteJob remoteJob)
+        {
+            // Arguments are built as T-SQL N'...' literals with quotes doubled. A null value
+            // leaves an empty argument but keeps its comma, for example "sp_add_job @job_name =
+            // N'x',,".
+            var sp = "sp_add_job ";
+            sp += AddJobArguments("@job_name", remoteJob.Name);
+            sp += ",";
+            sp += AddJobArguments("@description", remoteJob.Description);
+            sp += ",";
+            // Throws NullReferenceException when remoteJob.Owner is null.
+            sp += AddJobArguments("@owner_login_name", remoteJob.Owner.Name);
+            
+            return sp;
+        }
+
+        private string AddJobArguments(string argumentName, string value)
+        {
+            if (value != null)
+            {
+                return argumentName + " = N'" + value.Replace("'", "''") + "'";
+            }
+            return string.Empty;
+        }
+
+        public IList<string> GetJobCategories(InstanceConnection intanceConnection, string serverType)
+        {
+            var tmp = new List<string>
+                          {
+                              "[Uncategorized (Local)]",
+                              "Data Collector",
+                              "Database Engine Tuning Advisor",
+                              "Database Maintenance",
+                              "Full-Text",
+                              "Jobs from MSX", "Log Shipping",
+                              "REPL-Alert Response",
+                              "REPL-Checkup",
+                              "REPL-Distribution",
+                              "REPL-Distribution Cleanup",
+                              "REPL-History Cleanup",
+                              "REPL-LogReader",
+                              "REPL-Merge", "REPL-QueueReader",
+                              "REPL-Snapshot", "REPL-Subscription Cleanup",
+                              "[Uncategorized (Multi-Server)]"
+                          };
+            return tmp;
+        }
+
+        public IList<Owner> GetJobOwner(InstanceConnection instanceConnection)
+        {
+            var tmp = new List<Owner>
+                          {
+                              new Owner{Name="sa"},
+                              new Owner{Name="##MS_PolicyTsqlExecutionLogin##"},
+                              new Owner{Name="NT AUTHORITY\\SYSTEM}"},
+                              new Owner {Name = "devhost.example\\Administrator"},
+                              new Owner {Name = "##MS_PolicyEventProcessingLogin##"}
+                          };
+            return tmp;
+        }
+
+        public void CreateJob(InstanceConnection instanceConnection, RemoteJob remoteJob, bool isMultiInstanceJob, bool createFromEditMulti)
+        {
+            // The new job gets no Id or InstanceId, so its Id stays at the type default. The built
+            // script is normalized and then discarded.
+            StubDataSource.Instance.Jobs.Add(new Job
+                                                 {
+                                                     Name = remoteJob.Name,
+                                                     Owner = remoteJob.Owner,
+                                                     RemoteCategoryId = remoteJob.RemoteCategoryId
+                                                 });
+            var sb = DaoUtils.Instance.CreateStript(remoteJob);
+            string script = sb.ToString().Normalize();
+        }
+
+        public IList<JobScheduleSummary> GetJobScheduleSummary(DateTime start, DateTime end, IList<FilterProperty> filterBy)
+        {
+            var summaryList = new List<JobScheduleSummary>(1);
+            // Throws when a job has null JobRunDetails or LastRun. Only the start date is
+            // compared, and end and filterBy are not used.
+            var instanceList =
+                StubDataSource.Instance.Jobs.Where(job => job.JobRunDetails.LastRun.Value.Date == start.Date).ToList();
+            int unknown = 0;
+            int failed = 0;
+            int completed = 0;
+            int cancelled = 0;
+            int scheduled = 0;
+                
+            foreach(Job job in instanceList)
+            {
+                if(job.Scheduled)
+                {
+                    scheduled++;
+                }
+                RunOutcome result = job.JobRunDetails.LastRunOutcome;
+                // Outcomes not listed here are not counted.
+                switch (result)
+                {
+                    case RunOutcome.Failed:
+                        failed++;
+                        break;
+                    case RunOutcome.Succeeded:
+                        completed++;
+                        break;
+                    case RunOutcome.Unknown:
+                        unknown++;
+                        break;
+                    case RunOutcome.Canceled:
+                        cancelled++;
+                        break;
+                }
+            }
+
+            // Unknown outcomes are reported as Running.
+            summaryList.Add(new JobScheduleSummary{Canceled=cancelled,Failed=failed,Running=unknown,Scheduled=scheduled,Completed=completed});
+            return (summaryList);
+        }
+        public IList<JobScheduleItem> GetJobSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
+        {
+            return(new List<JobScheduleItem>());
+            
+        }
+
+        public IList<KeyValuePair<string, string>> GetStepTypes(InstanceConnection instanceConnection)
+        {
+            var steptypes = new List<KeyValuePair<string, string>>
+                                {
+                                    new KeyValuePair<string, string>("ActiveScripting","Active Scripting Subsystem"),
+                                    new KeyValuePair<string, string>("CmdExec", "Command-Line Subsystem"),
+                                    new KeyValuePair<string, string>("Distribution", "Replication Distribution Subsystem"),
+                                    new KeyValuePair<string, string>("LogReader", "Replication Transaction-Log Reader Subsystem"),
+                                    new KeyValuePair<string, string>("Replication", "Merge Subsystem"),
+                                    new KeyValuePair<string, string>("PowerShell", "PowerShell Subsystem"),
+                                    new KeyValuePair<string, string>("QueueReader", "Replication Transaction Queue Reader Subsystem"),
+                                    new KeyValuePair<string, string>("Snapshot", "Replication Snapshot Subsystem"),
+                                    new KeyValuePair<string, string>("TSQL", "Transact-SQL Subsystem")
+                                };
+            return steptypes;
+        }
+
+        public IList<string> GetListRunAsUser(InstanceConnection instanceConnection, string stepType)
+        {
+            return (new List<string> { stepType + "User" });
+        }
+
+        public IList<FilterTuple> GetSchedulePropertySummary(string stringProperty)
+        {
+            if (string.IsNullOrEmpty(stringProperty))
+            {
+                throw new DAOException(Messages.FilterInvalidProperty);
+            }
+            var Type = typeof(JobScheduleItem);
+            PropertyInfo property = Type.GetProperty(StringHelper.Instance.FirstCharToUpper(stringProperty));
+            if (property == null)
+            {
+                throw new DAOException(Messages.FilterJobsInvalidProperty);
+            }
+            IList<FilterTuple> iOut;
+            // Nullable int properties get two fixed values, 1800 and 3600, instead of values from
+            // the data.
+            if (property.PropertyType == typeof(int?))
+            {
+                iOut = new List<FilterTuple>(2) { new FilterTuple("1800", "1800"), new FilterTuple("3600", "3600") };
+                    
+                return(iOut);
+            }
+            else
+            {
+               // Values are read from Job objects using a JobScheduleItem PropertyInfo. GetValue
+               // throws TargetException when the object is not of the declaring type.
+               IEnumerable<FilterTuple> listFilterTuple = StubDataSource.Instance.Jobs.Where(j => property.GetValue(j, null) != null).GroupBy(j => property.GetValue(j, null))
+                    .Select(g => new FilterTuple(g.Key.ToString(), g.Key.ToString()));
+            return (listFilterTuple.ToList());
+            }
+        }
+
+        public IList<SysOperator> GetSysOperators(InstanceConnection instanceConnection)
+        {
+            return (new List<SysOperator>());
+        }
+
+        public IList<SysOperator> GetIntersectedSysOperators(List<InstanceConnection> instanceConnections)
+        {
+            return (new List<SysOperator>());
+        }
+
+        public ICollection<JobSchedule> GetJobSchedules()
+        {
+            return (new Collection<JobSchedule>());
+        }
+
+        public IList<JobScheduleItem> GetInstanceSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
+        {
+            return (new List<JobScheduleItem>());
+        }
+
+        public void DeleteAllRelatedJobData(InstanceConnection instanceConnection, int jobId, int instanceID)
+        {
+            
+        }
+
+        public void UdpdateJobIdOnMultiInstEdit(int oldjobId, int newjobid, int instanceId)
+        {
+            
+        }
+
+        public IList<string> GetIntersectedCategories(List<InstanceConnection> instanceConnections, string serverType)
+        {
+            return (new List<string>());
+        }
+
+        public IList<JobScheduleItem> GetJobSchedulePaging(DateTime start, DateTime end, int limit, int offset, IList<FilterProperty> filterBy, bool isSnapshot)
+        {
+            return (new List<JobScheduleItem>());
+        }
+
+        public IList<int> GetJobSchedulePagingCount(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
+        {
+            return (new List<int>());
+        }
+
+        public IList<int> GetJobSchedulesCountsByRange(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
+        {
+            return (new List<int>());
+        }
+
+        public IList<List<string>> GetInstanceSnapshotSchedule(DateTime start, DateTime end, IList<FilterProperty> filterBy)
+        {
+            return (new List<List<string>>());
+        }
+
+        public void BuildCalendarWithIds(DateTime start, DateTime end, string type, IList<int> ids)
+        {
+            
+        }
+
+        public void GenerateJobScheduleById(int jobID)
+        {
+        }
+    }
+
+
+
+}
