@@ -65,7 +65,7 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
 
                             _logX.DebugFormat("Connected to {0} ({1}) Version:{2}", connectionInfo.InstanceName, connection.GetServerVersion(), version);
 
-                            if (!SqlServerVersion.IsFeatureSupported(ProductFeature.Repository, version))
+                            if (!SqlServerVersion.IsFeatureSupported(ProductFeature.RepositoryDatabase, version))
                             {
                                 _logX.ErrorFormat("{0} is not a supported SQL Server instance for the repository database. (Version:{1})",
                                     connectionInfo.InstanceName,

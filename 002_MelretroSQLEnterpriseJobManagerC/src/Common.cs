@@ -28,5 +28,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common
         /// </summary>
         Any = 0,
         RepositoryDatabase = 1,
+        MonitorJobs = 2,
+        SqlServerAgentJobManagement = 3,
     }
 }

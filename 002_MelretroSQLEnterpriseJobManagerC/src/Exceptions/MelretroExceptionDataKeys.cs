@@ -46,6 +46,9 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
         RepositoryMaintenanceRunning = 10022,
         RepositoryUnknownStatus = 10023,
         FailedToFindInstanceView = 10024,
+        NoSysAdminPrivilegesForAdd = 10025,
+        InvalidSysAdminRole = 10026,
+        RepositoryConnectionFailure = 10027,
 
         ExpiredLicense = 10100,
         LicenseCountExceeded = 10101,

@@ -113,6 +113,18 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
         }
 
         /// <summary>
+        /// Asserts that the given value is in the range required
+        /// </summary>
+        public static void AssertNotOutOfRange<T>(T value, T min, T max, string name) where T : IComparable<T>
+        {
+            if (value.CompareTo(min) < 0)
+                throw new ArgumentOutOfRangeException(name, value, string.Format("{0} ({1}) cannot be less than {2}.", name, value, min));
+
+            if (value.CompareTo(max) > 0)
+                throw new ArgumentOutOfRangeException(name, value, string.Format("{0} ({1}) cannot be greater than {2}.", name, value, max));
+        }
+
+        /// <summary>
         /// Asserts that the given number is in the range required
         /// </summary>
         /// <param name="collection">The ICollection</param>

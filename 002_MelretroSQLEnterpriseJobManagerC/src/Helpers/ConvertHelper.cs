@@ -43,6 +43,14 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
 
 
         /// <summary>
+        /// Empty or null text gives 0.
+        /// </summary>
+        public int ConvertStringToPositiveInteger(string stringValue)
+        {
+            return ConvertStringToPositiveInteger(stringValue, 0);
+        }
+
+        /// <summary>
         /// Same rules as the optional variant, but empty or null text yields defaultValue, which is
         /// returned without the non-negative check.
         /// </summary>

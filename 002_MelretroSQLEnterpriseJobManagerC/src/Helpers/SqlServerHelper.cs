@@ -1740,7 +1740,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
         /// <summary>
         /// Returns the value with the quotes escaped
         /// </summary>
-        public static string ReverseEscapeQuotes(string value)
+        public static string ReverseEscapeQuotes(this string value)
         {
             if (value == null)
                 return string.Empty;
@@ -1844,6 +1844,11 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
             }
 
             return results;
+        }
+
+        public static string NormalizeSqlServerInstanceName(string name)
+        {
+            return NormalizeSqlServerInstanceName(name, false);
         }
 
         public static string NormalizeSqlServerInstanceName(string name, bool resolveIPAddress)
@@ -1965,7 +1970,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
             return Array.IndexOf(authErrors, number) > -1;
         }
 
-        public static bool IsAuthException(SqlException sql)
+        public static bool IsAuthException(this SqlException sql)
         {
             ArgumentHelper.AssertNotNull(sql, "sql");
             return IsAuthError(sql.Number);
