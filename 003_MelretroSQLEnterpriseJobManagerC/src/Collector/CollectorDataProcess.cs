@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Timers;
 using System.Data.SqlClient;
 using TracerX;
+using TaskStatus = System.Threading.Tasks.TaskStatus;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.Collector
 {

@@ -1,39 +1,9 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
 {
-    /// <summary>
-    /// Element and item names come from the defaults for this type.
-    /// </summary>
-    [CollectionDataContract]
-    public class CommonInstanceCollection : List<CommonInstance>
-    {
-        public CommonInstanceCollection()
-        { }
-
-        public CommonInstanceCollection(IEnumerable<CommonInstance> instances) : base(instances)
-        { }
-    }
-
-    [DataContract]
-    public class CommonInstance
-    {
-        [DataMember]
-        public int Id { get; set; }
-        [DataMember]
-        public string Name { get; set; }
-    }
-
-    [DataContract]
-    public class CreateInstanceResult
-    {
-        [DataMember]
-        public string Action { get; set; }
-        [DataMember]
-        public CommonInstance Instance { get; set; }
-    }
-
     /// <summary>
     /// Uses the same contract name and item name as CreateInstances, so both serialize to the same
     /// element names.

@@ -11,6 +11,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO
     public interface ILogRecordDAO
     {
         PaginationWrapper<LogRecord> Read(int offset, int limit, Sorter sorter, IList<FilterProperty> filterBy);
+        PaginationWrapper<LogRecord> Read(int offset, int limit, Sorter sorter);
         /// <summary>
         /// Each overload adds detail: optionally info, then a server name, then a user.
         /// </summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Melretro.SQLEnterpriseJobManager.Common;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
-using Melretro.SQLEnterpriseJobManager.Core.Helpers;
-using Melretro.SQLEnterpriseJobManager.Data;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 
 

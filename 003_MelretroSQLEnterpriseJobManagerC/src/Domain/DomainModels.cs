@@ -11,7 +11,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
     /// 23, so the keys must be unique and each value must be serializable.
     /// </summary>
     [System.Serializable]
-    public class StringHashMap<TValue> : ISerializable
+    public class StringHashMap<TValue> : ISerializable, System.Collections.IEnumerable
     {
         private Dictionary<string, TValue> dictionary;
 
@@ -61,6 +61,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             {
                 info.AddValue(key, dictionary[key]);
             }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return dictionary.GetEnumerator();
         }
     }
 

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Melretro.SQLEnterpriseJobManager.Core.Data;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
-using Melretro.SQLEnterpriseJobManager.Core.Helpers;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.Domain
 {

@@ -6,7 +6,6 @@ using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.Security;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
-using Melretro.SQLEnterpriseJobManager.Core.Helpers;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.Domain
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Melretro.SQLEnterpriseJobManager.Core.Data;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.Domain
 {

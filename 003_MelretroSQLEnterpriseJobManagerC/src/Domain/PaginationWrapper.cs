@@ -24,6 +24,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
         public StringHashMap<string> Metadata { get; set; }
 
         /// <summary>
+        /// Starts with a total of 0; the caller sets TotalCount once the total is known.
+        /// </summary>
+        public PaginationWrapper(IList<T> page)
+            : this(page, 0)
+        {
+        }
+
+        /// <summary>
         /// Gives a fresh empty metadata map, so serialized results always carry a metadata object
         /// and never a null one.
         /// </summary>

@@ -47,6 +47,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
         ///<summary>
         ///This used for Job with a JobSchedules
         ///</summary>
-        Scheduled =8
+        Scheduled =8,
+        ///<summary>
+        ///Task missed its run because the computer was shut down.
+        ///</summary>
+        MissingShutDown = 9,
+        ///<summary>
+        ///Task definition is broken and cannot run.
+        ///</summary>
+        Broken = 10
     }
 }

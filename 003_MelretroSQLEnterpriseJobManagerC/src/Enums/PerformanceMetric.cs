@@ -27,5 +27,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Enums
         [Description("UserConnections")] InstanceUserConnections,
         [Description("TransactionsPerSec")] DatabaseTransactionsPerSec,
         [Description("PercentIdleTime")] PercentIdleTime,
+        /// <summary>
+        /// Range bounds read by RawPerformanceCounter: each pair (first, last) must stay a
+        /// contiguous block in this order. They are appended so the numbers above do not move.
+        /// </summary>
+        [Description("IoOverallDiskBytesPerSec")] IoOverallDiskBytesPerSec,
+        [Description("IoWriteCountPerSec")] IoWriteCountPerSec,
+        [Description("IoOverallNetworkBytesPerSec")] IoOverallNetworkBytesPerSec,
+        [Description("IoReceivedBytesPerSec")] IoReceivedBytesPerSec,
+        [Description("ProcessorTimePercent")] ProcessorTimePercent,
+        [Description("RedoCachePages")] RedoCachePages,
     }
 }

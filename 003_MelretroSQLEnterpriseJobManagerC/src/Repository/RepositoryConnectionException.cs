@@ -24,7 +24,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
 			switch (errorStatus)
 			{
 				case RepositoryConnectionStatus.AuthFailure:
-					return CoreErrorCode.RepositoryConnectionAuthFailure;
+					return CoreErrorCode.RepositoryAuthFailure;
 
 				case RepositoryConnectionStatus.ConnectionTimeout:
 					return CoreErrorCode.RepositoryConnectionTimeout;
@@ -33,25 +33,25 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
 					return CoreErrorCode.RepositoryConnectionPending;
 
 				case RepositoryConnectionStatus.IncorrectRepository:
-					return CoreErrorCode.RepositoryConnectionIncorrect;
+					return CoreErrorCode.RepositoryIncorrect;
 
 				case RepositoryConnectionStatus.IncompatibleVersion:
-					return CoreErrorCode.RepositoryConnectionIncompatibleVersion;
+					return CoreErrorCode.RepositoryIncompatibleVersion;
 
 				case RepositoryConnectionStatus.NetworkUnreachable:
-					return CoreErrorCode.RepositoryConnectionNetworkUnreachable;
+					return CoreErrorCode.RepositoryNetworkUnreachable;
 
 				case RepositoryConnectionStatus.HostUnreachable:
-					return CoreErrorCode.RepositoryConnectionHostUnreachable;
+					return CoreErrorCode.RepositoryHostUnreachable;
 
 				case RepositoryConnectionStatus.Unknown:
-					return CoreErrorCode.RepositoryConnectionUnknown;
+					return CoreErrorCode.RepositoryUnknown;
 
 				case RepositoryConnectionStatus.NotConfigured:
-					return CoreErrorCode.RepositoryConnectionNotConfigured;
+					return CoreErrorCode.RepositoryNotConfigured;
 
 				case RepositoryConnectionStatus.MaintenanceRunning:
-					return CoreErrorCode.RepositoryConnectionMaintenanceRunning;
+					return CoreErrorCode.RepositoryMaintenanceRunning;
 
 				default:
 					return CoreErrorCode.RepositoryConnectionFailure;

@@ -83,7 +83,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             {
                 // Ascending uses the default summary query. Any other direction goes through the
                 // ordered query with the sorter.
-                if (sorter.Direction.Equals(SortDirection.Ascending))
+                if (sorter.Direction.Equals(SortDirection.Asc))
                     return this.alertRuleDao.GetAllWithSummary();
                 else
                 return this.alertRuleDao.GetAllSummaryOrderBy(sorter);
@@ -102,7 +102,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         {
             try
             {
-                if (sorter.Direction.Equals(SortDirection.Ascending))
+                if (sorter.Direction.Equals(SortDirection.Asc))
                     return this.alertRuleDao.GetAllWithSummaryFilterBy(filterBy, Name);
                 else
                     return this.alertRuleDao.GetAllSummaryOrderByFilter(filterBy, Name, sorter);
@@ -537,7 +537,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         {
             if (!c.Enabled)
                 return false;
-            string maybeFailureValue = ((int)JobOutcome.Failed).ToString();
+            string maybeFailureValue = ((int)RunOutcome.Failed).ToString();
             // This matches either Include of the failed outcome, or Exclude of any other value,
             // which still lets failed runs through. For example, Exclude with a succeeded outcome
             // value counts as a failure rule.
@@ -555,7 +555,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         {
             if (!c.Enabled)
                 return false;
-            string maybeFailureValue = ((int)AgentStatus.NotRunning).ToString();
+            string maybeFailureValue = ((int)AgentStatus.Stopped).ToString();
             // This uses the same Include/Exclude logic as the job check, keyed on the NotRunning
             // agent status.
             return ("AgentStatus".Equals(c.Property)

@@ -15,7 +15,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         // NOTE TO CAREFUL: We are using generic for some method. But this method binding a string with object property name? 
         // Some bad idea, right? No, because we are using a magic called reflection, this method give us the ability to manipulate 
         // the object in runtime withouth know the specific kind of object.
-        public IList<FilterTuple> GetFiltersOf(Type type, string property, Func<string, IList<FilterTuple>> getFromDao)
+        public IList<FilterTuple> GetFiltersOf(Type type, string property, Func<string, IList<FilterTuple>> getFromDao = null)
         {
             // Reflection
             PropertyInfo filtrable = type.GetProperty(property);
@@ -74,7 +74,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         }
 
         // Magic work again but with less reflection involvement
-        public void AddFiltersTo(Type type, List<FilterProperty> properties, Func<string, IList<FilterTuple>> getFromDao)
+        public void AddFiltersTo(Type type, IList<FilterProperty> properties, Func<string, IList<FilterTuple>> getFromDao = null)
         {
             // For each FilterProperty we check if the possible values are required
             // For example: a property like the Id or the Job Name are 'like' filters then the possible values and empty,

@@ -7,7 +7,6 @@ using Melretro.SQLEnterpriseJobManager.Common;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
-using Melretro.SQLEnterpriseJobManager.Core.Adapters;
 using Melretro.SQLEnterpriseJobManager.Core.Collector;
 using Melretro.SQLEnterpriseJobManager.Core.DAO;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
@@ -16,7 +15,6 @@ using Melretro.SQLEnterpriseJobManager.Core.Facade;
 using Melretro.SQLEnterpriseJobManager.Core.Services.Discovery;
 using Melretro.SQLEnterpriseJobManager.Core.Services.Licensing;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Constants;
-using Melretro.SQLEnterpriseJobManager.Core.Security;
 using Melretro.SQLEnterpriseJobManager.Core.Repository;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.Services
@@ -216,13 +214,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
                 // With Windows authentication no login or password is stored, so any given values
                 // are blanked.
-                if (instance.Credentials.AuthType == SqlServerSecurityModel.WindowsAuthentication)
+                if (instance.Credentials.AuthType == SqlServerSecurityModel.Integrated)
                 {
                     instance.Credentials.Login = "";
                     instance.Credentials.Password = "";
                 }
 
-                if (instance.WmiCredentials != null && instance.WmiCredentials.AuthType == SqlServerSecurityModel.WindowsAuthentication)
+                if (instance.WmiCredentials != null && instance.WmiCredentials.AuthType == SqlServerSecurityModel.Integrated)
                 {
                     logger.Error("WMI Credentials are not null");
                     instance.WmiCredentials.Login = "";
@@ -234,7 +232,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 if (instance.WmiCredentials == null)
                 {
                     logger.Error("WMI Credentials are null");
-                    instance.WmiCredentials = new WMICredentials { AuthType = SqlServerSecurityModel.WindowsAuthentication, Login = "", Password = "" };
+                    instance.WmiCredentials = new WMICredentials { AuthType = SqlServerSecurityModel.Integrated, Login = "", Password = "" };
                 }
 
                 logger.Error("Going to Add Instance");
@@ -844,13 +842,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 instance.Credentials = instances.InstanceCredentials;
                 instance.WmiCredentials = instances.WMIInstanceCredentials;
 
-                if (instance.Credentials.AuthType == SqlServerSecurityModel.WindowsAuthentication)
+                if (instance.Credentials.AuthType == SqlServerSecurityModel.Integrated)
                 {
                     instance.Credentials.Login = "";
                     instance.Credentials.Password = "";
                 }
 
-                if (instance.WmiCredentials.AuthType == SqlServerSecurityModel.WindowsAuthentication)
+                if (instance.WmiCredentials.AuthType == SqlServerSecurityModel.Integrated)
                 {
                     instance.WmiCredentials.Login = "";
                     instance.WmiCredentials.Password = "";

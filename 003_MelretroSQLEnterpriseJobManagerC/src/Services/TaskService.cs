@@ -346,7 +346,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
 
     public IList<string> GetProvidersforEvents(string log, string computerName) {
         try {
-            return taskDao.GetProvidersforEvents( computerName, log);
+            return taskDao.GetProvidersforEvents(log, computerName);
         } catch (DAOException e) {
             throw new ServiceException(e.Message, e);
         }

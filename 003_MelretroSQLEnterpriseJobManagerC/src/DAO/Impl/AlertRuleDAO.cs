@@ -624,7 +624,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// only created on the first row read. Callers of GetAll, GetAllWithSummary and the OrderBy
         /// variants must check for null.
         /// </summary>
-        private IList<AlertRule> GetAll(bool includeAlertCount, string sortField = "", SortDirection sortDirection = SortDirection.ASC)
+        private IList<AlertRule> GetAll(bool includeAlertCount, string sortField = "", SortDirection sortDirection = SortDirection.Asc)
         {
             List<AlertRule> list = null;
             try
@@ -681,7 +681,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// Same row mapping and null-on-empty result as GetAll. It also passes filterBy and Name to
         /// a separate procedure, sent as VarChar rather than NVarChar.
         /// </summary>
-        private IList<AlertRule> GetAllFilterBy(string filterBy, bool includeAlertCount, string Name,        string sortField = "", SortDirection sortDirection = SortDirection.ASC)
+        private IList<AlertRule> GetAllFilterBy(string filterBy, bool includeAlertCount, string Name,        string sortField = "", SortDirection sortDirection = SortDirection.Asc)
         {
             List<AlertRule> list = null;
             try

@@ -140,6 +140,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         }
 
         /// <summary>
+        /// Adds neither offset nor limit, so the procedure returns every row and the caller pages in memory.
+        /// </summary>
+        public void AddPaginationParameters(ICollection<SqlParameter> parameters)
+        {
+            AddPaginationParameters(parameters, null, null);
+        }
+
+        /// <summary>
         /// An offset or limit that is null is left out entirely rather than sent as NULL.
         /// </summary>
         public void AddPaginationParameters(ICollection<SqlParameter> parameters, int? offset, int? limit)
@@ -163,7 +171,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         public void AddSortingParameters(ICollection<SqlParameter> sqlParameters, Sorter sorter)
         {
             // A null sorter, or the NONE direction, adds no sort parameters at all.
-            if (sqlParameters == null || sorter == null || sorter.Direction == SortDirection.NONE)
+            if (sqlParameters == null || sorter == null || sorter.Direction == SortDirection.None)
             {
                 return;
             }

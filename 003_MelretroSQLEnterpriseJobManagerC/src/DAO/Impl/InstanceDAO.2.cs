@@ -45,7 +45,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 // This selects jobs that are enabled, have no maintenance mode of their own and
                 // were last disabled by the schedule; StopMaintenanceMode uses the same template
                 // with Disabled and Maintenance to find exactly the jobs this call turned off.
-                string getDisableQuery = string.Format(GET_NON_MAINT_JOBS_TO_DISABLE, (int)Enabled.Enable, (int)HasMaintenanceMode.Disabled, (int)DisabledBy.Schedule, instanceID);
+                string getDisableQuery = string.Format(GET_NON_MAINT_JOBS_TO_DISABLE, (int)Enabled.Enable, (int)HasMaintenanceMode.No, (int)DisabledBy.NotDisabled, instanceID);
 
 
                 // All the statements share one connection and run in sequence, so the instance is
@@ -90,7 +90,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                         Status = dataRead.ReadColumn<JobStatus>("status"),
                                         Scheduled = dataRead.ReadColumn<bool>("scheduled"),
                                         Enabled = dataRead.ReadColumn<bool>("enabled"),
-                                        DisableBy = (int)DisabledBy.Maintenance
+                                        DisableBy = (int)DisabledBy.MaintenanceMode
                                     });
                                 }
                             }
@@ -211,7 +211,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 string getNonMaintQuery = string.Format(START_MAINT_MODE, dateTime.ToString("MM-dd-yyyy HH:mm:ss"), (int)Normal.Mode, instanceID);
                 // These arguments select jobs that are disabled, have no maintenance mode and were
                 // disabled by maintenance, which are the jobs StartMaintenanceMode turned off.
-                string getDisableQuery = string.Format(GET_NON_MAINT_JOBS_TO_DISABLE, (int)Enabled.Disabled, (int)HasMaintenanceMode.Disabled, (int)DisabledBy.Maintenance, instanceID);
+                string getDisableQuery = string.Format(GET_NON_MAINT_JOBS_TO_DISABLE, (int)Enabled.Disabled, (int)HasMaintenanceMode.No, (int)DisabledBy.MaintenanceMode, instanceID);
 
 
                 using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
@@ -265,7 +265,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                         Status = dataRead.ReadColumn<JobStatus>("status"),
                                         Scheduled = dataRead.ReadColumn<bool>("scheduled"),
                                         Enabled = dataRead.ReadColumn<bool>("enabled"),
-                                        DisableBy = (int)DisabledBy.Schedule
+                                        DisableBy = (int)DisabledBy.NotDisabled
                                     });
                                 }
                             }
@@ -294,7 +294,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                     // This picks jobs that have maintenance mode enabled and are running, which
                     // have to be stopped now that the window is over.
-                    string jobsToBeStopped = string.Format(MAINT_MODE_RUNNING_JOBS, (int)HasMaintenanceMode.Enabled, (int)Melretro.SQLEnterpriseJobManager.Core.Domain.JobStatus.Running, instanceID);
+                    string jobsToBeStopped = string.Format(MAINT_MODE_RUNNING_JOBS, (int)HasMaintenanceMode.Yes, (int)Melretro.SQLEnterpriseJobManager.Core.Domain.JobStatus.Executing, instanceID);
                     List<Job> dbJobsToStop = new List<Job>();
                     using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                     {
@@ -312,7 +312,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                     Status = dataRead.ReadColumn<JobStatus>("status"),
                                     Scheduled = dataRead.ReadColumn<bool>("scheduled"),
                                     Enabled = dataRead.ReadColumn<bool>("enabled"),
-                                    DisableBy = (int)DisabledBy.Schedule,
+                                    DisableBy = (int)DisabledBy.NotDisabled,
                                     HasMaintenanceMode = dataRead.ReadColumn<HasMaintenanceMode>("has_maintmode")
                                 });
                             }
@@ -409,7 +409,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         }
                         else
                         {
-                            result.InstanceConnectionException = new CoreException(CoreErrorCode.NOT_SUPPORTED_VERSION, String.Format("SQL Server version ({0} - {1}) is not supported.", result.Version, result.Edition));
+                            result.InstanceConnectionException = new CoreException(CoreErrorCode.SqlVersionNotSupported, String.Format("SQL Server version ({0} - {1}) is not supported.", result.Version, result.Edition));
                         }
 
                         TaskDAO taskDAO = new TaskDAO(sqlServerConnectionInfo);

@@ -8,13 +8,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
     using System.Linq;
 
     using Melretro.SQLEnterpriseJobManager.Common;
-    using Melretro.SQLEnterpriseJobManager.Common.Cryptography;
     using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
     using Melretro.SQLEnterpriseJobManager.Common.Extensions;
     using Melretro.SQLEnterpriseJobManager.Common.Helpers;
     using Melretro.SQLEnterpriseJobManager.Common.Security;
     using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
-    using Melretro.SQLEnterpriseJobManager.Core.BusinessLayer;
     using Melretro.SQLEnterpriseJobManager.Core.Domain;
     using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
 
@@ -450,7 +448,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
             if (!SqlServerVersion.TryRead(sqlConnection, out remoteSqlServerVersion))
             {
-                throw new NotSupportedVersionException(CoreErrorCode.UnknownSQLServerVersion, "Failed to read the version of SQL Server");
+                throw new NotSupportedVersionException(CoreErrorCode.SqlServerVersionReadFailure, "Failed to read the version of SQL Server");
             }
 
             // An unreadable version throws, while a readable but unsupported one only returns
@@ -461,7 +459,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 Version = remoteSqlServerVersion.ToString(),
                 Edition = remoteSqlServerVersion.Edition,
-                AgentStatus = SqlServerHelper.GetSqlAgentState(sqlConnection),
+                AgentStatus = (AgentStatus)SqlServerHelper.GetSqlAgentState(sqlConnection),
             };
 
             using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, SQL_GET_TIMEDIFFERENCE))

@@ -162,7 +162,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             // CalculateCPUCycles need it. When it can't be read, no history is returned at all.
             if (!SqlServerVersion.TryRead(sqlConnection, out sqlServerVersion))
             {
-                throw new NotSupportedVersionException(CoreErrorCode.NativeSQLServerVersionInfoFailed,
+                throw new NotSupportedVersionException(CoreErrorCode.SqlServerVersionReadFailure,
                                                        "Failed to read the version of SQL Server");
             }
 

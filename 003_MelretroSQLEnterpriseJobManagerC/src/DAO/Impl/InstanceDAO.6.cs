@@ -9,10 +9,8 @@ using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Common.Extensions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
-using Melretro.SQLEnterpriseJobManager.Core.Configuration;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
-using Melretro.SQLEnterpriseJobManager.Core.Helpers;
 using Melretro.SQLEnterpriseJobManager.Core.Services.Collectors;
 using TracerX;
 
@@ -57,7 +55,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     UserCredentials = new Credentials {AuthType = instance.Credentials.AuthType, Login = instance.Credentials.Login, Password = instance.Credentials.Password},
                     WMIUserCredentials = new WMICredentials
                     {
-                        AuthType = instance.WmiCredentials == null ? SqlServerSecurityModel.WindowsAuthentication : instance.WmiCredentials.AuthType,
+                        AuthType = instance.WmiCredentials == null ? SqlServerSecurityModel.Integrated : instance.WmiCredentials.AuthType,
                         Login = instance.WmiCredentials == null ? null : instance.WmiCredentials.Login,
                         Password = instance.WmiCredentials == null ? null : instance.WmiCredentials.Password,
                     },
@@ -378,39 +376,39 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     {
                         if (connection.GetState() != ConnectionState.Open)
                         {
-                            throw new CoreException(CoreErrorCode.CannotOpenConnection, string.Format("Failed the connection to SQL Server {0}", instance.Name));
+                            throw new CoreException(CoreErrorCode.SqlServerConnectionFailure, string.Format("Failed the connection to SQL Server {0}", instance.Name));
                         }
                     }
                 }
                 catch (ErrorCodeException ex)
                 {
-                    throw new CoreException(CoreErrorCode.ConnectionFailed, String.Format("The following error occurred while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
+                    throw new CoreException(CoreErrorCode.SqlServerConnectionFailure, String.Format("The following error occurred while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
                 }
                 catch (SqlException ex)
                 {
                     logger.ErrorFormat("SQL Error: Instance {0} Error number {1}", instance.Name, ex.Number);
                     if (SqlServerHelper.IsServerNotAvailableException(ex))
                     {
-                        throw new CoreException(CoreErrorCode.CannotOpenConnection, String.Format("Failed connecting to SQL instance {0}. The instance name is not correct or server is not reachable.", instance.Name), ex);
+                        throw new CoreException(CoreErrorCode.SqlServerConnectionFailure, String.Format("Failed connecting to SQL instance {0}. The instance name is not correct or server is not reachable.", instance.Name), ex);
                     }
                     else if (SqlServerHelper.IsAuthException(ex))
                     {
-                        throw new CoreException(CoreErrorCode.AuthenticationFailed, String.Format("Authentication failed while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
+                        throw new CoreException(CoreErrorCode.SqlServerAuthFailure, String.Format("Authentication failed while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
                     }
                     else if (SqlServerHelper.IsTimeoutException(ex))
                     {
-                        throw new CoreException(CoreErrorCode.CannotOpenConnection, String.Format("Time out exception while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
+                        throw new CoreException(CoreErrorCode.SqlServerConnectionFailure, String.Format("Time out exception while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
                     }
                     else
                     {
                         ExceptionLogger.Log(logger, String.Format("The following SQL exception occurred while connecting to {0} ", instance.Name), ex);
-                        throw new CoreException(CoreErrorCode.ConnectionFailed, String.Format("The following SQL exception occurred while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
+                        throw new CoreException(CoreErrorCode.SqlServerConnectionFailure, String.Format("The following SQL exception occurred while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
                     }
                 }
                 catch (Exception ex)
                 {
                     ExceptionLogger.Log(logger, String.Format("The following error occurred while connecting to {0} ", instance.Name), ex);
-                    throw new CoreException(CoreErrorCode.ConnectionFailed, String.Format("The following error occurred while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
+                    throw new CoreException(CoreErrorCode.SqlServerConnectionFailure, String.Format("The following error occurred while connecting to SQL instance {0}: {1}", instance.Name, ex.Message), ex);
                 }
             }
         }
@@ -424,6 +422,33 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 using (var connection = SqlServerHelper.OpenConnection(sInfo))
                 {
                     using (var reader = SqlServerHelper.ExecuteQueryR(connection, GET_LIST_DATA_BASE))
+                    {
+                        while (reader.Read())
+                        {
+                            lDbList.Add(reader.ReadColumn<string>("name"));
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new DAOException(ex.Message, ex);
+            }
+            return lDbList;
+        }
+
+        /// <summary>
+        /// Databases of the instance that the connection's login can also access (HAS_DBACCESS).
+        /// </summary>
+        public IList<string> GetIntersectedDbList(InstanceConnection instanceConnection)
+        {
+            IList<string> lDbList = new List<string>();
+            SqlServerConnectionInfo sInfo = GetConnectionInfo(instanceConnection, "msdb");
+            try
+            {
+                using (var connection = SqlServerHelper.OpenConnection(sInfo))
+                {
+                    using (var reader = SqlServerHelper.ExecuteQueryR(connection, GET_LIST_ACCESSIBLE_DATA_BASE))
                     {
                         while (reader.Read())
                         {

@@ -6,8 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Melretro.SQLEnterpriseJobManager.Common;
-using Melretro.SQLEnterpriseJobManager.Common.Enums;
-using Melretro.SQLEnterpriseJobManager.Common.Events;
 using Melretro.SQLEnterpriseJobManager.Common.Extensions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
@@ -371,7 +369,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             var instanceConnection = GetInstanceConnectionById(id);
             if (instanceConnection != null)
             {
-                return SqlServerHelper.GetSqlAgentState(GetConnectionInfo(instanceConnection, "master"));
+                return (AgentStatus)SqlServerHelper.GetSqlAgentState(GetConnectionInfo(instanceConnection, "master"));
             }
 
             return AgentStatus.Unknown;

@@ -13,7 +13,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
     using Common.Helpers;
     using Common.SqlServer;
     using Common;
-    using Common.WMI;
     using Core.Extensions;
     using Core.Domain;
     using Core.Exceptions;

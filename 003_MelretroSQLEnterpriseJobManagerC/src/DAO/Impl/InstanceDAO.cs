@@ -5,12 +5,10 @@ using System.Runtime.Serialization;
 using System.Threading;
 using Melretro.SQLEnterpriseJobManager.Common.Extensions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
-using Melretro.SQLEnterpriseJobManager.Common.JobManager;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
 using System.Data;
-using Melretro.SQLEnterpriseJobManager.Common.TokenReplacement;
 using System.Management;
 using TracerX;
 using Microsoft.Win32.TaskScheduler;
@@ -262,6 +260,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                                         "\t\t\t\t\t\t\t\t\t\t\t\t\tmaster.sys.databases AS dtb\n" +
                                                     "\t\t\t\t\t\t\t\t\t\t\t\t\tORDER BY\n" +
                                                     "\t\t\t\t\t\t\t\t\t\t\t\t\t[name] ASC";        
+
+        private const string GET_LIST_ACCESSIBLE_DATA_BASE = "SELECT dtb.name AS [name] FROM master.sys.databases AS dtb " +
+                                                             "WHERE HAS_DBACCESS(dtb.name) = 1 ORDER BY [name] ASC";
 
         #endregion
 

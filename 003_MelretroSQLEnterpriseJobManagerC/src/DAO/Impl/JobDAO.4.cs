@@ -5,14 +5,12 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Melretro.SQLEnterpriseJobManager.Client.Common;
 using Melretro.SQLEnterpriseJobManager.Common;
 using Melretro.SQLEnterpriseJobManager.Common.Extensions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
-using Melretro.SQLEnterpriseJobManager.Repository.DAO.Impl;
 using TracerX;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
@@ -332,6 +330,23 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 throw new DAOException(ex.Message, ex);
             }
             return gallOwners;
+        }
+
+        /// <summary>
+        /// Builds the T-SQL script that creates the job (sp_add_job, then sp_add_jobstep and
+        /// sp_add_schedule for each step and schedule, separated by GO). Nothing is executed.
+        /// </summary>
+        public string CreateScript(RemoteJob remoteJob)
+        {
+            try
+            {
+                return DaoUtils.Instance.CreateStript(remoteJob).ToString().Normalize();
+            }
+            catch (Exception ex)
+            {
+                ExceptionLogger.Log(Logger, ex.Message, ex);
+                throw new DAOException("Job: " + ex.Message, ex);
+            }
         }
 
         public void CreateJob(InstanceConnection instanceConnection, RemoteJob remoteJob, bool isMultiInstanceJob, bool createFromEditMulti)

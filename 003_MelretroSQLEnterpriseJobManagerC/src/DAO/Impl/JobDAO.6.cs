@@ -270,16 +270,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             }
         }
 
-        /// <summary>
-        /// The numbers match the category_type values read from the server. A value outside 1 and 2
-        /// still casts without error, but it is neither Local nor Multiserver.
-        /// </summary>
-        private enum Caterory_type
-        {
-            Local = 1,
-            Multiserver = 2
-        }
-
         private Caterory_type IsLocalOrMultiServer(ISqlConnection sqlConnection, string categorieName)
         {
             Caterory_type category_type;

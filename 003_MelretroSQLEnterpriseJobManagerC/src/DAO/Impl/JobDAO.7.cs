@@ -9,8 +9,6 @@ using Melretro.SQLEnterpriseJobManager.Common.Security;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
-using Melretro.SQLEnterpriseJobManager.Utility;
-using Melretro.SQLEnterpriseJobManager.Common.Constants;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using TracerX;
 

@@ -8,7 +8,6 @@ using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.Security;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
-using Melretro.SQLEnterpriseJobManager.Core.DTO;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
 using TracerX;
 

@@ -57,6 +57,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         //  I N T E R F A C E   M E T H O D S
 
+        public PaginationWrapper<LogRecord> Read(int offset, int limit, Sorter sorter)
+        {
+            return Read(offset, limit, sorter, null);
+        }
+
         public PaginationWrapper<LogRecord> Read(int offset, int limit, Sorter sorter, IList<FilterProperty> filterBy)
         {
             

@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
 using System.Security.Principal;
 using Melretro.SQLEnterpriseJobManager.Core.Tasks;
+using TaskSettings = Melretro.SQLEnterpriseJobManager.Core.Domain.TaskSettings;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 {

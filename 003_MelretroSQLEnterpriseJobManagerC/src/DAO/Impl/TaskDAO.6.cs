@@ -69,7 +69,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         public void TaskNameAlreadyExists(WindowsTask remoteTask, TaskService ts)
         {
-            if (remoteTask.createOrUpdate == WindowsTask.CreateOrUpdate.create)
+            if (remoteTask.createOrUpdate == TaskCreateOrUpdate.Create)
             {
                 // Regex.Escape makes the name match literally, so characters such as '.' or '(' in
                 // a task name are not treated as regex syntax. The pattern matches anywhere in a

@@ -10,13 +10,11 @@ using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Core.Extensions;
 using Melretro.SQLEnterpriseJobManager.Core.Facade;
-using Melretro.SQLEnterpriseJobManager.Core.Properties;
 using Microsoft.Win32.TaskScheduler;
 using TracerX;
 using System.Xml;
 using System.Linq;
 using System.IO;
-using Melretro.SQLEnterpriseJobManager.Common.Helpers.ActiveDirectory;
 
 
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl

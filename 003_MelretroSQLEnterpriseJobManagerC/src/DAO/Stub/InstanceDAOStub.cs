@@ -115,7 +115,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
             catch (Exception generalError)
             {
-                throw new DAOException(Domain.Messages.ConnectionFailed, generalError);
+                throw new DAOException(Domain.Messages.UnableToGetInstanceConnection, generalError);
             }
 
             logger.Verbose(string.Format("Collecting data from instance {0}", connection.Id));
@@ -214,11 +214,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
             int count = list.Count;
 
-            var summary = new StringHashMap<string>
-                              {
-                                  {"Instances.Jobs", list.Select(i => i.NumberJobs).Sum().ToString()},
-                                  {"Instances.Jobs.Failed", list.Select(i => i.NumberJobsFailure).Sum().ToString()}
-                              };
+            var summary = new StringHashMap<string>();
+            summary.Add("Instances.Jobs", list.Select(i => i.NumberJobs).Sum().ToString());
+            summary.Add("Instances.Jobs.Failed", list.Select(i => i.NumberJobsFailure).Sum().ToString());
 
             if (sorter != null)
             {

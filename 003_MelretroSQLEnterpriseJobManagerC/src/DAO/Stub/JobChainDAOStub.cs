@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 using System.Reflection;
-using Melretro.SQLEnterpriseJobManager.Core.Utils;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 {
@@ -388,13 +387,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
         }
 
-        public void StartStopJobChain(InstanceConnection instanceConnection, int jobChainId, JobChainAction jobChainAction)
+        /// <summary>
+        /// Starting marks the chain Executing and, unless the run is scheduled, starts its root
+        /// job; stopping marks it Idle and stops the root job. The chain is still running when
+        /// this returns, so no chain alert is raised and the returned list is empty. A root job
+        /// that fails to start leaves the chain in Error.
+        /// </summary>
+        public List<Dictionary<string, string>> StartStopJobChain(int rootjobId, int instanceid, IList<JobChainRelation> JobList, JobChainAction jobchainAction, bool scheduled)
         {
             JobChain chain = null;
 
             try
             {
-                chain = StubDataSource.Instance.Jobchain.Single(jobchain => jobchain.Id == jobChainId);
+                chain = StubDataSource.Instance.Jobchain.Single(jobchain => jobchain.Id == JobList[0].JobChainId);
             }
             catch (InvalidOperationException ex)
             {
@@ -407,7 +412,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 // A missing "execute" entry, or text that is not a bool, is reported as
                 // UnknownActionJobChain.
-                executeAction = (this.TryToCastToBool(jobChainAction.Action["execute"])).Value;
+                executeAction = (this.TryToCastToBool(jobchainAction.Action["execute"])).Value;
             }
             catch(Exception ex)
             {
@@ -415,12 +420,394 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
 
             int index = StubDataSource.Instance.Jobchain.IndexOf(chain);
-            // Starting a chain marks it Executing and stopping it marks it ReadyToRun. No other
+            if (!scheduled)
+            {
+                try
+                {
+                    new JobDAOStub().StartStopJob(null, rootjobId, new JobAction { Action = jobchainAction.Action });
+                }
+                catch (DAOException)
+                {
+                    // A root job that cannot be started or stopped leaves the chain in Error.
+                    chain.Status = JobChainStatus.Error;
+                    return new List<Dictionary<string, string>>();
+                }
+            }
+
+            // Starting a chain marks it Executing and stopping it marks it Idle. No other
             // status is set here.
-            chain.Status = executeAction ? JobChainStatus.Executing : JobChainStatus.ReadyToRun;
+            chain.Status = executeAction ? JobChainStatus.Executing : JobChainStatus.Idle;
+            if (executeAction)
+            {
+                chain.lastTriggeredTime = DateTime.Now;
+            }
             StubDataSource.Instance.Jobchain[index] = chain;
 
-            Console.WriteLine("job chain for instance {0} named {1} is the state execute={2}", chain.Instance, chain.Name, jobChainAction.Action["execute"]);
+            Console.WriteLine("job chain for instance {0} named {1} is the state execute={2}", chain.Instance, chain.Name, jobchainAction.Action["execute"]);
+            return new List<Dictionary<string, string>>();
+        }
+
+        /// <summary>
+        /// Stops every job of the chain that is executing and marks the chain Canceled; a failure
+        /// marks it Error instead.
+        /// </summary>
+        public void StopJobChain(int jobChainId, IList<JobChainRelation> jobList, JobChainAction jobChainAction)
+        {
+            JobChain chain = null;
+            try
+            {
+                chain = StubDataSource.Instance.Jobchain.Single(jobchain => jobchain.Id == jobChainId);
+            }
+            catch (InvalidOperationException ex)
+            {
+                throw new DAOException(Messages.DatabaseReadError, ex);
+            }
+            try
+            {
+                JobDAOStub jobDao = new JobDAOStub();
+                foreach (JobChainRelation job in jobList)
+                {
+                    if (StubDataSource.Instance.Jobs.Any(j => j.Id == job.JobId && j.Status == JobStatus.Executing))
+                    {
+                        jobDao.StartStopJob(null, job.JobId, new JobAction { Action = jobChainAction.Action });
+                    }
+                }
+                chain.Status = JobChainStatus.Canceled;
+            }
+            catch (Exception)
+            {
+                chain.Status = JobChainStatus.Error;
+            }
+        }
+
+        /// <summary>
+        /// The chain's relations, each filled with the job it runs (the successor job) and that
+        /// job's run details. New objects are returned, all not yet executed.
+        /// </summary>
+        public IList<JobChainRelation> GetJobChainDetail(int jobchainId)
+        {
+            return StubDataSource.Instance.JobChainRelation.Where(r => r.JobChainId == jobchainId).Select(r =>
+            {
+                Job job = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == r.SuccessorJobId);
+                return new JobChainRelation(jobchainId, (int)r.Condition, r.PredecessorJobId, r.SuccessorJobId, r.Level, r.SuccessorJobId, r.RootJobId,
+                    job != null ? job.InstanceId : r.InstanceId, job != null ? job.Name : r.JobName, r.SuccessorNodeID, r.PredecessorNodeID, job != null ? job.JobRunDetails : r.JobRunDetails);
+            }).ToList();
+        }
+
+        public JobChainDetail GetJobChainDetailByIdFull(int jobchainId)
+        {
+            List<JobChainRelation> relations = StubDataSource.Instance.JobChainRelation.Where(r => r.JobChainId == jobchainId).ToList();
+            return new JobChainDetail(relations, StubDataSource.Instance.Jobs.Where(j => relations.Any(r => r.SuccessorJobId == j.Id)).ToList());
+        }
+
+        public JobChainStatus GetJobChainStatus(int jobChainId)
+        {
+            return StubDataSource.Instance.Jobchain.Single(jobchain => jobchain.Id == jobChainId).Status;
+        }
+
+        /// <summary>
+        /// A chain's name must be unique. The schedules are put on the root job, the alerts get
+        /// ids, and the chain is stored with status Unknown and a new id.
+        /// </summary>
+        public JobChain CreateJobChain(JobChain jobchain, InstanceConnection instanceConnection)
+        {
+            if (StubDataSource.Instance.Jobchain.Any(c => c.Name == jobchain.Name))
+            {
+                throw new DAOException("Error creating Job Chain. Specified name for chain '" + jobchain.Name + "' already exists.");
+            }
+            Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jobchain.RootJobID);
+            if (root == null)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            jobchain.jobName = root.Name;
+            if (jobchain.RemoteSchedule != null)
+            {
+                JobDAOStub jobDao = new JobDAOStub();
+                foreach (Schedule item in jobchain.RemoteSchedule)
+                {
+                    // -1 stands for a schedule still to be created; any other is attached first.
+                    if (item.RemoteId != -1)
+                    {
+                        jobDao.EditSchedule(jobchain.jobName, instanceConnection, new Schedule(item) { Status = EditStatus.Picked });
+                    }
+                    jobDao.EditSchedule(jobchain.jobName, instanceConnection, item.RemoteId == -1 ? new Schedule(item) { Status = EditStatus.New } : item);
+                }
+            }
+            JobChain created = new JobChain
+            {
+                Id = StubDataSource.Instance.Jobchain.Select(c => c.Id).DefaultIfEmpty(0).Max() + 1,
+                Status = JobChainStatus.Unknown,
+                Enabled = jobchain.Enabled,
+                Name = jobchain.Name,
+                JobCount = jobchain.JobCount,
+                InstanceCount = jobchain.InstanceCount,
+                RootJobID = jobchain.RootJobID,
+                InstanceId = jobchain.InstanceId,
+                Instance = root.Instance,
+                Description = jobchain.Description,
+                OriginalJobId = root.RemoteId,
+                JobChainRunDetails = new JobChainRunDetails { NextRun = root.JobRunDetails != null ? root.JobRunDetails.NextRun : null },
+                RemoteSchedule = new List<Schedule>()
+            };
+            StubDataSource.Instance.Jobchain.Add(created);
+            if (jobchain.Alerts != null)
+            {
+                foreach (JobChainAlert item in jobchain.Alerts)
+                {
+                    item.jobChainID = created.Id;
+                    item.Id = StubDataSource.Instance.Alert.Select(a => a.Id).DefaultIfEmpty(0).Max() + 1;
+                    StubDataSource.Instance.Alert.Add(item);
+                }
+            }
+            return created;
+        }
+
+        /// <summary>
+        /// Edits the root job's schedules and the chain's alerts, then stores the chain's fields
+        /// (and its new name, when given) in place.
+        /// </summary>
+        public void UpdateJobChain(JobChain jobchain, InstanceConnection instanceConnection)
+        {
+            Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jobchain.RootJobID);
+            if (root == null)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            jobchain.jobName = root.Name;
+            if (jobchain.RemoteSchedule != null)
+            {
+                JobDAOStub jobDao = new JobDAOStub();
+                foreach (Schedule item in jobchain.RemoteSchedule)
+                {
+                    jobDao.EditSchedule(jobchain.jobName, instanceConnection, item);
+                }
+            }
+            if (jobchain.Alerts != null)
+            {
+                foreach (JobChainAlert item in jobchain.Alerts)
+                {
+                    item.jobChainID = jobchain.Id;
+                    EditAlert(item);
+                }
+            }
+            jobchain.HasSchedule = true;
+            if (jobchain.JobChainRunDetails != null && root.JobRunDetails != null)
+            {
+                jobchain.JobChainRunDetails.NextRun = root.JobRunDetails.NextRun;
+            }
+            if (jobchain.NewName != null)
+            {
+                jobchain.Name = jobchain.NewName;
+            }
+            UpdateJobChainInRepository(jobchain);
+        }
+
+        /// <summary>
+        /// New alerts without an id are added, updated ones replace the stored alert with their id
+        /// (taking the new name), and deleted ones are removed.
+        /// </summary>
+        private void EditAlert(JobChainAlert item)
+        {
+            IList<JobChainAlert> alerts = StubDataSource.Instance.Alert;
+            JobChainAlert stored = alerts.FirstOrDefault(a => a.Id == item.Id);
+            switch (item.Status)
+            {
+                case JobChainAlertsStatus.New:
+                    if (item.Id == 0)
+                    {
+                        item.Id = alerts.Select(a => a.Id).DefaultIfEmpty(0).Max() + 1;
+                        alerts.Add(item);
+                    }
+                    break;
+                case JobChainAlertsStatus.Updated:
+                    if (item.NewName != null)
+                    {
+                        item.Name = item.NewName;
+                    }
+                    if (stored != null)
+                    {
+                        alerts[alerts.IndexOf(stored)] = item;
+                    }
+                    break;
+                case JobChainAlertsStatus.Deleted:
+                    alerts.Remove(stored);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The chain with its root job's original id, the schedules attached to the root job and
+        /// the chain's alerts.
+        /// </summary>
+        public JobChain GetCompleteJobChain(int id, InstanceConnection instanceConnection)
+        {
+            JobChain jobchain = GetJobChainByIdFull(id);
+            Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jobchain.RootJobID);
+            if (root != null)
+            {
+                jobchain.OriginalJobId = root.RemoteId;
+                jobchain.RemoteSchedule = new JobDAOStub().GetScheduleByJobId(root.Id, root.InstanceId, instanceConnection);
+            }
+            jobchain.Alerts = StubDataSource.Instance.Alert.Where(a => a.jobChainID == id).ToList();
+            return jobchain;
+        }
+
+        /// <summary>
+        /// Stores the relations under the chain. A relation without a node gets the next node id
+        /// (after the highest of all chains), and each gets a new relation id.
+        /// </summary>
+        public IList<JobChainRelation> AddJobToJobChain(IList<JobChainRelation> jobRelationship, int jobChainID)
+        {
+            IList<JobChainRelation> stored = StubDataSource.Instance.JobChainRelation;
+            foreach (JobChainRelation item in jobRelationship)
+            {
+                if (!JobsExist(item))
+                {
+                    throw new DAOException(Messages.NonexistentJob);
+                }
+                if (item.SuccessorNodeID == 0)
+                {
+                    item.SuccessorNodeID = stored.Select(r => r.SuccessorNodeID).DefaultIfEmpty(0).Max() + 1;
+                }
+                item.JobChainId = jobChainID;
+                item.RelationID = stored.Select(r => r.RelationID).DefaultIfEmpty(0).Max() + 1;
+                stored.Add(item);
+            }
+            return jobRelationship;
+        }
+
+        /// <summary>
+        /// Relations with id 0 are added, the others replace the stored relation with the same id
+        /// (an unknown id changes nothing); deleted relations are removed. Returns all relations of the chain afterwards.
+        /// </summary>
+        public IList<JobChainRelation> UpdateJobToJobChain(UpdateJobChainRelation updateRelation, int jobChainID)
+        {
+            IList<JobChainRelation> stored = StubDataSource.Instance.JobChainRelation;
+            if (updateRelation.jobRelationship != null)
+            {
+                foreach (JobChainRelation item in updateRelation.jobRelationship)
+                {
+                    if (!JobsExist(item))
+                    {
+                        throw new DAOException(Messages.NonexistentJob);
+                    }
+                    item.JobChainId = jobChainID;
+                    JobChainRelation old = stored.FirstOrDefault(r => r.RelationID == item.RelationID);
+                    if (item.RelationID == 0)
+                    {
+                        item.RelationID = stored.Select(r => r.RelationID).DefaultIfEmpty(0).Max() + 1;
+                        stored.Add(item);
+                    }
+                    else if (old != null)
+                    {
+                        stored[stored.IndexOf(old)] = item;
+                    }
+                }
+            }
+            if (updateRelation.deletedRelation != null)
+            {
+                foreach (JobChainRelation item in updateRelation.deletedRelation)
+                {
+                    foreach (JobChainRelation old in stored.Where(r => r.RelationID == item.RelationID).ToList())
+                    {
+                        stored.Remove(old);
+                    }
+                }
+            }
+            return stored.Where(r => r.JobChainId == jobChainID).ToList();
+        }
+
+        /// <summary>
+        /// A relation may only name jobs that exist; 0 means no job.
+        /// </summary>
+        private bool JobsExist(JobChainRelation relation)
+        {
+            return new[] { relation.SuccessorJobId, relation.PredecessorJobId }.All(id => id <= 0 || StubDataSource.Instance.Jobs.Any(j => j.Id == id));
+        }
+
+        /// <summary>
+        /// Copies the relations of chain jobChainId into the chain named by jobChainRelation,
+        /// hanging its root (level 0) under that chain's node PredecessorNodeID. The copies get new
+        /// node and relation ids. False when either chain has nothing to join.
+        /// </summary>
+        public bool AddJobChainToJobChain(int jobChainId, JobChainRelation jobChainRelation)
+        {
+            IList<JobChainRelation> stored = StubDataSource.Instance.JobChainRelation;
+            List<JobChainRelation> source = stored.Where(r => r.JobChainId == jobChainId).ToList();
+            JobChainRelation parent = stored.FirstOrDefault(r => r.JobChainId == jobChainRelation.JobChainId && r.SuccessorNodeID == jobChainRelation.PredecessorNodeID);
+            if (source.Count == 0 || parent == null)
+            {
+                return false;
+            }
+            int nextNode = stored.Max(r => r.SuccessorNodeID);
+            Dictionary<int, int> nodes = source.Select(r => r.SuccessorNodeID).Distinct().ToDictionary(n => n, n => ++nextNode);
+            foreach (JobChainRelation r in source)
+            {
+                bool isRoot = r.Level == 0;
+                stored.Add(new JobChainRelation
+                {
+                    JobChainId = parent.JobChainId,
+                    RelationID = stored.Max(x => x.RelationID) + 1,
+                    SuccessorNodeID = nodes[r.SuccessorNodeID],
+                    PredecessorNodeID = isRoot ? parent.SuccessorNodeID : (nodes.ContainsKey(r.PredecessorNodeID) ? nodes[r.PredecessorNodeID] : r.PredecessorNodeID),
+                    PredecessorJobId = isRoot ? parent.SuccessorJobId : r.PredecessorJobId,
+                    SuccessorJobId = r.SuccessorJobId,
+                    JobId = r.SuccessorJobId,
+                    RootJobId = parent.RootJobId,
+                    InstanceId = r.InstanceId,
+                    JobName = r.JobName,
+                    Level = parent.Level + 1 + r.Level,
+                    Xcoordinate = r.Xcoordinate,
+                    Ycoordinate = r.Ycoordinate,
+                    Condition = r.Condition
+                });
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Starts, as a scheduled run, every enabled chain that is not executing whose root job is
+        /// scheduled and has run since the chain was last triggered.
+        /// </summary>
+        public void TriggerChain()
+        {
+            foreach (JobChain jc in StubDataSource.Instance.Jobchain.Where(c => c.Enabled && c.Status != JobChainStatus.Executing).ToList())
+            {
+                Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jc.RootJobID);
+                if (root == null || root.JobRunDetails == null || root.JobRunDetails.NextRun == null || !(root.JobRunDetails.LastRun >= jc.lastTriggeredTime))
+                {
+                    continue;
+                }
+                IList<JobChainRelation> jobList = GetJobChainDetail(jc.Id);
+                if (jobList.Count > 0)
+                {
+                    var action = new JobChainAction();
+                    action.Action.Add("execute", "true");
+                    StartStopJobChain(jobList[0].RootJobId, root.InstanceId, jobList, action, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each chain takes the scheduled flag and the next run of its root job.
+        /// </summary>
+        public void UpdateJobChainScheduleStatus()
+        {
+            foreach (JobChain jc in StubDataSource.Instance.Jobchain)
+            {
+                Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jc.RootJobID);
+                if (root == null)
+                {
+                    continue;
+                }
+                jc.Scheduled = root.Scheduled;
+                if (jc.JobChainRunDetails == null)
+                {
+                    jc.JobChainRunDetails = new JobChainRunDetails();
+                }
+                jc.JobChainRunDetails.NextRun = root.JobRunDetails != null ? root.JobRunDetails.NextRun : null;
+            }
         }
         #endregion
     }

@@ -115,7 +115,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             // Job is written back at its own index. For a reference-type Job this reassignment
             // stores the same object again.
             indexOfJob = StubDataSource.Instance.Jobs.IndexOf(job);
-            job.Status = execute ? JobStatus.Executing : JobStatus.Stoped;
+            job.Status = execute ? JobStatus.Executing : JobStatus.Idle;
             StubDataSource.Instance.Jobs[indexOfJob]=job;
             
             // Prints the raw action string rather than the parsed bool.
@@ -1144,6 +1144,210 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public void GenerateJobScheduleById(int jobID)
         {
+        }
+
+        /// <summary>
+        /// The job on the instance is read from the in-memory lists: its schedules are the
+        /// instance's schedules attached to it, and its steps are the job's steps.
+        /// </summary>
+        public RemoteJob GetRemoteJob(InstanceConnection instanceConnection, string jobName)
+        {
+            Instance instance;
+            Job job = FindJobOfInstance(instanceConnection.Id, jobName, out instance);
+            return new RemoteJob
+            {
+                Id = job.Id,
+                RemoteId = job.RemoteId,
+                InstanceId = job.InstanceId,
+                Name = job.Name,
+                Enabled = job.Enabled,
+                Owner = job.Owner,
+                CategoryName = job.Category,
+                CategoryId = job.CategoryId,
+                HasMaintenanceMode = job.HasMaintenanceMode,
+                NotifyConfiguration = new JobNotificationsConfiguration(),
+                LocalServertarget = instance.Name,
+                Schedules = job.Schedules,
+                RemoteSchedule = GetAttachedSchedules(instance, job),
+                RemoteSteps = (job.Steps ?? new List<JobStep>()).Select(s => new Step { Id = s.RemoteId, Name = s.Name, JobId = job.Id }).ToList()
+            };
+        }
+
+        /// <summary>
+        /// Applies the job's steps and schedules, then its own fields; a new name replaces the old
+        /// one, on the job and on remoteJob, as the real update does.
+        /// </summary>
+        public void UpdateJob(InstanceConnection connection, RemoteJob remoteJob)
+        {
+            Instance instance;
+            Job job = FindJobOfInstance(connection.Id, remoteJob.Name, out instance);
+            if (remoteJob.RemoteSteps != null)
+            {
+                // All steps are replaced by the incoming list, in its order.
+                job.Steps = remoteJob.RemoteSteps.Select((s, i) => new JobStep { Id = i + 1, RemoteId = i + 1, Name = s.Name, JobId = job.Id }).ToList();
+            }
+            if (remoteJob.RemoteSchedule != null)
+            {
+                foreach (Schedule item in remoteJob.RemoteSchedule)
+                {
+                    EditSchedule(remoteJob.Name, connection, item);
+                }
+            }
+            if (remoteJob.NewName != null)
+            {
+                remoteJob.Name = remoteJob.NewName;
+            }
+            job.Name = remoteJob.Name;
+            job.Enabled = remoteJob.Enabled;
+            job.Owner = remoteJob.Owner ?? job.Owner;
+            job.Category = remoteJob.CategoryName ?? job.Category;
+        }
+
+        /// <summary>
+        /// Acts on the instance's schedule list and on the job's attached schedules by the item's
+        /// Status. Returns the new remote id for a New schedule and -1 otherwise.
+        /// </summary>
+        public int EditSchedule(string jobName, InstanceConnection instancaConnection, Schedule scheduleToUpdate)
+        {
+            Instance instance;
+            Job job = FindJobOfInstance(instancaConnection.Id, jobName, out instance);
+            int id = -1;
+            switch (scheduleToUpdate.Status)
+            {
+                case EditStatus.New:
+                    id = instance.Schedules.Select(s => s.RemoteId).DefaultIfEmpty(0).Max() + 1;
+                    instance.Schedules.Add(new Schedule(scheduleToUpdate) { Id = id, RemoteId = id, InstanceId = instance.Id });
+                    AttachSchedule(job, id);
+                    break;
+                case EditStatus.Updated:
+                    Schedule stored = instance.Schedules.FirstOrDefault(s => s.RemoteId == scheduleToUpdate.RemoteId);
+                    if (stored == null)
+                    {
+                        throw new DAOException(Messages.NonexistentSchedule);
+                    }
+                    AttachSchedule(job, scheduleToUpdate.RemoteId);
+                    StubUtils.Instance.CopySchedule(stored, scheduleToUpdate);
+                    break;
+                case EditStatus.Picked:
+                    AttachSchedule(job, scheduleToUpdate.RemoteId);
+                    break;
+                case EditStatus.Deleted:
+                    foreach (JobSchedule detached in job.Schedules.Where(s => s.ScheduleId == scheduleToUpdate.RemoteId).ToList())
+                    {
+                        job.Schedules.Remove(detached);
+                    }
+                    break;
+            }
+            job.Scheduled = job.Schedules.Count > 0;
+            return id;
+        }
+
+        /// <summary>
+        /// Attaches the instance schedule with the given remote id once; a schedule already
+        /// attached is left as it is.
+        /// </summary>
+        private void AttachSchedule(Job job, int remoteScheduleId)
+        {
+            if (!job.Schedules.Any(s => s.ScheduleId == remoteScheduleId))
+            {
+                job.Schedules.Add(new JobSchedule { Id = job.Schedules.Count + 1, JobId = job.Id, ScheduleId = remoteScheduleId, RemoteScheduleId = remoteScheduleId });
+            }
+        }
+
+        /// <summary>
+        /// Finds the job by name among the instance's jobs and makes sure it has a schedule list.
+        /// </summary>
+        private Job FindJobOfInstance(int instanceId, string jobName, out Instance instance)
+        {
+            instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Id == instanceId);
+            if (instance == null)
+            {
+                throw new DAOException(Messages.NonexistentInstance);
+            }
+            if (instance.Schedules == null)
+            {
+                instance.Schedules = new List<Schedule>();
+            }
+            Job job = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.InstanceId == instanceId && j.Name == jobName);
+            if (job == null)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            if (job.Schedules == null)
+            {
+                job.Schedules = new List<JobSchedule>();
+            }
+            return job;
+        }
+
+        /// <summary>
+        /// Copies of the instance schedules attached to the job, so callers do not change the
+        /// stored ones.
+        /// </summary>
+        private List<Schedule> GetAttachedSchedules(Instance instance, Job job)
+        {
+            return instance.Schedules.Where(s => job.Schedules.Any(js => js.ScheduleId == s.RemoteId)).Select(CopySchedule).ToList();
+        }
+
+        private static Schedule CopySchedule(Schedule schedule)
+        {
+            return new Schedule(schedule) { Id = schedule.Id, InstanceId = schedule.InstanceId };
+        }
+
+        public IList<Schedule> GetScheduleByJobId(int jobID, int instanceID, InstanceConnection instanceConnection)
+        {
+            Job job = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jobID && j.InstanceId == instanceID);
+            if (job == null)
+            {
+                throw new DAOException(Messages.NonexistentJob);
+            }
+            Instance instance;
+            job = FindJobOfInstance(instanceConnection.Id, job.Name, out instance);
+            return GetAttachedSchedules(instance, job);
+        }
+
+        public List<Schedule> ReadAllSchedulesOfInstance(InstanceConnection instanceConnection)
+        {
+            Instance instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Id == instanceConnection.Id);
+            return instance == null || instance.Schedules == null ? new List<Schedule>() : instance.Schedules.Select(CopySchedule).ToList();
+        }
+
+        /// <summary>
+        /// True when the job of that instance is the successor of a relation in some job chain.
+        /// </summary>
+        public bool CheckJobBeforeDeleting(int jobId, int instanceId)
+        {
+            return StubDataSource.Instance.Jobs.Any(j => j.Id == jobId && j.InstanceId == instanceId)
+                   && StubDataSource.Instance.JobChainRelation.Any(r => r.SuccessorJobId == jobId);
+        }
+
+        /// <summary>
+        /// Returns null when the instance has no job of that name.
+        /// </summary>
+        public Job GetJob(int instanceId, string jobName)
+        {
+            return StubDataSource.Instance.Jobs.FirstOrDefault(j => j.InstanceId == instanceId && j.Name == jobName);
+        }
+
+        /// <summary>
+        /// The names of the operators defined on every instance the jobs belong to.
+        /// </summary>
+        public List<string> GetAlertNotificationOperators(IList<Job> jobList)
+        {
+            IEnumerable<string> names = null;
+            foreach (int instanceId in jobList.Select(j => j.InstanceId).Distinct())
+            {
+                IList<SysOperator> operators;
+                StubDataSource.Instance.SysOperators.TryGetValue(instanceId, out operators);
+                IEnumerable<string> instanceNames = (operators ?? new List<SysOperator>()).Select(o => o.Name);
+                names = names == null ? instanceNames : names.Intersect(instanceNames);
+            }
+            return names == null ? new List<string>() : names.Distinct().ToList();
+        }
+
+        public List<Instance> GetInstanceOfJob(int jobid)
+        {
+            return StubDataSource.Instance.Instances.Where(i => StubDataSource.Instance.Jobs.Any(j => j.Id == jobid && j.InstanceId == i.Id)).ToList();
         }
     }
 

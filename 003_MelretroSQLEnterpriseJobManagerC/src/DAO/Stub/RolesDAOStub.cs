@@ -1,7 +1,6 @@
 using System;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain.Security;
-using RoleType = Melretro.SQLEnterpriseJobManager.Core.CommonLayer.RoleType;
 using Roles = Melretro.SQLEnterpriseJobManager.Core.CommonLayer.Roles;
 using User = Melretro.SQLEnterpriseJobManager.Core.Domain.Security.User;
 

@@ -1,7 +1,6 @@
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 {
 	using System;
-	using EnterpriseManager.Core.Agent.Common;
 	using Melretro.SQLEnterpriseJobManager.Core.Domain;
 	using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
 

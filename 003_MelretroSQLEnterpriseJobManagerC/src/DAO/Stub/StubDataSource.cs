@@ -51,6 +51,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IList<JobHistoyRecord> jobHistoryRecord;
         private IList<JobChainAlert> alert;
         private IList<Alert> alertJobchain;
+        private IDictionary<int, IList<SysOperator>> sysOperators;
+        private IDictionary<string, IList<string>> eventProviders;
 
         #endregion
 
@@ -71,6 +73,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public IList<JobTrend> JobTrend { get { return jobTrend; } }
         public IList<JobPerformance> JobPerformance { get { return jobPerformance; } }
         public IList<JobHistoyRecord> JobHistoryRecord { get { return jobHistoryRecord; } }
+        /// <summary>
+        /// The operators defined on each instance (msdb sysoperators), keyed by instance id.
+        /// </summary>
+        public IDictionary<int, IList<SysOperator>> SysOperators { get { return sysOperators; } }
+        /// <summary>
+        /// Event log names with the providers that write to each; every computer has the same logs.
+        /// </summary>
+        public IDictionary<string, IList<string>> EventProviders { get { return eventProviders; } }
 
         private StubDataSource()
         {
@@ -95,6 +105,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             // from the jobs list.
             SeedAlertsData(0, configurationFacade.StubCustomAlertRulesCount, configurationFacade.StubMaxNumberOfAlertsPerRule);
             SeedAlertsDataForJobChain(0, configurationFacade.StubMaxNumberOfAlerts);
+            eventProviders = new Dictionary<string, IList<string>>
+            {
+                { "Application", new List<string> { "MSSQLSERVER", "SQLSERVERAGENT", "Application Error" } },
+                { "System", new List<string> { "Service Control Manager", "EventLog" } },
+                { "Microsoft-Windows-TaskScheduler/Operational", new List<string> { "Microsoft-Windows-TaskScheduler" } }
+            };
         }
 
         #region SeedInstanceData
@@ -125,6 +141,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             jobTrend = new List<JobTrend>();
             jobPerformance = new List<JobPerformance>();
             jobHistoryRecord = new List<JobHistoyRecord>();
+            jobchainrelation = new List<JobChainRelation>();
+            sysOperators = new Dictionary<int, IList<SysOperator>>();
 
             for (int i = 0; i < size; i++)
             {
@@ -137,13 +155,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 int? totalOfTasks = GetRandomOptionalPositiveInteger(maxAmountOfTasks);
                 int? totalOfJobTrend = GetRandomOptionalPositiveInteger(maxAmountOfJobTrend);
 
-                // Status is only ever set to NotDefined or Online here. An instance with no jobs
+                // Status is only ever set to Unknown or Online here. An instance with no jobs
                 // (null count) is Online.
                 Instance instance = new Instance
                 {
                     Id = idSeed,
                     Name = "Instance " + idSeed,
-                    Status = ((totalOfJobs != null) ? InstanceStatus.NotDefined : InstanceStatus.Online),
+                    Status = ((totalOfJobs != null) ? InstanceStatus.Unknown : InstanceStatus.Online),
                     NumberJobs = totalOfJobs,
                     NumberJobchains = totalOfJobchains,
                     NumberTasks = totalOfTasks,
@@ -155,7 +173,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                     Owner = this.GetRandomValueFromArray(serverOwner),
                     Location = this.GetRandomValueFromArray(serverLocation),
                     ScheduledSeconds = ((ulong)(60 * this.GetRandomValueFromArray(jobIntervalMinutes))),
-                    Credentials = new Credentials { Login = "Administrator " + idSeed, Password = "Password " + idSeed, AuthType = SqlServerSecurityModel.SqlServer }
+                    Credentials = new Credentials { Login = "Administrator " + idSeed, Password = "Password " + idSeed, AuthType = SqlServerSecurityModel.User },
+                    Schedules = new List<Schedule>()
                 };
 
                 //In this part we calculate the generated instance agent status by default a random agent status is generated.
@@ -190,10 +209,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 //SeedInstanceConnection data
                 InstanceConnection instanceConnection = new InstanceConnection(instance)
                 {
-                    UserCredentials = new Credentials { Login = string.Format("user-{0}", idSeed), AuthType = SqlServerSecurityModel.Windows }
+                    UserCredentials = new Credentials { Login = string.Format("user-{0}", idSeed), AuthType = SqlServerSecurityModel.Integrated }
                 };
 
                 instanceConnections.Add(instanceConnection);
+                // One operator is shared by every instance and one belongs to this instance only.
+                sysOperators.Add(instance.Id, new List<SysOperator> { new SysOperator { Id = 1, Name = "DBA Team", Enabled = true }, new SysOperator { Id = 2, Name = "Operator " + instance.Id, Enabled = true } });
 
                 #endregion
 

@@ -194,6 +194,274 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
       }
 
       /// <summary>
+      /// The history filters and summaries know these three fields, by the names the real
+      /// procedures take, whatever their case.
+      /// </summary>
+      private static readonly Dictionary<string, Func<WindowsTask, object>> HistoryFields = new Dictionary<string, Func<WindowsTask, object>>(StringComparer.OrdinalIgnoreCase)
+      {
+        {"taskstatus", t => t.status},
+        {"servername", t => t.serverName},
+        {"taskname", t => t.name},
+      };
+
+      /// <summary>
+      /// One row per task history entry, carrying its task's fields; lastRun is the entry's time.
+      /// </summary>
+      private IList<WindowsTask> GetTaskHistoryRows()
+      {
+        return StubDataSource.Instance.TaskHistories.Join(StubDataSource.Instance.Tasks, h => h.TaskId, t => t.id, (h, t) => new WindowsTask
+        {
+          id = t.id,
+          historyid = h.Id,
+          name = t.name,
+          status = t.status,
+          serverName = t.serverName,
+          nextRun = t.nextRun,
+          lastRun = h.DateTime,
+          lastRunOutcome = t.lastRunOutcome,
+          level = h.TaskLevel
+        }).ToList();
+      }
+
+      /// <summary>
+      /// Filters narrow the rows one after another; the page is the rows from offset up to
+      /// offset + limit, and the total is the number of filtered rows.
+      /// </summary>
+      public PaginationWrapper<WindowsTask> GetHistoryTaskPage(int offset, int limit, Sorter sorter, IList<FilterProperty> filterBy)
+      {
+        IList<WindowsTask> rows = GetTaskHistoryRows();
+        if (filterBy != null)
+        {
+          foreach (FilterProperty filter in filterBy)
+          {
+            Func<WindowsTask, object> field;
+            if (HistoryFields.TryGetValue(filter.Property, out field))
+            {
+              Func<object, IEnumerable<FilterTuple>, bool> matches = filter.FilterOperator == FilterOperator.Like ? (Func<object, IEnumerable<FilterTuple>, bool>)ListElementsContainsTaskProperty : ListElementsAreEqualToTaskProperty;
+              rows = rows.Where(t => matches(field(t), filter.Values)).ToList();
+            }
+          }
+        }
+        if (sorter != null)
+        {
+          rows = SortHelper.Instance.SortList(rows, sorter);
+        }
+        return new PaginationWrapper<WindowsTask>(rows.Skip(offset).Take(limit).ToList(), rows.Count);
+      }
+
+      public IList<FilterTuple> GetHistoryPropertySummary(string stringProperty)
+      {
+        Func<WindowsTask, object> field;
+        if (string.IsNullOrEmpty(stringProperty))
+        {
+          throw new DAOException(Messages.FilterInvalidProperty);
+        }
+        if (!HistoryFields.TryGetValue(stringProperty, out field))
+        {
+          throw new DAOException(Messages.FilterJobsInvalidProperty);
+        }
+        return ToFilterTuples(GetTaskHistoryRows().Select(field));
+      }
+
+      /// <summary>
+      /// Values of a TaskScheduleItem property over the tasks' schedule items.
+      /// </summary>
+      public IList<FilterTuple> GetSchedulePropertySummary(string property)
+      {
+        if (string.IsNullOrEmpty(property))
+        {
+          throw new DAOException(Messages.FilterInvalidProperty);
+        }
+        string name = StringHelper.Instance.FirstCharToUpper(property);
+        // TaskScheduleItem's own Status hides the inherited one, so its own properties come first.
+        PropertyInfo info = typeof(TaskScheduleItem).GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) ?? typeof(TaskScheduleItem).GetProperty(name);
+        if (info == null)
+        {
+          throw new DAOException(Messages.FilterJobsInvalidProperty);
+        }
+        return ToFilterTuples(StubDataSource.Instance.Tasks.Select(t => info.GetValue(new TaskScheduleItem { ServerName = t.serverName, TaskName = t.name, Status = t.status, InstanceName = t.instanceName }, null)));
+      }
+
+      /// <summary>
+      /// One tuple per distinct non-null value; an enum's key is its number, as the filters
+      /// compare it.
+      /// </summary>
+      private IList<FilterTuple> ToFilterTuples(IEnumerable<object> values)
+      {
+        return values.Where(v => v != null).Distinct().Select(v => new FilterTuple(v is Enum ? Convert.ToInt32(v).ToString(CultureInfo.InvariantCulture) : v.ToString(), v.ToString())).ToList();
+      }
+
+      public IList<TaskHistoryRecord> GetTaskHistoryById(int taskHistoryId)
+      {
+        return StubDataSource.Instance.TaskHistories.Where(h => h.Id == taskHistoryId).Select(h => new TaskHistoryRecord
+        {
+          taskHistoryId = h.Id,
+          taskId = h.TaskId,
+          serverName = StubDataSource.Instance.Tasks.Where(t => t.id == h.TaskId).Select(t => t.serverName).FirstOrDefault(),
+          taskEventId = h.EventId,
+          taskCategory = h.TaskCategory,
+          taskLevel = h.TaskLevel,
+          taskOperationalCode = h.OperationalCode,
+          Run = h.DateTime
+        }).ToList();
+      }
+
+      /// <summary>
+      /// Registers the task on a task-monitored instance: a task with the same name and path on the
+      /// server is replaced (and may not be there when creating), any other is added with a new id.
+      /// </summary>
+      public void CreateTask(WindowsTask remoteTask)
+      {
+        Instance instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Name == remoteTask.instanceName);
+        if (instance == null || !instance.MonitoredTask)
+        {
+          throw new DAOException($@"Tasks are not monitored on {remoteTask.instanceName}");
+        }
+        IList<WindowsTask> tasks = StubDataSource.Instance.Tasks;
+        WindowsTask old = tasks.FirstOrDefault(t => t.serverName == remoteTask.serverName && string.Equals(t.name, remoteTask.name, StringComparison.OrdinalIgnoreCase) && string.Equals(t.path, remoteTask.path, StringComparison.OrdinalIgnoreCase));
+        if (old != null && remoteTask.createOrUpdate == TaskCreateOrUpdate.Create)
+        {
+          throw new DAOException("Error: A task with this name already exists.");
+        }
+        remoteTask.instanceId = instance.Id;
+        if (old != null)
+        {
+          remoteTask.id = old.id;
+          tasks[tasks.IndexOf(old)] = remoteTask;
+        }
+        else
+        {
+          remoteTask.id = tasks.Select(t => t.id).DefaultIfEmpty(0).Max() + 1;
+          tasks.Add(remoteTask);
+        }
+      }
+
+      /// <summary>
+      /// Only acts when the action has an "execute" entry; "true" runs the task, anything else
+      /// stops it.
+      /// </summary>
+      public void StartStopTask(int taskId, TaskAction taskAction)
+      {
+        if (taskAction.Action.ContainsKey("execute"))
+        {
+          FindTask(taskId).status = taskAction.Action["execute"] == "true" ? TaskStatus.Running : TaskStatus.Ready;
+        }
+      }
+
+      /// <summary>
+      /// Only acts when the action has an "enable" entry; "true" enables the task, anything else
+      /// disables it. A disabled task is Disabled, and becomes Ready when enabled again.
+      /// </summary>
+      public void EnableDisableTask(int taskId, TaskAction taskAction)
+      {
+        if (taskAction.Action.ContainsKey("enable"))
+        {
+          WindowsTask task = FindTask(taskId);
+          task.enabled = taskAction.Action["enable"] == "true";
+          task.status = !task.enabled ? TaskStatus.Disabled : task.status == TaskStatus.Disabled ? TaskStatus.Ready : task.status;
+        }
+      }
+
+      public void DeleteTask(int taskId)
+      {
+        StubDataSource.Instance.Tasks.Remove(FindTask(taskId));
+      }
+
+      private WindowsTask FindTask(int taskId)
+      {
+        try
+        {
+          return StubDataSource.Instance.Tasks.Single(task => task.id == taskId);
+        }
+        catch (InvalidOperationException exception)
+        {
+          throw new DAOException(Messages.DatabaseReadError, exception);
+        }
+      }
+
+      public void BulkStart(IList<WindowsTask> taskList)
+      {
+        ExecuteTaskAction(StartStopTask, taskList, "execute", "true");
+      }
+
+      public void BulkStop(IList<WindowsTask> taskList)
+      {
+        ExecuteTaskAction(StartStopTask, taskList, "execute", "false");
+      }
+
+      public void BulkEnable(IList<WindowsTask> taskList)
+      {
+        ExecuteTaskAction(EnableDisableTask, taskList, "enable", "true");
+      }
+
+      public void BulkDisable(IList<WindowsTask> taskList)
+      {
+        ExecuteTaskAction(EnableDisableTask, taskList, "enable", "false");
+      }
+
+      /// <summary>
+      /// Tasks are handled in list order; the first failing task stops the rest.
+      /// </summary>
+      private void ExecuteTaskAction(Action<int, TaskAction> action, IList<WindowsTask> taskList, string key, string value)
+      {
+        foreach (WindowsTask task in taskList)
+        {
+          action(task.id, new TaskAction { Action = new Dictionary<string, string> { { key, value } } });
+        }
+      }
+
+      /// <summary>
+      /// Removes every stored task whose id is in the list; ids not stored are passed over.
+      /// </summary>
+      public void BulkDelete(IList<WindowsTask> taskList)
+      {
+        foreach (WindowsTask task in StubDataSource.Instance.Tasks.Where(t => taskList.Any(d => d.id == t.id)).ToList())
+        {
+          StubDataSource.Instance.Tasks.Remove(task);
+        }
+      }
+
+      public IList<WindowsTask> BulkRefresh(IList<int> taskIdList)
+      {
+        return StubDataSource.Instance.Tasks.Where(t => taskIdList.Contains(t.id)).ToList();
+      }
+
+      /// <summary>
+      /// Every computer has the same event logs, sorted by name; computerName is not used.
+      /// </summary>
+      public IList<string> GetEventLogs(string computerName)
+      {
+        return StubDataSource.Instance.EventProviders.Keys.OrderBy(l => l).ToList();
+      }
+
+      /// <summary>
+      /// The providers of the named log, sorted; an unknown log fails as it would on the host.
+      /// </summary>
+      public IList<string> GetProvidersforEvents(string log, string computerName)
+      {
+        IList<string> providers;
+        if (log == null || !StubDataSource.Instance.EventProviders.TryGetValue(log, out providers))
+        {
+          throw new DAOException(string.Format("The event log '{0}' does not exist on {1}.", log, computerName));
+        }
+        return providers.OrderBy(p => p).ToList();
+      }
+
+      /// <summary>
+      /// The WMI account of the task's instance, or its own account when there is no WMI account;
+      /// null for an unknown instance.
+      /// </summary>
+      public string GetCurrentAuthor(WindowsTask task)
+      {
+        Instance instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Name == task.instanceName);
+        if (instance == null)
+        {
+          return null;
+        }
+        return (instance.WmiCredentials != null ? instance.WmiCredentials.Login : null) ?? (instance.Credentials != null ? instance.Credentials.Login : null);
+      }
+
+      /// <summary>
       /// Enums are compared as their integer value and bools as 0 or 1, so filter keys must use
       /// those forms. For example, true matches key "1". A null value never matches.
       /// </summary>

@@ -350,7 +350,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
                 }
             };
 
-            var sorting = new Sorter("name", SortDirection.ASC);
+            var sorting = new Sorter("name", SortDirection.Asc);
             // Asks for one page starting at 0 with size int.MaxValue, so all matching rules are
             // loaded in name order.
             var rules = alertRuleDao.GetPagedAlertRules(0, int.MaxValue, sorting, filters).Page;

@@ -75,7 +75,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
 						// data, because SetLastRunValues sets the duration but not the outcome.
 						if (job.JobRunDetails != null)
 						{
-							if (job.JobRunDetails.LastRunOutcome == OutcomeStatus.Failed)
+							if (job.JobRunDetails.LastRunOutcome == RunOutcome.Failed)
 							{
 								instance.NumberJobsFailure = instance.NumberJobsFailure + 1;
 							}

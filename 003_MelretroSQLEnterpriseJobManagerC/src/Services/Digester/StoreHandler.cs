@@ -7,7 +7,6 @@ using Melretro.SQLEnterpriseJobManager.Core.DAO;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Core.Facade;
-using Melretro.SQLEnterpriseJobManager.Core.Services.JobChain;
 using TracerX;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
