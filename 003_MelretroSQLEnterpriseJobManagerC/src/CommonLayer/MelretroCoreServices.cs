@@ -66,7 +66,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
         {
             // Unlike the other URLs, this one is built from the local service port, not the
             // configured core base URL.
-            return string.Format("{0}/Applications/{1}/Instances", string.Concat("http://localhost:", ConfigurationFacade.Instance.ServicePort, "/SQLEnterpriseJobManager/V1"), appid);
+            return string.Format("{0}/Applications/{1}/Instances", string.Concat("http://127.0.0.1:", ConfigurationFacade.Instance.ServicePort, "/SQLEnterpriseJobManager/v1"), appid);
         }
 
         public static string ApplicationInstanceTagsUrl(int appid, int instanceid)

@@ -435,7 +435,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         IsManaged = managed
                     }
                 };
-                logger.DebugFormat("ResponseData: {0}", SetApplicationInstances(common_instance_id, requests));
+                logger.DebugFormat("ResponseData: {0}", SetApplicationInstances(productId, requests));
             }
             catch (Exception e)
             {
@@ -502,7 +502,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     applicationInstances.Clear();
 
                     ApplicationInstances responseApplicationInstances = JsonHelper.FromJSON<ApplicationInstances>(addInstanceProductIdClient.MakeRequest());
-                    if (responseApplicationInstances != null)
+                    if (responseApplicationInstances == null)
                     {
                         logger.Error("Cannot add instance-product id pair to Instance-RegisteredProduct");
                     }
