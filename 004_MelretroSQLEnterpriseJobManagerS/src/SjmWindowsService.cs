@@ -7,7 +7,6 @@ using System.Threading;
 using Melretro.SQLEnterpriseJobManager.Common;
 using Melretro.SQLEnterpriseJobManager.Common.Diagnostics;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
-using Melretro.SQLEnterpriseJobManager.Common.Licensing;
 using Melretro.SQLEnterpriseJobManager.Core.Facade;
 using Melretro.SQLEnterpriseJobManager.Core.Repository;
 using Melretro.SQLEnterpriseJobManager.Service.Web;

@@ -108,7 +108,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// the server.
         /// </summary>
         [OperationContract]
-        [WebInvoke(Method = "POST", UriTemplate = "/rules/", 
+        [WebInvoke(Method = "POST", UriTemplate = "/rules/create", 
                     ResponseFormat = WebMessageFormat.Json,
                     RequestFormat = WebMessageFormat.Json)]
         [Description("Create a new alert rule.")]

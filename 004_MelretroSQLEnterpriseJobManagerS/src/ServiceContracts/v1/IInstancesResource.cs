@@ -175,11 +175,11 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         IList<PerformanceName> GetPerformanceObjects(string instanceId);
 
         /// <summary>
-        /// Shares its path with GetPerformanceObjects. Only the objectName query parameter
-        /// separates the two templates.
+        /// Its path ends in "performanceobject", not GetPerformanceObjects' "performanceobjects": two
+        /// templates that differ only in their query can't be told apart by the host.
         /// </summary>
         [OperationContract]
-        [WebGet(UriTemplate = "/instances/{instanceId}/jobs/alerts/performanceobjects?objectName={objectName}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [WebGet(UriTemplate = "/instances/{instanceId}/jobs/alerts/performanceobject?objectName={objectName}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         [Description("Gets the performance object")]
         PerformanceObject GetPerformanceObject(string instanceId, string objectName);
 
