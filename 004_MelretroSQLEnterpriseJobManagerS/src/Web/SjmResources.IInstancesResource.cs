@@ -15,9 +15,6 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
         public SQLInstanceConnectionStatusCollection BulkAddInstances(BulkSQLInstanceAdd instances) { throw new NotImplementedException(); }
         public void RemoveInstances(IList<int> instanceIds) { throw new NotImplementedException(); }
         public InstanceSummary GetSummary() { throw new NotImplementedException(); }
-        public void ExecuteJob(string instanceId, string jobId, JobAction jobAction) { throw new NotImplementedException(); }
-        public void EnableOrDisableJob(string instanceId, string jobId, JobAction jobAction) { throw new NotImplementedException(); }
-        public void DeleteJob(string instanceId, string jobId) { throw new NotImplementedException(); }
         public SQLInstanceConnectionStatusCollection BulkValidateSQLInstanceConnections(BulkSQLInstanceAdd instances) { throw new NotImplementedException(); }
         public IList<string> GetTimezoneInstances(BulkSQLInstanceAdd instances) { throw new NotImplementedException(); }
         public IList<FilterProperty> GetInstanceFilters() { throw new NotImplementedException(); }
@@ -27,7 +24,6 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
         public Instance GetInstanceById(string instanceId) { throw new NotImplementedException(); }
         public IList<string> GetJobCategories(string serverType, IList<string> instanceList) { throw new NotImplementedException(); }
         public IList<Owner> GetJobOwner(string instanceId) { throw new NotImplementedException(); }
-        public Response CreateJob(string instanceId, RemoteJob remoteJob) { throw new NotImplementedException(); }
         public IList<KeyValuePair<string, string>> GetListOfStepTypes(string instanceId) { throw new NotImplementedException(); }
         public string GetWmiNamespace(string instanceId) { throw new NotImplementedException(); }
         public IList<PerformanceName> GetPerformanceObjects(string instanceId) { throw new NotImplementedException(); }
@@ -39,28 +35,9 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
         public IList<string> GetStepRunAsUser(string instanceId, string stepType) { throw new NotImplementedException(); }
         public Response ParseASqlScript(string instanceId, string sqlScript) { throw new NotImplementedException(); }
         public PathSummary VerifiedIfIsAValidPath(string instanceId, string path) { throw new NotImplementedException(); }
-        public IList<Schedule> GetSchedulesOfAInstance(string instanceId) { throw new NotImplementedException(); }
-        public Schedule GetScheduleOfAScheduleDefinition(string instanceId, Schedule schedule) { throw new NotImplementedException(); }
-        public RemoteJob GetRemoteJob(string instanceId, string jobName) { throw new NotImplementedException(); }
-        public void UpdateJob(string instanceId, RemoteJob remoteJob) { throw new NotImplementedException(); }
         public IList<SysOperator> GetSysOperators(IList<string> instanceIds) { throw new NotImplementedException(); }
         public IList<ServerTarget> GetServerTargets(string instanceId) { throw new NotImplementedException(); }
-        public void UpdateJobSchedule(string instanceId, string remoteScheduleId,JobScheduleItem scheduleToUpdate) { throw new NotImplementedException(); }
-        public ICollection<Schedule> GetAllSchedules() { throw new NotImplementedException(); }
-        public Response CreateTask(WindowsTask remoteTask) { throw new NotImplementedException(); }
-        public void ExecuteTask(string taskId, TaskAction taskAction) { throw new NotImplementedException(); }
-        public void EnableOrDisableTask(string taskId, TaskAction taskAction) { throw new NotImplementedException(); }
-        public void DeleteTask(string taskId) { throw new NotImplementedException(); }
-        public JobChain CreateJobChain(JobChain jobChain) { throw new NotImplementedException(); }
-        public void UpdateJobChain(JobChain jobChain) { throw new NotImplementedException(); }
-        public void EnableOrDisableJobChain(string jobChainId, JobChainAction jobChainAction) { throw new NotImplementedException(); }
-        public void DeleteJobChain(string instanceId, string jobChainId) { throw new NotImplementedException(); }
         public void BulkEditInstances(BulkSQLInstanceAdd instances) { throw new NotImplementedException(); }
-        public void BulkEditJob(BulkEditJob jobs) { throw new NotImplementedException(); }
-        public IList<JobScheduleItem> GetInstanceSchedulesByRange(System.DateTime start, System.DateTime end, int limit, int slot) { throw new NotImplementedException(); }
-        public Response CreateJobOnMultipleInstance(JobOnMultipleInstance remoteInstanceJob) { throw new NotImplementedException(); }
-        public void UpdateJobOnMultipleInstance(JobOnMultipleInstance remoteInstanceJob) { throw new NotImplementedException(); }
-        public void DeleteAddNewJob(string instanceId, string jobId, RemoteJob remoteJob) { throw new NotImplementedException(); }
         public bool CheckJobChainBeforeDeleting(string instanceId) { throw new NotImplementedException(); }
         public InstanceMaintMode GetInstanceMaintModeTime(InstanceMaintMode maintmodeduration) { throw new NotImplementedException(); }
     }

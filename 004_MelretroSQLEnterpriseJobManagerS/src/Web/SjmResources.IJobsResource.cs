@@ -41,7 +41,6 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
         public IList<Schedule> GetScheduleByJobId(string jobId, string instanceId) { throw new NotImplementedException(); }
         public bool CheckJobBeforeDeleting(string jobId, string instanceId) { throw new NotImplementedException(); }
         public Job GetJob(string instanceId, string jobName) { throw new NotImplementedException(); }
-        public List<string> GetAlertNotificationOperators(IList<Job> jobList) { throw new NotImplementedException(); }
         public List<Instance> GetInstanceOfJob(string jobid) { throw new NotImplementedException(); }
         public IList<JobScheduleItem> GetJobSchedulePaging(DateTime start, DateTime end, int limit, int offset, IList<FilterProperty> filterBy, bool isSnapshot) { throw new NotImplementedException(); }
         public IList<int> GetJobSchedulePagingCount(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot) { throw new NotImplementedException(); }
