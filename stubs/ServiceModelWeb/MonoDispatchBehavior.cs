@@ -6,20 +6,40 @@
 //    Mono answers such an exception with an empty 200 OK; it hands only an exception that the
 //    operation invoker throws as TargetInvocationException to the error handlers. So the first
 //    such exception is kept in the request's properties and thrown again from the invoker.
-// 2. A request whose HTTP method the selected operation does not declare is answered
-//    405 Method Not Allowed, and one whose URL no operation matches 404 Not Found, both with an
-//    empty body; Mono runs the operation whatever the method.
-// Further steps (e.g. authorization) go into DispatchStepsInvoker.RunDispatchSteps.
+// 2. The operation for a request is chosen as WCF's UriTemplateTable does: among the operations
+//    whose template matches the URL, one of the request's HTTP method, and among those the most
+//    specific template (at the first path segment where they differ a literal beats a compound
+//    "a{b}", which beats a variable; then fewer variables). Mono takes the first declared
+//    operation whose template matches, whatever its method. One difference: WCF refuses at open
+//    two templates of one method that differ in their query only; here the first declared wins.
+//    A request whose HTTP method no matching operation declares is answered 405 Method Not
+//    Allowed, and one whose URL no operation matches 404 Not Found, both with an empty body;
+//    Mono runs the operation it selected whatever the method.
+// 3. Authorization, first of these steps (WCF runs it before the message inspectors): the host's
+//    ServiceAuthorizationManager.CheckAccess (false: "Access is denied." fault), then, with
+//    PrincipalPermissionMode.Custom, the external authorization policies are evaluated into an
+//    AuthorizationContext whose "Principal" is the thread's principal while the operation runs.
+//    An exception of a policy is the request's error. Mono calls neither. One difference: WCF
+//    throws InvalidOperationException when the context names no principal; here the thread's
+//    principal is then left as it is (CustomAuthorizationPolicy names none for a request that
+//    needs no authentication).
+// 4. A fault gets the status code and description set on the outgoing response
+//    (WebOperationContext.Current.OutgoingResponse) before the exception, as WCF merges the
+//    outgoing message properties into every reply; Mono applies them to a result only.
+// Further steps go into DispatchStepsInvoker.RunDispatchSteps.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.IdentityModel.Policy;
 using System.Reflection;
+using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
+using System.Threading;
 
 namespace Stubs.ServiceModelWeb
 {
@@ -40,6 +60,7 @@ namespace Stubs.ServiceModelWeb
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
             DispatchRuntime runtime = endpointDispatcher.DispatchRuntime;
+            ServiceAuthorizationBehavior authorization = endpointDispatcher.ChannelDispatcher.Host.Description.Behaviors.Find<ServiceAuthorizationBehavior>();
 
             List<IDispatchMessageInspector> inspectors = runtime.MessageInspectors.ToList();
             runtime.MessageInspectors.Clear();
@@ -49,11 +70,15 @@ namespace Stubs.ServiceModelWeb
             foreach (DispatchOperation operation in runtime.Operations)
             {
                 operation.Formatter = new KeepingFormatter(operation.Formatter);
-                operation.Invoker = new DispatchStepsInvoker(operation.Invoker, HttpMethodOf(endpoint.Contract.Operations.Find(operation.Name)));
+                operation.Invoker = new DispatchStepsInvoker(operation.Invoker, HttpMethodOf(endpoint.Contract.Operations.Find(operation.Name)), authorization);
             }
 
+            runtime.OperationSelector = new SpecificOperationSelector(endpoint);
+
             // Mono selects this operation for a URL that no operation matches.
-            runtime.UnhandledDispatchOperation.Invoker = new DispatchStepsInvoker(runtime.UnhandledDispatchOperation.Invoker, null);
+            runtime.UnhandledDispatchOperation.Invoker = new DispatchStepsInvoker(runtime.UnhandledDispatchOperation.Invoker, null, authorization);
+
+            endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new OutgoingResponseMerger());
         }
 
         /// <summary>The HTTP method the operation declares (WebGet: GET; WebInvoke: its Method, by default POST).</summary>
@@ -63,6 +88,58 @@ namespace Stubs.ServiceModelWeb
                 return "GET";
             WebInvokeAttribute invoke = operation.Behaviors.Find<WebInvokeAttribute>();
             return invoke == null || invoke.Method == null ? "POST" : invoke.Method;
+        }
+
+        /// <summary>
+        /// Selects the operation for a request as WCF does (step 2 at the top of this file); the
+        /// operation of another method is selected when only such one matches the URL, and
+        /// answers 405.
+        /// </summary>
+        private class SpecificOperationSelector : IDispatchOperationSelector
+        {
+            private readonly UriTemplateTable table;
+
+            public SpecificOperationSelector(ServiceEndpoint endpoint)
+            {
+                table = new UriTemplateTable(endpoint.Address.Uri);
+                foreach (OperationDescription operation in endpoint.Contract.Operations)
+                {
+                    WebGetAttribute get = operation.Behaviors.Find<WebGetAttribute>();
+                    WebInvokeAttribute invoke = operation.Behaviors.Find<WebInvokeAttribute>();
+                    string template = get != null ? get.UriTemplate : invoke != null ? invoke.UriTemplate : null;
+                    if (template != null)
+                        table.KeyValuePairs.Add(new KeyValuePair<UriTemplate, object>(new UriTemplate(template), operation));
+                }
+            }
+
+            public string SelectOperation(ref Message message)
+            {
+                if (message.Headers.To == null || table.KeyValuePairs.Count == 0)
+                    return string.Empty;
+                object value;
+                message.Properties.TryGetValue(HttpRequestMessageProperty.Name, out value);
+                string requestMethod = value is HttpRequestMessageProperty ? ((HttpRequestMessageProperty)value).Method : null;
+
+                // Sorting is stable: of equal candidates the first declared is kept.
+                KeyValuePair<UriTemplate, object> selected = table.Match(message.Headers.To)
+                    .Select(match => table.KeyValuePairs.First(pair => pair.Key == match.Template))
+                    .OrderBy(pair => HttpMethodOf((OperationDescription)pair.Value) == requestMethod ? 0 : HttpMethodOf((OperationDescription)pair.Value) == "*" ? 1 : 2)
+                    .ThenByDescending(pair => Specificity(pair.Key), StringComparer.Ordinal)
+                    .ThenBy(pair => pair.Key.PathSegmentVariableNames.Count + pair.Key.QueryValueVariableNames.Count)
+                    .FirstOrDefault();
+                return selected.Value == null ? string.Empty : ((OperationDescription)selected.Value).Name;
+            }
+
+            /// <summary>
+            /// One digit a path segment of the template, from the left: 3 literal, 2 compound,
+            /// 1 variable, 0 wildcard; the greater text is the more specific template.
+            /// </summary>
+            private static string Specificity(UriTemplate template)
+            {
+                return new string(template.ToString().Split('?')[0].Trim('/').Split('/')
+                    .Select(s => s.StartsWith("*") || s.StartsWith("{*") ? '0' : !s.Contains("{") ? '3' : s.StartsWith("{") && s.EndsWith("}") ? '1' : '2')
+                    .ToArray());
+            }
         }
 
         /// <summary>Keeps the first exception raised for the current request.</summary>
@@ -147,12 +224,15 @@ namespace Stubs.ServiceModelWeb
         {
             private readonly IOperationInvoker inner;
             private readonly string method;
+            private readonly ServiceAuthorizationBehavior authorization;
 
             /// <param name="method">The operation's HTTP method; null for the operation of an unknown URL.</param>
-            public DispatchStepsInvoker(IOperationInvoker inner, string method)
+            /// <param name="authorization">The host's authorization settings, or null.</param>
+            public DispatchStepsInvoker(IOperationInvoker inner, string method, ServiceAuthorizationBehavior authorization)
             {
                 this.inner = inner;
                 this.method = method;
+                this.authorization = authorization;
             }
 
             public bool IsSynchronous { get { return true; } }
@@ -162,6 +242,7 @@ namespace Stubs.ServiceModelWeb
             public object Invoke(object instance, object[] inputs, out object[] outputs)
             {
                 outputs = new object[0];
+                IPrincipal originalPrincipal = Thread.CurrentPrincipal;
                 try
                 {
                     Message reply = RunDispatchSteps();
@@ -177,6 +258,10 @@ namespace Stubs.ServiceModelWeb
                 {
                     throw new TargetInvocationException(ex);
                 }
+                finally
+                {
+                    Thread.CurrentPrincipal = originalPrincipal;
+                }
             }
 
             /// <summary>
@@ -185,6 +270,8 @@ namespace Stubs.ServiceModelWeb
             /// </summary>
             private Message RunDispatchSteps()
             {
+                Authorize();
+
                 Exception error = KeptError();
                 if (error != null)
                     throw new TargetInvocationException(error);
@@ -197,6 +284,30 @@ namespace Stubs.ServiceModelWeb
                     return EmptyReply(HttpStatusCode.MethodNotAllowed);
 
                 return null;
+            }
+
+            /// <summary>
+            /// WCF's authorization step (AuthorizationBehavior), and the custom principal put on
+            /// the thread; WCF has no such step when the host names neither a manager nor policies.
+            /// </summary>
+            private void Authorize()
+            {
+                if (authorization == null || (authorization.ServiceAuthorizationManager == null && authorization.ExternalAuthorizationPolicies == null))
+                    return;
+
+                OperationContext context = OperationContext.Current;
+                Message request = context.RequestContext.RequestMessage;
+                if (authorization.ServiceAuthorizationManager != null && !authorization.ServiceAuthorizationManager.CheckAccess(context, ref request))
+                    throw new FaultException(new FaultReason("Access is denied."), FaultCode.CreateSenderFaultCode("FailedAuthentication", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd"));
+
+                if (authorization.PrincipalPermissionMode != PrincipalPermissionMode.Custom)
+                    return;
+
+                AuthorizationContext authorizationContext = AuthorizationContext.CreateDefaultAuthorizationContext(
+                    authorization.ExternalAuthorizationPolicies ?? new List<IAuthorizationPolicy>().AsReadOnly());
+                object principal;
+                if (authorizationContext.Properties.TryGetValue("Principal", out principal) && principal is IPrincipal)
+                    Thread.CurrentPrincipal = (IPrincipal)principal;
             }
 
             private static Message EmptyReply(HttpStatusCode statusCode)
@@ -214,6 +325,35 @@ namespace Stubs.ServiceModelWeb
             public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
             {
                 throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// Gives a fault the status code and description set on the outgoing response of the
+        /// operation context (step 4 at the top of this file). Added after the other error handlers.
+        /// </summary>
+        private class OutgoingResponseMerger : IErrorHandler
+        {
+            public bool HandleError(Exception error) { return false; }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                if (fault == null || OperationContext.Current == null)
+                    return;
+                // Mono's OutgoingWebResponseContext keeps what was set; a status never set is 0.
+                OutgoingWebResponseContext set = WebOperationContext.Current.OutgoingResponse;
+                if (set.StatusCode == default(HttpStatusCode) && set.StatusDescription == null)
+                    return;
+
+                object value;
+                HttpResponseMessageProperty reply = fault.Properties.TryGetValue(HttpResponseMessageProperty.Name, out value)
+                    ? (HttpResponseMessageProperty)value
+                    : new HttpResponseMessageProperty();
+                if (set.StatusCode != default(HttpStatusCode))
+                    reply.StatusCode = set.StatusCode;
+                if (set.StatusDescription != null)
+                    reply.StatusDescription = set.StatusDescription;
+                fault.Properties[HttpResponseMessageProperty.Name] = reply;
             }
         }
     }

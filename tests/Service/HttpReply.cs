@@ -11,16 +11,29 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         public int StatusCode { get; private set; }
         public string Body { get; private set; }
 
-        /// <summary>Sends the request; null when nothing answers (connection refused).</summary>
-        public static HttpReply Send(string method, string url)
+        /// <summary>
+        /// Sends the request, with the Authorization header and JSON body when given; null when
+        /// nothing answers (connection refused).
+        /// </summary>
+        public static HttpReply Send(string method, string url, string authorization = null, string json = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            if (authorization != null)
+                request.Headers[HttpRequestHeader.Authorization] = authorization;
             request.Timeout = 30000;
-            if (method != "GET")
+            if (json == null && method != "GET")
                 request.ContentLength = 0;
             try
             {
+                if (json != null)
+                {
+                    byte[] body = Encoding.UTF8.GetBytes(json);
+                    request.ContentType = "application/json";
+                    request.ContentLength = body.Length;
+                    using (Stream stream = request.GetRequestStream())
+                        stream.Write(body, 0, body.Length);
+                }
                 using (var response = (HttpWebResponse)request.GetResponse())
                     return From(response);
             }

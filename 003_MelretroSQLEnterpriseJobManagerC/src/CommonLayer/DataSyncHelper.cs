@@ -101,7 +101,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
             try {
                 // Make notification call.
                 new RestClient(url) {
-                    Method = HttpVerb.POST,
+                    Method = HttpVerb.PUT,
                     PostData = postData
                 }.MakeRequest();
             } catch (Exception ex) {

@@ -796,7 +796,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
         public string CreateStript(RemoteJob remoteJob)
         {
-            return null;
+            return jobDao.CreateScript(remoteJob);
         }
 
         public IList<FilterProperty> GetJobScheduleFilters()

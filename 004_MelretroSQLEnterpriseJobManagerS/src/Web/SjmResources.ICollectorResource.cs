@@ -1,15 +1,23 @@
 using System;
 using System.Collections.Generic;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Core.Facade;
 
 namespace Melretro.SQLEnterpriseJobManager.Service.Web
 {
     /// <summary>
-    /// The operations of ICollectorResource not implemented yet.
+    /// The operations of ICollectorResource (CollectorService).
     /// </summary>
     public partial class SjmResources
     {
-        public IList<CollectorRequest> AddCollectorRequest(IList<CollectorRequest> requests) { throw new NotImplementedException(); }
-        public CollectedVersion GetCollectedVersion() { throw new NotImplementedException(); }
+        public IList<CollectorRequest> AddCollectorRequest(IList<CollectorRequest> requests)
+        {
+            return ServiceFacade.Instance.CollectorService.CollectNow(requests);
+        }
+
+        public CollectedVersion GetCollectedVersion()
+        {
+            return ServiceFacade.Instance.CollectorService.GetCollectedVersion();
+        }
     }
 }

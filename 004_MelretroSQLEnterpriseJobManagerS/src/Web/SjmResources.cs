@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IdentityModel.Policy;
 using System.Linq;
 using System.Net;
 using System.ServiceModel;
@@ -10,6 +12,7 @@ using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Facade;
 using Melretro.SQLEnterpriseJobManager.Service.DataContracts.v1;
+using Melretro.SQLEnterpriseJobManager.Service.Security;
 using Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1;
 using Melretro.SQLEnterpriseJobManager.Service.Web.Errors;
 using Stubs.ServiceModelWeb;
@@ -112,7 +115,8 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
 
         /// <summary>
         /// One webHttp endpoint for IWebService1 at SQLEJMLocation, with the error handler
-        /// (WebHttpBehaviorEx) and the per-request licence check (SjmEndpointBehavior).
+        /// (WebHttpBehaviorEx), the per-request licence check (SjmEndpointBehavior) and the
+        /// authorization of every request.
         /// </summary>
         private static WebServiceHost CreateHost()
         {
@@ -121,6 +125,12 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
             ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(IWebService1), binding, ConfigurationFacade.Instance.SQLEJMLocation);
             endpoint.Behaviors.Add(new WebHttpBehaviorEx());
             endpoint.Behaviors.Add(new SjmEndpointBehavior());
+
+            // Every request is authenticated (CustomAuthorizationManager) and authorised
+            // (CustomAuthorizationPolicy); the operations run under the caller's UserPrincipal.
+            host.Authorization.ServiceAuthorizationManager = new CustomAuthorizationManager();
+            host.Authorization.ExternalAuthorizationPolicies = new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[] { new CustomAuthorizationPolicy() });
+            host.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.Custom;
 
             if (Type.GetType("Mono.Runtime") != null)
             {
@@ -220,19 +230,42 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
         }
 
         /// <summary>
-        /// No Core logic takes a change notification.
+        /// Applies a user change sent by another application (the notice DataSyncHelper sends:
+        /// resource type "U", the user with an update, the id only with a delete) to the user here,
+        /// without notifying the applications again. No Core logic takes other notices.
         /// </summary>
-        public void ReceiveChangeNotification(ChangeNotification notification) { throw new NotImplementedException(); }
+        public void ReceiveChangeNotification(ChangeNotification notification)
+        {
+            if (notification.ResourceType != "U" || notification.ChangeType == ChangeType.Add)
+                throw new ResourceException(string.Format("Change notifications of resource type '{0}' ({1}) are not handled.", notification.ResourceType, notification.ChangeType), HttpStatusCode.NotImplemented);
+
+            if (notification.ChangeType == ChangeType.Delete)
+            {
+                ServiceFacade.Instance.UserService.DeleteUser(notification.ResourceId);
+                return;
+            }
+
+            Core.Domain.Security.User user = notification.ChangedObject as Core.Domain.Security.User;
+            if (user == null)
+                throw new ResourceException("The user change notification carries no user.", HttpStatusCode.BadRequest);
+            ServiceFacade.Instance.UserService.UpdateUser(notification.ResourceId, user.Name, user.IsActive, user.EmailAddress);
+        }
 
         /// <summary>
         /// The contract names no configuration (ProductService.GetProductConfiguration needs one).
         /// </summary>
-        public string GetProductConfiguration() { throw new NotImplementedException(); }
+        public string GetProductConfiguration()
+        {
+            throw new ResourceException("No configuration is named: use GET notifications/getconfigurationforproduct?keyConfig=.", HttpStatusCode.NotImplemented);
+        }
 
         /// <summary>
         /// The contract carries no name and no value (ProductService.SetProductConfiguration needs both).
         /// </summary>
-        public void SetProductConfiguration() { throw new NotImplementedException(); }
+        public void SetProductConfiguration()
+        {
+            throw new ResourceException("No configuration name or value is given: use PUT notifications/setconfigurationforproduct?keyConfig=&valueConfig=.", HttpStatusCode.NotImplemented);
+        }
 
         public void UpdatePreference(UserPreference userPreference)
         {

@@ -114,9 +114,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return null;
         }
 
+        /// <summary>
+        /// As p_SetAlertDismissed: a positive id names one alert of the rule, any other id all of
+        /// them; nothing to set is a DAOException.
+        /// </summary>
         public Alert SetDismissStatus(Alert alert, bool dismiss)
         {
-            return null;
+            AlertRule rule = StubDataSource.Instance.AlertRules.FirstOrDefault(r => r.Id == alert.AlertRuleId);
+            List<Alert> stored = rule == null ? new List<Alert>() : rule.Alerts.Where(a => alert.Id <= 0 || a.Id == alert.Id).ToList();
+            if (stored.Count == 0)
+                throw new DAOException("Alert wasn't found");
+            stored.ForEach(a => a.Dismissed = dismiss);
+            alert.Dismissed = dismiss;
+            return alert;
         }
 
         private Alert SetCleared(Alert alert, bool cleared)

@@ -470,6 +470,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public bool ChangeSQLServerAgentStatus(int id, bool start)
         {
+            // The agent takes the requested state at once.
+            foreach (var instance in StubDataSource.Instance.Instances.Where(i => i.Id == id))
+            {
+                instance.AgentStatus = start ? AgentStatus.Running : AgentStatus.Stopped;
+            }
             return true;
         }
 
@@ -650,9 +655,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return 0;
         }
 
+        /// <summary>
+        /// The stored agent state of the instance; Unknown for an id with no instance.
+        /// </summary>
         public AgentStatus GetSqlAgentInstanceStatus(int id)
         {
-            return AgentStatus.Unknown;
+            return StubDataSource.Instance.Instances.Where(i => i.Id == id).Select(i => i.AgentStatus).DefaultIfEmpty(AgentStatus.Unknown).First();
         }
 
         public ICollection<Schedule> GetAllSchedules()
@@ -672,7 +680,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public void UnManageInstances(IList<int> instanceIds)
         {
-
+            foreach (var instance in StubDataSource.Instance.Instances.Concat(StubDataSource.Instance.InstanceConnections).Where(i => instanceIds.Contains(i.Id)))
+            {
+                instance.Managed = false;
+            }
         }
 
         public int GetOffSetOnMinutes(InstanceConnection connection)

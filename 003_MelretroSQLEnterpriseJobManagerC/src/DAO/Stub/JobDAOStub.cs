@@ -613,9 +613,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 throw new DAOException(Messages.JobMustHaveInstanceId);
             }
             var jobs = StubDataSource.Instance.Jobs;
-            // Ids come from the count, so after any delete a new id can repeat an existing one.
-            // For example, ids 1, 2 and 3 with 2 deleted give a new job the id 3 again.
-            job.Id = jobs.Count + 1;
+            // The next id after the highest, so an id freed by a delete is not given again.
+            job.Id = jobs.Select(j => j.Id).DefaultIfEmpty(0).Max() + 1;
             try
             {
                 // The job is added to the instance before the flat list. An unknown instance
@@ -969,10 +968,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public void CreateJob(InstanceConnection instanceConnection, RemoteJob remoteJob, bool isMultiInstanceJob, bool createFromEditMulti)
         {
-            // The new job gets no Id or InstanceId, so its Id stays at the type default. The built
-            // script is normalized and then discarded.
+            // The new job gets the next free Id on the connection's instance, as the collector
+            // would record it, not run yet. The built script is normalized and then discarded.
             StubDataSource.Instance.Jobs.Add(new Job
                                                  {
+                                                     Id = StubDataSource.Instance.Jobs.Select(j => j.Id).DefaultIfEmpty(0).Max() + 1,
+                                                     InstanceId = instanceConnection.Id,
+                                                     Instance = instanceConnection.Name,
+                                                     Enabled = remoteJob.Enabled,
+                                                     JobRunDetails = new JobRunDetails(),
                                                      Name = remoteJob.Name,
                                                      Owner = remoteJob.Owner,
                                                      RemoteCategoryId = remoteJob.RemoteCategoryId
@@ -984,10 +988,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public IList<JobScheduleSummary> GetJobScheduleSummary(DateTime start, DateTime end, IList<FilterProperty> filterBy)
         {
             var summaryList = new List<JobScheduleSummary>(1);
-            // Throws when a job has null JobRunDetails or LastRun. Only the start date is
-            // compared, and end and filterBy are not used.
+            // Throws when a job has null JobRunDetails; a job not run yet (no LastRun) is not
+            // counted. Only the start date is compared, and end and filterBy are not used.
             var instanceList =
-                StubDataSource.Instance.Jobs.Where(job => job.JobRunDetails.LastRun.Value.Date == start.Date).ToList();
+                StubDataSource.Instance.Jobs.Where(job => job.JobRunDetails.LastRun?.Date == start.Date).ToList();
             int unknown = 0;
             int failed = 0;
             int completed = 0;
@@ -1064,9 +1068,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 throw new DAOException(Messages.FilterJobsInvalidProperty);
             }
             IList<FilterTuple> iOut;
-            // Nullable int properties get two fixed values, 1800 and 3600, instead of values from
-            // the data.
-            if (property.PropertyType == typeof(int?))
+            // Int properties (such as RunDuration), nullable or not, get two fixed values, 1800
+            // and 3600, instead of values from the data.
+            if (property.PropertyType == typeof(int?) || property.PropertyType == typeof(int))
             {
                 iOut = new List<FilterTuple>(2) { new FilterTuple("1800", "1800"), new FilterTuple("3600", "3600") };
                     

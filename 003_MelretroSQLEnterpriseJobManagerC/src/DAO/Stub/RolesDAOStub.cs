@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
 using Melretro.SQLEnterpriseJobManager.Core.Domain.Security;
 using Roles = Melretro.SQLEnterpriseJobManager.Core.CommonLayer.Roles;
@@ -7,8 +8,8 @@ using User = Melretro.SQLEnterpriseJobManager.Core.Domain.Security.User;
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 {
 	/// <summary>
-	/// Serves roles from the shared StubDataSource singleton; only the application role read is
-	/// supported.
+	/// Serves roles from the shared StubDataSource singleton; a user's roles are those of its entry
+	/// in Users.
 	/// </summary>
 	public class RolesDAOStub : IRolesDAO
 	{
@@ -18,14 +19,32 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 			return StubDataSource.Instance.Roles;
 		}
 
+		/// <summary>
+		/// Takes the roles named (trimmed) from the user; null roles take them all. A user left with
+		/// no role leaves the application, and null is returned.
+		/// </summary>
 		public ApplicationUser RemoveRolesFromApplicationUser( int applicationId, int userId, Roles roles )
 		{
-			throw new NotImplementedException();
+			ApplicationUser appUser = StubDataSource.Instance.Users.FirstOrDefault(u => u.User.Id == userId);
+			if (appUser == null)
+			{
+				return null;
+			}
+			appUser.Roles.RemoveAll(r => roles == null || roles.Any(removed => removed.Name.Trim() == r.Name));
+			if (appUser.Roles.Count == 0)
+			{
+				StubDataSource.Instance.Users.Remove(appUser);
+				return null;
+			}
+			return appUser;
 		}
 
+		/// <summary>
+		/// The roles the user holds in every application.
+		/// </summary>
 		public Roles GetUserRoles( int userId )
 		{
-			throw new NotImplementedException();
+			return new Roles(StubDataSource.Instance.Users.Where(u => u.User.Id == userId).SelectMany(u => u.Roles));
 		}
 	}
 }

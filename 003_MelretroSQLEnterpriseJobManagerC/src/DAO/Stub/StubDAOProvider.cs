@@ -130,9 +130,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public ILogRecordDAO GetLogRecordDAO()
         {
-            // There is no log record stub, so any caller that asks for one gets
-            // NotSupportedException.
-            throw new NotSupportedException();
+            return new LogRecordDAOStub();
         }
 
         #endregion	//IDAOProvider Members

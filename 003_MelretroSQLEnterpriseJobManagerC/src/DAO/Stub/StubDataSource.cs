@@ -53,6 +53,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IList<Alert> alertJobchain;
         private IDictionary<int, IList<SysOperator>> sysOperators;
         private IDictionary<string, IList<string>> eventProviders;
+        private IList<LogRecord> logRecords = new List<LogRecord>();
+        private IList<User> allUsers;
+        private IList<Application> applications = new List<Application>();
+        private IList<UserSubscription> userSubscriptions = new List<UserSubscription>();
+        private IDictionary<Tuple<string, string>, IList<FilterProperty>> filteredViews = new Dictionary<Tuple<string, string>, IList<FilterProperty>>();
 
         #endregion
 
@@ -81,6 +86,34 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// Event log names with the providers that write to each; every computer has the same logs.
         /// </summary>
         public IDictionary<string, IList<string>> EventProviders { get { return eventProviders; } }
+        /// <summary>
+        /// The audit log, starting empty.
+        /// </summary>
+        public IList<LogRecord> LogRecords { get { return logRecords; } }
+        /// <summary>
+        /// The stored IsAuditLogsEnabled value; null, as when product_config holds no row, means off.
+        /// </summary>
+        public string AuditLogsEnabled { get; set; }
+        /// <summary>
+        /// Every user (dbo.Users), also those holding no role; Users lists the ones that hold roles.
+        /// </summary>
+        public IList<User> AllUsers { get { return allUsers; } }
+        /// <summary>
+        /// The applications registered in the repository; none at first.
+        /// </summary>
+        public IList<Application> Applications { get { return applications; } }
+        /// <summary>
+        /// The users' alert subscriptions, starting empty.
+        /// </summary>
+        public IList<UserSubscription> UserSubscriptions { get { return userSubscriptions; } }
+        /// <summary>
+        /// The saved e-mail notification settings; null until they are first saved.
+        /// </summary>
+        public EmailNotificationConfiguration EmailNotificationConfiguration { get; set; }
+        /// <summary>
+        /// The saved filters, keyed by their view (supportedFor) and their name.
+        /// </summary>
+        public IDictionary<Tuple<string, string>, IList<FilterProperty>> FilteredViews { get { return filteredViews; } }
 
         private StubDataSource()
         {
@@ -111,6 +144,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 { "System", new List<string> { "Service Control Manager", "EventLog" } },
                 { "Microsoft-Windows-TaskScheduler/Operational", new List<string> { "Microsoft-Windows-TaskScheduler" } }
             };
+            // The roles of the application and one user holding the first of them.
+            roles = new Roles
+            {
+                new ApplicationRole { ApplicationId = configurationFacade.ApplicationId, RoleId = 1, Name = "Administrator", Description = "Manages every instance, job and setting" },
+                new ApplicationRole { ApplicationId = configurationFacade.ApplicationId, RoleId = 2, Name = "Operator", Description = "Views and runs jobs" }
+            };
+            users = new ApplicationUsers { new ApplicationUser { ApplicationId = configurationFacade.ApplicationId, User = new User { Id = 1, Name = "Admin", IsActive = true }, Roles = new Roles(roles.Take(1)) } };
+            allUsers = users.Select(u => u.User).ToList();
         }
 
         #region SeedInstanceData

@@ -1,6 +1,8 @@
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using System.Collections.Generic;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Melretro.SQLEnterpriseJobManager.Tests")]
+
 namespace Melretro.SQLEnterpriseJobManager.Core.Services.Notifications
 {
     /// <summary>

@@ -1,0 +1,113 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Melretro.SQLEnterpriseJobManager.Core.Collector;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Core.Exceptions.Collector;
+using Xunit;
+
+namespace Melretro.SQLEnterpriseJobManager.Tests.Core
+{
+    /// <summary>
+    /// The collector: schedule groups of instances, batches that collect them, and the work checker
+    /// that restarts a group once all of it is digested.
+    /// </summary>
+    [Collection("CoreStub")]
+    public class CollectorTests
+    {
+        [Fact]
+        public void WorkCheckerReportsAGroupOnceAllItsInstancesAreDone()
+        {
+            var checker = new WorkChecker();
+            var completed = new List<ulong>();
+            checker.OnWorkCompleted += (sender, args) => completed.Add(args.GroupId);
+
+            Assert.True(checker.RegisterNewWork(300, new[] { 3, 5 }));
+            Assert.False(checker.RegisterNewWork(300, new[] { 7 }));
+            Assert.True(checker.RegisterCompletedWork(300, 3));
+            Assert.False(checker.RegisterCompletedWork(300, 3));
+            Assert.False(checker.RegisterCompletedWork(300, 7));
+            Assert.Empty(completed);
+
+            checker.CompleteWorkFor(new[] { 5, 9 });
+
+            Assert.Equal(new ulong[] { 300 }, completed);
+            Assert.Equal(0, checker.CountWorksInProgress);
+            Assert.True(checker.RegisterNewWork(300, new[] { 3 }));
+        }
+
+        [Fact]
+        public void BatchCollectsEachConnectionInTurnAndKeepsFailures()
+        {
+            Instance known = StubDataSource.Instance.Instances.First();
+            var connections = new List<InstanceConnection>
+            {
+                new InstanceConnection(known),
+                new InstanceConnection { Id = -5, Name = "gone", ScheduledSeconds = 900 }
+            };
+            var batch = new Batch(new InstanceDAOStub()) { BatchId = 4, MaxNumberOfInstances = 1 };
+            Assert.Throws<InvalidDataCollectorConfigurationException>(() => batch.StartCollecting(connections));
+
+            var digested = new List<Instance>();
+            var goneStillPending = new List<bool>();
+            bool busyAtCompletion = false;
+            batch.MaxNumberOfInstances = 2;
+            batch.OnDataReadyToDigest += (sender, args) => { digested.Add(args.ResultInstance); goneStillPending.Add(batch.IsColletingInstance(-5)); };
+            batch.OnCompleted += (sender, args) => busyAtCompletion = batch.IsBusy;
+
+            batch.StartCollecting(connections);
+
+            Assert.Equal(new[] { known.Id, -5 }, digested.Select(i => i.Id));
+            Assert.Null(digested[0].InstanceConnectionException);
+            Assert.NotNull(digested[1].InstanceConnectionException);
+            Assert.Equal("gone", digested[1].Name);
+            Assert.Equal(900UL, digested[1].ScheduledSeconds);
+            Assert.Equal(new[] { true, false }, goneStillPending);
+            Assert.True(busyAtCompletion);
+            Assert.False(batch.IsBusy);
+        }
+
+        [Fact]
+        public void SchedulerGroupsInstancesByIntervalAndMovesThemWhenItChanges()
+        {
+            // Instances added elsewhere without an interval (0 s) can't have a timer; they are set
+            // aside while the scheduler is built.
+            IList<InstanceConnection> connections = StubDataSource.Instance.InstanceConnections;
+            List<InstanceConnection> unscheduled = connections.Where(c => c.ScheduledSeconds == 0).ToList();
+            unscheduled.ForEach(c => connections.Remove(c));
+            List<InstanceConnection> managed = connections.Where(c => c.Managed).ToList();
+            InstanceConnection moved = managed.First();
+            ulong seconds = moved.ScheduledSeconds;
+            try
+            {
+                var scheduler = new InstanceScheduler(new InstanceDAOStub());
+                foreach (var group in managed.GroupBy(c => c.ScheduledSeconds))
+                {
+                    Assert.Equal(group.Count(), scheduler.GetInstanceGroupCountBySchedule(group.Key));
+                }
+
+                int left = managed.Count(c => c.ScheduledSeconds == seconds) - 1;
+                var raised = new List<InstanceConnectionsArgs>();
+                var fired = new ManualResetEventSlim();
+                scheduler.OnNeedToCollect += (sender, args) => { raised.Add(args); fired.Set(); };
+
+                // A group of its own starts at once; its timer raises the group with its instances.
+                moved.ScheduledSeconds = 1;
+                scheduler.UpdateInstanceConfiguration(new[] { moved.Id });
+                Assert.Equal(left, scheduler.GetInstanceGroupCountBySchedule(seconds));
+                Assert.True(fired.Wait(5000));
+                Assert.Equal(1UL, raised.Single().GroupId);
+                Assert.Equal(new[] { moved.Id }, raised.Single().Instances.Select(i => i.Id));
+
+                scheduler.RemoveInstanceConfiguration(new[] { moved.Id });
+                Assert.Equal(0, scheduler.GetInstanceGroupCountBySchedule(1));
+            }
+            finally
+            {
+                moved.ScheduledSeconds = seconds;
+                unscheduled.ForEach(connections.Add);
+            }
+        }
+    }
+}

@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
+using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
+using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
+using Melretro.SQLEnterpriseJobManager.Core.DAO;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Constants;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Core.Facade;
+using Melretro.SQLEnterpriseJobManager.Core.Services;
+using Melretro.SQLEnterpriseJobManager.Core.Services.Licensing;
+using Melretro.SQLEnterpriseJobManager.Service.Web;
+using Xunit;
+
+namespace Melretro.SQLEnterpriseJobManager.Tests.Service
+{
+    /// <summary>
+    /// The instance, licence and collector operations of SjmResources, called as the web host
+    /// calls them, on the in-memory DAO layer. Every test works on instances of its own, named
+    /// with a unique tag.
+    /// </summary>
+    public class InstancesOperationsTests
+    {
+        private readonly SjmResources _resources = new SjmResources();
+
+        [Fact]
+        public void ManagedInstances_AreAddedEditedAndRemovedByName()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            string a = "HOST-" + tag + @"\A", b = "HOST-" + tag + @"\B", c = "HOST-" + tag + @"\C";
+
+            SQLInstanceConnectionStatusCollection added = _resources.BulkAddInstances(Bulk("dba", a, b));
+            Assert.Equal(new[] { a, b }, added.Select(s => s.InstanceName));
+            Assert.All(added, s => Assert.Equal((int)ActionResults.Success, s.ErrorCode));
+
+            // A name already managed fails on its own; the others are still added.
+            SQLInstanceConnectionStatusCollection again = _resources.BulkAddInstances(Bulk("dba", a, c));
+            Assert.Equal((int)ActionResults.Failed, again[0].ErrorCode);
+            Assert.Equal((int)CoreErrorCode.InstanceAlreadyExists, again[0].Error.ApplicationErrorCode);
+            Assert.Equal((int)ActionResults.Success, again[1].ErrorCode);
+
+            IList<Instance> managed = Managed(tag);
+            Assert.Equal(new[] { a, b, c }, managed.Select(i => i.Name).OrderBy(n => n));
+            Assert.All(managed, i => Assert.Equal("dba", i.Owner));
+
+            _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { b }, Owner = "ops", Location = "Room 2", ScheduledSeconds = 600 });
+            Instance edited = _resources.GetInstanceById(managed.Single(i => i.Name == b).Id.ToString());
+            Assert.Equal("ops", edited.Owner);
+            Assert.Equal("Room 2", edited.Location);
+            Assert.Equal("dba", _resources.GetInstanceById(managed.Single(i => i.Name == a).Id.ToString()).Owner);
+
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { "HOST-" + tag + @"\NONE" } }));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetInstanceById("B"));
+
+            _resources.RemoveInstances(managed.Select(i => i.Id).ToList());
+            Assert.Empty(Managed(tag));
+        }
+
+        [Fact]
+        public void Lookups_GiveTheWmiNamespaceAndTheOperatorsCommonToTheJobsInstances()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            string named = "HOST-" + tag + @"\SALES", unnamed = "HOST-" + tag;
+            _resources.BulkAddInstances(Bulk("dba", named, unnamed));
+            IList<Instance> managed = Managed(tag);
+
+            Assert.Equal(@"\\.\root\Microsoft\SqlServer\ServerEvents\SALES", _resources.GetWmiNamespace(managed.Single(i => i.Name == named).Id.ToString()));
+            Assert.Equal(@"\\.\root\Microsoft\SqlServer\ServerEvents\MSSQLSERVER", _resources.GetWmiNamespace(managed.Single(i => i.Name == unnamed).Id.ToString()));
+
+            // The seeded instances 1 and 2 share the operator "DBA Team"; each has one of its own.
+            Assert.Equal(new[] { "DBA Team" }, _resources.GetAlertNotificationOperators(new List<Job> { new Job { InstanceId = 1 }, new Job { InstanceId = 2 }, new Job { InstanceId = 1 } }));
+            Assert.Equal(new[] { "DBA Team", "Operator 1" }, _resources.GetAlertNotificationOperators(new List<Job> { new Job { InstanceId = 1 } }).OrderBy(n => n));
+
+            Assert.Equal(new[] { 0, 1, 2 }, _resources.GetJobAlertTypes().Select(t => t.Id));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetStepRunAsUser("one", "TSQL"));
+            _resources.RemoveInstances(managed.Select(i => i.Id).ToList());
+        }
+
+        [Fact]
+        public void CollectNow_QueuesAManagedInstanceAndMarksAnUnknownOneInvalid()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            ulong before = _resources.GetCollectedVersion().Instances;
+            _resources.BulkAddInstances(Bulk("dba", "HOST-" + tag));
+            Assert.True(_resources.GetCollectedVersion().Instances > before);
+
+            int id = Managed(tag).Single().Id;
+            IList<CollectorRequest> requests = _resources.AddCollectorRequest(new List<CollectorRequest>
+            {
+                new CollectorRequest { InstanceId = id, RequestStatus = RequestStatus.Unknow },
+                new CollectorRequest { InstanceId = int.MaxValue, RequestStatus = RequestStatus.Unknow }
+            });
+
+            Assert.Equal(RequestStatus.Succeeded, requests[0].RequestStatus);
+            Assert.Equal(RequestStatus.Invalid, requests[1].RequestStatus);
+            _resources.RemoveInstances(new List<int> { id });
+        }
+
+        [Fact]
+        public void ChangeNotifications_OnlyUserNoticesAreTaken_AndProductConfigurationNeedsAName()
+        {
+            AssertStatus(HttpStatusCode.NotImplemented, () => _resources.ReceiveChangeNotification(new ChangeNotification { ResourceType = "I", ResourceId = 3, ChangeType = ChangeType.Delete }));
+            AssertStatus(HttpStatusCode.NotImplemented, () => _resources.ReceiveChangeNotification(new ChangeNotification { ResourceType = "U", ResourceId = 3, ChangeType = ChangeType.Add }));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.ReceiveChangeNotification(new ChangeNotification { ResourceType = "U", ResourceId = 3, ChangeType = ChangeType.Update }));
+            AssertStatus(HttpStatusCode.NotImplemented, () => _resources.GetProductConfiguration());
+            AssertStatus(HttpStatusCode.NotImplemented, () => _resources.SetProductConfiguration());
+        }
+
+        /// <summary>
+        /// LicenseDAOStub reads no licence, so LicenseService runs here on a licence record of the
+        /// test's own; the key stored and the keys given are not valid (the licence library reads
+        /// none).
+        /// </summary>
+        [Fact]
+        public void License_IsReadAndDecodedAndARefusedKeyIsAnsweredBadRequest()
+        {
+            var dao = new LicenseRecord { Key = "STORED-KEY" };
+            FieldInfo field = typeof(ServiceFacade).GetField("licenseService", BindingFlags.Instance | BindingFlags.NonPublic);
+            object stubService = field.GetValue(ServiceFacade.Instance);
+            bool wasExpired = ConfigurationFacade.Instance.LicenseExpired;
+            int licensed = ConfigurationFacade.Instance.NumberLicensedInstances;
+            try
+            {
+                field.SetValue(ServiceFacade.Instance, new Lazy<LicenseService>(() => new LicenseService(new LicenseRecordProvider(dao))));
+
+                LicenseDetails current = _resources.GetLicenseDetails();
+                Assert.Equal("STORED-KEY", current.KeyString);
+                Assert.Equal(LicenseStatus.KeyNotValid, current.Status);
+                Assert.True(ConfigurationFacade.Instance.LicenseExpired);
+
+                LicenseDetails decoded = _resources.DecodeLicense("ABCDE-12345-FGHIJ");
+                Assert.Equal("ABCDE-12345-FGHIJ", decoded.KeyString);
+                Assert.Equal(LicenseStatus.KeyNotValid, decoded.Status);
+                Assert.False(string.IsNullOrEmpty(decoded.Comment));
+
+                ResourceException refused = AssertStatus(HttpStatusCode.BadRequest, () => _resources.SetLicense("ABCDE-12345-FGHIJ"));
+                Assert.Equal(decoded.Comment, refused.Detail.Message);
+                Assert.Equal("STORED-KEY", dao.Key);
+                Assert.Equal(0, dao.Added);
+            }
+            finally
+            {
+                field.SetValue(ServiceFacade.Instance, stubService);
+                ConfigurationFacade.Instance.LicenseExpired = wasExpired;
+                ConfigurationFacade.Instance.NumberLicensedInstances = licensed;
+            }
+        }
+
+        private static BulkSQLInstanceAdd Bulk(string owner, params string[] names)
+        {
+            return new BulkSQLInstanceAdd
+            {
+                InstanceNames = names.ToList(),
+                InstanceCredentials = new Credentials { AuthType = SqlServerSecurityModel.Integrated },
+                Owner = owner,
+                ScheduledSeconds = 300
+            };
+        }
+
+        /// <summary>The managed instances whose name holds the tag.</summary>
+        private IList<Instance> Managed(string tag)
+        {
+            var byName = new FilterProperty("Name", FilterOperator.Like) { Values = new List<FilterTuple> { new FilterTuple(tag, tag) } };
+            return _resources.GetFilteredManagedInstances(null, null, null, new List<FilterProperty> { byName }).Page;
+        }
+
+        private static ResourceException AssertStatus(HttpStatusCode status, Action call)
+        {
+            ResourceException ex = Assert.Throws<ResourceException>(call);
+            Assert.Equal(status, ex.StatusCode);
+            return ex;
+        }
+
+        /// <summary>One stored licence record, on 127.0.0.1.</summary>
+        private class LicenseRecord : ILicenseDAO
+        {
+            public string Key { get; set; }
+            public int Added { get; private set; }
+
+            public License GetLicense() { return new License { ID = 1, Key = Key }; }
+            public License AddLicense(string license_key) { Added++; Key = license_key; return GetLicense(); }
+            public void DeleteLicense(int license_id) { Key = null; }
+            public string GetRepositoryName() { return "SQLEnterpriseJobManager"; }
+            public string GetInstanceName() { return "127.0.0.1"; }
+            public string GetHostName() { return "127.0.0.1"; }
+        }
+
+        /// <summary>The in-memory DAO layer with the licence record above.</summary>
+        private class LicenseRecordProvider : StubDAOProvider, IDAOProvider
+        {
+            private readonly ILicenseDAO _license;
+
+            public LicenseRecordProvider(ILicenseDAO license) { _license = license; }
+
+            ILicenseDAO IDAOProvider.GetLicenseDAO() { return _license; }
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Constants;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
+using Melretro.SQLEnterpriseJobManager.Service.Web;
+using Xunit;
+
+namespace Melretro.SQLEnterpriseJobManager.Tests.Service
+{
+    /// <summary>
+    /// The REST operations on SQL Agent jobs (single jobs, lists, bulk actions, history, schedules
+    /// and the schedule calendar), called as the host calls them, on the in-memory DAO layer. Every
+    /// test works on an instance, jobs and runs of its own, named with a unique tag.
+    /// </summary>
+    public class JobsOperationsTests : IDisposable
+    {
+        private readonly SjmResources _resources = new SjmResources();
+        private readonly string _tag = Guid.NewGuid().ToString("N");
+        private readonly List<JobHistory> _runs = new List<JobHistory>();
+        private string _instance;
+
+        [Fact]
+        public void Job_IsScriptedCreatedEditedRunAndDeleted()
+        {
+            string instance = AddInstance(AgentStatus.Stopped), name = "Load-" + _tag;
+            var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" } };
+
+            Assert.Equal("sp_add_job @job_name = N'" + name + "',@description = N'Nightly load',@owner_login_name = N'sa'", _resources.CreateScript(definition));
+            Assert.True(_resources.CreateJob(instance, definition).Success);
+            string id = _resources.GetJob(instance, name).Id.ToString();
+
+            _resources.UpdateJob(instance, new RemoteJob { Name = name, NewName = name + "-v2", Enabled = true, RemoteSteps = new List<Step> { new Step { Name = "Extract" }, new Step { Name = "Load" } } });
+            RemoteJob edited = _resources.GetRemoteJob(instance, name + "-v2");
+            Assert.Equal(id, edited.Id.ToString());
+            Assert.True(edited.Enabled);
+            Assert.Equal(new[] { "Extract", "Load" }, _resources.GetStepsByJobId(id).Select(s => s.Name));
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, name));
+
+            _resources.EnableOrDisableJob(instance, id, Action("enable", "false"));
+            Assert.False(_resources.GetJobById(id, instance).Enabled);
+
+            // The job runs only while the agent of its instance runs.
+            Assert.Throws<ServiceException>(() => _resources.ExecuteJob(instance, id, Action("execute", "true")));
+            Assert.Equal((int)ActionResults.Success, _resources.ChangeSQLServerAgentStatus(instance, AgentAction.Start).ErrorCode);
+            _resources.ExecuteJob(instance, id, Action("execute", "true"));
+            Assert.Equal(JobStatus.Executing, _resources.GetJobById(id, instance).Status);
+
+            Assert.False(_resources.CheckJobBeforeDeleting(id, instance));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.DeleteJob(instance, "v2"));
+            _resources.DeleteJob(instance, id);
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, name + "-v2"));
+        }
+
+        [Fact]
+        public void Jobs_AreListedByFilterAndPageAndInspected()
+        {
+            string instance = AddInstance(AgentStatus.Running);
+            Job first = AddJob(instance, "A-" + _tag), second = AddJob(instance, "B-" + _tag);
+
+            PaginationWrapper<Job> page = _resources.GetFilteredJobs("0", "1", "-name", NameHolds(_tag));
+            Assert.Equal(2, page.TotalCount);
+            Assert.Equal(new[] { second.Name }, page.Page.Select(j => j.Name));
+            Assert.Equal(first.Name, _resources.GetJobById(first.Id.ToString(), instance).Name);
+            Assert.Equal(new[] { instance }, _resources.GetInstanceOfJob(second.Id.ToString()).Select(i => i.Id.ToString()));
+            Assert.True(_resources.GetJobSummary().Total >= 2);
+
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, "C-" + _tag));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetJobById("A", instance));
+        }
+
+        [Fact]
+        public void BulkActions_StartStopEnableDisableRefreshAndDeleteTheJobs()
+        {
+            string instance = AddInstance(AgentStatus.Running);
+            Job first = AddJob(instance, "A-" + _tag), second = AddJob(instance, "B-" + _tag);
+            var both = new List<Job> { first, second };
+
+            _resources.BulkEnableJobs(both);
+            _resources.BulkDisableJobs(new List<Job> { first });
+            _resources.BulkStartJobs(both);
+            _resources.BulkStopJobs(new List<Job> { second });
+            IList<Job> refreshed = _resources.BulkRefreshJobs(both);
+            Assert.Equal(new[] { false, true }, refreshed.Select(j => j.Enabled));
+            Assert.Equal(new List<JobStatus> { JobStatus.Executing, JobStatus.Idle }, refreshed.Select(j => j.Status));
+
+            // A job that no instance holds leaves nothing to start.
+            Assert.Throws<ServiceException>(() => _resources.BulkStartJobs(new List<Job> { new Job { Id = -1 } }));
+
+            _resources.BulkDeleteJobs(both);
+            Assert.Equal(0, _resources.GetFilteredJobs(null, null, null, NameHolds(_tag)).TotalCount);
+        }
+
+        [Fact]
+        public void History_ListsTheRunsOfTheJobsAndTheStepsOfARun()
+        {
+            Job job = AddJob(AddInstance(AgentStatus.Running), "A-" + _tag);
+            DateTime day = new DateTime(2041, 7, 14);
+            JobHistory failed = AddRun(job, day.AddHours(1), RunOutcome.Failed, "Extract", "Load");
+            AddRun(job, day.AddHours(2), RunOutcome.Succeeded, "Extract");
+
+            PaginationWrapper<JobHistoyRecord> runs = _resources.GetJobHistory("0", "10", "-run", day, day.AddDays(1), NameHolds(_tag));
+            Assert.Equal(new List<RunOutcome> { RunOutcome.Succeeded, RunOutcome.Failed }, runs.Page.Select(r => r.RunStatus));
+            Assert.Equal(new[] { "Extract", "Load" }, _resources.GetJobHistoryStepsById(failed.Id.ToString()).Select(s => s.StepName));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetJobHistoryStepsById("last"));
+        }
+
+        [Fact]
+        public void Schedules_AreAttachedToAJobAndDetachedFromIt()
+        {
+            string instance = AddInstance(AgentStatus.Running);
+            string id = AddJob(instance, "A-" + _tag).Id.ToString();
+
+            _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { NewSchedule("Daily"), NewSchedule("Hourly") } });
+            IList<Schedule> attached = _resources.GetScheduleByJobId(id, instance);
+            Assert.Equal(new[] { "Daily", "Hourly" }, attached.Select(s => s.Name));
+
+            attached[0].Status = EditStatus.Deleted;
+            _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { attached[0] } });
+            Assert.Equal(new[] { "Hourly" }, _resources.GetScheduleByJobId(id, instance).Select(s => s.Name));
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetScheduleByJobId(id, "main"));
+        }
+
+        [Fact]
+        public void Calendar_PlacesTheRunsInTheirTimeSlots()
+        {
+            string instance = AddInstance(AgentStatus.Running);
+            Job first = AddJob(instance, "A-" + _tag), second = AddJob(instance, "B-" + _tag);
+            // No other run falls on this day or near it.
+            DateTime day = new DateTime(2042, 9, 21);
+            AddRun(first, day.AddHours(1), RunOutcome.Succeeded);
+            AddRun(second, day.AddHours(1).AddMinutes(40), RunOutcome.Failed);
+            AddRun(second, day.AddHours(7), RunOutcome.Succeeded);
+
+            Assert.Equal(3, _resources.GetJobForTimeFrame(day, day.AddDays(1), null, null).TotalCount);
+            Assert.Equal(new[] { second.Name }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), "1", "5", null, NameHolds("B-" + _tag)).Page.Select(i => i.JobName));
+            // Hour slots: two runs between 1 and 2 o'clock, one at 7; the week holds that one day.
+            Assert.Equal(new[] { 2, 1 }, _resources.GetJobSchedulesForDay(day, null, null, 1).Select(slot => slot.TotalCount));
+            Assert.Equal(new[] { 1 }, _resources.GetFilteredJobSchedulesForDay(day, null, null, 1, NameHolds("A-" + _tag)).Select(slot => slot.TotalCount));
+            Assert.Equal(new[] { 2 }, _resources.GetJobSchedulesForWeek(day.AddDays(-3), null, null, 1).Select(week => week.Count));
+            // The jobs above have not run yet: the summary of the day counts none of them.
+            Assert.Equal(0, _resources.GetJobScheduleSummary(day, day.AddDays(1)).Single().Completed);
+            Assert.Equal(2, _resources.GetJobScheduleFilters().Single(f => f.Property == "RunDuration").Values.Count);
+
+            // The window must end after it starts.
+            Assert.Throws<ArgumentException>(() => _resources.GetJobForTimeFrame(day, day, null, null));
+        }
+
+        public void Dispose()
+        {
+            if (_instance != null)
+                _resources.RemoveInstances(new List<int> { int.Parse(_instance) });
+            lock (StubDataSource.Instance.JobHistories)
+                _runs.ForEach(run => StubDataSource.Instance.JobHistories.Remove(run));
+        }
+
+        /// <summary>An instance of the test's own, with its agent in the given state.</summary>
+        private string AddInstance(AgentStatus agent)
+        {
+            Instance added = new InstanceDAOStub().AddInstance(new Instance { Name = "JOBHOST-" + _tag, Managed = true, AgentStatus = agent, Credentials = new Credentials(), WmiCredentials = new WMICredentials() });
+            return _instance = added.Id.ToString();
+        }
+
+        private Job AddJob(string instance, string name)
+        {
+            Assert.True(_resources.CreateJob(instance, new RemoteJob { Name = name, Owner = new Owner { Name = "sa" } }).Success);
+            return _resources.GetJob(instance, name);
+        }
+
+        /// <summary>
+        /// A recorded run of the job lasting ten seconds, with one step a second after the other.
+        /// </summary>
+        private JobHistory AddRun(Job job, DateTime start, RunOutcome outcome, params string[] steps)
+        {
+            IList<JobHistory> histories = StubDataSource.Instance.JobHistories;
+            lock (histories)
+            {
+                int id = histories.Select(h => h.Id).DefaultIfEmpty(0).Max();
+                List<JobHistory> rows = steps.Select((step, i) => new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = step, StepId = i + 1, RemoteStepId = i + 1, Run = start.AddSeconds(i), RunStatus = outcome }).ToList();
+                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = (int)TimeSpan.FromSeconds(10).Ticks, RunStatus = outcome });
+                rows.ForEach(histories.Add);
+                _runs.AddRange(rows);
+                return rows.Last();
+            }
+        }
+
+        private static Schedule NewSchedule(string name)
+        {
+            return new Schedule { Name = name, Enabled = true, FreqType = 4, FreqInterval = 1, Status = EditStatus.New };
+        }
+
+        private static JobAction Action(string key, string value)
+        {
+            return new JobAction { Action = new Dictionary<string, string> { { key, value } } };
+        }
+
+        private static List<FilterProperty> NameHolds(string text)
+        {
+            return new List<FilterProperty> { new FilterProperty("Name", FilterOperator.Like) { Values = new List<FilterTuple> { new FilterTuple(text, text) } } };
+        }
+
+        private static void AssertStatus(HttpStatusCode status, Action call)
+        {
+            Assert.Equal(status, Assert.Throws<ResourceException>(call).StatusCode);
+        }
+    }
+}

@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Core.Domain.Security;
+using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
+using Melretro.SQLEnterpriseJobManager.Core.Facade;
+using Melretro.SQLEnterpriseJobManager.Service.Web;
+using Xunit;
+using TaskStatus = Melretro.SQLEnterpriseJobManager.Core.Domain.TaskStatus;
+
+namespace Melretro.SQLEnterpriseJobManager.Tests.Service
+{
+    /// <summary>
+    /// The REST operations on Windows tasks, users and roles, alert subscriptions, e-mail settings,
+    /// user preferences, the audit log and the dashboard widgets, called as the host calls them, on
+    /// the in-memory DAO layer.
+    /// </summary>
+    public class TasksUsersOperationsTests
+    {
+        private readonly SjmResources _resources = new SjmResources();
+        private readonly string _applicationId = ConfigurationFacade.Instance.ApplicationId.ToString();
+
+        /// <summary>An instance of its own, whose Windows tasks are monitored.</summary>
+        private static string AddTaskMonitoredInstance()
+        {
+            string name = "TASKHOST-" + Guid.NewGuid().ToString("N");
+            new InstanceDAOStub().AddInstance(new Instance { Name = name, MonitoredTask = true, Managed = true });
+            return name;
+        }
+
+        private static WindowsTask NewTask(string instanceName, string name)
+        {
+            return new WindowsTask { instanceName = instanceName, serverName = instanceName, name = name, path = @"\Maintenance\" };
+        }
+
+        private static TaskAction Action(string key, string value)
+        {
+            return new TaskAction { Action = new Dictionary<string, string> { { key, value } } };
+        }
+
+        private static HttpStatusCode StatusOf(Action operation)
+        {
+            return Assert.Throws<ResourceException>(operation).StatusCode;
+        }
+
+        [Fact]
+        public void WindowsTasks_AreCreatedRunDisabledAndDeleted()
+        {
+            string server = AddTaskMonitoredInstance();
+            WindowsTask backup = NewTask(server, "Backup"), cleanup = NewTask(server, "Cleanup");
+
+            Assert.True(_resources.CreateTask(backup).Success);
+            Assert.True(_resources.CreateTask(cleanup).Success);
+            Assert.NotEqual(backup.id, cleanup.id);
+
+            _resources.ExecuteTask(backup.id.ToString(), Action("execute", "true"));
+            Assert.Equal(TaskStatus.Running, _resources.GetTaskById(new WindowsTask { id = backup.id }).status);
+
+            _resources.BulkDisableTasks(new List<WindowsTask> { backup, cleanup });
+            _resources.EnableOrDisableTask(cleanup.id.ToString(), Action("enable", "true"));
+            IList<WindowsTask> stored = _resources.BulkRefreshTasks(new List<WindowsTask> { backup, cleanup });
+            Assert.Equal(TaskStatus.Disabled, stored.Single(t => t.id == backup.id).status);
+            Assert.Equal(TaskStatus.Ready, stored.Single(t => t.id == cleanup.id).status);
+
+            _resources.DeleteTask(backup.id.ToString());
+            Assert.Equal(new[] { cleanup.id }, _resources.BulkRefreshTasks(new List<WindowsTask> { backup, cleanup }).Select(t => t.id));
+
+            // A second task of the same name, an instance that doesn't monitor tasks, an id that isn't one.
+            Assert.Throws<ServiceException>(() => _resources.CreateTask(NewTask(server, "Cleanup")));
+            Assert.Throws<ServiceException>(() => _resources.CreateTask(NewTask("UNMONITORED-" + Guid.NewGuid(), "Backup")));
+            Assert.Equal(HttpStatusCode.BadRequest, StatusOf(() => _resources.ExecuteTask("first", Action("execute", "true"))));
+        }
+
+        private ApplicationUser ApplicationUserOf(int userId)
+        {
+            return _resources.GetApplicationUsers(_applicationId).SingleOrDefault(u => u.User.Id == userId);
+        }
+
+        [Fact]
+        public void UsersAndRoles_AreCreatedGivenRolesChangedAndDeleted()
+        {
+            Assert.Equal(new[] { "Administrator", "Operator" }, _resources.GetApplicationRoles(_applicationId).Select(r => r.Name));
+            Assert.Equal("Operator", _resources.GetApplicationRole(_applicationId, "2").Name);
+            Assert.Contains(_resources.GetApplicationUsers(_applicationId), u => u.User.Id == 1 && u.Roles.Single().Name == "Administrator");
+
+            string name = "Ops-" + Guid.NewGuid().ToString("N");
+            User ops = _resources.CreateUser(new CreateUser { Name = name, Email = "ops@example.com" });
+            User dba = _resources.CreateUser(new CreateUser { Name = "Dba-" + Guid.NewGuid().ToString("N") });
+            Assert.NotEqual(ops.Id, dba.Id);
+            Assert.Equal(name.ToLower(), ops.Name);
+
+            var bothRoles = new Roles { new Role { Name = "Operator" }, new Role { Name = " Administrator " } };
+            Assert.Equal(new[] { "Operator", "Administrator" }, _resources.AddRoleToApplicationUser(_applicationId, ops.Id.ToString(), bothRoles).Roles.Select(r => r.Name));
+            _resources.UpdateUser(ops.Id.ToString(), null, "false", null);
+            Assert.False(ApplicationUserOf(ops.Id).User.IsActive);
+            Assert.Equal("ops@example.com", ApplicationUserOf(ops.Id).User.EmailAddress);
+
+            Assert.Equal("Administrator", _resources.RemoveRolesFromApplicationUser(_applicationId, ops.Id.ToString(), new Roles { new Role { Name = "Operator" } }).Roles.Single().Name);
+            // Without roles the user leaves the application; a deleted user is gone.
+            Assert.Null(_resources.RemoveRolesFromApplicationUser(_applicationId, ops.Id.ToString(), bothRoles));
+            Assert.Null(ApplicationUserOf(ops.Id));
+            _resources.DeleteUser(dba.Id.ToString());
+            Assert.Equal(HttpStatusCode.NotFound, StatusOf(() => _resources.UpdateUser(dba.Id.ToString(), "back", null, null)));
+
+            Assert.Equal(HttpStatusCode.NotFound, StatusOf(() => _resources.GetApplicationRole(_applicationId, "99")));
+            Assert.Equal(HttpStatusCode.BadRequest, StatusOf(() => _resources.GetApplicationUsers("sjm")));
+            Assert.Equal(HttpStatusCode.BadRequest, StatusOf(() => _resources.UpdateUser("1", null, "maybe", null)));
+            Assert.Equal(HttpStatusCode.NotImplemented, StatusOf(() => _resources.CreateApplicationRole(_applicationId, new CreateApplicationRole { Name = "Viewer" })));
+        }
+
+        [Fact]
+        public void AlertSubscriptions_BelongToTheUserInThePath()
+        {
+            var subscriptions = new List<UserSubscription>
+            {
+                new UserSubscription { UserId = 1, AlertRuleId = 4, Status = EditStatus.New },
+                new UserSubscription { UserId = 2, Severity = Severity.Critical, Status = EditStatus.New }
+            };
+            Assert.Equal(2, _resources.UpdateUserSubscriptions("7", subscriptions).Count);
+            Assert.All(subscriptions, s => Assert.Equal(7, s.UserId));
+            UserSubscription warnings = _resources.CreateUserSubscription("7", new UserSubscription { UserId = 8, Severity = Severity.Warning });
+
+            var ofUser7 = new List<FilterProperty> { new FilterProperty("userId", FilterOperator.Equals) { Values = { new FilterTuple("7", "7") } } };
+            Assert.Equal(new[] { subscriptions[0].Id, subscriptions[1].Id, warnings.Id }, _resources.GetUserSubscriptions(null, null, null, ofUser7).Page.Select(s => s.Id));
+            _resources.DeleteUserSubscription("7", subscriptions[0].Id.ToString());
+            PaginationWrapper<UserSubscription> page = _resources.GetUserSubscriptions(null, "1", "1", ofUser7);
+            Assert.Equal(2, page.TotalCount);
+            Assert.Equal(Severity.Warning, page.Page.Single().Severity);
+            // Deleting it again finds nothing.
+            Assert.Throws<ServiceException>(() => _resources.DeleteUserSubscription("7", subscriptions[0].Id.ToString()));
+
+            // The path's user id replaces the one in the body; a rule and a severity together are refused.
+            Assert.Throws<ServiceException>(() => _resources.CreateUserSubscription("0", new UserSubscription { UserId = 7, Severity = Severity.Warning }));
+            Assert.Throws<ServiceException>(() => _resources.CreateUserSubscription("7", new UserSubscription { AlertRuleId = 4, Severity = Severity.Warning }));
+            // Paging values come in another order than Core takes them.
+            Assert.Throws<ServiceException>(() => _resources.GetUserSubscriptions(null, "0", "ten", null));
+            Assert.Equal(HttpStatusCode.BadRequest, StatusOf(() => _resources.DeleteUserSubscription("7", "last")));
+        }
+
+        [Fact]
+        public async Task EmailSettings_AreSavedAndTestedWithTheSettingsGiven()
+        {
+            Assert.NotNull(_resources.GetEmailNotificationConfiguration());
+            EmailNotificationConfiguration wasSaved = StubDataSource.Instance.EmailNotificationConfiguration;
+            var smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            try
+            {
+                Task<string> received = Task.Run(() => ReceiveOneMail(smtp));
+                var settings = new EmailNotificationConfiguration
+                {
+                    SmtpServerName = "127.0.0.1", SmtpServerPort = ((IPEndPoint)smtp.LocalEndpoint).Port,
+                    FromAddr = "sjm@example.com", ReplyToAddr = "dba@example.com", ToList = "ops@example.com;dba@example.com", Footer = "Footer"
+                };
+                _resources.SetEmailNotificationConfiguration(settings);
+                EmailNotificationConfiguration saved = _resources.GetEmailNotificationConfiguration();
+                Assert.Equal(new object[] { "127.0.0.1", settings.SmtpServerPort, "dba@example.com", null }, new object[] { saved.SmtpServerName, saved.SmtpServerPort, saved.ReplyToAddr, saved.ToList });
+                _resources.TestEmailNotificationConfiguration(settings);
+
+                Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(30))));
+                string mail = await received;
+                Assert.Contains("Subject: SQL Enterprise Job Manager Test Email", mail);
+                Assert.Contains("ops@example.com", mail);
+
+                settings.ToList = null;
+                Assert.Throws<ServiceException>(() => _resources.TestEmailNotificationConfiguration(settings));
+            }
+            finally
+            {
+                smtp.Stop();
+                StubDataSource.Instance.EmailNotificationConfiguration = wasSaved;
+            }
+        }
+
+        /// <summary>Answers one SMTP session and returns the message's text.</summary>
+        private static string ReceiveOneMail(TcpListener listener)
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            using (NetworkStream stream = client.GetStream())
+            {
+                var reader = new StreamReader(stream, Encoding.ASCII);
+                var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+                var message = new StringBuilder();
+                bool inData = false;
+                writer.WriteLine("220 localhost");
+                for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                {
+                    if (inData && line != ".")
+                        message.AppendLine(line);
+                    else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
+                        break;
+                    else
+                    {
+                        inData = !inData && line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase);
+                        writer.WriteLine(inData ? "354 Send the message" : "250 OK");
+                    }
+                }
+                writer.WriteLine("221 Bye");
+                return message.ToString();
+            }
+        }
+
+        [Fact]
+        public void FilteredViews_AreSavedReadBackAndDeleted()
+        {
+            string view = "jobs-" + Guid.NewGuid().ToString("N");
+            var failed = new List<FilterProperty> { new FilterProperty("status", FilterOperator.Equals) { Values = { new FilterTuple("2", "Failed") } } };
+            var nightly = new List<FilterProperty> { new FilterProperty("name", FilterOperator.Like) { Values = { new FilterTuple("Nightly", "Nightly") } } };
+            _resources.AddUpdateFilterDetails("Failed", view, failed);
+            _resources.AddUpdateFilterDetails("Nightly", view, nightly);
+
+            Assert.Equal(new[] { "Failed", "Nightly" }, _resources.GetFilterNames(view).OrderBy(n => n));
+            Assert.Equal("2", _resources.GetAllFilterDetails("Failed", view).Single().Values.Single().Key);
+            _resources.DeleteFilter("Failed", view);
+            Assert.Equal(new[] { "Nightly" }, _resources.GetFilterNames(view));
+
+            // An unknown filter reads as none and deletes as nothing; another view has its own names.
+            Assert.Empty(_resources.GetAllFilterDetails("Failed", view));
+            _resources.DeleteFilter("Unknown", view);
+            Assert.Empty(_resources.GetFilterNames("other-" + view));
+        }
+
+        [Fact]
+        public void UserPreferences_AreChangedOneAtATime()
+        {
+            var twoKeys = new UserPreference { UserID = 1, ProductID = ConfigurationFacade.Instance.ProductId, KeyValueList = new List<KeyValue> { new KeyValue { Key = "theme" }, new KeyValue { Key = "pageSize" } } };
+
+            Assert.Contains("Only one preference", Assert.ThrowsAny<Exception>(() => _resources.UpdatePreference(twoKeys)).Message);
+        }
+
+        [Fact]
+        public void AuditLog_RecordsOperationsOnlyWhileSwitchedOn()
+        {
+            string wasEnabled = StubDataSource.Instance.AuditLogsEnabled;
+            string server = AddTaskMonitoredInstance();
+            WindowsTask audited = NewTask(server, "Audited"), unaudited = NewTask(server, "Unaudited");
+            try
+            {
+                _resources.UpdateAuditLogConfig("true");
+                Assert.True(_resources.GetAuditLogConfig());
+                _resources.CreateTask(audited);
+                _resources.UpdateAuditLogConfig("false");
+                Assert.False(_resources.GetAuditLogConfig());
+                _resources.CreateTask(unaudited);
+
+                IList<string> entries = _resources.GetLogHistory("0", int.MaxValue.ToString(), null, null).Page.Select(r => r.LogInfo).ToList();
+                Assert.Contains("Audited Task created", entries);
+                Assert.DoesNotContain("Unaudited Task created", entries);
+                Assert.Contains("Audit Logs disabled ", entries);
+                Assert.Contains(_resources.GetLogHistoryProperties(), f => f.Property == "LogType");
+                Assert.Throws<ServiceException>(() => _resources.GetLogHistory("first", "10", null, null));
+            }
+            finally
+            {
+                StubDataSource.Instance.AuditLogsEnabled = wasEnabled;
+            }
+        }
+
+        [Fact]
+        public void Widgets_CountAlertsAndKeepTheirLimits()
+        {
+            WidgetsAlertStatus alerts = _resources.GetAlertsCount();
+            Assert.Equal(alerts.totalalerts, alerts.totalcriticalalerts + alerts.totalwarningalerts + alerts.totalinformationalalerts + alerts.totalokalerts);
+            WidgetsInstanceStatus instances = _resources.GetInstanceStatus();
+            Assert.Equal(instances.totalMonitoredInstances, instances.totalcriticalalerts + instances.totalwarningalerts + instances.totalinformationalalerts + instances.totalokalerts);
+
+            IList<WidgetsTopInstanceByAlertCount> top = _resources.GetInstanceAlertCount("2");
+            Assert.InRange(top.Count, 1, 2);
+            Assert.Equal(top.Select(i => i.alertcount).OrderByDescending(c => c), top.Select(i => i.alertcount));
+            Assert.True(_resources.GetFailedJobs("1").Count <= 1);
+            Assert.Single(_resources.GetScheduleOverview());
+            // A limit that isn't a number lists nothing.
+            Assert.Empty(_resources.GetInstanceAlertCount("two"));
+        }
+    }
+}
