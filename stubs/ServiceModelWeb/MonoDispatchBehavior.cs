@@ -26,6 +26,8 @@
 // 4. A fault gets the status code and description set on the outgoing response
 //    (WebOperationContext.Current.OutgoingResponse) before the exception, as WCF merges the
 //    outgoing message properties into every reply; Mono applies them to a result only.
+// 5. A request's Via is the URL it was sent to (the message inspectors read it); Mono gives the
+//    endpoint's base address instead.
 // Further steps go into DispatchStepsInvoker.RunDispatchSteps.
 using System;
 using System.Collections.Generic;
@@ -173,6 +175,7 @@ namespace Stubs.ServiceModelWeb
                     return null;
                 try
                 {
+                    request.Properties.Via = request.Headers.To;
                     return inner.AfterReceiveRequest(ref request, channel, instanceContext);
                 }
                 catch (Exception ex)
