@@ -1,10 +1,14 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Melretro.SQLEnterpriseJobManager.Core.Collector;
+using Melretro.SQLEnterpriseJobManager.Core.DAO;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Impl;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions.Collector;
+using Melretro.SQLEnterpriseJobManager.Core.Services;
 using Xunit;
 
 namespace Melretro.SQLEnterpriseJobManager.Tests.Core
@@ -107,6 +111,61 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             {
                 moved.ScheduledSeconds = seconds;
                 unscheduled.ForEach(connections.Add);
+            }
+        }
+
+        /// <summary>
+        /// The in-memory DAO layer, except that the collector reads each instance as InstanceDAO
+        /// does: from SQL Server, over SqlClient.
+        /// </summary>
+        private class SqlCollectingProvider : StubDAOProvider, IDAOProvider
+        {
+            public new IInstanceDAO GetInstanceDAO() { return new SqlCollectingInstanceDAO(); }
+        }
+
+        private class SqlCollectingInstanceDAO : InstanceDAOStub, IInstanceDAO
+        {
+            public new Instance GetRemoteInstanceData(InstanceConnection connection) { return new InstanceDAO(null).GetRemoteInstanceData(connection); }
+        }
+
+        [Fact]
+        public void AnInstanceThatCantBeReachedIsStoredAsAConnectionFailureWithItsAlert_OnEachScheduledRun()
+        {
+            StubDataSource data = StubDataSource.Instance;
+            // Named pipes are not supported under Mono: SqlClient fails at once, as for a server
+            // that can't be reached. The id is one no other test gives: once the instance is gone,
+            // the run already scheduled finds no connection to digest, and its group stops.
+            var instance = new Instance
+            {
+                Id = 97001, Name = "np:127.0.0.1", Managed = true,
+                ScheduledSeconds = 1, Status = InstanceStatus.Online, Credentials = new Credentials(), Jobs = new List<Job>()
+            };
+            var connection = new InstanceConnection(instance);
+            List<InstanceConnection> others = data.InstanceConnections.ToList();
+            Func<bool> alerted = () => data.AlertRules.Where(r => r.AlertType == AlertType.Instance).SelectMany(r => r.Alerts).Any(a => a.TargetId == instance.Id && !a.Cleared);
+            data.Instances.Add(instance);
+            try
+            {
+                // The collector schedules the managed instances it finds: this one only.
+                CollectorService collector;
+                data.InstanceConnections.Clear();
+                data.InstanceConnections.Add(connection);
+                try { collector = new CollectorService(new SqlCollectingProvider()); }
+                finally { others.ForEach(data.InstanceConnections.Add); }
+                collector.StartCollector();
+
+                Assert.True(SpinWait.SpinUntil(() => instance.Status == InstanceStatus.ConnectionFailure && alerted(), 20000));
+                Assert.Contains("np:127.0.0.1", instance.StatusText);
+                // Once digested, the group is scheduled again and collected anew.
+                instance.Status = InstanceStatus.Online;
+                Assert.True(SpinWait.SpinUntil(() => instance.Status == InstanceStatus.ConnectionFailure, 20000));
+            }
+            finally
+            {
+                data.Instances.Remove(instance);
+                data.InstanceConnections.Remove(connection);
+                foreach (AlertRule rule in data.AlertRules)
+                    rule.Alerts.Where(a => a.TargetId == instance.Id).ToList().ForEach(a => rule.Alerts.Remove(a));
             }
         }
     }

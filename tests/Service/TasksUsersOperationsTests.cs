@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
@@ -154,7 +152,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             smtp.Start();
             try
             {
-                Task<string> received = Task.Run(() => ReceiveOneMail(smtp));
+                Task<string> received = Task.Run(() => SmtpReceiver.ReceiveOneMail(smtp));
                 var settings = new EmailNotificationConfiguration
                 {
                     SmtpServerName = "127.0.0.1", SmtpServerPort = ((IPEndPoint)smtp.LocalEndpoint).Port,
@@ -177,34 +175,6 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             {
                 smtp.Stop();
                 StubDataSource.Instance.EmailNotificationConfiguration = wasSaved;
-            }
-        }
-
-        /// <summary>Answers one SMTP session and returns the message's text.</summary>
-        private static string ReceiveOneMail(TcpListener listener)
-        {
-            using (TcpClient client = listener.AcceptTcpClient())
-            using (NetworkStream stream = client.GetStream())
-            {
-                var reader = new StreamReader(stream, Encoding.ASCII);
-                var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-                var message = new StringBuilder();
-                bool inData = false;
-                writer.WriteLine("220 localhost");
-                for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
-                {
-                    if (inData && line != ".")
-                        message.AppendLine(line);
-                    else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
-                        break;
-                    else
-                    {
-                        inData = !inData && line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase);
-                        writer.WriteLine(inData ? "354 Send the message" : "250 OK");
-                    }
-                }
-                writer.WriteLine("221 Bye");
-                return message.ToString();
             }
         }
 

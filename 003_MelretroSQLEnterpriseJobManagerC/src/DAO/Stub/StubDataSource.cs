@@ -250,7 +250,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 //SeedInstanceConnection data
                 InstanceConnection instanceConnection = new InstanceConnection(instance)
                 {
-                    UserCredentials = new Credentials { Login = string.Format("user-{0}", idSeed), AuthType = SqlServerSecurityModel.Integrated }
+                    UserCredentials = new Credentials { Login = string.Format("user-{0}", idSeed), AuthType = SqlServerSecurityModel.Integrated },
+                    WMIUserCredentials = new WMICredentials { Login = string.Format("user-{0}", idSeed), AuthType = SqlServerSecurityModel.Integrated }
                 };
 
                 instanceConnections.Add(instanceConnection);
