@@ -28,6 +28,53 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         private readonly SjmResources _resources = new SjmResources();
 
         [Fact]
+        public void Status_CountsTheManagedInstancesAndGivesTheProductVersion()
+        {
+            ServiceStatusWrapper status = _resources.GetServiceStatus();
+
+            Assert.Equal("2.1.0.0", _resources.GetVersion());
+            Assert.Equal(_resources.GetVersion(), status.Version);
+            Assert.True(status.CanRun);
+            Assert.Contains(status.ServiceStatuses, s => s.Message == string.Format("{0} managed instances are monitored.", ServiceFacade.Instance.InstanceService.GetManagedInstanceCount()));
+        }
+
+        [Fact]
+        public void CoreServicesUrl_IsReadBackAfterItIsSet_AndApplicationIdsMustBeNumbers()
+        {
+            string old = _resources.GetCoreServicesBaseUrl();
+            try
+            {
+                _resources.SetCoreServicesBaseUrl("http://127.0.0.1:1/MelretroCoreServices");
+                Assert.Equal("http://127.0.0.1:1/MelretroCoreServices", _resources.GetCoreServicesBaseUrl());
+            }
+            finally
+            {
+                _resources.SetCoreServicesBaseUrl(old);
+            }
+            AssertStatus(HttpStatusCode.BadRequest, () => _resources.SetApplicationInstances("SQLEJM", new SetApplicationInstanceRequests()));
+        }
+
+        [Fact]
+        public void ProductConfiguration_IsReadBackByName_AndTheScheduleProjectionDefaultsTo45()
+        {
+            string key = "Key" + Guid.NewGuid().ToString("N");
+            _resources.SetConfigurationForProduct(key, "first");
+            _resources.SetConfigurationForProduct(key, "second");
+            Assert.Equal(new[] { "second" }, _resources.GetConfigurationForProduct(key));
+
+            string projection = _resources.GetConfigurationForProduct("ScheduleProjection")[0];
+            try
+            {
+                _resources.SetConfigurationForProduct("ScheduleProjection", "");
+                Assert.Equal(new[] { "45" }, _resources.GetConfigurationForProduct("ScheduleProjection"));
+            }
+            finally
+            {
+                _resources.SetConfigurationForProduct("ScheduleProjection", projection);
+            }
+        }
+
+        [Fact]
         public void ManagedInstances_AreAddedEditedAndRemovedByName()
         {
             string tag = Guid.NewGuid().ToString("N");

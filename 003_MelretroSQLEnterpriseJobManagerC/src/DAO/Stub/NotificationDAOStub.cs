@@ -124,7 +124,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
 		public void SetConfigurationForProduct(string keyConfig, string valueConfig)
 		{
-
+			ServiceFacade.Instance.ProductService.SetProductConfiguration(keyConfig, valueConfig);
 		}
 
 		/// <summary>

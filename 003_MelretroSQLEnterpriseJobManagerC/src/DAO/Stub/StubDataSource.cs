@@ -54,6 +54,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IDictionary<int, IList<SysOperator>> sysOperators;
         private IDictionary<string, IList<string>> eventProviders;
         private IList<LogRecord> logRecords = new List<LogRecord>();
+        private IDictionary<string, string> productConfiguration = new Dictionary<string, string>();
         private IList<User> allUsers;
         private IList<Application> applications = new List<Application>();
         private IList<UserSubscription> userSubscriptions = new List<UserSubscription>();
@@ -91,9 +92,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// </summary>
         public IList<LogRecord> LogRecords { get { return logRecords; } }
         /// <summary>
+        /// The product configuration values by name (the product_config table), starting empty.
+        /// </summary>
+        public IDictionary<string, string> ProductConfiguration { get { return productConfiguration; } }
+        /// <summary>
         /// The stored IsAuditLogsEnabled value; null, as when product_config holds no row, means off.
         /// </summary>
-        public string AuditLogsEnabled { get; set; }
+        public string AuditLogsEnabled
+        {
+            get { string value; productConfiguration.TryGetValue("IsAuditLogsEnabled", out value); return value; }
+            set { productConfiguration["IsAuditLogsEnabled"] = value; }
+        }
         /// <summary>
         /// Every user (dbo.Users), also those holding no role; Users lists the ones that hold roles.
         /// </summary>
