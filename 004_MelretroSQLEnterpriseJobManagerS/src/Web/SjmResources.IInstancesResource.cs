@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using Melretro.SQLEnterpriseJobManager.Common;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
@@ -60,6 +61,22 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
                     MonitoredTask = instances.MonitoredTask,
                     PersistTaskData = instances.KeepTaskData
                 })));
+            }
+
+            // The instances added are handed on to Melretro Core Services, which keeps the suite's instances.
+            MelretroCoreInstances added = new MelretroCoreInstances(statuses.Where(status => status.ErrorCode == (int)ActionResults.Success)
+                .Select(status => new MelretroCoreInstance(new Instance { Name = status.InstanceName, Owner = instances.Owner, Location = instances.Location, Comments = instances.Comments })));
+            if (added.Count > 0)
+            {
+                try
+                {
+                    ServiceFacade.Instance.InstanceService.AddInstanceToMelretroCore(added);
+                    ServiceFacade.Instance.InstanceService.AddInstanceProductIdsToMelretroCore(added, ConfigurationFacade.Instance.ApplicationId);
+                }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Log(_logX, "Error handing the added instances on to Melretro Core Services", ex);
+                }
             }
 
             ServiceFacade.Instance.LicenseService.UpdateRegisteredInstanceCount();
