@@ -4,12 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Melretro.SQLEnterpriseJobManager.Common.Rest;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Impl;
 using Melretro.SQLEnterpriseJobManager.Core.Facade;
+using Melretro.SQLEnterpriseJobManager.Tests.Service;
 using Xunit;
 
 namespace Melretro.SQLEnterpriseJobManager.Tests.CoreServices
@@ -29,10 +29,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.CoreServices
 
         public CoreServicesFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = ServiceProcess.FreePort();
 
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CoreServicesStub.exe");
             _process = new Process { StartInfo = new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true } };

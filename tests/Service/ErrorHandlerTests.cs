@@ -1,14 +1,11 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
-using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Service.Web;
 using Melretro.SQLEnterpriseJobManager.Service.Web.Errors;
-using Stubs.ServiceModelWeb;
 using Xunit;
 
 namespace Melretro.SQLEnterpriseJobManager.Tests.Service
@@ -45,17 +42,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
         public ErrorHandlerTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _baseUrl = string.Format("http://127.0.0.1:{0}/errors", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
-
-            _host = new WebServiceHost(typeof(ThrowingResource));
-            ServiceEndpoint endpoint = _host.AddServiceEndpoint(typeof(IThrowingResource), new WebHttpBinding { HostNameComparisonMode = HostNameComparisonMode.Exact }, _baseUrl);
-            endpoint.Behaviors.Add(new WebHttpBehaviorEx());
-            if (Type.GetType("Mono.Runtime") != null)
-                endpoint.Behaviors.Add(new MonoDispatchBehavior());
-            _host.Open();
+            _host = ServiceProcess.OpenHost(typeof(ThrowingResource), typeof(IThrowingResource), "errors", out _baseUrl);
         }
 
         [Fact]

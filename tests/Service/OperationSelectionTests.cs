@@ -1,13 +1,10 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
-using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1;
 using Melretro.SQLEnterpriseJobManager.Service.Web;
 using Melretro.SQLEnterpriseJobManager.Service.Web.Errors;
-using Stubs.ServiceModelWeb;
 using Xunit;
 
 namespace Melretro.SQLEnterpriseJobManager.Tests.Service
@@ -24,17 +21,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
         public OperationSelectionTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _baseUrl = string.Format("http://127.0.0.1:{0}/SQLEnterpriseJobManager/v1", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
-
-            _host = new WebServiceHost(typeof(SjmResources));
-            ServiceEndpoint endpoint = _host.AddServiceEndpoint(typeof(IWebService1), new WebHttpBinding { HostNameComparisonMode = HostNameComparisonMode.Exact }, _baseUrl);
-            endpoint.Behaviors.Add(new WebHttpBehaviorEx());
-            if (Type.GetType("Mono.Runtime") != null)
-                endpoint.Behaviors.Add(new MonoDispatchBehavior());
-            _host.Open();
+            _host = ServiceProcess.OpenHost(typeof(SjmResources), typeof(IWebService1), "SQLEnterpriseJobManager/v1", out _baseUrl);
         }
 
         /// <summary>

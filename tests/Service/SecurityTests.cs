@@ -1,13 +1,8 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Xml.Linq;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Core.Domain.Security;
@@ -22,8 +17,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
     public sealed class SecuredServiceFixture : IDisposable
     {
         public const string AdminPassword = "s3cret-Pw";
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "sjm-security-" + Guid.NewGuid().ToString("N"));
-        private readonly Process _process;
+        private readonly ServiceProcess _service;
 
         public SecuredServiceFixture()
         {
@@ -31,47 +25,21 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             using (var random = RandomNumberGenerator.Create())
                 random.GetBytes(SigningKey);
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = string.Format("http://127.0.0.1:{0}/SQLEnterpriseJobManager/v1/", port);
-
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            const string exe = "Melretro.SQLEnterpriseJobManager.Service.exe";
-            Directory.CreateDirectory(_folder);
-            foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(new[] { Path.Combine(bin, exe) }))
-                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
-            XDocument config = XDocument.Load(Path.Combine(bin, exe + ".config"));
-            foreach (var setting in new[] { Tuple.Create("ServicePort", port.ToString()), Tuple.Create("RepositoryHost", "np:127.0.0.1"),
-                Tuple.Create("EnabledSecurity", "True"), Tuple.Create("TokenSigningKey", Convert.ToBase64String(SigningKey)),
-                Tuple.Create("ServiceAdminPassword", EncryptionHelper.QuickEncrypt(AdminPassword)) })
-                config.Descendants("setting").Single(s => (string)s.Attribute("name") == setting.Item1).Element("value").Value = setting.Item2;
-            config.Save(Path.Combine(_folder, exe + ".config"));
-
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(_folder, exe) + "\" -console")
+            _service = new ServiceProcess(new Dictionary<string, string>
             {
-                UseShellExecute = false,
-                WorkingDirectory = _folder,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                { "RepositoryHost", "np:127.0.0.1" }, { "EnabledSecurity", "True" }, { "TokenSigningKey", Convert.ToBase64String(SigningKey) },
+                { "ServiceAdminPassword", EncryptionHelper.QuickEncrypt(AdminPassword) }
             });
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
             Assert.True(SpinWait.SpinUntil(() => HttpReply.Send("GET", BaseUrl + "status") != null, 60000), "The service did not answer.");
         }
 
-        public string BaseUrl { get; private set; }
+        public string BaseUrl { get { return _service.BaseUrl; } }
 
         public byte[] SigningKey { get; private set; }
 
         public void Dispose()
         {
-            if (!_process.HasExited)
-                _process.Kill();
-            _process.WaitForExit(5000);
-            _process.Dispose();
-            try { Directory.Delete(_folder, true); } catch (IOException) { }
+            _service.Dispose();
         }
     }
 
