@@ -64,7 +64,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             {
                 // Three jobs raise an alert; the third one clears again.
                 foreach (int target in new[] { 11, 12, 13 })
-                    ServiceFacade.Instance.AlertRuleService.SaveAlert(AlertType.Job, new Alert { AlertRuleId = rule.Id, TargetId = target, TargetParentId = 1, TargetName = "job " + target });
+                    ServiceFacade.Instance.AlertRuleService.SaveAlert(AlertType.Job, new Alert { AlertRuleId = rule.Id, TargetId = target, TargetParentId = 1, TargetName = "job " + target, TargetParentName = target == 11 ? "HOST-A" : "HOST-B" });
                 ServiceFacade.Instance.AlertRuleService.ClearAlert(AlertType.Job, rule.Id, 13, 1);
 
                 PaginationWrapper<Alert> all = _resources.GetActiveAlertsOfARule(rule.Id.ToString(), null, null);
@@ -73,6 +73,14 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Equal(2, second.TotalCount);
                 Assert.Equal(12, second.Page.Single().TargetId);
 
+                // Narrowed by job or instance name, paged as above.
+                Assert.Equal(new[] { 12 }, _resources.GetActiveAlertsJobsOfARule(rule.Id.ToString(), "job 12", null, null).Page.Select(a => a.TargetId.Value));
+                PaginationWrapper<Alert> jobs = _resources.GetActiveAlertsJobsOfARule(rule.Id.ToString(), "job 1", "1", "1");
+                Assert.Equal(2, jobs.TotalCount);
+                Assert.Equal(12, jobs.Page.Single().TargetId);
+                Assert.Equal(new[] { 12 }, _resources.GetActiveAlertsInstanceOfARule(rule.Id.ToString(), "HOST-B", null, null).Page.Select(a => a.TargetId.Value));
+                Assert.Equal(new[] { 11 }, _resources.GetActiveAlertsInstanceOfARule(rule.Id.ToString(), "HOST", "0", "1").Page.Select(a => a.TargetId.Value));
+
                 Alert first = all.Page[0];
                 Assert.True(_resources.DismissAlert(rule.Id.ToString(), first.Id.ToString()).Success);
                 Assert.Equal(new[] { true, false }, _resources.GetAlertRule(rule.Id.ToString()).Alerts.Take(2).Select(a => a.Dismissed));
@@ -80,6 +88,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Throws<ServiceException>(() => _resources.DismissAlert(rule.Id.ToString(), "999"));
                 AssertStatus(HttpStatusCode.BadRequest, () => _resources.DismissAlert(rule.Id.ToString(), "first"));
                 AssertStatus(HttpStatusCode.NotFound, () => _resources.GetActiveAlertsOfARule(int.MaxValue.ToString(), null, null));
+                AssertStatus(HttpStatusCode.NotFound, () => _resources.GetActiveAlertsJobsOfARule(int.MaxValue.ToString(), "job 12", null, null));
                 AssertStatus(HttpStatusCode.NotFound, () => _resources.GetActiveAlertsOfAJobChain(int.MaxValue.ToString(), null, null));
                 AssertStatus(HttpStatusCode.BadRequest, () => _resources.DismissJobChainAlert("alert"));
             }
@@ -146,14 +155,31 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         }
 
         [Fact]
-        public void JobTrends_GiveTheRunsOfAJobSinceTheStart()
+        public void JobTrends_RankTheJobsOfTheWeek_AndGiveTheRunsOfAJobSinceTheStart()
         {
-            int jobId = -Math.Abs(Guid.NewGuid().GetHashCode() % 1000000) - 1;
+            int jobId = -Math.Abs(Guid.NewGuid().GetHashCode() % 1000000) - 2;
+            string tag = "trend " + jobId;
             DateTime start = new DateTime(2014, 3, 1);
-            var records = new[] { start.AddDays(-1), start, start.AddDays(5) }.Select(run => new JobHistoyRecord { JobId = jobId, JobName = "trend " + jobId, Run = run }).ToList();
+            // A: 3 runs in the week before the start (2 failed, longest 300 s, last one 28.57% over
+            // the average); B: 2 runs, none failed, longest 600 s, last one 71.43% over. A's runs
+            // from the start on are outside the week.
+            var records = new List<JobHistoyRecord>
+            {
+                Run(jobId, "A " + tag, start.AddDays(-6), 100, RunOutcome.Failed), Run(jobId, "A " + tag, start.AddDays(-6).AddHours(1), 300),
+                Run(jobId, "A " + tag, start.AddDays(-1), 300, RunOutcome.Failed), Run(jobId, "A " + tag, start, 5000, RunOutcome.Failed),
+                Run(jobId, "A " + tag, start.AddDays(5), 5000, RunOutcome.Failed), Run(jobId - 1, "B " + tag, start.AddDays(-3), 100), Run(jobId - 1, "B " + tag, start.AddDays(-2), 600)
+            };
             records.ForEach(StubDataSource.Instance.JobHistoryRecord.Add);
             try
             {
+                var byTag = new List<FilterProperty> { Like("Name", tag) };
+                Assert.Equal(new[] { 2 }, _resources.GetJobTrendFailure(Duration.Week, start, byTag).Page.Select(t => t.Count));
+                PaginationWrapper<JobTrend> frequent = _resources.GetJobTrendFrequentlyRun(Duration.Week, start, byTag);
+                Assert.Equal(new[] { "A " + tag, "B " + tag }, frequent.Page.Select(t => t.JobName));
+                Assert.Equal(new[] { 3, 2 }, frequent.Page.Select(t => t.Count));
+                Assert.Equal(new[] { 2.0, 1.0 }, frequent.Page[0].JobTrendDataPointList.Select(p => p.Count));
+                Assert.Equal(new[] { 600, 300 }, _resources.GetJobTrendLongestRunning(Duration.Week, start, byTag).Page.Select(t => t.Count));
+                Assert.Equal(new[] { 71.43, 28.57 }, _resources.GetJobTrendDurationIncreaseInPercent(Duration.Week, start, byTag).Page.Select(t => Math.Round(t.HighestPercent, 2)));
                 Assert.Equal(new[] { start, start.AddDays(5) }, _resources.GetJobTrendDuration(Duration.Week, start, jobId, 1, JobTrendType.LongestRunning).Select(r => r.Run));
                 Assert.Subset(new HashSet<string>(_resources.GetJobTrendFilters().Select(f => f.Property)), new HashSet<string> { "Instance", "Name", "Category", "RunDuration" });
             }
@@ -184,11 +210,46 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         }
 
         [Fact]
-        public void JobOverlap_RefusesATimeFrameThatEndsBeforeItStarts()
+        public void JobOverlap_PairsTheRunsOfAJobWithTheOtherJobsRunningMeanwhile()
         {
-            DateTime start = DateTime.Now;
+            string tag = Guid.NewGuid().ToString("N");
+            string target = "target " + tag, backup = "backup " + tag, reindex = "reindex " + tag;
+            DateTime start = new DateTime(2031, 5, 1), day = start.AddHours(1);
+            // The target runs at 01:00 and 06:00 (and two days before, outside the time frame):
+            // backup shares 300 s of the first run, reindex 60 s of the second; reindex at 03:00
+            // shares nothing.
+            var records = new List<JobHistoyRecord>
+            {
+                Run(1, target, day, 600), Run(1, target, day.AddHours(5), 600), Run(1, target, day.AddDays(-2), 600), Run(2, backup, day.AddDays(-2), 600),
+                Run(2, backup, day.AddMinutes(5), 600), Run(3, reindex, day.AddHours(5).AddMinutes(-1), 120), Run(3, reindex, day.AddHours(2), 60)
+            };
+            records.ForEach(StubDataSource.Instance.JobHistoryRecord.Add);
+            try
+            {
+                PaginationWrapper<JobOverlap> all = _resources.GetFilteredOverlapJobs(start, start.AddDays(1), null, null, target, "runDuration", null);
+                Assert.Equal(new[] { 60, 300 }, all.Page.Select(o => o.conflictTime));
+                Assert.Equal(new[] { reindex, backup }, all.Page[1].overlapJob.Select(v => v.JobName));
+                Assert.Equal(new[] { day.AddHours(5), day }, all.Page[1].targetJob.Select(v => v.Run));
+                PaginationWrapper<JobOverlap> second = _resources.GetFilteredOverlapJobs(start, start.AddDays(1), "1", "1", target, "-runDuration", new List<FilterProperty>());
+                Assert.Equal(2, second.TotalCount);
+                Assert.Equal(60, second.Page.Single().conflictTime);
+
+                FilterProperty byJob = _resources.GetOverlapJobFilters(target, start, start.AddDays(1)).Single(f => f.Property == "JobName");
+                Assert.Equal(new[] { backup, reindex }, byJob.Values.Select(v => v.Key).OrderBy(k => k));
+                byJob.Values = byJob.Values.Where(v => v.Key == backup).ToList();
+                Assert.Equal(300, _resources.GetFilteredOverlapJobs(start, start.AddDays(1), null, null, target, null, new List<FilterProperty> { byJob }).Page.Single().conflictTime);
+            }
+            finally
+            {
+                records.ForEach(r => StubDataSource.Instance.JobHistoryRecord.Remove(r));
+            }
             Assert.Throws<ArgumentException>(() => _resources.GetFilteredOverlapJobs(start, start.AddHours(-1), null, null, "backup", null, null));
             Assert.Throws<ArgumentException>(() => _resources.GetFilteredOverlapJobs(start, start, "0", "10", "backup", null, new List<FilterProperty>()));
+        }
+
+        private static JobHistoyRecord Run(int jobId, string name, DateTime run, int seconds, RunOutcome status = RunOutcome.Succeeded)
+        {
+            return new JobHistoyRecord { JobId = jobId, JobName = name, InstanceName = "HOST", Run = run, RunDuration = seconds, RunStatus = status };
         }
 
         private static FilterProperty Like(string property, string value)

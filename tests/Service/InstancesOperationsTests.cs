@@ -100,6 +100,17 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Equal("Room 2", edited.Location);
             Assert.Equal("dba", _resources.GetInstanceById(managed.Single(i => i.Name == a).Id.ToString()).Owner);
 
+            // C is updated from settings sent for it alone, with a two-hour maintenance window on Sunday nights.
+            string idC = managed.Single(i => i.Name == c).Id.ToString();
+            var sundays = new Schedule { FreqType = 8, FreqInterval = 1, FreqRecurrenceFactor = 1, ActiveStartDate = 20400101, ActiveStartTime = 230000, ActiveEndDate = 99991231, ActiveEndTime = 235959 };
+            _resources.UpdateInstance(new Instance { Name = c, Owner = "dev", Location = "Lab", ScheduledSeconds = 600, Credentials = new Credentials { Login = "sjm", AuthType = SqlServerSecurityModel.User }, MaintenanceMode = new MaintenanceMode { hasMaintenance = HasMaintenance.Yes, MaintDuration = 2, RemoteSchedule = sundays } }, idC);
+            Instance updated = _resources.GetInstanceById(idC);
+            Assert.Equal(new[] { "dev", "Lab", "sjm" }, new[] { updated.Owner, updated.Location, updated.Credentials.Login });
+            InstanceMaintMode windows = _resources.GetInstanceMaintModeTime(new InstanceMaintMode { instanceName = c, maintModeTime = { new MaintModeTime(new DateTime(2040, 3, 1), new DateTime(2040, 3, 15)) } });
+            Assert.Equal(new[] { new DateTime(2040, 3, 4, 23, 0, 0), new DateTime(2040, 3, 11, 23, 0, 0) }, windows.maintModeTime.Select(w => w.MaintStartTime.Value));
+            Assert.Equal(new DateTime(2040, 3, 5, 1, 0, 0), windows.maintModeTime[0].MaintEndTime);
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.UpdateInstance(new Instance(), int.MaxValue.ToString()));
+
             AssertStatus(HttpStatusCode.NotFound, () => _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { "HOST-" + tag + @"\NONE" } }));
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetInstanceById("B"));
 

@@ -109,7 +109,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         }
 
         [Fact]
-        public void Schedules_AreAttachedToAJobAndDetachedFromIt()
+        public void Schedules_AreAttachedDetachedAndTheirRunsMoved()
         {
             string instance = AddInstance(AgentStatus.Running);
             string id = AddJob(instance, "A-" + _tag).Id.ToString();
@@ -122,6 +122,39 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { attached[0] } });
             Assert.Equal(new[] { "Hourly" }, _resources.GetScheduleByJobId(id, instance).Select(s => s.Name));
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetScheduleByJobId(id, "main"));
+
+            // Runs are moved on the server's clock; the instance's clock is an hour behind it.
+            StubDataSource.Instance.Instances.Single(i => i.Id.ToString() == instance).TimeDifference = 60;
+            string other = AddJob(instance, "B-" + _tag).Id.ToString();
+            var once = new Schedule { Name = "Once", Enabled = true, FreqType = 1, ActiveStartDate = 20400310, ActiveStartTime = 90000, ActiveEndDate = 99991231, ActiveEndTime = 235959, Status = EditStatus.New };
+            var hours = new Schedule { Name = "Hours", Enabled = true, FreqType = 4, FreqInterval = 1, FreqSubdayType = 8, FreqSubdayInterval = 1, ActiveStartDate = 20400301, ActiveStartTime = 80000, ActiveEndDate = 20400331, ActiveEndTime = 180000, Status = EditStatus.New };
+            _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { once, hours } });
+            once = _resources.GetScheduleByJobId(id, instance).Single(s => s.Name == "Once");
+            once.Status = EditStatus.Picked;
+            _resources.UpdateJob(instance, new RemoteJob { Name = "B-" + _tag, RemoteSchedule = new List<Schedule> { once } });
+            DateTime day = new DateTime(2040, 3, 10);
+
+            // The one-time schedule is shared with B: A gets one of its own at the new time, B keeps the old.
+            _resources.UpdateJobSchedule(instance, once.RemoteId.ToString(), new JobScheduleItem { JobName = "A-" + _tag, OldStarTime = day.AddHours(10), StartTime = day.AddHours(15) });
+            Schedule moved = _resources.GetScheduleByJobId(id, instance).Single(s => s.Name == "Once");
+            Assert.NotEqual(once.RemoteId, moved.RemoteId);
+            Assert.Equal(new[] { 20400310, 140000 }, new[] { moved.ActiveStartDate, moved.ActiveStartTime });
+            Assert.Equal(day.AddHours(15), moved.ActiveStartDateTime);
+            Assert.Equal(90000, _resources.GetScheduleByJobId(other, instance).Single().ActiveStartTime);
+
+            // A's 11 o'clock hourly run moves to 11:30: the hours are cut around that day, resuming ten
+            // minutes before the next run, and the moved run is a one-time schedule of its own.
+            _resources.UpdateJobSchedule(instance, _resources.GetScheduleByJobId(id, instance).Single(s => s.Name == "Hours").RemoteId.ToString(), new JobScheduleItem { JobName = "A-" + _tag, OldStarTime = day.AddHours(11), StartTime = day.AddHours(11.5) });
+            IList<Schedule> split = _resources.GetScheduleByJobId(id, instance);
+            Assert.Equal(new[] { "20400301 80000-20400309 180000", "20400310 80000-20400310 95945", "20400310 105000-20400310 180000", "20400311 80000-20400331 180000" },
+                split.Where(s => s.Name == "Hours").Select(s => s.ActiveStartDate + " " + s.ActiveStartTime + "-" + s.ActiveEndDate + " " + s.ActiveEndTime));
+            Schedule single = split.Single(s => s.Name == "NewRunOnceSchedule");
+            Assert.Equal(new object[] { 20400310, 103000, day.AddHours(11.5) }, new object[] { single.ActiveStartDate, single.ActiveStartTime, single.ActiveStartDateTime });
+
+            // A's own schedules are not B's: moving B's run for A changes nothing.
+            _resources.UpdateJobSchedule(instance, once.RemoteId.ToString(), new JobScheduleItem { JobName = "A-" + _tag, OldStarTime = day.AddHours(10), StartTime = day.AddHours(12) });
+            Assert.Equal(90000, _resources.GetScheduleByJobId(other, instance).Single().ActiveStartTime);
+            Assert.Equal(split.Count, _resources.GetScheduleByJobId(id, instance).Count);
         }
 
         [Fact]

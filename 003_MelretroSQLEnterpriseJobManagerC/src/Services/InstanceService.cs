@@ -1534,7 +1534,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     // 14:05:09 on 2 March becomes 140509 and yyyy0302.
                     remoteSchedule.ActiveStartTime = Int32.Parse(scheduleToUpdate.StartTime.Value.TimeOfDay.ToString("hhmmss"));
                     remoteSchedule.ActiveStartDate = Int32.Parse(scheduleToUpdate.StartTime.Value.Date.ToString("yyyyMMdd"));
-                    jobDao.EditSchedule(jobName, instanceConnection, CloneSchedule(remoteSchedule, status));
+                    remoteSchedule.RemoteId = jobDao.EditSchedule(jobName, instanceConnection, CloneSchedule(remoteSchedule, status));
                     AddUpdateSchedule(remoteSchedule, instanceConnection.Id, status, jobId, offSet);
                     break;
                 case 4:  // daily

@@ -155,9 +155,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         // new pair starts a new JobTrend. Rows for one pair need not be adjacent.
                         if (listJobTrend.Where(x => x.JobId == jpJobId && x.InstanceId == jpInstanceId).Count() > 0)
                         {
-                            // The existing trend is looked up by JobId alone. If one job runs on
-                            // several instances, the point may go to the first instance seen.
-                            JobTrend jt = listJobTrend.Where(x => x.JobId == jpJobId).First();
+                            JobTrend jt = listJobTrend.Where(x => x.JobId == jpJobId && x.InstanceId == jpInstanceId).First();
 
                             jt.JobTrendDataPointList.Add(new JobTrendDataPoint()
                             {

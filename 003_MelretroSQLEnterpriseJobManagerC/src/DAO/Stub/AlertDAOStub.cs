@@ -218,22 +218,40 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public PaginationWrapper<Alert> GetActivesJobOfRulePaged(int ruleId, string jobName, int? offset, int? limit)
         {
-            throw new System.NotImplementedException();
+            return Paged(GetAllJobActivesOfRule(ruleId, jobName), offset, limit);
         }
 
+        /// <summary>
+        /// The active alerts of the rule whose job (target) name contains jobName; an empty name
+        /// keeps them all, an unknown rule gives null.
+        /// </summary>
         public IList<Alert> GetAllJobActivesOfRule(int ruleId, string jobName)
         {
-            throw new System.NotImplementedException();
+            IList<Alert> alerts = GetAllActivesOfRule(ruleId);
+            return alerts == null || string.IsNullOrEmpty(jobName) ? alerts : alerts.Where(a => a.TargetName != null && a.TargetName.Contains(jobName)).ToList();
         }
 
         public PaginationWrapper<Alert> GetActivesInstanceOfRulePaged(int ruleId, string jobName, int? offset, int? limit)
         {
-            throw new System.NotImplementedException();
+            return Paged(GetAllInstanceActivesOfRule(ruleId, jobName), offset, limit);
         }
 
+        /// <summary>
+        /// As GetAllJobActivesOfRule on the alert's instance: the parent of a job alert, the target of
+        /// an instance alert.
+        /// </summary>
         public IList<Alert> GetAllInstanceActivesOfRule(int ruleId, string jobName)
         {
-            throw new System.NotImplementedException();
+            IList<Alert> alerts = GetAllActivesOfRule(ruleId);
+            return alerts == null || string.IsNullOrEmpty(jobName) ? alerts : alerts.Where(a => (a.TargetParentName ?? a.TargetName ?? "").Contains(jobName)).ToList();
+        }
+
+        /// <summary>
+        /// Same paging as GetActivesOfRulePaged: the count is taken before the offset and limit.
+        /// </summary>
+        private static PaginationWrapper<Alert> Paged(IList<Alert> alerts, int? offset, int? limit)
+        {
+            return alerts == null ? null : new PaginationWrapper<Alert>(alerts.Skip(offset ?? 0).Take(limit ?? alerts.Count).ToList(), alerts.Count);
         }
     }
 }

@@ -299,6 +299,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {
             var instance = StubDataSource.Instance.Instances.First(i => i.Id == schedule.InstanceId);
 
+            // The instance's list also holds what its msdb holds (JobDAOStub.EditSchedule writes
+            // there), so a schedule already written there under this remote id is the one stored.
+            var written = instance.Schedules.FirstOrDefault(s => s.RemoteId == schedule.RemoteId);
+            if (written != null)
+            {
+                StubUtils.Instance.CopySchedule(written, schedule);
+                return written;
+            }
+
             // This uses the same Count + 1 numbering as AddInstance, counted per instance, and it
             // carries the same risk of duplicates after deletes. A missing InstanceId throws
             // InvalidOperationException directly rather than a DAOException.
@@ -478,9 +487,33 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return true;
         }
 
+        /// <summary>
+        /// The stored instance and its connection take the settings the repository row holds;
+        /// false when no instance has the id.
+        /// </summary>
         public bool UpdateInstance(Domain.Instance instance)
         {
-            return true;
+            var updated = false;
+            foreach (var stored in StubDataSource.Instance.Instances.Concat(StubDataSource.Instance.InstanceConnections).Where(i => i.Id == instance.Id))
+            {
+                StubUtils.Instance.CopyInstance(stored, instance, false);
+                stored.Credentials = instance.Credentials;
+                stored.WmiCredentials = instance.WmiCredentials ?? new WMICredentials { Login = "", Password = "" };
+                stored.UseOleForWmi = instance.UseOleForWmi;
+                stored.TimeZoneKey = instance.TimeZoneKey;
+                stored.GroomingSeconds = instance.GroomingSeconds;
+                stored.MonitoredTask = instance.MonitoredTask;
+                stored.PersistTaskData = instance.PersistTaskData;
+                stored.MaintenanceMode = instance.MaintenanceMode;
+                var connection = stored as InstanceConnection;
+                if (connection != null)
+                {
+                    connection.UserCredentials = stored.Credentials;
+                    connection.WMIUserCredentials = stored.WmiCredentials;
+                }
+                updated = true;
+            }
+            return updated;
         }
 
         /// <summary>
@@ -554,9 +587,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return new List<string> { "master", "model", "msdb", "tempdb" };
         }
 
+        /// <summary>
+        /// The login of an in-memory instance can open every database of it.
+        /// </summary>
         public IList<string> GetIntersectedDbList(InstanceConnection instanceConnection)
         {
-            throw new NotImplementedException();
+            return GetDbList(instanceConnection);
         }
 
         public Response ParseSqlScript(InstanceConnection instanceConnection, String sqlScript)
@@ -625,29 +661,71 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return schedule;
         }
 
+        /// <summary>
+        /// The target servers enlisted with the instance, each with EditStatus.Unknown; none when
+        /// the instance is no master server.
+        /// </summary>
         public IList<ServerTarget> GetTarget(InstanceConnection instanceConnection)
         {
-            throw new NotImplementedException();
+            IList<string> servers;
+            StubDataSource.Instance.TargetServers.TryGetValue(instanceConnection.Id, out servers);
+            return (servers ?? new List<string>()).Select(server => new ServerTarget { Server = server, status = EditStatus.Unknown }).ToList();
         }
 
+        /// <summary>
+        /// A copy of the instance's schedule with that remote id, as msdb gives it: Id is the remote
+        /// id and JobCount the number of the instance's jobs it is attached to.
+        /// </summary>
         public Schedule GetRemoteScheduleByRemoteId(InstanceConnection instanceConnection, string remoteScheduleId)
         {
-            throw new NotImplementedException();
+            Schedule stored;
+            int remoteId;
+
+            try
+            {
+                remoteId = int.Parse(remoteScheduleId);
+                stored = StubDataSource.Instance.Instances.First(i => i.Id == instanceConnection.Id).Schedules.First(s => s.RemoteId == remoteId);
+            }
+            catch (Exception nonexistentSchedule)
+            {
+                throw new DAOException(Domain.Messages.NonexistentSchedule, nonexistentSchedule);
+            }
+
+            return new Schedule(stored)
+            {
+                Id = remoteId,
+                JobCount = StubDataSource.Instance.Jobs.Count(j => j.InstanceId == instanceConnection.Id && j.Schedules != null && j.Schedules.Any(s => s.ScheduleId == remoteId))
+            };
         }
 
+        /// <summary>
+        /// The remote id of the stored schedule with that id, looked for on every instance as in
+        /// the repository's schedule table. An unknown id throws InvalidOperationException, which
+        /// is not wrapped, as in the real DAO.
+        /// </summary>
         public String GetOriginalScheduleId(String remoteScheduleId)
         {
-            throw new NotImplementedException();
+            int id = int.Parse(remoteScheduleId);
+            return StubDataSource.Instance.Instances.Where(i => i.Schedules != null).SelectMany(i => i.Schedules).First(s => s.Id == id).RemoteId.ToString();
         }
 
+        /// <summary>
+        /// True when the instance's job of that name has the schedule with that remote id.
+        /// </summary>
         public bool IsScheduleAttchedToJob(InstanceConnection instanceConnection, string jobName, string remoteScheduleId)
         {
-            throw new NotImplementedException();
+            int remoteId = int.Parse(remoteScheduleId);
+            return StubDataSource.Instance.Jobs.Any(j => j.InstanceId == instanceConnection.Id && j.Name == jobName && j.Schedules != null && j.Schedules.Any(s => s.ScheduleId == remoteId));
         }
 
+        /// <summary>
+        /// The first run of the schedule after the given moment: the moment is moved by the offset
+        /// and the run found is moved back, as the real DAO does around its look-up of the
+        /// projected schedule events (here the runs worked out for the month that follows).
+        /// </summary>
         public NextRun GetNextRunTimeAndDateForRemoteSchedule(Schedule schedule, DateTime newDateTime, int offSet)
         {
-            throw new NotImplementedException();
+            return ToNextRun(GetNextRun(schedule, newDateTime.AddMinutes(offSet)).AddMinutes(-offSet));
         }
 
         public int RemoveInstance(int id)
@@ -686,19 +764,51 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
         }
 
+        /// <summary>
+        /// The minutes the instance's clock is behind UTC, as its data holds them (TimeDifference,
+        /// the same DATEDIFF); an in-memory instance holds 0 unless it is given one.
+        /// </summary>
         public int GetOffSetOnMinutes(InstanceConnection connection)
         {
-            throw new NotImplementedException();
+            return StubDataSource.Instance.Instances.Where(i => i.Id == connection.Id).Select(i => i.TimeDifference).FirstOrDefault();
         }
 
+        /// <summary>
+        /// The first run of the schedule after the given moment, within the month that follows it
+        /// (the window the real query gives f_GenerateScheduledDateTime); ten minutes are taken off
+        /// it, as the real DAO does.
+        /// </summary>
         public NextRun GetNextRunTimeAndDateForRemoteSchedule(Schedule schedule, DateTime newDateTime)
         {
-            throw new NotImplementedException();
+            return ToNextRun(GetNextRun(schedule, newDateTime) - new TimeSpan(0, 10, 0));
         }
 
+        /// <summary>
+        /// Each request sets one flag of the application's link to the instance; a link that does
+        /// not exist yet is made, registered now. The links the requests touched are returned.
+        /// </summary>
         public ApplicationInstances SetApplicationInstances(int aid, SetApplicationInstanceRequests applicationInstanceRequests)
         {
-            throw new NotImplementedException();
+            var instanceCollection = new ApplicationInstances();
+
+            if (applicationInstanceRequests == null)
+                return instanceCollection;
+
+            foreach (var request in applicationInstanceRequests)
+            {
+                var link = StubDataSource.Instance.ApplicationInstances.FirstOrDefault(a => a.ApplicationId == aid && a.InstanceId == request.InstanceId);
+                if (link == null)
+                {
+                    link = new ApplicationInstance { ApplicationId = aid, InstanceId = request.InstanceId, UtcRegistered = DateTime.UtcNow };
+                    StubDataSource.Instance.ApplicationInstances.Add(link);
+                }
+                if (request is SetApplicationInstanceManaged)
+                    link.IsManaged = ((SetApplicationInstanceManaged)request).IsManaged;
+                if (request is SetApplicationInstanceIgnored)
+                    link.IsIgnored = ((SetApplicationInstanceIgnored)request).IsIgnored;
+                instanceCollection.Add(link);
+            }
+            return instanceCollection;
         }
 
         public void UpdateDateTimeForMM(int InstanceDataOffSet, Domain.Instance newInstance)
@@ -706,19 +816,159 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         }
 
+        /// <summary>
+        /// True when some job chain belongs to the instance.
+        /// </summary>
         public bool CheckJobChainBeforeDeleting(int instanceID)
         {
-            throw new NotImplementedException();
+            return StubDataSource.Instance.Jobchain.Any(chain => chain.InstanceId == instanceID);
         }
 
+        /// <summary>
+        /// Every in-memory instance answers WMI, has OLE automation enabled and a sysadmin login;
+        /// what is left to check is the rule on WMI credentials given for OLE collection.
+        /// </summary>
         public void VerifyWmiConnection(InstanceConnection instance)
         {
-            throw new NotImplementedException();
+            if (instance == null || string.IsNullOrEmpty(instance.Name))
+                return;
+
+            if (instance.UseOleForWmi == true && instance.WmiCredentials != null && instance.WmiCredentials.WmiAuthToken != null
+                && (!string.IsNullOrEmpty(instance.WmiCredentials.Login) || !string.IsNullOrEmpty(instance.WmiCredentials.Password)))
+            {
+                throw new ApplicationException(string.Format("WMI credentials will not be used for OLE automated WMI collection for {0}.", instance.Name));
+            }
         }
 
+        /// <summary>
+        /// The maintenance windows of the named instance that start within the first window asked
+        /// for: the runs of its maintenance schedule, each lasting MaintDuration hours. An instance
+        /// with no maintenance schedule has none.
+        /// </summary>
         public InstanceMaintMode GetInstanceMaintModeTime(InstanceMaintMode maintmodeduration)
         {
-            throw new NotImplementedException();
+            InstanceMaintMode instancemaintmode = new InstanceMaintMode();
+
+            try
+            {
+                DateTime start = maintmodeduration.maintModeTime[0].MaintStartTime.Value;
+                DateTime end = maintmodeduration.maintModeTime[0].MaintEndTime.Value;
+                var instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Name == maintmodeduration.instanceName);
+
+                if (instance != null && instance.MaintenanceMode != null && instance.MaintenanceMode.hasMaintenance == HasMaintenance.Yes && instance.MaintenanceMode.RemoteSchedule != null)
+                {
+                    foreach (DateTime run in GetRuns(instance.MaintenanceMode.RemoteSchedule, start, end))
+                    {
+                        instancemaintmode.maintModeTime.Add(new MaintModeTime(run, run.AddHours(instance.MaintenanceMode.MaintDuration)));
+                        instancemaintmode.instanceID = instance.Id;
+                        instancemaintmode.instanceName = instance.Name;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new DAOException(ex.Message, ex);
+            }
+
+            return instancemaintmode;
+        }
+
+        /// <summary>
+        /// The first run of the schedule after the given moment and within the month that follows;
+        /// none there is a DAOException, as a query that reads no row gives.
+        /// </summary>
+        private static DateTime GetNextRun(Schedule schedule, DateTime after)
+        {
+            foreach (DateTime run in GetRuns(schedule, after.AddTicks(1), after.AddMonths(1).Date.AddDays(1).AddSeconds(-1)))
+            {
+                return run;
+            }
+            throw new DAOException(Domain.Messages.NonexistentSchedule);
+        }
+
+        /// <summary>
+        /// The runs of a SQL Agent schedule from one moment to another (both included), in order,
+        /// worked out from its own fields as msdb does: the days that FreqType picks from
+        /// ActiveStartDate to ActiveEndDate (1 once, 4 every FreqInterval days, 8 on the FreqInterval
+        /// weekdays, 16 on day FreqInterval, 32 on the FreqRelativeInterval weekday FreqInterval of
+        /// the month; weeks and months every FreqRecurrenceFactor), and on each day ActiveStartTime,
+        /// repeated every FreqSubdayInterval seconds (2), minutes (4) or hours (8) up to
+        /// ActiveEndTime. A date of 0 sets no bound.
+        /// </summary>
+        private static IEnumerable<DateTime> GetRuns(Schedule schedule, DateTime from, DateTime until)
+        {
+            DateTime first = schedule.ActiveStartDate > 0 ? ToDate(schedule.ActiveStartDate) : from.Date;
+            DateTime last = schedule.ActiveEndDate > 0 ? ToDate(schedule.ActiveEndDate) : until.Date;
+            TimeSpan step = TimeSpan.Zero;
+            int every = Math.Max(schedule.FreqRecurrenceFactor, 1);
+
+            // A one-time schedule runs once, whatever its subday fields say.
+            switch (schedule.FreqType == 1 ? 0 : schedule.FreqSubdayType)
+            {
+                case 2: step = TimeSpan.FromSeconds(schedule.FreqSubdayInterval); break;
+                case 4: step = TimeSpan.FromMinutes(schedule.FreqSubdayInterval); break;
+                case 8: step = TimeSpan.FromHours(schedule.FreqSubdayInterval); break;
+            }
+
+            for (DateTime day = from.Date > first ? from.Date : first; day <= until && day <= last; day = day.AddDays(1))
+            {
+                int months = (day.Year - first.Year) * 12 + day.Month - first.Month;
+                bool runs;
+                switch (schedule.FreqType)
+                {
+                    case 1: runs = day == first; break;
+                    case 4: runs = (day - first).Days % Math.Max(schedule.FreqInterval, 1) == 0; break;
+                    case 8: runs = (schedule.FreqInterval & (1 << (int)day.DayOfWeek)) != 0 && (day.AddDays(-(int)day.DayOfWeek) - first.AddDays(-(int)first.DayOfWeek)).Days / 7 % every == 0; break;
+                    case 16: runs = day.Day == schedule.FreqInterval && months % every == 0; break;
+                    case 32: runs = months % every == 0 && day == GetRelativeDay(day, schedule.FreqInterval, schedule.FreqRelativeInterval); break;
+                    // Agent start (64) and idle (128) schedules have no time of their own.
+                    default: runs = false; break;
+                }
+
+                for (TimeSpan time = ToTime(schedule.ActiveStartTime); runs; time += step)
+                {
+                    if (day + time >= from && day + time <= until)
+                        yield return day + time;
+                    runs = step > TimeSpan.Zero && time + step <= ToTime(schedule.ActiveEndTime);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The day of the month that a monthly-relative schedule picks: the first to fourth (1, 2,
+        /// 4, 8) or last (16) Sunday to Saturday (1 to 7), day (8), weekday (9) or weekend day (10).
+        /// </summary>
+        private static DateTime GetRelativeDay(DateTime day, int kind, int relative)
+        {
+            var days = Enumerable.Range(1, DateTime.DaysInMonth(day.Year, day.Month)).Select(d => new DateTime(day.Year, day.Month, d))
+                .Where(d => kind == 8 || (kind == 9 ? d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday
+                                       : kind == 10 ? d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday
+                                       : (int)d.DayOfWeek == kind - 1)).ToList();
+            return relative == 16 ? days.LastOrDefault() : days.ElementAtOrDefault(Array.IndexOf(new[] { 1, 2, 4, 8 }, relative));
+        }
+
+        /// <summary>
+        /// A yyyyMMdd number as a date, e.g. 20240315 as 15 March 2024.
+        /// </summary>
+        private static DateTime ToDate(int date)
+        {
+            return new DateTime(date / 10000, date / 100 % 100, date % 100);
+        }
+
+        /// <summary>
+        /// An hhmmss number as a time of day, e.g. 93000 as 09:30:00.
+        /// </summary>
+        private static TimeSpan ToTime(int time)
+        {
+            return new TimeSpan(time / 10000, time / 100 % 100, time % 100);
+        }
+
+        /// <summary>
+        /// A moment as the hhmmss time and yyyyMMdd date numbers of a NextRun.
+        /// </summary>
+        private static NextRun ToNextRun(DateTime run)
+        {
+            return new NextRun { Time = run.Hour * 10000 + run.Minute * 100 + run.Second, Date = run.Year * 10000 + run.Month * 100 + run.Day };
         }
 
         public void AddInstanceProductIdsToMelretroCore(MelretroCoreInstances instancesAdded, int product_id)

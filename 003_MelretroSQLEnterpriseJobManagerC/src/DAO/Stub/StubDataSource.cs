@@ -59,6 +59,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IList<Application> applications = new List<Application>();
         private IList<UserSubscription> userSubscriptions = new List<UserSubscription>();
         private IDictionary<Tuple<string, string>, IList<FilterProperty>> filteredViews = new Dictionary<Tuple<string, string>, IList<FilterProperty>>();
+        private IDictionary<int, IList<string>> targetServers = new Dictionary<int, IList<string>>();
+        private IList<ApplicationInstance> applicationInstances = new List<ApplicationInstance>();
 
         #endregion
 
@@ -123,6 +125,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// The saved filters, keyed by their view (supportedFor) and their name.
         /// </summary>
         public IDictionary<Tuple<string, string>, IList<FilterProperty>> FilteredViews { get { return filteredViews; } }
+        /// <summary>
+        /// The target servers enlisted with each instance as their master server (msdb
+        /// sp_help_targetserver), keyed by instance id; none at first.
+        /// </summary>
+        public IDictionary<int, IList<string>> TargetServers { get { return targetServers; } }
+        /// <summary>
+        /// The links of the applications to instances, with their managed and ignored flags
+        /// (p_SetApplicationInstances); none at first.
+        /// </summary>
+        public IList<ApplicationInstance> ApplicationInstances { get { return applicationInstances; } }
 
         private StubDataSource()
         {

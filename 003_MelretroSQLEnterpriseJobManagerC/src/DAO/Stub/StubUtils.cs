@@ -195,6 +195,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             to.FreqSubdayInterval = from.FreqSubdayInterval;
             to.FreqSubdayType = from.FreqSubdayType;
             to.FreqType = from.FreqType;
+            to.ActiveStartDate = from.ActiveStartDate;
+            to.ActiveStartTime = from.ActiveStartTime;
+            to.ActiveEndDate = from.ActiveEndDate;
+            to.ActiveEndTime = from.ActiveEndTime;
         }
         public void CopyCategory(Category to, Category from)
         {
