@@ -41,6 +41,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             IList<AlertRule> summary = _resources.GetAlertRulesSummary(null, "name").Where(r => r.Name.EndsWith(tag)).ToList();
             Assert.Equal(new[] { agents.Id, failures.Id }, summary.Select(r => r.Id));
             Assert.All(summary, r => Assert.Equal(0, r.ActiveAlertsCount));
+            Assert.True(_resources.ExecuteSingleAction(agents.Id.ToString(), new ActionInItem(ItemAction.Refresh)).Success);
 
             _resources.UpdateAlertRule(agents.Id.ToString(), new AlertRule { Name = "B agents off " + tag, AlertType = AlertType.Instance, Enabled = false });
             AlertRule updated = _resources.GetAlertRule(agents.Id.ToString());
@@ -67,6 +68,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                     ServiceFacade.Instance.AlertRuleService.SaveAlert(AlertType.Job, new Alert { AlertRuleId = rule.Id, TargetId = target, TargetParentId = 1, TargetName = "job " + target, TargetParentName = target == 11 ? "HOST-A" : "HOST-B" });
                 ServiceFacade.Instance.AlertRuleService.ClearAlert(AlertType.Job, rule.Id, 13, 1);
 
+                // Summed up without the cleared alert, for an instance or a job with an active alert.
+                Assert.Equal(2, _resources.GetAlertRulesSummary(null, "name").Single(r => r.Id == rule.Id).ActiveAlertsCount);
+                Assert.Equal(1, _resources.GetAlertRulesSummaryforInstance("HOST-B", null, null).Single(r => r.Id == rule.Id).ActiveAlertsCount);
+                Assert.DoesNotContain(_resources.GetAlertRulesSummaryforJob("job 13", null, null), r => r.Id == rule.Id);
+
                 PaginationWrapper<Alert> all = _resources.GetActiveAlertsOfARule(rule.Id.ToString(), null, null);
                 Assert.Equal(new[] { 11, 12 }, all.Page.Select(a => a.TargetId.Value));
                 PaginationWrapper<Alert> second = _resources.GetActiveAlertsOfARule(rule.Id.ToString(), "1", "1");
@@ -84,6 +90,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Alert first = all.Page[0];
                 Assert.True(_resources.DismissAlert(rule.Id.ToString(), first.Id.ToString()).Success);
                 Assert.Equal(new[] { true, false }, _resources.GetAlertRule(rule.Id.ToString()).Alerts.Take(2).Select(a => a.Dismissed));
+                Assert.True(_resources.ExecuteSingleAction(rule.Id.ToString(), new ActionInItem(ItemAction.Dismiss)).Success);
+                Assert.All(_resources.GetAlertRule(rule.Id.ToString()).Alerts, a => Assert.True(a.Dismissed));
 
                 Assert.Throws<ServiceException>(() => _resources.DismissAlert(rule.Id.ToString(), "999"));
                 AssertStatus(HttpStatusCode.BadRequest, () => _resources.DismissAlert(rule.Id.ToString(), "first"));
@@ -118,11 +126,23 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                     new JobChainRelation { PredecessorJobId = root.Id, SuccessorJobId = next.Id, RootJobId = root.Id, InstanceId = next.InstanceId, Level = 1 }
                 });
                 Assert.Equal(new[] { root.Id, next.Id }, _resources.GetJobChainDetailById(a.Id.ToString()).JobRelationship.Select(r => r.SuccessorJobId));
-                Assert.Equal("late " + tag, _resources.GetCompleteJobChain(a.Id.ToString()).Alerts.Single().Name);
+                JobChainAlert late = _resources.GetCompleteJobChain(a.Id.ToString()).Alerts.Single();
+                Assert.Equal("late " + tag, late.Name);
 
-                _resources.UpdateJobChain(new JobChain { Id = b.Id, RootJobID = root.Id, InstanceId = root.InstanceId, NewName = "chain B renamed " + tag });
+                // The chain alert's alerts, paged without the cleared one, and dismissed.
+                foreach (bool cleared in new[] { false, false, true })
+                    late.Alerts.Add(new Alert { Cleared = cleared });
+                PaginationWrapper<Alert> chainAlerts = _resources.GetActiveAlertsOfAJobChain(late.Id.ToString(), "1", "1");
+                Assert.Equal(2, chainAlerts.TotalCount);
+                Assert.Single(chainAlerts.Page);
+                Assert.True(_resources.DismissJobChainAlert(late.Id.ToString()).Success);
+                Assert.All(late.Alerts, x => Assert.True(x.Dismissed));
+
+                _resources.UpdateJobChain(new JobChain { Id = b.Id, RootJobID = root.Id, InstanceId = root.InstanceId, NewName = "chain B renamed " + tag, Description = "about " + tag });
                 PaginationWrapper<JobChain> page = _resources.GetFilteredJobChain("0", "10", "-name", new List<FilterProperty> { Like("Name", tag) });
                 Assert.Equal(new[] { "chain B renamed " + tag, "chain A " + tag }, page.Page.Select(c => c.Name));
+                JobChain renamed = _resources.GetJobChainById(b.Id.ToString());
+                Assert.Equal(new object[] { JobChainStatus.Unknown, root.Instance, "about " + tag }, new object[] { renamed.Status, renamed.Instance, renamed.Description });
 
                 // Starting runs the root job on a thread of its own; stopping stops every running job.
                 _resources.BulkStartStop(new JobChainDetail_Action { JobChains = new List<JobChain> { a, b }, JobChainAction = ChainAction("execute", "true") });
@@ -134,16 +154,21 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Equal(JobStatus.Idle, root.Status);
 
                 _resources.BulkEnable(new List<JobChain> { a, b });
+                int disabled = _resources.GetJobChainSummary().DisabledJobChain;
                 _resources.EnableOrDisableJobChain(b.Id.ToString(), ChainAction("enable", "false"));
+                Assert.Equal(disabled + 1, _resources.GetJobChainSummary().DisabledJobChain);
                 Assert.True(_resources.GetJobChainById(a.Id.ToString()).Enabled);
                 Assert.False(_resources.GetJobChainById(b.Id.ToString()).Enabled);
                 Assert.Throws<ArgumentException>(() => _resources.EnableOrDisableJobChain(b.Id.ToString(), ChainAction("execute", "true")));
+                Assert.Throws<ArgumentException>(() => _resources.ExecuteJobChain(a.Id.ToString(), ChainAction("execute", "maybe")));
                 AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetJobChainById("A"));
 
                 IList<JobChainRelation> left = _resources.UpdateJobToJobChain(a.Id.ToString(), new UpdateJobChainRelation { deletedRelation = new List<JobChainRelation> { added[1] } });
                 Assert.Equal(new[] { root.Id }, left.Select(r => r.SuccessorJobId));
 
                 _resources.DeleteJobChain(root.InstanceId.ToString(), a.Id.ToString());
+                Assert.Empty(_resources.GetJobChainDetailById(a.Id.ToString()).JobRelationship);
+                AssertStatus(HttpStatusCode.NotFound, () => _resources.GetActiveAlertsOfAJobChain(late.Id.ToString(), null, null));
                 _resources.BulkDelete(new List<JobChain> { b });
                 Assert.Empty(_resources.GetFilteredJobChain(null, null, null, new List<FilterProperty> { Like("Name", tag) }).Page);
             }
@@ -190,16 +215,17 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         }
 
         [Fact]
-        public void JobPerformance_IsFilteredByJob()
+        public void JobPerformance_IsFilteredByJobAndLastRun()
         {
             string tag = Guid.NewGuid().ToString("N");
-            var records = new[] { "backup " + tag, "reindex " + tag }.Select(name => new JobPerformance { JobName = name, Instance = "HOST-" + tag }).ToList();
+            DateTime end = DateTime.Now;
+            // The third job last ran 200 days ago, outside the week.
+            var records = new[] { "backup " + tag, "reindex " + tag, "old " + tag }.Select((name, i) => new JobPerformance { JobName = name, Instance = "HOST-" + tag, LastRunDate = end.AddDays(i < 2 ? -1 : -200) }).ToList();
             records.ForEach(StubDataSource.Instance.JobPerformance.Add);
             try
             {
-                DateTime end = DateTime.Now;
                 Assert.Equal(2, _resources.GetJobPerformanceData(end.AddDays(-7), end, new List<FilterProperty> { Like("JobName", tag) }).TotalCount);
-                var backup = new FilterProperty("JobName", FilterOperator.Equals) { Values = new List<FilterTuple> { new FilterTuple("backup " + tag, "backup") } };
+                var backup = new FilterProperty("Name", FilterOperator.Equals) { Values = new List<FilterTuple> { new FilterTuple("backup " + tag, "backup") } };
                 Assert.Same(records[0], _resources.GetJobPerformanceData(end.AddDays(-7), end, new List<FilterProperty> { backup }).Page.Single());
                 Assert.Contains(_resources.GetJobPerformanceFilters(), f => f.Property == "RunDuration" && f.FilterOperator == FilterOperator.Range);
             }

@@ -303,10 +303,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         /// </summary>
         /// <param name="jobChainId">The job chain id</param>
         /// <param name="jobChainAction">The action to execute</param>
-        /// <exception cref="ArgumentException">If the id is negative.</exception>
+        /// <exception cref="ArgumentException">If the id is negative or "execute" is not true or false.</exception>
         /// <exception cref="ServiceException">If there is a problem in the service layer.</exception>
         public void StartOrStopJobChain(String jobChainId, JobChainAction jobChainAction)
         {
+            string execute;
+            bool executeAction;
+            if (!jobChainAction.Action.TryGetValue("execute", out execute) || !bool.TryParse(execute, out executeAction))
+            {
+                throw new ArgumentException(Messages.UnknownActionJobChain);
+            }
             IList<JobChainRelation> JobList;
             JobList = GetJobChainFullDetail(jobChainId);
             if (JobList.Count > 0)
@@ -323,9 +329,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                         break;
                     }
                 }
-                // Runs in the background, so the caller returns at once. Errors thrown on the
-                // thread, including the ServiceException from the DAO catch, never reach the
-                // caller.
+                // Runs in the background, so the caller returns at once; the action is read above,
+                // where a bad one still reaches the caller.
                 Thread chainThread = new Thread(() => StartChainAndHandleAlerts(jobChainAction, JobList, rootjobId, instanceid, false))
                 {
                     Name = "Thread for jobchain id - " + rootjobId

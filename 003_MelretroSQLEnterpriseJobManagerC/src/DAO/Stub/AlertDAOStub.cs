@@ -111,7 +111,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public AlertRule DismissbyRule(int alertRuleId)
         {
-            return null;
+            SetDismissStatus(new Alert { AlertRuleId = alertRuleId, Id = 0 }, true);
+            return new AlertRule() { Id = alertRuleId };
         }
 
         /// <summary>
@@ -149,9 +150,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return toClear;
         }
 
+        /// <summary>
+        /// The instances of the rule's active alerts: the parent of a job alert, the target of an
+        /// instance alert.
+        /// </summary>
         public IList<int> GetAffectedInstances(int ruleId)
         {
-            return null;
+            return (GetAllActivesOfRule(ruleId) ?? new List<Alert>()).Select(a => (a.TargetParentId ?? a.TargetId).Value).Distinct().ToList();
         }
 
         public IList<Alert> GetAllActivesOfJobChain(int alertId)
@@ -170,29 +175,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public PaginationWrapper<Alert> GetActivesOfAlertPaged(int alertId, int? offset, int? limit)
         {
-            // Resolves the id as an alert rule id, not an alert id, so paging follows the rule's
-            // active alerts.
-            IList<Alert> alerts = GetAllActivesOfRule(alertId);
-            
-            PaginationWrapper<Alert> alertWrapper = null;
-
-            if (alerts != null)
-            {
-                var count = alerts.Count;
-
-                if (offset.HasValue)
-                {
-                    alerts = alerts.Skip(offset.Value).ToList();
-                }
-                if (limit.HasValue)
-                {
-                    alerts = alerts.Take(limit.Value).ToList();
-                }
-
-                alertWrapper = new PaginationWrapper<Alert>(alerts, count);
-            }
-
-            return alertWrapper;
+            return Paged(GetAllActivesOfJobChain(alertId), offset, limit);
         }
 
         public JobChainAlert GetById(int alertId)
@@ -211,9 +194,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return joAlert;
         }
 
+        /// <summary>
+        /// Sets the status on every alert of the job-chain alert; none to set is a DAOException.
+        /// </summary>
         public Alert SetDismissStatusOfJobChain(Alert alert, bool dismiss)
         {
-            return null;
+            JobChainAlert chainAlert = GetById(alert.Id);
+            List<Alert> stored = chainAlert == null || chainAlert.Alerts == null ? new List<Alert>() : chainAlert.Alerts.ToList();
+            if (stored.Count == 0)
+                throw new DAOException("Alert wasn't found");
+            stored.ForEach(a => a.Dismissed = dismiss);
+            alert.Dismissed = dismiss;
+            return alert;
         }
 
         public PaginationWrapper<Alert> GetActivesJobOfRulePaged(int ruleId, string jobName, int? offset, int? limit)

@@ -37,7 +37,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 				// null from an earlier GetAll call.
 				if (r.Alerts != null)
 				{
-					r.ActiveAlertsCount = r.Alerts.Count;
+					r.ActiveAlertsCount = r.Alerts.Count(a => !a.Cleared);
 				}
 			}
 
@@ -45,16 +45,20 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 		}
 
 		/// <summary>
-		/// Both arguments are ignored; the result is the same shared list as GetAllWithSummary.
+		/// The rules with an active alert on the named instance or job (filterBy is the alert type),
+		/// each counting those alerts.
 		/// </summary>
 		public IList<AlertRule> GetAllWithSummaryFilterBy(string filterBy, string Name)
 		{
-			var rules = StubDataSource.Instance.AlertRules;
-			foreach (var r in rules)
+			var alertDao = new AlertDAOStub();
+			var rules = new List<AlertRule>();
+			foreach (var r in StubDataSource.Instance.AlertRules.Where(r => r.Alerts != null))
 			{
-				if (r.Alerts != null)
+				IList<Alert> active = filterBy == AlertType.Job.ToString() ? alertDao.GetAllJobActivesOfRule(r.Id, Name) : alertDao.GetAllInstanceActivesOfRule(r.Id, Name);
+				if (active.Count > 0)
 				{
-					r.ActiveAlertsCount = r.Alerts.Count;
+					r.ActiveAlertsCount = active.Count;
+					rules.Add(r);
 				}
 			}
 

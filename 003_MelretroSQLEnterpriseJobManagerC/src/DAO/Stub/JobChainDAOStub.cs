@@ -211,6 +211,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
 
             StubDataSource.Instance.Jobchain.Remove(chain);
+            StubDataSource.Instance.JobChainRelation.Where(r => r.JobChainId == jobChainId).ToList().ForEach(r => StubDataSource.Instance.JobChainRelation.Remove(r));
+            StubDataSource.Instance.Alert.Where(a => a.jobChainID == jobChainId).ToList().ForEach(a => StubDataSource.Instance.Alert.Remove(a));
         }
 
         public PaginationWrapper<JobChain> GetPagedJobChain (int offset, int limit, Sorter sorter, IList<FilterProperty> filterBy)
@@ -377,7 +379,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 JobChainSummary summary = new JobChainSummary
                 {
                     Failed = StubDataSource.Instance.Jobchain.Count(jobchain => jobchain.JobChainRunDetails != null && jobchain.JobChainRunDetails.LastRunOutcome == RunOutcomeChain.Failed),
-                    Total = StubDataSource.Instance.Jobchain.Count()
+                    Total = StubDataSource.Instance.Jobchain.Count(),
+                    DisabledJobChain = StubDataSource.Instance.Jobchain.Count(jobchain => !jobchain.Enabled)
                 };
                 return summary;
             }
@@ -600,7 +603,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 jobchain.Name = jobchain.NewName;
             }
-            UpdateJobChainInRepository(jobchain);
+            // Status and instance are not edited; the stored ones stay.
+            JobChain stored = StubDataSource.Instance.Jobchain.FirstOrDefault(c => c.Id == jobchain.Id) ?? jobchain;
+            jobchain.Status = stored.Status;
+            jobchain.Instance = stored.Instance;
+            UpdateJobChainInRepository(jobchain).Description = jobchain.Description;
         }
 
         /// <summary>

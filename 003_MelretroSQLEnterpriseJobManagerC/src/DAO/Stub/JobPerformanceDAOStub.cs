@@ -54,6 +54,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
 			if (jobsPerformanceData != null)
 			{
+				jobsPerformanceData = jobsPerformanceData.Where(j => j.LastRunDate >= startDateTime && j.LastRunDate <= endDateTime).ToList();
 				if (filterBy != null)
 				{
 					// Maps a filter operator name to its matcher; the operator strings are looked
@@ -66,17 +67,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
 					foreach (var filterProperty in filterBy)
 					{
-						// Any casing of "name" is rewritten to lower case so it matches the key
-						// used downstream; other property names pass through unchanged.
+						// Any casing of "name" (the job name filter offered) is the JobName property;
+						// other property names pass through unchanged.
 						if (filterProperty.Property.ToLower().Equals("name"))
 						{
-							filterProperty.Property = "name";
+							filterProperty.Property = "JobName";
 						}
 						jobsPerformanceData = StubUtils.Instance.FilterList(jobsPerformanceData, filterProperty, filterMethods);
 					}
 				}
 				// Total is the filtered count, and the whole filtered list is wrapped without
-				// paging, so the date range is not applied here.
+				// paging.
 				var total = jobsPerformanceData.Count;
 				paginated = new PaginationWrapper<JobPerformance>(jobsPerformanceData, total);
 			}
