@@ -50,8 +50,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
         [Fact]
         public void LicenseServiceCountsARefusedKeyAsExpired()
         {
-            // LicenseDAOStub throws on purpose, so the summary is handed straight to the enforced
-            // check that LicenseService runs on it.
+            // The summary of a trial key is handed straight to the enforced check that
+            // LicenseService runs on it.
             var service = new LicenseService(new StubDAOProvider());
             LicenseSummary summary = LicenseSummary.SummarizeKey(0, Host, TrialKey());
             bool wasExpired = ConfigurationFacade.Instance.LicenseExpired;

@@ -6,9 +6,13 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Melretro.SQLEnterpriseJobManager.Common.Rest;
+using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Impl;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
+using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Facade;
+using Melretro.SQLEnterpriseJobManager.Service.Web;
 using Melretro.SQLEnterpriseJobManager.Tests.Service;
 using Xunit;
 
@@ -110,6 +114,20 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.CoreServices
                 Assert.Equal(r.Instance.Name, MelretroCoreServices.GetCommonInstance(r.Instance.Id, true).Name);
                 Assert.Equal(r.Instance.Id, new InstanceDAO(null).GetInstancesFromMelretroCore(r.Instance.Name).Single().Id);
             }
+        }
+
+        [Fact]
+        public void InstancesAddedOnTheInMemoryLayerAreHandedOnAndRegisteredForTheProduct()
+        {
+            string name = "CORESQL-" + Guid.NewGuid().ToString("N");
+            var resources = new SjmResources();
+            _stub.TakeRequests();
+            resources.BulkAddInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { name }, InstanceCredentials = new Credentials { AuthType = SqlServerSecurityModel.Integrated }, ScheduledSeconds = 300 });
+
+            int id = new InstanceDAO(null).GetInstancesFromMelretroCore(name).Single().Id;
+            Assert.Contains(StubDataSource.Instance.ApplicationInstances, link => link.InstanceId == id && link.IsManaged);
+            Assert.Contains("POST /MelretroCoreServices/Products/" + ConfigurationFacade.Instance.ApplicationId + "/RegisterInstances -> 200", _stub.TakeRequests());
+            resources.RemoveInstances(new List<int> { StubDataSource.Instance.Instances.Single(i => i.Name == name).Id });
         }
     }
 }

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
-using Melretro.SQLEnterpriseJobManager.Core.DAO;
+using Melretro.SQLEnterpriseJobManager.Core.DAO.Impl;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Constants;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
@@ -35,7 +34,13 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Equal("2.1.0.0", _resources.GetVersion());
             Assert.Equal(_resources.GetVersion(), status.Version);
             Assert.True(status.CanRun);
+            Assert.Equal("OK", status.ServiceStatuses[0].Message);
             Assert.Contains(status.ServiceStatuses, s => s.Message == string.Format("{0} managed instances are monitored.", ServiceFacade.Instance.InstanceService.GetManagedInstanceCount()));
+
+            // A repository that can't be reached ("np:" fails at once under Mono) is an error with the reason.
+            ServiceStatus unreachable = new ProductService(new DAOProvider("np:127.0.0.1", "SQLEnterpriseJobManager", "", "", "Integrated")).GetRepositoryStatus();
+            Assert.Equal((int)ServiceState.Error, unreachable.State);
+            Assert.Contains("named pipes", unreachable.Error.Message);
         }
 
         [Fact]
@@ -84,8 +89,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Equal(new[] { a, b }, added.Select(s => s.InstanceName));
             Assert.All(added, s => Assert.Equal((int)ActionResults.Success, s.ErrorCode));
 
-            // A name already managed fails on its own; the others are still added.
-            SQLInstanceConnectionStatusCollection again = _resources.BulkAddInstances(Bulk("dba", a, c));
+            // A name already managed, in any case, fails on its own; the others are still added.
+            SQLInstanceConnectionStatusCollection again = _resources.BulkAddInstances(Bulk("dba", a.ToLowerInvariant(), c));
             Assert.Equal((int)ActionResults.Failed, again[0].ErrorCode);
             Assert.Equal((int)CoreErrorCode.InstanceAlreadyExists, again[0].Error.ApplicationErrorCode);
             Assert.Equal((int)ActionResults.Success, again[1].ErrorCode);
@@ -93,6 +98,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             IList<Instance> managed = Managed(tag);
             Assert.Equal(new[] { a, b, c }, managed.Select(i => i.Name).OrderBy(n => n));
             Assert.All(managed, i => Assert.Equal("dba", i.Owner));
+            Assert.Equal(3600UL, _resources.GetInstanceById(managed[0].Id.ToString()).GroomingSeconds);
 
             _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { b }, Owner = "ops", Location = "Room 2", ScheduledSeconds = 600 });
             Instance edited = _resources.GetInstanceById(managed.Single(i => i.Name == b).Id.ToString());
@@ -106,13 +112,21 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.UpdateInstance(new Instance { Name = c, Owner = "dev", Location = "Lab", ScheduledSeconds = 600, Credentials = new Credentials { Login = "sjm", AuthType = SqlServerSecurityModel.User }, MaintenanceMode = new MaintenanceMode { hasMaintenance = HasMaintenance.Yes, MaintDuration = 2, RemoteSchedule = sundays } }, idC);
             Instance updated = _resources.GetInstanceById(idC);
             Assert.Equal(new[] { "dev", "Lab", "sjm" }, new[] { updated.Owner, updated.Location, updated.Credentials.Login });
-            InstanceMaintMode windows = _resources.GetInstanceMaintModeTime(new InstanceMaintMode { instanceName = c, maintModeTime = { new MaintModeTime(new DateTime(2040, 3, 1), new DateTime(2040, 3, 15)) } });
+            Func<InstanceMaintMode> march = () => _resources.GetInstanceMaintModeTime(new InstanceMaintMode { instanceName = c, maintModeTime = { new MaintModeTime(new DateTime(2040, 3, 1), new DateTime(2040, 3, 15)) } });
+            InstanceMaintMode windows = march();
             Assert.Equal(new[] { new DateTime(2040, 3, 4, 23, 0, 0), new DateTime(2040, 3, 11, 23, 0, 0) }, windows.maintModeTime.Select(w => w.MaintStartTime.Value));
             Assert.Equal(new DateTime(2040, 3, 5, 1, 0, 0), windows.maintModeTime[0].MaintEndTime);
+            _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { c }, Owner = "ops", ScheduledSeconds = 600 });
+            Assert.Equal(2, march().maintModeTime.Count);
+
+            // The time zones are read from the instances (here the in-memory servers'), in the order given.
+            StubDataSource.Instance.Instances.Single(i => i.Name == c).TimeZoneKey = "Tokyo Standard Time";
+            Assert.Equal(new[] { "Tokyo Standard Time", null }, _resources.GetTimezoneInstances(Bulk("dba", c.ToLowerInvariant(), a)));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.UpdateInstance(new Instance(), int.MaxValue.ToString()));
 
             AssertStatus(HttpStatusCode.NotFound, () => _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { "HOST-" + tag + @"\NONE" } }));
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetInstanceById("B"));
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.GetInstanceById(int.MaxValue.ToString()));
 
             _resources.RemoveInstances(managed.Select(i => i.Id).ToList());
             Assert.Empty(Managed(tag));
@@ -132,6 +146,18 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             // The seeded instances 1 and 2 share the operator "DBA Team"; each has one of its own.
             Assert.Equal(new[] { "DBA Team" }, _resources.GetAlertNotificationOperators(new List<Job> { new Job { InstanceId = 1 }, new Job { InstanceId = 2 }, new Job { InstanceId = 1 } }));
             Assert.Equal(new[] { "DBA Team", "Operator 1" }, _resources.GetAlertNotificationOperators(new List<Job> { new Job { InstanceId = 1 } }).OrderBy(n => n));
+
+            // Each also has a category, a database and performance counters of its own, and 1 is the
+            // master server of the others.
+            var both = new List<string> { "1", "2" };
+            Assert.Equal(new[] { "DBA Team" }, _resources.GetSysOperators(both).Select(o => o.Name));
+            Assert.Equal(new[] { "Jobs from MSX", "[Uncategorized (Multi-Server)]" }, _resources.GetJobCategories("MULTI-SERVER", both));
+            Assert.Contains("Category 1", _resources.GetJobCategories("LOCAL", new List<string> { "1" }));
+            Assert.DoesNotContain("Category 1", _resources.GetJobCategories("LOCAL", both));
+            Assert.Equal(new[] { "Database 1", "master", "model", "msdb", "tempdb" }, _resources.GetDbList("1"));
+            Assert.Equal(_resources.GetDbList("2"), _resources.GetPerformanceObject("2", "SQLServer:Databases").Instances.Select(i => i.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
+            Assert.Contains(_resources.GetPerformanceObjects("2"), o => o.KeyName == "SQLServer:Buffer Manager");
+            Assert.Contains(_resources.GetServerTargets("1"), t => t.Server == "Instance 2");
 
             Assert.Equal(new[] { 0, 1, 2 }, _resources.GetJobAlertTypes().Select(t => t.Id));
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetStepRunAsUser("one", "TSQL"));
@@ -169,24 +195,19 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         }
 
         /// <summary>
-        /// LicenseDAOStub reads no licence, so LicenseService runs here on a licence record of the
-        /// test's own; the key stored and the keys given are not valid (the licence library reads
-        /// none).
+        /// The licence is read from the in-memory store, where LicenseService's first check stores
+        /// its trial key; that key and the keys given are not valid (the licence library reads none).
         /// </summary>
         [Fact]
         public void License_IsReadAndDecodedAndARefusedKeyIsAnsweredBadRequest()
         {
-            var dao = new LicenseRecord { Key = "STORED-KEY" };
-            FieldInfo field = typeof(ServiceFacade).GetField("licenseService", BindingFlags.Instance | BindingFlags.NonPublic);
-            object stubService = field.GetValue(ServiceFacade.Instance);
             bool wasExpired = ConfigurationFacade.Instance.LicenseExpired;
             int licensed = ConfigurationFacade.Instance.NumberLicensedInstances;
             try
             {
-                field.SetValue(ServiceFacade.Instance, new Lazy<LicenseService>(() => new LicenseService(new LicenseRecordProvider(dao))));
-
                 LicenseDetails current = _resources.GetLicenseDetails();
-                Assert.Equal("STORED-KEY", current.KeyString);
+                List<License> stored = StubDataSource.Instance.Licenses.ToList();
+                Assert.Equal(stored[0].Key, current.KeyString);
                 Assert.Equal(LicenseStatus.KeyNotValid, current.Status);
                 Assert.True(ConfigurationFacade.Instance.LicenseExpired);
 
@@ -197,12 +218,10 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
                 ResourceException refused = AssertStatus(HttpStatusCode.BadRequest, () => _resources.SetLicense("ABCDE-12345-FGHIJ"));
                 Assert.Equal(decoded.Comment, refused.Detail.Message);
-                Assert.Equal("STORED-KEY", dao.Key);
-                Assert.Equal(0, dao.Added);
+                Assert.Equal(stored, StubDataSource.Instance.Licenses);
             }
             finally
             {
-                field.SetValue(ServiceFacade.Instance, stubService);
                 ConfigurationFacade.Instance.LicenseExpired = wasExpired;
                 ConfigurationFacade.Instance.NumberLicensedInstances = licensed;
             }
@@ -215,7 +234,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 InstanceNames = names.ToList(),
                 InstanceCredentials = new Credentials { AuthType = SqlServerSecurityModel.Integrated },
                 Owner = owner,
-                ScheduledSeconds = 300
+                ScheduledSeconds = 300,
+                GroomingSeconds = 3600
             };
         }
 
@@ -231,30 +251,6 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             ResourceException ex = Assert.Throws<ResourceException>(call);
             Assert.Equal(status, ex.StatusCode);
             return ex;
-        }
-
-        /// <summary>One stored licence record, on 127.0.0.1.</summary>
-        private class LicenseRecord : ILicenseDAO
-        {
-            public string Key { get; set; }
-            public int Added { get; private set; }
-
-            public License GetLicense() { return new License { ID = 1, Key = Key }; }
-            public License AddLicense(string license_key) { Added++; Key = license_key; return GetLicense(); }
-            public void DeleteLicense(int license_id) { Key = null; }
-            public string GetRepositoryName() { return "SQLEnterpriseJobManager"; }
-            public string GetInstanceName() { return "127.0.0.1"; }
-            public string GetHostName() { return "127.0.0.1"; }
-        }
-
-        /// <summary>The in-memory DAO layer with the licence record above.</summary>
-        private class LicenseRecordProvider : StubDAOProvider, IDAOProvider
-        {
-            private readonly ILicenseDAO _license;
-
-            public LicenseRecordProvider(ILicenseDAO license) { _license = license; }
-
-            ILicenseDAO IDAOProvider.GetLicenseDAO() { return _license; }
         }
     }
 }

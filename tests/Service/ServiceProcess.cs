@@ -24,6 +24,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         private const string Exe = "Melretro.SQLEnterpriseJobManager.Service.exe";
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "sjm-service-" + Guid.NewGuid().ToString("N"));
         private readonly Process _process;
+        private readonly List<string> _log = new List<string>();
 
         public ServiceProcess(IDictionary<string, string> settings)
         {
@@ -45,8 +46,15 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
+            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
+        }
+
+        /// <summary>True once a log line of the service (TracerX writes them to stderr) holds the text.</summary>
+        public bool Logged(string text)
+        {
+            lock (_log) return _log.Any(line => line.Contains(text));
         }
 
         public int Port { get; private set; }

@@ -29,6 +29,9 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Contains("named pipes", error.Message);
                 Assert.Contains("LicenseService.IsExpired", error.StackTrace);
                 Assert.Contains("SjmEndpointBehavior.ProcessMessage", error.StackTrace);
+
+                // The licence was checked at start (SjmResources.Start logs it before the collector starts).
+                Assert.True(SpinWait.SpinUntil(() => service.Logged("LicenseManager.Log() Exception"), 10000));
             }
         }
     }

@@ -57,6 +57,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO
         int GetOffSetOnMinutes(InstanceConnection connection);
 
         /// <summary>
+        /// The time zone key of the instance, read from it with the connection's credentials.
+        /// </summary>
+        string GetTimeZoneKey(InstanceConnection connection);
+
+        /// <summary>
         /// Register an instance.
         /// </summary>
         /// <param name="instance">Instance</param>

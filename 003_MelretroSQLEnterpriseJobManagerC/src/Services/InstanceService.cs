@@ -978,6 +978,28 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             }
         }
 
+        /// <summary>
+        /// The time zone key of each named instance, read from it with the credentials given, in
+        /// the order given.
+        /// </summary>
+        public IList<string> GetTimezoneInstances(BulkSQLInstanceAdd instances)
+        {
+            try
+            {
+                return instances.InstanceNames.Select(name => instanceDao.GetTimeZoneKey(new InstanceConnection
+                {
+                    Name = SqlServerHelper.NormalizeSqlServerInstanceName(name),
+                    UserCredentials = instances.InstanceCredentials,
+                    WMIUserCredentials = instances.WMIInstanceCredentials
+                })).ToList();
+            }
+            catch (DAOException dAOException)
+            {
+                ExceptionLogger.Log(logger, dAOException.Message, dAOException);
+                throw new ServiceException(dAOException.Message, dAOException);
+            }
+        }
+
         public IList<Owner> GetJobOwners(string instanceId)
         {
             InstanceConnection instanceConnection = GetInstanceConnection(instanceId);

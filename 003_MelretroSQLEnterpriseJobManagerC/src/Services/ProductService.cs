@@ -36,12 +36,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         /// <summary>
         /// Get the status for the Melretro SQL Enterprise Job Manager Repository.
         /// </summary>
-        /// <returns>ServiceStatus object with repository status.</returns>
+        /// <returns>ServiceStatus object with repository status: Ok when the repository answers,
+        /// Error with the reason when it can't be read.</returns>
         public ServiceStatus GetRepositoryStatus()
         {
-            // A new default ServiceStatus is returned every time, without contacting the
-            // repository.
-            return new ServiceStatus();
+            try
+            {
+                provider.GetRepositoryDAO().GetCreationDateTime();
+                return new ServiceStatus(ServiceState.Ok);
+            }
+            catch (Exception ex)
+            {
+                return new ServiceStatus(ServiceState.Error, ex);
+            }
         }
 
         /// <summary>

@@ -109,12 +109,9 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
             return statuses;
         }
 
-        /// <summary>
-        /// No Core logic reads the time zone of an instance.
-        /// </summary>
         public IList<string> GetTimezoneInstances(BulkSQLInstanceAdd instances)
         {
-            throw new ResourceException("Reading the time zones of instances is not implemented.", HttpStatusCode.NotImplemented);
+            return ServiceFacade.Instance.InstanceService.GetTimezoneInstances(instances);
         }
 
         public IList<FilterProperty> GetInstanceFilters()

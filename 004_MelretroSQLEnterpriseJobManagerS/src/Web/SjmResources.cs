@@ -77,8 +77,10 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web
                     }
 
                     // Creating the services also starts the network discovery and the licence monitor.
+                    // The licence is checked (and logged) before the collector starts.
                     if (!_collectorStarted)
                     {
+                        ServiceFacade.Instance.LicenseService.Log();
                         ServiceFacade.Instance.CollectorService.StartCollector();
                         _collectorStarted = true;
                     }

@@ -395,11 +395,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             }
         }
 
+        public void AddInstanceToMelretroCore(MelretroCoreInstances instancesAdded)
+        {
+            AddInstanceToMelretroCore(this, instancesAdded);
+        }
+
         /// <summary>
         /// Posts all new instances to the central service in one request, then marks each returned
-        /// instance as managed.
+        /// instance as managed through the given DAO (the in-memory one shares this code).
         /// </summary>
-        public void AddInstanceToMelretroCore(MelretroCoreInstances instancesAdded)
+        internal static void AddInstanceToMelretroCore(IInstanceDAO dao, MelretroCoreInstances instancesAdded)
         {
             RestClient rClient = new RestClient();
             rClient.SetAuthenticationHeader(Facade.ConfigurationFacade.Instance.ServiceAdminUser, Facade.ConfigurationFacade.Instance.ServiceAdminPassword);
@@ -412,7 +417,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             // assigned.
             foreach (var AddCoreVariable in listCoreInstanceUpdated)
             {
-                SetApplicationInstance(AddCoreVariable.Instance.Id, true);
+                SetApplicationInstance(dao, AddCoreVariable.Instance.Id, true);
             }
         }
 
@@ -420,7 +425,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// Failures are logged and not rethrown, so a failed call leaves the caller unaware that
         /// the managed flag was not set.
         /// </summary>
-        public void SetApplicationInstance(int common_instance_id, bool managed)
+        private static void SetApplicationInstance(IInstanceDAO dao, int common_instance_id, bool managed)
         {
             // Read before the request is built; a configuration failure here is thrown before the
             // try block.
@@ -435,7 +440,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         IsManaged = managed
                     }
                 };
-                logger.DebugFormat("ResponseData: {0}", SetApplicationInstances(productId, requests));
+                logger.DebugFormat("ResponseData: {0}", dao.SetApplicationInstances(productId, requests));
             }
             catch (Exception e)
             {

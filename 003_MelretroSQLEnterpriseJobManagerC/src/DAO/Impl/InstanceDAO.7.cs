@@ -505,6 +505,27 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             return offSet;
         }
 
+        /// <summary>
+        /// Runs SQL_GET_TIMEDIFFERENCE on the instance's master database, as GetRemoteInstance does.
+        /// </summary>
+        public string GetTimeZoneKey(InstanceConnection connection)
+        {
+            try
+            {
+                using (var sqlConnection = SqlServerHelper.OpenConnection(GetConnectionInfo(connection, "master")))
+                using (var sqlDataReader = SqlServerHelper.ExecuteQueryR(sqlConnection, SQL_GET_TIMEDIFFERENCE))
+                {
+                    sqlDataReader.Read();
+                    return sqlDataReader.ReadColumn<string>("TimeZoneKey");
+                }
+            }
+            catch (Exception ex)
+            {
+                ExceptionLogger.Log(logger, "Unable to get the time zone", ex);
+                throw new DAOException(ex.Message, ex);
+            }
+        }
+
         public NextRun GetNextRunTimeAndDateForRemoteSchedule(Schedule schedule, DateTime newDateTime)
         {
             NextRun nextRun = default(NextRun);

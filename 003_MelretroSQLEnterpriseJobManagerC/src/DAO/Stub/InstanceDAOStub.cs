@@ -48,39 +48,20 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return StubDataSource.Instance.InstanceConnections.Where<InstanceConnection>(instance => instance.Managed).ToList();
         }
 
+        /// <summary>
+        /// Null when no connection has this Id.
+        /// </summary>
         public InstanceConnection GetInstanceConnectionById(int instanceId)
         {
-            Domain.Instance temp = null;
-
-            try
-            {
-                // Single throws when no connection has this Id, and also when more than one does.
-                // Both cases are reported as a read error.
-                temp = StubDataSource.Instance.InstanceConnections.Single(instace => instace.Id == instanceId);
-            }
-            catch (InvalidOperationException dbe)
-            {
-                throw new DAOException(Domain.Messages.DatabaseReadError, dbe);
-            }
-
-            // The value stored in InstanceConnections is returned as InstanceConnection.
-            return temp as InstanceConnection;
+            return StubDataSource.Instance.InstanceConnections.FirstOrDefault(instace => instace.Id == instanceId);
         }
 
+        /// <summary>
+        /// The stored instance, as collection and updates keep it; null when no instance has this Id.
+        /// </summary>
         public Domain.Instance GetInstanceById(int instanceId)
         {
-            Domain.Instance temp = null;
-
-            try
-            {
-                temp = StubDataSource.Instance.InstanceConnections.Single(instace => instace.Id == instanceId);
-            }
-            catch (InvalidOperationException dbe)
-            {
-                throw new DAOException(Domain.Messages.DatabaseReadError, dbe);
-            }
-
-            return temp;
+            return StubDataSource.Instance.Instances.FirstOrDefault(instace => instace.Id == instanceId);
         }
 
         public Domain.Instance GetRemoteInstanceData(InstanceConnection connection)
@@ -406,9 +387,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public Domain.Instance GetInstanceByName(string instanceName)
         {
-            // This returns null when no instance has that name. The comparison is ordinal and
-            // case-sensitive.
-            return StubDataSource.Instance.Instances.FirstOrDefault(i => i.Name == instanceName);   
+            // This returns null when no instance has that name. Case is ignored, as SQL Server's
+            // default collation ignores it.
+            return StubDataSource.Instance.Instances.FirstOrDefault(i => string.Equals(i.Name, instanceName, StringComparison.OrdinalIgnoreCase));
         }
 
         public void VerifyInstanceConnection(InstanceConnection instance)
@@ -418,7 +399,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public void AddInstanceToMelretroCore(MelretroCoreInstances instancesAdded)
         {
-            
+            InstanceDAO.AddInstanceToMelretroCore(this, instancesAdded);
         }
 
 
@@ -582,9 +563,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return schedules.Any(s => s.Id == id);
         }
 
+        /// <summary>
+        /// The databases of the instance, by name.
+        /// </summary>
         public IList<string> GetDbList(InstanceConnection instanceConnection)
         {
-            return new List<string> { "master", "model", "msdb", "tempdb" };
+            IList<string> databases;
+            StubDataSource.Instance.Databases.TryGetValue(instanceConnection.Id, out databases);
+            return (databases ?? new List<string>()).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>
@@ -771,6 +757,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public int GetOffSetOnMinutes(InstanceConnection connection)
         {
             return StubDataSource.Instance.Instances.Where(i => i.Id == connection.Id).Select(i => i.TimeDifference).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The time zone key of the stored instance of that name; a name no instance has can't be
+        /// reached.
+        /// </summary>
+        public string GetTimeZoneKey(InstanceConnection connection)
+        {
+            var instance = GetInstanceByName(connection.Name);
+            if (instance == null)
+                throw new DAOException(Domain.Messages.UnableToGetInstanceConnection);
+            return instance.TimeZoneKey;
         }
 
         /// <summary>
@@ -971,8 +969,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return new NextRun { Time = run.Hour * 10000 + run.Minute * 100 + run.Second, Date = run.Year * 10000 + run.Month * 100 + run.Day };
         }
 
+        /// <summary>
+        /// Only Melretro Core Services is called, as the repository layer calls it.
+        /// </summary>
         public void AddInstanceProductIdsToMelretroCore(MelretroCoreInstances instancesAdded, int product_id)
         {
+            new InstanceDAO(null).AddInstanceProductIdsToMelretroCore(instancesAdded, product_id);
         }
 
         #endregion

@@ -142,17 +142,36 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             Console.WriteLine("job for instance {0} job named {1} is delete", job.Instance, job.Name);
         }
 
+        /// <summary>
+        /// The objects of the instance's performance counters.
+        /// </summary>
         public IList<PerformanceName> GetPerformanceObjects(InstanceConnection instanceConnection)
         {
-            return (new List<PerformanceName>());
+            return GetPerformanceCounters(instanceConnection).Select(c => c.Item1).Distinct().Select(name => new PerformanceName { KeyName = name, DisplayName = name }).ToList();
         }
 
+        /// <summary>
+        /// The object's counters and the instances of its first counter; no counters for an object
+        /// the instance lacks.
+        /// </summary>
         public PerformanceObject GetPerformanceObject(InstanceConnection instanceConnection, string objectName)
         {
-            return (new PerformanceObject
-                        {
-                            Name=new PerformanceName{KeyName=objectName}
-                        });
+            var rows = GetPerformanceCounters(instanceConnection).Where(c => string.Equals(c.Item1, objectName, StringComparison.OrdinalIgnoreCase)).ToList();
+            var result = new PerformanceObject
+            {
+                Name = new PerformanceName { KeyName = objectName, DisplayName = objectName },
+                Counters = rows.Select(c => c.Item2).Distinct().Select(name => new PerformanceCounter { Name = name }).ToList()
+            };
+            if (result.Counters.Count > 0)
+                result.Instances = rows.Where(c => c.Item2 == result.Counters[0].Name).Select(c => new PerformanceInstance { Name = c.Item3 }).ToList();
+            return result;
+        }
+
+        private static IList<Tuple<string, string, string>> GetPerformanceCounters(InstanceConnection instanceConnection)
+        {
+            IList<Tuple<string, string, string>> counters;
+            StubDataSource.Instance.PerformanceCounters.TryGetValue(instanceConnection.Id, out counters);
+            return counters ?? new List<Tuple<string, string, string>>();
         }
 
         /// <summary>
@@ -930,27 +949,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return string.Empty;
         }
 
+        /// <summary>
+        /// The instance's job categories of the server type (LOCAL, MULTI-SERVER or NONE, as
+        /// sp_help_category takes it); every type when none is given.
+        /// </summary>
         public IList<string> GetJobCategories(InstanceConnection intanceConnection, string serverType)
         {
-            var tmp = new List<string>
-                          {
-                              "[Uncategorized (Local)]",
-                              "Data Collector",
-                              "Database Engine Tuning Advisor",
-                              "Database Maintenance",
-                              "Full-Text",
-                              "Jobs from MSX", "Log Shipping",
-                              "REPL-Alert Response",
-                              "REPL-Checkup",
-                              "REPL-Distribution",
-                              "REPL-Distribution Cleanup",
-                              "REPL-History Cleanup",
-                              "REPL-LogReader",
-                              "REPL-Merge", "REPL-QueueReader",
-                              "REPL-Snapshot", "REPL-Subscription Cleanup",
-                              "[Uncategorized (Multi-Server)]"
-                          };
-            return tmp;
+            IList<KeyValuePair<string, string>> categories;
+            StubDataSource.Instance.JobCategories.TryGetValue(intanceConnection.Id, out categories);
+            return (categories ?? new List<KeyValuePair<string, string>>()).Where(c => string.IsNullOrEmpty(serverType) || string.Equals(c.Key, serverType, StringComparison.OrdinalIgnoreCase)).Select(c => c.Value).ToList();
         }
 
         public IList<Owner> GetJobOwner(InstanceConnection instanceConnection)
@@ -1088,12 +1095,27 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public IList<SysOperator> GetSysOperators(InstanceConnection instanceConnection)
         {
-            return (new List<SysOperator>());
+            IList<SysOperator> operators;
+            StubDataSource.Instance.SysOperators.TryGetValue(instanceConnection.Id, out operators);
+            return (operators ?? new List<SysOperator>()).ToList();
         }
 
+        /// <summary>
+        /// The operators (by name) defined on every instance; the list must hold one at least.
+        /// </summary>
         public IList<SysOperator> GetIntersectedSysOperators(List<InstanceConnection> instanceConnections)
         {
-            return (new List<SysOperator>());
+            try
+            {
+                IEnumerable<SysOperator> intersected = GetSysOperators(instanceConnections[0]).Distinct(new SysOpComparer());
+                foreach (InstanceConnection instanceConnection in instanceConnections.Skip(1))
+                    intersected = intersected.Intersect(GetSysOperators(instanceConnection), new SysOpComparer());
+                return intersected.ToList();
+            }
+            catch (Exception ex)
+            {
+                throw new DAOException(ex.Message, ex);
+            }
         }
 
         public ICollection<JobSchedule> GetJobSchedules()
@@ -1116,9 +1138,22 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             
         }
 
+        /// <summary>
+        /// The job categories of the server type that every instance has; none for no instance.
+        /// </summary>
         public IList<string> GetIntersectedCategories(List<InstanceConnection> instanceConnections, string serverType)
         {
-            return (new List<string>());
+            try
+            {
+                IEnumerable<string> intersected = instanceConnections.Count > 0 ? GetJobCategories(instanceConnections[0], serverType).Distinct() : new List<string>();
+                foreach (InstanceConnection instanceConnection in instanceConnections.Skip(1))
+                    intersected = intersected.Intersect(GetJobCategories(instanceConnection, serverType));
+                return intersected.ToList();
+            }
+            catch (Exception ex)
+            {
+                throw new DAOException(ex.Message, ex);
+            }
         }
 
         public IList<JobScheduleItem> GetJobSchedulePaging(DateTime start, DateTime end, int limit, int offset, IList<FilterProperty> filterBy, bool isSnapshot)

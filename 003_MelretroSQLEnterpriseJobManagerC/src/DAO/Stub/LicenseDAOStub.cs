@@ -1,41 +1,50 @@
 using System;
+using System.Linq;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
+using Melretro.SQLEnterpriseJobManager.Core.Facade;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 {
 	/// <summary>
-	/// Every license and repository identity call throws NotImplementedException.
+	/// The licence keys stored in StubDataSource; the in-memory repository's server is this machine.
 	/// </summary>
 	public class LicenseDAOStub : ILicenseDAO
 	{
 		public void DeleteLicense(int license_id)
 		{
-			throw new NotImplementedException();
+			foreach (License license in StubDataSource.Instance.Licenses.Where(l => l.ID == license_id).ToList())
+				StubDataSource.Instance.Licenses.Remove(license);
 		}
 
+		/// <summary>
+		/// The first stored licence, or null when there is none.
+		/// </summary>
 		public License GetLicense()
 		{
-			throw new NotImplementedException();
+			return StubDataSource.Instance.Licenses.FirstOrDefault();
 		}
 
 		public License AddLicense(string license_key)
 		{
-			throw new NotImplementedException();
+			var licenses = StubDataSource.Instance.Licenses;
+			var license = new License { ID = licenses.Select(l => l.ID).DefaultIfEmpty(0).Max() + 1, Key = license_key.Trim(), DateAddedUtc = DateTime.UtcNow };
+			licenses.Add(license);
+			return new License { ID = license.ID, Key = license.Key };
 		}
 
 		public string GetRepositoryName()
 		{
-			throw new NotImplementedException();
+			return ConfigurationFacade.Instance.RepositoryDataBase;
 		}
 
 		public string GetInstanceName()
 		{
-			throw new NotImplementedException();
+			return ConfigurationFacade.Instance.RepositoryHost;
 		}
 
 		public string GetHostName()
 		{
-			throw new NotImplementedException();
+			return Environment.MachineName;
 		}
 	}
 }

@@ -6,8 +6,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 	{
 		public DateTime GetCreationDateTime()
 		{
-			// Reports the current local time, so the value changes on each call.
-			return DateTime.Now;
+			return StubDataSource.Instance.CreationDateTime;
 		}
 	}
 }

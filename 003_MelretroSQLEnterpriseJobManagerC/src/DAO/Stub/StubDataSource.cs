@@ -61,6 +61,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IDictionary<Tuple<string, string>, IList<FilterProperty>> filteredViews = new Dictionary<Tuple<string, string>, IList<FilterProperty>>();
         private IDictionary<int, IList<string>> targetServers = new Dictionary<int, IList<string>>();
         private IList<ApplicationInstance> applicationInstances = new List<ApplicationInstance>();
+        private IDictionary<int, IList<KeyValuePair<string, string>>> jobCategories = new Dictionary<int, IList<KeyValuePair<string, string>>>();
+        private IDictionary<int, IList<string>> databases = new Dictionary<int, IList<string>>();
+        private IDictionary<int, IList<Tuple<string, string, string>>> performanceCounters = new Dictionary<int, IList<Tuple<string, string, string>>>();
+        private IList<License> licenses = new List<License>();
+        private DateTime creationDateTime = DateTime.Now;
 
         #endregion
 
@@ -135,6 +140,28 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// (p_SetApplicationInstances); none at first.
         /// </summary>
         public IList<ApplicationInstance> ApplicationInstances { get { return applicationInstances; } }
+        /// <summary>
+        /// The job categories of each instance (msdb syscategories) as pairs of type (LOCAL or
+        /// MULTI-SERVER) and name, keyed by instance id.
+        /// </summary>
+        public IDictionary<int, IList<KeyValuePair<string, string>>> JobCategories { get { return jobCategories; } }
+        /// <summary>
+        /// The databases of each instance, keyed by instance id.
+        /// </summary>
+        public IDictionary<int, IList<string>> Databases { get { return databases; } }
+        /// <summary>
+        /// The performance counters of each instance (sys.dm_os_performance_counters) as object,
+        /// counter and instance names, keyed by instance id.
+        /// </summary>
+        public IDictionary<int, IList<Tuple<string, string, string>>> PerformanceCounters { get { return performanceCounters; } }
+        /// <summary>
+        /// The stored licence keys, none at first.
+        /// </summary>
+        public IList<License> Licenses { get { return licenses; } }
+        /// <summary>
+        /// When the in-memory repository was created.
+        /// </summary>
+        public DateTime CreationDateTime { get { return creationDateTime; } }
 
         private StubDataSource()
         {
@@ -190,6 +217,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             string[] serverEdition = new string[] { "Enterprise Edition (64-bit)", "Enterprise Edition (32-bit)", "Standard Edition (64-bit)", "Standard Edition (32-bit)" };
             string[] serverLocation = new string[] { "New York, United States" };
             string[] serverOwner = new string[] { "AdministratorUser" };
+            string[] timeZones = new string[] { "UTC", "Eastern Standard Time", "Pacific Standard Time" };
             int[] jobIntervalMinutes = new int[] { 6, 15, 30, 60 };
 
             instances = new List<Instance>();
@@ -236,7 +264,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                     Location = this.GetRandomValueFromArray(serverLocation),
                     ScheduledSeconds = ((ulong)(60 * this.GetRandomValueFromArray(jobIntervalMinutes))),
                     Credentials = new Credentials { Login = "Administrator " + idSeed, Password = "Password " + idSeed, AuthType = SqlServerSecurityModel.User },
-                    Schedules = new List<Schedule>()
+                    Schedules = new List<Schedule>(),
+                    TimeZoneKey = this.GetRandomValueFromArray(timeZones)
                 };
 
                 //In this part we calculate the generated instance agent status by default a random agent status is generated.
@@ -278,6 +307,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 instanceConnections.Add(instanceConnection);
                 // One operator is shared by every instance and one belongs to this instance only.
                 sysOperators.Add(instance.Id, new List<SysOperator> { new SysOperator { Id = 1, Name = "DBA Team", Enabled = true }, new SysOperator { Id = 2, Name = "Operator " + instance.Id, Enabled = true } });
+                // Likewise one job category and one database; the others are every instance's defaults.
+                jobCategories.Add(instance.Id, new[] { "[Uncategorized (Local)]", "Data Collector", "Database Engine Tuning Advisor", "Database Maintenance", "Full-Text", "Log Shipping", "REPL-Alert Response", "Category " + instance.Id }
+                    .Select(c => new KeyValuePair<string, string>("LOCAL", c)).Concat(new[] { "Jobs from MSX", "[Uncategorized (Multi-Server)]" }.Select(c => new KeyValuePair<string, string>("MULTI-SERVER", c))).ToList());
+                databases.Add(instance.Id, new List<string> { "master", "model", "msdb", "tempdb", "Database " + instance.Id });
+                performanceCounters.Add(instance.Id, databases[instance.Id].Select(db => Tuple.Create("SQLServer:Databases", "Log File(s) Used Size (KB)", db))
+                    .Concat(new[] { Tuple.Create("SQLServer:Buffer Manager", "Page life expectancy", ""), Tuple.Create("SQLServer:General Statistics", "User Connections", "") }).ToList());
 
                 #endregion
 
@@ -294,6 +329,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 //Method used to seed all data related to jobtrend
                 SeedInstanceJobTrend(idSeedTask, instance, maxAmountOfSchedules, maxAmountOfStep, maxNumOfJobHistory);
             }
+
+            // The first instance is the master server the others are enlisted with.
+            if (instances.Count > 1)
+                targetServers.Add(instances[0].Id, instances.Skip(1).Select(i => i.Name).ToList());
         }
 
         /// <summary>
