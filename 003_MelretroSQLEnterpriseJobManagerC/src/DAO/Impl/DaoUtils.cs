@@ -474,7 +474,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         public string CreateGetScheduleDescription( Schedule schedule)
         {
-            return string.Format(SQLQueryUtils.GET_SCHEDULE_DESCRIPTION, schedule.FreqType, schedule.FreqInterval, schedule.FreqSubdayType, schedule.FreqSubdayInterval, schedule.FreqRelativeInterval, schedule.FreqRecurrenceFactor, schedule.ActiveStartDate, schedule.ActiveStartTime, schedule.ActiveEndDate, schedule.ActiveEndTime);
+            return string.Format(SQLQueryUtils.GET_SCHEDULE_DESCRIPTION, schedule.FreqType, schedule.FreqInterval, schedule.FreqSubdayType, schedule.FreqSubdayInterval, schedule.FreqRelativeInterval, schedule.FreqRecurrenceFactor, schedule.ActiveStartDate, schedule.ActiveEndDate, schedule.ActiveStartTime, schedule.ActiveEndTime);
         }
 
         public StringBuilder CreateStript(RemoteJob job)
