@@ -21,21 +21,25 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         private readonly SjmResources _resources = new SjmResources();
         private readonly string _tag = Guid.NewGuid().ToString("N");
         private readonly List<JobHistory> _runs = new List<JobHistory>();
-        private string _instance;
+        private readonly List<string> _instances = new List<string>();
 
         [Fact]
         public void Job_IsScriptedCreatedEditedRunAndDeleted()
         {
             string instance = AddInstance(AgentStatus.Stopped), name = "Load-" + _tag;
-            var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" } };
+            var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" }, RemoteSteps = new List<Step> { new Step { Name = "Extract" } }, RemoteSchedule = new List<Schedule> { new Schedule(NewSchedule("Nightly")) { RemoteId = -1 } } };
 
             Assert.Equal("sp_add_job @job_name = N'" + name + "',@description = N'Nightly load',@owner_login_name = N'sa'", _resources.CreateScript(definition));
             Assert.True(_resources.CreateJob(instance, definition).Success);
             string id = _resources.GetJob(instance, name).Id.ToString();
+            Assert.Equal(new[] { "Extract" }, _resources.GetStepsByJobId(id).Select(s => s.Name));
+            Assert.Equal(new[] { "Nightly" }, _resources.GetScheduleByJobId(id, instance).Select(s => s.Name));
+            Assert.Equal("Nightly load", _resources.GetRemoteJob(instance, name).Description);
 
-            _resources.UpdateJob(instance, new RemoteJob { Name = name, NewName = name + "-v2", Enabled = true, RemoteSteps = new List<Step> { new Step { Name = "Extract" }, new Step { Name = "Load" } } });
+            _resources.UpdateJob(instance, new RemoteJob { Name = name, NewName = name + "-v2", Description = "Hourly load", Enabled = true, RemoteSteps = new List<Step> { new Step { Name = "Extract" }, new Step { Name = "Load" } } });
             RemoteJob edited = _resources.GetRemoteJob(instance, name + "-v2");
             Assert.Equal(id, edited.Id.ToString());
+            Assert.Equal("Hourly load", edited.Description);
             Assert.True(edited.Enabled);
             Assert.Equal(new[] { "Extract", "Load" }, _resources.GetStepsByJobId(id).Select(s => s.Name));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, name));
@@ -53,6 +57,21 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.DeleteJob(instance, "v2"));
             _resources.DeleteJob(instance, id);
             AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, name + "-v2"));
+
+            // A job made on two instances is one job; edited down to one instance, it leaves the other.
+            string second = AddInstance(AgentStatus.Running);
+            var multi = new JobOnMultipleInstance { InstanceIds = new List<string> { instance, second }, RemoteJob = new RemoteJob { Name = "Multi-" + _tag, Owner = new Owner { Name = "sa" }, RemoteSteps = new List<Step>(), RemoteSchedule = new List<Schedule>(), Alerts = new List<JobAlert>(), Operators = new List<SysOperator>() } };
+            Assert.True(_resources.CreateJobOnMultipleInstance(multi).Success);
+            string multiId = _resources.GetJob(instance, "Multi-" + _tag).Id.ToString();
+            Assert.Equal(new[] { instance, second }, _resources.GetInstanceOfJob(multiId).Select(i => i.Id.ToString()));
+            multi.InstanceIds = new List<string> { instance };
+            _resources.UpdateJobOnMultipleInstance(multi);
+            Assert.Equal(new[] { instance }, _resources.GetInstanceOfJob(multiId).Select(i => i.Id.ToString()));
+
+            // Replaced under a new name, the job is found by that name only.
+            _resources.DeleteAddNewJob(instance, multiId, new RemoteJob { Name = "Multi-" + _tag, NewName = "Single-" + _tag, RemoteSchedule = new List<Schedule>(), Alerts = new List<JobAlert>() });
+            Assert.NotNull(_resources.GetJob(instance, "Single-" + _tag));
+            AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, "Multi-" + _tag));
         }
 
         [Fact]
@@ -101,6 +120,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             DateTime day = new DateTime(2041, 7, 14);
             JobHistory failed = AddRun(job, day.AddHours(1), RunOutcome.Failed, "Extract", "Load");
             AddRun(job, day.AddHours(2), RunOutcome.Succeeded, "Extract");
+            AddRun(job, day.AddDays(2), RunOutcome.Succeeded);
 
             PaginationWrapper<JobHistoyRecord> runs = _resources.GetJobHistory("0", "10", "-run", day, day.AddDays(1), NameHolds(_tag));
             Assert.Equal(new List<RunOutcome> { RunOutcome.Succeeded, RunOutcome.Failed }, runs.Page.Select(r => r.RunStatus));
@@ -117,6 +137,9 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { NewSchedule("Daily"), NewSchedule("Hourly") } });
             IList<Schedule> attached = _resources.GetScheduleByJobId(id, instance);
             Assert.Equal(new[] { "Daily", "Hourly" }, attached.Select(s => s.Name));
+            Assert.Equal(new[] { "Daily", "Hourly" }, _resources.GetSchedulesOfAInstance(instance).Select(s => s.Name));
+            Assert.Equal(2, _resources.GetAllSchedules().Count(s => s.InstanceId.ToString() == instance));
+            Assert.Equal(attached.Select(s => s.RemoteId), _resources.GetJobSchedules().Where(s => s.JobId.ToString() == id).Select(s => s.ScheduleId));
 
             attached[0].Status = EditStatus.Deleted;
             _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { attached[0] } });
@@ -127,6 +150,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             StubDataSource.Instance.Instances.Single(i => i.Id.ToString() == instance).TimeDifference = 60;
             string other = AddJob(instance, "B-" + _tag).Id.ToString();
             var once = new Schedule { Name = "Once", Enabled = true, FreqType = 1, ActiveStartDate = 20400310, ActiveStartTime = 90000, ActiveEndDate = 99991231, ActiveEndTime = 235959, Status = EditStatus.New };
+            Assert.Contains("@active_start_date = 20400310,@active_end_date = 99991231,@active_start_time = 90000,", _resources.GetScheduleOfAScheduleDefinition(instance, new Schedule(once)).Description);
             var hours = new Schedule { Name = "Hours", Enabled = true, FreqType = 4, FreqInterval = 1, FreqSubdayType = 8, FreqSubdayInterval = 1, ActiveStartDate = 20400301, ActiveStartTime = 80000, ActiveEndDate = 20400331, ActiveEndTime = 180000, Status = EditStatus.New };
             _resources.UpdateJob(instance, new RemoteJob { Name = "A-" + _tag, RemoteSchedule = new List<Schedule> { once, hours } });
             once = _resources.GetScheduleByJobId(id, instance).Single(s => s.Name == "Once");
@@ -174,8 +198,22 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Equal(new[] { 2, 1 }, _resources.GetJobSchedulesForDay(day, null, null, 1).Select(slot => slot.TotalCount));
             Assert.Equal(new[] { 1 }, _resources.GetFilteredJobSchedulesForDay(day, null, null, 1, NameHolds("A-" + _tag)).Select(slot => slot.TotalCount));
             Assert.Equal(new[] { 2 }, _resources.GetJobSchedulesForWeek(day.AddDays(-3), null, null, 1).Select(week => week.Count));
-            // The jobs above have not run yet: the summary of the day counts none of them.
-            Assert.Equal(0, _resources.GetJobScheduleSummary(day, day.AddDays(1)).Single().Completed);
+            // The summary of the day counts its runs of the jobs the filter lets through.
+            JobScheduleSummary summary = _resources.GetFilteredJobScheduleSummary(day, day.AddDays(1), NameHolds("B-" + _tag)).Single();
+            Assert.Equal(new[] { 1, 1 }, new[] { summary.Completed, summary.Failed });
+
+            // Built for A, the calendar also holds the run A's schedule will make at five; one item per hour slot.
+            _resources.UpdateJob(instance, new RemoteJob { Name = first.Name, RemoteSchedule = new List<Schedule> { new Schedule(NewSchedule("At five")) { ActiveStartDate = 20420901, ActiveStartTime = 50000 } } });
+            _resources.BuildCalendarWithIds(day, day.AddDays(1).AddSeconds(-1), "job", new List<int> { first.Id });
+            Assert.Equal(new[] { "1 Succeeded", "5 Scheduled", "7 Succeeded" }, _resources.GetFilteredJobSchedulesByRange(day, day.AddDays(1), 1, 1, NameHolds(_tag)).Select(i => i.StartTime.Value.Hour + " " + i.Status));
+            Assert.Equal(new[] { "1 Failed", "5 Scheduled" }, _resources.GetJobSchedulePaging(day, day.AddDays(1), 2, 1, NameHolds(_tag), false).Select(i => i.StartTime.Value.Hour + " " + i.Status));
+            Assert.Equal(new[] { 4 }, _resources.GetJobSchedulePagingCount(day, day.AddDays(1), NameHolds(_tag), false));
+            Assert.Equal(new[] { 2, 0, 0, 1 }, _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), NameHolds(_tag), false));
+            Assert.Equal(new[] { instance, "JOBHOST-" + _tag, "09/21/2042 01:00:00", "09/21/2042 07:00:10" }, _resources.GetInstanceSnapshotSchedule(day, day.AddDays(1), NameHolds(_tag)).Single().Take(4));
+
+            // An instance's maintenance windows fill the month from the start.
+            StubDataSource.Instance.Instances.Single(i => i.Id.ToString() == instance).MaintenanceMode = new MaintenanceMode { hasMaintenance = HasMaintenance.Yes, RemoteSchedule = NewSchedule("Maintenance") };
+            Assert.Equal(30, _resources.GetInstanceSchedulesByRange(day, day, 10, 1).Count(i => i.IntanceId.ToString() == instance));
             Assert.Equal(2, _resources.GetJobScheduleFilters().Single(f => f.Property == "RunDuration").Values.Count);
 
             // The window must end after it starts.
@@ -184,17 +222,20 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
         public void Dispose()
         {
-            if (_instance != null)
-                _resources.RemoveInstances(new List<int> { int.Parse(_instance) });
+            if (_instances.Count > 0)
+                _resources.RemoveInstances(_instances.Select(int.Parse).ToList());
             lock (StubDataSource.Instance.JobHistories)
                 _runs.ForEach(run => StubDataSource.Instance.JobHistories.Remove(run));
+            foreach (JobScheduleItem built in StubDataSource.Instance.JobScheduleEvents.Where(e => _instances.Contains(e.IntanceId.ToString())).ToList())
+                StubDataSource.Instance.JobScheduleEvents.Remove(built);
         }
 
         /// <summary>An instance of the test's own, with its agent in the given state.</summary>
         private string AddInstance(AgentStatus agent)
         {
             Instance added = new InstanceDAOStub().AddInstance(new Instance { Name = "JOBHOST-" + _tag, Managed = true, AgentStatus = agent, Credentials = new Credentials(), WmiCredentials = new WMICredentials() });
-            return _instance = added.Id.ToString();
+            _instances.Add(added.Id.ToString());
+            return added.Id.ToString();
         }
 
         private Job AddJob(string instance, string name)
@@ -213,7 +254,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             {
                 int id = histories.Select(h => h.Id).DefaultIfEmpty(0).Max();
                 List<JobHistory> rows = steps.Select((step, i) => new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = step, StepId = i + 1, RemoteStepId = i + 1, Run = start.AddSeconds(i), RunStatus = outcome }).ToList();
-                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = (int)TimeSpan.FromSeconds(10).Ticks, RunStatus = outcome });
+                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = 10, RunStatus = outcome });
                 rows.ForEach(histories.Add);
                 _runs.AddRange(rows);
                 return rows.Last();

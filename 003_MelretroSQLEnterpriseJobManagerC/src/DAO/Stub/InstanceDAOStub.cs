@@ -627,27 +627,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return true;
         }
 
+        /// <summary>
+        /// Copies of the instance's schedules, as msdb gives them (see GetRemoteScheduleByRemoteId).
+        /// </summary>
         public IList<Schedule> GetSchedules(InstanceConnection instanceConnection)
         {
-            return new List<Schedule>
-                {
-                    new Schedule
-                        {
-                            Enabled=true,
-                            FreqRecurrenceFactor = 1,
-                            FreqInterval = 2,
-                            FreqSubdayInterval = 1,
-                            FreqSubdayType = 0
-                        },
-                        new Schedule
-                        {
-                            Enabled=true,
-                            FreqRecurrenceFactor = 1,
-                            FreqInterval = 2,
-                            FreqSubdayInterval = 1,
-                            FreqSubdayType = 0
-                        }
-                };
+            Instance instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Id == instanceConnection.Id);
+            return (instance == null || instance.Schedules == null ? new List<Schedule>() : instance.Schedules).Select(s => GetRemoteScheduleByRemoteId(instanceConnection, s.RemoteId.ToString())).ToList();
         }
 
         public int GetManagedInstanceCount()
@@ -741,9 +727,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return StubDataSource.Instance.Instances.Where(i => i.Id == id).Select(i => i.AgentStatus).DefaultIfEmpty(AgentStatus.Unknown).First();
         }
 
+        /// <summary>
+        /// Copies of the schedules of every instance.
+        /// </summary>
         public ICollection<Schedule> GetAllSchedules()
         {
-            return new List<Schedule>();
+            return StubDataSource.Instance.Instances.Where(i => i.Schedules != null).SelectMany(i => i.Schedules).Select(s => new Schedule(s) { Id = s.Id, InstanceId = s.InstanceId }).ToList();
         }
 
         public bool HaveSysAdminPermission(ISqlConnection sqlConnection)
@@ -895,7 +884,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// repeated every FreqSubdayInterval seconds (2), minutes (4) or hours (8) up to
         /// ActiveEndTime. A date of 0 sets no bound.
         /// </summary>
-        private static IEnumerable<DateTime> GetRuns(Schedule schedule, DateTime from, DateTime until)
+        internal static IEnumerable<DateTime> GetRuns(Schedule schedule, DateTime from, DateTime until)
         {
             DateTime first = schedule.ActiveStartDate > 0 ? ToDate(schedule.ActiveStartDate) : from.Date;
             DateTime last = schedule.ActiveEndDate > 0 ? ToDate(schedule.ActiveEndDate) : until.Date;

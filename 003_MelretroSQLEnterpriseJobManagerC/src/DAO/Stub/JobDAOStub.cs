@@ -93,9 +93,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             try
             {
                 IList<Job> jobs = StubDataSource.Instance.Jobs;
-                // The job is matched by Id only. instanceConnection is ignored, and ids that
-                // repeat across instances make Single throw, which surfaces as DatabaseReadError.
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                // The job is matched by Id and, given a connection, by its instance: the copies of
+                // a multi-instance job share one Id. More than one match surfaces as
+                // DatabaseReadError.
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId && OfInstance(_job, instanceConnection); });
             }
             catch (InvalidOperationException exception)
             {
@@ -129,7 +130,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             try
             {
                 IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId && OfInstance(_job, instanceConnection); });
             }
             catch (InvalidOperationException exception)
             {
@@ -138,8 +139,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             // Removes the job only from the flat Jobs list. Any Instance.Jobs list that holds the
             // same object keeps it.
             StubDataSource.Instance.Jobs.Remove(job);
+            StubDataSource.Instance.JobDescriptions.Remove(job);
             
             Console.WriteLine("job for instance {0} job named {1} is delete", job.Instance, job.Name);
+        }
+
+        /// <summary>
+        /// True when no connection is given or the job is on the connection's instance.
+        /// </summary>
+        private static bool OfInstance(Job job, InstanceConnection instanceConnection)
+        {
+            return instanceConnection == null || job.InstanceId == instanceConnection.Id;
         }
 
         public IList<PerformanceName> GetPerformanceObjects(InstanceConnection instanceConnection)
@@ -193,7 +203,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             try
             {
                 IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId && OfInstance(_job, instanceConnection); });
             }
             catch (InvalidOperationException exception)
             {
@@ -240,9 +250,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         }
 
         /// <summary>
-        /// The dictionary key (the instance id) is never used. Each job is resolved by Id alone
-        /// with a null connection, so the first failing job stops the loop and leaves earlier jobs
-        /// already changed.
+        /// Each job is resolved by Id on the instance of its dictionary key, so the first failing
+        /// job stops the loop and leaves earlier jobs already changed.
         /// </summary>
         private void ExecuteJobAction(Action<InstanceConnection, int, JobAction> action, IDictionary<int, IList<Job>> jobDictionary, JobAction jobAction)
         {
@@ -250,7 +259,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 foreach (var enabledJob in instanceIdJob.Value)
                 {
-                    action.Invoke(null, enabledJob.Id, jobAction);
+                    action.Invoke(new InstanceConnection { Id = instanceIdJob.Key }, enabledJob.Id, jobAction);
                 }
             }
         }
@@ -266,7 +275,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 foreach (var enabledJob in instanceIdJob.Value)
                 {
-                    DeleteJob(null, enabledJob.Id);
+                    DeleteJob(new InstanceConnection { Id = instanceIdJob.Key }, enabledJob.Id);
                 }
             }
         }
@@ -361,9 +370,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public PaginationWrapper<JobHistoyRecord> GetHistoryJobPage(int offset, int limit, Sorter sorter, DateTime startDate, DateTime endDate, IList<FilterProperty> filterBy)
         {
-            // Only job-level outcome rows (StepId 0) appear in history pages. Step rows are read
-            // through GetJobHistoryStepsById.
-            IList<JobHistory> listJobHistory = StubDataSource.Instance.JobHistories.Where(job => job.StepId == 0).ToList();
+            // Only job-level outcome rows (StepId 0) of runs started within [startDate, endDate]
+            // appear in history pages. Step rows are read through GetJobHistoryStepsById.
+            IList<JobHistory> listJobHistory = StubDataSource.Instance.JobHistories.Where(job => job.StepId == 0 && job.Run >= startDate && job.Run <= endDate).ToList();
 
             if (filterBy != null)
             {
@@ -549,8 +558,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             Job job=null;
             try
             {
+                // The copies of a multi-instance job share its Id and steps.
                 IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                job = jobs.First(delegate(Job _job) { return _job.Id == jobId; });
             }
             catch (InvalidOperationException exception)
             {
@@ -571,9 +581,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             try
             {
                 JobHistory jobHistoryResult = StubDataSource.Instance.JobHistories.Single(jobHistory => jobHistory.Id == jobHistoryId);
-                // RunDuration is read as ticks. Steps count only if they start within [Run, Run +
+                // RunDuration counts seconds. Steps count only if they start within [Run, Run +
                 // duration), so a step that starts exactly at the end is left out.
-                TimeSpan jobDuration = new TimeSpan(jobHistoryResult.RunDuration);
+                TimeSpan jobDuration = TimeSpan.FromSeconds(jobHistoryResult.RunDuration);
                 var listJobHistory = StubDataSource.Instance.JobHistories.Where(
                     jobHistory => jobHistory.JobId == jobHistoryResult.JobId).ToList();  
                 var steps = listJobHistory.Where(
@@ -968,69 +978,109 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public void CreateJob(InstanceConnection instanceConnection, RemoteJob remoteJob, bool isMultiInstanceJob, bool createFromEditMulti)
         {
-            // The new job gets the next free Id on the connection's instance, as the collector
-            // would record it, not run yet. The built script is normalized and then discarded.
-            StubDataSource.Instance.Jobs.Add(new Job
-                                                 {
-                                                     Id = StubDataSource.Instance.Jobs.Select(j => j.Id).DefaultIfEmpty(0).Max() + 1,
-                                                     InstanceId = instanceConnection.Id,
-                                                     Instance = instanceConnection.Name,
-                                                     Enabled = remoteJob.Enabled,
-                                                     JobRunDetails = new JobRunDetails(),
-                                                     Name = remoteJob.Name,
-                                                     Owner = remoteJob.Owner,
-                                                     RemoteCategoryId = remoteJob.RemoteCategoryId
-                                                 });
+            if (remoteJob.NewName != null)
+            {
+                remoteJob.Name = remoteJob.NewName;
+            }
+            // The new job gets the next Id, as the collector would record it, not run yet; as in
+            // JobDAO.AddJob a multi-instance copy keeps the Id it has, or else takes the last one,
+            // so the copies share it. The built script is normalized and then discarded.
+            int lastId = StubDataSource.Instance.Jobs.Select(j => j.Id).DefaultIfEmpty(0).Max();
+            Job job = new Job
+                          {
+                              Id = !isMultiInstanceJob ? lastId + 1 : remoteJob.Id > 0 ? remoteJob.Id : lastId,
+                              InstanceId = instanceConnection.Id,
+                              Instance = instanceConnection.Name,
+                              Enabled = remoteJob.Enabled,
+                              JobRunDetails = new JobRunDetails(),
+                              Name = remoteJob.Name,
+                              Owner = remoteJob.Owner,
+                              RemoteCategoryId = remoteJob.RemoteCategoryId,
+                              Schedules = new List<JobSchedule>()
+                          };
+            job.Steps = GetSteps(job, remoteJob.RemoteSteps ?? new List<Step>());
+            StubDataSource.Instance.Jobs.Add(job);
+            StubDataSource.Instance.JobDescriptions[job] = remoteJob.Description;
+            // A schedule with remote id -1 is made on the instance; any other is attached, then
+            // edited by its status.
+            foreach (Schedule item in remoteJob.RemoteSchedule ?? new List<Schedule>())
+            {
+                if (item.RemoteId != -1)
+                {
+                    AttachSchedule(job, item.RemoteId);
+                }
+                EditSchedule(remoteJob.Name, instanceConnection, item.RemoteId == -1 ? new Schedule(item) { Status = EditStatus.New } : item);
+            }
             var sb = DaoUtils.Instance.CreateStript(remoteJob);
             string script = sb.ToString().Normalize();
         }
 
+        /// <summary>
+        /// One summary per day from start while before end, as JobDAO gives it: the calendar
+        /// items of that day that pass the filters, counted by their status.
+        /// </summary>
         public IList<JobScheduleSummary> GetJobScheduleSummary(DateTime start, DateTime end, IList<FilterProperty> filterBy)
         {
-            var summaryList = new List<JobScheduleSummary>(1);
-            // Throws when a job has null JobRunDetails; a job not run yet (no LastRun) is not
-            // counted. Only the start date is compared, and end and filterBy are not used.
-            var instanceList =
-                StubDataSource.Instance.Jobs.Where(job => job.JobRunDetails.LastRun?.Date == start.Date).ToList();
-            int unknown = 0;
-            int failed = 0;
-            int completed = 0;
-            int cancelled = 0;
-            int scheduled = 0;
-                
-            foreach(Job job in instanceList)
+            IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
+            var summaryList = new List<JobScheduleSummary>();
+            for (DateTime day = start; day < end; day = day.AddDays(1))
             {
-                if(job.Scheduled)
+                List<JobScheduleItemStatus> ofDay = items.Where(i => i.StartTime >= day && i.StartTime < day.AddDays(1)).Select(i => i.Status).ToList();
+                summaryList.Add(new JobScheduleSummary
                 {
-                    scheduled++;
-                }
-                RunOutcome result = job.JobRunDetails.LastRunOutcome;
-                // Outcomes not listed here are not counted.
-                switch (result)
-                {
-                    case RunOutcome.Failed:
-                        failed++;
-                        break;
-                    case RunOutcome.Succeeded:
-                        completed++;
-                        break;
-                    case RunOutcome.Unknown:
-                        unknown++;
-                        break;
-                    case RunOutcome.Canceled:
-                        cancelled++;
-                        break;
-                }
+                    Canceled = ofDay.Count(status => status == JobScheduleItemStatus.Canceled),
+                    Failed = ofDay.Count(status => status == JobScheduleItemStatus.Failed),
+                    Running = ofDay.Count(status => status == JobScheduleItemStatus.Running),
+                    Scheduled = ofDay.Count(status => status == JobScheduleItemStatus.Scheduled),
+                    Completed = ofDay.Count(status => status == JobScheduleItemStatus.Succeeded),
+                    Retried = ofDay.Count(status => status == JobScheduleItemStatus.Retry)
+                });
             }
-
-            // Unknown outcomes are reported as Running.
-            summaryList.Add(new JobScheduleSummary{Canceled=cancelled,Failed=failed,Running=unknown,Scheduled=scheduled,Completed=completed});
-            return (summaryList);
+            return summaryList;
         }
+
+        /// <summary>
+        /// The calendar cut into slots of 60 / slot minutes from start (slot 1 to 6, as the day
+        /// view cuts the hours), with at most limit items in each.
+        /// </summary>
         public IList<JobScheduleItem> GetJobSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
         {
-            return(new List<JobScheduleItem>());
-            
+            int minutes = 60 / Math.Min(Math.Max(slot, 1), 6);
+            return GetCalendar(start, end, filterBy).GroupBy(i => (int)((i.StartTime.Value - start).TotalMinutes / minutes)).SelectMany(g => g.Take(limit)).ToList();
+        }
+
+        /// <summary>
+        /// The calendar from start to end (both included), in time order: the jobs' recorded runs
+        /// (their outcome rows), InProgress and Unknown ones as Running, and the schedule events
+        /// BuildCalendarWithIds stored. Filters name the fields as the repository's schedule
+        /// filters do: Name, Instance and ScheduleStatus are JobName, InstanceName and Status.
+        /// </summary>
+        private IList<JobScheduleItem> GetCalendar(DateTime start, DateTime end, IList<FilterProperty> filterBy)
+        {
+            IList<JobScheduleItem> items = StubDataSource.Instance.JobHistories.Where(h => h.StepId == 0 && h.Run >= start && h.Run <= end).ToList().Select(h => new JobScheduleItem
+            {
+                InstanceName = h.Instance,
+                IntanceId = StubDataSource.Instance.Instances.Where(i => i.Name == h.Instance).Select(i => i.Id).FirstOrDefault(),
+                JobId = h.JobId,
+                JobName = h.Name,
+                RunDuration = h.RunDuration,
+                StartTime = h.Run,
+                Status = h.RunStatus > RunOutcome.Canceled ? JobScheduleItemStatus.Running : (JobScheduleItemStatus)h.RunStatus
+            }).Concat(StubDataSource.Instance.JobScheduleEvents.Where(e => e.StartTime >= start && e.StartTime <= end).ToList()).OrderBy(i => i.StartTime).ToList();
+            return FilterCalendar(items, filterBy);
+        }
+
+        private static readonly Dictionary<string, string> CalendarFields = new Dictionary<string, string> { { "name", "JobName" }, { "instance", "InstanceName" }, { "schedulestatus", "Status" } };
+
+        private static IList<JobScheduleItem> FilterCalendar(IList<JobScheduleItem> items, IList<FilterProperty> filterBy)
+        {
+            foreach (FilterProperty filter in filterBy ?? new List<FilterProperty>())
+            {
+                string property;
+                CalendarFields.TryGetValue((filter.Property ?? string.Empty).ToLower(), out property);
+                items = StubUtils.Instance.FilterList(items, new FilterProperty(property ?? filter.Property, filter.FilterOperator) { Values = filter.Values });
+            }
+            return items;
         }
 
         public IList<KeyValuePair<string, string>> GetStepTypes(InstanceConnection instanceConnection)
@@ -1096,14 +1146,28 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return (new List<SysOperator>());
         }
 
+        /// <summary>
+        /// Every job's schedule links, as job id and schedule id.
+        /// </summary>
         public ICollection<JobSchedule> GetJobSchedules()
         {
-            return (new Collection<JobSchedule>());
+            return StubDataSource.Instance.Jobs.Where(j => j.Schedules != null).SelectMany(j => j.Schedules.Select(s => new JobSchedule { JobId = j.Id, ScheduleId = s.ScheduleId })).ToList();
         }
 
+        /// <summary>
+        /// The maintenance windows of the instances that start in the month from start (end is
+        /// only checked against start, as in JobDAO): the runs of each one's maintenance schedule.
+        /// </summary>
         public IList<JobScheduleItem> GetInstanceSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
         {
-            return (new List<JobScheduleItem>());
+            if (start > end)
+            {
+                return new List<JobScheduleItem>();
+            }
+            IList<JobScheduleItem> items = StubDataSource.Instance.Instances.Where(i => i.MaintenanceMode != null && i.MaintenanceMode.hasMaintenance == HasMaintenance.Yes && i.MaintenanceMode.RemoteSchedule != null)
+                .SelectMany(i => InstanceDAOStub.GetRuns(i.MaintenanceMode.RemoteSchedule, start, start.AddMonths(1).AddSeconds(-1)).Select(run => new JobScheduleItem { InstanceName = i.Name, IntanceId = i.Id, StartTime = run }))
+                .OrderBy(i => i.StartTime).ToList();
+            return FilterCalendar(items, filterBy);
         }
 
         public void DeleteAllRelatedJobData(InstanceConnection instanceConnection, int jobId, int instanceID)
@@ -1121,29 +1185,76 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return (new List<string>());
         }
 
+        /// <summary>
+        /// One page of the calendar; in memory the snapshot and the live calendar are one.
+        /// </summary>
         public IList<JobScheduleItem> GetJobSchedulePaging(DateTime start, DateTime end, int limit, int offset, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return (new List<JobScheduleItem>());
+            return GetCalendar(start, end, filterBy).Skip(offset).Take(limit).ToList();
         }
 
         public IList<int> GetJobSchedulePagingCount(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return (new List<int>());
+            return start > end ? new List<int>() : new List<int> { GetCalendar(start, end, filterBy).Count };
         }
 
+        /// <summary>
+        /// The numbers of jobs, job chains, tasks and instances in the calendar, which holds jobs
+        /// only in memory.
+        /// </summary>
         public IList<int> GetJobSchedulesCountsByRange(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return (new List<int>());
+            if (start > end)
+            {
+                return new List<int>();
+            }
+            IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
+            return new List<int> { items.Select(i => new { i.IntanceId, i.JobId }).Distinct().Count(), 0, 0, items.Select(i => i.IntanceId).Distinct().Count() };
         }
 
+        /// <summary>
+        /// One row per instance in the calendar: its id and name, its first start, its last end
+        /// and the average run time of its items.
+        /// </summary>
         public IList<List<string>> GetInstanceSnapshotSchedule(DateTime start, DateTime end, IList<FilterProperty> filterBy)
         {
-            return (new List<List<string>>());
+            return GetCalendar(start, end, filterBy).GroupBy(i => new { i.IntanceId, i.InstanceName }).Select(g => new List<string>
+            {
+                g.Key.IntanceId.ToString(),
+                g.Key.InstanceName,
+                g.Min(i => i.StartTime.Value).ToString("MM/dd/yyyy HH:mm:ss"),
+                g.Max(i => i.StartTime.Value.AddSeconds(i.RunDuration)).ToString("MM/dd/yyyy HH:mm:ss"),
+                g.Average(i => (float)i.RunDuration).ToString()
+            }).ToList();
         }
 
+        /// <summary>
+        /// For type "job", stores the runs the enabled schedules of the given jobs make from start
+        /// to end (both included) as Scheduled events, in place of those stored for them in that
+        /// window before. Job chains and tasks have no calendar in memory.
+        /// </summary>
         public void BuildCalendarWithIds(DateTime start, DateTime end, string type, IList<int> ids)
         {
-            
+            if (type != "job" || ids == null)
+            {
+                return;
+            }
+            IList<JobScheduleItem> events = StubDataSource.Instance.JobScheduleEvents;
+            foreach (JobScheduleItem old in events.Where(e => ids.Contains(e.JobId) && e.StartTime >= start && e.StartTime <= end).ToList())
+            {
+                events.Remove(old);
+            }
+            foreach (Job job in StubDataSource.Instance.Jobs.Where(j => ids.Contains(j.Id) && j.Schedules != null).ToList())
+            {
+                Instance instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Id == job.InstanceId && i.Schedules != null);
+                foreach (Schedule schedule in instance == null ? new List<Schedule>() : GetAttachedSchedules(instance, job).Where(s => s.Enabled).ToList())
+                {
+                    foreach (DateTime run in InstanceDAOStub.GetRuns(schedule, start, end))
+                    {
+                        events.Add(new JobScheduleItem { InstanceName = instance.Name, IntanceId = instance.Id, JobId = job.Id, JobName = job.Name, ScheduleRemoteId = schedule.RemoteId, StartTime = run, Status = JobScheduleItemStatus.Scheduled });
+                    }
+                }
+            }
         }
 
         public void GenerateJobScheduleById(int jobID)
@@ -1157,6 +1268,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public RemoteJob GetRemoteJob(InstanceConnection instanceConnection, string jobName)
         {
             Instance instance;
+            string description;
             Job job = FindJobOfInstance(instanceConnection.Id, jobName, out instance);
             return new RemoteJob
             {
@@ -1164,6 +1276,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 RemoteId = job.RemoteId,
                 InstanceId = job.InstanceId,
                 Name = job.Name,
+                Description = StubDataSource.Instance.JobDescriptions.TryGetValue(job, out description) ? description : null,
                 Enabled = job.Enabled,
                 Owner = job.Owner,
                 CategoryName = job.Category,
@@ -1188,7 +1301,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             if (remoteJob.RemoteSteps != null)
             {
                 // All steps are replaced by the incoming list, in its order.
-                job.Steps = remoteJob.RemoteSteps.Select((s, i) => new JobStep { Id = i + 1, RemoteId = i + 1, Name = s.Name, JobId = job.Id }).ToList();
+                job.Steps = GetSteps(job, remoteJob.RemoteSteps);
             }
             if (remoteJob.RemoteSchedule != null)
             {
@@ -1205,6 +1318,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             job.Enabled = remoteJob.Enabled;
             job.Owner = remoteJob.Owner ?? job.Owner;
             job.Category = remoteJob.CategoryName ?? job.Category;
+            if (remoteJob.Description != null)
+            {
+                StubDataSource.Instance.JobDescriptions[job] = remoteJob.Description;
+            }
+        }
+
+        /// <summary>
+        /// The job's steps made from the given ones, in their order, numbered from 1.
+        /// </summary>
+        private static List<JobStep> GetSteps(Job job, IList<Step> steps)
+        {
+            return steps.Select((s, i) => new JobStep { Id = i + 1, RemoteId = i + 1, Name = s.Name, JobId = job.Id }).ToList();
         }
 
         /// <summary>

@@ -61,6 +61,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IDictionary<Tuple<string, string>, IList<FilterProperty>> filteredViews = new Dictionary<Tuple<string, string>, IList<FilterProperty>>();
         private IDictionary<int, IList<string>> targetServers = new Dictionary<int, IList<string>>();
         private IList<ApplicationInstance> applicationInstances = new List<ApplicationInstance>();
+        private IDictionary<Job, string> jobDescriptions = new Dictionary<Job, string>();
+        private IList<JobScheduleItem> jobScheduleEvents = new List<JobScheduleItem>();
 
         #endregion
 
@@ -135,6 +137,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// (p_SetApplicationInstances); none at first.
         /// </summary>
         public IList<ApplicationInstance> ApplicationInstances { get { return applicationInstances; } }
+        /// <summary>
+        /// The description each job has on its instance (msdb sysjobs), by job; none at first.
+        /// </summary>
+        public IDictionary<Job, string> JobDescriptions { get { return jobDescriptions; } }
+        /// <summary>
+        /// The runs the jobs' schedules will make, as BuildCalendarWithIds works them out (the
+        /// repository's generated schedule events); none at first.
+        /// </summary>
+        public IList<JobScheduleItem> JobScheduleEvents { get { return jobScheduleEvents; } }
 
         private StubDataSource()
         {
