@@ -66,6 +66,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         private IDictionary<int, IList<Tuple<string, string, string>>> performanceCounters = new Dictionary<int, IList<Tuple<string, string, string>>>();
         private IList<License> licenses = new List<License>();
         private DateTime creationDateTime = DateTime.Now;
+        private IDictionary<Job, string> jobDescriptions = new Dictionary<Job, string>();
+        private IList<JobScheduleItem> jobScheduleEvents = new List<JobScheduleItem>();
 
         #endregion
 
@@ -162,6 +164,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// When the in-memory repository was created.
         /// </summary>
         public DateTime CreationDateTime { get { return creationDateTime; } }
+        /// <summary>
+        /// The description each job has on its instance (msdb sysjobs), by job; none at first.
+        /// </summary>
+        public IDictionary<Job, string> JobDescriptions { get { return jobDescriptions; } }
+        /// <summary>
+        /// The runs the jobs' schedules will make, as BuildCalendarWithIds works them out (the
+        /// repository's generated schedule events); none at first.
+        /// </summary>
+        public IList<JobScheduleItem> JobScheduleEvents { get { return jobScheduleEvents; } }
 
         private StubDataSource()
         {
