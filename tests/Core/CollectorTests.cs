@@ -8,6 +8,7 @@ using Melretro.SQLEnterpriseJobManager.Core.DAO.Impl;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions.Collector;
+using Melretro.SQLEnterpriseJobManager.Core.Facade;
 using Melretro.SQLEnterpriseJobManager.Core.Services;
 using Xunit;
 
@@ -111,6 +112,58 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             {
                 moved.ScheduledSeconds = seconds;
                 unscheduled.ForEach(connections.Add);
+            }
+        }
+
+        [Fact]
+        public void CollectingAnInstanceStoresItsJobsAndAlertsTheFailedOne()
+        {
+            StubDataSource data = StubDataSource.Instance;
+            string tag = Guid.NewGuid().ToString("N");
+            // An instance as its msdb holds it: a schedule and two jobs not stored yet, one failed.
+            var instance = new Instance
+            {
+                Id = 97002, Name = "collect-" + tag, Managed = true, ScheduledSeconds = 3600, Credentials = new Credentials(),
+                Categories = new List<Category>(), Schedules = new List<Schedule> { new Schedule { Id = 4, RemoteId = 4, Name = "nightly" } },
+                Jobs = new List<Job>
+                {
+                    new Job { Name = "backup", RemoteId = "1", Category = "Backups", Schedules = new List<JobSchedule> { new JobSchedule { ScheduleId = 4 } }, JobRunDetails = new JobRunDetails { LastRunOutcome = RunOutcome.Succeeded } },
+                    new Job { Name = "failing", RemoteId = "2", Category = "Backups", JobRunDetails = new JobRunDetails { LastRunOutcome = RunOutcome.Failed } }
+                }
+            };
+            var connection = new InstanceConnection(instance);
+            AlertRule rule = ServiceFacade.Instance.AlertRuleService.CreateAlertRule(new AlertRule
+            {
+                Name = "collected failures " + tag, AlertType = AlertType.Job, Enabled = true,
+                Configurations = new List<AlertConfiguration> { new AlertConfiguration { Property = "JobRunDetails.LastRunOutcome", Value = ((int)RunOutcome.Failed).ToString(), FilterOperator = FilterOperator.Equals, Enabled = true } }
+            });
+            IList<Alert> alerts = data.AlertRules.Single(r => r.Id == rule.Id).Alerts;
+            Func<List<Job>> stored = () => data.Jobs.Where(j => j.InstanceId == instance.Id).ToList();
+            List<InstanceConnection> others = data.InstanceConnections.ToList();
+            data.Instances.Add(instance);
+            try
+            {
+                CollectorService collector;
+                data.InstanceConnections.Clear();
+                data.InstanceConnections.Add(connection);
+                try { collector = new CollectorService(new StubDAOProvider()); }
+                finally { others.ForEach(data.InstanceConnections.Add); }
+                collector.StartCollector();
+                collector.CollectNow(new List<CollectorRequest> { new CollectorRequest { InstanceId = instance.Id } });
+
+                Assert.True(SpinWait.SpinUntil(() => alerts.Count > 0 && stored().Count == 2, 20000));
+                Category backups = instance.Categories.Single();
+                Assert.Equal("Backups", backups.Name);
+                Assert.All(stored(), j => Assert.Equal(backups.Id, j.CategoryId));
+                Assert.Equal(4, stored().Single(j => j.Name == "backup").Schedules.Single().ScheduleId);
+                Assert.Equal(stored().Single(j => j.Name == "failing").Id, alerts.Single().TargetId);
+            }
+            finally
+            {
+                data.Instances.Remove(instance);
+                data.InstanceConnections.Remove(connection);
+                stored().ForEach(j => data.Jobs.Remove(j));
+                ServiceFacade.Instance.AlertRuleService.DeleteAlertRule(rule.Id.ToString());
             }
         }
 

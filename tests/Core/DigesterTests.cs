@@ -166,11 +166,12 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             AlertRule disabled = rules.CreateAlertRule(new AlertRule { Name = "digest disabled", Enabled = false, AlertType = AlertType.Job });
             rules.AddAlertRuleConfiguration(disabled, Config("Name", FilterOperator.Like, "%"));
             var open = new Alert { AlertRuleId = rule.Id, TargetId = 9071, TargetParentId = 9007 };
-            rule.Alerts.Add(open);
+            rules.GetById(rule.Id).Alerts.Add(open);
+            // The job rule would match the instance's name too, but is checked on jobs only.
             var instance = new Instance
             {
-                Id = 9007, Name = "digest instance",
-                Jobs = new List<Job> { new Job { Id = 9070, Name = "failing job", Instance = "digest instance" }, new Job { Id = 9071, Name = "good job" } }
+                Id = 9007, Name = "failing instance",
+                Jobs = new List<Job> { new Job { Id = 9070, Name = "failing job", Instance = "failing instance" }, new Job { Id = 9071, Name = "good job" } }
             };
             var raised = new List<Alert>();
             var handler = new AlertHandler(rules) { AlertCreator = alert => { raised.Add(alert); return alert; } };
@@ -182,14 +183,14 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 Assert.Equal(9070, alert.TargetId);
                 Assert.Equal("failing job", alert.TargetName);
                 Assert.Equal(9007, alert.TargetParentId);
-                Assert.Equal("digest instance", alert.TargetParentName);
+                Assert.Equal("failing instance", alert.TargetParentName);
                 Assert.DoesNotContain(raised, a => a.AlertRuleId == disabled.Id);
                 Assert.True(open.Cleared);
             }
             finally
             {
-                StubDataSource.Instance.AlertRules.Remove(rule);
-                StubDataSource.Instance.AlertRules.Remove(disabled);
+                rules.DeleteAlertRule(rule.Id);
+                rules.DeleteAlertRule(disabled.Id);
             }
         }
 

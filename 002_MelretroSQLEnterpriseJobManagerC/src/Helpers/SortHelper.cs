@@ -104,9 +104,8 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
 
             IList<T> orderedResult = list;
 
-            // The first letter is upper-cased so callers can pass camel-case names; the remaining
-            // letters must match exactly.
-            PropertyInfo property = typeof(T).GetProperty(StringHelper.Instance.FirstCharToUpper(sorter.Property));
+            // The property is found whatever the case of its name, so "name" finds "Name" or "name".
+            PropertyInfo property = typeof(T).GetProperties().FirstOrDefault(p => p.Name.Equals(sorter.Property, StringComparison.OrdinalIgnoreCase));
             // A direct property on T wins over any nested property of the same name.
             if (property != null)
             {
@@ -133,7 +132,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
                 {
                     if (propertyInfo.PropertyType.IsClass)
                     {
-                        PropertyInfo innerProperty = propertyInfo.PropertyType.GetProperty(StringHelper.Instance.FirstCharToUpper(sorter.Property));
+                        PropertyInfo innerProperty = propertyInfo.PropertyType.GetProperties().FirstOrDefault(p => p.Name.Equals(sorter.Property, StringComparison.OrdinalIgnoreCase));
                         if (innerProperty != null)
                         {
                             switch (sorter.Direction)

@@ -114,11 +114,23 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 		public AlertRule CreateAlertRule(AlertRule rule)
 		{
 			var rules = StubDataSource.Instance.AlertRules;
-			// Ids come from the list size, so after a delete a new rule can reuse an existing id.
-			// With rules 1, 2 and 3 and rule 2 deleted, the next rule gets 3 as well.
-			rule.Id = rules.Count + 1;
-			rules.Add(rule);
-			return rule;
+			// The next id after the highest, so an id freed by a delete is not given again. The
+			// caller's object is not stored, and the caller gets a copy of the stored rule.
+			AlertRule stored = Copy(rule);
+			stored.Id = rules.Select(r => r.Id).DefaultIfEmpty(0).Max() + 1;
+			rules.Add(stored);
+			return Copy(stored);
+		}
+
+		/// <summary>
+		/// The rule's own fields, without its alerts or configurations, as the repository reads a
+		/// rule back.
+		/// </summary>
+		private static AlertRule Copy(AlertRule rule)
+		{
+			var copy = new AlertRule { Id = rule.Id, AlertType = rule.AlertType, AlertAction = rule.AlertAction };
+			StubUtils.Instance.CopyAlertRule(copy, rule);
+			return copy;
 		}
 
 		/// <summary>
@@ -135,10 +147,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 				return null;
 			}
 
-			// The stored instance is changed in place and returned, so callers see the same object
-			// the data source holds.
+			// The stored rule is changed in place, and the caller gets a copy of it.
 			StubUtils.Instance.CopyAlertRule(actual, rule);
-			return actual;
+			return Copy(actual);
 		}
 
 		public AlertRule DeleteAlertRule(int ruleId)

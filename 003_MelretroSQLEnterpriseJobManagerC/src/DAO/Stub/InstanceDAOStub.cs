@@ -92,19 +92,26 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
             try
             {
-                // The returned object is a new Instance filled with copied values. Its jobs are
-                // newly built, each with 10 random history entries, so every call returns
-                // different histories and callers cannot change the stored data through the
-                // result.
+                // The returned object is a new Instance filled with copied values, as msdb gives
+                // them: the instance's schedules, its categories and those its jobs name, and its
+                // jobs, each with its category, the schedules it is attached to by remote id and
+                // 10 random history entries, so callers cannot change the stored data through
+                // the result.
                 var value = StubDataSource.Instance.Instances.First(i => i.Id == connection.Id);
 
                 StubUtils.Instance.CopyInstance(instance, value, true);
 
+                instance.Schedules = value.Schedules.Select(s => new Schedule(s)).ToList();
+                instance.Categories = value.Categories.Select(c => new Category { Name = c.Name, RemoteId = c.RemoteId }).ToList();
+                foreach (var name in value.Jobs.Select(j => j.Category).Distinct().Where(n => instance.Categories.All(c => c.Name != n)).ToList())
+                {
+                    instance.Categories.Add(new Category { Name = name, RemoteId = instance.Categories.Select(c => c.RemoteId).DefaultIfEmpty(0).Max() + 1 });
+                }
                 instance.Jobs = new List<Job>();
 
                 foreach (var j in value.Jobs)
                 {
-                    var job = new Job { JobRunDetails = new JobRunDetails() };
+                    var job = new Job { JobRunDetails = new JobRunDetails(), Schedules = j.Schedules?.Where(s => value.Schedules.Any(v => v.RemoteId == s.ScheduleId)).Select(s => new JobSchedule { RemoteScheduleId = s.ScheduleId, NextRun = s.NextRun }).ToList() };
 
                     StubUtils.Instance.CopyJob(job, j);
 
@@ -136,6 +143,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             // Id that already exists, and lookups that use First would then return the older
             // instance.
             instance.Id = instances.Count + 1;
+            // A new instance has no jobs, categories or schedules yet.
+            instance.Jobs = instance.Jobs ?? new List<Job>();
+            instance.Categories = instance.Categories ?? new List<Category>();
+            instance.Schedules = instance.Schedules ?? new List<Schedule>();
 
             instances.Add(instance);
 

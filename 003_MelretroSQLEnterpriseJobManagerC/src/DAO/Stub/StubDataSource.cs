@@ -236,6 +236,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                     Location = this.GetRandomValueFromArray(serverLocation),
                     ScheduledSeconds = ((ulong)(60 * this.GetRandomValueFromArray(jobIntervalMinutes))),
                     Credentials = new Credentials { Login = "Administrator " + idSeed, Password = "Password " + idSeed, AuthType = SqlServerSecurityModel.User },
+                    Categories = new List<Category>(),
                     Schedules = new List<Schedule>()
                 };
 

@@ -47,9 +47,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             if (string.IsNullOrEmpty(filterProperty.Property))
                 return list;
             
-            // The property name is passed through FirstCharToUpper so that a camel-case name such
-            // as "status" resolves to the property "Status".
-            var property = typeof (T).GetProperty(StringHelper.Instance.FirstCharToUpper(filterProperty.Property));
+            // The property is found whatever the case of its name, so "alerttype" resolves to
+            // "AlertType" and "serverName" to "serverName"; a property of T comes before one it hides.
+            var property = typeof (T).GetProperties().FirstOrDefault(p => p.Name.Equals(filterProperty.Property, StringComparison.OrdinalIgnoreCase));
             if (property != null)
             {
                 switch (filterProperty.FilterOperator)
