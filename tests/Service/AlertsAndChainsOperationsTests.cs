@@ -47,10 +47,18 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Equal("B agents off " + tag, updated.Name);
             Assert.False(updated.Enabled);
 
+            // The conditions given replace the stored ones, each kept once.
+            _resources.UpdateAlertRule(failures.Id.ToString(), new AlertRule { Name = "A failures " + tag, AlertType = AlertType.Job, Enabled = true, Configurations = new List<AlertConfiguration> { new AlertConfiguration { Property = "Name", Value = tag, FilterAction = FilterAction.Include, FilterOperator = FilterOperator.Like, Enabled = true } } });
+            Assert.Equal("Name", _resources.GetAlertRuleConfiguration(failures.Id.ToString()).Single().Property);
+
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetAlertRule("one"));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.UpdateAlertRule(int.MaxValue.ToString(), new AlertRule { Name = "none " + tag }));
 
+            // A rule created after a delete takes a new id.
             _resources.DeleteAlertRule(failures.Id.ToString());
+            AlertRule later = _resources.CreateAlertRule(new AlertRule { Name = "C later " + tag, AlertType = AlertType.Job });
+            Assert.True(later.Id > agents.Id);
+            _resources.DeleteAlertRule(later.Id.ToString());
             _resources.DeleteAlertRule(agents.Id.ToString());
             AssertStatus(HttpStatusCode.NotFound, () => _resources.GetAlertRule(agents.Id.ToString()));
         }
