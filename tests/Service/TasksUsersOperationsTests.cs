@@ -13,6 +13,7 @@ using Melretro.SQLEnterpriseJobManager.Core.Facade;
 using Melretro.SQLEnterpriseJobManager.Service.Web;
 using Xunit;
 using TaskStatus = Melretro.SQLEnterpriseJobManager.Core.Domain.TaskStatus;
+using TaskTriggerType = Microsoft.Win32.TaskScheduler.TaskTriggerType;
 
 namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 {
@@ -75,6 +76,56 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Throws<ServiceException>(() => _resources.CreateTask(NewTask(server, "Cleanup")));
             Assert.Throws<ServiceException>(() => _resources.CreateTask(NewTask("UNMONITORED-" + Guid.NewGuid(), "Backup")));
             Assert.Equal(HttpStatusCode.BadRequest, StatusOf(() => _resources.ExecuteTask("first", Action("execute", "true"))));
+        }
+
+        private static FilterProperty Filter(string property, FilterOperator filterOperator, string value)
+        {
+            return new FilterProperty(property, filterOperator) { Values = { new FilterTuple(value, value) } };
+        }
+
+        [Fact]
+        public void WindowsTasks_AreFilteredSortedSummedUpAndScheduled()
+        {
+            string server = AddTaskMonitoredInstance();
+            var start = new DateTime(2031, 3, 3, 9, 0, 0);
+            WindowsTask daily = NewTask(server, "Daily"), off = NewTask(server, "Off");
+            daily.enabled = true;
+            daily.triggers.Add(new TaskTriggers { id = 1, triggerType = TaskTriggerType.Daily, taskRecurDays = 2, taskStartDateTime = start, enabled = true });
+            off.lastRunOutcome = "1";
+            TaskSummary before = _resources.GetTaskSummary();
+            _resources.CreateTask(daily);
+            _resources.CreateTask(off);
+            _resources.ExecuteTask(daily.id.ToString(), Action("execute", "true"));
+            var history = new TaskHistory { TaskId = daily.id, DateTime = start.AddHours(-1) };
+            StubDataSource.Instance.TaskHistories.Add(history);
+            try
+            {
+                TaskSummary after = _resources.GetTaskSummary();
+                Assert.Equal(new[] { 1, 1 }, new[] { after.DisabledTask - before.DisabledTask, after.Failed - before.Failed });
+
+                // The filters offered, by the names they are offered under; sorted by name.
+                Func<FilterProperty, IEnumerable<string>> names = filter => _resources.GetFilteredTasks("0", "10", "-name", new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server), filter }).Page.Select(t => t.name);
+                Assert.Equal(new[] { "Off", "Daily" }, names(Filter("TaskName", FilterOperator.Like, "")));
+                Assert.Equal(new[] { "Daily" }, names(Filter("TaskName", FilterOperator.Like, "Dai")));
+                Assert.Equal(new[] { "Daily" }, names(Filter("Enabled", FilterOperator.Equals, "1")));
+                Assert.Equal(new[] { "Off" }, names(Filter("TaskStatus", FilterOperator.Equals, ((int)TaskStatus.Created).ToString())));
+                Assert.Contains(_resources.GetTaskScheduleFilters(), f => f.Property == "ScheduleStatus" && f.Values.Any(v => v.Display == "Running"));
+
+                // Every second day from the trigger's start; the past run carries its task's fields.
+                var ofServer = new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server) };
+                IList<TaskScheduleItem> runs = _resources.GetFilteredTaskSchedulesByRange(start.Date, start.Date.AddDays(5), 10, 1, ofServer);
+                Assert.Equal(new DateTime?[] { start, start.AddDays(2), start.AddDays(4) }, runs.Select(r => r.StartTime));
+                Assert.All(runs, r => Assert.Equal(new object[] { "Daily", TaskStatus.Running }, new object[] { r.TaskName, r.Status }));
+                TaskScheduleSummary summary = _resources.GetFilteredTaskScheduleSummary(start.Date, start.Date.AddDays(5), ofServer).Single();
+                Assert.Equal(new[] { 3, 3 }, new[] { summary.Scheduled, summary.Running });
+                Assert.Contains(_resources.GetTaskSchedules(), s => s.TaskId == daily.id && s.TriggerId == 1);
+                TaskScheduleItem past = _resources.GetTaskForTimeFrame(start.Date, start, null, null).Page.Single(i => i.ServerName == server);
+                Assert.Equal(new object[] { "Daily", TaskStatus.Running }, new object[] { past.TaskName, past.Status });
+            }
+            finally
+            {
+                StubDataSource.Instance.TaskHistories.Remove(history);
+            }
         }
 
         private ApplicationUser ApplicationUserOf(int userId)
@@ -161,6 +212,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 _resources.SetEmailNotificationConfiguration(settings);
                 EmailNotificationConfiguration saved = _resources.GetEmailNotificationConfiguration();
                 Assert.Equal(new object[] { "127.0.0.1", settings.SmtpServerPort, "dba@example.com", null }, new object[] { saved.SmtpServerName, saved.SmtpServerPort, saved.ReplyToAddr, saved.ToList });
+                // Tested with settings of no Reply-To address.
+                settings.ReplyToAddr = null;
                 _resources.TestEmailNotificationConfiguration(settings);
 
                 Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(30))));

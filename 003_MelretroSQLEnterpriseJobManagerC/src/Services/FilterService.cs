@@ -17,8 +17,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         // the object in runtime withouth know the specific kind of object.
         public IList<FilterTuple> GetFiltersOf(Type type, string property, Func<string, IList<FilterTuple>> getFromDao = null)
         {
-            // Reflection
-            PropertyInfo filtrable = type.GetProperty(property);
+            // Reflection: the most derived property of that name, which hides any a base type has
+            PropertyInfo filtrable = null;
+            for (Type declaring = type; filtrable == null && declaring != null; declaring = declaring.BaseType)
+                filtrable = declaring.GetProperty(property, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
             // "JobTask" always gets the Job and Task choices, even when the type has no such
             // property.
             List<FilterTuple> toReturn = new List<FilterTuple>();

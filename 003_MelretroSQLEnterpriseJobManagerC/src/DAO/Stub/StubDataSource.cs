@@ -942,6 +942,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 {
                     Id = seedHistory,
                     TaskId = task.id,
+                    DateTime = now,
                     RunDuration = task.RunDuration                   
                 });
                 seedHistory++;

@@ -6,6 +6,7 @@ using System.Reflection;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Exceptions;
+using TaskTriggerType = Microsoft.Win32.TaskScheduler.TaskTriggerType;
 
 namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 {
@@ -41,9 +42,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
             foreach (FilterProperty filter in filterBy)
             {
-              // Callers may send "taskstatus" in any case; it is rewritten to "Status" before
-              // filtering. This mutates the caller's FilterProperty object.
+              // The filter list offers the task's status and name as "TaskStatus" and "TaskName"
+              // (any case); they are rewritten to "Status" and "name" before filtering. This
+              // mutates the caller's FilterProperty object.
               if (filter.Property.ToLower().Equals("taskstatus")) filter.Property = "Status";
+              if (filter.Property.ToLower().Equals("taskname")) filter.Property = "name";
               taskList = StubUtils.Instance.FilterList(taskList, filter, comparisonTypeMap);
             }
           }
@@ -111,9 +114,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         }
         foreach (TaskHistory taskHistory in taskHistoryList)
         {
+          // Each run carries the name, server and status of its task.
+          WindowsTask task = StubDataSource.Instance.Tasks.FirstOrDefault(t => t.id == taskHistory.TaskId) ?? new WindowsTask();
           taskScheduleList.Add(new TaskScheduleItem()
           {
             StartTime = taskHistory.DateTime,
+            TaskName = task.name,
+            ServerName = task.serverName,
+            Status = task.status
           });
         }
         return new PaginationWrapper<TaskScheduleItem>(taskScheduleList, totalCount);
@@ -145,7 +153,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {
           TaskSummary summary = new TaskSummary()
           {
-            Failed = StubDataSource.Instance.Tasks.Count(task => task.lastRunOutcome == " "),
+            // A last result other than 0 is a failed run; a task not run yet has none.
+            Failed = StubDataSource.Instance.Tasks.Count(task => !string.IsNullOrWhiteSpace(task.lastRunOutcome) && task.lastRunOutcome.Trim() != "0"),
+            DisabledTask = StubDataSource.Instance.Tasks.Count(task => !task.enabled),
             Running = StubDataSource.Instance.Tasks.Count(task => task.status == TaskStatus.Running),
             Scheduled = StubDataSource.Instance.Tasks.Count(task => task.scheduled),
             Total = StubDataSource.Instance.Tasks.Count
@@ -165,32 +175,67 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
     public IList<TaskScheduleSummary> GetTaskScheduleSummary(DateTime start, DateTime end, IList<FilterProperty> filterBy)
       {
-        IList<TaskScheduleSummary> taskScheduleSummary = new List<TaskScheduleSummary>(1);
-
-        // Only the calendar date of start is compared; end and filterBy are not used.
-        IList<WindowsTask> taskList = StubDataSource.Instance.Tasks.Where(task => task.lastRun.HasValue && task.lastRun.Value.Date == start.Date).ToList();
-
-        int count = 0;
-        foreach (WindowsTask task in taskList)
+        // One summary of the runs in the range, counted by the status of their task.
+        IList<TaskScheduleItem> runs = GetTaskSchedulesByRange(start, end, 0, 0, filterBy);
+        return new List<TaskScheduleSummary>
         {
-          if (task.scheduled)
+          new TaskScheduleSummary
           {
-            count++;
+            Scheduled = runs.Count,
+            Running = runs.Count(r => r.Status == TaskStatus.Running),
+            Completed = runs.Count(r => r.Status == TaskStatus.RanToCompletion),
+            Canceled = runs.Count(r => r.Status == TaskStatus.Canceled),
+            Failed = runs.Count(r => r.Status == TaskStatus.Faulted)
           }
-        }
-        taskScheduleSummary.Add(new TaskScheduleSummary());
-
-        return taskScheduleSummary;
+        };
       }
 
+      /// <summary>
+      /// The runs the enabled triggers of the stored tasks have from start to end, in time order,
+      /// each with its task's name, server and status; limit and slot are not used.
+      /// </summary>
       public IList<TaskScheduleItem> GetTaskSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
       {
-        return (new List<TaskScheduleItem>());
+        IList<TaskScheduleItem> runs = (from task in StubDataSource.Instance.Tasks
+                                        from trigger in task.triggers ?? new List<TaskTriggers>()
+                                        where trigger.enabled && trigger.taskStartDateTime.HasValue
+                                        from run in RunTimes(trigger, start, end)
+                                        orderby run
+                                        select new TaskScheduleItem { StartTime = run, TaskName = task.name, ServerName = task.serverName, Status = task.status, InstanceName = task.instanceName }).ToList();
+        foreach (FilterProperty filter in filterBy ?? new List<FilterProperty>())
+        {
+          runs = StubUtils.Instance.FilterList(runs, filter);
+        }
+        return runs;
       }
 
+      /// <summary>
+      /// A one-time trigger runs at its start, a daily, weekly or monthly one every so many days,
+      /// weeks or months from it; other triggers (at logon, on an event...) have no run times.
+      /// </summary>
+      private static IEnumerable<DateTime> RunTimes(TaskTriggers trigger, DateTime start, DateTime end)
+      {
+        Func<DateTime, DateTime> next;
+        switch (trigger.triggerType)
+        {
+          case TaskTriggerType.Time: next = run => DateTime.MaxValue; break;
+          case TaskTriggerType.Daily: next = run => run.AddDays(Math.Max(1, trigger.taskRecurDays)); break;
+          case TaskTriggerType.Weekly: next = run => run.AddDays(7 * Math.Max(1, trigger.taskRecurWeeks)); break;
+          case TaskTriggerType.Monthly: case TaskTriggerType.MonthlyDOW: next = run => run.AddMonths(1); break;
+          default: yield break;
+        }
+        for (DateTime run = trigger.taskStartDateTime.Value; run <= end; run = next(run))
+        {
+          if (run >= start) yield return run;
+        }
+      }
+
+      /// <summary>
+      /// One schedule for each trigger of each stored task.
+      /// </summary>
       public ICollection<TaskSchedule> GetTasksSchedules()
       {
-        return (new System.Collections.ObjectModel.Collection<TaskSchedule>());
+        return StubDataSource.Instance.Tasks.SelectMany(task => (task.triggers ?? new List<TaskTriggers>()).Select(trigger => new TaskSchedule { TaskId = task.id, TriggerId = trigger.id })).ToList();
       }
 
       /// <summary>

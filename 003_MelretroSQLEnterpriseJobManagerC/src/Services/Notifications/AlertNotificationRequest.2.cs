@@ -263,8 +263,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Notifications
             try
             {
                 message.From = new MailAddress(emailSettings.FromAddr);
-                // Added as given, with no separator handling like the To list gets.
-                message.ReplyToList.Add(emailSettings.ReplyToAddr);
+                // Added as given when set, with no separator handling like the To list gets.
+                if (!string.IsNullOrEmpty(emailSettings.ReplyToAddr))
+                {
+                    message.ReplyToList.Add(emailSettings.ReplyToAddr);
+                }
                 message.Sender = message.From;
                 message.Subject = subject;
                 // The footer and the sending machine's name are appended after three line breaks,
