@@ -275,6 +275,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                     Location = this.GetRandomValueFromArray(serverLocation),
                     ScheduledSeconds = ((ulong)(60 * this.GetRandomValueFromArray(jobIntervalMinutes))),
                     Credentials = new Credentials { Login = "Administrator " + idSeed, Password = "Password " + idSeed, AuthType = SqlServerSecurityModel.User },
+                    Categories = new List<Category>(),
                     Schedules = new List<Schedule>(),
                     TimeZoneKey = this.GetRandomValueFromArray(timeZones)
                 };
@@ -991,6 +992,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 {
                     Id = seedHistory,
                     TaskId = task.id,
+                    DateTime = now,
                     RunDuration = task.RunDuration                   
                 });
                 seedHistory++;
