@@ -422,7 +422,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 throw new DAOException(Messages.UnknownActionJobChain, ex);
             }
 
-            int index = StubDataSource.Instance.Jobchain.IndexOf(chain);
             if (!scheduled)
             {
                 try
@@ -444,7 +443,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 chain.lastTriggeredTime = DateTime.Now;
             }
-            StubDataSource.Instance.Jobchain[index] = chain;
 
             Console.WriteLine("job chain for instance {0} named {1} is the state execute={2}", chain.Instance, chain.Name, jobchainAction.Action["execute"]);
             return new List<Dictionary<string, string>>();
