@@ -7,6 +7,6 @@ CREATE TABLE dbo.shared_data (
     shared_data_id int IDENTITY PRIMARY KEY,
     [name] nvarchar(128) NOT NULL UNIQUE,
     [value] nvarchar(256) NULL,
-    [datetime] datetime NOT NULL DEFAULT GETUTCDATE()
+    [datetime] datetime2 NOT NULL DEFAULT SYSUTCDATETIME()
 )
 GO

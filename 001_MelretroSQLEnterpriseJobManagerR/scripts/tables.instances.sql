@@ -10,12 +10,11 @@ CREATE TABLE dbo.instance (
     [version] nvarchar(256) NULL,
     edition nvarchar(256) NULL,
     agent_status int NOT NULL DEFAULT 0,
-    last_collected_time datetime NULL,
+    last_collected_time datetime2 NULL,
     time_difference int NOT NULL DEFAULT 0,
     time_zone_key nvarchar(256) NULL,
     scheduled_seconds int NOT NULL DEFAULT 0,
     grooming_seconds int NOT NULL DEFAULT 0,
-    last_remote_job_history_id int NOT NULL DEFAULT 0,
     user_account nvarchar(128) NULL,
     [password] nvarchar(128) NULL,
     authentication_type int NOT NULL DEFAULT 0,
@@ -34,7 +33,7 @@ CREATE TABLE dbo.instance (
     maintmode_duration float NOT NULL DEFAULT 0,
     maintmode_severity_type int NULL,
     maintmode_alert_type int NULL,
-    maintmode_start_date datetime NULL,
+    maintmode_start_date datetime2 NULL,
     in_maintenance int NOT NULL DEFAULT 0
 )
 GO
@@ -50,13 +49,13 @@ CREATE TABLE dbo.schedule_maintenance (
     freq_subday_interval int NOT NULL DEFAULT 0,
     freq_relative_interval int NOT NULL DEFAULT 0,
     freq_recurrence_factor int NOT NULL DEFAULT 0,
-    active_start_datetime datetime NULL,
-    active_end_datetime datetime NULL,
+    active_start_datetime datetime2 NULL,
+    active_end_datetime datetime2 NULL,
     active_start_date int NOT NULL DEFAULT 0,
     active_start_time int NOT NULL DEFAULT 0,
     active_end_date int NOT NULL DEFAULT 0,
     active_end_time int NOT NULL DEFAULT 0,
-    datetime_modified datetime NULL,
+    datetime_modified datetime2 NULL,
     no_endate_selected bit NOT NULL DEFAULT 0
 )
 GO
@@ -65,8 +64,8 @@ CREATE TABLE dbo.instance_schedule_history (
     instance_schedule_history_id int IDENTITY PRIMARY KEY,
     instance_id int NOT NULL,
     [message] nvarchar(4000) NULL,
-    start_datetime datetime NULL,
-    end_datetime datetime NULL
+    start_datetime datetime2 NULL,
+    end_datetime datetime2 NULL
 )
 GO
 IF OBJECT_ID(N'dbo.product_config', N'U') IS NULL
@@ -80,13 +79,13 @@ IF OBJECT_ID(N'dbo.license_keys', N'U') IS NULL
 CREATE TABLE dbo.license_keys (
     license_id int IDENTITY PRIMARY KEY,
     license_key nvarchar(50) NOT NULL,
-    date_added_utc datetime NOT NULL DEFAULT GETUTCDATE()
+    date_added_utc datetime2 NOT NULL DEFAULT SYSUTCDATETIME()
 )
 GO
 IF OBJECT_ID(N'dbo.logRecords', N'U') IS NULL
 CREATE TABLE dbo.logRecords (
     logId int IDENTITY PRIMARY KEY,
-    eventTime datetime NOT NULL,
+    eventTime datetime2 NOT NULL,
     logType nvarchar(64) NULL,
     logUser nvarchar(256) NULL,
     logSqlServer nvarchar(256) NULL,

@@ -6,8 +6,8 @@ CREATE TABLE dbo.Users (
     EmailAddress nvarchar(256) NULL,
     [Password] nvarchar(256) NULL,
     Active bit NOT NULL DEFAULT 1,
-    UTCRegistered datetime NOT NULL DEFAULT GETUTCDATE(),
-    UTCDeleted datetime NULL
+    UTCRegistered datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),
+    UTCDeleted datetime2 NULL
 )
 GO
 IF OBJECT_ID(N'dbo.Applications', N'U') IS NULL
@@ -19,15 +19,14 @@ CREATE TABLE dbo.Applications (
     ServiceBaseUrl nvarchar(512) NOT NULL,
     ServiceUserID int NULL,
     Active bit NOT NULL DEFAULT 1,
-    UTCRegistered datetime NOT NULL DEFAULT GETUTCDATE(),
-    UTCDeleted datetime NULL
+    UTCRegistered datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),
+    UTCDeleted datetime2 NULL
 )
 GO
 IF OBJECT_ID(N'dbo.Roles', N'U') IS NULL
 CREATE TABLE dbo.Roles (
     ID int IDENTITY PRIMARY KEY,
-    ApplicationID int NOT NULL,
-    [Name] nvarchar(128) NOT NULL,
+    [Name] nvarchar(128) NOT NULL UNIQUE,
     [Description] nvarchar(512) NOT NULL DEFAULT N''
 )
 GO
@@ -45,7 +44,7 @@ CREATE TABLE dbo.ApplicationInstances (
     InstanceID int NOT NULL,
     IsManaged bit NOT NULL DEFAULT 0,
     IsIgnored bit NOT NULL DEFAULT 0,
-    UTCRegistered datetime NOT NULL DEFAULT GETUTCDATE(),
+    UTCRegistered datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),
     PRIMARY KEY (ApplicationID, InstanceID)
 )
 GO
