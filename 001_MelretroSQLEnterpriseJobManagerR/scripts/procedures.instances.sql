@@ -23,9 +23,7 @@ CREATE PROCEDURE dbo.p_GetInstanceConnections
 AS
 SELECT i.instance_id, i.[name], i.user_account, i.[password], i.authentication_type,
     i.wmi_user_account, i.wmi_password, i.wmi_authentication_type, i.scheduled_seconds, i.grooming_seconds,
-    i.[status], i.[owner], i.location,
-    ISNULL((SELECT MAX(h.original_history_id) FROM (SELECT original_history_id FROM dbo.job_history WHERE instance_id = i.instance_id
-        UNION ALL SELECT original_history_id FROM dbo.job_step_history WHERE instance_id = i.instance_id) h), 0) AS last_remote_job_history_id
+    i.[status], i.[owner], i.location, i.last_remote_job_history_id
 FROM dbo.instance i
 WHERE i.managed = @Managed
 GO
@@ -37,9 +35,7 @@ CREATE PROCEDURE dbo.p_GetInstanceConnectionsByID
 AS
 SELECT i.instance_id, i.[name], i.user_account, i.[password], i.authentication_type,
     i.wmi_user_account, i.wmi_password, i.wmi_authentication_type, i.scheduled_seconds, i.grooming_seconds,
-    i.[status], i.[owner], i.location,
-    ISNULL((SELECT MAX(h.original_history_id) FROM (SELECT original_history_id FROM dbo.job_history WHERE instance_id = i.instance_id
-        UNION ALL SELECT original_history_id FROM dbo.job_step_history WHERE instance_id = i.instance_id) h), 0) AS last_remote_job_history_id
+    i.[status], i.[owner], i.location, i.last_remote_job_history_id
 FROM dbo.instance i
 WHERE i.managed = @Managed AND CHARINDEX(N',' + CAST(i.instance_id AS nvarchar(12)) + N',', N',' + @List_IDs + N',') > 0
 GO
@@ -48,9 +44,7 @@ GO
 CREATE PROCEDURE dbo.p_GetLastRemoteJobHistoryId
     @Instance_ID int
 AS
-SELECT ISNULL(MAX(h.original_history_id), 0) AS last_remote_job_history_id
-FROM (SELECT original_history_id FROM dbo.job_history WHERE instance_id = @Instance_ID
-      UNION ALL SELECT original_history_id FROM dbo.job_step_history WHERE instance_id = @Instance_ID) h
+SELECT last_remote_job_history_id FROM dbo.instance WHERE instance_id = @Instance_ID
 GO
 IF OBJECT_ID(N'dbo.p_GetMaintInstanceConnections') IS NOT NULL DROP PROCEDURE dbo.p_GetMaintInstanceConnections
 GO

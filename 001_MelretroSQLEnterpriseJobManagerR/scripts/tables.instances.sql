@@ -15,6 +15,7 @@ CREATE TABLE dbo.instance (
     time_zone_key nvarchar(256) NULL,
     scheduled_seconds int NOT NULL DEFAULT 0,
     grooming_seconds int NOT NULL DEFAULT 0,
+    last_remote_job_history_id int NOT NULL DEFAULT 0,
     user_account nvarchar(128) NULL,
     [password] nvarchar(128) NULL,
     authentication_type int NOT NULL DEFAULT 0,
