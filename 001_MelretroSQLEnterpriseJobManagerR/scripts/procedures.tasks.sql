@@ -333,8 +333,8 @@ CREATE PROCEDURE dbo.p_GetInstanceAvailability
 AS
 BEGIN
     SET NOCOUNT ON
-    -- the instances that are online (InstanceStatus.Online)
-    SELECT name FROM dbo.instance WHERE status = 1
+    -- the managed instances that are online (InstanceStatus.Online)
+    SELECT name FROM dbo.instance WHERE status = 1 AND managed = 1
 END
 GO
 IF OBJECT_ID(N'dbo.p_CheckTaskHistoryEntries') IS NOT NULL DROP PROCEDURE dbo.p_CheckTaskHistoryEntries
