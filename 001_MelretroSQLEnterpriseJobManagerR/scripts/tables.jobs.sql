@@ -129,6 +129,7 @@ CREATE TABLE dbo.job_overlap (
     overlapjob_starttime datetime2 NOT NULL,
     overlapjob_endtime datetime2 NOT NULL,
     overlapjob_duration int NOT NULL,
+    overlapinstance_name nvarchar(256) NULL,
     conflict_time int NOT NULL
 )
 GO
