@@ -54,7 +54,7 @@ BEGIN
                 SET @k = @k + 1
             END
             IF @ok = 1 AND NOT ((@Freq_Relative_Interval = 16 AND @more = 0)
-                OR @n = CASE @Freq_Relative_Interval WHEN 1 THEN 1 WHEN 2 THEN 2 WHEN 4 THEN 3 WHEN 8 THEN 4 END)
+                OR @n = CASE @Freq_Relative_Interval WHEN 1 THEN 1 WHEN 2 THEN 2 WHEN 4 THEN 3 WHEN 8 THEN 4 ELSE 0 END)
                 SET @ok = 0
         END
         IF @ok = 1

@@ -580,7 +580,8 @@ BEGIN
             WHEN N'status' THEN CAST(run_status AS sql_variant)
             ELSE CAST(run_datetime AS sql_variant) END AS sort_key
     INTO #items
-    FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
+    FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT instance_name, name, run_duration, run_datetime, run_status, instance_id, original_schedule_id, time_difference,
         time_zone_key, datetime_modified, job_id, schedule_object_type, last_run_outcome_schedule, average_runtime, max_duration
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE sort_key END,
@@ -612,7 +613,8 @@ BEGIN
         time_zone_key, datetime_modified, job_id, schedule_object_type, last_run_outcome_schedule, average_runtime, max_duration
     FROM (SELECT *, ROW_NUMBER() OVER (PARTITION BY DATEDIFF(minute, @Start_Date_Time, run_datetime) / NULLIF(@Slot_Size, 0)
             ORDER BY run_datetime, job_id) AS rn
-          FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) p
+          FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) p
     WHERE rn <= @Slot_Limit
     ORDER BY run_datetime, job_id
 END
@@ -638,7 +640,8 @@ BEGIN
         SUM(CASE WHEN run_status = 0 THEN 1 ELSE 0 END) AS failed, SUM(CASE WHEN run_status = 1 THEN 1 ELSE 0 END) AS completed,
         SUM(CASE WHEN run_status = 2 THEN 1 ELSE 0 END) AS retried, SUM(CASE WHEN run_status = 3 THEN 1 ELSE 0 END) AS canceled,
         SUM(CASE WHEN run_status = 9 THEN 1 ELSE 0 END) AS running, SUM(CASE WHEN run_status = 10 THEN 1 ELSE 0 END) AS scheduled
-    FROM dbo.f_GetJobScheduleItems(@Start_Datetime, @End_Datetime, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
+    FROM dbo.f_GetJobScheduleItems(@Start_Datetime, @End_Datetime,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     GROUP BY YEAR(run_datetime), MONTH(run_datetime), DAY(run_datetime), DATEPART(hour, run_datetime), DATEPART(minute, run_datetime)
     ORDER BY year_part, month_part, day_part, hour_part, minute_part
 END
@@ -663,7 +666,8 @@ BEGIN
     SET NOCOUNT ON
     SELECT instance_name, name, run_duration, run_datetime, run_status, instance_id, original_schedule_id, time_difference,
         time_zone_key, datetime_modified, job_id, schedule_object_type, last_run_outcome_schedule, average_runtime, max_duration
-    FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY run_datetime, job_id) AS rn FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) p
+    FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY run_datetime, job_id) AS rn FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) p
     WHERE rn > @Offset AND rn <= @Offset + @Limit
     ORDER BY rn
 END
@@ -690,7 +694,8 @@ BEGIN
         time_zone_key, datetime_modified, job_id, schedule_object_type, last_run_outcome_schedule, average_runtime, max_duration
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY run_datetime, job_id) AS rn
           FROM (SELECT *, ROW_NUMBER() OVER (PARTITION BY schedule_object_type, job_id, instance_id ORDER BY run_datetime) AS first_run
-                FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) f
+                FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) f
           WHERE first_run = 1) p
     WHERE rn > @Offset AND rn <= @Offset + @Limit
     ORDER BY rn
@@ -712,7 +717,8 @@ CREATE PROCEDURE dbo.p_GetJobSchedulePagingTotalCount
 AS
 BEGIN
     SET NOCOUNT ON
-    SELECT COUNT(*) FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
+    SELECT COUNT(*) FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetJobSnapshotScheduleTotalCount') IS NOT NULL DROP PROCEDURE dbo.p_GetJobSnapshotScheduleTotalCount
@@ -731,7 +737,8 @@ CREATE PROCEDURE dbo.p_GetJobSnapshotScheduleTotalCount
 AS
 BEGIN
     SET NOCOUNT ON
-    SELECT COUNT(*) FROM (SELECT DISTINCT schedule_object_type, job_id, instance_id FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) d
+    SELECT COUNT(*) FROM (SELECT DISTINCT schedule_object_type, job_id, instance_id FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)) d
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetJobSchedulesCountsByRange') IS NOT NULL DROP PROCEDURE dbo.p_GetJobSchedulesCountsByRange
@@ -750,7 +757,8 @@ CREATE PROCEDURE dbo.p_GetJobSchedulesCountsByRange
 AS
 BEGIN
     SET NOCOUNT ON
-    SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
+    SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT (SELECT COUNT(*) FROM #items WHERE schedule_object_type = N'Job') AS job_count,
         (SELECT COUNT(*) FROM #items x INNER JOIN dbo.job_chains c ON c.rootjob_id = x.job_id AND ISNULL(c.instance_id, x.instance_id) = x.instance_id
          WHERE x.schedule_object_type = N'Job') AS job_chain_count,
@@ -779,7 +787,8 @@ CREATE PROCEDURE dbo.p_GetJobSnapshotSchedulesCountsByRange
 AS
 BEGIN
     SET NOCOUNT ON
-    SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
+    SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT (SELECT COUNT(DISTINCT CAST(job_id AS nvarchar(12)) + N',' + CAST(instance_id AS nvarchar(12))) FROM #items
          WHERE schedule_object_type = N'Job') AS job_count,
         (SELECT COUNT(DISTINCT c.jobchain_id) FROM #items x INNER JOIN dbo.job_chains c ON c.rootjob_id = x.job_id
@@ -812,7 +821,8 @@ BEGIN
     SET NOCOUNT ON
     SELECT instance_id, instance_name, MIN(run_datetime) AS starts, MAX(DATEADD(second, run_duration, run_datetime)) AS ends,
         AVG(CAST(run_duration AS float)) AS average_runtime
-    FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time, @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
+    FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
+        @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     GROUP BY instance_id, instance_name
     ORDER BY instance_name
 END
