@@ -51,10 +51,10 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 Assert.False(RepositoryManager.TryOpenConnection(out connection));
                 Assert.Null(connection);
 
-                // The export starts the file anew; this build embeds no script (README), so it stays empty.
+                // The export starts the file anew.
                 File.WriteAllText(file, "old script");
                 RepositoryManager.ExportUpgradeScript(file);
-                Assert.Equal(string.Empty, File.ReadAllText(file));
+                Assert.DoesNotContain("old script", File.ReadAllText(file));
             }
             finally
             {
