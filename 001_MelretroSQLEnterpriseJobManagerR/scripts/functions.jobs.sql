@@ -6,10 +6,11 @@ CREATE FUNCTION dbo.f_GenerateScheduledDateTime (
     @Freq_Type int, @Freq_Interval int, @Freq_Subday_Type int, @Freq_Subday_Interval int,
     @Freq_Relative_Interval int, @Freq_Recurrence_Factor int,
     @Active_Start_Datetime datetime2, @Active_End_Datetime datetime2)
-RETURNS @runs TABLE (next_run datetime2 NOT NULL)
+RETURNS @runs TABLE (next_run datetime2 PRIMARY KEY)
 AS
 BEGIN
-    IF @Enabled = 0 OR @Active_Start_Datetime IS NULL RETURN
+    IF @Enabled = 0 RETURN
+    SET @Active_Start_Datetime = ISNULL(@Active_Start_Datetime, @Start_Range)
     DECLARE @first datetime2 = CASE WHEN @From > @Start_Range THEN @From ELSE @Start_Range END
     DECLARE @last datetime2 = CASE WHEN @Active_End_Datetime < @End_Range THEN @Active_End_Datetime ELSE @End_Range END
     IF @Freq_Type = 1

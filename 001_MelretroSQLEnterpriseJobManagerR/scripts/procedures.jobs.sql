@@ -973,8 +973,7 @@ END
 GO
 IF OBJECT_ID(N'dbo.p_GetTopJobTrendData') IS NOT NULL DROP PROCEDURE dbo.p_GetTopJobTrendData
 GO
--- the 10 jobs first by @Trend_Type (0 failures, 1 runs, 2 longest run, 3 last run above the average, in percent)
--- with a row for each data point (an hour for @Break_Type 0, a month for 3, else a day); "♫" in a filter is a comma
+-- top 10 jobs by @Trend_Type (0 failures, 1 runs, 2 longest run, 3 last run over average in %), a row per hour/day/month point
 CREATE PROCEDURE dbo.p_GetTopJobTrendData
     @Start_Date_Time datetime2,
     @End_Date_Time datetime2,
