@@ -284,7 +284,7 @@ GO
 CREATE PROCEDURE dbo.p_GetInstanceWmiDetails
     @instanceName nvarchar(256)
 AS
-SELECT i.[name], i.wmi_user_account, i.wmi_password, i.wmi_authentication_type
+SELECT i.[name], i.wmi_user_account, i.wmi_password, i.wmi_authentication_type, i.time_difference, i.monitor_tasks
 FROM dbo.instance i WHERE i.[name] = @instanceName AND i.managed = 1
 GO
 IF OBJECT_ID(N'dbo.p_CountManagedInstances') IS NOT NULL DROP PROCEDURE dbo.p_CountManagedInstances
