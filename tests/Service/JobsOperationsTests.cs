@@ -233,7 +233,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         /// <summary>An instance of the test's own, with its agent in the given state.</summary>
         private string AddInstance(AgentStatus agent)
         {
-            Instance added = new InstanceDAOStub().AddInstance(new Instance { Name = "JOBHOST-" + _tag, Managed = true, AgentStatus = agent, Credentials = new Credentials(), WmiCredentials = new WMICredentials() });
+            Instance added = new InstanceDAOStub().AddInstance(new Instance { Name = "JOBHOST-" + _tag, Managed = true, ScheduledSeconds = 3600, AgentStatus = agent, Credentials = new Credentials(), WmiCredentials = new WMICredentials() });
             _instances.Add(added.Id.ToString());
             return added.Id.ToString();
         }

@@ -31,7 +31,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         private static string AddTaskMonitoredInstance()
         {
             string name = "TASKHOST-" + Guid.NewGuid().ToString("N");
-            new InstanceDAOStub().AddInstance(new Instance { Name = name, MonitoredTask = true, Managed = true });
+            new InstanceDAOStub().AddInstance(new Instance { Name = name, MonitoredTask = true, Managed = true, ScheduledSeconds = 3600 });
             return name;
         }
 
