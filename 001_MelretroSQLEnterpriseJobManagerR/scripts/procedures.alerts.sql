@@ -203,7 +203,7 @@ BEGIN
     SELECT r.alert_rule_id, r.name, r.description, r.alert_type, r.enabled, r.severity_type, r.alert_action,
         CASE WHEN @Include_Alert_Count = 1 THEN (SELECT COUNT(*) FROM dbo.alert a
             LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id
+            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
             LEFT JOIN dbo.task t ON t.task_id = a.task_id
             WHERE a.alert_rule_id = r.alert_rule_id AND a.cleared = 0
                 AND (@Name IS NULL OR CASE @type WHEN 0 THEN j.name WHEN 1 THEN i.name ELSE t.task_name END = @Name)) END AS active_alerts_count
@@ -236,7 +236,7 @@ BEGIN
           FROM dbo.alert a
             INNER JOIN dbo.alert_rule r ON r.alert_rule_id = a.alert_rule_id
             LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id
+            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
             LEFT JOIN dbo.task t ON t.task_id = a.task_id
           WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0) p
     WHERE rn > ISNULL(@Offset, 0) AND (@Limit IS NULL OR rn - ISNULL(@Offset, 0) <= @Limit)
@@ -260,7 +260,7 @@ BEGIN
           FROM dbo.alert a
             INNER JOIN dbo.alert_rule r ON r.alert_rule_id = a.alert_rule_id
             LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id
+            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
             LEFT JOIN dbo.task t ON t.task_id = a.task_id
           WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0
             AND (ISNULL(@Job_Name, N'') = N'' OR CHARINDEX(@Job_Name, j.name) > 0)) p
@@ -285,7 +285,7 @@ BEGIN
           FROM dbo.alert a
             INNER JOIN dbo.alert_rule r ON r.alert_rule_id = a.alert_rule_id
             LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id
+            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
             LEFT JOIN dbo.task t ON t.task_id = a.task_id
           WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0
             AND (ISNULL(@Instance_Name, N'') = N'' OR CHARINDEX(@Instance_Name, i.name) > 0)) p
@@ -316,7 +316,7 @@ IF OBJECT_ID(N'dbo.p_CheckIfTaskAlertExists') IS NOT NULL DROP PROCEDURE dbo.p_C
 GO
 CREATE PROCEDURE dbo.p_CheckIfTaskAlertExists
     @Alert_Rule_ID int,
-    @Task_ID int,
+    @Task_ID int = NULL,
     @Instance_ID int = NULL
 AS
 BEGIN
@@ -406,7 +406,7 @@ BEGIN
             a.instance_id AS target_instance_id, i.name AS target_instance_name, a.job_id AS target_job_id, j.name AS target_job_name
           FROM dbo.alert a
             LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id
+            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
           WHERE a.jobchain_alert_id = @Alert_Id AND a.cleared = 0) p
     WHERE rn > ISNULL(@Offset, 0) AND (@Limit IS NULL OR rn - ISNULL(@Offset, 0) <= @Limit)
     ORDER BY rn
