@@ -5,16 +5,21 @@ CREATE PROCEDURE dbo.p_GetJobChainProperty
 AS
 BEGIN
     SET NOCOUNT ON
-    SELECT DISTINCT v AS id, v AS value
-    FROM (SELECT CASE LOWER(@Field_Name)
-            WHEN N'runduration' THEN CAST(jc.last_run_duration AS nvarchar(20))
-            WHEN N'name' THEN jc.jobchain_name
-            WHEN N'jobchainname' THEN jc.jobchain_name
-            WHEN N'description' THEN jc.description
-            WHEN N'instance' THEN i.name
-          END AS v
-          FROM dbo.job_chains jc LEFT JOIN dbo.instance i ON i.instance_id = jc.instance_id) p
-    WHERE v IS NOT NULL
+    -- runduration gives the range of the durations as "min|max", the form p_GetJobChains filters on
+    IF LOWER(@Field_Name) = N'runduration'
+        SELECT CAST(MIN(ISNULL(last_run_duration, 0)) AS nvarchar(20)) + N'|' + CAST(MAX(ISNULL(last_run_duration, 0)) AS nvarchar(20)) AS id,
+            CAST(MIN(ISNULL(last_run_duration, 0)) AS nvarchar(20)) + N'|' + CAST(MAX(ISNULL(last_run_duration, 0)) AS nvarchar(20)) AS value
+        FROM dbo.job_chains HAVING COUNT(*) > 0
+    ELSE
+        SELECT DISTINCT v AS id, v AS value
+        FROM (SELECT CASE LOWER(@Field_Name)
+                WHEN N'name' THEN jc.jobchain_name
+                WHEN N'jobchainname' THEN jc.jobchain_name
+                WHEN N'description' THEN jc.description
+                WHEN N'instance' THEN i.name
+              END AS v
+              FROM dbo.job_chains jc LEFT JOIN dbo.instance i ON i.instance_id = jc.instance_id) p
+        WHERE v IS NOT NULL
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetJobChainByIdFull') IS NOT NULL DROP PROCEDURE dbo.p_GetJobChainByIdFull
