@@ -52,7 +52,7 @@ IF OBJECT_ID(N'dbo.FK_job_instance', N'F') IS NULL
 IF OBJECT_ID(N'dbo.FK_schedule_instance', N'F') IS NULL
     ALTER TABLE dbo.schedule ADD CONSTRAINT FK_schedule_instance FOREIGN KEY (instance_id) REFERENCES dbo.instance (instance_id)
 IF OBJECT_ID(N'dbo.FK_job_schedule_job', N'F') IS NULL
-    ALTER TABLE dbo.job_schedule ADD CONSTRAINT FK_job_schedule_job FOREIGN KEY (job_id, instance_id) REFERENCES dbo.job (job_id, instance_id)
+    ALTER TABLE dbo.job_schedule ADD CONSTRAINT FK_job_schedule_job FOREIGN KEY (job_id, instance_id) REFERENCES dbo.job (job_id, instance_id) ON DELETE CASCADE
 IF OBJECT_ID(N'dbo.FK_job_schedule_schedule', N'F') IS NULL
     ALTER TABLE dbo.job_schedule ADD CONSTRAINT FK_job_schedule_schedule FOREIGN KEY (schedule_id) REFERENCES dbo.schedule (schedule_id)
 IF OBJECT_ID(N'dbo.FK_schedule_range_schedule', N'F') IS NULL
