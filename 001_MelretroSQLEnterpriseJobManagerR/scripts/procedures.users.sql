@@ -210,7 +210,7 @@ CREATE PROCEDURE dbo.p_UserPreferenceAddUpdate
     @UserID int,
     @ProductID int,
     @PreferenceKey nvarchar(256),
-    @PreferenceValue nvarchar(max)
+    @PreferenceValue nvarchar(max) = NULL
 AS
 UPDATE dbo.user_preference SET PreferenceValue = @PreferenceValue
 WHERE UserID = @UserID AND ProductID = @ProductID AND PreferenceKey = @PreferenceKey
