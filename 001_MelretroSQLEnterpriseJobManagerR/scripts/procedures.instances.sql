@@ -211,15 +211,15 @@ SELECT i.*, CASE @Sort_Field WHEN N'name' THEN CAST(i.[name] AS sql_variant) WHE
 INTO #instances
 FROM dbo.instance i
 WHERE i.managed = @Managed
-  AND (NULLIF(@Filter_Owner, N'') IS NULL OR CHARINDEX(N',' + REPLACE(i.[owner], N',', N'♫') + N',', N',' + @Filter_Owner + N',') > 0)
-  AND (NULLIF(@Filter_Location, N'') IS NULL OR CHARINDEX(N',' + REPLACE(i.location, N',', N'♫') + N',', N',' + @Filter_Location + N',') > 0)
-  AND (NULLIF(@Filter_Version, N'') IS NULL OR CHARINDEX(N',' + REPLACE(i.[version], N',', N'♫') + N',', N',' + @Filter_Version + N',') > 0)
-  AND (NULLIF(@Filter_Edition, N'') IS NULL OR CHARINDEX(N',' + REPLACE(i.edition, N',', N'♫') + N',', N',' + @Filter_Edition + N',') > 0)
+  AND (NULLIF(@Filter_Owner, N'') IS NULL OR CHARINDEX(N',' + i.[owner] + N',', N',' + @Filter_Owner + N',') > 0)
+  AND (NULLIF(@Filter_Location, N'') IS NULL OR CHARINDEX(N',' + i.location + N',', N',' + @Filter_Location + N',') > 0)
+  AND (NULLIF(@Filter_Version, N'') IS NULL OR CHARINDEX(N',' + i.[version] + N',', N',' + @Filter_Version + N',') > 0)
+  AND (NULLIF(@Filter_Edition, N'') IS NULL OR CHARINDEX(N',' + i.edition + N',', N',' + @Filter_Edition + N',') > 0)
   AND (NULLIF(@Filter_Status, N'') IS NULL OR CHARINDEX(N',' + CAST(i.[status] AS nvarchar(12)) + N',', N',' + @Filter_Status + N',') > 0)
   AND (NULLIF(@Filter_Agent_Status, N'') IS NULL OR CHARINDEX(N',' + CAST(i.agent_status AS nvarchar(12)) + N',', N',' + @Filter_Agent_Status + N',') > 0)
   AND (NULLIF(@Filter_Number_Jobs, N'') IS NULL OR CHARINDEX(N',' + CAST(i.number_jobs AS nvarchar(12)) + N',', N',' + @Filter_Number_Jobs + N',') > 0)
   AND (NULLIF(@Filter_Number_Jobs_Failure, N'') IS NULL OR CHARINDEX(N',' + CAST(i.number_jobs_failure AS nvarchar(12)) + N',', N',' + @Filter_Number_Jobs_Failure + N',') > 0)
-  AND (NULLIF(@Filter_InstanceName, N'') IS NULL OR CHARINDEX(N',' + REPLACE(i.[name], N',', N'♫') + N',', N',' + @Filter_InstanceName + N',') > 0)
+  AND (NULLIF(@Filter_InstanceName, N'') IS NULL OR CHARINDEX(N',' + i.[name] + N',', N',' + @Filter_InstanceName + N',') > 0)
 SELECT p.* FROM (
     SELECT i.*, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE i.sort_value END ASC,
         CASE WHEN @Sort_Direction = 2 THEN i.sort_value END DESC, i.instance_id) AS row_num
