@@ -79,7 +79,7 @@ BEGIN
     WHERE rn > @Offset AND rn - @Offset <= @Limit
     ORDER BY rn
 
-    SELECT COUNT(CASE WHEN status = 7 THEN 1 END) AS failed, COUNT(CASE WHEN status = 3 THEN 1 END) AS running,
+    SELECT COUNT(CASE WHEN last_run_outcome <> N'0' THEN 1 END) AS failed, COUNT(CASE WHEN status = 3 THEN 1 END) AS running,
         COUNT(CASE WHEN scheduled = 1 THEN 1 END) AS scheduled, COUNT(*) AS total
     FROM #tasks
 END
@@ -90,7 +90,7 @@ CREATE PROCEDURE dbo.p_GetTaskSummary
 AS
 BEGIN
     SET NOCOUNT ON
-    SELECT COUNT(CASE WHEN status = 7 THEN 1 END) AS failed, COUNT(CASE WHEN status = 3 THEN 1 END) AS running,
+    SELECT COUNT(CASE WHEN last_run_outcome <> N'0' THEN 1 END) AS failed, COUNT(CASE WHEN status = 3 THEN 1 END) AS running,
         COUNT(CASE WHEN scheduled = 1 THEN 1 END) AS scheduled, COUNT(*) AS total,
         COUNT(CASE WHEN enabled = 0 THEN 1 END) AS disabled_task
     FROM dbo.task
