@@ -63,6 +63,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         if (task.TaskPath != null)
                         {
                             dbParams.Clear();
+                            exists = 0;
                             Parameter("@task_path", SqlDbType.NVarChar, 0, task.TaskPath);
                             Parameter("@datetime", SqlDbType.DateTime, 0, task.DateTime);
                             Parameter("@event_id", SqlDbType.Int, 0, task.EventId);
