@@ -1052,13 +1052,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 					addParameter("@Original_Job_ID", SqlDbType.UniqueIdentifier, 0, new Guid(jobchain.OriginalJobId));
 					addParameter("@Instance_ID", SqlDbType.Int, 0, jobchain.InstanceId);
 					addParameter("@Next_Run", SqlDbType.DateTime, 0, rootJobNextRun);
-					addParameter("@Last_Run_Outcome", SqlDbType.Int, 0, (int)RunOutcomeChain.Unknown);
 					if (jobchain.JobChainRunDetails != null)
 					{
 						addParameter("@Last_Run", SqlDbType.DateTime, 0, jobchain.JobChainRunDetails.LastRun);
 						addParameter("@Last_Run_Duration", SqlDbType.BigInt, 0, jobchain.JobChainRunDetails.RunDuration);
 						addParameter("@Last_Run_Outcome", SqlDbType.Int, 0, (int)jobchain.JobChainRunDetails.LastRunOutcome);
 						addParameter("@Start_Datetime", SqlDbType.DateTime, 0, jobchain.JobChainRunDetails.StartTime);
+					}
+					else
+					{
+						addParameter("@Last_Run_Outcome", SqlDbType.Int, 0, (int)RunOutcomeChain.Unknown);
 					}
 					SqlDataReader sqlReader =
 						SqlServerHelper.ExecuteStoredProcedureQueryR(
