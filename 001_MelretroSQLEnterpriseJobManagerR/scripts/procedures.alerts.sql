@@ -225,7 +225,9 @@ GO
 CREATE PROCEDURE dbo.p_GetActiveAlertsByRule
     @Rule_Id int,
     @Offset int = NULL,
-    @Limit int = NULL
+    @Limit int = NULL,
+    @Job_Name nvarchar(256) = NULL,
+    @Instance_Name nvarchar(256) = NULL
 AS
 BEGIN
     SET NOCOUNT ON
@@ -238,7 +240,9 @@ BEGIN
             LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
             LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
             LEFT JOIN dbo.task t ON t.task_id = a.task_id
-          WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0) p
+          WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0
+            AND (ISNULL(@Job_Name, N'') = N'' OR CHARINDEX(@Job_Name, j.name) > 0)
+            AND (ISNULL(@Instance_Name, N'') = N'' OR CHARINDEX(@Instance_Name, i.name) > 0)) p
     WHERE rn > ISNULL(@Offset, 0) AND (@Limit IS NULL OR rn - ISNULL(@Offset, 0) <= @Limit)
     ORDER BY rn
 END
@@ -251,22 +255,7 @@ CREATE PROCEDURE dbo.p_GetActiveAlertsJobsByRule
     @Offset int = NULL,
     @Limit int = NULL
 AS
-BEGIN
-    SET NOCOUNT ON
-    SELECT total_num_rows, alert_type, alert_id, cleared, target_instance_id, target_instance_name, target_job_id, target_job_name, target_task_id, target_task_name
-    FROM (SELECT COUNT(*) OVER () AS total_num_rows, ROW_NUMBER() OVER (ORDER BY a.alert_id) AS rn, r.alert_type, a.alert_id, a.cleared,
-            a.instance_id AS target_instance_id, i.name AS target_instance_name, a.job_id AS target_job_id, j.name AS target_job_name,
-            a.task_id AS target_task_id, t.task_name AS target_task_name
-          FROM dbo.alert a
-            INNER JOIN dbo.alert_rule r ON r.alert_rule_id = a.alert_rule_id
-            LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
-            LEFT JOIN dbo.task t ON t.task_id = a.task_id
-          WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0
-            AND (ISNULL(@Job_Name, N'') = N'' OR CHARINDEX(@Job_Name, j.name) > 0)) p
-    WHERE rn > ISNULL(@Offset, 0) AND (@Limit IS NULL OR rn - ISNULL(@Offset, 0) <= @Limit)
-    ORDER BY rn
-END
+EXEC dbo.p_GetActiveAlertsByRule @Rule_Id, @Offset, @Limit, @Job_Name = @Job_Name
 GO
 IF OBJECT_ID(N'dbo.p_GetActiveAlertsInstanceByRule') IS NOT NULL DROP PROCEDURE dbo.p_GetActiveAlertsInstanceByRule
 GO
@@ -276,22 +265,7 @@ CREATE PROCEDURE dbo.p_GetActiveAlertsInstanceByRule
     @Offset int = NULL,
     @Limit int = NULL
 AS
-BEGIN
-    SET NOCOUNT ON
-    SELECT total_num_rows, alert_type, alert_id, cleared, target_instance_id, target_instance_name, target_job_id, target_job_name, target_task_id, target_task_name
-    FROM (SELECT COUNT(*) OVER () AS total_num_rows, ROW_NUMBER() OVER (ORDER BY a.alert_id) AS rn, r.alert_type, a.alert_id, a.cleared,
-            a.instance_id AS target_instance_id, i.name AS target_instance_name, a.job_id AS target_job_id, j.name AS target_job_name,
-            a.task_id AS target_task_id, t.task_name AS target_task_name
-          FROM dbo.alert a
-            INNER JOIN dbo.alert_rule r ON r.alert_rule_id = a.alert_rule_id
-            LEFT JOIN dbo.instance i ON i.instance_id = a.instance_id
-            LEFT JOIN dbo.job j ON j.job_id = a.job_id AND j.instance_id = a.instance_id
-            LEFT JOIN dbo.task t ON t.task_id = a.task_id
-          WHERE a.alert_rule_id = @Rule_Id AND a.cleared = 0
-            AND (ISNULL(@Instance_Name, N'') = N'' OR CHARINDEX(@Instance_Name, i.name) > 0)) p
-    WHERE rn > ISNULL(@Offset, 0) AND (@Limit IS NULL OR rn - ISNULL(@Offset, 0) <= @Limit)
-    ORDER BY rn
-END
+EXEC dbo.p_GetActiveAlertsByRule @Rule_Id, @Offset, @Limit, @Instance_Name = @Instance_Name
 GO
 IF OBJECT_ID(N'dbo.p_TryGetAlert') IS NOT NULL DROP PROCEDURE dbo.p_TryGetAlert
 GO
