@@ -283,12 +283,8 @@ BEGIN
     -- relation 0 is a new one
     IF @RelationID = 0
     BEGIN
-        INSERT INTO dbo.jobchain_relationship (jobchain_id, successornode_id, predecessornode_id, successorjob_id, predecessorjob_id,
-            original_successor_job_id, original_predecessor_job_id, rootjob_id, jobchain_level, successor_x_coordinate, successor_y_coordinate,
-            successor_execution_condition)
-        VALUES (@JobChainID, @SuccessorNodeID, @PredecessorNodeID, @SuccessorJobID, @PredecessorJobID,
-            @Original_Successor_Job_ID, @Original_Predecessor_Job_ID, @RootJobID, @ChainLevel, @Xcoordinate, @Ycoordinate, @Condition)
-        SELECT CAST(SCOPE_IDENTITY() AS int) AS relation_id
+        EXEC dbo.p_AddJobRelationship @SuccessorNodeID, @PredecessorNodeID, @JobChainID, @PredecessorJobID, @SuccessorJobID, @RootJobID,
+            @ChainLevel, @Xcoordinate, @Ycoordinate, @Original_Successor_Job_ID, @Original_Predecessor_Job_ID, @Condition
         RETURN
     END
     UPDATE dbo.jobchain_relationship
