@@ -28,9 +28,14 @@
 //    outgoing message properties into every reply; Mono applies them to a result only.
 // 5. A request's Via is the URL it was sent to (the message inspectors read it); Mono gives the
 //    endpoint's base address instead.
+// 6. A request with no body (no content type, or an empty body) reaches the dispatcher as a
+//    message with no body, as a GET does: the binding's message encoder is wrapped. Mono's
+//    channel reads the body of every request but a GET with the encoder, which throws for a
+//    missing content type or an empty body on a thread of its own, ending the process.
 // Further steps go into DispatchStepsInvoker.RunDispatchSteps.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.IdentityModel.Policy;
@@ -53,7 +58,14 @@ namespace Stubs.ServiceModelWeb
     {
         private const string KeptErrorProperty = "Stubs.ServiceModelWeb.KeptError";
 
-        public void Validate(ServiceEndpoint endpoint) { }
+        public void Validate(ServiceEndpoint endpoint)
+        {
+            // Mono validates the endpoints before it builds their listeners from the binding.
+            CustomBinding binding = new CustomBinding(endpoint.Binding);
+            MessageEncodingBindingElement encoding = binding.Elements.Find<MessageEncodingBindingElement>();
+            binding.Elements[binding.Elements.IndexOf(encoding)] = new EmptyBodyEncodingElement(encoding);
+            endpoint.Binding = binding;
+        }
 
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
 
@@ -358,6 +370,78 @@ namespace Stubs.ServiceModelWeb
                     reply.StatusDescription = set.StatusDescription;
                 fault.Properties[HttpResponseMessageProperty.Name] = reply;
             }
+        }
+
+        /// <summary>The endpoint's message encoding, whose encoder reads a request with no body as an empty message (step 6).</summary>
+        private class EmptyBodyEncodingElement : MessageEncodingBindingElement
+        {
+            private readonly MessageEncodingBindingElement _inner;
+
+            public EmptyBodyEncodingElement(MessageEncodingBindingElement inner) { _inner = inner; }
+
+            public override MessageVersion MessageVersion { get { return _inner.MessageVersion; } set { _inner.MessageVersion = value; } }
+
+            public override BindingElement Clone() { return new EmptyBodyEncodingElement((MessageEncodingBindingElement)_inner.Clone()); }
+
+            public override T GetProperty<T>(BindingContext context) { return _inner.GetProperty<T>(context); }
+
+            public override MessageEncoderFactory CreateMessageEncoderFactory() { return new EmptyBodyEncoderFactory(_inner.CreateMessageEncoderFactory()); }
+        }
+
+        private class EmptyBodyEncoderFactory : MessageEncoderFactory
+        {
+            private readonly MessageEncoderFactory _inner;
+            private readonly MessageEncoder _encoder;
+
+            public EmptyBodyEncoderFactory(MessageEncoderFactory inner)
+            {
+                _inner = inner;
+                _encoder = new EmptyBodyEncoder(inner.Encoder);
+            }
+
+            public override MessageEncoder Encoder { get { return _encoder; } }
+
+            public override MessageVersion MessageVersion { get { return _inner.MessageVersion; } }
+        }
+
+        /// <summary>The web encoder, but a request with no content type or an empty body is read as a message with no body.</summary>
+        private class EmptyBodyEncoder : MessageEncoder
+        {
+            private readonly MessageEncoder _inner;
+
+            public EmptyBodyEncoder(MessageEncoder inner) { _inner = inner; }
+
+            public override string ContentType { get { return _inner.ContentType; } }
+
+            public override string MediaType { get { return _inner.MediaType; } }
+
+            public override MessageVersion MessageVersion { get { return _inner.MessageVersion; } }
+
+            public override bool IsContentTypeSupported(string contentType)
+            {
+                return contentType == null || _inner.IsContentTypeSupported(contentType);
+            }
+
+            public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)
+            {
+                return contentType == null || buffer.Count == 0 ? Message.CreateMessage(MessageVersion, null) : _inner.ReadMessage(buffer, bufferManager, contentType);
+            }
+
+            public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
+            {
+                MemoryStream body = new MemoryStream();
+                if (contentType != null)
+                    stream.CopyTo(body);
+                body.Position = 0;
+                return body.Length == 0 ? Message.CreateMessage(MessageVersion, null) : _inner.ReadMessage(body, maxSizeOfHeaders, contentType);
+            }
+
+            public override ArraySegment<byte> WriteMessage(Message message, int maxMessageSize, BufferManager bufferManager, int messageOffset)
+            {
+                return _inner.WriteMessage(message, maxMessageSize, bufferManager, messageOffset);
+            }
+
+            public override void WriteMessage(Message message, Stream stream) { _inner.WriteMessage(message, stream); }
         }
     }
 }

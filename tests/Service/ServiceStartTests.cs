@@ -34,5 +34,20 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.True(SpinWait.SpinUntil(() => service.Logged("LicenseManager.Log() Exception"), 10000));
             }
         }
+
+        [Fact]
+        public void PutWithNoBody_IsAnswered_AndTheServiceGoesOnServing()
+        {
+            using (var service = new ServiceProcess(new Dictionary<string, string> { { "RepositoryHost", "np:127.0.0.1" } }))
+            {
+                Assert.True(SpinWait.SpinUntil(() => HttpReply.Send("GET", service.BaseUrl + "status") != null, 60000), "The service did not answer.");
+
+                // Content-Length 0 with no content type, then with a JSON content type: both reach the
+                // licence check, whose error the ErrorHandler writes.
+                Assert.Equal(500, HttpReply.Send("PUT", service.BaseUrl + "License/SetLicense/?licenseKey=ABC")?.StatusCode);
+                Assert.Equal(500, HttpReply.Send("PUT", service.BaseUrl + "NotifyChange", json: "")?.StatusCode);
+                Assert.NotNull(HttpReply.Send("GET", service.BaseUrl + "status"));
+            }
+        }
     }
 }
