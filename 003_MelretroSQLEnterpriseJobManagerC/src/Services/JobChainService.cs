@@ -330,8 +330,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     }
                 }
                 // Runs in the background, so the caller returns at once; the action is read above,
-                // where a bad one still reaches the caller.
-                Thread chainThread = new Thread(() => StartChainAndHandleAlerts(jobChainAction, JobList, rootjobId, instanceid, false))
+                // where a bad one still reaches the caller. An error on the thread is logged by
+                // StartChainAndHandleAlerts and goes no further.
+                Thread chainThread = new Thread(() =>
+                {
+                    try { StartChainAndHandleAlerts(jobChainAction, JobList, rootjobId, instanceid, false); }
+                    catch (ServiceException) { }
+                })
                 {
                     Name = "Thread for jobchain id - " + rootjobId
                 };

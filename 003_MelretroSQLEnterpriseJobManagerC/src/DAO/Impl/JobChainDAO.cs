@@ -1759,9 +1759,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							var action = new JobChainAction();
 							action.Action.Add("execute", "true");
 
-							new Thread(() => ServiceFacade.Instance.JobChainService.StartChainAndHandleAlerts(
-								action, JobList, rootjobId, instanceid, true)
-										)
+							// An error on the thread is logged by StartChainAndHandleAlerts and goes no further.
+							new Thread(() =>
+							{
+								try { ServiceFacade.Instance.JobChainService.StartChainAndHandleAlerts(action, JobList, rootjobId, instanceid, true); }
+								catch (ServiceException) { }
+							})
 							{ Name = "Thread for jobchain id - " + rootjobId }.Start();
 						}
 					}
