@@ -313,7 +313,7 @@ DELETE FROM dbo.task WHERE instance_id = @Instance_ID
 GO
 IF OBJECT_ID(N'dbo.p_DeleteInstance') IS NOT NULL DROP PROCEDURE dbo.p_DeleteInstance
 GO
--- the instance with the rows of its jobs, schedules, categories, alerts, maintenance and tags
+-- the instance with the rows of its jobs, schedules, categories, alerts, maintenance and tags; its job chains lose the instance
 CREATE PROCEDURE dbo.p_DeleteInstance
     @Instance_ID int
 AS
@@ -333,6 +333,7 @@ DELETE FROM dbo.schedule_maintenance WHERE instance_id = @Instance_ID
 DELETE FROM dbo.instance_schedule_history WHERE instance_id = @Instance_ID
 DELETE FROM dbo.instance_tag WHERE instance_id = @Instance_ID
 DELETE FROM dbo.ApplicationInstances WHERE InstanceID = @Instance_ID
+UPDATE dbo.job_chains SET instance_id = NULL WHERE instance_id = @Instance_ID
 DELETE FROM dbo.instance WHERE instance_id = @Instance_ID
 SELECT @@ROWCOUNT AS affected_rows
 GO
