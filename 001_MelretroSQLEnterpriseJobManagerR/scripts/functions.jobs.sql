@@ -131,8 +131,10 @@ RETURN
         OUTER APPLY (SELECT AVG(h.run_duration) AS average_runtime, MAX(h.run_duration) AS max_duration
             FROM dbo.job_history h
             WHERE x.schedule_object_type = N'Job' AND h.job_id = x.job_id AND h.instance_id = x.instance_id AND h.run_status = 1) a
-    WHERE (@Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), i.name) > 0)
-        AND (@Filter_Name IS NULL OR CHARINDEX(REPLACE(@Filter_Name, N'♫', N','), x.name) > 0)
+    WHERE (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM (SELECT CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml) AS l) s CROSS APPLY s.l.nodes('/v') n(v)
+            WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0))
+        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM (SELECT CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Name, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml) AS l) s CROSS APPLY s.l.nodes('/v') n(v)
+            WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), x.name) > 0))
         AND (@Filter_Job_Task IS NULL OR CHARINDEX(N',' + CASE x.schedule_object_type WHEN N'Job' THEN N'0' ELSE N'1' END + N',', N',' + @Filter_Job_Task + N',') > 0)
         AND (@Filter_Run_Outcome IS NULL OR CHARINDEX(N',' + CAST(x.run_status AS nvarchar(12)) + N',', N',' + @Filter_Run_Outcome + N',') > 0)
         AND (@Filter_Duration IS NULL OR ISNULL(x.run_duration, ISNULL(a.average_runtime, 0))

@@ -391,6 +391,10 @@ CREATE PROCEDURE dbo.p_GetJobs
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Name, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
+    DECLARE @users xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_UserName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
+    DECLARE @chains xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobchainName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT f.*, CASE REPLACE(LOWER(@Sort_Field), N'jobrundetails.', N'')
             WHEN N'instance' THEN CAST(f.instance_name AS sql_variant)
             WHEN N'status' THEN CAST(f.status AS sql_variant)
@@ -409,13 +413,14 @@ BEGIN
         AND (@Filter_Enabled IS NULL OR CHARINDEX(N',' + CAST(CAST(f.enabled AS int) AS nvarchar(1)) + N',', N',' + @Filter_Enabled + N',') > 0)
         AND (@Filter_LastRunOutcome IS NULL OR CHARINDEX(N',' + CAST(f.last_run_outcome AS nvarchar(12)) + N',', N',' + @Filter_LastRunOutcome + N',') > 0)
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(f.category, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
-        AND (@Filter_Name IS NULL OR CHARINDEX(REPLACE(@Filter_Name, N'♫', N','), f.name) > 0)
-        AND (@Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), f.instance_name) > 0)
-        AND (@Filter_UserName IS NULL OR CHARINDEX(REPLACE(@Filter_UserName, N'♫', N','), f.updatedbyuser_name) > 0)
+        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), f.name) > 0))
+        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), f.instance_name) > 0))
+        AND (@Filter_UserName IS NULL OR EXISTS (SELECT 1 FROM @users.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), f.updatedbyuser_name) > 0))
         AND (@Filter_JobchainName IS NULL OR EXISTS (SELECT 1 FROM dbo.jobchain_relationship r
             INNER JOIN dbo.job_chains c ON c.jobchain_id = r.jobchain_id
+            CROSS APPLY @chains.nodes('/v') n(v)
             WHERE f.job_id IN (r.successorjob_id, r.predecessorjob_id, r.rootjob_id)
-                AND CHARINDEX(REPLACE(@Filter_JobchainName, N'♫', N','), c.jobchain_name) > 0))
+                AND CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), c.jobchain_name) > 0))
     SELECT job_id, name, instance_id, instance_name, status, scheduled, enabled, next_run, last_run, last_run_duration, last_run_outcome,
         has_maintmode, category_id, category, owner, updatedbyuser_id, updatedbyuser_name, disabled_by
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE sort_key END,
@@ -844,13 +849,14 @@ CREATE PROCEDURE dbo.p_GetInstanceMaintenanceSchedulesByRange
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT i.name AS instance_name, g.next_run AS run_datetime, m.instance_id, m.datetime_modified
     FROM dbo.schedule_maintenance m
         INNER JOIN dbo.instance i ON i.instance_id = m.instance_id
         CROSS APPLY dbo.f_GenerateScheduledDateTime(@Start_Date_Time, @End_Date_Time, @Start_Date_Time, m.enabled, m.freq_type,
             m.freq_interval, m.freq_subday_type, m.freq_subday_interval, m.freq_relative_interval, m.freq_recurrence_factor,
             m.active_start_datetime, m.active_end_datetime) g
-    WHERE @Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), i.name) > 0
+    WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0)
     ORDER BY g.next_run, m.instance_id
 END
 GO
