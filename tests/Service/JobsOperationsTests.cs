@@ -98,6 +98,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Job first = AddJob(instance, "A-" + _tag), second = AddJob(instance, "B-" + _tag);
             var both = new List<Job> { first, second };
 
+            // Edited in bulk, the jobs keep the schedules they have.
+            _resources.UpdateJob(instance, new RemoteJob { Name = first.Name, RemoteSchedule = new List<Schedule> { NewSchedule("Hourly") } });
+            _resources.BulkEditJob(new BulkEditJob { JobInstancePair = both.Select(j => new JobInstancePair { JobId = j.Id, InstanceId = j.InstanceId }).ToList() });
+            Assert.Equal(new[] { "Hourly" }, _resources.GetScheduleByJobId(first.Id.ToString(), instance).Select(s => s.Name));
+
             _resources.BulkEnableJobs(both);
             _resources.BulkDisableJobs(new List<Job> { first });
             _resources.BulkStartJobs(both);

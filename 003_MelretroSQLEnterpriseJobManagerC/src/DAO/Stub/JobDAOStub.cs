@@ -1380,7 +1380,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 case EditStatus.New:
                     id = instance.Schedules.Select(s => s.RemoteId).DefaultIfEmpty(0).Max() + 1;
-                    instance.Schedules.Add(new Schedule(scheduleToUpdate) { Id = id, RemoteId = id, InstanceId = instance.Id });
+                    instance.Schedules.Add(new Schedule(scheduleToUpdate) { Id = id, RemoteId = id, InstanceId = instance.Id, Status = EditStatus.Unknown });
                     AttachSchedule(job, id);
                     break;
                 case EditStatus.Updated:
