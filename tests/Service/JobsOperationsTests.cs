@@ -64,6 +64,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.True(_resources.CreateJobOnMultipleInstance(multi).Success);
             string multiId = _resources.GetJob(instance, "Multi-" + _tag).Id.ToString();
             Assert.Equal(new[] { instance, second }, _resources.GetInstanceOfJob(multiId).Select(i => i.Id.ToString()));
+            Assert.Equal(new[] { instance, second }, _resources.BulkRefreshJobs(new List<Job> { new Job { Id = int.Parse(multiId) } }).Select(j => j.InstanceId.ToString()));
             multi.InstanceIds = new List<string> { instance };
             _resources.UpdateJobOnMultipleInstance(multi);
             Assert.Equal(new[] { instance }, _resources.GetInstanceOfJob(multiId).Select(i => i.Id.ToString()));

@@ -186,7 +186,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         /// <summary>
         /// Returns a new detached Job with Status Idle, the given instanceId and a single schedule
-        /// running today at 05:10:20. The stored job is neither changed nor matched on instanceId.
+        /// running today at 05:10:20. The stored job is matched on its id and instance, and is not
+        /// changed.
         /// </summary>
         public Job RefreshData(int jobId, int instanceId)
         {
@@ -194,7 +195,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             try
             {
                 IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId && _job.InstanceId == instanceId; });
             }
             catch (InvalidOperationException exception)
             {
@@ -301,16 +302,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public IList<Job> BulkRefresh(IList<int> jobList)
         {
-            IList<Job> listJobRefreshed = new List<Job>();
-            Job job;
-
-            // Returns the stored Job objects themselves rather than fresh copies like RefreshData.
-            // An unknown id throws a raw InvalidOperationException.
+            // Returns the stored Job objects themselves rather than fresh copies like RefreshData:
+            // every copy of a listed job (a multi-instance job has one per instance), as
+            // p_GetJobsByIdFull gives them. An unknown id adds none.
+            IList<Job> listJobRefreshed = StubDataSource.Instance.Jobs.Where(_job => jobList.Contains(_job.Id)).ToList();
             foreach (var jobId in jobList)
             {
-                IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
-                listJobRefreshed.Add(job);
                 Console.WriteLine("job for {0} instance are refreshed", jobId);
             }
             return listJobRefreshed;
