@@ -125,6 +125,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Job job = AddJob(AddInstance(AgentStatus.Running), "A-" + _tag);
             DateTime day = new DateTime(2041, 7, 14);
             JobHistory failed = AddRun(job, day.AddHours(1), RunOutcome.Failed, "Extract", "Load");
+            // The same job ran on another instance at the same time.
+            AddRun(new Job { Id = job.Id, InstanceId = job.InstanceId + 1, Name = "Elsewhere" }, day.AddHours(1), RunOutcome.Succeeded, "Other");
             AddRun(job, day.AddHours(2), RunOutcome.Succeeded, "Extract");
             AddRun(job, day.AddDays(2), RunOutcome.Succeeded);
 
@@ -259,8 +261,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             lock (histories)
             {
                 int id = histories.Select(h => h.Id).DefaultIfEmpty(0).Max();
-                List<JobHistory> rows = steps.Select((step, i) => new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = step, StepId = i + 1, RemoteStepId = i + 1, Run = start.AddSeconds(i), RunStatus = outcome }).ToList();
-                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = 10, RunStatus = outcome });
+                List<JobHistory> rows = steps.Select((step, i) => new JobHistory { Id = ++id, JobId = job.Id, InstanceId = job.InstanceId, Instance = job.Instance, Name = step, StepId = i + 1, RemoteStepId = i + 1, Run = start.AddSeconds(i), RunStatus = outcome }).ToList();
+                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, InstanceId = job.InstanceId, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = 10, RunStatus = outcome });
                 rows.ForEach(histories.Add);
                 _runs.AddRange(rows);
                 return rows.Last();

@@ -601,7 +601,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 // duration), so a step that starts exactly at the end is left out.
                 TimeSpan jobDuration = TimeSpan.FromSeconds(jobHistoryResult.RunDuration);
                 var listJobHistory = StubDataSource.Instance.JobHistories.Where(
-                    jobHistory => jobHistory.JobId == jobHistoryResult.JobId).ToList();  
+                    jobHistory => jobHistory.JobId == jobHistoryResult.JobId && jobHistory.InstanceId == jobHistoryResult.InstanceId).ToList();  
                 var steps = listJobHistory.Where(
                     jobHistory => jobHistory.StepId != 0 && jobHistory.Run >= jobHistoryResult.Run && jobHistory.Run < jobHistoryResult.Run + jobDuration
                     ).ToList();
