@@ -201,7 +201,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             AddRun(second, day.AddHours(7), RunOutcome.Succeeded);
 
             Assert.Equal(3, _resources.GetJobForTimeFrame(day, day.AddDays(1), null, null).TotalCount);
-            Assert.Equal(new[] { second.Name }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), "1", "5", null, NameHolds("B-" + _tag)).Page.Select(i => i.JobName));
+            Assert.Equal(new[] { "1 Failed", "1 Succeeded" }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), "1", "2", "-startTime", NameHolds(_tag)).Page.Select(i => i.StartTime.Value.Hour + " " + i.Status));
+            Assert.Equal(new[] { second.Name }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), null, null, null, new List<FilterProperty> { new FilterProperty("ScheduleStatus", FilterOperator.Equals) { Values = new List<FilterTuple> { new FilterTuple("0", "Failed") } } }).Page.Select(i => i.JobName));
             // Hour slots: two runs between 1 and 2 o'clock, one at 7; the week holds that one day.
             Assert.Equal(new[] { 2, 1 }, _resources.GetJobSchedulesForDay(day, null, null, 1).Select(slot => slot.TotalCount));
             Assert.Equal(new[] { 1 }, _resources.GetFilteredJobSchedulesForDay(day, null, null, 1, NameHolds("A-" + _tag)).Select(slot => slot.TotalCount));

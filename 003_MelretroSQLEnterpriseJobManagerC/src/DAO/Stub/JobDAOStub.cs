@@ -41,45 +41,23 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public PaginationWrapper<JobScheduleItem> GetJobScheduleForTimeFrame(DateTime startDateTime, DateTime endDateTime, int? offset,
                                                                              int? limit, Sorter sorter, IList<FilterProperty> filterBy)
         {
-            IList<JobScheduleItem> listJobScheduleItems = new List<JobScheduleItem>();
-            // Both ends of the time window are inclusive. Step rows (StepId != 0) are kept here as
-            // well, unlike in GetHistoryJobPage.
-            IList<JobHistory> listJobHistoryies = StubDataSource.Instance.JobHistories.Where(job => job.Run >= startDateTime && job.Run <= endDateTime).ToList();
-
-            if (filterBy != null)
-            {
-                foreach (var filterProperty in filterBy)
-                {
-                    listJobHistoryies = StubUtils.Instance.FilterList(listJobHistoryies, filterProperty);
-                }
-            }
+            // The calendar items of the window (both ends inclusive) that pass the filters, as the
+            // other calendar members give them (in time order), then sorted by the sorter.
+            IList<JobScheduleItem> listJobScheduleItems = SortHelper.Instance.SortList(GetCalendar(startDateTime, endDateTime, filterBy), sorter);
             // Counted after filtering but before paging, so the wrapper reports the full match
             // count. For example, 40 matches with offset 10 and limit 5 gives 5 items and a total
             // of 40.
-            int totalRecord = listJobHistoryies.Count;
+            int totalRecord = listJobScheduleItems.Count;
 
             if (offset != null)
             {
                 // A null offset or limit leaves that side of the page open. A null limit returns
                 // everything from the offset onward.
-                listJobHistoryies = listJobHistoryies.Skip(offset.Value).ToList();
+                listJobScheduleItems = listJobScheduleItems.Skip(offset.Value).ToList();
             }
             if (limit != null)
             {
-                listJobHistoryies = listJobHistoryies.Take(limit.Value).ToList();
-            }
-
-            foreach (var item in listJobHistoryies)
-            {
-                // Every item is reported as Succeeded whatever the history row's real outcome was.
-                listJobScheduleItems.Add(new JobScheduleItem()
-                {
-                    InstanceName = item.Instance,
-                    JobName = item.Name,
-                    RunDuration = item.RunDuration,
-                    StartTime = item.Run,
-                    Status = JobScheduleItemStatus.Succeeded
-                });
+                listJobScheduleItems = listJobScheduleItems.Take(limit.Value).ToList();
             }
 
             return new PaginationWrapper<JobScheduleItem>(listJobScheduleItems, totalRecord);
