@@ -29,7 +29,10 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             string instance = AddInstance(AgentStatus.Stopped), name = "Load-" + _tag;
             var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" }, RemoteSteps = new List<Step> { new Step { Name = "Extract" } }, RemoteSchedule = new List<Schedule> { new Schedule(NewSchedule("Nightly")) { RemoteId = -1 } } };
 
-            Assert.Equal("sp_add_job @job_name = N'" + name + "',@description = N'Nightly load',@owner_login_name = N'sa'", _resources.CreateScript(definition));
+            string script = _resources.CreateScript(definition);
+            Assert.StartsWith("EXEC msdb.dbo.sp_add_job @job_name = N'" + name + "'", script);
+            Assert.Contains("sp_add_jobstep @step_id=0,@step_name=N'Extract',", script);
+            Assert.Contains("sp_add_jobschedule @enabled=1,@freq_type=4,", script);
             Assert.True(_resources.CreateJob(instance, definition).Success);
             string id = _resources.GetJob(instance, name).Id.ToString();
             Assert.Equal(new[] { "Extract" }, _resources.GetStepsByJobId(id).Select(s => s.Name));

@@ -904,34 +904,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return (schedules.Any(s => s.JobId == jobId && s.ScheduleId == scheduleId));
         }
 
+        /// <summary>
+        /// The T-SQL script that creates the job, as JobDAO builds it: sp_add_job, then
+        /// sp_add_jobstep and sp_add_schedule for each step and schedule, separated by GO.
+        /// </summary>
         public string CreateScript(RemoteJob remoteJob)
         {
-            return CreateAddJobSp(remoteJob);
-        }
-
-        private string CreateAddJobSp(RemoteJob remoteJob)
-        {
-            // Arguments are built as T-SQL N'...' literals with quotes doubled. A null value
-            // leaves an empty argument but keeps its comma, for example "sp_add_job @job_name =
-            // N'x',,".
-            var sp = "sp_add_job ";
-            sp += AddJobArguments("@job_name", remoteJob.Name);
-            sp += ",";
-            sp += AddJobArguments("@description", remoteJob.Description);
-            sp += ",";
-            // Throws NullReferenceException when remoteJob.Owner is null.
-            sp += AddJobArguments("@owner_login_name", remoteJob.Owner.Name);
-            
-            return sp;
-        }
-
-        private string AddJobArguments(string argumentName, string value)
-        {
-            if (value != null)
-            {
-                return argumentName + " = N'" + value.Replace("'", "''") + "'";
-            }
-            return string.Empty;
+            return DaoUtils.Instance.CreateStript(remoteJob).ToString().Normalize();
         }
 
         /// <summary>
