@@ -219,13 +219,31 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.BuildCalendarWithIds(day, day.AddDays(1).AddSeconds(-1), "job", new List<int> { first.Id });
             Assert.Equal(new[] { "1 Succeeded", "5 Scheduled", "7 Succeeded" }, _resources.GetFilteredJobSchedulesByRange(day, day.AddDays(1), 1, 1, NameHolds(_tag)).Select(i => i.StartTime.Value.Hour + " " + i.Status));
             Assert.Equal(new[] { "1 Failed", "5 Scheduled" }, _resources.GetJobSchedulePaging(day, day.AddDays(1), 2, 1, NameHolds(_tag), false).Select(i => i.StartTime.Value.Hour + " " + i.Status));
-            Assert.Equal(new[] { 4 }, _resources.GetJobSchedulePagingCount(day, day.AddDays(1), NameHolds(_tag), false));
-            Assert.Equal(new[] { 2, 0, 0, 1 }, _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), NameHolds(_tag), false));
+            // The snapshot takes the first run of each job.
+            Assert.Equal(new[] { "1 Succeeded", "1 Failed" }, _resources.GetJobSchedulePaging(day, day.AddDays(1), 5, 0, NameHolds(_tag), true).Select(i => i.StartTime.Value.Hour + " " + i.Status));
+            Assert.Equal(new[] { 4, 2 }, new[] { false, true }.SelectMany(snapshot => _resources.GetJobSchedulePagingCount(day, day.AddDays(1), NameHolds(_tag), snapshot)));
             Assert.Equal(new[] { instance, "JOBHOST-" + _tag, "09/21/2042 01:00:00", "09/21/2042 07:00:10" }, _resources.GetInstanceSnapshotSchedule(day, day.AddDays(1), NameHolds(_tag)).Single().Take(4));
 
             // An instance's maintenance windows fill the month from the start.
             StubDataSource.Instance.Instances.Single(i => i.Id.ToString() == instance).MaintenanceMode = new MaintenanceMode { hasMaintenance = HasMaintenance.Yes, RemoteSchedule = NewSchedule("Maintenance") };
             Assert.Equal(30, _resources.GetInstanceSchedulesByRange(day, day, 10, 1).Count(i => i.IntanceId.ToString() == instance));
+            // Runs of the instance's jobs, of A's job chain, of a task and maintenance windows, or in the snapshot each of them once.
+            var chain = new JobChain { Id = first.Id, RootJobID = first.Id, InstanceId = first.InstanceId };
+            var task = new WindowsTask { id = -first.Id, name = "T-" + _tag, instanceName = "JOBHOST-" + _tag };
+            var taskRun = new TaskHistory { TaskId = task.id, DateTime = day.AddHours(3) };
+            StubDataSource.Instance.Jobchain.Add(chain);
+            StubDataSource.Instance.Tasks.Add(task);
+            StubDataSource.Instance.TaskHistories.Add(taskRun);
+            try
+            {
+                Assert.Equal(new[] { 4, 2, 1, 2, 2, 1, 1, 1 }, new[] { false, true }.SelectMany(snapshot => _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), NameHolds(_tag, "Instance"), snapshot)));
+            }
+            finally
+            {
+                StubDataSource.Instance.Jobchain.Remove(chain);
+                StubDataSource.Instance.Tasks.Remove(task);
+                StubDataSource.Instance.TaskHistories.Remove(taskRun);
+            }
             Assert.Equal(2, _resources.GetJobScheduleFilters().Single(f => f.Property == "RunDuration").Values.Count);
 
             // The window must end after it starts.
@@ -283,9 +301,9 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             return new JobAction { Action = new Dictionary<string, string> { { key, value } } };
         }
 
-        private static List<FilterProperty> NameHolds(string text)
+        private static List<FilterProperty> NameHolds(string text, string property = "Name")
         {
-            return new List<FilterProperty> { new FilterProperty("Name", FilterOperator.Like) { Values = new List<FilterTuple> { new FilterTuple(text, text) } } };
+            return new List<FilterProperty> { new FilterProperty(property, FilterOperator.Like) { Values = new List<FilterTuple> { new FilterTuple(text, text) } } };
         }
 
         private static void AssertStatus(HttpStatusCode status, Action call)

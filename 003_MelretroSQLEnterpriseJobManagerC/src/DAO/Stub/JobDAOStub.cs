@@ -1140,10 +1140,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 return new List<JobScheduleItem>();
             }
-            IList<JobScheduleItem> items = StubDataSource.Instance.Instances.Where(i => i.MaintenanceMode != null && i.MaintenanceMode.hasMaintenance == HasMaintenance.Yes && i.MaintenanceMode.RemoteSchedule != null)
-                .SelectMany(i => InstanceDAOStub.GetRuns(i.MaintenanceMode.RemoteSchedule, start, start.AddMonths(1).AddSeconds(-1)).Select(run => new JobScheduleItem { InstanceName = i.Name, IntanceId = i.Id, StartTime = run }))
+            return FilterCalendar(GetMaintenanceWindows(start, start.AddMonths(1).AddSeconds(-1)), filterBy);
+        }
+
+        /// <summary>
+        /// The starts of the instances' maintenance windows from start to end (both included), in
+        /// time order: the runs of each one's maintenance schedule.
+        /// </summary>
+        private static IList<JobScheduleItem> GetMaintenanceWindows(DateTime start, DateTime end)
+        {
+            return StubDataSource.Instance.Instances.Where(i => i.MaintenanceMode != null && i.MaintenanceMode.hasMaintenance == HasMaintenance.Yes && i.MaintenanceMode.RemoteSchedule != null)
+                .SelectMany(i => InstanceDAOStub.GetRuns(i.MaintenanceMode.RemoteSchedule, start, end).Select(run => new JobScheduleItem { InstanceName = i.Name, IntanceId = i.Id, StartTime = run }))
                 .OrderBy(i => i.StartTime).ToList();
-            return FilterCalendar(items, filterBy);
         }
 
         public void DeleteAllRelatedJobData(InstanceConnection instanceConnection, int jobId, int instanceID)
@@ -1175,21 +1183,35 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         }
 
         /// <summary>
-        /// One page of the calendar; in memory the snapshot and the live calendar are one.
+        /// One page of the calendar; a snapshot pages the first item of each job on each instance,
+        /// as p_GetJobSnapshotSchedule.
         /// </summary>
         public IList<JobScheduleItem> GetJobSchedulePaging(DateTime start, DateTime end, int limit, int offset, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return GetCalendar(start, end, filterBy).Skip(offset).Take(limit).ToList();
+            IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
+            return (isSnapshot ? GetFirstRuns(items) : items).Skip(offset).Take(limit).ToList();
         }
 
         public IList<int> GetJobSchedulePagingCount(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return start > end ? new List<int>() : new List<int> { GetCalendar(start, end, filterBy).Count };
+            IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
+            return start > end ? new List<int>() : new List<int> { (isSnapshot ? GetFirstRuns(items) : items).Count };
         }
 
         /// <summary>
-        /// The numbers of jobs, job chains, tasks and instances in the calendar, which holds jobs
-        /// only in memory.
+        /// The first item of each job on each instance, in time order.
+        /// </summary>
+        private static IList<JobScheduleItem> GetFirstRuns(IList<JobScheduleItem> items)
+        {
+            return items.GroupBy(i => new { i.JobId, i.IntanceId }).Select(g => g.First()).ToList();
+        }
+
+        /// <summary>
+        /// As p_GetJobSchedulesCountsByRange: the calendar items of jobs, those of them that are the
+        /// root job of a job chain (once for each such chain), the runs of tasks that pass the
+        /// filters (as Scheduled items) and the instances' maintenance windows (only the instance
+        /// filters apply to these). A snapshot counts each job on each instance, each chain, task
+        /// and instance once, as p_GetJobSnapshotSchedulesCountsByRange.
         /// </summary>
         public IList<int> GetJobSchedulesCountsByRange(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
@@ -1198,7 +1220,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 return new List<int>();
             }
             IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
-            return new List<int> { items.Select(i => new { i.IntanceId, i.JobId }).Distinct().Count(), 0, 0, items.Select(i => i.IntanceId).Distinct().Count() };
+            List<JobChain> chainList = StubDataSource.Instance.Jobchain.ToList();
+            List<int> chains = items.SelectMany(i => chainList.Where(c => c.RootJobID == i.JobId && c.InstanceId == i.IntanceId)).Select(c => c.Id).ToList();
+            List<int> tasks = FilterCalendar(StubDataSource.Instance.TaskHistories.Where(h => h.DateTime >= start && h.DateTime <= end).ToList()
+                .Join(StubDataSource.Instance.Tasks.ToList(), h => h.TaskId, t => t.id, (h, t) => new JobScheduleItem { InstanceName = t.instanceName, IntanceId = t.instanceId, JobId = t.id, JobName = t.name, RunDuration = h.RunDuration, StartTime = h.DateTime, Status = JobScheduleItemStatus.Scheduled }).ToList(), filterBy)
+                .Select(i => i.JobId).ToList();
+            List<int> instances = FilterCalendar(GetMaintenanceWindows(start, end), (filterBy ?? new List<FilterProperty>()).Where(f => string.Equals(f.Property, "instance", StringComparison.OrdinalIgnoreCase)).ToList())
+                .Select(i => i.IntanceId).ToList();
+            return isSnapshot ? new List<int> { GetFirstRuns(items).Count, chains.Distinct().Count(), tasks.Distinct().Count(), instances.Distinct().Count() }
+                              : new List<int> { items.Count, chains.Count, tasks.Count, instances.Count };
         }
 
         /// <summary>
