@@ -143,6 +143,10 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             data.Instances.Add(instance);
             try
             {
+                // A job made with CreateJob is in msdb from then on: collected, it is stored once and its failure alerted.
+                var jobDao = new JobDAOStub();
+                jobDao.CreateJob(connection, new RemoteJob { Name = "made", Owner = new Owner { Name = "sa" }, CategoryName = "Backups" }, false, false);
+                jobDao.GetJob(instance.Id, "made").JobRunDetails.LastRunOutcome = RunOutcome.Failed;
                 CollectorService collector;
                 data.InstanceConnections.Clear();
                 data.InstanceConnections.Add(connection);
@@ -151,12 +155,12 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 collector.StartCollector();
                 collector.CollectNow(new List<CollectorRequest> { new CollectorRequest { InstanceId = instance.Id } });
 
-                Assert.True(SpinWait.SpinUntil(() => alerts.Count > 0 && stored().Count == 2, 20000));
+                Assert.True(SpinWait.SpinUntil(() => alerts.Count > 1 && stored().Count == 3, 20000));
                 Category backups = instance.Categories.Single();
                 Assert.Equal("Backups", backups.Name);
-                Assert.All(stored(), j => Assert.Equal(backups.Id, j.CategoryId));
+                Assert.All(stored().Where(j => j.Name != "made"), j => Assert.Equal(backups.Id, j.CategoryId));
                 Assert.Equal(4, stored().Single(j => j.Name == "backup").Schedules.Single().ScheduleId);
-                Assert.Equal(stored().Single(j => j.Name == "failing").Id, alerts.Single().TargetId);
+                Assert.Equal(stored().Where(j => j.Name != "backup").Select(j => (int?)j.Id).OrderBy(id => id), alerts.Select(a => a.TargetId).OrderBy(id => id));
             }
             finally
             {

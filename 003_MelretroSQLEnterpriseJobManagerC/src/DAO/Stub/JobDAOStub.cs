@@ -945,7 +945,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
             // The new job gets the next Id, as the collector would record it, not run yet; as in
             // JobDAO.AddJob a multi-instance copy keeps the Id it has, or else takes the last one,
-            // so the copies share it. The built script is normalized and then discarded.
+            // so the copies share it. It is also put on its instance's job list, which stands for
+            // msdb, under a remote id of its own and in msdb's own category when none is given, so
+            // collection finds it there. The built script is normalized and then discarded.
             int lastId = StubDataSource.Instance.Jobs.Select(j => j.Id).DefaultIfEmpty(0).Max();
             Job job = new Job
                           {
@@ -956,10 +958,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                               JobRunDetails = new JobRunDetails(),
                               Name = remoteJob.Name,
                               Owner = remoteJob.Owner,
+                              RemoteId = Guid.NewGuid().ToString(),
+                              Category = remoteJob.CategoryName ?? "[Uncategorized (Local)]",
                               RemoteCategoryId = remoteJob.RemoteCategoryId,
                               Schedules = new List<JobSchedule>()
                           };
             job.Steps = GetSteps(job, remoteJob.RemoteSteps ?? new List<Step>());
+            StubDataSource.Instance.Instances.First(i => i.Id == instanceConnection.Id).Jobs.Add(job);
             StubDataSource.Instance.Jobs.Add(job);
             StubDataSource.Instance.JobDescriptions[job] = remoteJob.Description;
             // A schedule with remote id -1 is made on the instance; any other is attached, then
