@@ -29,7 +29,10 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             string instance = AddInstance(AgentStatus.Stopped), name = "Load-" + _tag;
             var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" }, RemoteSteps = new List<Step> { new Step { Name = "Extract" } }, RemoteSchedule = new List<Schedule> { new Schedule(NewSchedule("Nightly")) { RemoteId = -1 } } };
 
-            Assert.Equal("sp_add_job @job_name = N'" + name + "',@description = N'Nightly load',@owner_login_name = N'sa'", _resources.CreateScript(definition));
+            string script = _resources.CreateScript(definition);
+            Assert.StartsWith("EXEC msdb.dbo.sp_add_job @job_name = N'" + name + "'", script);
+            Assert.Contains("sp_add_jobstep @step_id=0,@step_name=N'Extract',", script);
+            Assert.Contains("sp_add_jobschedule @enabled=1,@freq_type=4,", script);
             Assert.True(_resources.CreateJob(instance, definition).Success);
             string id = _resources.GetJob(instance, name).Id.ToString();
             Assert.Equal(new[] { "Extract" }, _resources.GetStepsByJobId(id).Select(s => s.Name));
@@ -64,6 +67,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.True(_resources.CreateJobOnMultipleInstance(multi).Success);
             string multiId = _resources.GetJob(instance, "Multi-" + _tag).Id.ToString();
             Assert.Equal(new[] { instance, second }, _resources.GetInstanceOfJob(multiId).Select(i => i.Id.ToString()));
+            Assert.Equal(new[] { instance, second }, _resources.BulkRefreshJobs(new List<Job> { new Job { Id = int.Parse(multiId) } }).Select(j => j.InstanceId.ToString()));
             multi.InstanceIds = new List<string> { instance };
             _resources.UpdateJobOnMultipleInstance(multi);
             Assert.Equal(new[] { instance }, _resources.GetInstanceOfJob(multiId).Select(i => i.Id.ToString()));
@@ -98,6 +102,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Job first = AddJob(instance, "A-" + _tag), second = AddJob(instance, "B-" + _tag);
             var both = new List<Job> { first, second };
 
+            // Edited in bulk, the jobs keep the schedules they have.
+            _resources.UpdateJob(instance, new RemoteJob { Name = first.Name, RemoteSchedule = new List<Schedule> { NewSchedule("Hourly") } });
+            _resources.BulkEditJob(new BulkEditJob { JobInstancePair = both.Select(j => new JobInstancePair { JobId = j.Id, InstanceId = j.InstanceId }).ToList() });
+            Assert.Equal(new[] { "Hourly" }, _resources.GetScheduleByJobId(first.Id.ToString(), instance).Select(s => s.Name));
+
             _resources.BulkEnableJobs(both);
             _resources.BulkDisableJobs(new List<Job> { first });
             _resources.BulkStartJobs(both);
@@ -119,6 +128,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Job job = AddJob(AddInstance(AgentStatus.Running), "A-" + _tag);
             DateTime day = new DateTime(2041, 7, 14);
             JobHistory failed = AddRun(job, day.AddHours(1), RunOutcome.Failed, "Extract", "Load");
+            // The same job ran on another instance at the same time.
+            AddRun(new Job { Id = job.Id, InstanceId = job.InstanceId + 1, Name = "Elsewhere" }, day.AddHours(1), RunOutcome.Succeeded, "Other");
             AddRun(job, day.AddHours(2), RunOutcome.Succeeded, "Extract");
             AddRun(job, day.AddDays(2), RunOutcome.Succeeded);
 
@@ -193,7 +204,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             AddRun(second, day.AddHours(7), RunOutcome.Succeeded);
 
             Assert.Equal(3, _resources.GetJobForTimeFrame(day, day.AddDays(1), null, null).TotalCount);
-            Assert.Equal(new[] { second.Name }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), "1", "5", null, NameHolds("B-" + _tag)).Page.Select(i => i.JobName));
+            Assert.Equal(new[] { "1 Failed", "1 Succeeded" }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), "1", "2", "-startTime", NameHolds(_tag)).Page.Select(i => i.StartTime.Value.Hour + " " + i.Status));
+            Assert.Equal(new[] { second.Name }, _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), null, null, null, new List<FilterProperty> { new FilterProperty("ScheduleStatus", FilterOperator.Equals) { Values = new List<FilterTuple> { new FilterTuple("0", "Failed") } } }).Page.Select(i => i.JobName));
             // Hour slots: two runs between 1 and 2 o'clock, one at 7; the week holds that one day.
             Assert.Equal(new[] { 2, 1 }, _resources.GetJobSchedulesForDay(day, null, null, 1).Select(slot => slot.TotalCount));
             Assert.Equal(new[] { 1 }, _resources.GetFilteredJobSchedulesForDay(day, null, null, 1, NameHolds("A-" + _tag)).Select(slot => slot.TotalCount));
@@ -207,13 +219,31 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.BuildCalendarWithIds(day, day.AddDays(1).AddSeconds(-1), "job", new List<int> { first.Id });
             Assert.Equal(new[] { "1 Succeeded", "5 Scheduled", "7 Succeeded" }, _resources.GetFilteredJobSchedulesByRange(day, day.AddDays(1), 1, 1, NameHolds(_tag)).Select(i => i.StartTime.Value.Hour + " " + i.Status));
             Assert.Equal(new[] { "1 Failed", "5 Scheduled" }, _resources.GetJobSchedulePaging(day, day.AddDays(1), 2, 1, NameHolds(_tag), false).Select(i => i.StartTime.Value.Hour + " " + i.Status));
-            Assert.Equal(new[] { 4 }, _resources.GetJobSchedulePagingCount(day, day.AddDays(1), NameHolds(_tag), false));
-            Assert.Equal(new[] { 2, 0, 0, 1 }, _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), NameHolds(_tag), false));
+            // The snapshot takes the first run of each job.
+            Assert.Equal(new[] { "1 Succeeded", "1 Failed" }, _resources.GetJobSchedulePaging(day, day.AddDays(1), 5, 0, NameHolds(_tag), true).Select(i => i.StartTime.Value.Hour + " " + i.Status));
+            Assert.Equal(new[] { 4, 2 }, new[] { false, true }.SelectMany(snapshot => _resources.GetJobSchedulePagingCount(day, day.AddDays(1), NameHolds(_tag), snapshot)));
             Assert.Equal(new[] { instance, "JOBHOST-" + _tag, "09/21/2042 01:00:00", "09/21/2042 07:00:10" }, _resources.GetInstanceSnapshotSchedule(day, day.AddDays(1), NameHolds(_tag)).Single().Take(4));
 
             // An instance's maintenance windows fill the month from the start.
             StubDataSource.Instance.Instances.Single(i => i.Id.ToString() == instance).MaintenanceMode = new MaintenanceMode { hasMaintenance = HasMaintenance.Yes, RemoteSchedule = NewSchedule("Maintenance") };
             Assert.Equal(30, _resources.GetInstanceSchedulesByRange(day, day, 10, 1).Count(i => i.IntanceId.ToString() == instance));
+            // Runs of the instance's jobs, of A's job chain, of a task and maintenance windows, or in the snapshot each of them once.
+            var chain = new JobChain { Id = first.Id, RootJobID = first.Id, InstanceId = first.InstanceId };
+            var task = new WindowsTask { id = -first.Id, name = "T-" + _tag, instanceName = "JOBHOST-" + _tag };
+            var taskRun = new TaskHistory { TaskId = task.id, DateTime = day.AddHours(3) };
+            StubDataSource.Instance.Jobchain.Add(chain);
+            StubDataSource.Instance.Tasks.Add(task);
+            StubDataSource.Instance.TaskHistories.Add(taskRun);
+            try
+            {
+                Assert.Equal(new[] { 4, 2, 1, 2, 2, 1, 1, 1 }, new[] { false, true }.SelectMany(snapshot => _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), NameHolds(_tag, "Instance"), snapshot)));
+            }
+            finally
+            {
+                StubDataSource.Instance.Jobchain.Remove(chain);
+                StubDataSource.Instance.Tasks.Remove(task);
+                StubDataSource.Instance.TaskHistories.Remove(taskRun);
+            }
             Assert.Equal(2, _resources.GetJobScheduleFilters().Single(f => f.Property == "RunDuration").Values.Count);
 
             // The window must end after it starts.
@@ -253,8 +283,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             lock (histories)
             {
                 int id = histories.Select(h => h.Id).DefaultIfEmpty(0).Max();
-                List<JobHistory> rows = steps.Select((step, i) => new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = step, StepId = i + 1, RemoteStepId = i + 1, Run = start.AddSeconds(i), RunStatus = outcome }).ToList();
-                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = 10, RunStatus = outcome });
+                List<JobHistory> rows = steps.Select((step, i) => new JobHistory { Id = ++id, JobId = job.Id, InstanceId = job.InstanceId, Instance = job.Instance, Name = step, StepId = i + 1, RemoteStepId = i + 1, Run = start.AddSeconds(i), RunStatus = outcome }).ToList();
+                rows.Add(new JobHistory { Id = ++id, JobId = job.Id, InstanceId = job.InstanceId, Instance = job.Instance, Name = job.Name, Run = start, RunDuration = 10, RunStatus = outcome });
                 rows.ForEach(histories.Add);
                 _runs.AddRange(rows);
                 return rows.Last();
@@ -271,9 +301,9 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             return new JobAction { Action = new Dictionary<string, string> { { key, value } } };
         }
 
-        private static List<FilterProperty> NameHolds(string text)
+        private static List<FilterProperty> NameHolds(string text, string property = "Name")
         {
-            return new List<FilterProperty> { new FilterProperty("Name", FilterOperator.Like) { Values = new List<FilterTuple> { new FilterTuple(text, text) } } };
+            return new List<FilterProperty> { new FilterProperty(property, FilterOperator.Like) { Values = new List<FilterTuple> { new FilterTuple(text, text) } } };
         }
 
         private static void AssertStatus(HttpStatusCode status, Action call)

@@ -41,45 +41,23 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public PaginationWrapper<JobScheduleItem> GetJobScheduleForTimeFrame(DateTime startDateTime, DateTime endDateTime, int? offset,
                                                                              int? limit, Sorter sorter, IList<FilterProperty> filterBy)
         {
-            IList<JobScheduleItem> listJobScheduleItems = new List<JobScheduleItem>();
-            // Both ends of the time window are inclusive. Step rows (StepId != 0) are kept here as
-            // well, unlike in GetHistoryJobPage.
-            IList<JobHistory> listJobHistoryies = StubDataSource.Instance.JobHistories.Where(job => job.Run >= startDateTime && job.Run <= endDateTime).ToList();
-
-            if (filterBy != null)
-            {
-                foreach (var filterProperty in filterBy)
-                {
-                    listJobHistoryies = StubUtils.Instance.FilterList(listJobHistoryies, filterProperty);
-                }
-            }
+            // The calendar items of the window (both ends inclusive) that pass the filters, as the
+            // other calendar members give them (in time order), then sorted by the sorter.
+            IList<JobScheduleItem> listJobScheduleItems = SortHelper.Instance.SortList(GetCalendar(startDateTime, endDateTime, filterBy), sorter);
             // Counted after filtering but before paging, so the wrapper reports the full match
             // count. For example, 40 matches with offset 10 and limit 5 gives 5 items and a total
             // of 40.
-            int totalRecord = listJobHistoryies.Count;
+            int totalRecord = listJobScheduleItems.Count;
 
             if (offset != null)
             {
                 // A null offset or limit leaves that side of the page open. A null limit returns
                 // everything from the offset onward.
-                listJobHistoryies = listJobHistoryies.Skip(offset.Value).ToList();
+                listJobScheduleItems = listJobScheduleItems.Skip(offset.Value).ToList();
             }
             if (limit != null)
             {
-                listJobHistoryies = listJobHistoryies.Take(limit.Value).ToList();
-            }
-
-            foreach (var item in listJobHistoryies)
-            {
-                // Every item is reported as Succeeded whatever the history row's real outcome was.
-                listJobScheduleItems.Add(new JobScheduleItem()
-                {
-                    InstanceName = item.Instance,
-                    JobName = item.Name,
-                    RunDuration = item.RunDuration,
-                    StartTime = item.Run,
-                    Status = JobScheduleItemStatus.Succeeded
-                });
+                listJobScheduleItems = listJobScheduleItems.Take(limit.Value).ToList();
             }
 
             return new PaginationWrapper<JobScheduleItem>(listJobScheduleItems, totalRecord);
@@ -186,7 +164,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         /// <summary>
         /// Returns a new detached Job with Status Idle, the given instanceId and a single schedule
-        /// running today at 05:10:20. The stored job is neither changed nor matched on instanceId.
+        /// running today at 05:10:20. The stored job is matched on its id and instance, and is not
+        /// changed.
         /// </summary>
         public Job RefreshData(int jobId, int instanceId)
         {
@@ -194,7 +173,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             try
             {
                 IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
+                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId && _job.InstanceId == instanceId; });
             }
             catch (InvalidOperationException exception)
             {
@@ -301,16 +280,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public IList<Job> BulkRefresh(IList<int> jobList)
         {
-            IList<Job> listJobRefreshed = new List<Job>();
-            Job job;
-
-            // Returns the stored Job objects themselves rather than fresh copies like RefreshData.
-            // An unknown id throws a raw InvalidOperationException.
+            // Returns the stored Job objects themselves rather than fresh copies like RefreshData:
+            // every copy of a listed job (a multi-instance job has one per instance), as
+            // p_GetJobsByIdFull gives them. An unknown id adds none.
+            IList<Job> listJobRefreshed = StubDataSource.Instance.Jobs.Where(_job => jobList.Contains(_job.Id)).ToList();
             foreach (var jobId in jobList)
             {
-                IList<Job> jobs = StubDataSource.Instance.Jobs;
-                job = jobs.Single(delegate(Job _job) { return _job.Id == jobId; });
-                listJobRefreshed.Add(job);
                 Console.WriteLine("job for {0} instance are refreshed", jobId);
             }
             return listJobRefreshed;
@@ -604,7 +579,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 // duration), so a step that starts exactly at the end is left out.
                 TimeSpan jobDuration = TimeSpan.FromSeconds(jobHistoryResult.RunDuration);
                 var listJobHistory = StubDataSource.Instance.JobHistories.Where(
-                    jobHistory => jobHistory.JobId == jobHistoryResult.JobId).ToList();  
+                    jobHistory => jobHistory.JobId == jobHistoryResult.JobId && jobHistory.InstanceId == jobHistoryResult.InstanceId).ToList();  
                 var steps = listJobHistory.Where(
                     jobHistory => jobHistory.StepId != 0 && jobHistory.Run >= jobHistoryResult.Run && jobHistory.Run < jobHistoryResult.Run + jobDuration
                     ).ToList();
@@ -929,34 +904,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return (schedules.Any(s => s.JobId == jobId && s.ScheduleId == scheduleId));
         }
 
+        /// <summary>
+        /// The T-SQL script that creates the job, as JobDAO builds it: sp_add_job, then
+        /// sp_add_jobstep and sp_add_schedule for each step and schedule, separated by GO.
+        /// </summary>
         public string CreateScript(RemoteJob remoteJob)
         {
-            return CreateAddJobSp(remoteJob);
-        }
-
-        private string CreateAddJobSp(RemoteJob remoteJob)
-        {
-            // Arguments are built as T-SQL N'...' literals with quotes doubled. A null value
-            // leaves an empty argument but keeps its comma, for example "sp_add_job @job_name =
-            // N'x',,".
-            var sp = "sp_add_job ";
-            sp += AddJobArguments("@job_name", remoteJob.Name);
-            sp += ",";
-            sp += AddJobArguments("@description", remoteJob.Description);
-            sp += ",";
-            // Throws NullReferenceException when remoteJob.Owner is null.
-            sp += AddJobArguments("@owner_login_name", remoteJob.Owner.Name);
-            
-            return sp;
-        }
-
-        private string AddJobArguments(string argumentName, string value)
-        {
-            if (value != null)
-            {
-                return argumentName + " = N'" + value.Replace("'", "''") + "'";
-            }
-            return string.Empty;
+            return DaoUtils.Instance.CreateStript(remoteJob).ToString().Normalize();
         }
 
         /// <summary>
@@ -991,7 +945,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
             // The new job gets the next Id, as the collector would record it, not run yet; as in
             // JobDAO.AddJob a multi-instance copy keeps the Id it has, or else takes the last one,
-            // so the copies share it. The built script is normalized and then discarded.
+            // so the copies share it. It is also put on its instance's job list, which stands for
+            // msdb, under a remote id of its own and in msdb's own category when none is given, so
+            // collection finds it there. The built script is normalized and then discarded.
             int lastId = StubDataSource.Instance.Jobs.Select(j => j.Id).DefaultIfEmpty(0).Max();
             Job job = new Job
                           {
@@ -1002,10 +958,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                               JobRunDetails = new JobRunDetails(),
                               Name = remoteJob.Name,
                               Owner = remoteJob.Owner,
+                              RemoteId = Guid.NewGuid().ToString(),
+                              Category = remoteJob.CategoryName ?? "[Uncategorized (Local)]",
                               RemoteCategoryId = remoteJob.RemoteCategoryId,
                               Schedules = new List<JobSchedule>()
                           };
             job.Steps = GetSteps(job, remoteJob.RemoteSteps ?? new List<Step>());
+            StubDataSource.Instance.Instances.First(i => i.Id == instanceConnection.Id).Jobs.Add(job);
             StubDataSource.Instance.Jobs.Add(job);
             StubDataSource.Instance.JobDescriptions[job] = remoteJob.Description;
             // A schedule with remote id -1 is made on the instance; any other is attached, then
@@ -1186,10 +1145,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 return new List<JobScheduleItem>();
             }
-            IList<JobScheduleItem> items = StubDataSource.Instance.Instances.Where(i => i.MaintenanceMode != null && i.MaintenanceMode.hasMaintenance == HasMaintenance.Yes && i.MaintenanceMode.RemoteSchedule != null)
-                .SelectMany(i => InstanceDAOStub.GetRuns(i.MaintenanceMode.RemoteSchedule, start, start.AddMonths(1).AddSeconds(-1)).Select(run => new JobScheduleItem { InstanceName = i.Name, IntanceId = i.Id, StartTime = run }))
+            return FilterCalendar(GetMaintenanceWindows(start, start.AddMonths(1).AddSeconds(-1)), filterBy);
+        }
+
+        /// <summary>
+        /// The starts of the instances' maintenance windows from start to end (both included), in
+        /// time order: the runs of each one's maintenance schedule.
+        /// </summary>
+        private static IList<JobScheduleItem> GetMaintenanceWindows(DateTime start, DateTime end)
+        {
+            return StubDataSource.Instance.Instances.Where(i => i.MaintenanceMode != null && i.MaintenanceMode.hasMaintenance == HasMaintenance.Yes && i.MaintenanceMode.RemoteSchedule != null)
+                .SelectMany(i => InstanceDAOStub.GetRuns(i.MaintenanceMode.RemoteSchedule, start, end).Select(run => new JobScheduleItem { InstanceName = i.Name, IntanceId = i.Id, StartTime = run }))
                 .OrderBy(i => i.StartTime).ToList();
-            return FilterCalendar(items, filterBy);
         }
 
         public void DeleteAllRelatedJobData(InstanceConnection instanceConnection, int jobId, int instanceID)
@@ -1221,21 +1188,35 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         }
 
         /// <summary>
-        /// One page of the calendar; in memory the snapshot and the live calendar are one.
+        /// One page of the calendar; a snapshot pages the first item of each job on each instance,
+        /// as p_GetJobSnapshotSchedule.
         /// </summary>
         public IList<JobScheduleItem> GetJobSchedulePaging(DateTime start, DateTime end, int limit, int offset, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return GetCalendar(start, end, filterBy).Skip(offset).Take(limit).ToList();
+            IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
+            return (isSnapshot ? GetFirstRuns(items) : items).Skip(offset).Take(limit).ToList();
         }
 
         public IList<int> GetJobSchedulePagingCount(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
-            return start > end ? new List<int>() : new List<int> { GetCalendar(start, end, filterBy).Count };
+            IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
+            return start > end ? new List<int>() : new List<int> { (isSnapshot ? GetFirstRuns(items) : items).Count };
         }
 
         /// <summary>
-        /// The numbers of jobs, job chains, tasks and instances in the calendar, which holds jobs
-        /// only in memory.
+        /// The first item of each job on each instance, in time order.
+        /// </summary>
+        private static IList<JobScheduleItem> GetFirstRuns(IList<JobScheduleItem> items)
+        {
+            return items.GroupBy(i => new { i.JobId, i.IntanceId }).Select(g => g.First()).ToList();
+        }
+
+        /// <summary>
+        /// As p_GetJobSchedulesCountsByRange: the calendar items of jobs, those of them that are the
+        /// root job of a job chain (once for each such chain), the runs of tasks that pass the
+        /// filters (as Scheduled items) and the instances' maintenance windows (only the instance
+        /// filters apply to these). A snapshot counts each job on each instance, each chain, task
+        /// and instance once, as p_GetJobSnapshotSchedulesCountsByRange.
         /// </summary>
         public IList<int> GetJobSchedulesCountsByRange(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
@@ -1244,7 +1225,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 return new List<int>();
             }
             IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
-            return new List<int> { items.Select(i => new { i.IntanceId, i.JobId }).Distinct().Count(), 0, 0, items.Select(i => i.IntanceId).Distinct().Count() };
+            List<JobChain> chainList = StubDataSource.Instance.Jobchain.ToList();
+            List<int> chains = items.SelectMany(i => chainList.Where(c => c.RootJobID == i.JobId && c.InstanceId == i.IntanceId)).Select(c => c.Id).ToList();
+            List<int> tasks = FilterCalendar(StubDataSource.Instance.TaskHistories.Where(h => h.DateTime >= start && h.DateTime <= end).ToList()
+                .Join(StubDataSource.Instance.Tasks.ToList(), h => h.TaskId, t => t.id, (h, t) => new JobScheduleItem { InstanceName = t.instanceName, IntanceId = t.instanceId, JobId = t.id, JobName = t.name, RunDuration = h.RunDuration, StartTime = h.DateTime, Status = JobScheduleItemStatus.Scheduled }).ToList(), filterBy)
+                .Select(i => i.JobId).ToList();
+            List<int> instances = FilterCalendar(GetMaintenanceWindows(start, end), (filterBy ?? new List<FilterProperty>()).Where(f => string.Equals(f.Property, "instance", StringComparison.OrdinalIgnoreCase)).ToList())
+                .Select(i => i.IntanceId).ToList();
+            return isSnapshot ? new List<int> { GetFirstRuns(items).Count, chains.Distinct().Count(), tasks.Distinct().Count(), instances.Distinct().Count() }
+                              : new List<int> { items.Count, chains.Count, tasks.Count, instances.Count };
         }
 
         /// <summary>
@@ -1380,7 +1369,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 case EditStatus.New:
                     id = instance.Schedules.Select(s => s.RemoteId).DefaultIfEmpty(0).Max() + 1;
-                    instance.Schedules.Add(new Schedule(scheduleToUpdate) { Id = id, RemoteId = id, InstanceId = instance.Id });
+                    instance.Schedules.Add(new Schedule(scheduleToUpdate) { Id = id, RemoteId = id, InstanceId = instance.Id, Status = EditStatus.Unknown });
                     AttachSchedule(job, id);
                     break;
                 case EditStatus.Updated:
