@@ -14,6 +14,7 @@ using Melretro.SQLEnterpriseJobManager.Service.Web;
 using Xunit;
 using TaskStatus = Melretro.SQLEnterpriseJobManager.Core.Domain.TaskStatus;
 using TaskTriggerType = Microsoft.Win32.TaskScheduler.TaskTriggerType;
+using DaysOfTheWeek = Microsoft.Win32.TaskScheduler.DaysOfTheWeek;
 
 namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 {
@@ -91,6 +92,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             WindowsTask daily = NewTask(server, "Daily"), off = NewTask(server, "Off");
             daily.enabled = true;
             daily.triggers.Add(new TaskTriggers { id = 1, triggerType = TaskTriggerType.Daily, taskRecurDays = 2, taskStartDateTime = start, enabled = true });
+            daily.triggers.Add(new TaskTriggers { id = 2, triggerType = TaskTriggerType.Weekly, taskDaysOfWeek = DaysOfTheWeek.Tuesday | DaysOfTheWeek.Thursday, taskStartDateTime = start, enabled = true });
+            off.triggers.Add(new TaskTriggers { id = 1, triggerType = TaskTriggerType.Daily, taskStartDateTime = start, enabled = true });
             off.lastRunOutcome = "1";
             TaskSummary before = _resources.GetTaskSummary();
             _resources.CreateTask(daily);
@@ -111,16 +114,22 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Equal(new[] { "Off" }, names(Filter("TaskStatus", FilterOperator.Equals, ((int)TaskStatus.Created).ToString())));
                 Assert.Contains(_resources.GetTaskScheduleFilters(), f => f.Property == "ScheduleStatus" && f.Values.Any(v => v.Display == "Running"));
 
-                // Every second day from the trigger's start; the past run carries its task's fields.
-                var ofServer = new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server) };
-                IList<TaskScheduleItem> runs = _resources.GetFilteredTaskSchedulesByRange(start.Date, start.Date.AddDays(5), 10, 1, ofServer);
-                Assert.Equal(new DateTime?[] { start, start.AddDays(2), start.AddDays(4) }, runs.Select(r => r.StartTime));
+                // Every second day from the Monday start, and Tuesdays and Thursdays; the disabled
+                // task has no runs. The past run carries its task's fields, which the filters take.
+                Func<string, List<FilterProperty>> ofServer = status => new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server), Filter("ScheduleStatus", FilterOperator.Equals, status) };
+                string running = ((int)TaskStatus.Running).ToString(), ready = ((int)TaskStatus.Ready).ToString();
+                IList<TaskScheduleItem> runs = _resources.GetFilteredTaskSchedulesByRange(start.Date, start.Date.AddDays(5), 10, 1, ofServer(running));
+                Assert.Equal(Enumerable.Range(0, 5).Select(d => (DateTime?)start.AddDays(d)), runs.Select(r => r.StartTime));
                 Assert.All(runs, r => Assert.Equal(new object[] { "Daily", TaskStatus.Running }, new object[] { r.TaskName, r.Status }));
-                TaskScheduleSummary summary = _resources.GetFilteredTaskScheduleSummary(start.Date, start.Date.AddDays(5), ofServer).Single();
-                Assert.Equal(new[] { 3, 3 }, new[] { summary.Scheduled, summary.Running });
+                Assert.Empty(_resources.GetFilteredTaskSchedulesByRange(start.Date, start.Date.AddDays(5), 10, 1, ofServer(ready)));
+                TaskScheduleSummary summary = _resources.GetFilteredTaskScheduleSummary(start.Date, start.Date.AddDays(5), ofServer(running)).Single();
+                Assert.Equal(new[] { 5, 5 }, new[] { summary.Scheduled, summary.Running });
                 Assert.Contains(_resources.GetTaskSchedules(), s => s.TaskId == daily.id && s.TriggerId == 1);
-                TaskScheduleItem past = _resources.GetTaskForTimeFrame(start.Date, start, null, null).Page.Single(i => i.ServerName == server);
+                List<FilterProperty> pastFilters = ofServer(running);
+                pastFilters.Add(Filter("TaskName", FilterOperator.Like, "Dai"));
+                TaskScheduleItem past = _resources.GetFilteredTaskForTimeFrame(start.Date, start, null, null, null, pastFilters).Page.Single();
                 Assert.Equal(new object[] { "Daily", TaskStatus.Running }, new object[] { past.TaskName, past.Status });
+                Assert.Equal(0, _resources.GetFilteredTaskForTimeFrame(start.Date, start, null, null, null, ofServer(ready)).TotalCount);
             }
             finally
             {

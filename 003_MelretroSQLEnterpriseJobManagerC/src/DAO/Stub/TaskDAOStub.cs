@@ -93,25 +93,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         // here, and offset or limit is skipped when it is null.
         IList<TaskHistory> taskHistoryList = StubDataSource.Instance.TaskHistories.Where(taskHistory => taskHistory.DateTime >= startDateTime && taskHistory.DateTime <= endDateTime).ToList();
 
-        if (filterBy != null)
-        {
-          foreach (FilterProperty filter in filterBy)
-          {
-            taskHistoryList = StubUtils.Instance.FilterList(taskHistoryList, filter);
-          }
-        }
-        // The count is taken after filtering and before paging, so it is the full number of
-        // matches for the time frame.
-        int totalCount = taskHistoryList.Count;
-
-        if (offset != null)
-        {
-          taskHistoryList = taskHistoryList.Skip(offset.Value).ToList();
-        }
-        if (limit != null)
-        {
-          taskHistoryList = taskHistoryList.Take(limit.Value).ToList();
-        }
         foreach (TaskHistory taskHistory in taskHistoryList)
         {
           // Each run carries the name, server and status of its task.
@@ -123,6 +104,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             ServerName = task.serverName,
             Status = task.status
           });
+        }
+        // The filters apply to the runs' items. The count is taken after filtering and before
+        // paging, so it is the full number of matches for the time frame.
+        taskScheduleList = FilterRuns(taskScheduleList, filterBy);
+        int totalCount = taskScheduleList.Count;
+
+        if (offset != null)
+        {
+          taskScheduleList = taskScheduleList.Skip(offset.Value).ToList();
+        }
+        if (limit != null)
+        {
+          taskScheduleList = taskScheduleList.Take(limit.Value).ToList();
         }
         return new PaginationWrapper<TaskScheduleItem>(taskScheduleList, totalCount);
       }
@@ -191,42 +185,62 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
       }
 
       /// <summary>
-      /// The runs the enabled triggers of the stored tasks have from start to end, in time order,
-      /// each with its task's name, server and status; limit and slot are not used.
+      /// The runs the enabled triggers of the enabled stored tasks have from start to end, in time
+      /// order, each with its task's name, server and status; limit and slot are not used.
       /// </summary>
       public IList<TaskScheduleItem> GetTaskSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
       {
         IList<TaskScheduleItem> runs = (from task in StubDataSource.Instance.Tasks
                                         from trigger in task.triggers ?? new List<TaskTriggers>()
-                                        where trigger.enabled && trigger.taskStartDateTime.HasValue
+                                        where task.enabled && trigger.enabled && trigger.taskStartDateTime.HasValue
                                         from run in RunTimes(trigger, start, end)
                                         orderby run
                                         select new TaskScheduleItem { StartTime = run, TaskName = task.name, ServerName = task.serverName, Status = task.status, InstanceName = task.instanceName }).ToList();
+        return FilterRuns(runs, filterBy);
+      }
+
+      /// <summary>
+      /// Filters narrow the runs one after another; the schedule filters offer the run's status as
+      /// "ScheduleStatus" (any case), which is rewritten to "Status" in the caller's filter.
+      /// </summary>
+      private static IList<TaskScheduleItem> FilterRuns(IList<TaskScheduleItem> runs, IList<FilterProperty> filterBy)
+      {
         foreach (FilterProperty filter in filterBy ?? new List<FilterProperty>())
         {
+          if (string.Equals(filter.Property, "ScheduleStatus", StringComparison.OrdinalIgnoreCase)) filter.Property = "Status";
           runs = StubUtils.Instance.FilterList(runs, filter);
         }
         return runs;
       }
 
       /// <summary>
-      /// A one-time trigger runs at its start, a daily, weekly or monthly one every so many days,
-      /// weeks or months from it; other triggers (at logon, on an event...) have no run times.
+      /// At the start's time of day, as the Task Scheduler runs them: a one-time trigger on its
+      /// start day; a daily one every so many days from it; a weekly one on its days of every so
+      /// many weeks (Sunday to Saturday) from the start's week; a monthly one on its days of its
+      /// months; a monthly day-of-week one on its days of its weeks of its months. Other triggers
+      /// (at logon, on an event...) have no run times.
       /// </summary>
       private static IEnumerable<DateTime> RunTimes(TaskTriggers trigger, DateTime start, DateTime end)
       {
-        Func<DateTime, DateTime> next;
+        DateTime first = trigger.taskStartDateTime.Value;
+        // The days of the week are the flags, or the OR of the listed days when there are none.
+        int days = trigger.taskDaysOfWeek != 0 ? (int)trigger.taskDaysOfWeek : trigger.taskDaysOfWeeks?.Aggregate(0, (all, day) => all | (int)day) ?? 0;
+        Func<DateTime, bool> onDay = run => (days & (1 << (int)run.DayOfWeek)) != 0;
+        Func<DateTime, bool> inMonth = run => ((int)trigger.taskRecurMonths & (1 << (run.Month - 1))) != 0;
+        Func<DateTime, bool> runs;
         switch (trigger.triggerType)
         {
-          case TaskTriggerType.Time: next = run => DateTime.MaxValue; break;
-          case TaskTriggerType.Daily: next = run => run.AddDays(Math.Max(1, trigger.taskRecurDays)); break;
-          case TaskTriggerType.Weekly: next = run => run.AddDays(7 * Math.Max(1, trigger.taskRecurWeeks)); break;
-          case TaskTriggerType.Monthly: case TaskTriggerType.MonthlyDOW: next = run => run.AddMonths(1); break;
+          case TaskTriggerType.Time: runs = run => run == first; break;
+          case TaskTriggerType.Daily: runs = run => (run - first).Days % Math.Max(1, trigger.taskRecurDays) == 0; break;
+          case TaskTriggerType.Weekly: runs = run => onDay(run) && ((run - first).Days + (int)first.DayOfWeek) / 7 % Math.Max(1, trigger.taskRecurWeeks) == 0; break;
+          case TaskTriggerType.Monthly: runs = run => inMonth(run) && trigger.taskDaysOfMonth != null && trigger.taskDaysOfMonth.Contains(run.Day); break;
+          // The week of the month is the first to fourth seven days, or the last seven days.
+          case TaskTriggerType.MonthlyDOW: runs = run => inMonth(run) && onDay(run) && ((int)trigger.taskMonthOnWeek & (1 << ((run.Day - 1) / 7) | (run.AddDays(7).Month != run.Month ? 0x10 : 0))) != 0; break;
           default: yield break;
         }
-        for (DateTime run = trigger.taskStartDateTime.Value; run <= end; run = next(run))
+        for (DateTime run = first.AddDays(Math.Max(0, (start - first).Days)); run <= end; run = run.AddDays(1))
         {
-          if (run >= start) yield return run;
+          if (run >= start && runs(run)) yield return run;
         }
       }
 
