@@ -307,7 +307,20 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             IList<WidgetsTopInstanceByAlertCount> top = _resources.GetInstanceAlertCount("2");
             Assert.InRange(top.Count, 1, 2);
             Assert.Equal(top.Select(i => i.alertcount).OrderByDescending(c => c), top.Select(i => i.alertcount));
-            Assert.True(_resources.GetFailedJobs("1").Count <= 1);
+            // The latest failed job is listed only while its instance is managed.
+            Instance host = new InstanceDAOStub().AddInstance(new Instance { Name = "WIDGETS-" + Guid.NewGuid().ToString("N"), Managed = true });
+            var failed = new Job { Name = host.Name, InstanceId = host.Id, JobRunDetails = new JobRunDetails { LastRunOutcome = RunOutcome.Failed, LastRun = DateTime.MaxValue } };
+            StubDataSource.Instance.Jobs.Add(failed);
+            try
+            {
+                Assert.Equal(host.Name, _resources.GetFailedJobs("1").Single().jobname);
+                host.Managed = false;
+                Assert.DoesNotContain(_resources.GetFailedJobs("1"), j => j.jobname == host.Name);
+            }
+            finally
+            {
+                StubDataSource.Instance.Jobs.Remove(failed);
+            }
             Assert.Single(_resources.GetScheduleOverview());
             // A limit that isn't a number lists nothing.
             Assert.Empty(_resources.GetInstanceAlertCount("two"));

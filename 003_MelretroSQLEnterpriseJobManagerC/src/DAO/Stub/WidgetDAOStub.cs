@@ -25,12 +25,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
     }
 
     /// <summary>
-    /// Up to limit jobs whose last run failed, latest first, with the message of their latest
-    /// failed run.
+    /// Up to limit jobs of managed instances whose last run failed, latest first, with the
+    /// message of their latest failed run.
     /// </summary>
     public IList<WidgetsFailedJobs> GetFailedJobs(int limit)
     {
-      return StubDataSource.Instance.Jobs.Where(j => j.JobRunDetails != null && j.JobRunDetails.LastRunOutcome == RunOutcome.Failed)
+      return StubDataSource.Instance.Jobs.Where(j => j.JobRunDetails != null && j.JobRunDetails.LastRunOutcome == RunOutcome.Failed && StubDataSource.Instance.Instances.Any(i => i.Id == j.InstanceId && i.Managed))
         .OrderByDescending(j => j.JobRunDetails.LastRun).Take(limit)
         .Select(j => new WidgetsFailedJobs
         {
