@@ -208,6 +208,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 LicenseDetails current = _resources.GetLicenseDetails();
                 List<License> stored = StubDataSource.Instance.Licenses.ToList();
                 Assert.Equal(stored[0].Key, current.KeyString);
+                // Of two stored keys, the newest is the one read.
+                var newest = new License { ID = stored.Max(l => l.ID) + 1, Key = "NEWER-12345-KEY" };
+                StubDataSource.Instance.Licenses.Add(newest);
+                Assert.Equal(newest.Key, ServiceFacade.Instance.LicenseService.GetLicense().Key);
+                StubDataSource.Instance.Licenses.Remove(newest);
                 Assert.Equal(LicenseStatus.KeyNotValid, current.Status);
                 Assert.True(ConfigurationFacade.Instance.LicenseExpired);
 

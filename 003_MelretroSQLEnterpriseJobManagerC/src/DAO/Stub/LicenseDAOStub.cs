@@ -17,11 +17,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 		}
 
 		/// <summary>
-		/// The first stored licence, or null when there is none.
+		/// The newest stored licence (the largest id), or null when there is none.
 		/// </summary>
 		public License GetLicense()
 		{
-			return StubDataSource.Instance.Licenses.FirstOrDefault();
+			return StubDataSource.Instance.Licenses.OrderByDescending(l => l.ID).FirstOrDefault();
 		}
 
 		public License AddLicense(string license_key)
