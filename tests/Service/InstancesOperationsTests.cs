@@ -119,8 +119,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { c }, Owner = "ops", ScheduledSeconds = 600 });
             Assert.Equal(2, march().maintModeTime.Count);
 
-            // The time zones are read from the instances (here the in-memory servers'), in the order given.
+            // The time zones are read from the instances (here the in-memory servers'), in the order
+            // given; an edit that leaves out the time zone and maintenance keeps them.
             StubDataSource.Instance.Instances.Single(i => i.Name == c).TimeZoneKey = "Tokyo Standard Time";
+            _resources.UpdateInstance(new Instance { Name = c, Owner = "dev", ScheduledSeconds = 600, Credentials = updated.Credentials }, idC);
+            Assert.Equal(2, march().maintModeTime.Count);
             Assert.Equal(new[] { "Tokyo Standard Time", null }, _resources.GetTimezoneInstances(Bulk("dba", c.ToLowerInvariant(), a)));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.UpdateInstance(new Instance(), int.MaxValue.ToString()));
 

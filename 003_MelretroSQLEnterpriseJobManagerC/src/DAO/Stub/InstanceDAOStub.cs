@@ -480,8 +480,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         }
 
         /// <summary>
-        /// The stored instance and its connection take the settings the repository row holds;
-        /// false when no instance has the id.
+        /// The stored instance and its connection take the settings the repository row holds; a
+        /// time zone or maintenance mode not given is kept. False when no instance has the id.
         /// </summary>
         public bool UpdateInstance(Domain.Instance instance)
         {
@@ -492,11 +492,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 stored.Credentials = instance.Credentials;
                 stored.WmiCredentials = instance.WmiCredentials ?? new WMICredentials { Login = "", Password = "" };
                 stored.UseOleForWmi = instance.UseOleForWmi;
-                stored.TimeZoneKey = instance.TimeZoneKey;
+                stored.TimeZoneKey = instance.TimeZoneKey ?? stored.TimeZoneKey;
                 stored.GroomingSeconds = instance.GroomingSeconds;
                 stored.MonitoredTask = instance.MonitoredTask;
                 stored.PersistTaskData = instance.PersistTaskData;
-                stored.MaintenanceMode = instance.MaintenanceMode;
+                stored.MaintenanceMode = instance.MaintenanceMode ?? stored.MaintenanceMode;
                 var connection = stored as InstanceConnection;
                 if (connection != null)
                 {
