@@ -129,18 +129,21 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
         {
             InstanceService instances = ServiceFacade.Instance.InstanceService;
             IList<Instance> stored = StubDataSource.Instance.Instances;
-            var instance = new Instance { Id = stored.Max(i => i.Id) + 1, Schedules = new List<Schedule>() };
+            var instance = new Instance { Id = stored.Max(i => i.Id) + 1, Schedules = new List<Schedule>(), Categories = new List<Category> { new Category { Id = 2, RemoteId = 2 } } };
             stored.Add(instance);
             try
             {
                 Schedule saved = instances.SaveSchedule(new Schedule { InstanceId = instance.Id, RemoteId = 9001, Name = "first" });
                 Schedule again = instances.SaveSchedule(new Schedule { InstanceId = instance.Id, RemoteId = 9001, Name = "renamed" });
-                instances.SaveSchedule(new Schedule { InstanceId = instance.Id, RemoteId = 9002, Name = "other" });
+                Schedule other = instances.SaveSchedule(new Schedule { InstanceId = instance.Id, RemoteId = 9002, Name = "other" });
 
                 Assert.Equal(saved.Id, again.Id);
                 Assert.Equal("renamed", instance.Schedules.Single(s => s.RemoteId == 9001).Name);
-                Assert.Equal(instance.Schedules.Count - 1, instances.SynchronizeSchedules(instance.Id, new List<Schedule> { again }));
-                Assert.Equal(new[] { 9001 }, instance.Schedules.Select(s => s.RemoteId));
+                Assert.Equal(instance.Schedules.Count - 1, instances.SynchronizeSchedules(instance.Id, new List<Schedule> { other }));
+                Assert.Equal(new[] { 9002 }, instance.Schedules.Select(s => s.RemoteId));
+                // New ones take an id no other has.
+                Assert.NotEqual(other.Id, instances.SaveSchedule(new Schedule { InstanceId = instance.Id, RemoteId = 9003 }).Id);
+                Assert.Equal(3, instances.SaveCategory(new Category { InstanceId = instance.Id, RemoteId = 3 }).Id);
                 Assert.Throws<ServiceException>(() => instances.SaveSchedule(null));
             }
             finally

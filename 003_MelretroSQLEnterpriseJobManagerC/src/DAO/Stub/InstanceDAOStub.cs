@@ -120,10 +120,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             
             var instances = StubDataSource.Instance.Instances;
 
-            // The new Id is Count + 1. If instances have been removed earlier, this can repeat an
-            // Id that already exists, and lookups that use First would then return the older
-            // instance.
-            instance.Id = instances.Count + 1;
+            // The new Id is the largest Id + 1, so an Id is never given twice.
+            instance.Id = instances.Select(i => i.Id).DefaultIfEmpty(0).Max() + 1;
             // A new instance has no jobs, categories or schedules yet.
             instance.Jobs = instance.Jobs ?? new List<Job>();
             instance.Categories = instance.Categories ?? new List<Category>();
@@ -300,10 +298,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 return written;
             }
 
-            // This uses the same Count + 1 numbering as AddInstance, counted per instance, and it
-            // carries the same risk of duplicates after deletes. A missing InstanceId throws
+            // Ids are numbered per instance as the largest Id + 1. A missing InstanceId throws
             // InvalidOperationException directly rather than a DAOException.
-            schedule.Id = instance.Schedules.Count + 1;
+            schedule.Id = instance.Schedules.Select(s => s.Id).DefaultIfEmpty(0).Max() + 1;
             instance.Schedules.Add(schedule);
 
             return schedule;
@@ -462,8 +459,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {
             var instance = StubDataSource.Instance.Instances.First(i => i.Id == category.InstanceId);
 
-            // Ids are numbered per instance as Count + 1, the same way as schedules.
-            category.Id = instance.Categories.Count + 1;
+            // Ids are numbered per instance as the largest Id + 1, the same way as schedules.
+            category.Id = instance.Categories.Select(c => c.Id).DefaultIfEmpty(0).Max() + 1;
             instance.Categories.Add(category);
 
             return category;
