@@ -167,6 +167,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             rules.AddAlertRuleConfiguration(disabled, Config("Name", FilterOperator.Like, "%"));
             var open = new Alert { AlertRuleId = rule.Id, TargetId = 9071, TargetParentId = 9007 };
             rules.GetById(rule.Id).Alerts.Add(open);
+            // An instance alert is stored without a parent.
+            AlertRule down = rules.CreateAlertRule(new AlertRule { Name = "digest down", Enabled = true, AlertType = AlertType.Instance });
+            rules.AddAlertRuleConfiguration(down, Config("Name", FilterOperator.Like, "down%"));
+            var openOfInstance = new Alert { AlertRuleId = down.Id, TargetId = 9007 };
+            rules.GetById(down.Id).Alerts.Add(openOfInstance);
             // The job rule would match the instance's name too, but is checked on jobs only.
             var instance = new Instance
             {
@@ -186,9 +191,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 Assert.Equal("failing instance", alert.TargetParentName);
                 Assert.DoesNotContain(raised, a => a.AlertRuleId == disabled.Id);
                 Assert.True(open.Cleared);
+                Assert.True(openOfInstance.Cleared);
             }
             finally
             {
+                rules.DeleteAlertRule(down.Id);
                 rules.DeleteAlertRule(rule.Id);
                 rules.DeleteAlertRule(disabled.Id);
             }

@@ -64,11 +64,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {            
             try
             {
-                // Matches on rule, target and parent target only; the alert type argument plays no
-                // part, and any failure, including a null alert, yields null.
+                // Matches on rule and target, and on parent target unless it is an instance alert
+                // (as p_TryGetAlert takes an instance alert by its instance only); any failure,
+                // including a null alert, yields null.
                 var rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
 
-                return rule.Alerts.First(a => a.TargetId == alert.TargetId && a.TargetParentId == alert.TargetParentId);
+                return rule.Alerts.First(a => a.TargetId == alert.TargetId && (type == AlertType.Instance || a.TargetParentId == alert.TargetParentId));
             }
             catch (System.Exception)
             {
@@ -138,8 +139,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 var rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
                 
                 // The first alert with the same target and parent target is changed, whether or
-                // not it is already cleared.
-                toClear = rule.Alerts.First(a => a.TargetId == alert.TargetId && a.TargetParentId == alert.TargetParentId);
+                // not it is already cleared; an instance alert has no parent, given as null or 0.
+                toClear = rule.Alerts.First(a => a.TargetId == alert.TargetId && (a.TargetParentId ?? 0) == (alert.TargetParentId ?? 0));
             }
             catch (System.Exception e)
             {
