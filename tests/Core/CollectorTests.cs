@@ -120,7 +120,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
         {
             StubDataSource data = StubDataSource.Instance;
             string tag = Guid.NewGuid().ToString("N");
-            // An instance as its msdb holds it: a schedule and two jobs not stored yet, one failed.
+            // An instance as its msdb holds it: a schedule and two jobs not stored yet (id 0), one
+            // failed, and a two-hour run of theirs.
             var instance = new Instance
             {
                 Id = 97002, Name = "collect-" + tag, Managed = true, ScheduledSeconds = 3600, Credentials = new Credentials(),
@@ -131,6 +132,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                     new Job { Name = "failing", RemoteId = "2", Category = "Backups", JobRunDetails = new JobRunDetails { LastRunOutcome = RunOutcome.Failed } }
                 }
             };
+            var run = new JobHistory { Instance = instance.Name, Name = "failing", Run = DateTime.Now, RunDuration = 7200, RunStatus = RunOutcome.Failed };
             var connection = new InstanceConnection(instance);
             AlertRule rule = ServiceFacade.Instance.AlertRuleService.CreateAlertRule(new AlertRule
             {
@@ -141,6 +143,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             Func<List<Job>> stored = () => data.Jobs.Where(j => j.InstanceId == instance.Id).ToList();
             List<InstanceConnection> others = data.InstanceConnections.ToList();
             data.Instances.Add(instance);
+            data.JobHistories.Add(run);
             try
             {
                 CollectorService collector;
@@ -157,10 +160,12 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 Assert.All(stored(), j => Assert.Equal(backups.Id, j.CategoryId));
                 Assert.Equal(4, stored().Single(j => j.Name == "backup").Schedules.Single().ScheduleId);
                 Assert.Equal(stored().Single(j => j.Name == "failing").Id, alerts.Single().TargetId);
+                Assert.Equal(7200, stored().Single(j => j.Name == "failing").JobRunDetails.LastRunDuration);
             }
             finally
             {
                 data.Instances.Remove(instance);
+                data.JobHistories.Remove(run);
                 data.InstanceConnections.Remove(connection);
                 stored().ForEach(j => data.Jobs.Remove(j));
                 ServiceFacade.Instance.AlertRuleService.DeleteAlertRule(rule.Id.ToString());

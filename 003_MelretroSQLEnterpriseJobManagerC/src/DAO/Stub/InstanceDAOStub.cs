@@ -76,8 +76,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 // The returned object is a new Instance filled with copied values, as msdb gives
                 // them: the instance's schedules, its categories and those its jobs name, and its
                 // jobs, each with its category, the schedules it is attached to by remote id and
-                // 10 random history entries, so callers cannot change the stored data through
-                // the result.
+                // its own runs on the instance (job and step rows), so callers cannot change the
+                // stored data through the result.
                 var value = StubDataSource.Instance.Instances.First(i => i.Id == connection.Id);
 
                 StubUtils.Instance.CopyInstance(instance, value, true);
@@ -96,7 +96,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
                     StubUtils.Instance.CopyJob(job, j);
 
-                    job.Histories = StubUtils.Instance.GetRandomJobHistories( 10 );
+                    job.Histories = StubDataSource.Instance.JobHistories.Where(h => h.JobId == j.Id && (h.Instance == null || h.Instance == value.Name))
+                        .Select(h => new JobHistory { RemoteId = h.Id, RemoteJobId = j.RemoteId, RemoteStepId = h.StepId, Name = h.Name, Message = h.Message, RunStatus = h.RunStatus, Run = h.Run, RunDuration = h.RunDuration }).ToList();
 
                     instance.Jobs.Add(job);
                 }

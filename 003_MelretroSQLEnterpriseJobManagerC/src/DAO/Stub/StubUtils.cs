@@ -205,20 +205,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             to.Name = from.Name;
             to.RemoteId = from.RemoteId;
         }
-        
-        /// <summary>
-        /// Despite the name, the list holds default-constructed entries. A size of zero or less
-        /// returns an empty list.
-        /// </summary>
-        public List<JobHistory> GetRandomJobHistories(int size)
-        {
-            List<JobHistory> result = new List<JobHistory>();
-            for (int i = 0; i < size; i++)
-            {
-                result.Add(new JobHistory());
-            }
-            return result;
-        }
 
         public void CopyAlertRule(AlertRule to, AlertRule from)
         {
