@@ -227,14 +227,16 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         {
             string tag = Guid.NewGuid().ToString("N");
             DateTime end = DateTime.Now;
-            // The third job last ran 200 days ago, outside the week.
-            var records = new[] { "backup " + tag, "reindex " + tag, "old " + tag }.Select((name, i) => new JobPerformance { JobName = name, Instance = "HOST-" + tag, LastRunDate = end.AddDays(i < 2 ? -1 : -200) }).ToList();
+            // The third job last ran 200 days ago, outside the week; they ran 1000, 2000 and 3000 s.
+            var records = new[] { "backup " + tag, "reindex " + tag, "old " + tag }.Select((name, i) => new JobPerformance { JobName = name, Instance = "HOST-" + tag, LastRunDate = end.AddDays(i < 2 ? -1 : -200), RunDuration = 1000 * (i + 1) }).ToList();
             records.ForEach(StubDataSource.Instance.JobPerformance.Add);
             try
             {
                 Assert.Equal(2, _resources.GetJobPerformanceData(end.AddDays(-7), end, new List<FilterProperty> { Like("JobName", tag) }).TotalCount);
                 var backup = new FilterProperty("Name", FilterOperator.Equals) { Values = new List<FilterTuple> { new FilterTuple("backup " + tag, "backup") } };
                 Assert.Same(records[0], _resources.GetJobPerformanceData(end.AddDays(-7), end, new List<FilterProperty> { backup }).Page.Single());
+                var longRuns = new FilterProperty("RunDuration", FilterOperator.Range) { Values = { new FilterTuple("1800|2400", "1800|2400") } };
+                Assert.Same(records[1], _resources.GetJobPerformanceData(end.AddDays(-7), end, new List<FilterProperty> { Like("JobName", tag), longRuns }).Page.Single());
                 Assert.Contains(_resources.GetJobPerformanceFilters(), f => f.Property == "RunDuration" && f.FilterOperator == FilterOperator.Range);
             }
             finally

@@ -39,7 +39,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// <summary>
         /// Returns the list unchanged when no property is named, the property does not exist on T,
         /// or the operator has no case. Otherwise a new list is returned and the input is not
-        /// modified.
+        /// modified. A range is matched here whatever the operator table.
         /// </summary>
         public IList<T> FilterList<T>(IList<T> list, FilterProperty filterProperty, IDictionary<string, Func<object, IEnumerable<FilterTuple>, bool>> functions)
         {
@@ -61,6 +61,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                         break;
                     case FilterOperator.Like:
                         sol = sol.Where(t => functions["like"].Invoke(property.GetValue(t, null), filterProperty.Values)).ToList();
+                        break;
+                    case FilterOperator.Range:
+                        sol = sol.Where(t => ListElementsAreInRangeOfProperty(property.GetValue(t, null), filterProperty.Values)).ToList();
                         break;
                 }
             }
@@ -108,6 +111,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
 
             return value != null && list.Any(valuePair => value.ToString().Contains(valuePair.Key));
+        }
+        /// <summary>
+        /// Each key is a range "min|max" of numbers, both ends included, as the repository's range
+        /// filters read it; a key without a maximum has no upper end. A null value never matches.
+        /// </summary>
+        private bool ListElementsAreInRangeOfProperty(object value, IEnumerable<FilterTuple> list)
+        {
+            return value != null && list.Any(valuePair =>
+            {
+                string[] ends = valuePair.Key.Split('|');
+                double number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                return number >= double.Parse(ends[0], CultureInfo.InvariantCulture) && (ends.Length < 2 || ends[1].Length == 0 || number <= double.Parse(ends[1], CultureInfo.InvariantCulture));
+            });
         }
         /// <summary>
         /// The fields copied depend on fromRemote. A remote copy takes only the state read from the
