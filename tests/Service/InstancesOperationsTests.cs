@@ -119,8 +119,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.BulkEditInstances(new BulkSQLInstanceAdd { InstanceNames = new List<string> { c }, Owner = "ops", ScheduledSeconds = 600 });
             Assert.Equal(2, march().maintModeTime.Count);
 
-            // The time zones are read from the instances (here the in-memory servers'), in the order given.
+            // The time zones are read from the instances (here the in-memory servers'), in the order
+            // given; an edit that leaves out the time zone and maintenance keeps them.
             StubDataSource.Instance.Instances.Single(i => i.Name == c).TimeZoneKey = "Tokyo Standard Time";
+            _resources.UpdateInstance(new Instance { Name = c, Owner = "dev", ScheduledSeconds = 600, Credentials = updated.Credentials }, idC);
+            Assert.Equal(2, march().maintModeTime.Count);
             Assert.Equal(new[] { "Tokyo Standard Time", null }, _resources.GetTimezoneInstances(Bulk("dba", c.ToLowerInvariant(), a)));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.UpdateInstance(new Instance(), int.MaxValue.ToString()));
 
@@ -208,6 +211,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 LicenseDetails current = _resources.GetLicenseDetails();
                 List<License> stored = StubDataSource.Instance.Licenses.ToList();
                 Assert.Equal(stored[0].Key, current.KeyString);
+                // Of two stored keys, the newest is the one read.
+                var newest = new License { ID = stored.Max(l => l.ID) + 1, Key = "NEWER-12345-KEY" };
+                StubDataSource.Instance.Licenses.Add(newest);
+                Assert.Equal(newest.Key, ServiceFacade.Instance.LicenseService.GetLicense().Key);
+                StubDataSource.Instance.Licenses.Remove(newest);
                 Assert.Equal(LicenseStatus.KeyNotValid, current.Status);
                 Assert.True(ConfigurationFacade.Instance.LicenseExpired);
 

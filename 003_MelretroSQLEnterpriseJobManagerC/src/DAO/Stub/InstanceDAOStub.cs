@@ -76,8 +76,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 // The returned object is a new Instance filled with copied values, as msdb gives
                 // them: the instance's schedules, its categories and those its jobs name, and its
                 // jobs, each with its category, the schedules it is attached to by remote id and
-                // 10 random history entries, so callers cannot change the stored data through
-                // the result.
+                // its own runs on the instance (job and step rows), so callers cannot change the
+                // stored data through the result.
                 var value = StubDataSource.Instance.Instances.First(i => i.Id == connection.Id);
 
                 StubUtils.Instance.CopyInstance(instance, value, true);
@@ -96,7 +96,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
                     StubUtils.Instance.CopyJob(job, j);
 
-                    job.Histories = StubUtils.Instance.GetRandomJobHistories( 10 );
+                    job.Histories = StubDataSource.Instance.JobHistories.Where(h => h.JobId == j.Id && (h.Instance == null || h.Instance == value.Name))
+                        .Select(h => new JobHistory { RemoteId = h.Id, RemoteJobId = j.RemoteId, RemoteStepId = h.StepId, Name = h.Name, Message = h.Message, RunStatus = h.RunStatus, Run = h.Run, RunDuration = h.RunDuration }).ToList();
 
                     instance.Jobs.Add(job);
                 }
@@ -120,10 +121,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             
             var instances = StubDataSource.Instance.Instances;
 
-            // The new Id is Count + 1. If instances have been removed earlier, this can repeat an
-            // Id that already exists, and lookups that use First would then return the older
-            // instance.
-            instance.Id = instances.Count + 1;
+            // The new Id is the largest Id + 1, so an Id is never given twice.
+            instance.Id = instances.Select(i => i.Id).DefaultIfEmpty(0).Max() + 1;
             // A new instance has no jobs, categories or schedules yet.
             instance.Jobs = instance.Jobs ?? new List<Job>();
             instance.Categories = instance.Categories ?? new List<Category>();
@@ -300,10 +299,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 return written;
             }
 
-            // This uses the same Count + 1 numbering as AddInstance, counted per instance, and it
-            // carries the same risk of duplicates after deletes. A missing InstanceId throws
+            // Ids are numbered per instance as the largest Id + 1. A missing InstanceId throws
             // InvalidOperationException directly rather than a DAOException.
-            schedule.Id = instance.Schedules.Count + 1;
+            schedule.Id = instance.Schedules.Select(s => s.Id).DefaultIfEmpty(0).Max() + 1;
             instance.Schedules.Add(schedule);
 
             return schedule;
@@ -462,8 +460,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {
             var instance = StubDataSource.Instance.Instances.First(i => i.Id == category.InstanceId);
 
-            // Ids are numbered per instance as Count + 1, the same way as schedules.
-            category.Id = instance.Categories.Count + 1;
+            // Ids are numbered per instance as the largest Id + 1, the same way as schedules.
+            category.Id = instance.Categories.Select(c => c.Id).DefaultIfEmpty(0).Max() + 1;
             instance.Categories.Add(category);
 
             return category;
@@ -480,8 +478,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         }
 
         /// <summary>
-        /// The stored instance and its connection take the settings the repository row holds;
-        /// false when no instance has the id.
+        /// The stored instance and its connection take the settings the repository row holds; a
+        /// time zone or maintenance mode not given is kept. False when no instance has the id.
         /// </summary>
         public bool UpdateInstance(Domain.Instance instance)
         {
@@ -492,11 +490,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 stored.Credentials = instance.Credentials;
                 stored.WmiCredentials = instance.WmiCredentials ?? new WMICredentials { Login = "", Password = "" };
                 stored.UseOleForWmi = instance.UseOleForWmi;
-                stored.TimeZoneKey = instance.TimeZoneKey;
+                stored.TimeZoneKey = instance.TimeZoneKey ?? stored.TimeZoneKey;
                 stored.GroomingSeconds = instance.GroomingSeconds;
                 stored.MonitoredTask = instance.MonitoredTask;
                 stored.PersistTaskData = instance.PersistTaskData;
-                stored.MaintenanceMode = instance.MaintenanceMode;
+                stored.MaintenanceMode = instance.MaintenanceMode ?? stored.MaintenanceMode;
                 var connection = stored as InstanceConnection;
                 if (connection != null)
                 {
