@@ -161,10 +161,12 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 Assert.True(SpinWait.SpinUntil(() => alerts.Count > 1 && stored().Count == 3, 20000));
                 Category backups = instance.Categories.Single();
                 Assert.Equal("Backups", backups.Name);
-                Assert.All(stored().Where(j => j.Name != "made"), j => Assert.Equal(backups.Id, j.CategoryId));
+                Assert.All(stored(), j => Assert.Equal(backups.Id, j.CategoryId));
                 Assert.Equal(4, stored().Single(j => j.Name == "backup").Schedules.Single().ScheduleId);
                 Assert.Equal(stored().Where(j => j.Name != "backup").Select(j => (int?)j.Id).OrderBy(id => id), alerts.Select(a => a.TargetId).OrderBy(id => id));
                 Assert.Equal(7200, stored().Single(j => j.Name == "failing").JobRunDetails.LastRunDuration);
+                // Alert ids are unique across the rules, as the repository numbers them.
+                Assert.All(alerts, a => Assert.Single(data.AlertRules.Where(r => r.Alerts != null).SelectMany(r => r.Alerts), o => o.Id == a.Id));
             }
             finally
             {

@@ -60,6 +60,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.DeleteJob(instance, "v2"));
             _resources.DeleteJob(instance, id);
             AssertStatus(HttpStatusCode.NotFound, () => _resources.GetJob(instance, name + "-v2"));
+            Assert.DoesNotContain(StubDataSource.Instance.Instances.Single(i => i.Id.ToString() == instance).Jobs, j => j.Name == name + "-v2");
 
             // A job made on two instances is one job; edited down to one instance, it leaves the other.
             string second = AddInstance(AgentStatus.Running);

@@ -90,9 +90,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 throw new DAOException(Messages.NonexistentAlertRule, e);
             }
 
-            // Ids come from the rule's alert count plus one, so they are unique only within one
-            // rule and can repeat after removals or across rules.
-            alert.Id = rule.Alerts.Count + 1;
+            // The next id after the largest of every rule's alerts, as the repository numbers them.
+            alert.Id = StubDataSource.Instance.AlertRules.Where(r => r.Alerts != null).SelectMany(r => r.Alerts).Select(a => a.Id).DefaultIfEmpty(0).Max() + 1;
             // The caller's instance itself is stored and returned, so later changes to it show up
             // in the store.
             rule.Alerts.Add(alert);

@@ -114,8 +114,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 throw new DAOException(Messages.DatabaseReadError, exception);
             }
-            // Removes the job only from the flat Jobs list. Any Instance.Jobs list that holds the
-            // same object keeps it.
+            // The job leaves its instance's job list (msdb, as sp_delete_job) and the stored jobs.
+            RemoveFromMsdb(job.InstanceId, j => j.RemoteId == job.RemoteId);
             StubDataSource.Instance.Jobs.Remove(job);
             StubDataSource.Instance.JobDescriptions.Remove(job);
             
@@ -294,6 +294,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public void DeleteJobByName(InstanceConnection instanceConnection, string jobName)
         {
+            RemoveFromMsdb(instanceConnection.Id, j => j.Name == jobName);
+        }
+
+        /// <summary>
+        /// Removes the matching jobs from the instance's job list, which stands for msdb.
+        /// </summary>
+        private static void RemoveFromMsdb(int instanceId, Func<Job, bool> match)
+        {
+            Instance instance = StubDataSource.Instance.Instances.FirstOrDefault(i => i.Id == instanceId);
+            if (instance != null && instance.Jobs != null)
+                foreach (Job job in instance.Jobs.Where(match).ToList())
+                    instance.Jobs.Remove(job);
         }
 
         public PaginationWrapper<Job> GetPagedJobs(int offset, int limit, Sorter sorter)

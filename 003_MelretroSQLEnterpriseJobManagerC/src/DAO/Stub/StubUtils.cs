@@ -156,6 +156,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public void CopyJob(Job to, Job from)
         {
             to.Category = from.Category;
+            to.CategoryId = from.CategoryId;
             to.Enabled = from.Enabled;
             to.Instance = from.Instance;
             to.Name = from.Name;
