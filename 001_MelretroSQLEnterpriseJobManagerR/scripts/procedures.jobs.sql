@@ -509,6 +509,8 @@ CREATE PROCEDURE dbo.p_GetJobsHistories
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_InstanceName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
+    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Name, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT h.history_id, h.job_id, h.instance_id, h.message, i.name AS instance_name, h.run_datetime, h.run_duration, h.run_status, j.name,
         CASE LOWER(@Sort_Field)
             WHEN N'jobname' THEN CAST(j.name AS sql_variant)
@@ -524,8 +526,8 @@ BEGIN
         INNER JOIN dbo.instance i ON i.instance_id = h.instance_id
     WHERE h.run_datetime BETWEEN @Start_Date_Time AND @End_Date_Time
         AND (@Filter_RunStatus IS NULL OR CHARINDEX(N',' + CAST(h.run_status AS nvarchar(12)) + N',', N',' + @Filter_RunStatus + N',') > 0)
-        AND (@Filter_InstanceName IS NULL OR CHARINDEX(REPLACE(@Filter_InstanceName, N'<>', N','), i.name) > 0)
-        AND (@Filter_Name IS NULL OR CHARINDEX(REPLACE(@Filter_Name, N'<>', N','), j.name) > 0)
+        AND (@Filter_InstanceName IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'<>', N','), i.name) > 0))
+        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'<>', N','), j.name) > 0))
         AND (@Filter_RunDuration IS NULL OR h.run_duration
             BETWEEN CAST(LEFT(@Filter_RunDuration, CHARINDEX(N'|', @Filter_RunDuration + N'|') - 1) AS int)
             AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_RunDuration, CHARINDEX(N'|', @Filter_RunDuration + N'|') + 1, 20), N''), N'2147483647') AS int))
@@ -762,6 +764,7 @@ CREATE PROCEDURE dbo.p_GetJobSchedulesCountsByRange
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
         @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT (SELECT COUNT(*) FROM #items WHERE schedule_object_type = N'Job') AS job_count,
@@ -773,7 +776,7 @@ BEGIN
             CROSS APPLY dbo.f_GenerateScheduledDateTime(@Start_Date_Time, @End_Date_Time, @Start_Date_Time, m.enabled, m.freq_type,
                 m.freq_interval, m.freq_subday_type, m.freq_subday_interval, m.freq_relative_interval, m.freq_recurrence_factor,
                 m.active_start_datetime, m.active_end_datetime) g
-        WHERE @Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), i.name) > 0) AS instance_count
+        WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0)) AS instance_count
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetJobSnapshotSchedulesCountsByRange') IS NOT NULL DROP PROCEDURE dbo.p_GetJobSnapshotSchedulesCountsByRange
@@ -792,6 +795,7 @@ CREATE PROCEDURE dbo.p_GetJobSnapshotSchedulesCountsByRange
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
         @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT (SELECT COUNT(DISTINCT CAST(job_id AS nvarchar(12)) + N',' + CAST(instance_id AS nvarchar(12))) FROM #items
@@ -805,7 +809,7 @@ BEGIN
             CROSS APPLY dbo.f_GenerateScheduledDateTime(@Start_Date_Time, @End_Date_Time, @Start_Date_Time, m.enabled, m.freq_type,
                 m.freq_interval, m.freq_subday_type, m.freq_subday_interval, m.freq_relative_interval, m.freq_recurrence_factor,
                 m.active_start_datetime, m.active_end_datetime) g
-        WHERE @Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), i.name) > 0) AS instance_count
+        WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0)) AS instance_count
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetInstanceSnapshotSchedule') IS NOT NULL DROP PROCEDURE dbo.p_GetInstanceSnapshotSchedule
@@ -992,6 +996,8 @@ CREATE PROCEDURE dbo.p_GetTopJobTrendData
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT h.job_id, h.instance_id, h.run_datetime, h.run_duration, h.run_status,
         CASE @Break_Type WHEN 0 THEN DATEADD(hour, DATEDIFF(hour, 0, h.run_datetime) + 1, 0)
             WHEN 3 THEN DATEADD(month, DATEDIFF(month, 0, h.run_datetime) + 1, 0)
@@ -1002,8 +1008,8 @@ BEGIN
         INNER JOIN dbo.instance i ON i.instance_id = h.instance_id
         LEFT JOIN dbo.category c ON c.category_id = j.category_id
     WHERE h.run_datetime BETWEEN @Start_Date_Time AND @End_Date_Time
-        AND (@Filter_JobName IS NULL OR CHARINDEX(REPLACE(@Filter_JobName, N'♫', N','), j.name) > 0)
-        AND (@Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), i.name) > 0)
+        AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), j.name) > 0))
+        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0))
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(c.name, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
         AND (@Filter_Duration IS NULL OR h.run_duration
             BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
@@ -1068,6 +1074,8 @@ CREATE PROCEDURE dbo.p_GetJobPerformanceData
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
+    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT h.job_id, h.instance_id, ISNULL(h.cpu_cycles, 0) AS cpuCycles, h.run_status, h.run_datetime, h.run_duration,
         i.name, j.name AS jobName, j.last_run, c.name AS categoryName
     INTO #runs
@@ -1076,8 +1084,8 @@ BEGIN
         INNER JOIN dbo.instance i ON i.instance_id = h.instance_id
         LEFT JOIN dbo.category c ON c.category_id = j.category_id
     WHERE h.run_datetime BETWEEN @Start_Date_Time AND @End_Date_Time
-        AND (@Filter_JobName IS NULL OR CHARINDEX(REPLACE(@Filter_JobName, N'♫', N','), j.name) > 0)
-        AND (@Filter_Instance IS NULL OR CHARINDEX(REPLACE(@Filter_Instance, N'♫', N','), i.name) > 0)
+        AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), j.name) > 0))
+        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0))
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(c.name, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
         AND (@Filter_Duration IS NULL OR h.run_duration
             BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
