@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
@@ -130,6 +131,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
             _resources.RemoveInstances(managed.Select(i => i.Id).ToList());
             Assert.Empty(Managed(tag));
+            Assert.True(SpinWait.SpinUntil(() => StubDataSource.Instance.Instances.ToList().All(i => managed.All(m => m.Id != i.Id)), 10000), "The instances were not deleted.");
         }
 
         [Fact]

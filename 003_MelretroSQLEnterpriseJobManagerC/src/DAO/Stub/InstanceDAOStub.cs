@@ -711,9 +711,39 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             return ToNextRun(GetNextRun(schedule, newDateTime.AddMinutes(offSet)).AddMinutes(-offSet));
         }
 
+        /// <summary>
+        /// Deletes the instance with what p_DeleteTasksOfInstance and p_DeleteInstance delete with
+        /// it: its tasks and their history, its alerts, its jobs with their history (also as the
+        /// trend and overlap data hold it), its schedule events and its links to applications; its
+        /// job chains lose the instance. Gives the number of instances deleted (affected_rows).
+        /// </summary>
         public int RemoveInstance(int id)
         {
-            return 0;
+            var data = StubDataSource.Instance;
+            var removed = data.Instances.Where(i => i.Id == id).ToList();
+            var tasks = data.Tasks.Where(t => t.instanceId == id).ToList();
+            data.TaskHistories.Where(h => tasks.Any(t => t.id == h.TaskId)).ToList().ForEach(h => data.TaskHistories.Remove(h));
+            tasks.ForEach(t => data.Tasks.Remove(t));
+            foreach (var rule in data.AlertRules.Where(r => r.Alerts != null))
+                rule.Alerts.Where(a => (a.TargetParentId ?? a.TargetId) == id).ToList().ForEach(a => rule.Alerts.Remove(a));
+            data.JobHistories.Where(h => h.InstanceId == id).ToList().ForEach(h => data.JobHistories.Remove(h));
+            data.JobHistoryRecord.Where(r => removed.Any(i => i.Name == r.InstanceName)).ToList().ForEach(r => data.JobHistoryRecord.Remove(r));
+            data.JobTrend.Where(t => t.InstanceId == id).ToList().ForEach(t => data.JobTrend.Remove(t));
+            data.JobScheduleEvents.Where(e => e.IntanceId == id).ToList().ForEach(e => data.JobScheduleEvents.Remove(e));
+            foreach (var job in data.Jobs.Where(j => j.InstanceId == id).ToList())
+            {
+                data.Jobs.Remove(job);
+                data.JobDescriptions.Remove(job);
+            }
+            data.ApplicationInstances.Where(a => a.InstanceId == id).ToList().ForEach(a => data.ApplicationInstances.Remove(a));
+            foreach (var chain in data.Jobchain.Where(c => c.InstanceId == id))
+            {
+                chain.InstanceId = 0;
+                chain.Instance = null;
+            }
+            data.InstanceConnections.Where(c => c.Id == id).ToList().ForEach(c => data.InstanceConnections.Remove(c));
+            removed.ForEach(i => data.Instances.Remove(i));
+            return removed.Count;
         }
 
         /// <summary>
