@@ -1,3 +1,14 @@
+IF OBJECT_ID(N'dbo.f_SplitList') IS NOT NULL DROP FUNCTION dbo.f_SplitList
+GO
+-- the values of a comma-separated filter list, a row each
+CREATE FUNCTION dbo.f_SplitList (@List nvarchar(max))
+RETURNS TABLE
+AS
+RETURN
+    SELECT n.v.value('.', 'nvarchar(256)') AS item
+    FROM (SELECT CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@List, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml) AS l) s
+        CROSS APPLY s.l.nodes('/v') n(v)
+GO
 IF OBJECT_ID(N'dbo.f_GenerateScheduledDateTime') IS NOT NULL DROP FUNCTION dbo.f_GenerateScheduledDateTime
 GO
 -- the run times of a SQL Agent schedule (msdb freq_* values) between @Start_Range and @End_Range, none before @From
@@ -131,10 +142,10 @@ RETURN
         OUTER APPLY (SELECT AVG(h.run_duration) AS average_runtime, MAX(h.run_duration) AS max_duration
             FROM dbo.job_history h
             WHERE x.schedule_object_type = N'Job' AND h.job_id = x.job_id AND h.instance_id = x.instance_id AND h.run_status = 1) a
-    WHERE (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM (SELECT CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml) AS l) s CROSS APPLY s.l.nodes('/v') n(v)
-            WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0))
-        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM (SELECT CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Name, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml) AS l) s CROSS APPLY s.l.nodes('/v') n(v)
-            WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), x.name) > 0))
+    WHERE (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n
+            WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0))
+        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Name) n
+            WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), x.name) > 0))
         AND (@Filter_Job_Task IS NULL OR CHARINDEX(N',' + CASE x.schedule_object_type WHEN N'Job' THEN N'0' ELSE N'1' END + N',', N',' + @Filter_Job_Task + N',') > 0)
         AND (@Filter_Run_Outcome IS NULL OR CHARINDEX(N',' + CAST(x.run_status AS nvarchar(12)) + N',', N',' + @Filter_Run_Outcome + N',') > 0)
         AND (@Filter_Duration IS NULL OR ISNULL(x.run_duration, ISNULL(a.average_runtime, 0))

@@ -98,9 +98,6 @@ AS
 BEGIN
     SET NOCOUNT ON
     -- every row: the caller cuts the page; a comma inside a value comes as NCHAR(9835), a duration as "min|max"
-    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_ChainName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @jobs xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_InstanceName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     DECLARE @sort nvarchar(50) = REPLACE(LOWER(@Sort_Field), N'jobchainrundetails.', N'')
 
     SELECT jc.jobchain_id, jc.jobchain_name, jc.instance_id, jc.description, jc.rootjob_id, i.name AS instance_name, jc.status,
@@ -126,14 +123,14 @@ BEGIN
         AND (@Filter_Duration IS NULL OR ISNULL(jc.last_run_duration, 0)
             BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration) - 1) AS bigint)
             AND CAST(SUBSTRING(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration) + 1, 20) AS bigint))
-        AND (@Filter_ChainName IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v)
-            WHERE jc.jobchain_name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
-        AND (@Filter_InstanceName IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v)
-            WHERE i.name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
+        AND (@Filter_ChainName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_ChainName) n
+            WHERE jc.jobchain_name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
+        AND (@Filter_InstanceName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_InstanceName) n
+            WHERE i.name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
         AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM dbo.jobchain_relationship r
                 INNER JOIN dbo.job j ON j.job_id = r.successorjob_id
-                CROSS APPLY @jobs.nodes('/v') n(v)
-            WHERE r.jobchain_id = jc.jobchain_id AND j.name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
+                CROSS APPLY dbo.f_SplitList(@Filter_JobName) n
+            WHERE r.jobchain_id = jc.jobchain_id AND j.name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
 
     SELECT jobchain_id, jobchain_name, instance_id, description, rootjob_id, instance_name, status, scheduled, enabled,
         next_run, last_run, last_run_duration, last_run_outcome

@@ -391,10 +391,6 @@ CREATE PROCEDURE dbo.p_GetJobs
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Name, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @users xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_UserName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @chains xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobchainName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT f.*, CASE REPLACE(LOWER(@Sort_Field), N'jobrundetails.', N'')
             WHEN N'instance' THEN CAST(f.instance_name AS sql_variant)
             WHEN N'status' THEN CAST(f.status AS sql_variant)
@@ -413,14 +409,14 @@ BEGIN
         AND (@Filter_Enabled IS NULL OR CHARINDEX(N',' + CAST(CAST(f.enabled AS int) AS nvarchar(1)) + N',', N',' + @Filter_Enabled + N',') > 0)
         AND (@Filter_LastRunOutcome IS NULL OR CHARINDEX(N',' + CAST(f.last_run_outcome AS nvarchar(12)) + N',', N',' + @Filter_LastRunOutcome + N',') > 0)
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(f.category, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
-        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), f.name) > 0))
-        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), f.instance_name) > 0))
-        AND (@Filter_UserName IS NULL OR EXISTS (SELECT 1 FROM @users.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), f.updatedbyuser_name) > 0))
+        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Name) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), f.name) > 0))
+        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), f.instance_name) > 0))
+        AND (@Filter_UserName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_UserName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), f.updatedbyuser_name) > 0))
         AND (@Filter_JobchainName IS NULL OR EXISTS (SELECT 1 FROM dbo.jobchain_relationship r
             INNER JOIN dbo.job_chains c ON c.jobchain_id = r.jobchain_id
-            CROSS APPLY @chains.nodes('/v') n(v)
+            CROSS APPLY dbo.f_SplitList(@Filter_JobchainName) n
             WHERE f.job_id IN (r.successorjob_id, r.predecessorjob_id, r.rootjob_id)
-                AND CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), c.jobchain_name) > 0))
+                AND CHARINDEX(REPLACE(n.item, N'♫', N','), c.jobchain_name) > 0))
     SELECT job_id, name, instance_id, instance_name, status, scheduled, enabled, next_run, last_run, last_run_duration, last_run_outcome,
         has_maintmode, category_id, category, owner, updatedbyuser_id, updatedbyuser_name, disabled_by
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE sort_key END,
@@ -509,8 +505,6 @@ CREATE PROCEDURE dbo.p_GetJobsHistories
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_InstanceName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Name, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT h.history_id, h.job_id, h.instance_id, h.message, i.name AS instance_name, h.run_datetime, h.run_duration, h.run_status, j.name,
         CASE LOWER(@Sort_Field)
             WHEN N'jobname' THEN CAST(j.name AS sql_variant)
@@ -526,8 +520,8 @@ BEGIN
         INNER JOIN dbo.instance i ON i.instance_id = h.instance_id
     WHERE h.run_datetime BETWEEN @Start_Date_Time AND @End_Date_Time
         AND (@Filter_RunStatus IS NULL OR CHARINDEX(N',' + CAST(h.run_status AS nvarchar(12)) + N',', N',' + @Filter_RunStatus + N',') > 0)
-        AND (@Filter_InstanceName IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'<>', N','), i.name) > 0))
-        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'<>', N','), j.name) > 0))
+        AND (@Filter_InstanceName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_InstanceName) n WHERE CHARINDEX(REPLACE(n.item, N'<>', N','), i.name) > 0))
+        AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Name) n WHERE CHARINDEX(REPLACE(n.item, N'<>', N','), j.name) > 0))
         AND (@Filter_RunDuration IS NULL OR h.run_duration
             BETWEEN CAST(LEFT(@Filter_RunDuration, CHARINDEX(N'|', @Filter_RunDuration + N'|') - 1) AS int)
             AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_RunDuration, CHARINDEX(N'|', @Filter_RunDuration + N'|') + 1, 20), N''), N'2147483647') AS int))
@@ -764,7 +758,6 @@ CREATE PROCEDURE dbo.p_GetJobSchedulesCountsByRange
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
         @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT (SELECT COUNT(*) FROM #items WHERE schedule_object_type = N'Job') AS job_count,
@@ -776,7 +769,7 @@ BEGIN
             CROSS APPLY dbo.f_GenerateScheduledDateTime(@Start_Date_Time, @End_Date_Time, @Start_Date_Time, m.enabled, m.freq_type,
                 m.freq_interval, m.freq_subday_type, m.freq_subday_interval, m.freq_relative_interval, m.freq_recurrence_factor,
                 m.active_start_datetime, m.active_end_datetime) g
-        WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0)) AS instance_count
+        WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0)) AS instance_count
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetJobSnapshotSchedulesCountsByRange') IS NOT NULL DROP PROCEDURE dbo.p_GetJobSnapshotSchedulesCountsByRange
@@ -795,7 +788,6 @@ CREATE PROCEDURE dbo.p_GetJobSnapshotSchedulesCountsByRange
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT * INTO #items FROM dbo.f_GetJobScheduleItems(@Start_Date_Time, @End_Date_Time,
         @Filter_Instance, @Filter_Name, @Filter_Duration, @Filter_Job_Task, @Filter_Run_Outcome)
     SELECT (SELECT COUNT(DISTINCT CAST(job_id AS nvarchar(12)) + N',' + CAST(instance_id AS nvarchar(12))) FROM #items
@@ -809,7 +801,7 @@ BEGIN
             CROSS APPLY dbo.f_GenerateScheduledDateTime(@Start_Date_Time, @End_Date_Time, @Start_Date_Time, m.enabled, m.freq_type,
                 m.freq_interval, m.freq_subday_type, m.freq_subday_interval, m.freq_relative_interval, m.freq_recurrence_factor,
                 m.active_start_datetime, m.active_end_datetime) g
-        WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0)) AS instance_count
+        WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0)) AS instance_count
 END
 GO
 IF OBJECT_ID(N'dbo.p_GetInstanceSnapshotSchedule') IS NOT NULL DROP PROCEDURE dbo.p_GetInstanceSnapshotSchedule
@@ -853,14 +845,13 @@ CREATE PROCEDURE dbo.p_GetInstanceMaintenanceSchedulesByRange
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT i.name AS instance_name, g.next_run AS run_datetime, m.instance_id, m.datetime_modified
     FROM dbo.schedule_maintenance m
         INNER JOIN dbo.instance i ON i.instance_id = m.instance_id
         CROSS APPLY dbo.f_GenerateScheduledDateTime(@Start_Date_Time, @End_Date_Time, @Start_Date_Time, m.enabled, m.freq_type,
             m.freq_interval, m.freq_subday_type, m.freq_subday_interval, m.freq_relative_interval, m.freq_recurrence_factor,
             m.active_start_datetime, m.active_end_datetime) g
-    WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0)
+    WHERE @Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0)
     ORDER BY g.next_run, m.instance_id
 END
 GO
@@ -996,8 +987,6 @@ CREATE PROCEDURE dbo.p_GetTopJobTrendData
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT h.job_id, h.instance_id, h.run_datetime, h.run_duration, h.run_status,
         CASE @Break_Type WHEN 0 THEN DATEADD(hour, DATEDIFF(hour, 0, h.run_datetime) + 1, 0)
             WHEN 3 THEN DATEADD(month, DATEDIFF(month, 0, h.run_datetime) + 1, 0)
@@ -1008,8 +997,8 @@ BEGIN
         INNER JOIN dbo.instance i ON i.instance_id = h.instance_id
         LEFT JOIN dbo.category c ON c.category_id = j.category_id
     WHERE h.run_datetime BETWEEN @Start_Date_Time AND @End_Date_Time
-        AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), j.name) > 0))
-        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0))
+        AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_JobName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), j.name) > 0))
+        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0))
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(c.name, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
         AND (@Filter_Duration IS NULL OR h.run_duration
             BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
@@ -1074,8 +1063,6 @@ CREATE PROCEDURE dbo.p_GetJobPerformanceData
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @names xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_JobName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @instances xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Instance, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
     SELECT h.job_id, h.instance_id, ISNULL(h.cpu_cycles, 0) AS cpuCycles, h.run_status, h.run_datetime, h.run_duration,
         i.name, j.name AS jobName, j.last_run, c.name AS categoryName
     INTO #runs
@@ -1084,8 +1071,8 @@ BEGIN
         INNER JOIN dbo.instance i ON i.instance_id = h.instance_id
         LEFT JOIN dbo.category c ON c.category_id = j.category_id
     WHERE h.run_datetime BETWEEN @Start_Date_Time AND @End_Date_Time
-        AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM @names.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), j.name) > 0))
-        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM @instances.nodes('/v') n(v) WHERE CHARINDEX(REPLACE(n.v.value('.', 'nvarchar(256)'), N'♫', N','), i.name) > 0))
+        AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_JobName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), j.name) > 0))
+        AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0))
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(c.name, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
         AND (@Filter_Duration IS NULL OR h.run_duration
             BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)

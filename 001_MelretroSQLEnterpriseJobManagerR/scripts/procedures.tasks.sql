@@ -48,8 +48,6 @@ CREATE PROCEDURE dbo.p_GetTasks
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @tasks xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Task, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @servers xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_Server, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
 
     SELECT t.task_id, t.task_name, t.status, t.scheduled, t.enabled, t.server_name, t.next_run, t.last_run, t.task_path, t.last_run_outcome, s.sort_key
     INTO #tasks
@@ -68,10 +66,10 @@ BEGIN
     WHERE (@Filter_Status IS NULL OR CHARINDEX(N',' + CAST(t.status AS nvarchar(10)) + N',', N',' + @Filter_Status + N',') > 0)
         AND (@Filter_Enabled IS NULL OR CHARINDEX(N',' + CAST(t.enabled AS nvarchar(1)) + N',', N',' + @Filter_Enabled + N',') > 0)
         AND (@Filter_LastRunOutcome IS NULL OR CHARINDEX(N',' + REPLACE(t.last_run_outcome, N',', NCHAR(9835)) + N',', N',' + @Filter_LastRunOutcome + N',') > 0)
-        AND (@Filter_Task IS NULL OR EXISTS (SELECT 1 FROM @tasks.nodes('/v') n(v)
-            WHERE t.task_name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
-        AND (@Filter_Server IS NULL OR EXISTS (SELECT 1 FROM @servers.nodes('/v') n(v)
-            WHERE t.server_name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
+        AND (@Filter_Task IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Task) n
+            WHERE t.task_name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
+        AND (@Filter_Server IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Server) n
+            WHERE t.server_name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
 
     SELECT task_id, task_name, status, scheduled, enabled, server_name, next_run, last_run, task_path, last_run_outcome
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN sort_key END DESC, sort_key, task_id) AS rn
@@ -128,8 +126,6 @@ CREATE PROCEDURE dbo.p_GetTasksHistories
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @tasks xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_TaskName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
-    DECLARE @servers xml = CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@Filter_ServerName, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml)
 
     -- every row: the caller cuts the page
     SELECT t.task_id, t.task_name, t.status, t.server_name, t.next_run, h.date_time AS last_run, t.last_run_outcome, h.task_level
@@ -148,10 +144,10 @@ BEGIN
             WHEN @Sort_Field IN (N'level', N'tasklevel') THEN h.task_level
         END AS sort_key) s
     WHERE (@Filter_TaskStatus IS NULL OR CHARINDEX(N',' + CAST(t.status AS nvarchar(10)) + N',', N',' + @Filter_TaskStatus + N',') > 0)
-        AND (@Filter_TaskName IS NULL OR EXISTS (SELECT 1 FROM @tasks.nodes('/v') n(v)
-            WHERE t.task_name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
-        AND (@Filter_ServerName IS NULL OR EXISTS (SELECT 1 FROM @servers.nodes('/v') n(v)
-            WHERE t.server_name LIKE N'%' + REPLACE(n.v.value('.', 'nvarchar(256)'), NCHAR(9835), N',') + N'%'))
+        AND (@Filter_TaskName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_TaskName) n
+            WHERE t.task_name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
+        AND (@Filter_ServerName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_ServerName) n
+            WHERE t.server_name LIKE N'%' + REPLACE(n.item, NCHAR(9835), N',') + N'%'))
     ORDER BY CASE WHEN @Sort_Direction = 2 THEN s.sort_key END DESC, s.sort_key, h.date_time DESC
 
     SELECT @@ROWCOUNT AS total_count
