@@ -1211,8 +1211,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public IList<int> GetJobSchedulePagingCount(DateTime start, DateTime end, IList<FilterProperty> filterBy, bool isSnapshot)
         {
+            if (start > end)
+            {
+                return new List<int>();
+            }
             IList<JobScheduleItem> items = GetCalendar(start, end, filterBy);
-            return start > end ? new List<int>() : new List<int> { (isSnapshot ? GetFirstRuns(items) : items).Count };
+            return new List<int> { (isSnapshot ? GetFirstRuns(items) : items).Count };
         }
 
         /// <summary>

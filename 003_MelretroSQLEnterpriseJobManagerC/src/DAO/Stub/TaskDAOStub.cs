@@ -201,14 +201,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
       /// <summary>
       /// Filters narrow the runs one after another; the schedule filters offer the run's status as
-      /// "ScheduleStatus" (any case), which is rewritten to "Status" in the caller's filter.
+      /// "ScheduleStatus" (any case), which is the run's "Status"; the caller's filters are left as given.
       /// </summary>
       private static IList<TaskScheduleItem> FilterRuns(IList<TaskScheduleItem> runs, IList<FilterProperty> filterBy)
       {
         foreach (FilterProperty filter in filterBy ?? new List<FilterProperty>())
         {
-          if (string.Equals(filter.Property, "ScheduleStatus", StringComparison.OrdinalIgnoreCase)) filter.Property = "Status";
-          runs = StubUtils.Instance.FilterList(runs, filter);
+          string property = string.Equals(filter.Property, "ScheduleStatus", StringComparison.OrdinalIgnoreCase) ? "Status" : filter.Property;
+          runs = StubUtils.Instance.FilterList(runs, new FilterProperty(property, filter.FilterOperator) { Values = filter.Values });
         }
         return runs;
       }
