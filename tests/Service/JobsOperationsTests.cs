@@ -27,16 +27,18 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
         public void Job_IsScriptedCreatedEditedRunAndDeleted()
         {
             string instance = AddInstance(AgentStatus.Stopped), name = "Load-" + _tag;
-            var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" }, RemoteSteps = new List<Step> { new Step { Name = "Extract" } }, RemoteSchedule = new List<Schedule> { new Schedule(NewSchedule("Nightly")) { RemoteId = -1 } } };
+            var definition = new RemoteJob { Name = name, Description = "Nightly load", Owner = new Owner { Name = "sa" }, RemoteSteps = new List<Step> { new Step { Name = "Extract" } }, RemoteSchedule = new List<Schedule> { new Schedule(NewSchedule("Nightly")) { RemoteId = -1 }, new Schedule(NewSchedule("Weekly")) { RemoteId = -1 } } };
 
             string script = _resources.CreateScript(definition);
             Assert.StartsWith("EXEC msdb.dbo.sp_add_job @job_name = N'" + name + "'", script);
             Assert.Contains("sp_add_jobstep @step_id=0,@step_name=N'Extract',", script);
             Assert.Contains("sp_add_jobschedule @enabled=1,@freq_type=4,", script);
+            // One GO, on a line of its own, after the job, its step and each of its schedules.
+            Assert.Equal(4, script.Split('\n').Count(line => line.Trim() == "GO"));
             Assert.True(_resources.CreateJob(instance, definition).Success);
             string id = _resources.GetJob(instance, name).Id.ToString();
             Assert.Equal(new[] { "Extract" }, _resources.GetStepsByJobId(id).Select(s => s.Name));
-            Assert.Equal(new[] { "Nightly" }, _resources.GetScheduleByJobId(id, instance).Select(s => s.Name));
+            Assert.Equal(new[] { "Nightly", "Weekly" }, _resources.GetScheduleByJobId(id, instance).Select(s => s.Name));
             Assert.Equal("Nightly load", _resources.GetRemoteJob(instance, name).Description);
 
             _resources.UpdateJob(instance, new RemoteJob { Name = name, NewName = name + "-v2", Description = "Hourly load", Enabled = true, RemoteSteps = new List<Step> { new Step { Name = "Extract" }, new Step { Name = "Load" } } });

@@ -118,11 +118,22 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
 		}
 
 		/// <summary>
-		/// The body is empty, so every argument is ignored and the object keeps default values.
+		/// Sets the graph layout fields and the root job, but leaves JobChainId, JobId, InstanceId,
+		/// JobName and JobRunDetails at their defaults.
 		/// </summary>
 		public JobChainRelation(int relationID, int successornodeid, int predecessornodeid, int predecessorjobid, int successorjobid, int rootJobID, int level,
 			int x_coordinate, int y_coordinate, JobChainRelationCondition condition)
 		{
+			RelationID = relationID;
+			SuccessorNodeID = successornodeid;
+			PredecessorNodeID = predecessornodeid;
+			PredecessorJobId = predecessorjobid;
+			SuccessorJobId = successorjobid;
+			RootJobId = rootJobID;
+			Level = level;
+			Xcoordinate = x_coordinate;
+			Ycoordinate = y_coordinate;
+			Condition = condition;
 		}
 
 		public JobChainRelation()

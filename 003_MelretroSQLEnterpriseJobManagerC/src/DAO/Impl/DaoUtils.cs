@@ -494,7 +494,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     // procedure receives it as a named parameter.
                     sb.Append(",@job_name = N'" + EscapeLiteral(job.Name) + "'");
                     sb.AppendLine();
-                    sb.Append("GO");    
+                    sb.AppendLine("GO");    
                 }                
             }
 
@@ -507,7 +507,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     sb.Append(this.CreateAddJobSchedule(item));
                     sb.Append(",@job_name = N'" + EscapeLiteral(job.Name) + "'");
                     sb.AppendLine();
-                    sb.Append("GO");
+                    sb.AppendLine("GO");
                 }
             }
 

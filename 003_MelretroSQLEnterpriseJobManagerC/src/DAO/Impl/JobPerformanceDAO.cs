@@ -232,8 +232,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private PaginationWrapper<JobPerformance> GetJobPerformancePagedData(IList<JobPerformance> jobPerformance)
 		{
-			// The total count is always passed as 0, and every job goes into a single page.
-			var result = new PaginationWrapper<JobPerformance>(new List<JobPerformance>(5), 0);
+			// Every job goes into a single page, and the total is the number of jobs.
+			var result = new PaginationWrapper<JobPerformance>(new List<JobPerformance>(5), jobPerformance.Count);
 			try
 			{
 				//Populate PaginationWrapper to the Paged List of Job Performance items.

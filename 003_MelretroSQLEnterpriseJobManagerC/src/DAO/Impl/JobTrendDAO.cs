@@ -196,9 +196,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                             };
 
                             listJobTrend.Add(jobTrend);
-                            // Only the first row of each pair adds a trend to the page. The total
-                            // count passed to the wrapper stays 0.
+                            // Only the first row of each pair adds a trend to the page.
                             wrapper.Page.Add(jobTrend);
+                            wrapper.TotalCount = wrapper.Page.Count;
                         }                       
                     }
                 }

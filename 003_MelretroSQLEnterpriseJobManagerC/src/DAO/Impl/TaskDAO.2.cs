@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
 using Melretro.SQLEnterpriseJobManager.Common.Extensions;
 using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
@@ -318,8 +319,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// <summary>
         /// Builds upcoming run times of local scheduled tasks for each monitored instance. Only the
         /// instance named in an "Instance" filter is used, plus every available instance when there
-        /// is no filter or when a non-instance filter has values. The returned list is never filled
-        /// here, so callers always get an empty list.
+        /// is no filter or when a non-instance filter has values, and returns one summary of those
+        /// runs counted by status.
         /// </summary>
         public IList<TaskScheduleSummary> GetTaskScheduleSummary(DateTime start, DateTime end,
              IList<FilterProperty> filterBy)     {
@@ -457,17 +458,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                     }
                                 }
                             }
-                            int count = 0;
-                            // Counts Ready items across the whole accumulated summary, including
-                            // the items from earlier instances; the count itself is not used
-                            // afterwards.
-                            for (int i = 0; i < summary.Count; i++)
-                            {
-                                if (summary[i].Status == TaskStatus.Ready)
-                                {
-                                    count++;
-                                }
-                            }
                         }
 
                         catch (Exception ex)
@@ -477,6 +467,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     }
                 }
             }
+            summaryCount.Add(new TaskScheduleSummary
+            {
+                Scheduled = summary.Count,
+                Running = summary.Count(r => r.Status == TaskStatus.Running),
+                Completed = summary.Count(r => r.Status == TaskStatus.RanToCompletion),
+                Canceled = summary.Count(r => r.Status == TaskStatus.Canceled),
+                Failed = summary.Count(r => r.Status == TaskStatus.Faulted)
+            });
             return summaryCount;
         }
 

@@ -527,13 +527,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             var result = new PaginationWrapper<TaskScheduleItem>(new List<TaskScheduleItem>());
             var counter = 0;
             // Paging happens in memory after every instance has been queried: items from offset up
-            // to offset + limit are copied. A null offset starts at 0. A null limit makes "counter
-            // <= limit" false, so the page comes back empty while TotalCount still reports the
-            // full count.
+            // to offset + limit are copied. A null offset starts at 0; a null limit takes every
+            // item from the offset.
             for (var i = offset ?? 0; i < scheduleItemCount; i++)
             {
                 counter++;
-                if (!(counter <= limit))
+                if (limit.HasValue && !(counter <= limit))
                 {
                     break;
                 }
