@@ -195,7 +195,7 @@ IF @new = 1 SELECT @Instance_ID AS instance_id
 GO
 IF OBJECT_ID(N'dbo.p_GetInstances') IS NOT NULL DROP PROCEDURE dbo.p_GetInstances
 GO
--- one page of instances (filters are comma-separated keys), then num_jobs, num_failed_jobs and total of the filtered set
+-- one page of instances (filters are comma-separated keys; the name matches a part, the job counts a range min|max), then num_jobs, num_failed_jobs and total of the filtered set
 CREATE PROCEDURE dbo.p_GetInstances
     @Managed bit = 1, @Offset int = NULL, @Limit int = NULL, @Sort_Field nvarchar(50) = NULL, @Sort_Direction int = NULL,
     @Filter_Owner nvarchar(max) = NULL, @Filter_Location nvarchar(max) = NULL, @Filter_Version nvarchar(max) = NULL,
@@ -217,9 +217,13 @@ WHERE i.managed = @Managed
   AND (NULLIF(@Filter_Edition, N'') IS NULL OR CHARINDEX(N',' + i.edition + N',', N',' + @Filter_Edition + N',') > 0)
   AND (NULLIF(@Filter_Status, N'') IS NULL OR CHARINDEX(N',' + CAST(i.[status] AS nvarchar(12)) + N',', N',' + @Filter_Status + N',') > 0)
   AND (NULLIF(@Filter_Agent_Status, N'') IS NULL OR CHARINDEX(N',' + CAST(i.agent_status AS nvarchar(12)) + N',', N',' + @Filter_Agent_Status + N',') > 0)
-  AND (NULLIF(@Filter_Number_Jobs, N'') IS NULL OR CHARINDEX(N',' + CAST(i.number_jobs AS nvarchar(12)) + N',', N',' + @Filter_Number_Jobs + N',') > 0)
-  AND (NULLIF(@Filter_Number_Jobs_Failure, N'') IS NULL OR CHARINDEX(N',' + CAST(i.number_jobs_failure AS nvarchar(12)) + N',', N',' + @Filter_Number_Jobs_Failure + N',') > 0)
-  AND (NULLIF(@Filter_InstanceName, N'') IS NULL OR CHARINDEX(N',' + i.[name] + N',', N',' + @Filter_InstanceName + N',') > 0)
+  AND (NULLIF(@Filter_Number_Jobs, N'') IS NULL OR i.number_jobs
+      BETWEEN CAST(LEFT(@Filter_Number_Jobs, CHARINDEX(N'|', @Filter_Number_Jobs + N'|') - 1) AS int)
+      AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Number_Jobs, CHARINDEX(N'|', @Filter_Number_Jobs + N'|') + 1, 20), N''), N'2147483647') AS int))
+  AND (NULLIF(@Filter_Number_Jobs_Failure, N'') IS NULL OR i.number_jobs_failure
+      BETWEEN CAST(LEFT(@Filter_Number_Jobs_Failure, CHARINDEX(N'|', @Filter_Number_Jobs_Failure + N'|') - 1) AS int)
+      AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Number_Jobs_Failure, CHARINDEX(N'|', @Filter_Number_Jobs_Failure + N'|') + 1, 20), N''), N'2147483647') AS int))
+  AND (NULLIF(@Filter_InstanceName, N'') IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_InstanceName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.[name]) > 0))
 SELECT p.* FROM (
     SELECT i.*, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE i.sort_value END ASC,
         CASE WHEN @Sort_Direction = 2 THEN i.sort_value END DESC, i.instance_id) AS row_num

@@ -238,6 +238,9 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             try
             {
                 Assert.Equal(new[] { 4, 2, 1, 2, 2, 1, 1, 1 }, new[] { false, true }.SelectMany(snapshot => _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), NameHolds(_tag, "Instance"), snapshot)));
+                // Jobs only ("0") or tasks only ("1"); the maintenance windows stay.
+                Func<string, List<FilterProperty>> ofKind = kind => new List<FilterProperty>(NameHolds(_tag, "Instance")) { new FilterProperty("JobTask", FilterOperator.Equals) { Values = new List<FilterTuple> { new FilterTuple(kind, kind) } } };
+                Assert.Equal(new[] { 4, 2, 0, 2, 0, 0, 1, 2 }, new[] { "0", "1" }.SelectMany(kind => _resources.GetJobSchedulesCountsByRange(day, day.AddDays(1), ofKind(kind), false)));
             }
             finally
             {

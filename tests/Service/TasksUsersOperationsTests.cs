@@ -137,6 +137,30 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             }
         }
 
+        [Fact]
+        public void TaskRuns_AreTheHistoryBeforeNowAndTheTriggersUpToTheirExpiryFromNow()
+        {
+            string server = AddTaskMonitoredInstance();
+            DateTime now = DateTime.Now;
+            WindowsTask daily = NewTask(server, "Daily");
+            daily.enabled = true;
+            daily.triggers.Add(new TaskTriggers { id = 1, triggerType = TaskTriggerType.Daily, taskStartDateTime = now.AddDays(-3).AddMinutes(-1), taskExpireDateTime = now.AddDays(2).AddHours(-1), enabled = true });
+            _resources.CreateTask(daily);
+            var history = new TaskHistory { TaskId = daily.id, DateTime = now.AddDays(-1).AddHours(-2), TaskLevel = "Error" };
+            StubDataSource.Instance.TaskHistories.Add(history);
+            try
+            {
+                // The failed run of the history, none the trigger had before now, its one run before it expires.
+                IList<TaskScheduleItem> runs = _resources.GetFilteredTaskSchedulesByRange(now.AddDays(-4), now.AddDays(5), 10, 1, new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server) });
+                Assert.Equal(new DateTime?[] { history.DateTime, now.AddDays(1).AddMinutes(-1) }, runs.Select(r => r.StartTime));
+                Assert.Equal(TaskStatus.Faulted, runs[0].Status);
+            }
+            finally
+            {
+                StubDataSource.Instance.TaskHistories.Remove(history);
+            }
+        }
+
         private ApplicationUser ApplicationUserOf(int userId)
         {
             return _resources.GetApplicationUsers(_applicationId).SingleOrDefault(u => u.User.Id == userId);

@@ -255,6 +255,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     {
                         foreach (FilterProperty filterProperty in filterBy)
                         {
+                            // A comma inside a value is swapped for '♫', as the other schedule callers do.
+                            foreach (FilterTuple value in filterProperty.Values)
+                            {
+                                if (value.Display != null)
+                                {
+                                    value.Display = value.Display.Replace(',', '♫');
+                                }
+                                value.Key = value.Key.Replace(',', '♫');
+                            }
                             AddFilteringParametersForSchedule(filterProperty, sqlParameters);
                         }
                     }

@@ -1045,15 +1045,23 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 StartTime = h.Run,
                 Status = h.RunStatus > RunOutcome.Canceled ? JobScheduleItemStatus.Running : (JobScheduleItemStatus)h.RunStatus
             }).Concat(StubDataSource.Instance.JobScheduleEvents.Where(e => e.StartTime >= start && e.StartTime <= end).ToList()).OrderBy(i => i.StartTime).ToList();
-            return FilterCalendar(items, filterBy);
+            return FilterCalendar(items, filterBy, "0");
         }
 
         private static readonly Dictionary<string, string> CalendarFields = new Dictionary<string, string> { { "name", "JobName" }, { "instance", "InstanceName" }, { "schedulestatus", "Status" } };
 
-        private static IList<JobScheduleItem> FilterCalendar(IList<JobScheduleItem> items, IList<FilterProperty> filterBy)
+        /// <summary>
+        /// The JobTask filter keeps the items of the kind it lists ("0" jobs, "1" tasks), as
+        /// f_GetJobScheduleItems; kind is that of the items, and without one the filter is not applied.
+        /// </summary>
+        private static IList<JobScheduleItem> FilterCalendar(IList<JobScheduleItem> items, IList<FilterProperty> filterBy, string kind = null)
         {
             foreach (FilterProperty filter in filterBy ?? new List<FilterProperty>())
             {
+                if (kind != null && string.Equals(filter.Property, "JobTask", StringComparison.OrdinalIgnoreCase) && !filter.Values.Any(v => v.Key == kind))
+                {
+                    items = new List<JobScheduleItem>();
+                }
                 string property;
                 CalendarFields.TryGetValue((filter.Property ?? string.Empty).ToLower(), out property);
                 items = StubUtils.Instance.FilterList(items, new FilterProperty(property ?? filter.Property, filter.FilterOperator) { Values = filter.Values });
@@ -1244,7 +1252,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             List<JobChain> chainList = StubDataSource.Instance.Jobchain.ToList();
             List<int> chains = items.SelectMany(i => chainList.Where(c => c.RootJobID == i.JobId && c.InstanceId == i.IntanceId)).Select(c => c.Id).ToList();
             List<int> tasks = FilterCalendar(StubDataSource.Instance.TaskHistories.Where(h => h.DateTime >= start && h.DateTime <= end).ToList()
-                .Join(StubDataSource.Instance.Tasks.ToList(), h => h.TaskId, t => t.id, (h, t) => new JobScheduleItem { InstanceName = t.instanceName, IntanceId = t.instanceId, JobId = t.id, JobName = t.name, RunDuration = h.RunDuration, StartTime = h.DateTime, Status = JobScheduleItemStatus.Scheduled }).ToList(), filterBy)
+                .Join(StubDataSource.Instance.Tasks.ToList(), h => h.TaskId, t => t.id, (h, t) => new JobScheduleItem { InstanceName = t.instanceName, IntanceId = t.instanceId, JobId = t.id, JobName = t.name, RunDuration = h.RunDuration, StartTime = h.DateTime, Status = JobScheduleItemStatus.Scheduled }).ToList(), filterBy, "1")
                 .Select(i => i.JobId).ToList();
             List<int> instances = FilterCalendar(GetMaintenanceWindows(start, end), (filterBy ?? new List<FilterProperty>()).Where(f => string.Equals(f.Property, "instance", StringComparison.OrdinalIgnoreCase)).ToList())
                 .Select(i => i.IntanceId).ToList();

@@ -185,17 +185,25 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
       }
 
       /// <summary>
-      /// The runs the enabled triggers of the enabled stored tasks have from start to end, in time
-      /// order, each with its task's name, server and status; limit and slot are not used.
+      /// The runs from start to end, in time order, each with its task's name, server and instance:
+      /// before now the task history's, with the status its level gives (as TaskDAO reads
+      /// p_GetPastTaskSchedules); from now the runs of the enabled triggers of the enabled stored
+      /// tasks, with their task's status. Limit and slot are not used.
       /// </summary>
       public IList<TaskScheduleItem> GetTaskSchedulesByRange(DateTime start, DateTime end, int limit, int slot, IList<FilterProperty> filterBy)
       {
-        IList<TaskScheduleItem> runs = (from task in StubDataSource.Instance.Tasks
+        DateTime now = DateTime.Now;
+        IList<TaskScheduleItem> runs = (from history in StubDataSource.Instance.TaskHistories
+                                        where history.DateTime >= start && history.DateTime <= end && history.DateTime < now
+                                        join task in StubDataSource.Instance.Tasks on history.TaskId equals task.id
+                                        select new TaskScheduleItem { StartTime = history.DateTime, TaskName = task.name, ServerName = task.serverName, InstanceName = task.instanceName,
+                                          Status = history.TaskLevel == "Error" ? TaskStatus.Faulted : history.TaskLevel == "Information" || history.TaskLevel == "Warning" ? TaskStatus.RanToCompletion : TaskStatus.Ready })
+                                       .Concat(from task in StubDataSource.Instance.Tasks
                                         from trigger in task.triggers ?? new List<TaskTriggers>()
                                         where task.enabled && trigger.enabled && trigger.taskStartDateTime.HasValue
-                                        from run in RunTimes(trigger, start, end)
-                                        orderby run
-                                        select new TaskScheduleItem { StartTime = run, TaskName = task.name, ServerName = task.serverName, Status = task.status, InstanceName = task.instanceName }).ToList();
+                                        from run in RunTimes(trigger, start > now ? start : now, end)
+                                        select new TaskScheduleItem { StartTime = run, TaskName = task.name, ServerName = task.serverName, Status = task.status, InstanceName = task.instanceName })
+                                       .OrderBy(run => run.StartTime).ToList();
         return FilterRuns(runs, filterBy);
       }
 
@@ -217,8 +225,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
       /// At the start's time of day, as the Task Scheduler runs them: a one-time trigger on its
       /// start day; a daily one every so many days from it; a weekly one on its days of every so
       /// many weeks (Sunday to Saturday) from the start's week; a monthly one on its days of its
-      /// months; a monthly day-of-week one on its days of its weeks of its months. Other triggers
-      /// (at logon, on an event...) have no run times.
+      /// months; a monthly day-of-week one on its days of its weeks of its months; none after the
+      /// trigger's expiry (the end TaskDAO gives the trigger). Other triggers (at logon, on an
+      /// event...) have no run times.
       /// </summary>
       private static IEnumerable<DateTime> RunTimes(TaskTriggers trigger, DateTime start, DateTime end)
       {
@@ -238,6 +247,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
           case TaskTriggerType.MonthlyDOW: runs = run => inMonth(run) && onDay(run) && ((int)trigger.taskMonthOnWeek & (1 << ((run.Day - 1) / 7) | (run.AddDays(7).Month != run.Month ? 0x10 : 0))) != 0; break;
           default: yield break;
         }
+        // No expiry, or MinValue, is none (as TaskDAO.SetEndBoundary).
+        if (trigger.taskExpireDateTime > DateTime.MinValue && trigger.taskExpireDateTime < end) end = trigger.taskExpireDateTime.Value;
         for (DateTime run = first.AddDays(Math.Max(0, (start - first).Days)); run <= end; run = run.AddDays(1))
         {
           if (run >= start && runs(run)) yield return run;
