@@ -332,7 +332,6 @@ DELETE FROM dbo.category WHERE instance_id = @Instance_ID
 DELETE FROM dbo.schedule_maintenance WHERE instance_id = @Instance_ID
 DELETE FROM dbo.instance_schedule_history WHERE instance_id = @Instance_ID
 DELETE FROM dbo.instance_tag WHERE instance_id = @Instance_ID
-DELETE FROM dbo.ApplicationInstances WHERE InstanceID = @Instance_ID
 UPDATE dbo.job_chains SET instance_id = NULL WHERE instance_id = @Instance_ID
 DELETE FROM dbo.instance WHERE instance_id = @Instance_ID
 SELECT @@ROWCOUNT AS affected_rows

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
+using Melretro.SQLEnterpriseJobManager.Core.Collector;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
 using Melretro.SQLEnterpriseJobManager.Core.Services.Digester;
@@ -149,6 +151,12 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
 
                 Assert.Equal(InstanceStatus.ConnectionFailure, stored.Status);
                 Assert.Single(stored.Schedules);
+
+                // Collected again without r2: that job is no longer stored.
+                Instance again = collected(InstanceStatus.Online);
+                again.Jobs.RemoveAt(1);
+                Handle(new StoreHandler(new StubDAOProvider()), again);
+                Assert.Equal(new[] { "r1" }, data.Jobs.Where(j => j.InstanceId == stored.Id).Select(j => j.RemoteId));
             }
             finally
             {
@@ -198,6 +206,49 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 rules.DeleteAlertRule(down.Id);
                 rules.DeleteAlertRule(rule.Id);
                 rules.DeleteAlertRule(disabled.Id);
+            }
+        }
+
+        [Fact]
+        public void DigestsRunningAtOnceStoreEachJobOnceAndRaiseTheirAlerts()
+        {
+            StubDataSource data = StubDataSource.Instance;
+            // Two instances whose msdb holds failing jobs not stored yet (id 0), a hundred and one.
+            Func<int, int, Instance> onServer = (id, count) => new Instance
+            {
+                Id = id, Name = "at once " + id, Categories = new List<Category>(), Schedules = new List<Schedule>(),
+                Jobs = Enumerable.Range(1, count).Select(n => new Job { Name = "failing " + n, RemoteId = n.ToString(), Category = "Backups", JobRunDetails = new JobRunDetails { LastRunOutcome = RunOutcome.Failed } }).ToList()
+            };
+            Instance[] instances = { onServer(97003, 100), onServer(97004, 1) };
+            var rules = new AlertRuleDAOStub();
+            AlertRule rule = rules.CreateAlertRule(new AlertRule { Name = "digests at once", Enabled = true, AlertType = AlertType.Job });
+            rules.AddAlertRuleConfiguration(rule, Config("Name", FilterOperator.Like, "failing%"));
+            var dao = new InstanceDAOStub();
+            foreach (Instance instance in instances)
+                data.Instances.Add(instance);
+            try
+            {
+                // The first instance is collected and digested twice at once (a collect-now during its
+                // scheduled run), the second beside it.
+                var collected = new List<Instance>();
+                var batch = new Batch(dao) { MaxNumberOfInstances = 3 };
+                batch.OnDataReadyToDigest += (sender, args) => collected.Add(args.ResultInstance);
+                batch.StartCollecting(new[] { instances[0], instances[0], instances[1] }.Select(i => new InstanceConnection(i)).ToList());
+                var digester = new Digester(new StubDAOProvider());
+                Task.WaitAll(collected.Select(c => digester.DigestInstance(c, CancellationToken.None)).ToArray());
+
+                foreach (Instance instance in instances)
+                {
+                    List<Job> stored = data.Jobs.Where(j => j.InstanceId == instance.Id).ToList();
+                    Assert.Equal(Enumerable.Range(1, instance.Jobs.Count).Select(n => n.ToString()), stored.Select(j => j.RemoteId).OrderBy(r => int.Parse(r)));
+                    Assert.Equal(stored.Select(j => (int?)j.Id).OrderBy(id => id), rules.GetById(rule.Id).Alerts.Where(a => a.TargetParentId == instance.Id).Select(a => a.TargetId).OrderBy(id => id));
+                }
+            }
+            finally
+            {
+                foreach (Instance instance in instances)
+                    dao.RemoveInstance(instance.Id);
+                rules.DeleteAlertRule(rule.Id);
             }
         }
 

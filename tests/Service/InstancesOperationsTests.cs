@@ -132,9 +132,21 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetInstanceById("B"));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.GetInstanceById(int.MaxValue.ToString()));
 
+            // A job of A with a run (its job row and a step row), and the application link of another
+            // instance whose Core Services id is A's id.
+            string idA = managed.Single(i => i.Name == a).Id.ToString();
+            Assert.True(_resources.CreateJob(idA, new RemoteJob { Name = "job-" + tag, Owner = new Owner { Name = "sa" } }).Success);
+            Job job = _resources.GetJob(idA, "job-" + tag);
+            var runs = new[] { new JobHistory { JobId = job.Id, Instance = job.Instance, Name = job.Name }, new JobHistory { JobId = job.Id, StepId = 1 } };
+            runs.ToList().ForEach(StubDataSource.Instance.JobHistories.Add);
+            var link = new ApplicationInstance { ApplicationId = 1, InstanceId = job.InstanceId, IsManaged = true };
+            StubDataSource.Instance.ApplicationInstances.Add(link);
+
             _resources.RemoveInstances(managed.Select(i => i.Id).ToList());
             Assert.Empty(Managed(tag));
             Assert.True(SpinWait.SpinUntil(() => StubDataSource.Instance.Instances.ToList().All(i => managed.All(m => m.Id != i.Id)), 10000), "The instances were not deleted.");
+            Assert.DoesNotContain(StubDataSource.Instance.JobHistories, runs.Contains);
+            Assert.True(StubDataSource.Instance.ApplicationInstances.Remove(link));
         }
 
         [Fact]

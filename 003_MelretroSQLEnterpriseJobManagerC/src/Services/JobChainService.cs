@@ -330,12 +330,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     }
                 }
                 // Runs in the background, so the caller returns at once; the action is read above,
-                // where a bad one still reaches the caller. An error on the thread is logged by
-                // StartChainAndHandleAlerts and goes no further.
+                // where a bad one still reaches the caller. An error on the thread goes no further:
+                // a service error is logged by StartChainAndHandleAlerts, any other one here.
                 Thread chainThread = new Thread(() =>
                 {
                     try { StartChainAndHandleAlerts(jobChainAction, JobList, rootjobId, instanceid, false); }
                     catch (ServiceException) { }
+                    catch (Exception e) { ExceptionLogger.Log(logger, Messages.UnableToStartOrStop, e); }
                 })
                 {
                     Name = "Thread for jobchain id - " + rootjobId

@@ -1759,11 +1759,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							var action = new JobChainAction();
 							action.Action.Add("execute", "true");
 
-							// An error on the thread is logged by StartChainAndHandleAlerts and goes no further.
+							// An error on the thread goes no further: a service error is logged by
+							// StartChainAndHandleAlerts, any other one here.
 							new Thread(() =>
 							{
 								try { ServiceFacade.Instance.JobChainService.StartChainAndHandleAlerts(action, JobList, rootjobId, instanceid, true); }
 								catch (ServiceException) { }
+								catch (Exception e) { ExceptionLogger.Log(Logger, Messages.UnableToStartOrStop, e); }
 							})
 							{ Name = "Thread for jobchain id - " + rootjobId }.Start();
 						}

@@ -67,9 +67,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 // Matches on rule and target, and on parent target unless it is an instance alert
                 // (as p_TryGetAlert takes an instance alert by its instance only); any failure,
                 // including a null alert, yields null.
-                var rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
+                lock (StubDataSource.Instance.SyncRoot)
+                {
+                    var rule = StubDataSource.Instance.AlertRules.First(r => r.Id == alert.AlertRuleId);
 
-                return rule.Alerts.First(a => a.TargetId == alert.TargetId && (type == AlertType.Instance || a.TargetParentId == alert.TargetParentId));
+                    return rule.Alerts.First(a => a.TargetId == alert.TargetId && (type == AlertType.Instance || a.TargetParentId == alert.TargetParentId));
+                }
             }
             catch (System.Exception)
             {
@@ -90,11 +93,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 throw new DAOException(Messages.NonexistentAlertRule, e);
             }
 
-            // The next id after the largest of every rule's alerts, as the repository numbers them.
-            alert.Id = StubDataSource.Instance.AlertRules.Where(r => r.Alerts != null).SelectMany(r => r.Alerts).Select(a => a.Id).DefaultIfEmpty(0).Max() + 1;
-            // The caller's instance itself is stored and returned, so later changes to it show up
-            // in the store.
-            rule.Alerts.Add(alert);
+            lock (StubDataSource.Instance.SyncRoot)
+            {
+                // The next id after the largest of every rule's alerts, as the repository numbers them.
+                alert.Id = StubDataSource.Instance.AlertRules.Where(r => r.Alerts != null).SelectMany(r => r.Alerts).Select(a => a.Id).DefaultIfEmpty(0).Max() + 1;
+                // The caller's instance itself is stored and returned, so later changes to it show up
+                // in the store.
+                rule.Alerts.Add(alert);
+            }
 
             return alert;
         }
@@ -122,7 +128,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public Alert SetDismissStatus(Alert alert, bool dismiss)
         {
             AlertRule rule = StubDataSource.Instance.AlertRules.FirstOrDefault(r => r.Id == alert.AlertRuleId);
-            List<Alert> stored = rule == null ? new List<Alert>() : rule.Alerts.Where(a => alert.Id <= 0 || a.Id == alert.Id).ToList();
+            List<Alert> stored;
+            lock (StubDataSource.Instance.SyncRoot)
+            {
+                stored = rule == null ? new List<Alert>() : rule.Alerts.Where(a => alert.Id <= 0 || a.Id == alert.Id).ToList();
+            }
             if (stored.Count == 0)
                 throw new DAOException("Alert wasn't found");
             stored.ForEach(a => a.Dismissed = dismiss);
@@ -139,7 +149,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 
                 // The first alert with the same target and parent target is changed, whether or
                 // not it is already cleared; an instance alert has no parent, given as null or 0.
-                toClear = rule.Alerts.First(a => a.TargetId == alert.TargetId && (a.TargetParentId ?? 0) == (alert.TargetParentId ?? 0));
+                lock (StubDataSource.Instance.SyncRoot)
+                {
+                    toClear = rule.Alerts.First(a => a.TargetId == alert.TargetId && (a.TargetParentId ?? 0) == (alert.TargetParentId ?? 0));
+                }
             }
             catch (System.Exception e)
             {

@@ -712,8 +712,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// <summary>
         /// Deletes the instance with what p_DeleteTasksOfInstance and p_DeleteInstance delete with
         /// it: its tasks and their history, its alerts, its jobs with their history (also as the
-        /// trend and overlap data hold it), its schedule events and its links to applications; its
-        /// job chains lose the instance. Gives the number of instances deleted (affected_rows).
+        /// trend and overlap data hold it) and its schedule events; its job chains lose the
+        /// instance. The links to applications stay: they are kept under the Core Services
+        /// instance id. Gives the number of instances deleted (affected_rows).
         /// </summary>
         public int RemoveInstance(int id)
         {
@@ -724,16 +725,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             tasks.ForEach(t => data.Tasks.Remove(t));
             foreach (var rule in data.AlertRules.Where(r => r.Alerts != null))
                 rule.Alerts.Where(a => (a.TargetParentId ?? a.TargetId) == id).ToList().ForEach(a => rule.Alerts.Remove(a));
-            data.JobHistories.Where(h => h.InstanceId == id).ToList().ForEach(h => data.JobHistories.Remove(h));
+            var jobs = data.Jobs.Where(j => j.InstanceId == id).ToList();
+            // The runs of its jobs: job rows carry the instance's name, step rows only the job, whose
+            // steps stay while the job is also on another instance.
+            data.JobHistories.Where(h => h.InstanceId == id || (jobs.Any(j => j.Id == h.JobId) && (h.Instance == null ? !data.Jobs.Any(j => j.Id == h.JobId && j.InstanceId != id) : removed.Any(i => i.Name == h.Instance))))
+                .ToList().ForEach(h => data.JobHistories.Remove(h));
             data.JobHistoryRecord.Where(r => removed.Any(i => i.Name == r.InstanceName)).ToList().ForEach(r => data.JobHistoryRecord.Remove(r));
             data.JobTrend.Where(t => t.InstanceId == id).ToList().ForEach(t => data.JobTrend.Remove(t));
             data.JobScheduleEvents.Where(e => e.IntanceId == id).ToList().ForEach(e => data.JobScheduleEvents.Remove(e));
-            foreach (var job in data.Jobs.Where(j => j.InstanceId == id).ToList())
+            foreach (var job in jobs)
             {
                 data.Jobs.Remove(job);
                 data.JobDescriptions.Remove(job);
             }
-            data.ApplicationInstances.Where(a => a.InstanceId == id).ToList().ForEach(a => data.ApplicationInstances.Remove(a));
             foreach (var chain in data.Jobchain.Where(c => c.InstanceId == id))
             {
                 chain.InstanceId = 0;

@@ -777,19 +777,22 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// </summary>
         public void TriggerChain()
         {
-            foreach (JobChain jc in StubDataSource.Instance.Jobchain.Where(c => c.Enabled && c.Status != JobChainStatus.Executing).ToList())
+            lock (StubDataSource.Instance.SyncRoot)
             {
-                Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jc.RootJobID);
-                if (root == null || root.JobRunDetails == null || root.JobRunDetails.NextRun == null || !(root.JobRunDetails.LastRun >= jc.lastTriggeredTime))
+                foreach (JobChain jc in StubDataSource.Instance.Jobchain.Where(c => c.Enabled && c.Status != JobChainStatus.Executing).ToList())
                 {
-                    continue;
-                }
-                IList<JobChainRelation> jobList = GetJobChainDetail(jc.Id);
-                if (jobList.Count > 0)
-                {
-                    var action = new JobChainAction();
-                    action.Action.Add("execute", "true");
-                    StartStopJobChain(jobList[0].RootJobId, root.InstanceId, jobList, action, true);
+                    Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jc.RootJobID);
+                    if (root == null || root.JobRunDetails == null || root.JobRunDetails.NextRun == null || !(root.JobRunDetails.LastRun >= jc.lastTriggeredTime))
+                    {
+                        continue;
+                    }
+                    IList<JobChainRelation> jobList = GetJobChainDetail(jc.Id);
+                    if (jobList.Count > 0)
+                    {
+                        var action = new JobChainAction();
+                        action.Action.Add("execute", "true");
+                        StartStopJobChain(jobList[0].RootJobId, root.InstanceId, jobList, action, true);
+                    }
                 }
             }
         }
@@ -799,19 +802,22 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// </summary>
         public void UpdateJobChainScheduleStatus()
         {
-            foreach (JobChain jc in StubDataSource.Instance.Jobchain)
+            lock (StubDataSource.Instance.SyncRoot)
             {
-                Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jc.RootJobID);
-                if (root == null)
+                foreach (JobChain jc in StubDataSource.Instance.Jobchain)
                 {
-                    continue;
+                    Job root = StubDataSource.Instance.Jobs.FirstOrDefault(j => j.Id == jc.RootJobID);
+                    if (root == null)
+                    {
+                        continue;
+                    }
+                    jc.Scheduled = root.Scheduled;
+                    if (jc.JobChainRunDetails == null)
+                    {
+                        jc.JobChainRunDetails = new JobChainRunDetails();
+                    }
+                    jc.JobChainRunDetails.NextRun = root.JobRunDetails != null ? root.JobRunDetails.NextRun : null;
                 }
-                jc.Scheduled = root.Scheduled;
-                if (jc.JobChainRunDetails == null)
-                {
-                    jc.JobChainRunDetails = new JobChainRunDetails();
-                }
-                jc.JobChainRunDetails.NextRun = root.JobRunDetails != null ? root.JobRunDetails.NextRun : null;
             }
         }
         #endregion

@@ -35,7 +35,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         public Job GetJobByIdFull(int jobId, int instanceId)
         {
             // Matches GetJobById exactly. No extra data is loaded for the "full" variant.
-            return StubDataSource.Instance.Jobs.Single(job => job.Id == jobId && job.InstanceId == instanceId);
+            lock (StubDataSource.Instance.SyncRoot)
+            {
+                return StubDataSource.Instance.Jobs.Single(job => job.Id == jobId && job.InstanceId == instanceId);
+            }
         }
 
         public PaginationWrapper<JobScheduleItem> GetJobScheduleForTimeFrame(DateTime startDateTime, DateTime endDateTime, int? offset,
@@ -628,39 +631,45 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 throw new DAOException(Messages.JobMustHaveInstanceId);
             }
-            var jobs = StubDataSource.Instance.Jobs;
-            // The next id after the highest, so an id freed by a delete is not given again.
-            job.Id = jobs.Select(j => j.Id).DefaultIfEmpty(0).Max() + 1;
-            try
+            lock (StubDataSource.Instance.SyncRoot)
             {
-                // The job is added to the instance before the flat list. An unknown instance
-                // throws before either list changes.
-                Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == job.InstanceId);
-                instance.Jobs.Add(job);
+                var jobs = StubDataSource.Instance.Jobs;
+                // The next id after the highest, so an id freed by a delete is not given again.
+                job.Id = jobs.Select(j => j.Id).DefaultIfEmpty(0).Max() + 1;
+                try
+                {
+                    // The job is added to the instance before the flat list. An unknown instance
+                    // throws before either list changes.
+                    Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == job.InstanceId);
+                    instance.Jobs.Add(job);
+                }
+                catch(Exception)
+                {
+                    throw new DAOException(Messages.NonexistentInstance);
+                }
+                jobs.Add(job);
+                return job;
             }
-            catch(Exception)
-            {
-                throw new DAOException(Messages.NonexistentInstance);
-            }
-            jobs.Add(job);
-            return job;
         }
 
         public Job UpdateJob(Job job)
         {
             Job jobToUpdate;
-            try
+            lock (StubDataSource.Instance.SyncRoot)
             {
-                jobToUpdate = StubDataSource.Instance.Jobs.First(j => j.Id == job.Id);
+                try
+                {
+                    jobToUpdate = StubDataSource.Instance.Jobs.First(j => j.Id == job.Id);
+                }
+                catch(Exception exception)
+                {
+                    throw new DAOException(Messages.NonexistentJob, exception);
+                }
+
+                // The stored object is changed in place. Callers holding that reference see the
+                // update.
+                StubUtils.Instance.CopyJob(jobToUpdate,job);
             }
-            catch(Exception exception)
-            {
-                throw new DAOException(Messages.NonexistentJob, exception);
-            }
-            
-            // The stored object is changed in place. Callers holding that reference see the
-            // update.
-            StubUtils.Instance.CopyJob(jobToUpdate,job);
 
             return jobToUpdate;
         }
@@ -721,13 +730,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
             try
             {
-                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobSchedule.JobId);
-                if (job.Schedules == null)
+                lock (StubDataSource.Instance.SyncRoot)
                 {
-                    job.Schedules = new List<JobSchedule>();
+                    Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobSchedule.JobId);
+                    if (job.Schedules == null)
+                    {
+                        job.Schedules = new List<JobSchedule>();
+                    }
+                    jobSchedule.Id = job.Schedules.Count + 1;
+                    job.Schedules.Add(jobSchedule);
                 }
-                jobSchedule.Id = job.Schedules.Count + 1;
-                job.Schedules.Add(jobSchedule);
             }
             catch (Exception)
             {
@@ -770,11 +782,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {
             try
             {
-                Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == instanceId);
-                // Any failure, such as an unknown instance, an unknown remote id or a job with a
-                // null RemoteId, gives -1 instead of throwing.
-                Job job = instance.Jobs.First(j => j.RemoteId.Equals(jobRemoteId));
-                return job.Id;
+                // The stored job of the instance with this remote id (as p_GetJobIdByOriginalId),
+                // not a copy on the instance's list; when there is none, -1 instead of throwing.
+                lock (StubDataSource.Instance.SyncRoot)
+                {
+                    return StubDataSource.Instance.Jobs.First(j => j.InstanceId == instanceId && jobRemoteId.Equals(j.RemoteId)).Id;
+                }
             }
             catch (Exception)
             {
@@ -800,11 +813,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         {
             try
             {
-                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
-                IList<JobSchedule> schedules = job.Schedules;
-                // Matches on ScheduleId, the remote schedule id, not on Id. instance_id is
-                // ignored. A miss returns null.
-                return schedules.First(s => s.ScheduleId == scheduleId);
+                lock (StubDataSource.Instance.SyncRoot)
+                {
+                    Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
+                    IList<JobSchedule> schedules = job.Schedules;
+                    // Matches on ScheduleId, the remote schedule id, not on Id. instance_id is
+                    // ignored. A miss returns null.
+                    return schedules.First(s => s.ScheduleId == scheduleId);
+                }
             }
             catch (Exception)
             {
@@ -817,16 +833,20 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             int numberOfDeletedJobs;
             try
             {
-                Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == instanceId);
-                // The count before and after removal gives the number deleted. Only instance.Jobs
-                // is pruned, and the flat Jobs list keeps those jobs.
-                numberOfDeletedJobs = instance.Jobs.Count;
-                List<Job> jobToErase =instance.Jobs.Where(j => !JobIn(j.Id, jobs)).ToList();
-                foreach (Job job in jobToErase)
+                lock (StubDataSource.Instance.SyncRoot)
                 {
-                    instance.Jobs.Remove(job);
+                    Instance instance = StubDataSource.Instance.Instances.First(i => i.Id == instanceId);
+                    // The count before and after removal gives the number deleted. The jobs leave
+                    // instance.Jobs and, as p_DeleteJobsNotIn deletes them, the flat Jobs list.
+                    numberOfDeletedJobs = instance.Jobs.Count;
+                    List<Job> jobToErase =instance.Jobs.Where(j => !JobIn(j.Id, jobs)).ToList();
+                    foreach (Job job in jobToErase)
+                    {
+                        instance.Jobs.Remove(job);
+                    }
+                    numberOfDeletedJobs = numberOfDeletedJobs - instance.Jobs.Count;
+                    StubDataSource.Instance.Jobs.Where(j => j.InstanceId == instanceId && !JobIn(j.Id, jobs)).ToList().ForEach(j => StubDataSource.Instance.Jobs.Remove(j));
                 }
-                numberOfDeletedJobs = numberOfDeletedJobs - instance.Jobs.Count;
             }
             catch (Exception exception)
             {
@@ -893,16 +913,19 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             int numberOfDeletedSchedules;
             try
             {
-                Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
-                numberOfDeletedSchedules = job.Schedules.Count;
-                // The comparison uses the (JobId, ScheduleId) pair, so incoming schedules need
-                // both fields set to be kept.
-                List<JobSchedule> schedulesToErase = job.Schedules.Where(s => !JobSchedulesIn(s.JobId, s.ScheduleId, schedules)).ToList();
-                foreach (JobSchedule schedule in schedulesToErase)
+                lock (StubDataSource.Instance.SyncRoot)
                 {
-                    job.Schedules.Remove(schedule);
+                    Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
+                    numberOfDeletedSchedules = job.Schedules.Count;
+                    // The comparison uses the (JobId, ScheduleId) pair, so incoming schedules need
+                    // both fields set to be kept.
+                    List<JobSchedule> schedulesToErase = job.Schedules.Where(s => !JobSchedulesIn(s.JobId, s.ScheduleId, schedules)).ToList();
+                    foreach (JobSchedule schedule in schedulesToErase)
+                    {
+                        job.Schedules.Remove(schedule);
+                    }
+                    numberOfDeletedSchedules = numberOfDeletedSchedules - job.Schedules.Count;
                 }
-                numberOfDeletedSchedules = numberOfDeletedSchedules - job.Schedules.Count;
             }
             catch (Exception exception)
             {

@@ -173,6 +173,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// repository's generated schedule events); none at first.
         /// </summary>
         public IList<JobScheduleItem> JobScheduleEvents { get { return jobScheduleEvents; } }
+        /// <summary>
+        /// Taken by the in-memory members that a digest reaches around their reads and writes of
+        /// the shared lists, so digests running at once stand each other as the repository does.
+        /// </summary>
+        public object SyncRoot { get; } = new object();
 
         private StubDataSource()
         {
