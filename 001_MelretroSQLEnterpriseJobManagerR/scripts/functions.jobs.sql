@@ -9,6 +9,16 @@ RETURN
     FROM (SELECT CAST(N'<v>' + REPLACE(REPLACE(REPLACE(@List, N'&', N'&amp;'), N'<', N'&lt;'), N',', N'</v><v>') + N'</v>' AS xml) AS l) s
         CROSS APPLY s.l.nodes('/v') n(v)
 GO
+IF OBJECT_ID(N'dbo.f_RangeBounds') IS NOT NULL DROP FUNCTION dbo.f_RangeBounds
+GO
+-- the bounds of a range filter "min|max" (an empty or missing max is no upper bound)
+CREATE FUNCTION dbo.f_RangeBounds (@Range nvarchar(max))
+RETURNS TABLE
+AS
+RETURN
+    SELECT CAST(LEFT(@Range, CHARINDEX(N'|', @Range + N'|') - 1) AS int) AS low,
+        CAST(ISNULL(NULLIF(SUBSTRING(@Range, CHARINDEX(N'|', @Range + N'|') + 1, 20), N''), N'2147483647') AS int) AS high
+GO
 IF OBJECT_ID(N'dbo.f_GenerateScheduledDateTime') IS NOT NULL DROP FUNCTION dbo.f_GenerateScheduledDateTime
 GO
 -- the run times of a SQL Agent schedule (msdb freq_* values) between @Start_Range and @End_Range, none before @From
@@ -148,7 +158,6 @@ RETURN
             WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), x.name) > 0))
         AND (@Filter_Job_Task IS NULL OR CHARINDEX(N',' + CASE x.schedule_object_type WHEN N'Job' THEN N'0' ELSE N'1' END + N',', N',' + @Filter_Job_Task + N',') > 0)
         AND (@Filter_Run_Outcome IS NULL OR CHARINDEX(N',' + CAST(x.run_status AS nvarchar(12)) + N',', N',' + @Filter_Run_Outcome + N',') > 0)
-        AND (@Filter_Duration IS NULL OR ISNULL(x.run_duration, ISNULL(a.average_runtime, 0))
-            BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
-            AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') + 1, 20), N''), N'2147483647') AS int))
+        AND (@Filter_Duration IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_Duration) r
+            WHERE ISNULL(x.run_duration, ISNULL(a.average_runtime, 0)) BETWEEN r.low AND r.high))
 GO

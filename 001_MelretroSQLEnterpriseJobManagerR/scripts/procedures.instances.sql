@@ -217,12 +217,10 @@ WHERE i.managed = @Managed
   AND (NULLIF(@Filter_Edition, N'') IS NULL OR CHARINDEX(N',' + i.edition + N',', N',' + @Filter_Edition + N',') > 0)
   AND (NULLIF(@Filter_Status, N'') IS NULL OR CHARINDEX(N',' + CAST(i.[status] AS nvarchar(12)) + N',', N',' + @Filter_Status + N',') > 0)
   AND (NULLIF(@Filter_Agent_Status, N'') IS NULL OR CHARINDEX(N',' + CAST(i.agent_status AS nvarchar(12)) + N',', N',' + @Filter_Agent_Status + N',') > 0)
-  AND (NULLIF(@Filter_Number_Jobs, N'') IS NULL OR i.number_jobs
-      BETWEEN CAST(LEFT(@Filter_Number_Jobs, CHARINDEX(N'|', @Filter_Number_Jobs + N'|') - 1) AS int)
-      AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Number_Jobs, CHARINDEX(N'|', @Filter_Number_Jobs + N'|') + 1, 20), N''), N'2147483647') AS int))
-  AND (NULLIF(@Filter_Number_Jobs_Failure, N'') IS NULL OR i.number_jobs_failure
-      BETWEEN CAST(LEFT(@Filter_Number_Jobs_Failure, CHARINDEX(N'|', @Filter_Number_Jobs_Failure + N'|') - 1) AS int)
-      AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Number_Jobs_Failure, CHARINDEX(N'|', @Filter_Number_Jobs_Failure + N'|') + 1, 20), N''), N'2147483647') AS int))
+  AND (NULLIF(@Filter_Number_Jobs, N'') IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_Number_Jobs) r
+      WHERE i.number_jobs BETWEEN r.low AND r.high))
+  AND (NULLIF(@Filter_Number_Jobs_Failure, N'') IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_Number_Jobs_Failure) r
+      WHERE i.number_jobs_failure BETWEEN r.low AND r.high))
   AND (NULLIF(@Filter_InstanceName, N'') IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_InstanceName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.[name]) > 0))
 SELECT p.* FROM (
     SELECT i.*, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE i.sort_value END ASC,

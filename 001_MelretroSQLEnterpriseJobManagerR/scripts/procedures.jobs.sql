@@ -522,9 +522,8 @@ BEGIN
         AND (@Filter_RunStatus IS NULL OR CHARINDEX(N',' + CAST(h.run_status AS nvarchar(12)) + N',', N',' + @Filter_RunStatus + N',') > 0)
         AND (@Filter_InstanceName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_InstanceName) n WHERE CHARINDEX(REPLACE(n.item, N'<>', N','), i.name) > 0))
         AND (@Filter_Name IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Name) n WHERE CHARINDEX(REPLACE(n.item, N'<>', N','), j.name) > 0))
-        AND (@Filter_RunDuration IS NULL OR h.run_duration
-            BETWEEN CAST(LEFT(@Filter_RunDuration, CHARINDEX(N'|', @Filter_RunDuration + N'|') - 1) AS int)
-            AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_RunDuration, CHARINDEX(N'|', @Filter_RunDuration + N'|') + 1, 20), N''), N'2147483647') AS int))
+        AND (@Filter_RunDuration IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_RunDuration) r
+            WHERE h.run_duration BETWEEN r.low AND r.high))
     SELECT p.history_id, p.message, p.instance_name, p.run_datetime, p.run_duration, p.run_status, p.name,
         ISNULL(a.average_runtime, 0) AS average_runtime, ISNULL(a.max_duration, 0) AS max_duration
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 1 THEN sort_key END,
@@ -1000,9 +999,8 @@ BEGIN
         AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_JobName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), j.name) > 0))
         AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0))
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(c.name, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
-        AND (@Filter_Duration IS NULL OR h.run_duration
-            BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
-            AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') + 1, 20), N''), N'2147483647') AS int))
+        AND (@Filter_Duration IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_Duration) r
+            WHERE h.run_duration BETWEEN r.low AND r.high))
     SELECT TOP 10 *, CASE WHEN @Trend_Type = 3 THEN percent_decr ELSE type_count END AS score
     INTO #top
     FROM (SELECT s.*, l.run_duration AS last_run_duration,
@@ -1074,9 +1072,8 @@ BEGIN
         AND (@Filter_JobName IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_JobName) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), j.name) > 0))
         AND (@Filter_Instance IS NULL OR EXISTS (SELECT 1 FROM dbo.f_SplitList(@Filter_Instance) n WHERE CHARINDEX(REPLACE(n.item, N'♫', N','), i.name) > 0))
         AND (@Filter_Category IS NULL OR CHARINDEX(N',' + REPLACE(c.name, N',', N'♫') + N',', N',' + @Filter_Category + N',') > 0)
-        AND (@Filter_Duration IS NULL OR h.run_duration
-            BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
-            AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') + 1, 20), N''), N'2147483647') AS int))
+        AND (@Filter_Duration IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_Duration) r
+            WHERE h.run_duration BETWEEN r.low AND r.high))
     SELECT * FROM #runs ORDER BY job_id, instance_id, run_datetime
     SELECT job_id, instance_id, MIN(run_duration) AS minimum, MAX(run_duration) AS maximum, AVG(CAST(run_duration AS float)) AS average
     FROM #runs GROUP BY job_id, instance_id
@@ -1139,9 +1136,8 @@ BEGIN
             OR CHARINDEX(N',' + REPLACE(overlapjob_name, N',', N'♫') + N',', N',' + @Filter_OverlapJobName + N',') > 0)
         AND (@Filter_OverlapInstanceName IS NULL
             OR CHARINDEX(N',' + REPLACE(overlapinstance_name, N',', N'♫') + N',', N',' + @Filter_OverlapInstanceName + N',') > 0)
-        AND (@Filter_Duration IS NULL OR overlapjob_duration
-            BETWEEN CAST(LEFT(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') - 1) AS int)
-            AND CAST(ISNULL(NULLIF(SUBSTRING(@Filter_Duration, CHARINDEX(N'|', @Filter_Duration + N'|') + 1, 20), N''), N'2147483647') AS int))
+        AND (@Filter_Duration IS NULL OR EXISTS (SELECT 1 FROM dbo.f_RangeBounds(@Filter_Duration) r
+            WHERE overlapjob_duration BETWEEN r.low AND r.high))
     SELECT targetjob_id, targetjob_name, targetjob_starttime, targetjob_endtime, targetjob_duration, instance_id, instance_name,
         overlapjob_id, overlapjob_name, overlapjob_starttime, overlapjob_endtime, overlapjob_duration, conflict_time
     FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY CASE WHEN @Sort_Direction = 2 THEN NULL ELSE sort_key END,
