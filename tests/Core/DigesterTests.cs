@@ -133,6 +133,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
             };
             data.Instances.Add(stored);
             var jobs = new List<Job>();
+            JobHistory run = null;
             try
             {
                 Instance online = collected(InstanceStatus.Online);
@@ -152,16 +153,23 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Core
                 Assert.Equal(InstanceStatus.ConnectionFailure, stored.Status);
                 Assert.Single(stored.Schedules);
 
-                // Collected again without r2: that job is no longer stored.
+                // Collected again without r2, and r1 without its schedule: r2 is no longer stored, nor its
+                // run, and r1 has no schedule left.
+                run = new JobHistory { JobId = stored.Jobs[1].Id, Instance = stored.Name, Name = "renamed category" };
+                data.JobHistories.Add(run);
                 Instance again = collected(InstanceStatus.Online);
                 again.Jobs.RemoveAt(1);
+                again.Jobs[0].Schedules = null;
                 Handle(new StoreHandler(new StubDAOProvider()), again);
                 Assert.Equal(new[] { "r1" }, data.Jobs.Where(j => j.InstanceId == stored.Id).Select(j => j.RemoteId));
+                Assert.DoesNotContain(run, data.JobHistories);
+                Assert.Empty(data.Jobs.Single(j => j.InstanceId == stored.Id).Schedules);
             }
             finally
             {
                 data.Instances.Remove(stored);
                 jobs.ForEach(j => data.Jobs.Remove(j));
+                data.JobHistories.Remove(run);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Melretro.SQLEnterpriseJobManager.Common.Exceptions;
 using Melretro.SQLEnterpriseJobManager.Common.SqlServer;
 using Melretro.SQLEnterpriseJobManager.Core.CommonLayer;
@@ -147,6 +148,26 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.True(SpinWait.SpinUntil(() => StubDataSource.Instance.Instances.ToList().All(i => managed.All(m => m.Id != i.Id)), 10000), "The instances were not deleted.");
             Assert.DoesNotContain(StubDataSource.Instance.JobHistories, runs.Contains);
             Assert.True(StubDataSource.Instance.ApplicationInstances.Remove(link));
+        }
+
+        [Fact]
+        public void Instances_RemovedAtOnceTakeTheirAlertsAndRuns()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            _resources.BulkAddInstances(Bulk("dba", Enumerable.Range(0, 40).Select(n => "HOST-" + tag + @"\" + n).ToArray()));
+            IList<Instance> added = Managed(tag);
+            // An alert of each in one rule, and a run on each of a job no longer stored.
+            var rule = new AlertRule { Alerts = added.Select(i => new Alert { TargetId = i.Id }).ToList() };
+            StubDataSource.Instance.AlertRules.Add(rule);
+            List<JobHistory> runs = added.Select(i => new JobHistory { JobId = -1, Instance = i.Name }).ToList();
+            runs.ForEach(StubDataSource.Instance.JobHistories.Add);
+
+            // Removed one call each, the instances are removed at once.
+            Parallel.ForEach(added, i => _resources.RemoveInstances(new List<int> { i.Id }));
+            Assert.True(SpinWait.SpinUntil(() => StubDataSource.Instance.Instances.ToList().All(i => added.All(m => m.Id != i.Id)), 10000), "The instances were not deleted.");
+            StubDataSource.Instance.AlertRules.Remove(rule);
+            Assert.Empty(rule.Alerts);
+            Assert.DoesNotContain(StubDataSource.Instance.JobHistories, runs.Contains);
         }
 
         [Fact]

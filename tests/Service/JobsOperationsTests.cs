@@ -121,8 +121,16 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             // A job that no instance holds leaves nothing to start.
             Assert.Throws<ServiceException>(() => _resources.BulkStartJobs(new List<Job> { new Job { Id = -1 } }));
 
+            // Deleted, the jobs go with their runs and the runs their schedules were to make.
+            DateTime day = new DateTime(2043, 5, 6);
+            AddRun(first, day.AddHours(1), RunOutcome.Succeeded, "Extract");
+            _resources.BuildCalendarWithIds(day, day.AddDays(1), "job", new List<int> { first.Id });
+            Func<int> calendar = () => _resources.GetFilteredJobForTimeFrame(day, day.AddDays(1), null, null, null, NameHolds(_tag)).TotalCount;
+            Assert.True(calendar() > 1);
             _resources.BulkDeleteJobs(both);
             Assert.Equal(0, _resources.GetFilteredJobs(null, null, null, NameHolds(_tag)).TotalCount);
+            Assert.Equal(0, calendar());
+            Assert.DoesNotContain(StubDataSource.Instance.JobHistories, _runs.Contains);
         }
 
         [Fact]

@@ -151,9 +151,14 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             try
             {
                 // The failed run of the history, none the trigger had before now, its one run before it expires.
-                IList<TaskScheduleItem> runs = _resources.GetFilteredTaskSchedulesByRange(now.AddDays(-4), now.AddDays(5), 10, 1, new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server) });
+                var onServer = new List<FilterProperty> { Filter("ServerName", FilterOperator.Like, server) };
+                IList<TaskScheduleItem> runs = _resources.GetFilteredTaskSchedulesByRange(now.AddDays(-4), now.AddDays(5), 10, 1, onServer);
                 Assert.Equal(new DateTime?[] { history.DateTime, now.AddDays(1).AddMinutes(-1) }, runs.Select(r => r.StartTime));
                 Assert.Equal(TaskStatus.Faulted, runs[0].Status);
+                // The time-frame view pages the same runs and counts them all.
+                PaginationWrapper<TaskScheduleItem> frame = _resources.GetFilteredTaskForTimeFrame(now.AddDays(-4), now.AddDays(5), "1", "1", null, onServer);
+                Assert.Equal(2, frame.TotalCount);
+                Assert.Equal(runs.Skip(1).Select(r => r.StartTime), frame.Page.Select(r => r.StartTime));
             }
             finally
             {

@@ -714,38 +714,42 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
         /// it: its tasks and their history, its alerts, its jobs with their history (also as the
         /// trend and overlap data hold it) and its schedule events; its job chains lose the
         /// instance. The links to applications stay: they are kept under the Core Services
-        /// instance id. Gives the number of instances deleted (affected_rows).
+        /// instance id. Gives the number of instances deleted (affected_rows). It holds the
+        /// store's lock, as the digest's members do.
         /// </summary>
         public int RemoveInstance(int id)
         {
-            var data = StubDataSource.Instance;
-            var removed = data.Instances.Where(i => i.Id == id).ToList();
-            var tasks = data.Tasks.Where(t => t.instanceId == id).ToList();
-            data.TaskHistories.Where(h => tasks.Any(t => t.id == h.TaskId)).ToList().ForEach(h => data.TaskHistories.Remove(h));
-            tasks.ForEach(t => data.Tasks.Remove(t));
-            foreach (var rule in data.AlertRules.Where(r => r.Alerts != null))
-                rule.Alerts.Where(a => (a.TargetParentId ?? a.TargetId) == id).ToList().ForEach(a => rule.Alerts.Remove(a));
-            var jobs = data.Jobs.Where(j => j.InstanceId == id).ToList();
-            // The runs of its jobs: job rows carry the instance's name, step rows only the job, whose
-            // steps stay while the job is also on another instance.
-            data.JobHistories.Where(h => h.InstanceId == id || (jobs.Any(j => j.Id == h.JobId) && (h.Instance == null ? !data.Jobs.Any(j => j.Id == h.JobId && j.InstanceId != id) : removed.Any(i => i.Name == h.Instance))))
-                .ToList().ForEach(h => data.JobHistories.Remove(h));
-            data.JobHistoryRecord.Where(r => removed.Any(i => i.Name == r.InstanceName)).ToList().ForEach(r => data.JobHistoryRecord.Remove(r));
-            data.JobTrend.Where(t => t.InstanceId == id).ToList().ForEach(t => data.JobTrend.Remove(t));
-            data.JobScheduleEvents.Where(e => e.IntanceId == id).ToList().ForEach(e => data.JobScheduleEvents.Remove(e));
-            foreach (var job in jobs)
+            lock (StubDataSource.Instance.SyncRoot)
             {
-                data.Jobs.Remove(job);
-                data.JobDescriptions.Remove(job);
+                var data = StubDataSource.Instance;
+                var removed = data.Instances.Where(i => i.Id == id).ToList();
+                var tasks = data.Tasks.Where(t => t.instanceId == id).ToList();
+                data.TaskHistories.Where(h => tasks.Any(t => t.id == h.TaskId)).ToList().ForEach(h => data.TaskHistories.Remove(h));
+                tasks.ForEach(t => data.Tasks.Remove(t));
+                foreach (var rule in data.AlertRules.Where(r => r.Alerts != null))
+                    rule.Alerts.Where(a => (a.TargetParentId ?? a.TargetId) == id).ToList().ForEach(a => rule.Alerts.Remove(a));
+                var jobs = data.Jobs.Where(j => j.InstanceId == id).ToList();
+                // The runs on the instance: job rows carry the instance's name, step rows only the job,
+                // whose steps stay while the job is also on another instance.
+                data.JobHistories.Where(h => h.InstanceId == id || (h.Instance == null ? jobs.Any(j => j.Id == h.JobId) && !data.Jobs.Any(j => j.Id == h.JobId && j.InstanceId != id) : removed.Any(i => i.Name == h.Instance)))
+                    .ToList().ForEach(h => data.JobHistories.Remove(h));
+                data.JobHistoryRecord.Where(r => removed.Any(i => i.Name == r.InstanceName)).ToList().ForEach(r => data.JobHistoryRecord.Remove(r));
+                data.JobTrend.Where(t => t.InstanceId == id).ToList().ForEach(t => data.JobTrend.Remove(t));
+                data.JobScheduleEvents.Where(e => e.IntanceId == id).ToList().ForEach(e => data.JobScheduleEvents.Remove(e));
+                foreach (var job in jobs)
+                {
+                    data.Jobs.Remove(job);
+                    data.JobDescriptions.Remove(job);
+                }
+                foreach (var chain in data.Jobchain.Where(c => c.InstanceId == id))
+                {
+                    chain.InstanceId = 0;
+                    chain.Instance = null;
+                }
+                data.InstanceConnections.Where(c => c.Id == id).ToList().ForEach(c => data.InstanceConnections.Remove(c));
+                removed.ForEach(i => data.Instances.Remove(i));
+                return removed.Count;
             }
-            foreach (var chain in data.Jobchain.Where(c => c.InstanceId == id))
-            {
-                chain.InstanceId = 0;
-                chain.Instance = null;
-            }
-            data.InstanceConnections.Where(c => c.Id == id).ToList().ForEach(c => data.InstanceConnections.Remove(c));
-            removed.ForEach(i => data.Instances.Remove(i));
-            return removed.Count;
         }
 
         /// <summary>

@@ -117,12 +117,31 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 throw new DAOException(Messages.DatabaseReadError, exception);
             }
-            // The job leaves its instance's job list (msdb, as sp_delete_job) and the stored jobs.
+            // The job leaves its instance's job list (msdb, as sp_delete_job) and the stored jobs,
+            // with its runs and schedule events (p_DeleteJob).
             RemoveFromMsdb(job.InstanceId, j => j.RemoteId == job.RemoteId);
-            StubDataSource.Instance.Jobs.Remove(job);
-            StubDataSource.Instance.JobDescriptions.Remove(job);
+            lock (StubDataSource.Instance.SyncRoot)
+            {
+                StubDataSource.Instance.Jobs.Remove(job);
+                StubDataSource.Instance.JobDescriptions.Remove(job);
+                DeleteJobRuns(job);
+            }
             
             Console.WriteLine("job for instance {0} job named {1} is delete", job.Instance, job.Name);
+        }
+
+        /// <summary>
+        /// Deletes what p_DeleteJob deletes with the job that has left the stored jobs: its rows on
+        /// its instance (job rows carry the instance's name), its step rows without an instance
+        /// while no other instance holds the job, and its schedule events on its instance.
+        /// </summary>
+        private static void DeleteJobRuns(Job job)
+        {
+            var data = StubDataSource.Instance;
+            bool elsewhere = data.Jobs.Any(j => j.Id == job.Id && j.InstanceId != job.InstanceId);
+            string instance = data.Instances.Where(i => i.Id == job.InstanceId).Select(i => i.Name).FirstOrDefault() ?? job.Instance;
+            data.JobHistories.Where(h => h.JobId == job.Id && (h.Instance == null ? !elsewhere : h.Instance == instance)).ToList().ForEach(h => data.JobHistories.Remove(h));
+            data.JobScheduleEvents.Where(e => e.JobId == job.Id && e.IntanceId == job.InstanceId).ToList().ForEach(e => data.JobScheduleEvents.Remove(e));
         }
 
         /// <summary>
@@ -845,7 +864,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                         instance.Jobs.Remove(job);
                     }
                     numberOfDeletedJobs = numberOfDeletedJobs - instance.Jobs.Count;
-                    StubDataSource.Instance.Jobs.Where(j => j.InstanceId == instanceId && !JobIn(j.Id, jobs)).ToList().ForEach(j => StubDataSource.Instance.Jobs.Remove(j));
+                    foreach (Job job in StubDataSource.Instance.Jobs.Where(j => j.InstanceId == instanceId && !JobIn(j.Id, jobs)).ToList())
+                    {
+                        StubDataSource.Instance.Jobs.Remove(job);
+                        DeleteJobRuns(job);
+                    }
                 }
             }
             catch (Exception exception)
@@ -916,15 +939,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 lock (StubDataSource.Instance.SyncRoot)
                 {
                     Job job = StubDataSource.Instance.Jobs.First(j => j.Id == jobId);
-                    numberOfDeletedSchedules = job.Schedules.Count;
+                    // No schedules, stored or incoming, are taken as none, as JobDAO does.
+                    numberOfDeletedSchedules = job.Schedules?.Count ?? 0;
                     // The comparison uses the (JobId, ScheduleId) pair, so incoming schedules need
                     // both fields set to be kept.
-                    List<JobSchedule> schedulesToErase = job.Schedules.Where(s => !JobSchedulesIn(s.JobId, s.ScheduleId, schedules)).ToList();
+                    List<JobSchedule> schedulesToErase = (job.Schedules ?? new List<JobSchedule>()).Where(s => !JobSchedulesIn(s.JobId, s.ScheduleId, schedules ?? new List<JobSchedule>())).ToList();
                     foreach (JobSchedule schedule in schedulesToErase)
                     {
                         job.Schedules.Remove(schedule);
                     }
-                    numberOfDeletedSchedules = numberOfDeletedSchedules - job.Schedules.Count;
+                    numberOfDeletedSchedules = numberOfDeletedSchedules - (job.Schedules?.Count ?? 0);
                 }
             }
             catch (Exception exception)

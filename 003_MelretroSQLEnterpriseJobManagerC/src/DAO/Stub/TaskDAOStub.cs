@@ -87,27 +87,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
     }
     public PaginationWrapper<TaskScheduleItem> GetTaskScheduleForTimeFrame(DateTime startDateTime, DateTime endDateTime, int? offset, int? limit, Sorter sorter, IList<FilterProperty> filterBy)
       {
-        IList<TaskScheduleItem> taskScheduleList = new List<TaskScheduleItem>();
-
-        // Both ends of the time frame are inclusive. Unlike GetPagedTasks, no sorter is applied
-        // here, and offset or limit is skipped when it is null.
-        IList<TaskHistory> taskHistoryList = StubDataSource.Instance.TaskHistories.Where(taskHistory => taskHistory.DateTime >= startDateTime && taskHistory.DateTime <= endDateTime).ToList();
-
-        foreach (TaskHistory taskHistory in taskHistoryList)
-        {
-          // Each run carries the name, server and status of its task.
-          WindowsTask task = StubDataSource.Instance.Tasks.FirstOrDefault(t => t.id == taskHistory.TaskId) ?? new WindowsTask();
-          taskScheduleList.Add(new TaskScheduleItem()
-          {
-            StartTime = taskHistory.DateTime,
-            TaskName = task.name,
-            ServerName = task.serverName,
-            Status = task.status
-          });
-        }
-        // The filters apply to the runs' items. The count is taken after filtering and before
-        // paging, so it is the full number of matches for the time frame.
-        taskScheduleList = FilterRuns(taskScheduleList, filterBy);
+        // The runs of the time frame (both ends inclusive) as GetTaskSchedulesByRange gives them,
+        // filtered. Unlike GetPagedTasks, no sorter is applied here, and offset or limit is
+        // skipped when it is null. The count is taken before paging, so it is the full number of
+        // matches for the time frame.
+        IList<TaskScheduleItem> taskScheduleList = GetTaskSchedulesByRange(startDateTime, endDateTime, 0, 0, filterBy);
         int totalCount = taskScheduleList.Count;
 
         if (offset != null)
