@@ -118,6 +118,10 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
                         ExceptionLogger.Log(_logX, "RepositoryUpdater.Run Exception!", e);
                         throw;
                     }
+                    finally
+                    {
+                        repositoryCurrentVersionString = "";
+                    }
                 }
             }
         }
@@ -131,7 +135,7 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
 
             // This value decides which alter scripts EnumScripts runs. It is only set here, which
             // happens only when the database already holds user objects, so a created or empty
-            // database leaves it as it was.
+            // database leaves it empty. Run clears it when it finishes.
             repositoryCurrentVersionString = currentVersionString;
 
             if (!string.IsNullOrEmpty(currentVersionString))
@@ -192,7 +196,7 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
 					break;
 				}
 
-				if ( null == result.Rows[0][1] ) {
+				if ( null == result.Rows[0][1] || Convert.IsDBNull( result.Rows[0][1] ) ) {
 					break;
 				}
 
