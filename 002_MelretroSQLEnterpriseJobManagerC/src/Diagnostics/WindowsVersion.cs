@@ -119,9 +119,9 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Diagnostics
         {
             internal _PROCESSOR_INFO_UNION uProcessorInfo;
             public uint dwPageSize;
-            public uint lpMinimumApplicationAddress;
-            public uint lpMaximumApplicationAddress;
-            public uint dwActiveProcessorMask;
+            public System.IntPtr lpMinimumApplicationAddress;
+            public System.IntPtr lpMaximumApplicationAddress;
+            public System.UIntPtr dwActiveProcessorMask;
             public uint dwNumberOfProcessors;
             public uint dwProcessorType;
             public uint dwAllocationGranularity;
@@ -248,7 +248,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Diagnostics
                                         ed.Append("Home Edition");
                                     // The metric checks are exclusive and ordered: Media Center,
                                     // then Tablet PC, then Starter, then the Embedded suite bit.
-                                    // Professional is used only when none match.
+                                    // Professional is used only when none match and Home is not set.
                                     if (GetSystemMetrics(SM_MEDIACENTER))
                                     {
                                         ed.Append("Media Center Edition");
@@ -277,7 +277,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Diagnostics
                                         ed.Append("Starter Edition");
                                     else if ((osVersionInfo.wSuiteMask & VER_SUITE_EMBEDDEDNT) == VER_SUITE_EMBEDDEDNT)
                                         ed.Append("Embedded");
-                                    else
+                                    else if ((osVersionInfo.wSuiteMask & VER_SUITE_PERSONAL) != VER_SUITE_PERSONAL)
                                         ed.Append("Professional");
                                     break;
                                 case 2:
