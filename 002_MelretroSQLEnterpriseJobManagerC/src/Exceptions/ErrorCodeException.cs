@@ -32,6 +32,15 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
         /// <summary>
         /// Needed so the [Serializable] type can be rebuilt by runtime serialization.
         /// </summary>
-        protected ErrorCodeException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+        protected ErrorCodeException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            this.ErrorCode = info.GetInt32("ErrorCode");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("ErrorCode", this.ErrorCode);
+        }
     }
 }
