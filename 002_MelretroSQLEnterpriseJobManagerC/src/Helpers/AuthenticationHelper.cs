@@ -68,8 +68,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
             public bool Remote { get; private set; }
 
             /// <summary>
-            /// Equals is overridden without GetHashCode, so dictionary lookups hash by reference
-            /// unless AuthToken equality alone decides.
+            /// Equal when both the AuthToken and the logon kind match; GetHashCode agrees with this.
             /// </summary>
             public bool Equals(RemoteAuthToken other)
             {
@@ -80,6 +79,16 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
                 }
                 else
                     return false;
+            }
+
+            public override bool Equals(object obj)
+            {
+                return Equals(obj as RemoteAuthToken);
+            }
+
+            public override int GetHashCode()
+            {
+                return AuthToken.GetHashCode() ^ Remote.GetHashCode();
             }
         }
         #endregion
