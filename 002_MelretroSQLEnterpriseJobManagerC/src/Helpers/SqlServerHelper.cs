@@ -928,9 +928,30 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
             ArgumentHelper.AssertNotNull(connectionInfo, "connectionInfo");
             ArgumentHelper.AssertNotNullOrEmpty(procName, "procName");
 
-            using (ISqlConnection conn = OpenConnection(connectionInfo))
+            ISqlConnection conn = OpenConnection(connectionInfo);
+            try
             {
-                return ExecuteStoredProcedureQueryR(conn, procName, parameters);
+                using (SqlCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandTimeout = DefaultCommandTimeout;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = procName;
+
+                    if (parameters != null)
+                    {
+                        cmd.Parameters.AddRange(parameters);
+                    }
+
+                    //the returned reader is disposed by the caller; closing it closes the connection.
+                    SqlDataReader dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    cmd.Parameters.Clear();
+                    return dr;
+                }
+            }
+            catch
+            {
+                conn.Dispose();
+                throw;
             }
         }
 
@@ -2306,7 +2327,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
                 cmd.CommandTimeout = DefaultCommandTimeout;
 
                 //return mnemonic
-                return (bool)cmd.ExecuteScalar();
+                return Equals(cmd.ExecuteScalar(), true);
             }
         }
 
