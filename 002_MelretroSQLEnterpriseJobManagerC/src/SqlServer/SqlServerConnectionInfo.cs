@@ -392,7 +392,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.SqlServer
 
       public override int GetHashCode()
       {
-         return base.GetHashCode();
+         return (instanceName ?? string.Empty).GetHashCode() ^ (databaseName ?? string.Empty).GetHashCode() ^ securityModel.GetHashCode();
       }
 
       #endregion
