@@ -25,7 +25,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.SqlServer
       [OptionalField]
       int hashcode;
       [OptionalField]
-      readonly bool isCaseSensitive = true; //For Backward compatibility turning this ON
+      bool isCaseSensitive = true; //For Backward compatibility turning this ON
 
       public SqlServerDatabaseInfo(string instanceName)
       {
@@ -99,6 +99,15 @@ namespace Melretro.SQLEnterpriseJobManager.Common.SqlServer
       public override string ToString()
       {
          return string.Format("SqlServerDatabaseInfo [InstanceName={0}, DatabaseName={1}, CaseSensitive={2}, HashCode={3}]", this.instanceName, this.databaseName, this.isCaseSensitive, this.hashcode);
+      }
+
+      /// <summary>
+      /// Streams that lack the case-sensitivity field keep it ON.
+      /// </summary>
+      [OnDeserializing]
+      void OnDeserializingMethod(StreamingContext context)
+      {
+         this.isCaseSensitive = true;
       }
 
       /// <summary>
