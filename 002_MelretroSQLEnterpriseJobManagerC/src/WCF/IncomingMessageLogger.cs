@@ -39,8 +39,8 @@ namespace Melretro.SQLEnterpriseJobManager.Common.WCF
                     foreach (var headerKey in prop.Headers.AllKeys)
                     {
                         // Headers whose name contains "Authorization" are left out of the log. The
-                        // match is case-sensitive.
-                        if (!headerKey.Contains("Authorization"))
+                        // match ignores case.
+                        if (headerKey.IndexOf("Authorization", StringComparison.OrdinalIgnoreCase) < 0)
                         {
                             logger.Info($"{headerKey}: {prop.Headers[headerKey]}");
                         }
@@ -76,8 +76,11 @@ namespace Melretro.SQLEnterpriseJobManager.Common.WCF
                 {
                     logger.Info($"Response to request to {toAddress}:");
                 }
-                HttpResponseMessageProperty prop = (HttpResponseMessageProperty)reply.Properties[HttpResponseMessageProperty.Name];
-                logger.Info($"{(int)prop.StatusCode} {prop.StatusCode}");
+                HttpResponseMessageProperty prop = reply.Properties.ContainsKey(HttpResponseMessageProperty.Name) ? reply.Properties[HttpResponseMessageProperty.Name] as HttpResponseMessageProperty : null;
+                if (prop != null)
+                {
+                    logger.Info($"{(int)prop.StatusCode} {prop.StatusCode}");
+                }
 
                 if (!reply.IsEmpty && logContentBody)
                 {
