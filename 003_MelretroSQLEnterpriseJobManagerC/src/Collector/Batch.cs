@@ -100,7 +100,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector {
                 if (instance == null) {
                     instance = new Instance();
                 }
-                instance.InstanceConnectionException = ex.InnerException;
+                instance.InstanceConnectionException = ex.InnerException ?? ex;
             }
             finally {
                 instance.Id = connection.Id;
