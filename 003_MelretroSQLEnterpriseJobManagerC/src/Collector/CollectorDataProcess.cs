@@ -101,12 +101,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
 
             Task taskBase = digester.DigestInstance(data, tokenSource.Token);
 
-            digesterTasks.Add(new DigesterTask()
+            lock (SyncDeleteDigesterTasks)
             {
-                InstanceId = data.Id,
-                Task = taskBase,
-                CancellationSource = tokenSource
-            });
+                digesterTasks.Add(new DigesterTask()
+                {
+                    InstanceId = data.Id,
+                    Task = taskBase,
+                    CancellationSource = tokenSource
+                });
+            }
 
             DeleteCompletedTasks();
 
