@@ -167,6 +167,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
         /// <param name="requests">the instance information to update its collected data</param>
         public void CollectNow(IList<CollectorRequest> requests)
         {
+            lock (syncLockBatchCompleted)
             foreach (CollectorRequest request in requests)
             {
                 Logger.InfoFormat("Try to collect now for instance {0}", request.InstanceId);
@@ -192,7 +193,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
             }
             // Runs once after every request has been queued, so one pass fills as many free
             // batches as possible.
-            AssignWorkFromCurrentQueue();  // *m  this is the only method called after our loop.  *m encapsulates the background work being done while the collector is running.
+            lock (syncLockBatchCompleted) AssignWorkFromCurrentQueue();  // *m  this is the only method called after our loop.  *m encapsulates the background work being done while the collector is running.
         }
 
         private bool IsInstanceInProcess(int id)
@@ -301,7 +302,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
             // the licence is expired, and it is stopped again once a group is dequeued.
             timerReview.Elapsed += (objectManager, sender) =>
             {
-                TryToGetMoreWorkFromTheScheduledQueue();
+                lock (syncLockBatchCompleted) TryToGetMoreWorkFromTheScheduledQueue();
             };
 
             InitializeWorkChecker();
@@ -666,7 +667,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
 
                 // The group is queued before its work is registered, so it is not lost if
                 // registration reports the earlier group is unfinished.
-                scheduledQueue.Enqueue(args.Instances);
+                lock (syncLockBatchCompleted) scheduledQueue.Enqueue(args.Instances);
 
                 var instanceIds = new List<int>();
                 foreach (InstanceConnection instance in args.Instances)
@@ -679,7 +680,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
                     Logger.Warn($"We are trying to add work for the group id {args.GroupId} but the previous one is not completed");
                 }
 
-                TryToGetMoreWorkFromTheScheduledQueue();
+                lock (syncLockBatchCompleted) TryToGetMoreWorkFromTheScheduledQueue();
             }
         }
 
@@ -718,13 +719,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
             if (currentQueue.Count > 0 || priorityQueue.Count > 0)
             {
                 Logger.Info("Continue with the collection of the current queue");
-                AssignWorkFromCurrentQueue();
+                lock (syncLockBatchCompleted) AssignWorkFromCurrentQueue();
                 return;
             }
 
             // start again the schedule
             Logger.Info("Continue with the schedule queue");
-            TryToGetMoreWorkFromTheScheduledQueue();
+            lock (syncLockBatchCompleted) TryToGetMoreWorkFromTheScheduledQueue();
         }
 
         #endregion Event Handler
