@@ -41,18 +41,21 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
         /// </summary>
         public bool RegisterNewWork(ulong codeGroup, IEnumerable<int> instanceCodes)
         {
-            if (currentWorkList.ContainsKey(codeGroup))
+            lock (syncRegisterWork)
             {
-                return false;
+                if (currentWorkList.ContainsKey(codeGroup))
+                {
+                    return false;
+                }
+
+                logger.InfoFormat("Register new work for group {0}", codeGroup);
+
+                var workRecords = instanceCodes
+                    .Select(instanceCode => new InstanceWorkRecord {InstanceId = instanceCode, IsCompleted = false}).ToList();
+
+                currentWorkList.Add(codeGroup, workRecords);
+                return true;
             }
-
-            logger.InfoFormat("Register new work for group {0}", codeGroup);
-
-            var workRecords = instanceCodes
-                .Select(instanceCode => new InstanceWorkRecord {InstanceId = instanceCode, IsCompleted = false}).ToList();
-
-            currentWorkList.Add(codeGroup, workRecords);
-            return true;
         }
 
         /// <summary>
@@ -61,6 +64,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
         /// </summary>
         public bool RegisterCompletedWork(ulong codeGroup, int instanceId)
         {
+            InstanceWorkRecord workDone;
+            bool finishCurrentGoup;
             lock (syncRegisterWork)
             {
                 logger.InfoFormat("Try to register complete work for {0} in the group {1}. ", instanceId, codeGroup);
@@ -78,7 +83,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
                     return false;
                 }
 
-                var workDone = currentWork.First(workRecord => workRecord.InstanceId == instanceId);
+                workDone = currentWork.First(workRecord => workRecord.InstanceId == instanceId);
                 workDone.IsCompleted = true;
 
                 logger.InfoFormat("Register complete work for {0} in the group {1}. ", instanceId, codeGroup);
@@ -87,20 +92,22 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
 
                 // Example: with records for instances 3 and 5, completing 3 leaves one task;
                 // completing 5 then removes the group and raises the event.
-                var finishCurrentGoup = currentWork.All(singleRecord => singleRecord.IsCompleted);
+                finishCurrentGoup = currentWork.All(singleRecord => singleRecord.IsCompleted);
 
                 if (finishCurrentGoup)
                 {
                     currentWorkList.Remove(codeGroup);
-
-                    if (OnWorkCompleted != null)
-                    {
-                        OnWorkCompleted(this, new WorkCheckerArgs() {GroupId = codeGroup});
-                    }
                 }
-
-                return workDone.IsCompleted;
             }
+
+            // Raised outside the lock: the handler takes the collector's scheduler lock, which is
+            // held while new work is registered.
+            if (finishCurrentGoup && OnWorkCompleted != null)
+            {
+                OnWorkCompleted(this, new WorkCheckerArgs() {GroupId = codeGroup});
+            }
+
+            return workDone.IsCompleted;
         }
 
         /// <summary>
@@ -121,12 +128,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
 
         private ulong GetInstanceSchedule(int instanceId)
         {
-            foreach (ulong currentWorkGroup in currentWorkList.Keys)
+            lock (syncRegisterWork)
             {
-                var instanceWorkRecord = currentWorkList[currentWorkGroup];
-                if (instanceWorkRecord.Any((record => record.InstanceId == instanceId)))
+                foreach (ulong currentWorkGroup in currentWorkList.Keys)
                 {
-                    return currentWorkGroup;
+                    var instanceWorkRecord = currentWorkList[currentWorkGroup];
+                    if (instanceWorkRecord.Any((record => record.InstanceId == instanceId)))
+                    {
+                        return currentWorkGroup;
+                    }
                 }
             }
             // 0 marks "not found", relying on group ids never being 0.
