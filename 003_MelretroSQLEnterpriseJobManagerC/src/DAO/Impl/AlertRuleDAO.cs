@@ -64,6 +64,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                             alertRule.AlertType = (AlertType)SqlDataReaderExtensions.ReadColumn<int>(reader, "alert_type");
                             alertRule.Enabled = SqlDataReaderExtensions.ReadColumn<bool>(reader, "enabled");
                             alertRule.SeverityType = (Severity)SqlDataReaderExtensions.ReadColumn<int>(reader, "severity_type");
+                            alertRule.AlertAction = (AlertAction)SqlDataReaderExtensions.ReadColumn<int>(reader, "alert_action");
                             // Counts are never loaded by this lookup.
                             alertRule.ActiveAlertsCount = null;
                         }
