@@ -172,7 +172,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     // method returns before the stops finish and their exceptions never reach this
                     // catch. The loop variable of foreach is captured per iteration, so each
                     // thread gets its own id.
-                    new Thread(() => StopMaintenanceMode(ins)) { Name = "Stopping Maintenance mode for Instance ID - " + ins }.Start();
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            StopMaintenanceMode(ins);
+                        }
+                        catch (Exception e)
+                        {
+                            logger.Error("Exception occured while stopping Maintenance mode: {0}", e.Message);
+                        }
+                    }) { Name = "Stopping Maintenance mode for Instance ID - " + ins }.Start();
                 }
             }
             catch (Exception ex)
