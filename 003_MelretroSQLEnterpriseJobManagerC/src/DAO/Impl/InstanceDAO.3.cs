@@ -4,6 +4,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
     using System.Collections.Generic;
     using System.Data;
     using System.Data.SqlClient;
+    using System.Data.SqlTypes;
     using System.Globalization;
     using System.Linq;
 
@@ -97,11 +98,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                 var remoteSchedule = instance.MaintenanceMode.RemoteSchedule;
 
                                 // Any end date at or beyond the DateTime limits is replaced by
-                                // DateTime.MaxValue in UTC, so the stored schedule always has a
+                                // the largest SQL datetime value in UTC, so the stored schedule always has a
                                 // concrete end; this changes the caller's schedule object too.
                                 if (remoteSchedule.ActiveEndDateTime <= DateTime.MinValue || remoteSchedule.ActiveEndDateTime >= DateTime.MaxValue)
                                 {
-                                    remoteSchedule.ActiveEndDateTime = DateTime.MaxValue.ToUniversalTime();
+                                    remoteSchedule.ActiveEndDateTime = DateTime.SpecifyKind(SqlDateTime.MaxValue.Value, DateTimeKind.Utc);
                                 }
 
                                 // Zero is sent as the schedule id, so the procedure always
