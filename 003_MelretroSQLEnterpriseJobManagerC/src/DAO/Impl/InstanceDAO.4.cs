@@ -276,7 +276,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     repo.Add(new RawPerformanceCounter
                                  {
                                      Metric = c.Metric, 
-                                     ObjectID = 0, 
+                                     ObjectID = (int) p.IDProcess.Raw, 
                                      Timestamp = c.Timestamp, 
                                      Value = c.Raw
                                  });
@@ -308,9 +308,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     foreach (var c in p.Counters)
                     {
                         // Each counter is cooked against the first-run sample with the same
-                        // metric. ObjectID is always 0 here, so samples are matched by metric
-                        // alone.
-                        c.CalculateCooked(repo.Find(x => x.Metric == c.Metric && x.ObjectID == 0));
+                        // metric and the same process id.
+                        c.CalculateCooked(repo.Find(x => x.Metric == c.Metric && x.ObjectID == (int) p.IDProcess.Raw));
                     }
                 }
 
@@ -318,11 +317,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 var process = pp.Processes.FirstOrDefault(pr => (int) pr.IDProcess.Cooked == processID);
                 if (process != null)
                 {
-                    // The cooked process time is cast to int before the division, so the
-                    // fractional part is dropped. The division is then spread over the logical
-                    // cores. With LogicalCores still zero (both core branches failed), this
-                    // division throws DivideByZeroException.
-                    cpuPercentage = (int) process.PercentProcessorTime.Cooked / s.LogicalCores;
+                    // The cooked process time is spread over the logical cores. With
+                    // LogicalCores still zero (both core branches failed), the default is kept.
+                    if (s.LogicalCores > 0)
+                    {
+                        cpuPercentage = (decimal) process.PercentProcessorTime.Cooked / s.LogicalCores;
+                    }
                 }
             }
 
