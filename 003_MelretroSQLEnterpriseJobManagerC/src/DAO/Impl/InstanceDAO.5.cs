@@ -460,8 +460,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 rClientInstance.EndPoint = string.Format("{0}/Instances", Facade.ConfigurationFacade.Instance.CoreServicesBaseUrl);
             else
             {
-                // The name is inserted into the query string as given, without encoding.
-                var addedQueryParameter = string.Format("/Instances?name={0}", nameAdded);
+                // The name is encoded before it is inserted into the query string.
+                var addedQueryParameter = string.Format("/Instances?name={0}", Uri.EscapeDataString(nameAdded));
                 rClientInstance.EndPoint = string.Format("{0}{1}", Facade.ConfigurationFacade.Instance.CoreServicesBaseUrl, addedQueryParameter);
             }
 
@@ -513,9 +513,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                logger.Error("Cannot add instance-product id pair to core");
+                ExceptionLogger.Log(logger, "Cannot add instance-product id pair to core", e);
+                throw;
             }
         }
     }
