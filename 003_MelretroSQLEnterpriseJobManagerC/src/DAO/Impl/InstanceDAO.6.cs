@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Data.SqlTypes;
 using System.Management;
 using System.Text;
 using Melretro.SQLEnterpriseJobManager.Common;
@@ -138,10 +139,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         }
                         if (instance.MaintenanceMode.RemoteSchedule != null)
                         {
-                            SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
+                            SqlServerHelper.OpenConnection(sqlServerConnectionInfo).Dispose();
                             var ics = instance.MaintenanceMode.RemoteSchedule;
                             if (ics.ActiveEndDateTime <= DateTime.MinValue || ics.ActiveEndDateTime >= DateTime.MaxValue)
-                                ics.ActiveEndDateTime = DateTime.MaxValue.ToUniversalTime();
+                                ics.ActiveEndDateTime = DateTime.SpecifyKind(SqlDateTime.MaxValue.Value, DateTimeKind.Utc);
                             addParam("@instance_schedule_id", SqlDbType.Int, 0, ics.RemoteId);
                             addParam("@enabled", SqlDbType.Bit, 0, ics.Enabled);
                             addParam("@freq_type", SqlDbType.Int, 0, ics.FreqType);
