@@ -208,12 +208,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             // The "##:##:##" format drops leading zeros, so 93000 becomes "9:30:00" and 0 would
             // become "::" without the explicit "00:00:00" branch.
             string str = time == 0 ? "00:00:00" : time.ToString("##:##:##");
-            // A four-digit time such as 3000 (00:30:00) formats as "30:00" with no hour part, so
-            // "00" is prepended to give "0030:00"; this relies on DateTime.Parse accepting that
-            // shape.
-            if (time.ToString().Length == 4)
+            // A time of four or fewer digits such as 3000 (00:30:00) formats as "30:00" with no
+            // hour part, so it is padded to six digits to give "00:30:00".
+            if (time.ToString().Length <= 4)
             {
-                str = string.Format("00{0}", str);
+                str = time.ToString("00:00:00");
             }
             // Date is in yyyyMMdd form, e.g. 20240315 formats as "2024-03-15"; parsing uses the
             // current culture.
