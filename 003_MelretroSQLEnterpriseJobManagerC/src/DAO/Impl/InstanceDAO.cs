@@ -96,8 +96,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private const string SQL_CHECK_PLATFORM_SUPPORT =
 			"SELECT\n" +
-			"\t\t\t\tCASE (((@@MICROSOFTVERSION / POWER(2, 24)) * 100) + ((@@MICROSOFTVERSION / POWER(2, 16)) & 0xFF))         \n" +
-			"\t\t\t\t\tWHEN >= 900 THEN 1\t\t/* SQL 2005 or higher */\n" +
+			"\t\t\t\tCASE\n" +
+			"\t\t\t\t\tWHEN (((@@MICROSOFTVERSION / POWER(2, 24)) * 100) + ((@@MICROSOFTVERSION / POWER(2, 16)) & 0xFF)) >= 900 THEN 1\t\t/* SQL 2005 or higher */\n" +
 			"\t\t\t\t\tELSE 0\n" +
 			"\t\t\t\tEND AS supported";
 
@@ -437,7 +437,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 {
                     ThreadStart ts = delegate
                     {
-                        StartMaintenanceMode(instanceId);
+                        try
+                        {
+                            StartMaintenanceMode(instanceId);
+                        }
+                        catch (Exception e)
+                        {
+                            logger.Error("Exception occured while starting Maintenance mode: {0}", e.Message);
+                        }
                     };
                     Thread thread = new Thread(ts);
                     thread.Name = "Starting Maintenance mode for Instance ID - " + instanceId;
