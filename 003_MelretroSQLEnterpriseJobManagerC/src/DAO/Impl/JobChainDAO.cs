@@ -400,7 +400,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
 
-			String cmd = String.Format(SQLQueryUtils.DELETE_JOB_BY_NAME, jobChainName);
+			String cmd = String.Format(SQLQueryUtils.DELETE_JOB_BY_NAME, (jobChainName ?? string.Empty).Replace("'", "''"));
 
 			// change for SEJM-2567. Added Normalize to encode diacritics to UTF-16 codification
 			SqlServerHelper.ExecuteScalar(sqlJobConnection, cmd.Normalize());
@@ -619,7 +619,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							}
 							foreach (var filterTuple in filterProperty.Values)
 							{
-								filterTuple.Display = filterTuple.Display.Replace(',', '♫');
+								filterTuple.Display = filterTuple.Display?.Replace(',', '♫');
 								filterTuple.Key = filterTuple.Key.Replace(',', '♫');
 							}
 							DaoUtils.Instance.AddFilteringParameters(parameters, paramName,
@@ -1720,6 +1720,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 				foreach (JobChain jc in ids)
 				{
+					try
+					{
 					int rootInstanceId = 0;
 					cmd1 = string.Format(GET_RUN_DETAILS_OF_JOB, jc.RootJobID);
 					using (SqlDataReader sqlReader = SqlServerHelper.ExecuteQueryR(sqlJobConnection, cmd1))
@@ -1770,11 +1772,21 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							{ Name = "Thread for jobchain id - " + rootjobId }.Start();
 						}
 					}
+					}
+					catch (Exception ex)
+					{
+						ExceptionLogger.Log(Logger, "Error triggering job chain " + jc.Id + ". " + ex.Message, ex);
+					}
 				}
 
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				ExceptionLogger.Log(Logger, "Error triggering job chains. " + ex.Message, ex);
+			}
+			finally
+			{
+				sqlJobConnection.Dispose();
 			}
 		}
 
@@ -1797,6 +1809,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			catch (Exception ex)
 			{
 				throw new DAOException(ex.Message, ex);
+			}
+			finally
+			{
+				sqlCon.Close();
 			}
 		}
 
@@ -2601,7 +2617,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 						sqlReader1.Close();
 					}
 				}
-				String formatedTimes = DateTime.UtcNow.AddSeconds(10).ToString();
+				String formatedTimes = DateTime.UtcNow.AddSeconds(10).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
 
 				cmd = string.Format(UPDATE_LAST_TRIGGERED_TIME, formatedTimes, jobchainId);
 
@@ -3245,25 +3261,25 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 									DateTime endDateTime = System.DateTime.UtcNow;
 									endDateTime = new DateTime(endDateTime.Year, endDateTime.Month, endDateTime.Day, 23, 59, 59, 999);
 									DateTime startDateTime = default(DateTime);
-									if (alert.JobChainFailFrequency == ChainFailFrequency.Day)
+									if (alert.JobFailFrequency == ChainFailFrequency.Day)
 									{
-										startDateTime = endDateTime.AddDays(-alert.JobChainFailFrequencyCount);
+										startDateTime = endDateTime.AddDays(-alert.JobFailFrequencyCount);
 										startDateTime = new DateTime(startDateTime.Year, startDateTime.Month, startDateTime.Day, 0, 0, 0, 0);
 									}
-									else if (alert.JobChainFailFrequency == ChainFailFrequency.Week)
+									else if (alert.JobFailFrequency == ChainFailFrequency.Week)
 									{
-										int weekCount = alert.JobChainFailFrequencyCount * 7;
+										int weekCount = alert.JobFailFrequencyCount * 7;
 										startDateTime = endDateTime.AddDays(-weekCount);
 										startDateTime = new DateTime(startDateTime.Year, startDateTime.Month, startDateTime.Day, 0, 0, 0, 0);
 									}
-									else if (alert.JobChainFailFrequency == ChainFailFrequency.Month)
+									else if (alert.JobFailFrequency == ChainFailFrequency.Month)
 									{
-										startDateTime = endDateTime.AddMonths(-alert.JobChainFailFrequencyCount);
+										startDateTime = endDateTime.AddMonths(-alert.JobFailFrequencyCount);
 										startDateTime = new DateTime(startDateTime.Year, startDateTime.Month, startDateTime.Day, 0, 0, 0, 0);
 									}
-									else if (alert.JobChainFailFrequency == ChainFailFrequency.Year)
+									else if (alert.JobFailFrequency == ChainFailFrequency.Year)
 									{
-										startDateTime = endDateTime.AddYears(-alert.JobChainFailFrequencyCount);
+										startDateTime = endDateTime.AddYears(-alert.JobFailFrequencyCount);
 										startDateTime = new DateTime(startDateTime.Year, startDateTime.Month, startDateTime.Day, 0, 0, 0, 0);
 									}
 
@@ -3336,6 +3352,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 				Logger.Error("Error while raising alerts for job chain - " + ex.Message);
 				ExceptionLogger.Log(Logger, ex.Message, ex);
 			}
+			sqlCon.Close();
 
 			return result;
 		}
@@ -3379,6 +3396,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 				Logger.Error("Error while updating alert status for job chain history and node history - " + ex.Message);
 				ExceptionLogger.Log(Logger, ex.Message, ex);
 			}
+			sqlJobConnection.Close();
 		}
 
 		private String GetJonNameAndInstanceName(int jobId)
@@ -3391,6 +3409,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			String InstanceName = string.Empty;
 
 			cmd = String.Format(GET_JOBNAME_INSTANCENAME, jobId);
+			try
+			{
 			using (SqlDataReader sqlReader = SqlServerHelper.ExecuteQueryR(
 				sqlCon, cmd))
 			{
@@ -3399,6 +3419,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 					JobName = sqlReader.ReadColumn<String>("jobName");
 					InstanceName = sqlReader.ReadColumn<String>("instanceName");
 				}
+			}
+			}
+			finally
+			{
+				sqlCon.Dispose();
 			}
 			jobNameAndInstanceName = JobName + "(" + InstanceName + ")";
 
