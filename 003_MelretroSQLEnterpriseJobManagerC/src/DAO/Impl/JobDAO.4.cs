@@ -58,7 +58,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                             foreach (var filter in property.Values)
                             {
-                                filter.Display = filter.Display.Replace(",", "<>");
+                                filter.Display = filter.Display?.Replace(",", "<>");
                                 filter.Key = filter.Key.Replace(",", "<>");
                             }
                             DaoUtils.Instance.AddFilteringParameters(parameters, paramName, property.Values);
@@ -414,7 +414,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                             {
                                 if (item.Status != EditStatus.New)
                                 {
-                                    break;
+                                    continue;
                                 }
                                 ProcessJobAlertToCreate(item);
                                 command = DaoUtils.Instance.CreateAddJobAlert(item);
