@@ -503,7 +503,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                 // before the filter parameters are built. This changes the
                                 // caller's FilterTuple objects in place, and repeating it leaves
                                 // them unchanged.
-                                value.Display = value.Display.Replace(',', '♫');
+                                value.Display = value.Display?.Replace(',', '♫');
                                 value.Key = value.Key.Replace(',', '♫');
                             }
                             AddFilteringParametersForSchedule(filter, parameters);
