@@ -377,13 +377,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                                         IList<Step> steps)
         {
             var steptId = 0;
-            // The step id is 0 here, and the steps are then all re-added as New. The list must not
-            // be null, because foreach would throw on it.
+            // The step id is 0 here, and the steps are then all re-added as New. A null list is
+            // returned as it is.
             string cmd = DaoUtils.Instance.CreateSpDeleteStep(steptId, jobName);
             SqlServerHelper.ExecuteScalar(sqlConnectionInfo, cmd);
-            foreach (var step in steps)
+            if (steps != null)
             {
-                step.Status = EditStatus.New;
+                foreach (var step in steps)
+                {
+                    step.Status = EditStatus.New;
+                }
             }
 
             return steps;
