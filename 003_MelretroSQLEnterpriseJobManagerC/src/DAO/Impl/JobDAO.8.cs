@@ -84,7 +84,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             Instance instDetails = new Instance();
             string query = string.Empty;
             string password = string.Empty;
-            int previousInsId = 0;
+            HashSet<int> seenInsIds = new HashSet<int>();
             try
             {
                 using (ISqlConnection conn = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
@@ -93,15 +93,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     {
                         IList<BulkEditOperators> jobInstanceOperatorList = new List<BulkEditOperators>();
                         int flag = 0;
-                        // Only the first job, or a job whose InstanceId differs from the one
-                        // before it, loads instance details and operators; a repeat of the
-                        // previous InstanceId sets flag and is skipped. This relies on jobList
-                        // being grouped by instance: if A, B, A arrive in that order, A is counted
-                        // twice in insCount and its operators are inserted twice.
+                        // Only the first job, or a job whose InstanceId has not been seen yet,
+                        // loads instance details and operators; a repeat of an earlier
+                        // InstanceId sets flag and is skipped.
                         if (isFirst == 0)
                         {
                             isFirst = 1;
-                            // insCount is the number of instance runs seen, and the end of the
+                            // insCount is the number of distinct instances seen, and the end of the
                             // method keeps only operators whose instanceCnt equals it. With jobs
                             // on instances 3, 3 and 7, insCount is 2 and an operator survives only
                             // if both instances reported it.
@@ -127,7 +125,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                 }
                             }
                         }
-                        else if (job.InstanceId != previousInsId)
+                        else if (!seenInsIds.Contains(job.InstanceId))
                         {
                             insCount++;
                             query = string.Format(GET_INSTANCE_NAME, job.InstanceId);
@@ -206,7 +204,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                             }
                         }
 
-                        previousInsId = job.InstanceId;
+                        seenInsIds.Add(job.InstanceId);
                     }
 
                     // Each returned row carries an operator name and the number of staged
@@ -358,7 +356,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 SqlParameter[] param = {  SqlServerHelper.NewParameter("@Instance_Id", SqlDbType.Int, instanceID),
                                           SqlServerHelper.NewParameter("@Job_Id", SqlDbType.Int, jobId)};
                 // Errors are logged and swallowed, so callers cannot tell whether the related data
-                // was removed. The connection is never closed or disposed in this method.
+                // was removed.
                 using (SqlDataReader dataset = SqlServerHelper.ExecuteStoredProcedureQueryR(conn, "p_DeleteAllJobRelatedData", param))
                 {
                     while (dataset.Read())
@@ -372,11 +370,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 ExceptionLogger.Log(Logger, e.Message, e);
             }
+            conn.Close();
         }
 
         /// <summary>
         /// Re-links stored data from the old job id to the new one for a single instance. As with
-        /// the delete, failures are logged only, and the connection is left open.
+        /// the delete, failures are logged only.
         /// </summary>
         public void UdpdateJobIdOnMultiInstEdit(int oldjobid, int newjobid, int instanceId)
         {
@@ -398,6 +397,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 ExceptionLogger.Log(Logger, e.Message, e);
             }
+            conn.Close();
         }
 
 
@@ -441,8 +441,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             List<Schedule> scheduleList = new List<Schedule>();
 
             SqlServerConnectionInfo info = GetSqlConnectionInfo(instanceConnection, "msdb");
-            // This connection is never closed. Errors are logged by message only and give back a
-            // partial or empty list.
+            // Errors are logged by message only and give back a partial or empty list.
             ISqlConnection conn = SqlServerHelper.OpenConnection(info);
 
             try
@@ -475,6 +474,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 Logger.Error("Error reading schedules of instance - " + instanceConnection.Name + ". " + e.Message);
             }
+            conn.Close();
 
             return scheduleList;
         }
