@@ -71,7 +71,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                 // contains a comma is passed as one value. The swap writes back
                                 // into the caller's FilterTuple objects, so the caller sees the
                                 // changed text afterwards.
-                                filterValue.Display = filterValue.Display.Replace(',', '♫');
+                                filterValue.Display = filterValue.Display?.Replace(',', '♫');
                                 filterValue.Key = filterValue.Key.Replace(',', '♫');
                             }
                             DaoUtils.Instance.AddFilteringParameters(pars, paramName, filter.Values);
@@ -104,12 +104,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                             int conflict_time = reader.ReadColumn<int>("conflict_time");
 
 
+                            targetJobViewerList = new List<JobOverlapViewer>();
+                            overlapJobViewerList = new List<JobOverlapViewer>();
                             targetJobViewerList.Add(new JobOverlapViewer { JobId = targetJob_id, JobName = job_Name, Run=targetJob_starttime, endTime=targetJob_endTime,RunDuration= targetJob_duration,InstanceName= instanceName});
                             overlapJobViewerList.Add(new JobOverlapViewer { JobId = overlapJob_id, JobName = overlapjob_Name, Run = overlapJob_starttime, endTime = overlapJob_endTime, RunDuration = overlapJob_duration });
-                            // Every JobOverlap receives the same two shared lists, not one pair
-                            // per row. After the loop, each page entry therefore points at all
-                            // target and overlap viewers read so far, and the row's own pair sits
-                            // at the same index as the entry.
+                            // Every JobOverlap receives its own two lists, holding only the
+                            // target and overlap viewers of its row.
                             paginationWrapper.Page.Add(new JobOverlap { targetJob = targetJobViewerList, overlapJob = overlapJobViewerList, conflictTime = conflict_time });     
                                                                              
                         }
