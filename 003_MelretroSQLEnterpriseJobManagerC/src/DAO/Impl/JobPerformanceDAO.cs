@@ -107,7 +107,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							// are joined into one parameter, so a comma in a job name or category
 							// cannot be taken as a list separator. The Display and Key on the
 							// caller's FilterValue objects are changed in place.
-							val.Display = val.Display.Replace(',', '♫');
+							val.Display = val.Display?.Replace(',', '♫');
 							val.Key = val.Key.Replace(',', '♫');
 						}
 
@@ -197,18 +197,20 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 				#region Set Min Max Average CPU
 					// Min, Max and Average are taken over every data point of every job, so all
-					// jobs share one CPU scale for the trend chart. On an empty result, Min over
-					// no items throws InvalidOperationException; the catch below logs it and the
-					// empty list is still returned.
-					Int64 MinCpuCycle = Convert.ToInt64(jobperformance.Min(r => r.JobPerformanceDataPointList.Min(x => x.CPUCycles)));
-					Int64 MaxCpuCycle = Convert.ToInt64(jobperformance.Max(r => r.JobPerformanceDataPointList.Max(x => x.CPUCycles)));
-					Double Average = (Double)jobperformance.Average(r => r.JobPerformanceDataPointList.Average(x => x.CPUCycles));
-
-					foreach (JobPerformance handle in jobperformance)
+					// jobs share one CPU scale for the trend chart. On an empty result the scale
+					// is skipped, as Min over no items would throw InvalidOperationException.
+					if (jobperformance.Count > 0)
 					{
-						handle.MinCPUCycles = MinCpuCycle;
-						handle.MaxCPUCycles = MaxCpuCycle;
-						handle.AvgCPUCycles = Average;
+						Int64 MinCpuCycle = Convert.ToInt64(jobperformance.Min(r => r.JobPerformanceDataPointList.Min(x => x.CPUCycles)));
+						Int64 MaxCpuCycle = Convert.ToInt64(jobperformance.Max(r => r.JobPerformanceDataPointList.Max(x => x.CPUCycles)));
+						Double Average = (Double)jobperformance.Average(r => r.JobPerformanceDataPointList.Average(x => x.CPUCycles));
+
+						foreach (JobPerformance handle in jobperformance)
+						{
+							handle.MinCPUCycles = MinCpuCycle;
+							handle.MaxCPUCycles = MaxCpuCycle;
+							handle.AvgCPUCycles = Average;
+						}
 					}
 				#endregion Set Min Max Average CPU
 				}
@@ -216,10 +218,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			}
 			catch (Exception ex)
 			{
-				// Errors are logged and not rethrown, so a failed query gives the caller an empty
-				// or partly filled page instead of an exception.
+				// Errors are logged and rethrown as a DAOException, so a failed query is not
+				// returned to the caller as an empty or partly filled page.
 				Logger.ErrorFormat("Error getting the list of jobs performance data");
 				ExceptionLogger.Log(Logger, ex.Message, ex);
+				throw new DAOException(ex.Message, ex);
 			}
 			finally
 			{
