@@ -121,7 +121,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                 // so the caller's filter objects keep the replaced text.
                                 foreach (FilterTuple ft in filterProperty.Values)
                                 {
-                                    ft.Display = ft.Display.Replace(',', '♫');
+                                    ft.Display = ft.Display?.Replace(',', '♫');
                                     ft.Key = ft.Key.Replace(',','♫');
                                 }
                             }
@@ -234,7 +234,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     SqlServerConnectionInfo sqlConnectionInfoS = sqlServerConnectionInfo;
                     using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlConnectionInfoS))
                     {
-                        string instance = sqlConnectionInfoS.InstanceName;
+                        string instance = string.IsNullOrEmpty(sqlServer) ? sqlConnectionInfoS.InstanceName : sqlServer;
                         // An info text containing "Audit Logs" takes the unconditional insert;
                         // every other entry depends on the stored flag.
                         if (info.Contains("Audit Logs"))
