@@ -18,8 +18,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 {
     /// <summary>
     /// Data access for notification settings, alert subscriptions and user lists. Each call opens
-    /// its own connection from the stored connection info and disposes it before returning, except
-    /// when users are read from the product database.
+    /// its own connection from the stored connection info and disposes it before returning.
     /// </summary>
     public class NotificationDAO : INotificationsDAO
     {
@@ -54,8 +53,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 SmtpServerName = ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationSmtpServerName),
                 UserName = ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationUserName),
-                SmtpServerPort = Convert.ToInt32(ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationSmtpServerPort)),
-                UseSsl = Convert.ToBoolean(ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationUseSsl)),
+                SmtpServerPort = Convert.ToInt32(NullIfEmpty(ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationSmtpServerPort))),
+                UseSsl = Convert.ToBoolean(NullIfEmpty(ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationUseSsl))),
                 ReplyToAddr = ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationReplyToAddr),
                 Footer = ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationFooter),
                 FromAddr = ServiceFacade.Instance.ProductService.GetProductConfiguration(NotificationFromAddr),
@@ -63,6 +62,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             };
 
             return emailNotificationConfiguration;
+        }
+
+        private static string NullIfEmpty(string value)
+        {
+            return string.IsNullOrEmpty(value) ? null : value;
         }
 
         /// <see cref="INotificationsDAO#setEmailNotificationConfiguration()"/>
@@ -186,8 +190,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             // This local hides the field with the same value. It only shortens the calls below.
             var sqlServerConnectionInfo = this.sqlServerConnectionInfo;
 
-            // This connection is opened outside any using block and is never disposed here, unlike
-            // in the other methods.
+            // This connection is opened outside any using block and is disposed in the finally
+            // block below.
             var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
             try
@@ -213,6 +217,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 // Read errors are logged and swallowed, so callers get the users read so far,
                 // possibly an empty collection, with no exception.
                 logger.Error("Error while getting users from EJM - " + ex.Message);
+            }
+            finally
+            {
+                connection.Dispose();
             }
 
             return users;
