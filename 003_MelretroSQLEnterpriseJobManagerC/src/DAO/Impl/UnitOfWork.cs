@@ -111,11 +111,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         /// <summary>
         /// Dispose releases only the connection, not the transaction object. Calling it before
-        /// Begin throws, because sqlConnection is still null.
+        /// Begin does nothing, because sqlConnection is still null.
         /// </summary>
         public void Dispose()
         {
-            this.sqlConnection.Dispose();
+            if (this.sqlConnection != null)
+            {
+                this.sqlConnection.Dispose();
+            }
         }
     }
 }
