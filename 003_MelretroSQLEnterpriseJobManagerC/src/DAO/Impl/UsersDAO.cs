@@ -323,7 +323,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         sb.Append("</Roles>");
                         logger.ErrorFormat("Adding application for id: {0}", createUser.UserId);
                         logger.ErrorFormat("Adding roles: {0}", sb.ToString());
-                        applicationId = Core.Facade.ConfigurationFacade.Instance.ApplicationId;
                         SqlParameter p2 = SqlServerHelper.NewParameter("@RoleXML", SqlDbType.NVarChar, sb.ToString());
                         SqlParameter p0 = SqlServerHelper.NewParameter("@AppID", SqlDbType.Int, applicationId);
                         SqlParameter p1 = SqlServerHelper.NewParameter("@UserID", SqlDbType.Int, createUser.UserId);
@@ -397,7 +396,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         SqlParameter p3 = SqlServerHelper.NewParameter("@Version", SqlDbType.NVarChar, application.Version);
                         SqlParameter p4 = SqlServerHelper.NewParameter("@ServiceUrl", SqlDbType.NVarChar, application.ServiceBaseUrl);
                         SqlParameter p5 = SqlServerHelper.NewParameter("@UserName", SqlDbType.NVarChar, "ServiceUser");
-                        string encrypted = EncryptionHelper.QuickEncrypt("SERVICE_USER_PASSWORD");
+                        string encrypted = EncryptionHelper.QuickEncrypt(NewServiceUserPassword());
                         SqlParameter p6 = SqlServerHelper.NewParameter("@Password", SqlDbType.NVarChar, encrypted);
                         SqlParameter p7 = SqlServerHelper.NewParameter("@AppID", SqlDbType.Int, DBNull.Value);
                         // Both ids are outputs. The procedure fills them in, and the DBNull values
@@ -557,6 +556,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 application.ServiceUser = CreateUserObject(reader);
             }
             return application;
+        }
+
+        private static string NewServiceUserPassword()
+        {
+            byte[] bytes = new byte[16];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(bytes);
+            }
+            return Convert.ToBase64String(bytes);
         }
 
         private static Logger logger = Logger.GetLogger(typeof(NotificationDAO));
