@@ -46,13 +46,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             else
             {
                 // Chains whose value is null are left out, and each distinct value appears once.
-                // Its ToString serves as both key and label.
+                // Its ToString serves as the label. The key is its ToString too, except that enums
+                // and bools use the integer text the "equals" comparator checks.
                 result = StubDataSource.Instance.Jobchain
                                         .Where((j) => { return property.GetValue(j, null) != null; })
                                         .GroupBy((j) => { return property.GetValue(j, null); })
                                         .Select((g) =>
                                         {
-                                            return new FilterTuple(g.Key.ToString(), g.Key.ToString());
+                                            return new FilterTuple((g.Key.GetType().IsEnum || g.Key is Boolean)
+                                                                        ? Convert.ToInt32(g.Key).ToString(CultureInfo.InvariantCulture)
+                                                                        : g.Key.ToString(),
+                                                                    g.Key.ToString());
                                         });
             }
 
