@@ -1041,7 +1041,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             alert = GetDefaultAlertForJobChain();
             alertJobchain = new List<Alert>();
            
-            alertIdSeed = SeedDefaultAlertsData(alertIdSeed);
+            alertIdSeed += alertRules.Take(alert.Count).Sum(r => r.Alerts.Count());
 
             SeedAlertForJobchain(idSeed, alertIdSeed, maxAlertSize);
         }
@@ -1073,7 +1073,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                return;
             }
-             for (int i = 0; i < alertIdSeed; i++)
+             for (int i = 0, ruleSize = alertIdSeed; i < ruleSize; i++)
             {
                IdSeed++;
                JobChainAlert rule = new JobChainAlert() { Id = IdSeed, Name = "Custom rule " + IdSeed, Enabled = 1 };
