@@ -8,8 +8,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
 	[DataContract]
 	public enum AgentAction
 	{
+		[EnumMember]
 		Start,
+		[EnumMember]
 		Stop,
+		[EnumMember]
 		Restart
 	}
 }
