@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using Melretro.SQLEnterpriseJobManager.Common.Extensions;
+using Melretro.SQLEnterpriseJobManager.Common.Helpers;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Constants;
 using Melretro.SQLEnterpriseJobManager.Core.DAO.Stub;
 using Melretro.SQLEnterpriseJobManager.Core.Domain;
@@ -201,6 +203,11 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             _resources.UpdateJobSchedule(instance, once.RemoteId.ToString(), new JobScheduleItem { JobName = "A-" + _tag, OldStarTime = day.AddHours(10), StartTime = day.AddHours(12) });
             Assert.Equal(90000, _resources.GetScheduleByJobId(other, instance).Single().ActiveStartTime);
             Assert.Equal(split.Count, _resources.GetScheduleByJobId(id, instance).Count);
+
+            // A run sent back as the client got it, its unset modifiedTime null in the JSON, is read.
+            JobScheduleItem echoed = JsonHelper.FromJSON<JobScheduleItem>(new JobScheduleItem { JobName = "A-" + _tag, OldStarTime = day.AddHours(10), StartTime = day.AddHours(12) }.ToJSON());
+            _resources.UpdateJobSchedule(instance, once.RemoteId.ToString(), echoed);
+            Assert.Equal(90000, _resources.GetScheduleByJobId(other, instance).Single().ActiveStartTime);
         }
 
         [Fact]

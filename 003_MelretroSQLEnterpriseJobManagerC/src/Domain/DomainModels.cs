@@ -371,7 +371,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
         private SqlServerConnectionInfo GetConnectionInfo()
         {
             SqlServerAuthToken sqlAuthToken = SqlServerAuthToken.DefaultIntegrated;
-            if (!string.IsNullOrEmpty(this.UserCredentials.Login) && !string.IsNullOrEmpty(this.UserCredentials.Password) && this.UserCredentials.AuthType != SqlServerSecurityModel.Integrated)
+            if (this.UserCredentials != null && !string.IsNullOrEmpty(this.UserCredentials.Login) && !string.IsNullOrEmpty(this.UserCredentials.Password) && this.UserCredentials.AuthType != SqlServerSecurityModel.Integrated)
             {
                 // The stored password is encoded, so it is decoded just before building the token.
                 string password = Common.Helpers.EncryptionHelper.DecodePassword(this.UserCredentials.Password);
@@ -763,7 +763,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             set
             {
                 System.DateTime datetime = new System.DateTime();
-                System.DateTime.TryParse(value.ToString(), out datetime);
+                System.DateTime.TryParse(value, out datetime);
                 if (datetime != System.DateTime.Now)
                 {
                     this.ModifiedTime = System.DateTime.UtcNow;
@@ -818,11 +818,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
                     return null;
                 }
             }
-            // DateTime.Parse throws on null or unparsable text. The getter's null output therefore
-            // does not round-trip through this setter.
+            // DateTime.Parse throws on unparsable text. A null value, as the getter emits for an
+            // unset time, leaves StartTime null.
             set
             {
-                StartTime = System.DateTime.Parse(value);
+                StartTime = value == null ? (System.DateTime?)null : System.DateTime.Parse(value);
             }
         }
 
@@ -842,7 +842,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             }
             set
             {
-                OldStarTime = System.DateTime.Parse(value);
+                OldStarTime = value == null ? (System.DateTime?)null : System.DateTime.Parse(value);
             }
         }
 
