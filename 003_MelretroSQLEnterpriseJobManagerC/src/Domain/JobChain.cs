@@ -242,14 +242,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
                 }
                 return null;
             }
-            // When parsing fails TryParse leaves default(DateTime), which after ToUniversalTime
-            // the getter may no longer treat as unset. Input read as local time is shifted to UTC:
+            // When parsing fails TryParse leaves default(DateTime), which is kept unconverted so
+            // the getter still treats it as unset. Input read as local time is shifted to UTC:
             // 10:00 at UTC+2 becomes 08:00.
             set
             {
                 DateTime temp = new DateTime();
                 DateTime.TryParse(value, out temp);
-                jobChainStartDateTime = temp.ToUniversalTime();
+                jobChainStartDateTime = temp == new DateTime() ? temp : temp.ToUniversalTime();
             }
         }
         /// <summary>
@@ -274,7 +274,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             {
                 DateTime temp = new DateTime();
                 DateTime.TryParse(value, out temp);
-                jobChainEndDateTime = temp.ToUniversalTime();
+                jobChainEndDateTime = temp == new DateTime() ? temp : temp.ToUniversalTime();
             }
         }
 
@@ -325,7 +325,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             {
                 DateTime temp = new DateTime();
                 DateTime.TryParse(value, out temp);
-                jobStartDateTime = temp.ToUniversalTime();
+                jobStartDateTime = temp == new DateTime() ? temp : temp.ToUniversalTime();
             }
         }
         /// <summary>
@@ -349,7 +349,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             {
                 DateTime temp = new DateTime();
                 DateTime.TryParse(value, out temp);
-                jobEndDateTime = temp.ToUniversalTime();
+                jobEndDateTime = temp == new DateTime() ? temp : temp.ToUniversalTime();
             }
         }
 
