@@ -31,11 +31,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
                 }
                 return null;
             }
-            // Unlike the other date members this uses Parse, so a null or invalid string throws.
+            // Unlike the other date members this uses Parse, so an invalid string throws; null leaves no time.
             // No UTC conversion is applied.
             set
             {
-                EventTime = DateTime.Parse(value);
+                EventTime = value == null ? (DateTime?)null : DateTime.Parse(value);
             }
 
         }
