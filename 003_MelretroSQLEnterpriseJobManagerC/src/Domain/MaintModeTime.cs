@@ -27,13 +27,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
                 }
                 return null;
             }
-            // An unparsable string yields default(DateTime), then ToUniversalTime, so it is not
+            // An unparsable string yields default(DateTime), stored as is, so it is not
             // stored as null. Local input is shifted to UTC.
             set
             {
                 DateTime temp = new DateTime();
-                DateTime.TryParse(value, out temp);
-                MaintStartTime= temp.ToUniversalTime();
+                MaintStartTime= DateTime.TryParse(value, out temp) ? temp.ToUniversalTime() : temp;
             }
         }
 
@@ -55,8 +54,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             set
             {
                 DateTime temp = new DateTime();
-                DateTime.TryParse(value, out temp);
-                MaintEndTime = temp.ToUniversalTime();
+                MaintEndTime = DateTime.TryParse(value, out temp) ? temp.ToUniversalTime() : temp;
             }
         }
 
