@@ -68,7 +68,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
             get { return ActiveStartDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture); }
             // Parsed with the current culture and no try/catch, so a malformed or null value makes
             // deserialization fail.
-            set { ActiveStartDateTime = DateTime.Parse(value); }
+            set { ActiveStartDateTime = DateTime.Parse(value, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal); }
         }
 
 
@@ -81,7 +81,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Domain
                 try {
                     // Unlike the start date, a value that cannot be parsed is ignored and the
                     // previous value, by default DateTime.MinValue, is kept.
-                    ActiveEndDateTime = DateTime.Parse(value);
+                    ActiveEndDateTime = DateTime.Parse(value, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal);
                 } catch (Exception) { 
                     //do nothing when the value can not be parse
                 }
