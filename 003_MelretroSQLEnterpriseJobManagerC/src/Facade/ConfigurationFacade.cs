@@ -197,7 +197,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Facade
             NumberLicensedInstances = -1;
             ServicePort = 9271;
             ServiceAdminUser = "Admin";
-            ServiceAdminPassword = "Admin";
+            ServiceAdminPassword = Guid.NewGuid().ToString("N");
             ProductInstance = "firstinstance";
             PRODUCT = "SQLEJM";
             Version = "2.1.0.0";
