@@ -484,7 +484,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 // Configuration values are limited to 200 characters. A disabled configuration
                 // with an empty value gets past the check above and still reaches this length
                 // check.
-                if (alertConfiguration.Value.Length > 200)
+                if (alertConfiguration.Value != null && alertConfiguration.Value.Length > 200)
                 {
                     throw new ServiceException(Messages.InvalidAlertRuleConfigurationCharacterLimit);
                 }
