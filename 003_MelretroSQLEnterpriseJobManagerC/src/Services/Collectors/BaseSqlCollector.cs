@@ -76,7 +76,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
                 {
                     // The retry always opens a fresh connection from ConnectionInfo, even if the
                     // failed run used State.Connection. If ConnectionInfo is null, the recovery
-                    // step returns without running the retry and without recording the exception.
+                    // step records the exception without running the retry.
                     RecoverFromSqlException(State.ConnectionInfo, sqlEx);
                 }
                 else
@@ -126,8 +126,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
             using (var cmd = conn.CreateCommand(_cmdText))
             {
                 cmd.CommandType = CommandType.Text;
-                // GetTimeout is a fixed 180 seconds, so the first attempt ignores an overridden
-                // CommandTimeout; only the recovery attempt uses it.
+                // GetTimeout returns CommandTimeout, so the first attempt and the recovery
+                // attempt use the same timeout.
                 cmd.CommandTimeout = GetTimeout();
                 using (var rd = cmd.ExecuteReader())
                 {
@@ -149,7 +149,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
 
         protected int GetTimeout()
         {
-            return 180;
+            return CommandTimeout;
         }
         #endregion
         #region Try to recover from SqlExceptions
@@ -160,6 +160,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
             {
                 if (info == null)
                 {
+                    AddException(sqlEx);
                     return;
                 }
 
