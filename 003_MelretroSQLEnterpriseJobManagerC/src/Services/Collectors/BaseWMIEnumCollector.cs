@@ -133,7 +133,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
                                 // text. Array values are joined with commas, so ["a","b"] becomes
                                 // "a,b", and a null value becomes an empty string.
                                 if (!_rawData || mo.Properties[prop].Type == CimType.String)
-                                    wmiObj.AddProp(prop, mo[prop] == null ? string.Empty : mo.Properties[prop].IsArray ? string.Join(",", ((string[])mo[prop])) : mo[prop].ToString());
+                                    wmiObj.AddProp(prop, mo[prop] == null ? string.Empty : mo.Properties[prop].IsArray ? string.Join(",", ((Array)mo[prop]).Cast<object>()) : mo[prop].ToString());
                                 else
                                     wmiObj.AddCounter(prop, new WMIPerfCounter(mo, prop));
 
@@ -199,7 +199,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
                             try
                             {
                                 if (!_rawData || mo.Properties[prop1].Type == CimType.String)
-                                    wmiObj.AddProp(prop1, mo[prop1] == null ? string.Empty : mo.Properties[prop1].IsArray ? string.Join(",", ((string[])mo[prop1])) : mo[prop1].ToString());
+                                    wmiObj.AddProp(prop1, mo[prop1] == null ? string.Empty : mo.Properties[prop1].IsArray ? string.Join(",", ((Array)mo[prop1]).Cast<object>()) : mo[prop1].ToString());
                                 else
                                     wmiObj.AddCounter(prop1, new WMIPerfCounter(mo, prop1));
                             }
