@@ -81,6 +81,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
                 catch (Exception ex)
                 {
                     ExceptionLogger.Log(string.Format("GetWmiScope({0}) Exception:", wmiNamespace), ex);
+                    throw;
                 }
 
                 if (!_mapNamespaceToScope.TryGetValue(wmiNamespace, out scope))
