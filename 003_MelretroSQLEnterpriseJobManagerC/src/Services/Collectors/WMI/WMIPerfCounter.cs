@@ -196,7 +196,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors.WMI
             // we definitely don't want to subtract the previous raw for things
             // that are already cooked for us by WMI
             double calculatedValue = 0;
-            // Raw and raw-base types do not subtract the previous value, so they skip this check.
+            // Raw, base and raw fraction types do not subtract the previous value, so they skip this check.
             // For the other types, a previous value above Raw (a counter reset) would wrap the
             // unsigned subtraction. For example, 200 - 500 becomes 2^64 - 300. Such a sample is
             // stored as 0 and marked cooked instead.
@@ -205,6 +205,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors.WMI
                 Type != PERF_COUNTER_RAWCOUNT_HEX &&
                 Type != PERF_COUNTER_LARGE_RAWCOUNT_HEX &&
                 Type != PERF_RAW_BASE &&
+                Type != PERF_LARGE_RAW_BASE &&
+                Type != PERF_SAMPLE_BASE &&
+                Type != PERF_AVERAGE_BASE &&
+                Type != PERF_RAW_FRACTION &&
                 previous.Value > Raw)
             {
                 _logX.WarnFormat("Previous sample {0} is larger than our sample {1} - metric {2} instance ID {3}", previous.Value, Raw, Metric, previous.InstanceID);
