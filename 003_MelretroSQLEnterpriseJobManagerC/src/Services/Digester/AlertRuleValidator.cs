@@ -167,7 +167,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
         {
             // Turns SQL LIKE syntax into a regex: % becomes .*, _ becomes ., bracket sets are kept
             // as they are, and all other text is escaped.
-            var regexText = Regex.Replace(likePattern, @"[%_]|\[[^]]*\]|[^%_[]+", match =>
+            var regexText = Regex.Replace(likePattern, @"[%_]|\[[^]]*\]|\[|[^%_[]+", match =>
             {
                 switch (match.Value)
                 {
