@@ -208,6 +208,10 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             JobScheduleItem echoed = JsonHelper.FromJSON<JobScheduleItem>(new JobScheduleItem { JobName = "A-" + _tag, OldStarTime = day.AddHours(10), StartTime = day.AddHours(12) }.ToJSON());
             _resources.UpdateJobSchedule(instance, once.RemoteId.ToString(), echoed);
             Assert.Equal(90000, _resources.GetScheduleByJobId(other, instance).Single().ActiveStartTime);
+            // B's run moves to five past one, five past midnight on the instance's clock.
+            _resources.UpdateJobSchedule(instance, once.RemoteId.ToString(), new JobScheduleItem { JobName = "B-" + _tag, OldStarTime = day.AddHours(10), StartTime = day.AddMinutes(65) });
+            Schedule early = _resources.GetScheduleByJobId(other, instance).Single();
+            Assert.Equal(new object[] { 500, day.AddMinutes(65) }, new object[] { early.ActiveStartTime, early.ActiveStartDateTime });
         }
 
         [Fact]

@@ -1729,15 +1729,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             {
                 date = 99991229;
             }
-            // The "##:##:##" format drops leading zeros, so 93000 gives "9:30:00"; 0 would give an
-            // empty string and is handled apart.
-            var stringTime = (time == 0) ? "00:00:00" : time.ToString("##:##:##");
-            // A four-digit time such as 3000 (00:30:00) formats as "30:00", so "00" is prefixed to
-            // make it hours:minutes:seconds.
-            if (time.ToString().Length == 4)
-            {
-                stringTime = String.Format("00{0}", stringTime);
-            }
+            // The "00:00:00" format keeps leading zeros, so 93000 gives "09:30:00", 3000 gives
+            // "00:30:00" and 500 gives "00:05:00".
+            var stringTime = (time == 0) ? "00:00:00" : time.ToString("00:00:00");
             return DateTime.Parse(string.Format("{0} {1}", date.ToString("#####-##-##"), stringTime));
         }
         /// <summary>
