@@ -51,15 +51,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Notifications
         {
             var requests = new List<AlertRuleData>();
 
-            foreach (int key in notificationsData.Keys)
+            lock (SyncQueue)
             {
-                requests.Add(notificationsData[key]);
-            }
+                foreach (int key in notificationsData.Keys)
+                {
+                    requests.Add(notificationsData[key]);
+                }
 
-            // A fresh dictionary replaces the old one, so the returned groups are no longer
-            // reachable from the consolidator.
-            notificationsData = null;
-            notificationsData = new Dictionary<int, AlertRuleData>();
+                // A fresh dictionary replaces the old one, so the returned groups are no longer
+                // reachable from the consolidator.
+                notificationsData = null;
+                notificationsData = new Dictionary<int, AlertRuleData>();
+            }
 
             return requests;
         }
