@@ -423,8 +423,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Notifications
         {
             try
             {
-                // Only FormatException is caught; a null address throws NullReferenceException
-                // from Trim.
+                // A missing or blank address is treated as invalid; malformed ones raise FormatException.
+                if (string.IsNullOrWhiteSpace(emailaddress))
+                {
+                    return false;
+                }
+
                 MailAddress m = new MailAddress(emailaddress.Trim());
 
                 return true;
