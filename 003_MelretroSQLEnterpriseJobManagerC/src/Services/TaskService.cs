@@ -103,7 +103,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
       try {
         var sorter = SortHelper.Instance.GetSingleSorter(sortBy);
         return taskDao.GetTaskScheduleForTimeFrame(startTime, endTime, intOffset, intLimit, sorter, filterBy);
-      } catch (ServiceException e) {
+      } catch (DAOException e) {
           throw new ServiceException(Messages.DatabaseReadError, e);
       }
     }
@@ -240,11 +240,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
       // so it never runs into the next day.
       DateTime dateupTo = date.AddSeconds(86399);
 
-      var unitPerDay = new List<PaginationWrapper<TaskScheduleItem>>(24 * slot);
-
       // Limits slot to 1..6 windows per hour. Any other value is pulled to the nearest bound
       // rather than rejected.
       if (slot < 1) { slot = 1; } else if (slot > 6) { slot = 6;}
+
+      var unitPerDay = new List<PaginationWrapper<TaskScheduleItem>>(24 * slot);
 
       // Window length in minutes: slot 1, 2, 3, 4, 5, 6 gives 60, 30, 20, 15, 12, 10. All of these
       // divide 60 exactly, so windows line up with the hour.
