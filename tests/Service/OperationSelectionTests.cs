@@ -26,12 +26,13 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
         /// <summary>
         /// Each URL also fits a template with a variable where it has a literal (GetJobById,
-        /// UpdateInstance, GetJobChainById), which would refuse the literal as an id with 400.
+        /// UpdateInstance, GetJobChainById, GetAlertRuleById), which would refuse the literal as an id with 400.
         /// </summary>
         [Theory]
         [InlineData("GET", "/jobs/history/filters", null)]
         [InlineData("PUT", "/instances/bulkeditjobs", "{\"jobInstancePair\":[]}")]
         [InlineData("GET", "/jobChains/summary", null)]
+        [InlineData("GET", "/rules/filters", null)]
         public void LiteralSegment_IsPreferredToAVariable(string method, string path, string json)
         {
             Assert.Equal(200, HttpReply.Send(method, _baseUrl + path, null, json).StatusCode);

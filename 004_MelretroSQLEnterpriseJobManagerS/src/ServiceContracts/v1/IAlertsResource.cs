@@ -170,6 +170,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// "/rules/filters" is a literal segment, so it takes precedence over "/rules/{ruleId}" for
         /// GET requests.
         /// </summary>
+        [OperationContract]
         [WebGet(UriTemplate = "/rules/filters",
                    ResponseFormat = WebMessageFormat.Json,
                    RequestFormat = WebMessageFormat.Json)]
@@ -180,6 +181,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// This PUT on the literal "actions" segment takes precedence over the PUT on
         /// "/rules/{ruleId}". Results come back per item, so each rule reports its own outcome.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/rules/actions",
                     ResponseFormat = WebMessageFormat.Json,
                     RequestFormat = WebMessageFormat.Json)]
@@ -189,6 +191,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// <summary>
         /// This extends "/rules/{id}" by one segment, so it does not clash with UpdateAlertRule.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "/rules/{id}/actions",
                     ResponseFormat = WebMessageFormat.Json,
                     RequestFormat = WebMessageFormat.Json)]
