@@ -39,6 +39,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// The same filter name can exist for different screens, so supportedFor is required to
         /// pick the right one.
         /// </summary>
+        [OperationContract]
         [WebGet(UriTemplate = "/savefilters/filterdetails?filtername={filterName}&supportedfor={supportedFor}",
                           ResponseFormat = WebMessageFormat.Json,
                           RequestFormat = WebMessageFormat.Json)]
