@@ -107,6 +107,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         [Description("Validate SQL instance connection configuration given specific credentials")]
         IList<string> GetTimezoneInstances(BulkSQLInstanceAdd instances);
         
+        [OperationContract]
         [WebGet(UriTemplate = "/instances/filters", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         [Description("Returns the available filters, and posible values for instances.")]
         IList<FilterProperty> GetInstanceFilters();
