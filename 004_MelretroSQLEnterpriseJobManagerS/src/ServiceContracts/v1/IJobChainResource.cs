@@ -17,9 +17,10 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
     public interface IJobChainResource
     {
         /// <summary>
-        /// This method has no OperationContract attribute, so WCF does not expose it even though it
-        /// carries a WebGet template.
+        /// This method is exposed by WCF through its OperationContract attribute and its WebGet
+        /// template.
         /// </summary>
+        [OperationContract]
         [Description("Returns the available filters, and posible values for jobs.")]
         [WebGet( UriTemplate = "/jobChains/filters", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         IList<FilterProperty> GetJobChainFilters();
@@ -71,9 +72,9 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         PaginationWrapper<JobChain> GetJobChain(string offset, string limit, string sortProperty);
 
         /// <summary>
-        /// This shares its URI template with the GET above and differs only by verb; it has no
-        /// OperationContract attribute, so it is not exposed as written.
+        /// This shares its URI template with the GET above and differs only by verb.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/jobChains/?offset={offset}&limit={limit}&sort={sortProperty}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         [Description("Returns managed job chains. Pages of 100 jobs by default. Can be filtered.")]
         PaginationWrapper<JobChain> GetFilteredJobChain(string offset, string limit, string sortProperty, IList<FilterProperty> filterBy);
