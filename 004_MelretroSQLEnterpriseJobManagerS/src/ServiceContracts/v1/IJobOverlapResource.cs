@@ -24,9 +24,10 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         PaginationWrapper<JobOverlap> GetFilteredOverlapJobs(DateTime startTime, DateTime endTime, string offset, string limit, string jobName, string sortProperty, IList<FilterProperty> filterBy);
 
         /// <summary>
-        /// No OperationContract attribute, so this filter endpoint is not exposed as written.
+        /// Exposes the filter endpoint for overlapping jobs.
         /// </summary>
         [WebGet(UriTemplate = "/joboverlap/filters?jobName={jobName}&start={startTime}&end={endTime}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
+        [OperationContract]
         [Description("Returns the available filters, and posible values for overlap jobs.")]
         IList<FilterProperty> GetOverlapJobFilters(string jobName, DateTime startTime, DateTime endTime);
     }
