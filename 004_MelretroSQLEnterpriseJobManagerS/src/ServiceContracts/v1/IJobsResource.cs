@@ -112,6 +112,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// <param name="limit">number of jobs to get</param>
         /// <param name="sortProperty">property to sort by</param>
         /// <returns>jobs list</returns>
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/jobs/?offset={offset}&limit={limit}&sort={sortProperty}",
             RequestFormat = WebMessageFormat.Json,
             ResponseFormat = WebMessageFormat.Json)]
@@ -122,6 +123,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// Gets Job's filtering options
         /// </summary>
         /// <returns>filters list</returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/jobs/filters",
             RequestFormat = WebMessageFormat.Json,
             ResponseFormat = WebMessageFormat.Json)]
@@ -132,6 +134,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// Gets job name and instance name filtering options
         /// </summary>
         /// <returns>filter properties list</returns>
+        [OperationContract]
         [WebGet(UriTemplate = "/jobs/shortfilters",
             RequestFormat = WebMessageFormat.Json,
             ResponseFormat = WebMessageFormat.Json)]
