@@ -33,6 +33,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// <param name="sortProperty">Sort Property</param>
         /// <returns>PaginationWrapper of managed tasks</returns>
         [Description("Returns managed tasks. Pages of 100 jobs by default. Can be filtered.")]
+        [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "/tasks/?offset={offset}&limit={limit}&sort={sortProperty}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         PaginationWrapper<WindowsTask> GetFilteredTasks(string offset, string limit, string sortProperty, IList<FilterProperty> filterBy);
 
@@ -68,6 +69,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.ServiceContracts.v1
         /// </summary>
         /// <returns>List of Filters</returns>
         [Description("Returns the available filters, and posible values for tasks.")]
+        [OperationContract]
         [WebGet(UriTemplate = "/tasks/filters", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         IList<FilterProperty> GetTaskFilters();
 
