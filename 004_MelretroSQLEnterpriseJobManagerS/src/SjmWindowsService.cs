@@ -21,6 +21,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service
         private static Logger logger = Logger.GetLogger("SJMWindowsServices");
         private volatile bool stopping = false;
         private volatile bool ctrlc = false;
+        private Mutex instanceMutex;
 
         /// <summary>
         /// Required designer variable.
@@ -110,7 +111,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service
             using (logger.InfoCall())
             {
                 // Start up on a thread with retry.   Service Control Manager will tell user we started.
-                ThreadHelper.StartBackground("WindowsService.Startup()", () => { RetryAction(Startup, 30000); });
+                ThreadHelper.StartBackground("WindowsService.Startup()", () => { RetryAction(Startup, 30000); while (!stopping) Thread.Sleep(1000); });
             }
         }
        
@@ -181,7 +182,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service
             {
                 try
                 {
-                    using (var mutex = new Mutex(true, ConfigurationFacade.Instance.ProductName, out var grantedInitialOwnership))
+                    var mutex = new Mutex(true, ConfigurationFacade.Instance.ProductName, out var grantedInitialOwnership);
                     {
                         logger.Info("grantedInitialOwnership = ", grantedInitialOwnership);
 
@@ -190,9 +191,12 @@ namespace Melretro.SQLEnterpriseJobManager.Service
                             if (!mutex.WaitOne(TimeSpan.FromSeconds(30d)))
                             {
                                 logger.Error(ConfigurationFacade.Instance.Exception_ServerAlreadyRunning);
+                                mutex.Dispose();
                                 return false;
                             }
                         }
+
+                        instanceMutex = mutex;
 
                         ThreadHelper.StartBackground("EnvironmentInfoLogger.Log()", () => { EnvironmentInfoLogger.Log(); });
 
