@@ -480,10 +480,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                 // to DaoUtils.AddFilteringParameters, so a comma inside a job
                                 // name, category or user name is not read as a separator there.
                                 // This changes the caller's FilterTuple objects in place, so the
-                                // caller sees the replaced Display and Key afterwards. Any Display
-                                // or Key that is null throws here, inside the try, and comes out
-                                // as a DAOException.
-                                converttuple.Display = converttuple.Display.Replace(',', '♫');
+                                // caller sees the replaced Display and Key afterwards. A null
+                                // Display stays null; a null Key throws here, inside the try, and
+                                // comes out as a DAOException.
+                                converttuple.Display = converttuple.Display?.Replace(',', '♫');
                                 converttuple.Key = converttuple.Key.Replace(',', '♫');
                             }
                             DaoUtils.Instance.AddFilteringParameters(sqlParameters, jobParam, filterProperty.Values);
