@@ -63,8 +63,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         /// <summary>
         /// Builds one JobTrend per job and instance, each with the data points returned for it.
-        /// Failures are logged and swallowed, so the caller gets whatever was read before the
-        /// error, or an empty page.
+        /// Failures are logged and rethrown as a DAOException.
         /// </summary>
         public PaginationWrapper<JobTrend> GetJobTrendData(int breakType, int trendType, DateTime startDateTime, IList<FilterProperty> filterBy)
         {
@@ -136,7 +135,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         // list sees the change.
                         foreach (FilterTuple item in filterProperty.Values)
                         {
-                            item.Display = item.Display.Replace(',', '♫');
+                            item.Display = item.Display?.Replace(',', '♫');
                             item.Key = item.Key.Replace(',', '♫');
                         }
 
@@ -208,6 +207,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 Logger.ErrorFormat("Error getting the list of jobs Failed");
                 ExceptionLogger.Log(Logger, ex.Message, ex);
+                throw new DAOException(ex.Message, ex);
             }
 
             return wrapper;
