@@ -264,8 +264,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             {
                 PaginationWrapper<JobOverlap> all = _resources.GetFilteredOverlapJobs(start, start.AddDays(1), null, null, target, "runDuration", null);
                 Assert.Equal(new[] { 60, 300 }, all.Page.Select(o => o.conflictTime));
-                Assert.Equal(new[] { reindex, backup }, all.Page[1].overlapJob.Select(v => v.JobName));
-                Assert.Equal(new[] { day.AddHours(5), day }, all.Page[1].targetJob.Select(v => v.Run));
+                Assert.Equal(new[] { backup }, all.Page[1].overlapJob.Select(v => v.JobName));
+                Assert.Equal(new[] { day }, all.Page[1].targetJob.Select(v => v.Run));
                 PaginationWrapper<JobOverlap> second = _resources.GetFilteredOverlapJobs(start, start.AddDays(1), "1", "1", target, "-runDuration", new List<FilterProperty>());
                 Assert.Equal(2, second.TotalCount);
                 Assert.Equal(60, second.Page.Single().conflictTime);

@@ -24,7 +24,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
 		/// <summary>
 		/// Filters and sorter apply to the overlapping run. As in JobOverlapDAO, every entry of the
-		/// page holds the same two lists, the entry's own pair sitting at its index.
+		/// page holds only its own target and overlapping run.
 		/// </summary>
 		public PaginationWrapper<JobOverlap> GetOverlapJobsForTimeFrame(DateTime startTime, DateTime endTime, int? offset, int? limit, string jobName, Sorter sorter, IList<FilterProperty> filterBy)
 		{
@@ -42,8 +42,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 			int totalCount = runs.Count;
 
 			runs = runs.Skip(offset ?? 0).Take(limit ?? totalCount).ToList();
-			IList<JobOverlapViewer> targets = runs.Select(r => byRun[r].targetJob[0]).ToList();
-			return new PaginationWrapper<JobOverlap>(runs.Select(r => new JobOverlap { targetJob = targets, overlapJob = runs, conflictTime = byRun[r].conflictTime }).ToList(), totalCount);
+			return new PaginationWrapper<JobOverlap>(runs.Select(r => byRun[r]).ToList(), totalCount);
 		}
 
 		/// <summary>
