@@ -123,7 +123,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
                 return jobDao.GetJobScheduleForTimeFrame(startTime, endTime, startOffset, finalLimit, sorter, filterBy);
             }
-            catch (ServiceException ex)
+            catch (DAOException ex)
             {
                 throw new ServiceException(Messages.DatabaseReadError, ex);
             }
@@ -872,10 +872,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             // first.
             DateTime endOfDay = date.AddSeconds(86399);
 
-            // The capacity uses slot before it is clamped below. It only sizes the list; it never
-            // limits how many items it can hold.
-            var response = new List<PaginationWrapper<JobScheduleItem>>(24 * slot);
-
             // validate slot
             if (slot < 1)
             {
@@ -885,6 +881,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             {
                 slot = 6;
             }
+
+            var response = new List<PaginationWrapper<JobScheduleItem>>(24 * slot);
 
             // The interval length in minutes. Slot is clamped to 1..6 above, so step is 60, 30,
             // 20, 15, 12 or 10, and each divides the hour exactly. For example, slot 4 gives
