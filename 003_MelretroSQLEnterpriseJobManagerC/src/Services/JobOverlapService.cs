@@ -57,10 +57,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     return joboverlapDao.GetOverlapJobsForTimeFrame(startTime, endTime, offsetValue, limitValue, jobName, sortVal, filterBy);
                 }
             }
-            catch (ServiceException ex)
+            catch (DAOException ex)
             {
-                // Only ServiceException is rewrapped here. A DAOException from the DAO passes
-                // through unwrapped.
                 throw new ServiceException(Messages.DatabaseReadError, ex);
             }
         }
