@@ -317,8 +317,6 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
             var scriptsBootstrapFinish = string.Empty;
             var scriptsIndices = new List<string>();
 
-            var version = v;
-
             foreach (var key in _assembly.GetManifestResourceNames())
             {
                 var name = key.ToLower();
@@ -379,15 +377,15 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
             }
             // An empty key means no bootstrap.start.sql resource was found. The string overload
             // returns on empty input, so the step is skipped without an error.
-            EnumScripts(version, d, scriptsBootstrapStart);
+            EnumScripts(v, d, scriptsBootstrapStart);
             _logX.Info("Finished <<start>>");
 
             _logX.Info("Beginning <<bootstrapFunctions>>");
-            EnumScripts(version, d, scriptsBootstrapFunction);
+            EnumScripts(v, d, scriptsBootstrapFunction);
             _logX.Info("Finished <<bootstrapFunction");
 
             _logX.Info("Beginning <<bootstrapProcedures>>");
-            EnumScripts(version, d, scriptsBootstrapProcedure);
+            EnumScripts(v, d, scriptsBootstrapProcedure);
             _logX.Info("Finished <<bootstrapProcedures>>");
 
             // The alter scripts run before the tables, functions and views scripts, so those later
@@ -395,7 +393,7 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
             _logX.Info("Beginning <<alter20>>");
             if (!string.IsNullOrEmpty(repositoryCurrentVersionString) && repositoryCurrentVersionString.StartsWith("2.0"))
             {
-                EnumScripts(version, d, scriptsAlter20);
+                EnumScripts(v, d, scriptsAlter20);
             }
             else
             {
@@ -408,7 +406,7 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
                 && (repositoryCurrentVersionString.StartsWith("2.1") || repositoryCurrentVersionString.StartsWith("2.2.0"))
             )
             {
-                EnumScripts(version, d, scriptsAlter221);
+                EnumScripts(v, d, scriptsAlter221);
             }
             else
             {
@@ -419,7 +417,7 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
             // The alter222 scripts run for any repository that reported a version, whatever its
             // number.
             if ( !string.IsNullOrEmpty(repositoryCurrentVersionString) ) {
-                EnumScripts( version, d, scriptsAlter222 );
+                EnumScripts( v, d, scriptsAlter222 );
             }
             else
             {
@@ -431,40 +429,40 @@ namespace Melretro.SQLEnterpriseJobManager.Repository
             _logX.Info("Finished <<alter222>>");
 
             _logX.Info("Beginning <<tables>>");
-            EnumScripts(version, d, scriptsTables);
+            EnumScripts(v, d, scriptsTables);
             _logX.Info("Finished <<tables>>");
 
             _logX.Info("Beginning <<functions>>");
-            EnumScripts(version, d, scriptsFunctions);
+            EnumScripts(v, d, scriptsFunctions);
             _logX.Info("Finished <<functions>>");
 
             _logX.Info("Beginning <<views>>");
-            EnumScripts(version, d, scriptsViews);
+            EnumScripts(v, d, scriptsViews);
             _logX.Info("Finished <<views>>");
 
             _logX.Info("Beginning <<indices>>");
-            EnumScripts(version, d, scriptsIndices);
+            EnumScripts(v, d, scriptsIndices);
             _logX.Info("Finished <<indices>>");
 
             _logX.Info("Beginning <<procedures>>");
-            EnumScripts(version, d, scriptsProcedures);
+            EnumScripts(v, d, scriptsProcedures);
             _logX.Info("Finished <<procedures>>");
 
             _logX.Info("Beginning <<triggers>>");
-            EnumScripts(version, d, scriptsTriggers);
+            EnumScripts(v, d, scriptsTriggers);
             _logX.Info("Finished <<triggers>>");
 
             _logX.Info("Beginning <<updates>>");
-            EnumScripts(version, d, scriptsUpdate);
+            EnumScripts(v, d, scriptsUpdate);
             _logX.Info("Finished <<updates>>");
 
             _logX.Info("Beginning <<bootstrapTail>>");
             // This tail runs last and in this order: foreign keys once every table exists, then
             // default data, then the bootstrap update, then finish.
-            EnumScripts(version, d, scriptsBootstrapForeignKeys);
-            EnumScripts(version, d, scriptsBootstrapInsert);
-            EnumScripts(version, d, scriptsBootstrapUpdate);
-            EnumScripts(version, d, scriptsBootstrapFinish);
+            EnumScripts(v, d, scriptsBootstrapForeignKeys);
+            EnumScripts(v, d, scriptsBootstrapInsert);
+            EnumScripts(v, d, scriptsBootstrapUpdate);
+            EnumScripts(v, d, scriptsBootstrapFinish);
             _logX.Info("Finished <<bootstrapTail>>");
         }
 
