@@ -863,8 +863,6 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Helpers
                 cmd.CommandText = procName;
                 cmd.Transaction = transaction;
 
-                cmd.CommandTimeout = DefaultCommandTimeout;
-
                 if (parameters != null)
                 {
                     cmd.Parameters.AddRange(parameters);
@@ -2741,9 +2739,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
 
             List<string> databases = new List<string>();
 
-            string tsql = null;
-
-            tsql = string.Format("SELECT CASE WHEN LEN(b.name) > 0 THEN a.name + '\\' + b.name ELSE a.name END AS [Instance Name] FROM servers a INNER JOIN instances b ON a.server_id = b.server_id where b.deleted <> 1");
+            string tsql = string.Format("SELECT CASE WHEN LEN(b.name) > 0 THEN a.name + '\\' + b.name ELSE a.name END AS [Instance Name] FROM servers a INNER JOIN instances b ON a.server_id = b.server_id where b.deleted <> 1");
             using (SqlCommand cmd = connection.CreateCommand(tsql))
             {
                 cmd.CommandTimeout = DefaultCommandTimeout;
@@ -2831,8 +2827,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
         {
             if (!string.IsNullOrEmpty(server))
             {
-                int num = -1;
-                num = server.IndexOf("np:", 0, StringComparison.CurrentCultureIgnoreCase);
+                int num = server.IndexOf("np:", 0, StringComparison.CurrentCultureIgnoreCase);
                 if (num == 0)
                 {
                     // remove np:
