@@ -37,8 +37,7 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Web.Errors
                 object details;
                 try
                 {
-                    var faultProperty = error.GetType().GetProperty("Detail").GetGetMethod().Invoke(error, null);
-                    details = faultProperty;
+                    details = error.GetType().GetProperty("Detail").GetGetMethod().Invoke(error, null);
                     fault = Message.CreateMessage(version, String.Empty, details,
                         new DataContractJsonSerializer(details.GetType()));
                     fault.Properties.Add("WebBodyFormatMessageProperty",
