@@ -1666,8 +1666,8 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
                         {
                             if (dr.Read())
                             {
-                                cpu_count = (int)SqlServerHelper.GetColumnValue<int>(0, dr);
-                                hyperthread_ratio = (int)SqlServerHelper.GetColumnValue<int>(1, dr);
+                                cpu_count = SqlServerHelper.GetColumnValue<int>(0, dr);
+                                hyperthread_ratio = SqlServerHelper.GetColumnValue<int>(1, dr);
                                 return true;
                             }
                         }
