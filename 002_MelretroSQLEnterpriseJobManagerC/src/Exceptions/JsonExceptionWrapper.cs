@@ -54,7 +54,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
             else
             {
                 // Exceptions that are not ErrorCodeException get 10001.
-                ApplicationErrorCode = 10001;
+                ApplicationErrorCode = (int)SQLEJMErrors.SVC_GENERIC_INSTANCE_ERROR;
             }
 
             // SqlException derives from ExternalException through DbException, so it fills both
