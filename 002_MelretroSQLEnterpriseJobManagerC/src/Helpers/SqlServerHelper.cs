@@ -1623,7 +1623,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
             if (!string.IsNullOrEmpty(connection.GetServerVersion()))
             {
                 Version srvVersion = new Version(connection.GetServerVersion());
-                if (srvVersion.Major < 8)
+                if (srvVersion.Major < SqlServerVersion.SQL2000.Version.Major)
                 {
                     return connection.GetDataSource();
                 }
@@ -2140,7 +2140,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
         public static bool TableExists(ISqlConnection connection, string tableName, string schemaName)
         {
             Version version = new Version(connection.GetServerVersion());
-            if (version.Major >= 9)
+            if (version.Major >= SqlServerVersion.SQL2005.Version.Major)
             {
                 DataTable t = ExecuteQuery(connection, string.Format(@"SELECT * FROM [dbo].[sysobjects] WITH (NOLOCK) WHERE [dbo].[sysobjects].[xtype] = 'U' AND [dbo].[sysobjects].[name] = N'{1}' AND [dbo].[sysobjects].[uid] IN (SELECT [schema_id] FROM [sys].[schemas] WITH (NOLOCK) WHERE [name] = N'{0}')", EscapeQuotes(schemaName), EscapeQuotes(tableName)));
                 return t == null ? false : true;
@@ -2274,7 +2274,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
         {
             Version version = new Version(connection.GetServerVersion());
             object result;
-            if (version.Major >= 9)
+            if (version.Major >= SqlServerVersion.SQL2005.Version.Major)
             {
                 result = SqlServerHelper.ExecuteScalar(
                     connection,
@@ -2291,7 +2291,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
         {
             Version version = new Version(connection.GetServerVersion());
             string recoveryMode;
-            if (version.Major >= 8)
+            if (version.Major >= SqlServerVersion.SQL2000.Version.Major)
             {
                 recoveryMode = ExecuteScalar(
                     connection,
@@ -2493,7 +2493,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
                 if (disconnectOthers)
                 {
                     Version version = new Version(conn.GetServerVersion());
-                    if (version.Major > 7)
+                    if (version.Major > SqlServerVersion.SQL7.Version.Major)
                     {
                         const string tsql =
                             @"USE [master]; IF (EXISTS (SELECT * FROM master.dbo.sysdatabases WHERE name = @dbname) AND HAS_DBACCESS(@dbname) = 1) " +

@@ -207,7 +207,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.SqlServer
                     versionText = cmd.ExecuteScalar() as string;
                 }
 
-                if (number.Major >= 8)
+                if (number.Major >= SQL2000.version.Major)
                 {
                     using (SqlCommand cmd = conn.CreateCommand(
                         "SELECT CONVERT(nvarchar(128), SERVERPROPERTY('ProductVersion')), CONVERT(nvarchar(128), SERVERPROPERTY('ProductLevel')), CONVERT(nvarchar(128), SERVERPROPERTY('Edition'))"))
