@@ -2737,7 +2737,7 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
         {
             ArgumentHelper.AssertNotNull(connection, "connection");
 
-            List<string> databases = new List<string>();
+            List<string> instances = new List<string>();
 
             string tsql = string.Format("SELECT CASE WHEN LEN(b.name) > 0 THEN a.name + '\\' + b.name ELSE a.name END AS [Instance Name] FROM servers a INNER JOIN instances b ON a.server_id = b.server_id where b.deleted <> 1");
             using (SqlCommand cmd = connection.CreateCommand(tsql))
@@ -2749,11 +2749,11 @@ public static T GetColumnValue<T>(string columnName, IDataRecord reader)
                     while (dr.Read())
                     {
                         string name = dr.GetString(0).ToUpper();
-                        databases.Add(name);
+                        instances.Add(name);
                     }
                 }
             }
-            return databases;
+            return instances;
         }
 
 

@@ -151,8 +151,8 @@ namespace Melretro.SQLEnterpriseJobManager.Common.WCF
             binaryWriter.WriteEndElement();
             binaryWriter.Flush();
             ms.Position = 0;
-            XmlDictionaryReader reader2 = XmlDictionaryReader.CreateBinaryReader(ms, XmlDictionaryReaderQuotas.Max);
-            message = RecreateMessage(message, reader2);
+            XmlDictionaryReader binaryReader = XmlDictionaryReader.CreateBinaryReader(ms, XmlDictionaryReaderQuotas.Max);
+            message = RecreateMessage(message, binaryReader);
             return messageBody;
         }
 
