@@ -44,8 +44,8 @@ namespace Melretro.SQLEnterpriseJobManager.Service.Security
             // Bypassing authorization
             object value;
             OperationContext.Current.IncomingMessageProperties.TryGetValue("IsNoAuthenticationNeeded", out value);
-            bool continueWithAuth = Convert.ToBoolean(value.ToString());
-            if (continueWithAuth)
+            bool noAuthenticationNeeded = Convert.ToBoolean(value.ToString());
+            if (noAuthenticationNeeded)
                 return true;
 
             CustomAuthState customState = null;
