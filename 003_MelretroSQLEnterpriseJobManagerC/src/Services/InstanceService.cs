@@ -1567,7 +1567,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     var endDate = remoteSchedule.ActiveEndDate;
 
                     var startTime = remoteSchedule.ActiveStartTime;
-                    var startDate = remoteSchedule.ActiveStartDate;
 
                     DateTime? nextTime;
                     int nextDate;
@@ -2506,8 +2505,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                                     {
                                         if (remoteSch.RemoteId > 0 && remoteSch.Status != EditStatus.Picked)
                                         {
-                                            var list_new = remoteInstanceJob.RemoteJob.OriginalSchedule;
-                                            LinkedSchedule linkedSchedule = list_new.Find(x => x.InstanceId == instanceId && x.ScheduleNewName == remoteSch.Name);
+                                            LinkedSchedule linkedSchedule = remoteInstanceJob.RemoteJob.OriginalSchedule.Find(x => x.InstanceId == instanceId && x.ScheduleNewName == remoteSch.Name);
                                             if (linkedSchedule != null)
                                             {
                                                 remoteSch.RemoteId = linkedSchedule.OriginalScheduleId;
@@ -2572,15 +2570,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             try
             {
                 editedJob.InstanceId = Convert.ToInt32(instance_id);
-                editedJob.RemoteSteps = null;
                 editedJob.RemoteSteps = new List<Step>();
-                editedJob.Alerts = null;
                 editedJob.Alerts = new List<JobAlert>();
-                editedJob.RemoteSchedule = null;
                 editedJob.RemoteSchedule = new List<Schedule>();
-                editedJob.ServerTargets = null;
                 editedJob.ServerTargets = new List<ServerTarget>();
-                editedJob.Operators = null;
                 editedJob.Operators = new List<SysOperator>();
                 editedJob.UpdatedByUserName = remJob.UpdatedByUserName;
                 foreach (var s in remJob.RemoteSteps)
@@ -2649,7 +2642,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             RemoteJob Job1 = new RemoteJob();
             Job1.RemoteSchedule = new List<Schedule>();
 
-            newRemoteInstanceJob.RemoteJob = null;
             newRemoteInstanceJob.InstanceIds = null;
             newRemoteInstanceJob.RemoteJob = new RemoteJob(remoteInstanceJob.RemoteJob);
             try
@@ -2663,7 +2655,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     }
                     Job1.RemoteSchedule.Add(new Schedule(rs));
                 }
-                newRemoteInstanceJob.RemoteJob.RemoteSchedule = null;
                 newRemoteInstanceJob.RemoteJob.RemoteSchedule = new List<Schedule>();
                 foreach (Schedule s in Job1.RemoteSchedule)
                 {
