@@ -151,7 +151,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
                     foreach (var instance in instancesForJob)
                     {
-                        job = null;
                         // A fresh copy is made for each instance, so setting Instance and
                         // InstanceId never changes the caller's job or another copy.
                         job = new Job(item);
@@ -184,7 +183,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     var job = new Job();
                     foreach (var instance in instancesForJob)
                     {
-                        job = null;
                         job = new Job(item);
                         job.Instance = instance.Name;
                         job.InstanceId = instance.Id;
@@ -216,7 +214,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     var job = new Job();
                     foreach (var instance in instancesForJob)
                     {
-                        job = null;
                         job = new Job(item);
                         job.Instance = instance.Name;
                         job.InstanceId = instance.Id;
@@ -249,7 +246,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     var job = new Job();
                     foreach (var instance in instancesForJob)
                     {
-                        job = null;
                         job = new Job(item);
                         job.Instance = instance.Name;
                         job.InstanceId = instance.Id;
@@ -281,7 +277,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     var job = new Job();
                     foreach (var instance in instancesForJob)
                     {
-                        job = null;
                         job = new Job(item);
                         job.Instance = instance.Name;
                         job.InstanceId = instance.Id;
@@ -430,8 +425,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
             // Entries that are not Like filters are completed from the job property summary by the
             // filter service.
-            var filterService = ServiceFacade.Instance.FilterService;
-            filterService.AddFiltersTo(typeof(Job), filterProperties, jobDao.GetPropertySummary);
+            ServiceFacade.Instance.FilterService.AddFiltersTo(typeof(Job), filterProperties, jobDao.GetPropertySummary);
 
             return filterProperties;
         }
@@ -446,8 +440,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 new FilterProperty("Category", FilterOperator.Equals)
             };
 
-            var filterService = ServiceFacade.Instance.FilterService;
-            filterService.AddFiltersTo(typeof(Job), filterProperties, jobDao.GetPropertySummary);
+            ServiceFacade.Instance.FilterService.AddFiltersTo(typeof(Job), filterProperties, jobDao.GetPropertySummary);
 
             return filterProperties;
         }
@@ -810,8 +803,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 new FilterProperty("JobTask", "JobTask", FilterOperator.Equals){Values = ServiceFacade.Instance.FilterService.GetFiltersOf(typeof(string), "JobTask", null)}
             };
 
-            var filterService = ServiceFacade.Instance.FilterService;
-            filterService.AddFiltersTo(typeof(JobScheduleItem), filterProperties, jobDao.GetSchedulePropertySummary);
+            ServiceFacade.Instance.FilterService.AddFiltersTo(typeof(JobScheduleItem), filterProperties, jobDao.GetSchedulePropertySummary);
 
             return filterProperties;
         }
@@ -914,14 +906,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
         public ICollection<ICollection<PaginationWrapper<JobScheduleItem>>> GetFilteredJobSchedulesForWeek(DateTime date, string offset, string limit, int slot, IList<FilterProperty> filterBy)
         {
-            var startOfWeek = date;
             // The week ends one second before the same time seven days later, so the loop below
             // visits exactly seven start dates.
-            DateTime endOfWeek = startOfWeek.AddDays(7).AddSeconds(-1);
+            DateTime endOfWeek = date.AddDays(7).AddSeconds(-1);
 
             var weekInterval = new List<ICollection<PaginationWrapper<JobScheduleItem>>>(7);
 
-            for (var date1 = startOfWeek; date1 < endOfWeek; date1 = date1.AddDays(1))
+            for (var date1 = date; date1 < endOfWeek; date1 = date1.AddDays(1))
             {
                 var daySchedule = GetFilteredJobSchedulesForDay(date1, offset, limit, slot, filterBy);
                 if (daySchedule.Count > 0)

@@ -34,13 +34,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
     /// Finds a task using the id
     /// </summary>
     public WindowsTask GetTaskById(WindowsTask task) {
-      var id = task.id;
       // Quotes are escaped in place, so the caller's task object is changed as well as the values
       // sent to the DAO.
       task.name = SqlServerHelper.EscapeQuotes(task.name);
       task.path = SqlServerHelper.EscapeQuotes(task.path);
       
-      if (id < 0)
+      if (task.id < 0)
         throw new ArgumentException("Id must be positive");
 
       try {
@@ -118,8 +117,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
           new FilterProperty("ServerName", FilterOperator.Like)
       };
 
-      var filterService = ServiceFacade.Instance.FilterService;
-      filterService.AddFiltersTo(typeof(WindowsTask), filterList, taskDao.GetPropertySummary);
+      ServiceFacade.Instance.FilterService.AddFiltersTo(typeof(WindowsTask), filterList, taskDao.GetPropertySummary);
 
       return filterList;
     }
@@ -171,8 +169,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
           new FilterProperty("ServerName", FilterOperator.Like)
         };
 
-        var filterService = ServiceFacade.Instance.FilterService;
-        filterService.AddFiltersTo(typeof(WindowsTask), filterList, taskDao.GetPropertySummary);
+        ServiceFacade.Instance.FilterService.AddFiltersTo(typeof(WindowsTask), filterList, taskDao.GetPropertySummary);
 
         return filterList;
       }
@@ -186,10 +183,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
           new FilterProperty("RunDuration", FilterOperator.Range)
       };
 
-      var filterService = ServiceFacade.Instance.FilterService;
       // Uses the schedule property summary, not the task one, because the filters apply to
       // TaskScheduleItem.
-      filterService.AddFiltersTo(typeof(TaskScheduleItem), filterList, taskDao.GetSchedulePropertySummary);
+      ServiceFacade.Instance.FilterService.AddFiltersTo(typeof(TaskScheduleItem), filterList, taskDao.GetSchedulePropertySummary);
 
       return filterList;
     }
