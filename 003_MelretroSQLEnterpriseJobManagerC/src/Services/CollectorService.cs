@@ -81,10 +81,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 return null;
             }
              
-            var converterHelper = ConvertHelper.Instance;
             // A missing or non-numeric id converts to -1, which the check below turns into a null
             // status, the same result as an unknown collector.
-            var intInstanceId = converterHelper.ConvertStringToPositiveInteger(instanceId, -1);
+            var intInstanceId = ConvertHelper.Instance.ConvertStringToPositiveInteger(instanceId, -1);
             if(intInstanceId <= 0)
                 return null;
 

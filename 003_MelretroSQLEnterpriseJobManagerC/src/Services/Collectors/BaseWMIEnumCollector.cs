@@ -190,23 +190,22 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
             {
                 try
                 {
-                    string prop1 = prop;
-                    var query = new ObjectQuery(GetWQL(prop1));
+                    var query = new ObjectQuery(GetWQL(prop));
                     using (var searcher = new ManagementObjectSearcher(mscope, query, opts))
                     {
                         searcher.ForEachAndDispose(mo =>
                         {
                             try
                             {
-                                if (!_rawData || mo.Properties[prop1].Type == CimType.String)
-                                    wmiObj.AddProp(prop1, mo[prop1] == null ? string.Empty : mo.Properties[prop1].IsArray ? string.Join(",", ((Array)mo[prop1]).Cast<object>()) : mo[prop1].ToString());
+                                if (!_rawData || mo.Properties[prop].Type == CimType.String)
+                                    wmiObj.AddProp(prop, mo[prop] == null ? string.Empty : mo.Properties[prop].IsArray ? string.Join(",", ((Array)mo[prop]).Cast<object>()) : mo[prop].ToString());
                                 else
-                                    wmiObj.AddCounter(prop1, new WMIPerfCounter(mo, prop1));
+                                    wmiObj.AddCounter(prop, new WMIPerfCounter(mo, prop));
                             }
                             catch (Exception ex)
                             {
-                                ExceptionLogger.Log(string.Concat(ClassName, string.Format(" - Failed to get property " + prop1)), ex);
-                                wmiObj.AddProp(prop1, string.Empty);
+                                ExceptionLogger.Log(string.Concat(ClassName, string.Format(" - Failed to get property " + prop)), ex);
+                                wmiObj.AddProp(prop, string.Empty);
                             }
                         });
                     }

@@ -60,7 +60,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Notifications
 
                 // A fresh dictionary replaces the old one, so the returned groups are no longer
                 // reachable from the consolidator.
-                notificationsData = null;
                 notificationsData = new Dictionary<int, AlertRuleData>();
             }
 
