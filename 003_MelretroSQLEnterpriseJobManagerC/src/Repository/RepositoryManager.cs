@@ -429,7 +429,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
                         throw new RepositoryConnectionException(RepositoryConnectionStatus.IncompatibleBetaVersion,
                                                                 string.Format(
                                                                     "The BETA repository database is not compatible with this service.  Version found: {0}, version needed: {1}",
-                                                                    (Version)repositoryVersion, (Version)_version.Version));
+                                                                    repositoryVersion, _version.Version));
                     }
                     // Only an older schema marks an upgrade as needed; a newer one is still
                     // rejected as incompatible but never upgraded.
@@ -440,7 +440,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
                     }
                     throw new RepositoryConnectionException(RepositoryConnectionStatus.IncompatibleVersion,
                         string.Format("Repository database is not compatible with this service.  Version found: {0}, version needed: {1}",
-                            (Version)repositoryVersion, (Version)_version.Version));
+                            repositoryVersion, _version.Version));
                 }
             }
 

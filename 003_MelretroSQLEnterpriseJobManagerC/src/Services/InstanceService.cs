@@ -2244,7 +2244,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     IList<Schedule> schedulesAtInstance = new List<Schedule>();
                     Dictionary<int, Schedule> schedulesDictionary = new Dictionary<int, Schedule>();
                     Dictionary<string, int> dictionaryExistingScheduleName = new Dictionary<string, int>();
-                    InstanceConnection instanceConnection = GetInstanceConnectionById(Convert.ToInt32(instance_id));
+                    InstanceConnection instanceConnection = GetInstanceConnectionById(instance_id);
 
                     listJob.Add(CreateJobsForMultiInstancejobs(remoteInstanceJob.RemoteJob, instance_id));
                     #region check if there is already a instance schedule selected by user
@@ -2569,7 +2569,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
             try
             {
-                editedJob.InstanceId = Convert.ToInt32(instance_id);
+                editedJob.InstanceId = instance_id;
                 editedJob.RemoteSteps = new List<Step>();
                 editedJob.Alerts = new List<JobAlert>();
                 editedJob.RemoteSchedule = new List<Schedule>();
