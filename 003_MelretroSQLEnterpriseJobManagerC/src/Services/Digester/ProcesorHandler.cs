@@ -125,16 +125,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
                 CoreException cex = instance.InstanceConnectionException as CoreException;
                 switch (cex.ErrorCode)
                 {
-                    case 10005:
+                    case (int)CoreErrorCode.SqlServerConnectionFailure:
                         instance.Status = InstanceStatus.ConnectionFailure;
                         break;
-                    case 10007:
+                    case (int)CoreErrorCode.SqlVersionNotSupported:
                         instance.Status = InstanceStatus.VersionNotSupported;
                         break;
-                    case 10008:
+                    case (int)CoreErrorCode.SqlServerAuthFailure:
                         instance.Status = InstanceStatus.AuthenticationFailure;
                         break;
-                    case 10001:
+                    case (int)CoreErrorCode.GeneralError:
                         instance.Status = InstanceStatus.GeneralError;
                         break;
                     default:
