@@ -1137,28 +1137,28 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         public IList<string> GetIntersectedDbList(IList<string> instanceList)
         {
             InstanceConnection instanceConnection = new InstanceConnection();
-            IList<string> instanceDBsType0;
-            IList<string> instanceDBsTypeN;
+            IList<string> commonDbs;
+            IList<string> instanceDbs;
             IList<string> result = new List<string>();
             instanceConnection = GetInstanceConnection(instanceList[0]);
-            instanceDBsType0 = instanceDao.GetDbList(instanceConnection);
+            commonDbs = instanceDao.GetDbList(instanceConnection);
 
             try
             {
                 for (int i = 1; i < instanceList.Count; i++)
                 {
                     instanceConnection = GetInstanceConnection(instanceList[i]);
-                    instanceDBsTypeN = instanceDao.GetDbList(instanceConnection);
-                    var intersected = instanceDBsType0.Intersect(instanceDBsTypeN);
+                    instanceDbs = instanceDao.GetDbList(instanceConnection);
+                    var intersected = commonDbs.Intersect(instanceDbs);
                     // An empty intersection is skipped, so an instance that shares no databases
                     // does not shrink the result to empty.
                     if (intersected.Count() > 0)
                     {
                         result = intersected.ToList();
-                        instanceDBsType0 = result;
+                        commonDbs = result;
                     }
                 }
-                return instanceDBsType0;
+                return commonDbs;
             }
             catch (DAOException dAOException)
             {
@@ -1761,7 +1761,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         /// </summary>
         private Schedule CloneSchedule(Schedule remoteSchedule, EditStatus editStatus)
         {
-            var scheduleTemp = new Schedule
+            var clonedSchedule = new Schedule
             {
                 Enabled = remoteSchedule.Enabled,
                 Id = remoteSchedule.Id,
@@ -1780,7 +1780,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 InstanceId = remoteSchedule.InstanceId,
                 RemoteId = remoteSchedule.RemoteId
             };
-            return scheduleTemp;
+            return clonedSchedule;
         }
 
 		/// <summary>
@@ -2431,9 +2431,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                             logger.Error("Edit multi-instance job: Exception while deleting job on instance " + instanceConnection.Name + ". " + ex);
                             foreach (int instance in instanceIdsNotEqual)
                             {
-                                InstanceConnection instanceConnection1 = GetInstanceConnectionById(instance);
-                                DeleteJobsForMultiInstance(instanceConnection1, JobId, instance);
-                                logRecordDAO.WriteLog(DAO.LogType.Delete, instanceConnection1.Name, instanceConnection1.Name + " Job deleted");
+                                InstanceConnection addedConnection = GetInstanceConnectionById(instance);
+                                DeleteJobsForMultiInstance(addedConnection, JobId, instance);
+                                logRecordDAO.WriteLog(DAO.LogType.Delete, addedConnection.Name, addedConnection.Name + " Job deleted");
                             }
                             throw;
                                 
@@ -2635,12 +2635,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         /// </summary>
         private JobOnMultipleInstance AddJobsForMultiInstanceEdit(InstanceConnection instanceConnection, JobOnMultipleInstance remoteInstanceJob, int jobId, int instanceId)
         {
-            Dictionary<string, int> remoteStepIds = new Dictionary<string, int>();
+            Dictionary<string, int> remoteScheduleIds = new Dictionary<string, int>();
             JobOnMultipleInstance newRemoteInstanceJob = new JobOnMultipleInstance();
             List<EditStatus> jobAlertsStatus = new List<EditStatus>();
             int i = 0;
-            RemoteJob Job1 = new RemoteJob();
-            Job1.RemoteSchedule = new List<Schedule>();
+            RemoteJob jobCopy = new RemoteJob();
+            jobCopy.RemoteSchedule = new List<Schedule>();
 
             newRemoteInstanceJob.InstanceIds = null;
             newRemoteInstanceJob.RemoteJob = new RemoteJob(remoteInstanceJob.RemoteJob);
@@ -2651,12 +2651,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                     if (rs.RemoteId > 0)
                     {
                         // Dictionary.Add throws if two schedules with remote ids share a name.
-                        remoteStepIds.Add(rs.Name, rs.RemoteId);
+                        remoteScheduleIds.Add(rs.Name, rs.RemoteId);
                     }
-                    Job1.RemoteSchedule.Add(new Schedule(rs));
+                    jobCopy.RemoteSchedule.Add(new Schedule(rs));
                 }
                 newRemoteInstanceJob.RemoteJob.RemoteSchedule = new List<Schedule>();
-                foreach (Schedule s in Job1.RemoteSchedule)
+                foreach (Schedule s in jobCopy.RemoteSchedule)
                 {
                     if (s.Status != EditStatus.Deleted)
                     {
@@ -2684,7 +2684,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
                 foreach (Schedule s in newRemoteInstanceJob.RemoteJob.RemoteSchedule)
                 {
-                    foreach (KeyValuePair<string, int> item in remoteStepIds)
+                    foreach (KeyValuePair<string, int> item in remoteScheduleIds)
                     {
                         if (item.Key == s.Name)
                         {
@@ -2692,7 +2692,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                         }
                     }
                 }
-                remoteStepIds.Clear();
+                remoteScheduleIds.Clear();
                 foreach (JobAlert a in newRemoteInstanceJob.RemoteJob.Alerts)
                 {
                     a.Status = jobAlertsStatus[i];
@@ -2717,11 +2717,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             Job Job = new Job();
             Job OldJob = new Job();
 
-            int temp_instance_id = Convert.ToInt32(instanceId);
-            int temp_job_id = Convert.ToInt32(jobId);
+            int parsedInstanceId = Convert.ToInt32(instanceId);
+            int parsedJobId = Convert.ToInt32(jobId);
 
             //get the job
-            OldJob = jobDao.GetJobByIdFull(temp_job_id, temp_instance_id);
+            OldJob = jobDao.GetJobByIdFull(parsedJobId, parsedInstanceId);
             // DateTime.MinValue from the DAO means no run, and is stored as null.
             if (OldJob.JobRunDetails.NextRun == DateTime.MinValue)
             {
@@ -2732,12 +2732,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 OldJob.JobRunDetails.LastRun = null;
             }
 
-            InstanceConnection instanceConnection = GetInstanceConnectionById(temp_instance_id);
+            InstanceConnection instanceConnection = GetInstanceConnectionById(parsedInstanceId);
             try
             {
                 //delete the instance job first.
-                jobDao.DeleteJob(instanceConnection, temp_job_id);
-                logRecordDAO.WriteLog(DAO.LogType.Delete, instanceConnection.Name, instanceConnection.Name + " jobid =" + temp_job_id + " Job deleted");
+                jobDao.DeleteJob(instanceConnection, parsedJobId);
+                logRecordDAO.WriteLog(DAO.LogType.Delete, instanceConnection.Name, instanceConnection.Name + " jobid =" + parsedJobId + " Job deleted");
             }
             catch (DAOException dAOException)
             {
@@ -2773,10 +2773,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 remoteJob.Name = remoteJob.NewName;
                 Job = jobDao.GetJob(Convert.ToInt32(instanceId), remoteJob.Name);
 
-                jobDao.UdpdateJobIdOnMultiInstEdit(temp_job_id, Job.Id, temp_instance_id);
+                jobDao.UdpdateJobIdOnMultiInstEdit(parsedJobId, Job.Id, parsedInstanceId);
 
                 OldJob.Id = Job.Id;
-                OldJob.InstanceId = temp_instance_id;
+                OldJob.InstanceId = parsedInstanceId;
                 OldJob.CategoryId = remoteJob.CategoryId;
                 OldJob.Name = remoteJob.Name;
                 jobDao.UpdateJob(OldJob);
