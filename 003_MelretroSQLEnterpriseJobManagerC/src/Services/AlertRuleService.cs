@@ -473,7 +473,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
             // configuration is enabled only applies when some exist.
             if (rule.Configurations == null || rule.Configurations.Count == 0)
                 return;
-            IList<FilterProperty> algorithms = this.GetAvaiableConfiguration(rule.AlertType.ToString());
+            IList<FilterProperty> templates = this.GetAvaiableConfiguration(rule.AlertType.ToString());
             bool anyConfigurationEnabled = false;
             foreach (AlertConfiguration alertConfiguration in rule.Configurations)
             {
@@ -490,7 +490,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
                 }
                 // Each Property must match an InnerProperty from the templates for the rule's
                 // AlertType. An unknown type gives null templates and skips this check.
-                if (algorithms != null && !algorithms.Any(c => c.InnerProperty.Equals(alertConfiguration.Property)))
+                if (templates != null && !templates.Any(c => c.InnerProperty.Equals(alertConfiguration.Property)))
                 throw new ServiceException(Messages.InvalidAlertRuleConfigurationInvalidProperty);
                 anyConfigurationEnabled = anyConfigurationEnabled || alertConfiguration.Enabled;
             }
@@ -555,12 +555,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         {
             if (!c.Enabled)
                 return false;
-            string maybeFailureValue = ((int)AgentStatus.Stopped).ToString();
+            string maybeStoppedValue = ((int)AgentStatus.Stopped).ToString();
             // This uses the same Include/Exclude logic as the job check, keyed on the NotRunning
             // agent status.
             return ("AgentStatus".Equals(c.Property)
-                && ((c.FilterAction == FilterAction.Include && maybeFailureValue.Equals(c.Value))
-                || (c.FilterAction == FilterAction.Exclude && !maybeFailureValue.Equals(c.Value))));
+                && ((c.FilterAction == FilterAction.Include && maybeStoppedValue.Equals(c.Value))
+                || (c.FilterAction == FilterAction.Exclude && !maybeStoppedValue.Equals(c.Value))));
         }
 
         /// <summary>

@@ -116,8 +116,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
         /// </summary>
         public IList<JobChain> BulkRefresh(IList<JobChain> jobChainList)
         {
-            List<int> instanceList = jobChainList.Select(job => job.Id).ToList();
-            return jobChainDao.BulkRefresh(instanceList);
+            List<int> jobChainIdList = jobChainList.Select(job => job.Id).ToList();
+            return jobChainDao.BulkRefresh(jobChainIdList);
         }
 
         public void BulkEnable(IList<JobChain> jobChainList)
@@ -439,9 +439,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
             try
             {
-                JobChainStatus joblist = jobChainDao.GetJobChainStatus(idNumber);
+                JobChainStatus status = jobChainDao.GetJobChainStatus(idNumber);
 
-                return joblist;
+                return status;
             }
             catch (Exception e)
             {
@@ -459,17 +459,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
             try
             {
-                JobChain job = GetJobChainById(id);
+                JobChain jobChain = GetJobChainById(id);
 
                 // The root job is loaded only to get its instance id. A missing chain or job
                 // causes a NullReferenceException, which is wrapped as a read error.
-                Job dummy = ServiceFacade.Instance.JobService.GetJobById(job.RootJobID.ToString(), job.InstanceId.ToString());
+                Job rootJob = ServiceFacade.Instance.JobService.GetJobById(jobChain.RootJobID.ToString(), jobChain.InstanceId.ToString());
 
-                InstanceConnection setting = GetInstanceConnection(dummy.InstanceId.ToString());
+                InstanceConnection setting = GetInstanceConnection(rootJob.InstanceId.ToString());
 
-                JobChain test = jobChainDao.GetCompleteJobChain(idNumber, setting);
+                JobChain completeJobChain = jobChainDao.GetCompleteJobChain(idNumber, setting);
 
-                return test;
+                return completeJobChain;
 
             }
             catch (Exception e)

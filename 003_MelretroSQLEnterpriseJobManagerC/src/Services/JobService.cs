@@ -912,9 +912,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services
 
             var weekInterval = new List<ICollection<PaginationWrapper<JobScheduleItem>>>(7);
 
-            for (var date1 = date; date1 < endOfWeek; date1 = date1.AddDays(1))
+            for (var day = date; day < endOfWeek; day = day.AddDays(1))
             {
-                var daySchedule = GetFilteredJobSchedulesForDay(date1, offset, limit, slot, filterBy);
+                var daySchedule = GetFilteredJobSchedulesForDay(day, offset, limit, slot, filterBy);
                 if (daySchedule.Count > 0)
                 {
                     // Days with no scheduled items are left out, so the result can have fewer than

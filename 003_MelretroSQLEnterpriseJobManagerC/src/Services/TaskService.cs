@@ -124,8 +124,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
 
     public TaskSummary GetTaskSummary() {
       try {
-        var tempResult = taskDao.GetTaskSummary();
-        return tempResult;
+        var summary = taskDao.GetTaskSummary();
+        return summary;
       }
       catch (DAOException ex) {
         ExceptionLogger.Log(logger, Messages.DatabaseReadError, ex);
@@ -228,7 +228,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
     public ICollection<PaginationWrapper<TaskScheduleItem>> GetFilteredTaskSchedulesForDay(DateTime date, string stringOffset, string stringLimit, int slot, IList<FilterProperty> filterBy) {
       int? offset = ConvertHelper.Instance.ConvertStringToOptionalPositiveInteger(stringOffset);
       int? limit = ConvertHelper.Instance.ConvertStringToOptionalPositiveInteger(stringLimit);
-      DateTime dateNow = date;
+      DateTime windowStart = date;
       // Builds the day view from consecutive fixed-length windows. One schedule query runs per
       // window, so a day of 15-minute windows costs 96 DAO calls.
       DateTime dtEnd;
@@ -246,20 +246,20 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services {
       // divide 60 exactly, so windows line up with the hour.
       int timeSlot = 60 / slot;
 
-      while (dateNow < dateupTo) {
+      while (windowStart < dateupTo) {
         // The window end is inclusive and falls one second before the next window starts. For 15
         // minutes, 15*60-1 = 899 s, so 00:00:00 to 00:14:59, and the next window starts at
         // 00:15:00.
-        dtEnd = dateNow.AddSeconds(timeSlot*60-1);
-        var tempResult = taskDao.GetTaskScheduleForTimeFrame(dateNow, dtEnd, offset, limit, null, filterBy);
+        dtEnd = windowStart.AddSeconds(timeSlot*60-1);
+        var schedulesInWindow = taskDao.GetTaskScheduleForTimeFrame(windowStart, dtEnd, offset, limit, null, filterBy);
 
         // Windows with no schedules are left out. A list position therefore does not map to a
         // fixed time of day; use the items' own times.
-        if (tempResult.TotalCount > 0) {
-          unitPerDay.Add(tempResult);
+        if (schedulesInWindow.TotalCount > 0) {
+          unitPerDay.Add(schedulesInWindow);
         }
         
-        dateNow = dateNow.AddMinutes(timeSlot);
+        windowStart = windowStart.AddMinutes(timeSlot);
       }
       return unitPerDay;
     }
