@@ -286,17 +286,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
                     var infoMsg = rd.GetString(0);
                     if (infoMsg.StartsWith("CounterType:")) //// break out counter type
                     {
-                        int p = infoMsg.IndexOf(':');
+                        int type1Pos = infoMsg.IndexOf(':');
                         // Rows whose counter type prefix is malformed are skipped entirely.
-                        if (p <= 0)
+                        if (type1Pos <= 0)
                             continue;
 
-                        int p2 = infoMsg.IndexOf(':', p + 1);
-                        if (p2 <= 0)
+                        int type2Pos = infoMsg.IndexOf(':', type1Pos + 1);
+                        if (type2Pos <= 0)
                             continue;
 
-                        counterType = infoMsg.Substring(p + 1, p2 - (p + 1));
-                        infoMsg = infoMsg.Substring(p2 + 1);
+                        counterType = infoMsg.Substring(type1Pos + 1, type2Pos - (type1Pos + 1));
+                        infoMsg = infoMsg.Substring(type2Pos + 1);
                     }
                     else
                         counterType = string.Empty;
@@ -377,7 +377,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
             }
         }
 
-        private ulong GetUInt64Value(List<CounterData> data, string p)
+        private ulong GetUInt64Value(List<CounterData> data, string name)
         {
             if (data.IsNullOrEmpty())
                 return (ulong)0;
@@ -386,7 +386,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
             {
                 // Names are matched without regard to case, and a missing or unparsable value
                 // yields 0.
-                var cd = data.Find((d) => 0 == string.Compare(d.Name, p, true));
+                var cd = data.Find((d) => 0 == string.Compare(d.Name, name, true));
                 if (cd != null)
                     return string.IsNullOrEmpty(cd.Value) ? (ulong)0 : Convert.ToUInt64(cd.Value);
             }

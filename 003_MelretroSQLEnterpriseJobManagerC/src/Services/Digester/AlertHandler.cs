@@ -94,7 +94,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
                     var alwaysSendMail = ServiceFacade.Instance.EmailSuscriptionService.GetConfigurationForProduct("AlwaysSendMail");
                     // Reads only the first configuration value and compares it case-sensitively
                     // with "true"; any other text, such as "True", counts as false.
-                    var isTrue = "true".Equals(alwaysSendMail[0]);
+                    var isAlwaysSendMail = "true".Equals(alwaysSendMail[0]);
                     foreach (var job in instance.Jobs)
                     {
                         try
@@ -103,7 +103,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Digester
                             // ClearPreviousAlerts read it from the job, so it is set before any
                             // rule runs.
                             job.InstanceId = instance.Id;
-                            GenerateAlertsForJob(job, jobRules, isTrue);
+                            GenerateAlertsForJob(job, jobRules, isAlwaysSendMail);
                         }
                         catch (Exception exception)
                         {
