@@ -435,9 +435,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
 
         private int GetFreeBatchId()
         {
-            // Despite the name, this counts free batches.
-            var numberOfBatchesBusy = batches.Count(batch => !batch.IsBusy);
-            if (numberOfBatchesBusy <= 0)
+            var numberOfFreeBatches = batches.Count(batch => !batch.IsBusy);
+            if (numberOfFreeBatches <= 0)
             {
                 return - 1;
             }

@@ -73,14 +73,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Collector
         /// <summary>
         /// Remove an instance from the schedule
         /// </summary>
-        /// <param name="newInstance">the instance to remove</param>
-        internal void RemoveInstance(InstanceConnection newInstance)
+        /// <param name="instanceToRemove">the instance to remove</param>
+        internal void RemoveInstance(InstanceConnection instanceToRemove)
         {
             // Matches by Id, not by reference, so a different copy of the same instance is still
             // removed.
-            if (instanceConnections.Count(instace => instace.Id == newInstance.Id) > 0)
+            if (instanceConnections.Count(instace => instace.Id == instanceToRemove.Id) > 0)
             {
-                InstanceConnection connectionToRemove = instanceConnections.First(instace => instace.Id == newInstance.Id);
+                InstanceConnection connectionToRemove = instanceConnections.First(instace => instace.Id == instanceToRemove.Id);
                 this.instanceConnections.Remove(connectionToRemove);
             }
         }
