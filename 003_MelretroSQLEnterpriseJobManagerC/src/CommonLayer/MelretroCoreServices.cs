@@ -373,12 +373,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
                     // The lookup goes through the cache first and only posts a new registration
                     // when no matching application exists. Calling this repeatedly does not create
                     // duplicates while the cache or the service already holds the entry.
-                    Application app1 = GetApplication();
+                    Application application = GetApplication();
                     // The same abbreviation and URL test as in GetApplication is repeated, so an
                     // application cached under an earlier base URL is not reused.
-                    if (app1 != null && string.Compare(app1.Abbreviation, APP_ABBREVIATION, true) == 0 && 0 == string.Compare(app1.ServiceBaseUrl, ConfigurationFacade.Instance.BaseUrl, true))
+                    if (application != null && string.Compare(application.Abbreviation, APP_ABBREVIATION, true) == 0 && 0 == string.Compare(application.ServiceBaseUrl, ConfigurationFacade.Instance.BaseUrl, true))
                     {
-                        return app1;
+                        return application;
                     }
 
                     CreateApplication app = new CreateApplication();
@@ -395,14 +395,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
                     client.PostData = app.ToJSON();
 
                     string responseText = MakeRequest(client);
-                    app1 = JsonHelper.FromJSON<Core.CommonLayer.Application>(responseText);
+                    application = JsonHelper.FromJSON<Core.CommonLayer.Application>(responseText);
                     // The posted response is cached directly, which saves a second GET on the next
                     // lookup.
                     lock (_lockApplication)
                     {
-                        _application = app1;
+                        _application = application;
                     }
-                    return app1;
+                    return application;
                 }
                 catch (Exception e)
                 {
@@ -593,8 +593,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
                 {
                     // The id arrives as a string but is bound as an Int parameter. A non-numeric
                     // value fails when the command runs and surfaces as an ApplicationException.
-                    System.Data.SqlClient.SqlParameter paramConnectionID = SqlServerHelper.NewParameter("@InstanceID", System.Data.SqlDbType.Int, instanceID);
-                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_InstanceTags", paramConnectionID))
+                    System.Data.SqlClient.SqlParameter paramInstanceID = SqlServerHelper.NewParameter("@InstanceID", System.Data.SqlDbType.Int, instanceID);
+                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_InstanceTags", paramInstanceID))
                     {
                         while (reader.Read())
                         {
@@ -627,8 +627,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
 
                 using (var connection = RepositoryManager.OpenConnection())
                 {
-                    System.Data.SqlClient.SqlParameter paramConnectionID = SqlServerHelper.NewParameter("@DatabaseID", System.Data.SqlDbType.Int, databseID);
-                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_DatabaseTags", paramConnectionID))
+                    System.Data.SqlClient.SqlParameter paramDatabaseID = SqlServerHelper.NewParameter("@DatabaseID", System.Data.SqlDbType.Int, databseID);
+                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_DatabaseTags", paramDatabaseID))
                     {
                         while (reader.Read())
                         {
@@ -838,14 +838,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.CommonLayer
         {
             using (Log.DebugCall("LoadCommonInstanceCache()"))
             {
-                CommonInstanceCollection instance = GetInstances(throwException);
+                CommonInstanceCollection instances = GetInstances(throwException);
                 // A failed fetch leaves the existing cache untouched rather than clearing it.
-                if (instance == null)
+                if (instances == null)
                 {
                     return;
                 }
 
-                foreach (CommonInstance i in instance)
+                foreach (CommonInstance i in instances)
                 {
                     _commonInstances[i.Name] = i;
                     _commonInstancesById[i.Id] = i;

@@ -95,7 +95,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
             }
             set
             {
-                bool route = false;
+                bool connectionChanged = false;
                 // The old status is captured before the lock so a change made here or by another
                 // thread can be detected and announced after the lock is released.
                 var oldStatus = repositoryConnectionStatus;
@@ -103,14 +103,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
                 {
                     // Assigning a different connection resets the status to Unknown, because the
                     // previous status described the old target.
-                    if (route = (_connectionInfo != value))
+                    if (connectionChanged = (_connectionInfo != value))
                         repositoryConnectionStatus = RepositoryConnectionStatus.Unknown;
                     _connectionInfo = value;
                 }
 
                 // Handlers run on background threads so subscribers cannot block or deadlock
                 // against the caller, which may still hold _lockInit.
-                if (route)
+                if (connectionChanged)
                     ThreadHelper.StartBackground("RepositoryConnectionChanged", OnRepositoryConnectionChanged);
 
                 if (oldStatus != repositoryConnectionStatus)
@@ -207,10 +207,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Repository
                                 using (OpenConnection())
                                     _logX.DebugFormat("Connected to {0} on {1}", info.DatabaseName, info.InstanceName);
                             }
-                            catch (Exception ex2) 
+                            catch (Exception upgradeException) 
                             {
                                 LogException(string.Format("RepositoryManager.Intialize_IncompatibleVersion({0}, {1}) Failed",
-                                        info.InstanceName, info.DatabaseName), ex2);
+                                        info.InstanceName, info.DatabaseName), upgradeException);
                             }
                         }
                         if (repositoryConnectionStatus != RepositoryConnectionStatus.Connected) 
