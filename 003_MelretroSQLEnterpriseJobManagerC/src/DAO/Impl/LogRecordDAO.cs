@@ -231,10 +231,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 }
                 if (isAZEnabled)
                 {
-                    SqlServerConnectionInfo sqlConnectionInfoS = sqlServerConnectionInfo;
-                    using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlConnectionInfoS))
+                    using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                     {
-                        string instance = string.IsNullOrEmpty(sqlServer) ? sqlConnectionInfoS.InstanceName : sqlServer;
+                        string instance = string.IsNullOrEmpty(sqlServer) ? sqlServerConnectionInfo.InstanceName : sqlServer;
                         // An info text containing "Audit Logs" takes the unconditional insert;
                         // every other entry depends on the stored flag.
                         if (info.Contains("Audit Logs"))
@@ -316,10 +315,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             bool value = false;
             try
             {
-                SqlServerConnectionInfo sqlConnectionInfoS = sqlServerConnectionInfo;
-                using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlConnectionInfoS))
+                using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
-                    String instance = sqlConnectionInfoS.InstanceName;
+                    String instance = sqlServerConnectionInfo.InstanceName;
                     string SQL_QUERY = string.Format(READ_FLAG_FROM_TABLE);
                     object x = SqlServerHelper.ExecuteScalar(sqlConnection, SQL_QUERY);
                     value = Convert.ToBoolean(x);
@@ -340,8 +338,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         {
             try
             {
-                SqlServerConnectionInfo sqlConnectionInfoS = sqlServerConnectionInfo;
-                using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlConnectionInfoS))
+                using (ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
                     string SQL_QUERY = string.Format(UPDATE_FLAG_FROM_TABLE, "@value");
                     SqlServerHelper.ExecuteScalar(sqlConnection, SQL_QUERY, SqlServerHelper.NewParameter("@value", SqlDbType.NVarChar, (object)value ?? DBNull.Value));

@@ -187,8 +187,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         public CommonUserCollection GetUsersFromEJM()
         {
             var users = new CommonUserCollection();
-            // This local hides the field with the same value. It only shortens the calls below.
-            var sqlServerConnectionInfo = this.sqlServerConnectionInfo;
 
             // This connection is opened outside any using block and is disposed in the finally
             // block below.
