@@ -362,10 +362,9 @@ Owner = new Owner { Name = sqlReader.ReadColumn<string>("owner") },
                 {
                     using (ISqlConnection job_cnn = SqlServerHelper.OpenConnection(instanceCredentials))
                     {
-                        IList<string> orgJobIds = new List<string>(5);                    
                         // Maps the repository id to the instance's original job GUID. A job id can
                         // match no rows, and then no alert is touched.
-                        orgJobIds = GetJobUniqueIdentifierWithInstanceID(new List<int> { jobId }, instanceConnection.Id);
+                        IList<string> orgJobIds = GetJobUniqueIdentifierWithInstanceID(new List<int> { jobId }, instanceConnection.Id);
 
                         foreach (var orgJobId in orgJobIds)
                         {

@@ -539,8 +539,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         private void DeleteAnyMultiJobFromLocal(InstanceConnection instanceConnection, string jobName)
         {
-            SqlServerConnectionInfo conninfo = sqlServerConnectionInfo;
-            using (var sqleconn = SqlServerHelper.OpenConnection(conninfo))
+            using (var sqleconn = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
             {
                 try
                 {

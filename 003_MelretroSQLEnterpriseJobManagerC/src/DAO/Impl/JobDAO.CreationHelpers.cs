@@ -652,9 +652,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             SqlServerConnectionInfo sqlServerInfo = GetSqlConnectionInfo(instanceConnection, "msdb");
 
             List<PerformanceName> result = new List<PerformanceName>();
-            string sqlCommand;
-
-            sqlCommand = SQLQueryUtils.GET_PERFORMANCE_OBJECTS;
 
             try
             {
@@ -662,7 +659,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 {
                     // The check runs once per call and then applies to every row.
                     bool needToChangeDisplayName = this.NeedToChangeDisplayName(sqlServerInfo);
-                    using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlconnection, sqlCommand))
+                    using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlconnection, SQLQueryUtils.GET_PERFORMANCE_OBJECTS))
                     {
                         while (reader.Read())
                         {
@@ -700,9 +697,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             string[] nameSplit = name.Split(new string[] { ":" }, StringSplitOptions.None);
             if (nameSplit != null && nameSplit.Length == 2) // NOTE: something like SQLServer:Buffer Manager
             {
-                var DisplayName = nameSplit[1];
-
-                return DisplayName;
+                return nameSplit[1];
             }
             // A null or empty name becomes an empty string.
             return !string.IsNullOrEmpty(name) ? name : string.Empty;

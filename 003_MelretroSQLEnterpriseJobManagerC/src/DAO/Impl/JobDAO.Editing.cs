@@ -514,13 +514,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
             try
             {
-                var cmd = SQLQueryUtils.GET_NOTIFY_OPERATORS;
                 using (ISqlConnection cn = SqlServerHelper.OpenConnection(sqlConnectionInfo))
                 {
                     // The result of this call is not used here; it runs on its own connection
                     // before the operator query.
                     NeedToChangeDisplayName(sqlConnectionInfo);
-                    using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(cn, cmd))
+                    using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(cn, SQLQueryUtils.GET_NOTIFY_OPERATORS))
                     {
                         while (reader.Read())
                         {

@@ -22,9 +22,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         public Job AddJob(Job job, bool isMultiInstanceJob)
         {
             Job result = null;
-            int affected_rows = 0;
             // The variable holds the last job id, not a row count.
-            affected_rows = GetLastJobId();
+            int affected_rows = GetLastJobId();
             if (isMultiInstanceJob)
             {
                 if (job.Id > 0)

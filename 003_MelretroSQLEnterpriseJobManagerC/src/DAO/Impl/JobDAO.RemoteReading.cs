@@ -21,7 +21,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         private bool NeedToChangeDisplayName(SqlServerConnectionInfo connection)
         {
             int MIN_MAJOR_VERSION = 11;
-            string cmDsbVersionQry = SQLQueryUtils.GET_MAYOR_VERSION;
             
             bool result = false;
             try
@@ -30,7 +29,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 // holds, and disposes it before returning.
                 using (var con = SqlServerHelper.OpenConnection(connection))
                 {
-                    using (SqlDataReader dr = SqlServerHelper.ExecuteQueryR(con, cmDsbVersionQry))
+                    using (SqlDataReader dr = SqlServerHelper.ExecuteQueryR(con, SQLQueryUtils.GET_MAYOR_VERSION))
                     {
                         while (dr.Read())
                         {
@@ -160,8 +159,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         private void ReadLinkedSchedules(ref RemoteJob remoteJob)
         {
-            var sqlConnectionInfo = sqlServerConnectionInfo;
-            ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlConnectionInfo);
+            ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             // The list is created before any query runs. With no schedules it stays empty. If a
             // query fails, the list keeps the rows that were added before the failure.
             remoteJob.OriginalSchedule = new List<LinkedSchedule>();
@@ -202,8 +200,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             // Defaults to 0, so a job that has no matching row is marked as not in maintenance
             // mode.
             int maintMode = 0;
-            var sqlConnectionInfo = sqlServerConnectionInfo;
-            ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlConnectionInfo);
+            ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             try
             {
                

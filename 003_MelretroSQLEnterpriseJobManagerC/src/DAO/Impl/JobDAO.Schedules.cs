@@ -323,11 +323,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         private int GetLastJobId()
         {
             int jobId = 0;
-            SqlServerConnectionInfo info = sqlServerConnectionInfo;
             // This connection is opened outside the try block, and Close runs after the catch, so
             // a failed query is logged and 0 is returned. 0 is also the result when the query
             // returns no rows.
-            ISqlConnection conn = SqlServerHelper.OpenConnection(info);
+            ISqlConnection conn = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             try
             {
                 string query = string.Format(GET_LAST_JOB_ID);
@@ -404,10 +403,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         public List<Instance> GetInstanceOfJob(int jobid)
         {
             List<Instance> instanceList = new List<Instance>();
-            SqlServerConnectionInfo info = sqlServerConnectionInfo;
             // On failure the method logs and returns whatever instances it read before the error,
             // possibly an empty list, rather than throwing.
-            ISqlConnection conn = SqlServerHelper.OpenConnection(info);
+            ISqlConnection conn = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             try
             {
                 string query = string.Format(GET_INSTANCE_DETAILS_BY_JOBID, jobid);
