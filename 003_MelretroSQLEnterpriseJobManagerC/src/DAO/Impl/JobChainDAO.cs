@@ -396,9 +396,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private void DeleteJobChain(string jobChainName)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			String cmd = String.Format(SQLQueryUtils.DELETE_JOB_BY_NAME, (jobChainName ?? string.Empty).Replace("'", "''"));
 
@@ -491,7 +489,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			int localCategoryId = 0;
 			try
 			{
-				string cmd = GET_LOCAL_CATEGORY_ID;
 				var parameters = new[]
 				                 	{
 				                 		SqlServerHelper.NewParameter("@instance_id", SqlDbType.Int, instanceId),
@@ -501,7 +498,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 				using (ISqlConnection dbConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
 				{
-					using (SqlDataReader sqlReader = SqlServerHelper.ExecuteQueryR(dbConnection, cmd, parameters))
+					using (SqlDataReader sqlReader = SqlServerHelper.ExecuteQueryR(dbConnection, GET_LOCAL_CATEGORY_ID, parameters))
 					{
 						while (sqlReader.Read())
 						{
@@ -795,9 +792,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		public JobChain CreateJobChain(JobChain jobchain, InstanceConnection instanceConnection)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			string step = string.Empty;
 			string tempCmd = "";
 			DateTime? localjobNextRun = null;
@@ -1007,9 +1002,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private void GetOriginalJobId(JobChain jobchain)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -1152,8 +1145,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private string GetOriginalSuccessorIdPredecessorID(int ID)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			var guidID = "";
 
@@ -1191,13 +1183,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			string step = String.Empty;
 			DateTime? nextRun = null;
 
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
 			SqlServerConnectionInfo sqlConnection = GetSqlConnectionInfo(instanceConnection, "msdb");
 
 			var instanceDao = new InstanceDAO(sqlServerConnectionInfo);
 
-			ISqlConnection localSql = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection localSql = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -1227,7 +1217,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							foreach (JobChainAlert item in jobchain.Alerts)
 							{
 								item.jobChainID = jobchain.Id;
-								this.EditAlert(jobchain, cmd, tConnection, item);
+								this.EditAlert(jobchain, cmd, sqlServerConnectionInfo, item);
 							}
 						}
 					}
@@ -1239,7 +1229,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 					try
 					{
-						ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+						ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 						cmd = String.Format(GET_RUN_DETAILS_OF_JOB, jobchain.RootJobID);
 
@@ -1627,8 +1617,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		private int GetLastNodeValue(JobChainRelation detail)
 		{
 			int maxValue = 0;
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -1659,8 +1648,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			string cmd = string.Empty;
 			string cmd1 = string.Empty;
 
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			try
 			{
 				cmd = String.Format(GET_JOBCHAIN);
@@ -1792,8 +1780,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		public void UpdateJobChainScheduleStatus()
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			string cmd = string.Empty;
 
@@ -1861,8 +1848,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		private JobChainAlert GetAlertRunDetails(JobChainAlert alert)
 		{
 			String cmd = String.Empty;
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -2038,8 +2024,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		public List<Dictionary<string, string>> StartStopJobChain(int rootjobId, int instanceid, IList<JobChainRelation> JobList, JobChainAction jobchainAction, bool scheduled)
 		{
 			List<Dictionary<string, string>> AlertResult = new List<Dictionary<string, string>>();
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			int level = 0;
 			JobChain jobchain = null;
@@ -2048,9 +2033,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			int isLeafNode = 0;
 			var RunningJob = new Dictionary<JobChainRelation, List<JobChainRelation>>();
 
-			var Successors = new List<JobChainRelation>();
-
-			Successors = GetSuccessors(rootjobId, JobList, level);
+			var Successors = GetSuccessors(rootjobId, JobList, level);
 
 			foreach (JobChainRelation Job in JobList)
 			{
@@ -2282,15 +2265,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 						Dictionary<string, int> CurrentJobStatus = GetJobStatus(Job.Key.InstanceId, Job.Key.JobName);
 						if (CurrentJobStatus["current_execution_status"] == 4)
 						{
-							List<JobChainRelation> jobsToRun = new List<JobChainRelation>();
-							jobsToRun = Job.Value;
+							List<JobChainRelation> jobsToRun = Job.Value;
 
 							if (jobsToRun.Count > 0)
 							{
 								foreach (JobChainRelation jobchainrelation in Job.Value)
 								{
-									var PredecessorNode = new List<JobChainRelation>();
-									PredecessorNode = GetPrecedessors(jobchainrelation, JobList);
+									var PredecessorNode = GetPrecedessors(jobchainrelation, JobList);
 
 									bool searchMhost = false;
 
@@ -2300,8 +2281,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 										string cmd = string.Format(CHECK_IF_JOB_STARTED, jobchainrelation.JobId, JobList[0].JobChainId, 0);
 										bool ifJobStarted = false;
-										SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-										ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+										ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 										try
 										{
 											using (SqlDataReader sqlReader = SqlServerHelper.ExecuteQueryR(
@@ -2591,8 +2571,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private void UpdateStatusOfJobAndLastTriggered(int jobchainId)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			try
 			{
 				string cmd = String.Format(GET_SUCCESSOR_JOB, jobchainId);
@@ -2807,9 +2786,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			JobChainStatus Currstatus = JobChainStatus.Executing;
 			string cmd = string.Empty;
 
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -2834,8 +2811,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		public JobChain GetCompleteJobChain(int JobChainId, InstanceConnection instanceConnection)
 		{
 			JobChain jobchain = null;
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -2932,9 +2908,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			jobChain.Alerts = new List<JobChainAlert>();
 			string cmd = string.Empty;
 
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			try
 			{
@@ -2995,8 +2969,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		private List<Dictionary<string, string>> CheckAndRaiseAlert(int jobChainId, int chainHistoryId)
 		{
 			String cmd = String.Empty;
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 
 			var alerts = new List<JobChainAlert>();
 			var result = new List<Dictionary<string, string>>();
@@ -3359,9 +3332,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private void UpdateForAlertSent(int historyId, int chainOrJob)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			try
 			{
 				if (chainOrJob == 1)
@@ -3402,8 +3373,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		private String GetJonNameAndInstanceName(int jobId)
 		{
 			String cmd = String.Empty;
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			string jobNameAndInstanceName = string.Empty;
 			String JobName = string.Empty;
 			String InstanceName = string.Empty;
@@ -3432,8 +3402,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 		private List<int> GetJobDurationList(String cmd)
 		{
-			SqlServerConnectionInfo tConnection = sqlServerConnectionInfo;
-			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(tConnection);
+			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			List<int> runDuration = new List<int>(1);
 
 			using (SqlDataReader sqlReader = SqlServerHelper.ExecuteQueryR(
