@@ -221,8 +221,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         public void UpdateDateTimeForMM(int instanceOffset, Instance newInstance)
         {
-            var connInfo = sqlServerConnectionInfo;
-            var conn = SqlServerHelper.OpenConnection(connInfo);
+            var conn = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             try
             {           
                 var maintenanceRule = newInstance.MaintenanceMode.RemoteSchedule;

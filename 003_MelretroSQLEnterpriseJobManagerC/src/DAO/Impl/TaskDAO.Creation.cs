@@ -35,11 +35,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         SetConditionsTab(td, remoteTask);
                         SetSettingsTab(td, remoteTask);
                         SetTriggersTab(td, remoteTask);
-                        int oldTaskId = 0;
                         // The existing row id is read before the task is registered. AddUpdateTask
                         // uses it to choose between updating the stored row (nonzero) and
                         // inserting a new one (zero).
-                        oldTaskId = GetTaskIdbyName(remoteTask.name, remoteTask.path, remoteTask.serverName);
+                        int oldTaskId = GetTaskIdbyName(remoteTask.name, remoteTask.path, remoteTask.serverName);
                         // The task goes into the scheduler's root folder under the unescaped name.
                         // CreateOrUpdate replaces a task of the same name. The logon type comes
                         // from the Principal, which SetGeneralTab filled in earlier.

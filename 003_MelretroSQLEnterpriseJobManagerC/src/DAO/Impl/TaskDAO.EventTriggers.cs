@@ -358,7 +358,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         public List<TaskScheduleItem> GetTaskScheduleDetails(DateTime[] dateTimes, string name, TaskStatus statusLocal, string taskServerName)
         {
-            DateTime minvalue = default(DateTime);
             // This holds a single time-zone name, not a list: the standard name of the machine
             // running this code.
             var listTimeZones = TimeZone.CurrentTimeZone.StandardName;
@@ -367,10 +366,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 for (int i = 0; i < dateTimes.Length; i++)
                 {
-                    minvalue = dateTimes[i];
                     TaskScheduleItem taskScheduleItem = new TaskScheduleItem
                     {
-                        StartTime = minvalue.AddMinutes(timeDiffereneceOffset),
+                        StartTime = dateTimes[i].AddMinutes(timeDiffereneceOffset),
                         TaskName = name,
                         ModifiedTime = default(DateTime),
                         TimeZoneKey = listTimeZones,

@@ -396,7 +396,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                             DateTime startOn = start.ToLocalTime();
                             DateTime endOn = startOn.AddDays(30);
                             DateTime[] nextTime = new DateTime[] { };
-                            DateTime dt = new DateTime();
                             string name = null;
                             string serverName = null;
                             string tzName = TimeZone.CurrentTimeZone.StandardName;
@@ -443,10 +442,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                     nextTime = t.GetRunTimes(startOn, endOn);
                                     foreach (DateTime dtVal in nextTime)
                                     {
-                                        dt = dtVal;
                                         TaskScheduleItem ap = new TaskScheduleItem()
                                         {
-                                            StartTime = GetTimeinUTC(dt),
+                                            StartTime = GetTimeinUTC(dtVal),
                                             TaskName = name,
                                             ModifiedTime = new DateTime(),
                                             TimeZoneKey = tzName,

@@ -292,7 +292,6 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             startDateTime.ToLocalTime();
             endDateTime.ToLocalTime();
 
-            var nextDateTime = new DateTime();
             var taskStatus = TaskStatus.Ready;
             string taskName = null;
             string serverName = null;
@@ -499,10 +498,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                     foreach (var dateTime in task.GetRunTimes(startTimeAdjusted.AddMilliseconds(-1),
                                         endTimeAdjusted))
                                     {
-                                        nextDateTime = dateTime;
                                         var scheduleitem = new TaskScheduleItem
                                         {
-                                            StartTime = new DateTime?(nextDateTime.AddMinutes(timeDiffereneceOffset)),
+                                            StartTime = new DateTime?(dateTime.AddMinutes(timeDiffereneceOffset)),
                                             TaskName = taskName,
                                             ModifiedTime = new DateTime?(new DateTime()),
                                             TimeZoneKey = timeZoneStandartname,
