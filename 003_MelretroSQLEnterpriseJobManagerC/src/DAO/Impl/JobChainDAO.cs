@@ -3091,7 +3091,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 								//traverse from second index to last and leave the current one since this current one 
 								//will be always greater than the average sometimes.
 								average = runDuration.GetRange(1, runDuration.Count - 1).Average();
-								percentage = Convert.ToDouble(((runDuration[runDuration.Count - 1] - average) / runDuration[runDuration.Count - 1]) * 100);
+								percentage = ((runDuration[runDuration.Count - 1] - average) / runDuration[runDuration.Count - 1]) * 100;
 							}
 
 							if (percentage > alert.JobChainAverageRunValue)
@@ -3220,7 +3220,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 										//traverse from second index to last and leave the current one since this current one 
 										//will be always greater than the average sometimes.
 										average = runDuration.GetRange(1, runDuration.Count - 1).Average();
-										percentage = Convert.ToDouble(((runDuration[runDuration.Count - 1] - average) / runDuration[runDuration.Count - 1]) * 100);
+										percentage = ((runDuration[runDuration.Count - 1] - average) / runDuration[runDuration.Count - 1]) * 100;
 									}
 
 									if (percentage > alert.JobAverageRunValue)

@@ -203,7 +203,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 					{
 						Int64 MinCpuCycle = Convert.ToInt64(jobperformance.Min(r => r.JobPerformanceDataPointList.Min(x => x.CPUCycles)));
 						Int64 MaxCpuCycle = Convert.ToInt64(jobperformance.Max(r => r.JobPerformanceDataPointList.Max(x => x.CPUCycles)));
-						Double Average = (Double)jobperformance.Average(r => r.JobPerformanceDataPointList.Average(x => x.CPUCycles));
+						Double Average = jobperformance.Average(r => r.JobPerformanceDataPointList.Average(x => x.CPUCycles));
 
 						foreach (JobPerformance handle in jobperformance)
 						{
