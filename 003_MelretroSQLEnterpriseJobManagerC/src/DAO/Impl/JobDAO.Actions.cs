@@ -101,11 +101,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 {
                     // DisableBy is set to 2 on Enable and 0 on Disable. These values are written
                     // to the repository together with the refreshed job.
-                    job.DisableBy = 2;
+                    job.DisableBy = JobDisableState.Manager;
                 }
                 else
                 {
-                    job.DisableBy = 0;
+                    job.DisableBy = JobDisableState.No;
                 }
 
                 UpdateJobInLocalRepository(job, instanceConnection.Id, doJobAction);

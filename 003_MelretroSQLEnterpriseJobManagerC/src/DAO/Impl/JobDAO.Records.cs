@@ -64,7 +64,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     p("@HasMaintenanceMode", SqlDbType.Int, 0, job.HasMaintenanceMode);
                     // A newly added job always gets DisabledBy 2, whatever the Job object carries.
                     // UpdateJob sends job.DisableBy instead.
-                    p("@DisabledBy", SqlDbType.Int, 0, 2);
+                    p("@DisabledBy", SqlDbType.Int, 0, (int)DisabledBy.NotDisabled);
                 // The run detail and owner parameters are only added when those objects exist.
                 // When they are absent the procedure receives no value for them at all.
                 if (job.JobRunDetails != null)
