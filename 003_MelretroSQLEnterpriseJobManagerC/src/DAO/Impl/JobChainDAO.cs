@@ -1950,7 +1950,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 				foreach (var job in jobList)
 				{
 					var CurrentJobStatus = this.GetJobStatus(job.InstanceId, job.JobName);
-					if (CurrentJobStatus["current_execution_status"] == 1)
+					if (CurrentJobStatus["current_execution_status"] == (int)JobStatus.Executing)
 					{
 						ServiceFacade.Instance.InstanceService.StartOrStopJob(job.InstanceId.ToString(), job.JobId.ToString(), jobAction);
 					}
@@ -2263,7 +2263,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 					{
 						triggerProcess = true;
 						Dictionary<string, int> CurrentJobStatus = GetJobStatus(Job.Key.InstanceId, Job.Key.JobName);
-						if (CurrentJobStatus["current_execution_status"] == 4)
+						if (CurrentJobStatus["current_execution_status"] == (int)JobStatus.Idle)
 						{
 							List<JobChainRelation> jobsToRun = Job.Value;
 
@@ -2322,7 +2322,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 													mapEC = 0;
 												}
 
-												if (mapEC == jobChainStatus["last_run_outcome"] && jobChainStatus["current_execution_status"] == 4)
+												if (mapEC == jobChainStatus["last_run_outcome"] && jobChainStatus["current_execution_status"] == (int)JobStatus.Idle)
 												{
 													if (!item.multiParentCheck)
 													{
@@ -2353,7 +2353,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 											{
 												mapEC = 0;
 											}
-											if (mapEC == jobChainStatus["last_run_outcome"] && jobChainStatus["current_execution_status"] == 4)
+											if (mapEC == jobChainStatus["last_run_outcome"] && jobChainStatus["current_execution_status"] == (int)JobStatus.Idle)
 											{
 												searchMhost = true;
 
@@ -2461,7 +2461,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							}
 						}
 
-						if (CurrentJobStatus["current_execution_status"] == 5)
+						if (CurrentJobStatus["current_execution_status"] == (int)JobStatus.Suspended)
 						{
 
 							if (Job.Value.Count == 0)
@@ -2590,7 +2590,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 					foreach (int id in jobids)
 					{
-						cmd = String.Format(UPDATE_JOB_STATUS, 4, id);
+						cmd = String.Format(UPDATE_JOB_STATUS, (int)JobStatus.Idle, id);
 						SqlDataReader sqlReader1 = SqlServerHelper.ExecuteQueryR(sqlConnection, cmd);
 						while (sqlReader1.Read()) { }
 						sqlReader1.Close();
