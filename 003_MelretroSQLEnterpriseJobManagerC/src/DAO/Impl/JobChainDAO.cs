@@ -400,7 +400,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 			String cmd = String.Format(SQLQueryUtils.DELETE_JOB_BY_NAME, (jobChainName ?? string.Empty).Replace("'", "''"));
 
-			// change for SEJM-2567. Added Normalize to encode diacritics to UTF-16 codification
+			// Added Normalize to encode diacritics to UTF-16 codification
 			SqlServerHelper.ExecuteScalar(sqlJobConnection, cmd.Normalize());
 		}
 
@@ -917,7 +917,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 								item.jobChainID = jobChain.Id;
 								this.ProcessJobChainAlertToCreate(item);
 								cmd = DaoUtils.Instance.CreateAddJobChainAlert(item);
-								// change for SEJM-2567. Added Normalize to encode diacritics to UTF-16 codification
+								// Added Normalize to encode diacritics to UTF-16 codification
 								SqlServerHelper.ExecuteScalar(localSql, cmd.Normalize());
 
 								cmd = string.Format(GET_LAST_ALERT_ID);
@@ -1817,7 +1817,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 						Logger.DebugFormat("Create job alert command. Job name {0} Command: {1}", remoteJobChain.Name, cmd);
 
-						// change for SEJM-2567. Added Normalize to encode diacritics to UTF-16 codification
+						// Added Normalize to encode diacritics to UTF-16 codification
 						SqlServerHelper.ExecuteScalar(sqlConnectionInfo, cmd.Normalize());
 					}
 					break;
