@@ -49,12 +49,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     {
                         // Only the first row's total_num_rows is read, as every row carries the
                         // same total. With no rows, TotalCount stays 0 and Page stays empty.
-                        var total = true;
+                        var first = true;
                         while (reader.Read())
                         {
-                            if (total)
+                            if (first)
                             {
-                                total = false;
+                                first = false;
                                 result.TotalCount = reader.ReadColumn<int>("total_num_rows");
                             }
                             result.Page.Add(DaoUtils.Instance.GetAlertFromDataReader(ruleId, reader));
@@ -91,13 +91,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                     using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_GetActiveAlertsJobsByRule", parameters.ToArray()))
                     {
-                        var total = true;
+                        var first = true;
 
                         while (reader.Read())
                         {
-                            if (total)
+                            if (first)
                             {
-                                total = false;
+                                first = false;
                                 result.TotalCount = reader.ReadColumn<int>("total_num_rows");
                             }
 
@@ -136,13 +136,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                     using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_GetActiveAlertsInstanceByRule", parameters.ToArray()))
                     {
-                        var total = true;
+                        var first = true;
 
                         while (reader.Read())
                         {
-                            if (total)
+                            if (first)
                             {
-                                total = false;
+                                first = false;
                                 result.TotalCount = reader.ReadColumn<int>("total_num_rows");
                             }
 
@@ -468,12 +468,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, 
                         "p_GetJobChainActiveAlertsById", parameters.ToArray()))
                     {
-                        var total = true;
+                        var first = true;
                         while (reader.Read())
                         {
-                            if (total)
+                            if (first)
                             {
-                                total = false;
+                                first = false;
                                 result.TotalCount = reader.ReadColumn<int>("total_num_rows");
                             }
                             // The alert id is passed where the other paged readers pass the rule

@@ -530,8 +530,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             var storedProcedure = argumentsSp.ToString();
             // This relies on at least one comma being present. Without one, LastIndexOf returns -1
             // and Remove(-1) throws ArgumentOutOfRangeException.
-            var colonIndex = storedProcedure.LastIndexOf(",", StringComparison.Ordinal);
-            storedProcedure = storedProcedure.Remove(colonIndex);
+            var commaIndex = storedProcedure.LastIndexOf(",", StringComparison.Ordinal);
+            storedProcedure = storedProcedure.Remove(commaIndex);
 
             return storedProcedure;
         }

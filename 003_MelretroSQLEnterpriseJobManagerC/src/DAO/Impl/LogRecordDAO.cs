@@ -161,7 +161,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
             // Missing columns are left to ReadColumn; field names must match the procedure's
             // result set.
-            LogRecord server = new LogRecord
+            LogRecord logRecord = new LogRecord
             {
                 LogId = sqlReader.ReadColumn<Int32>("logId"),
                 EventTime = sqlReader.ReadColumn<DateTime>("eventTime").ToUniversalTime(),
@@ -171,7 +171,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 LogInfo = sqlReader.ReadColumn<String>("logInfo"),
             };
 
-            return server;
+            return logRecord;
         }
 
         public void WriteLog(LogType type)

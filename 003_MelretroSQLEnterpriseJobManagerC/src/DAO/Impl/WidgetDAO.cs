@@ -96,7 +96,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         private WidgetsFailedJobs GetFailedJobsFromDataReader(SqlDataReader sqlReader)
         {
-            WidgetsFailedJobs alert = new WidgetsFailedJobs()
+            WidgetsFailedJobs failedJob = new WidgetsFailedJobs()
             {
                 instancename = sqlReader.ReadColumn<string>("instance_name"),
                 jobname = sqlReader.ReadColumn<string>("job_name"),
@@ -104,7 +104,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 LastRun = sqlReader.ReadColumn<DateTime>("last_run")
             };
 
-            return alert;
+            return failedJob;
         }
 
         public WidgetsInstanceStatus GetInstanceStatus()
@@ -182,7 +182,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         public IList<WidgetsScheduleOverview> GetScheduleOverview()
         {
-            IList<WidgetsScheduleOverview> alerts = new List<WidgetsScheduleOverview>(5);
+            IList<WidgetsScheduleOverview> overviews = new List<WidgetsScheduleOverview>(5);
 
             // Month and year come from the UTC clock, while the day and week windows use the local
             // date.
@@ -234,7 +234,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     {
                         while (sqlReader.Read())
                         {
-                            alerts.Add(GetScheduleOverviewFromDataReader(sqlReader));
+                            overviews.Add(GetScheduleOverviewFromDataReader(sqlReader));
                         }
                     }
                 }
@@ -243,7 +243,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 throw new DAOException(e.Message, e);
             }
-            return alerts;
+            return overviews;
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         private WidgetsScheduleOverview GetScheduleOverviewFromDataReader(SqlDataReader sqlReader)
         {
-            WidgetsScheduleOverview instance = new WidgetsScheduleOverview()
+            WidgetsScheduleOverview overview = new WidgetsScheduleOverview()
             {
                 successfulRunsMonth = sqlReader.ReadColumn<int>("successful_runs_Month"),
                 failedRunsMonth = sqlReader.ReadColumn<int>("failed_runs_Month"),
@@ -266,7 +266,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             };
 
 
-            return instance;
+            return overview;
         }
 
     }
