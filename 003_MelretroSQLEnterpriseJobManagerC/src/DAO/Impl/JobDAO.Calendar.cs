@@ -306,28 +306,28 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             {
                 using (Common.SqlServer.ISqlConnection connection = Melretro.SQLEnterpriseJobManager.Common.Helpers.SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
-                    string id = "";
+                    string query = "";
                     // The type match is case-sensitive. Any value other than "job", "jobChain" or
                     // "task" opens a connection and runs nothing. A null type throws, and the
                     // catch block logs it.
                     if (type.Equals("job"))
                     {
-                        id = "p_GenerateJobSchedulesByRangeByJobID";
+                        query = "p_GenerateJobSchedulesByRangeByJobID";
                     }
                     else if (type.Equals("jobChain"))
                     {
-                        id = "p_GenerateJobSchedulesByRangeByJobChainID";
+                        query = "p_GenerateJobSchedulesByRangeByJobChainID";
                     }
                     else if (type.Equals("task"))
                     {
-                        id = "p_GenerateJobSchedulesByRangeByTaskID";
+                        query = "p_GenerateJobSchedulesByRangeByTaskID";
                     }
-                    if (!id.Equals(""))
+                    if (!query.Equals(""))
                     {
                         // The DataTable result is discarded; the procedure is called only for its
                         // effect.
                         Common.Helpers.SqlServerHelper.ExecuteStoredProcedureQuery(connection,
-                      id,
+                      query,
                      parameters.ToArray());
                     }
 

@@ -125,7 +125,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             }
         }
 
-        private void AddEditSysOperator(SysOperator op, ISqlConnection sqlConnectionInfo)
+        private void AddEditSysOperator(SysOperator op, ISqlConnection sqlConnection)
         {
             string createCommand = "";
             // Only New, Updated and Deleted run a command; any other status does nothing.
@@ -134,17 +134,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 case EditStatus.New:
                     createCommand = DaoUtils.Instance.CreateOperator(op);
                     Logger.DebugFormat("Create operator command. Operator name {0} Command: {1}", op.Name, createCommand);
-                    SqlServerHelper.ExecuteScalar(sqlConnectionInfo, createCommand);
+                    SqlServerHelper.ExecuteScalar(sqlConnection, createCommand);
                     break;
                 case EditStatus.Updated:
                     createCommand = DaoUtils.Instance.UpdateOperator(op);
                     Logger.DebugFormat("Update operator command. Operator name {0} Command: {1}", op.Name, createCommand);
-                    SqlServerHelper.ExecuteScalar(sqlConnectionInfo, createCommand);
+                    SqlServerHelper.ExecuteScalar(sqlConnection, createCommand);
                     break;
                 case EditStatus.Deleted:
                     createCommand = DaoUtils.Instance.DeleteOperator(op);
                     Logger.DebugFormat("Delete operator command. Operator name {0} Command: {1}", op.Name, createCommand);
-                    SqlServerHelper.ExecuteScalar(sqlConnectionInfo, createCommand);
+                    SqlServerHelper.ExecuteScalar(sqlConnection, createCommand);
                     break;
             }
         }
@@ -665,17 +665,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         {
                             // The raw object name is kept as the key, while the display name may
                             // be shortened below.
+                            string keyName = reader.ReadColumn<string>("object_name");
                             string displayName = reader.ReadColumn<string>("object_name");
-                            string name = reader.ReadColumn<string>("object_name");
                             if (needToChangeDisplayName)
                             {
-                                name = this.GetNormalizedDisplayName(name);
+                                displayName = this.GetNormalizedDisplayName(displayName);
                             }
                             result.Add(
                                 new PerformanceName
                                 {
-                                    KeyName = displayName,
-                                    DisplayName = name
+                                    KeyName = keyName,
+                                    DisplayName = displayName
                                 });
                         }
                     }

@@ -22,8 +22,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         public Job AddJob(Job job, bool isMultiInstanceJob)
         {
             Job result = null;
-            // The variable holds the last job id, not a row count.
-            int affected_rows = GetLastJobId();
+            int lastJobId = GetLastJobId();
             if (isMultiInstanceJob)
             {
                 if (job.Id > 0)
@@ -32,12 +31,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 }
                 else
                 {
-                    job.Id = affected_rows;
+                    job.Id = lastJobId;
                 }
             }
             else
             {
-                job.Id = affected_rows + 1;
+                job.Id = lastJobId + 1;
             }
             
 

@@ -171,15 +171,15 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     // the query text.
                     string query = string.Format(GET_LINKED_SCHEDULES_FOR_JOB, (sc.Name ?? string.Empty).Replace("'", "''"));
                    
-                    using (SqlDataReader building = SqlServerHelper.ExecuteQueryR(sqlConnection, query))
+                    using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, query))
                     {
-                        while (building.Read())
+                        while (reader.Read())
                         {
                             remoteJob.OriginalSchedule.Add(new LinkedSchedule(
-                                building.ReadColumn<int>("instance_id"),
-                                building.ReadColumn<int>("original_schedule_id"),
-                                building.ReadColumn<string>("name"),
-                                building.ReadColumn<string>("name")));
+                                reader.ReadColumn<int>("instance_id"),
+                                reader.ReadColumn<int>("original_schedule_id"),
+                                reader.ReadColumn<string>("name"),
+                                reader.ReadColumn<string>("name")));
                         }
                     }
                 }
@@ -208,11 +208,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 // so only the name needs escaping.
                 string query = string.Format(GET_MAINT_MODE_FOR_JOB, (remoteJob.Name ?? string.Empty).Replace("'", "''"), instance_Id);
 
-                using (SqlDataReader building = SqlServerHelper.ExecuteQueryR(sqlConnection, query))
+                using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, query))
                 {
-                    while (building.Read())
+                    while (reader.Read())
                     {
-                        maintMode = building.ReadColumn<int>("has_maintmode");
+                        maintMode = reader.ReadColumn<int>("has_maintmode");
                     }
                 }
                 // Only the value 1 counts as Yes, and any other value counts as No. If the query
@@ -318,30 +318,30 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             }
             // RemoteId is formatted into the query without quote-doubling. It comes from the
             // job_id Guid read in ReadRemoteJob.
-            using (SqlDataReader building = SqlServerHelper.ExecuteQueryR(sqlConnection, string.Format(SQLQueryUtils.GET_REMOTE_JOB_ALERT, remoteJob.RemoteId)))
+            using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, string.Format(SQLQueryUtils.GET_REMOTE_JOB_ALERT, remoteJob.RemoteId)))
             {
-                while (building.Read())
+                while (reader.Read())
                 {
                     JobAlert element = new JobAlert
                     {
-                        Id = building.ReadColumn<int>("id"),
-                        Name = building.ReadColumn<string>("name"),
+                        Id = reader.ReadColumn<int>("id"),
+                        Name = reader.ReadColumn<string>("name"),
 
                         //event
-                        Enabled = building.ReadColumn<int>("enabled"),
-                        MessageId = building.ReadColumn<int>("message_id"),
-                        Severity = building.ReadColumn<int>("severity"),
-                        DatabaseName = building.ReadColumn<string>("database_name"),
-                        DelayBetweenResponses = building.ReadColumn<int>("delay_between_responses"),
-                        NotificationMessage = building.ReadColumn<string>("notification_message"),
-                        IncludeEventDescriptionIn = building.ReadColumn<int>("include_event_description"),
-                        EventDescriptionKeyword = building.ReadColumn<string>("event_description_keyword"),
+                        Enabled = reader.ReadColumn<int>("enabled"),
+                        MessageId = reader.ReadColumn<int>("message_id"),
+                        Severity = reader.ReadColumn<int>("severity"),
+                        DatabaseName = reader.ReadColumn<string>("database_name"),
+                        DelayBetweenResponses = reader.ReadColumn<int>("delay_between_responses"),
+                        NotificationMessage = reader.ReadColumn<string>("notification_message"),
+                        IncludeEventDescriptionIn = reader.ReadColumn<int>("include_event_description"),
+                        EventDescriptionKeyword = reader.ReadColumn<string>("event_description_keyword"),
 
                         //performance
-                        PerformanceCondition = building.ReadColumn<string>("performance_condition"),
+                        PerformanceCondition = reader.ReadColumn<string>("performance_condition"),
 
                         //wmi
-                        EventId = building.ReadColumn<int>("event_id")
+                        EventId = reader.ReadColumn<int>("event_id")
                     };
 
                     // This must run before GetJobAlertType, because it moves the WMI fields and
@@ -358,18 +358,18 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         {
             foreach (JobAlert alert in remoteJob.Alerts)
             {
-                using (SqlDataReader building = SqlServerHelper.ExecuteQueryR(sqlConnection, DaoUtils.Instance.CreateGetOperatorsByAlertId(alert.Id)))
+                using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, DaoUtils.Instance.CreateGetOperatorsByAlertId(alert.Id)))
                 {
                     // Each alert gets a fresh list, so an alert that has no operators ends up with
                     // an empty list and never a null one.
                     alert.AlertNotifications = new List<AlertNotification>();
 
-                    while (building.Read())
+                    while (reader.Read())
                     {
                         AlertNotification element = new AlertNotification
                         {
-                            OperatorName = building.ReadColumn<string>("name"),
-                            NotificationMethod = building.ReadColumn<int>("notification_method")
+                            OperatorName = reader.ReadColumn<string>("name"),
+                            NotificationMethod = reader.ReadColumn<int>("notification_method")
                         };
 
                         alert.AlertNotifications.Add(element);
@@ -469,39 +469,39 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 if (job.RemoteSteps == null)
                     job.RemoteSteps = new List<Step>();
 
-                using (SqlDataReader building = SqlServerHelper.ExecuteQueryR(sqlConnection, string.Format(SQLQueryUtils.GET_REMOTE_JOB_STEP, job.RemoteId)))
+                using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, string.Format(SQLQueryUtils.GET_REMOTE_JOB_STEP, job.RemoteId)))
                 {
-                    while (building.Read())
+                    while (reader.Read())
                     {
                         job.RemoteSteps.Add(new Step
                         {
-                            Id = building.ReadColumn<int>("step_id"),
-                            Name = building.ReadColumn<string>("step_name"),
-                            OsRunPriority = building.ReadColumn<Priority>("os_run_priority"),
-                            OutputFileName = building.ReadColumn<string>("output_file_name"),
-                            RetryAttempts = building.ReadColumn<int>("retry_attempts"),
-                            RetryInterval = building.ReadColumn<int>("retry_interval"),
-                            SubSystem = building.ReadColumn<string>("subsystem"),
-                            Command = building.ReadColumn<string>("command"),
-                            Flags = building.ReadColumn<int>("flags"),
-                            CmdexecSuccessCode = building.ReadColumn<int>("cmdexec_success_code"),
+                            Id = reader.ReadColumn<int>("step_id"),
+                            Name = reader.ReadColumn<string>("step_name"),
+                            OsRunPriority = reader.ReadColumn<Priority>("os_run_priority"),
+                            OutputFileName = reader.ReadColumn<string>("output_file_name"),
+                            RetryAttempts = reader.ReadColumn<int>("retry_attempts"),
+                            RetryInterval = reader.ReadColumn<int>("retry_interval"),
+                            SubSystem = reader.ReadColumn<string>("subsystem"),
+                            Command = reader.ReadColumn<string>("command"),
+                            Flags = reader.ReadColumn<int>("flags"),
+                            CmdexecSuccessCode = reader.ReadColumn<int>("cmdexec_success_code"),
                             Server = new ServerConfiguration
                             {
-                                DataBaseName = building.ReadColumn<string>("database_name"),
-                                Name = building.ReadColumn<string>("server"),
-                                DataBaseUser = building.ReadColumn<string>("database_user_name")
+                                DataBaseName = reader.ReadColumn<string>("database_name"),
+                                Name = reader.ReadColumn<string>("server"),
+                                DataBaseUser = reader.ReadColumn<string>("database_user_name")
                             },
                             OnSuccessAction = new ActionConfiguration
                             {
-                                Action = (StepAction)building.ReadColumn<byte>("on_success_action"),
-                                StepId = building.ReadColumn<int>("on_success_step_id")
+                                Action = (StepAction)reader.ReadColumn<byte>("on_success_action"),
+                                StepId = reader.ReadColumn<int>("on_success_step_id")
                             },
                             OnFailAction = new ActionConfiguration
                             {
-                                Action = (StepAction)building.ReadColumn<byte>("on_fail_action"),
-                                StepId = building.ReadColumn<int>("on_fail_step_id")
+                                Action = (StepAction)reader.ReadColumn<byte>("on_fail_action"),
+                                StepId = reader.ReadColumn<int>("on_fail_step_id")
                             },
-                            ProxyName = building.ReadColumn<string>("proxy_name")
+                            ProxyName = reader.ReadColumn<string>("proxy_name")
                         });
                     }
                 }
@@ -521,26 +521,26 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 if (job.RemoteSchedule == null)
                     job.RemoteSchedule = new List<Schedule>();
 
-                using (SqlDataReader building = SqlServerHelper.ExecuteQueryR(sqlConnection, string.Format(SQLQueryUtils.GET_REMOTE_JOB_SCHEDULE, job.RemoteId)))
+                using (SqlDataReader reader = SqlServerHelper.ExecuteQueryR(sqlConnection, string.Format(SQLQueryUtils.GET_REMOTE_JOB_SCHEDULE, job.RemoteId)))
                 {
-                    while (building.Read())
+                    while (reader.Read())
                     {
                         job.RemoteSchedule.Add(new Schedule
                         {
-                            RemoteId = building.ReadColumn<int>("schedule_id"),
-                            Name = building.ReadColumn<string>("name"),
-                            Enabled = building.ReadColumn<bool>("enabled"),
-                            FreqType = building.ReadColumn<int>("freq_type"),
-                            FreqInterval = building.ReadColumn<int>("freq_interval"),
-                            FreqSubdayType = building.ReadColumn<int>("freq_subday_type"),
-                            FreqSubdayInterval = building.ReadColumn<int>("freq_subday_interval"),
-                            FreqRelativeInterval = building.ReadColumn<int>("freq_relative_interval"),
-                            FreqRecurrenceFactor = building.ReadColumn<int>("freq_recurrence_factor"),
-                            ActiveStartDate = building.ReadColumn<int>("active_start_date"),
-                            ActiveStartTime = building.ReadColumn<int>("active_start_time"),
-                            ActiveEndDate = building.ReadColumn<int>("active_end_date"),
-                            ActiveEndTime = building.ReadColumn<int>("active_end_time"),
-                            Description = building.ReadColumn<string>("schedule")
+                            RemoteId = reader.ReadColumn<int>("schedule_id"),
+                            Name = reader.ReadColumn<string>("name"),
+                            Enabled = reader.ReadColumn<bool>("enabled"),
+                            FreqType = reader.ReadColumn<int>("freq_type"),
+                            FreqInterval = reader.ReadColumn<int>("freq_interval"),
+                            FreqSubdayType = reader.ReadColumn<int>("freq_subday_type"),
+                            FreqSubdayInterval = reader.ReadColumn<int>("freq_subday_interval"),
+                            FreqRelativeInterval = reader.ReadColumn<int>("freq_relative_interval"),
+                            FreqRecurrenceFactor = reader.ReadColumn<int>("freq_recurrence_factor"),
+                            ActiveStartDate = reader.ReadColumn<int>("active_start_date"),
+                            ActiveStartTime = reader.ReadColumn<int>("active_start_time"),
+                            ActiveEndDate = reader.ReadColumn<int>("active_end_date"),
+                            ActiveEndTime = reader.ReadColumn<int>("active_end_time"),
+                            Description = reader.ReadColumn<string>("schedule")
                         });
                     }
                 }
