@@ -794,7 +794,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 		{
 			ISqlConnection sqlJobConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
 			string step = string.Empty;
-			string tempCmd = "";
+			string existingName = "";
 			DateTime? localjobNextRun = null;
 			string cmd = string.Empty;
 			var jobChain = new JobChain();
@@ -812,10 +812,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 				{
 					while (sqlReader.Read())
 					{
-						tempCmd = sqlReader["jobchain_name"].ToString();
+						existingName = sqlReader["jobchain_name"].ToString();
 					}
 				}
-				if (tempCmd == jobchain.Name)
+				if (existingName == jobchain.Name)
 				{
 					Logger.ErrorFormat("Error creating the job chain {0}. The specified name for chain '" +
 									   jobchain.Name + "' already exists.");
@@ -831,8 +831,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			GetRootJobName(jobchain.RootJobID, jobchain);
 			try
 			{
-				SqlServerConnectionInfo sqlConnection = GetSqlConnectionInfo(instanceConnection, "msdb");
-				ISqlConnection sqlMsdbConnection = SqlServerHelper.OpenConnection(sqlConnection);
+				SqlServerConnectionInfo sqlConnectionInfo = GetSqlConnectionInfo(instanceConnection, "msdb");
+				ISqlConnection sqlMsdbConnection = SqlServerHelper.OpenConnection(sqlConnectionInfo);
 				//Create Schedule
 				if (jobchain.RemoteSchedule != null)
 				{
@@ -856,7 +856,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 							Logger.DebugFormat("Create schedule command. Instance {0} Command: {1}",
 											   sqlJobConnection, cmd);
 							SqlServerHelper.ExecuteScalar(sqlMsdbConnection, cmd.Normalize());
-							EditSchedule(jobchain.jobName, sqlConnection, item);
+							EditSchedule(jobchain.jobName, sqlConnectionInfo, item);
 						}
 					}
 					cmd = string.Format(GET_RUN_DETAILS_OF_JOB, jobchain.RootJobID);
@@ -1183,7 +1183,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			string step = String.Empty;
 			DateTime? nextRun = null;
 
-			SqlServerConnectionInfo sqlConnection = GetSqlConnectionInfo(instanceConnection, "msdb");
+			SqlServerConnectionInfo sqlConnectionInfo = GetSqlConnectionInfo(instanceConnection, "msdb");
 
 			var instanceDao = new InstanceDAO(sqlServerConnectionInfo);
 
@@ -1191,7 +1191,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 			try
 			{
-				using (SqlServerHelper.OpenConnection(sqlConnection))
+				using (SqlServerHelper.OpenConnection(sqlConnectionInfo))
 				{
 					GetRootJobName(jobchain.RootJobID, jobchain);
 					try
@@ -1200,7 +1200,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 						{
 							foreach (Schedule item in jobchain.RemoteSchedule)
 							{
-								EditSchedule(jobchain.jobName, sqlConnection, item);
+								EditSchedule(jobchain.jobName, sqlConnectionInfo, item);
 							}
 						}
 					}
@@ -2238,7 +2238,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			bool triggerProcess;
 			var leafNode = new List<int>();
 			var RunStatus = new Dictionary<JobChainRelation, List<JobChainRelation>>();
-			var Stuff = new List<JobChainRelation>();
+			var successors = new List<JobChainRelation>();
 			int isLeafNode = 0;
 
 			var multiParentJobs = new Dictionary<int, int>();
@@ -2384,9 +2384,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 														Logger.Debug("Executing job - " + jobchainrelation.JobName);
 														ServiceFacade.Instance.InstanceService.StartOrStopJob(jobchainrelation.InstanceId.ToString(), jobchainrelation.JobId.ToString(), Action);
 
-														Stuff = GetSuccessors(jobchainrelation.JobId, JobList, jobchainrelation.Level);
+														successors = GetSuccessors(jobchainrelation.JobId, JobList, jobchainrelation.Level);
 
-														if (Stuff.Count == 0)
+														if (successors.Count == 0)
 														{
 															isLeafNode = 1;
 														}
@@ -2409,7 +2409,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 													}
 
 
-													Stuff = new List<JobChainRelation>();
+													successors = new List<JobChainRelation>();
 													//We are searching, the successors of the remainig RunningJob
 
 													foreach (JobChainRelation isExe in JobList)
@@ -2419,9 +2419,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 															isExe.IsExecuted = true;
 														}
 													}
-													Stuff = GetSuccessors(jobchainrelation.JobId, JobList, jobchainrelation.Level);
+													successors = GetSuccessors(jobchainrelation.JobId, JobList, jobchainrelation.Level);
 
-													RunStatus.Add(jobchainrelation, Stuff);
+													RunStatus.Add(jobchainrelation, successors);
 													triggerProcess = false;
 												}
 											}
@@ -2834,8 +2834,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
 			try
 			{
-				SqlServerConnectionInfo sqlConnection = GetSqlConnectionInfo(instanceConnection, "msdb");
-				using (ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlConnection))
+				SqlServerConnectionInfo sqlConnectionInfo = GetSqlConnectionInfo(instanceConnection, "msdb");
+				using (ISqlConnection sqlCon = SqlServerHelper.OpenConnection(sqlConnectionInfo))
 				{
 					ReadJobChainSchedule(jobchain, sqlCon);
 					ReadJobChainAlerts(jobchain);
