@@ -380,7 +380,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     };
                     // The procedure is run for its side effect; the reader is disposed at once,
                     // without being read.
-                    using (var result = SqlServerHelper.ExecuteStoredProcedureQueryR(sqlConnection, "p_AddInstanceScheduleHistory", sqlParams))
+                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(sqlConnection, "p_AddInstanceScheduleHistory", sqlParams))
                     {
                     }
                 }
@@ -511,11 +511,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         SqlServerHelper.NewParameter("@List_IDs", SqlDbType.NVarChar, instanceIDs.ToDelimitedString(",")),
                         SqlServerHelper.NewParameter("@Managed", SqlDbType.Bit, true)
                     };
-                    using (SqlDataReader result = SqlServerHelper.ExecuteStoredProcedureQueryR(sqlConnection, "p_GetInstanceConnectionsByID", sqlParams))
+                    using (SqlDataReader reader = SqlServerHelper.ExecuteStoredProcedureQueryR(sqlConnection, "p_GetInstanceConnectionsByID", sqlParams))
                     {
-                        while (result.Read())
+                        while (reader.Read())
                         {
-                            rslt.Add(GetInstanceConnectionFromDataReader(result));
+                            rslt.Add(GetInstanceConnectionFromDataReader(reader));
                         }
                     }
                 }

@@ -186,7 +186,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         {
             var conInfo = GetConnectionInfo(instanceConnection, "msdb");
 
-            IList<ServerTarget> remoteSchedules = new List<ServerTarget>();
+            IList<ServerTarget> serverTargets = new List<ServerTarget>();
             try
             {
                 using (var sqlConnection = SqlServerHelper.OpenConnection(conInfo))
@@ -194,11 +194,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                 {
                     while (sqlDataReader.Read())
                     {
-                        remoteSchedules.Add(new ServerTarget { Server = sqlDataReader.ReadColumn<string>("server_name"), status = EditStatus.Unknown });
+                        serverTargets.Add(new ServerTarget { Server = sqlDataReader.ReadColumn<string>("server_name"), status = EditStatus.Unknown });
                     }
                 }
 
-                return remoteSchedules;
+                return serverTargets;
 
             }
             catch (Exception ex)

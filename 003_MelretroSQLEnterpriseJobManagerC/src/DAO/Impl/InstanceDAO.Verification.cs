@@ -236,9 +236,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     if (schedules != null)
                     {
                         var ids = new StringBuilder();
-                        foreach (var category in schedules)
+                        foreach (var schedule in schedules)
                         {
-                            ids.AppendFormat("{0}{1}", ids.Length > 0 ? "," : string.Empty, category.Id);
+                            ids.AppendFormat("{0}{1}", ids.Length > 0 ? "," : string.Empty, schedule.Id);
                         }
                         var dbParams = new[] { SqlServerHelper.NewParameter("@Instance_ID", SqlDbType.Int, instanceId), SqlServerHelper.NewParameter("@List_IDs", SqlDbType.NVarChar, ids.ToString()) };
                         using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_DeleteSchedulesNotIn", scheduleTimeOut, dbParams))
