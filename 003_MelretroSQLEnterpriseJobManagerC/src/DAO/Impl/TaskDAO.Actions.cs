@@ -373,14 +373,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             var instanceName = default(string);
             var dbParams = new List<SqlParameter>();
 
-            Action<string, SqlDbType, int, object> parameterFactoryFactory = (name, paramType, size, value) =>
+            Action<string, SqlDbType, int, object> addParameter = (name, paramType, size, value) =>
                 dbParams.Add(size > 0
                     ? SqlServerHelper.NewParameter(name, paramType, size, value)
                     : SqlServerHelper.NewParameter(name, paramType, value));
 
             using (var sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
             {
-                parameterFactoryFactory("@taskId", SqlDbType.NVarChar, 256, task.id);
+                addParameter("@taskId", SqlDbType.NVarChar, 256, task.id);
 
                 using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(sqlConnection, "p_GetTasksInstance", dbParams.ToArray()))
                 {
@@ -536,16 +536,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                 var dbParams = new List<SqlParameter>();
 
-                Action<string, SqlDbType, int, object> parameterFactoryFactory = (name, paramType, size, value) =>
+                Action<string, SqlDbType, int, object> addParameter = (name, paramType, size, value) =>
                     dbParams.Add(size > 0
                         ? SqlServerHelper.NewParameter(name, paramType, size, value)
                         : SqlServerHelper.NewParameter(name, paramType, value));
 
                 using (var sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
-                    parameterFactoryFactory("@TaskId", SqlDbType.Int, 0, task.id);
-                    parameterFactoryFactory("@Status", SqlDbType.Int, 0, task.status);
-                    parameterFactoryFactory("@Enabled", SqlDbType.Bit, 0, task.enabled);
+                    addParameter("@TaskId", SqlDbType.Int, 0, task.id);
+                    addParameter("@Status", SqlDbType.Int, 0, task.status);
+                    addParameter("@Enabled", SqlDbType.Bit, 0, task.enabled);
 
                     // The returned reader is not read; the procedure is run only for its update.
                     SqlServerHelper.ExecuteStoredProcedureQueryR(sqlConnection, "p_UpdateTaskStatus", dbParams.ToArray());

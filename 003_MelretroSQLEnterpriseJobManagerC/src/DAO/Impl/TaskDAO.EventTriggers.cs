@@ -358,9 +358,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         public List<TaskScheduleItem> GetTaskScheduleDetails(DateTime[] dateTimes, string name, TaskStatus statusLocal, string taskServerName)
         {
-            // This holds a single time-zone name, not a list: the standard name of the machine
-            // running this code.
-            var listTimeZones = TimeZone.CurrentTimeZone.StandardName;
+            var timeZoneName = TimeZone.CurrentTimeZone.StandardName;
             List<TaskScheduleItem> taskScheduleItems = new List<TaskScheduleItem>();
             try
             {
@@ -371,7 +369,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         StartTime = dateTimes[i].AddMinutes(timeDiffereneceOffset),
                         TaskName = name,
                         ModifiedTime = default(DateTime),
-                        TimeZoneKey = listTimeZones,
+                        TimeZoneKey = timeZoneName,
                         OldStarTime = default(DateTime),
                         Status = statusLocal,
                         ServerName = taskServerName

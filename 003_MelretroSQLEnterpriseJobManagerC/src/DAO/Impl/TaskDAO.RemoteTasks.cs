@@ -285,17 +285,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     
                     if (Doc.SelectSingleNode("//lastrun") != null)
                     {
-                        string nextRun = Doc.SelectSingleNode("//lastrun").InnerText;
-                        Doc.SelectSingleNode("//lastrun").InnerText = nextRun.EndsWith("Z") ? nextRun.Substring(0, nextRun.Length - 2) : nextRun;
+                        string lastRun = Doc.SelectSingleNode("//lastrun").InnerText;
+                        Doc.SelectSingleNode("//lastrun").InnerText = lastRun.EndsWith("Z") ? lastRun.Substring(0, lastRun.Length - 2) : lastRun;
                     }
 
 
                     // The random suffix gives each saved definition its own temp file name, so
                     // repeated runs do not reuse one fixed path.
                     Random _rand = new Random();
-                    string randomNum = "tempTask.xml" + _rand.Next().ToString();
+                    string tempFileName = "tempTask.xml" + _rand.Next().ToString();
 
-                    var tempFilePath = Path.Combine(Path.GetTempPath(), randomNum);
+                    var tempFilePath = Path.Combine(Path.GetTempPath(), tempFileName);
 
 
                     Doc.Save(tempFilePath);

@@ -93,17 +93,16 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         public string GetTimeSpanInSeconds(TimeSpan time)
         {
-            string triggerRepeatDurationInMinutes = null;
+            string triggerRepeatDurationInSeconds = null;
             try
             {
-                // The variable name says minutes, but this value is in seconds.
-                triggerRepeatDurationInMinutes = ((int)time.TotalSeconds).ToString();
+                triggerRepeatDurationInSeconds = ((int)time.TotalSeconds).ToString();
             }
             catch (Exception ex)
             {
                 throw new DAOException(ex.Message, ex.InnerException);
             }
-            return triggerRepeatDurationInMinutes;
+            return triggerRepeatDurationInSeconds;
         }
 
         /// <summary>

@@ -61,12 +61,12 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             WindowsTask task = null;
             try
             {
-                using (var unitOfWork = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
+                using (var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
                     var parameter = SqlServerHelper.NewParameter("@task_id", SqlDbType.Int, taskId);
 
                     using (var reader =
-                        SqlServerHelper.ExecuteStoredProcedureQueryR(unitOfWork, "p_GetTaskByIdFull", parameter))
+                        SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_GetTaskByIdFull", parameter))
                     {
                         // If several rows come back, the last one wins. If there are no rows, the
                         // method returns null.
@@ -102,14 +102,14 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     : SqlServerHelper.NewParameter(name, paramType, value)
                 );
                 bool isTaskEnabled = false;
-                using (var unityOfWork = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
+                using (var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
                     addParameter("@taskName", SqlDbType.NVarChar, 256, taskName);
                     addParameter("@serverName", SqlDbType.NVarChar, 256, serverName);
                     addParameter("@taskId", SqlDbType.Int, 0, task.id);
 
                     using (var reader =
-                        SqlServerHelper.ExecuteStoredProcedureQueryR(unityOfWork, "p_GetTaskXML", dbParams.ToArray()))
+                        SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_GetTaskXML", dbParams.ToArray()))
                     {
                         while (reader.Read())
                         {
@@ -162,13 +162,13 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
             var output = new List<WindowsTask>(5);
             try
             {
-                using (var unitOfWork = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
+                using (var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
                     var parameter = SqlServerHelper.NewParameter("@List_IDs", SqlDbType.NVarChar,
                         taskIds.ToDelimitedString(","));
 
                     using (var reader =
-                        SqlServerHelper.ExecuteStoredProcedureQueryR(unitOfWork, "p_GetTasksByIdFull", parameter))
+                        SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_GetTasksByIdFull", parameter))
                     {
                         while (reader.Read())
                         {
@@ -196,7 +196,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
             try
             {
-                using (var unitOfWork = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
+                using (var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                 {
                     var listParameters = new List<SqlParameter>(3);
                     DaoUtils.Instance.AddPaginationParameters(listParameters, offset, limit);
@@ -245,7 +245,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         }
                     }
                     using (var reader =
-                        SqlServerHelper.ExecuteStoredProcedureQueryR(unitOfWork, "p_GetTasks",
+                        SqlServerHelper.ExecuteStoredProcedureQueryR(connection, "p_GetTasks",
                             listParameters.ToArray()))
                     {
                         output.Metadata = new StringHashMap<string>();
@@ -344,9 +344,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                 if (blockHistorical)
                 {
-                    using (var unitOfWork = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
+                    using (var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                     {
-                        using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(unitOfWork,
+                        using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection,
                             "p_GetInstanceAvailability"))
                         {
                             while (reader.Read())
@@ -389,7 +389,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                         {
                             if (startDateTime <= endDateTime)
                             {
-                                using (var unitOfWork = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
+                                using (var connection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo))
                                 {
                                     var parameters =
                                         new[]
@@ -399,7 +399,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                                                 instanceName),
                                             SqlServerHelper.NewParameter("@End_Time", SqlDbType.DateTime, endDateTime)
                                         };
-                                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(unitOfWork,
+                                    using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(connection,
                                         "p_GetPastTaskSchedules", parameters))
                                     {
                                         while (reader.Read())
