@@ -179,8 +179,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             {
                 // Looks up the alert by id and lists its own uncleared alerts; an unknown id gives
                 // null.
-                var job = StubDataSource.Instance.Alert.First(alert => alert.Id == alertId);
-                alerts = job.Alerts.Where(alert => !alert.Cleared).ToList();
+                var chainAlert = StubDataSource.Instance.Alert.First(alert => alert.Id == alertId);
+                alerts = chainAlert.Alerts.Where(alert => !alert.Cleared).ToList();
             }
             catch (InvalidOperationException) {}
             return alerts;

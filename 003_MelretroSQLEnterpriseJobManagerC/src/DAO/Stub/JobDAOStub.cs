@@ -985,7 +985,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 
         public IList<Owner> GetJobOwner(InstanceConnection instanceConnection)
         {
-            var tmp = new List<Owner>
+            var owners = new List<Owner>
                           {
                               new Owner{Name="sa"},
                               new Owner{Name="##MS_PolicyTsqlExecutionLogin##"},
@@ -993,7 +993,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                               new Owner {Name = "devhost.example\\Administrator"},
                               new Owner {Name = "##MS_PolicyEventProcessingLogin##"}
                           };
-            return tmp;
+            return owners;
         }
 
         public void CreateJob(InstanceConnection instanceConnection, RemoteJob remoteJob, bool isMultiInstanceJob, bool createFromEditMulti)
