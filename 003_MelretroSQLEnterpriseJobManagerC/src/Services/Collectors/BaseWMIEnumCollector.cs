@@ -286,17 +286,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.Services.Collectors
                     var infoMsg = rd.GetString(0);
                     if (infoMsg.StartsWith("CounterType:")) //// break out counter type
                     {
-                        int type1Pos = infoMsg.IndexOf(':');
+                        int firstColon = infoMsg.IndexOf(':');
                         // Rows whose counter type prefix is malformed are skipped entirely.
-                        if (type1Pos <= 0)
+                        if (firstColon <= 0)
                             continue;
 
-                        int type2Pos = infoMsg.IndexOf(':', type1Pos + 1);
-                        if (type2Pos <= 0)
+                        int secondColon = infoMsg.IndexOf(':', firstColon + 1);
+                        if (secondColon <= 0)
                             continue;
 
-                        counterType = infoMsg.Substring(type1Pos + 1, type2Pos - (type1Pos + 1));
-                        infoMsg = infoMsg.Substring(type2Pos + 1);
+                        counterType = infoMsg.Substring(firstColon + 1, secondColon - (firstColon + 1));
+                        infoMsg = infoMsg.Substring(secondColon + 1);
                     }
                     else
                         counterType = string.Empty;
