@@ -66,6 +66,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             Assert.Equal(3, body.ApplicationID);
             Assert.Equal((int)SQLEJMErrors.SVC_GENERIC_INSTANCE_ERROR, body.ApplicationErrorCode);
             Assert.Equal("Something broke.", body.Message);
+            Assert.Null(body.StackTrace);
+            Assert.Null(body.Source);
         }
 
         [Theory]

@@ -77,7 +77,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
             HttpReply reply = HttpReply.Send(method, _service.BaseUrl + path, Authorization(credentials), method == "GET" ? null : "{}");
 
             Assert.Equal(500, reply.StatusCode);
-            Assert.Contains("SjmEndpointBehavior.ProcessMessage", reply.Read<JsonExceptionWrapper>().StackTrace);
+            Assert.Contains("named pipes", reply.Read<JsonExceptionWrapper>().Message);
         }
 
         private string Authorization(string credentials)

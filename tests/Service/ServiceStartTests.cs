@@ -27,8 +27,8 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Equal(3, error.ApplicationID);
                 Assert.Equal((int)SQLEJMErrors.SVC_GENERIC_INSTANCE_ERROR, error.ApplicationErrorCode);
                 Assert.Contains("named pipes", error.Message);
-                Assert.Contains("LicenseService.IsExpired", error.StackTrace);
-                Assert.Contains("SjmEndpointBehavior.ProcessMessage", error.StackTrace);
+                Assert.Null(error.StackTrace);
+                Assert.True(SpinWait.SpinUntil(() => service.Logged("SjmEndpointBehavior.ProcessMessage"), 10000));
 
                 // The licence was checked at start (SjmResources.Start logs it before the collector starts).
                 Assert.True(SpinWait.SpinUntil(() => service.Logged("LicenseManager.Log() Exception"), 10000));

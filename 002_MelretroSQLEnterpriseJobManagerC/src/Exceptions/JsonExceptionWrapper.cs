@@ -43,9 +43,9 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
             ApplicationID = 3;
             if (ex == null) { return; }
 
+            // Source and StackTrace stay null: the wrapper is sent to service clients, and the
+            // server's stack trace and assembly names are for its log (ExceptionLogger) only.
             Message = ex.Message;
-            Source = ex.Source;
-            StackTrace = ex.StackTrace;
 
             if (ex is ErrorCodeException)
             {
