@@ -50,7 +50,12 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
 
             // The conditions given replace the stored ones, each kept once.
             _resources.UpdateAlertRule(failures.Id.ToString(), new AlertRule { Name = "A failures " + tag, AlertType = AlertType.Job, Enabled = true, Configurations = new List<AlertConfiguration> { new AlertConfiguration { Property = "Name", Value = tag, FilterAction = FilterAction.Include, FilterOperator = FilterOperator.Like, Enabled = true } } });
-            Assert.Equal("Name", _resources.GetAlertRuleConfiguration(failures.Id.ToString()).Single().Property);
+            AlertConfiguration kept = _resources.GetAlertRuleConfiguration(failures.Id.ToString()).Single();
+            Assert.Equal("Name", kept.Property);
+
+            // A condition added beside a kept one takes an id of its own.
+            _resources.UpdateAlertRule(failures.Id.ToString(), new AlertRule { Name = "A failures " + tag, AlertType = AlertType.Job, Enabled = true, Configurations = new List<AlertConfiguration> { kept, new AlertConfiguration { Property = "Name", Value = "other " + tag, FilterAction = FilterAction.Include, FilterOperator = FilterOperator.Like, Enabled = true } } });
+            Assert.Equal(2, _resources.GetAlertRuleConfiguration(failures.Id.ToString()).Select(c => c.Id).Distinct().Count());
 
             AssertStatus(HttpStatusCode.BadRequest, () => _resources.GetAlertRule("one"));
             AssertStatus(HttpStatusCode.NotFound, () => _resources.UpdateAlertRule(int.MaxValue.ToString(), new AlertRule { Name = "none " + tag }));

@@ -212,8 +212,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
 				actualRule.Configurations = new Collection<AlertConfiguration>();
 			}
 
-			// Like rule ids, configuration ids come from the count and can repeat after deletions.
-			config.Id = actualRule.Configurations.Count + 1;
+			// Like rule ids, a configuration id is the largest one + 1, so it does not repeat after
+			// deletions.
+			config.Id = actualRule.Configurations.Select(c => c.Id).DefaultIfEmpty(0).Max() + 1;
 			config.AlertRuleId = actualRule.Id;
 
 			actualRule.Configurations.Add(config);

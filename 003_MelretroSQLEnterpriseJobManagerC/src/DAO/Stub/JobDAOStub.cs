@@ -711,9 +711,9 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
                 {
                     job.Steps = new List<JobStep>();
                 }
-                // Step ids are also count-based and can collide once a step has been removed.
-                // AddJobSchedule and AddJobHistory number their items the same way.
-                jobStep.Id = job.Steps.Count + 1;
+                // The largest step id + 1, so an id is not given twice after a step is removed.
+                // AddJobSchedule and AddJobHistory number their items by count.
+                jobStep.Id = job.Steps.Select(s => s.Id).DefaultIfEmpty(0).Max() + 1;
                 job.Steps.Add(jobStep);
             }
             catch (Exception)
@@ -1161,9 +1161,8 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Stub
             }
             else
             {
-               // Values are read from Job objects using a JobScheduleItem PropertyInfo. GetValue
-               // throws TargetException when the object is not of the declaring type.
-               IEnumerable<FilterTuple> listFilterTuple = StubDataSource.Instance.Jobs.Where(j => property.GetValue(j, null) != null).GroupBy(j => property.GetValue(j, null))
+               // Each distinct value of the property in the schedule events.
+               IEnumerable<FilterTuple> listFilterTuple = StubDataSource.Instance.JobScheduleEvents.Where(j => property.GetValue(j, null) != null).GroupBy(j => property.GetValue(j, null))
                     .Select(g => new FilterTuple(g.Key.ToString(), g.Key.ToString()));
             return (listFilterTuple.ToList());
             }
