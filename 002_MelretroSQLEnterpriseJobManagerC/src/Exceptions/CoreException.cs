@@ -1,5 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
+using System.Runtime.Serialization;
 
 namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
 {
@@ -11,6 +12,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
     {
         public CoreException(CoreErrorCode errorcode, string message) : base((int)errorcode, message) { }
         public CoreException(CoreErrorCode errorcode, string message, Exception innerException) : base((int)errorcode, message, innerException) { }
+        protected CoreException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
 
@@ -25,6 +27,17 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
         public PingStatusException(CoreErrorCode errorcode, IPStatus status, string message) : base(errorcode, message) {
             this.PingStatus = status;
         }
+
+        protected PingStatusException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            this.PingStatus = (IPStatus)info.GetInt32("PingStatus");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("PingStatus", (int)this.PingStatus);
+        }
     }
 
     [Serializable]
@@ -36,6 +49,7 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
         public HostUnreachableException(IPStatus status, string message) : base(CoreErrorCode.HostUnreachable, status, message)
         {
         }
+        protected HostUnreachableException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
     [Serializable]
@@ -53,6 +67,19 @@ namespace Melretro.SQLEnterpriseJobManager.Common.Exceptions
         {
             this.AddingInstance = instanceAdding;
             this.ExistingInstance = existingInstance;
+        }
+
+        protected InstanceAlreadyExistsException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            this.AddingInstance = info.GetString("AddingInstance");
+            this.ExistingInstance = info.GetString("ExistingInstance");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("AddingInstance", this.AddingInstance);
+            info.AddValue("ExistingInstance", this.ExistingInstance);
         }
     }
 }

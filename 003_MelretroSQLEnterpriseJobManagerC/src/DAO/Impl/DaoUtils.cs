@@ -417,7 +417,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
         public string CreateUpdateSchedule(Schedule schedule)
         {
-            return SetArgumentsToSp(schedule, "EXEC msbo.dbo.sp_update_jobSchedule");
+            return SetArgumentsToSp(schedule, "EXEC msdb.dbo.sp_update_jobSchedule");
         }
 
         public string CreateGetRemoteJob( string jobName)
@@ -724,7 +724,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     sb.Append(this.CreateAddJobSchedule(item));
                     sb.Append(",@jobchain_name = N'" + EscapeLiteral(jobchain.Name) + "'");
                     sb.AppendLine();
-                    sb.Append("GO");
+                    sb.AppendLine("GO");
                 }
             }
 

@@ -85,6 +85,11 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
                     }
                 }
             }
+            catch (DAOException)
+            {
+                // An unsupported version is refused, so AddInstance writes nothing.
+                throw;
+            }
             catch (Exception ex)
             {
                 logger.Debug("Exception when try to check if the instance {0} is in a supported platform, exception: {1}", instance.Name, ex.Message);

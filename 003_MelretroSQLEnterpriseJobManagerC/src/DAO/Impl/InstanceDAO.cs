@@ -76,6 +76,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			"\t\t\t\t\t\tt_h.[history_id]\n" +
 			"\t\t\t\t\tFROM\n" +
 			"\t\t\t\t\t\t[task] t\n" +
+			"\t\t\t\t\t\t\tINNER JOIN [instance] i ON t.[instance_id] = i.[instance_id]\n" +
 			"\t\t\t\t\t\t\tINNER JOIN [task_history] t_h \n" +
 			"\t\t\t\t\t\t\t\tON t.[task_path] = t_h.[task_path] \n" +
 			"\t\t\t\t\t\t\t\tAND t.[server_name] = t_h.[server_name]\n" +
@@ -86,9 +87,10 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 			"\t\t\t\tWHERE [jobchain_history].[jobchain_history_id] IN\n" +
 			"\t\t\t\t(\n" +
 			"\t\t\t\t\tSELECT\n" +
-			"\t\t\t\t\t\tj_h.[history_id]\n" +
+			"\t\t\t\t\t\tj_h.[jobchain_history_id]\n" +
 			"\t\t\t\t\tFROM\n" +
 			"\t\t\t\t\t\t[job_chains] jc\n" +
+			"\t\t\t\t\t\t\tINNER JOIN [instance] i ON jc.[instance_id] = i.[instance_id]\n" +
 			"\t\t\t\t\t\t\tINNER JOIN [jobchain_history] j_h ON jc.[jobchain_id] = j_h.[jobchain_id]\n" +
 			"\t\t\t\t\t\t\t\tAND j_h.[run_datetime] < DATEADD(ss, i.[grooming_seconds] * -1, GETUTCDATE())\n" +
 			"\t\t\t\t)\n\n" +

@@ -69,9 +69,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         {
             PaginationWrapper<JobTrend> wrapper = new PaginationWrapper<JobTrend>(new List<JobTrend>(5), 0);
             IList<JobTrend> listJobTrend = new List<JobTrend>();
-            // This connection is opened outside any using block and is never disposed in this
-            // method.
-            ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
+            using ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             // For every break type except 0, the range ends one second before startDateTime. The
             // other types move the start back instead, so for breakType 1 and a start of 10:00 on
             // day 8, the window runs from 10:00 on day 1 to 09:59:59 on day 8.
@@ -220,7 +218,7 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
         /// </summary>
         public IList<JobHistoyRecord> GetJobTrendDuration(Duration duration, DateTime startDateTimeGrid, int jobId, int instanceId, JobTrendType trendType)
         {
-            ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
+            using ISqlConnection sqlConnection = SqlServerHelper.OpenConnection(sqlServerConnectionInfo);
             // An unknown Duration leaves from equal to to, so the window ends one second before it
             // starts.
             DateTime toDateTime = startDateTimeGrid;

@@ -362,16 +362,17 @@ namespace Melretro.SQLEnterpriseJobManager.Core.DAO.Impl
 
                     // MonthsOfYear is a flags value.
                     taskTrigger.taskRecurMonths = xmlMonthlyTrigger.MonthsOfYear;
-                    // The parse only succeeds when the flags' text is a single full English month
-                    // name, for example "March" gives 3. A combination such as "January, March"
-                    // does not parse and throws, which surfaces as DAOException.
-                    var val = DateTime.ParseExact(taskTrigger.taskRecurMonths.ToString(), "MMMM", CultureInfo.InvariantCulture).Month;
 
                     taskTrigger.taskDaysOfMonth = xmlMonthlyTrigger.DaysOfMonth;
                     // The scheduler's "last day of month" flag becomes an extra explicit day
                     // number added after the listed days.
                     if (xmlMonthlyTrigger.RunOnLastDayOfMonth)
                     {
+                        // The parse only succeeds when the flags' text is a single full English
+                        // month name, for example "March" gives 3. A combination such as "January,
+                        // March" does not parse and throws, which surfaces as DAOException; a
+                        // trigger without the last-day flag never needs the month.
+                        var val = DateTime.ParseExact(taskTrigger.taskRecurMonths.ToString(), "MMMM", CultureInfo.InvariantCulture).Month;
                         var combinedArray = new List<int>();
                         for (var i = 0; i < taskTrigger.taskDaysOfMonth.Length; i++)
                         {
