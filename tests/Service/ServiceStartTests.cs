@@ -29,6 +29,7 @@ namespace Melretro.SQLEnterpriseJobManager.Tests.Service
                 Assert.Contains("named pipes", error.Message);
                 Assert.Null(error.StackTrace);
                 Assert.True(SpinWait.SpinUntil(() => service.Logged("SjmEndpointBehavior.ProcessMessage"), 10000));
+                Assert.True(service.Logged("LicenseService.IsExpired"));
 
                 // The licence was checked at start (SjmResources.Start logs it before the collector starts).
                 Assert.True(SpinWait.SpinUntil(() => service.Logged("LicenseManager.Log() Exception"), 10000));
